@@ -1,0 +1,6 @@
+namespace TelvoLia.SDK.DTO.DataModels;
+
+/// <summary>
+/// Represents DataModelFilteredRowIdsDTO data.
+/// </summary>
+public record DataModelFilteredRowIdsDTO(long[] Items);

@@ -1,0 +1,5 @@
+namespace TelvoLia.SDK.Core.Services;
+
+internal class ContextSearchService
+{
+}

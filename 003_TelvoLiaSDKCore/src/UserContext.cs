@@ -1,0 +1,7 @@
+using TelvoLia.SDK.Interfaces;
+
+namespace TelvoLia.SDK.Core;
+
+public class UserContext : IUserContext
+{
+}

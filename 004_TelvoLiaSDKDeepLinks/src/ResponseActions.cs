@@ -1,0 +1,9 @@
+namespace TelvoLia.SDK.DeepLinks;
+
+public enum ResponseActions
+{
+    View,
+    Edit,
+    New,
+    None
+}

@@ -1,0 +1,7 @@
+namespace TelvoLia.SDK.DeepLinks;
+
+public enum TaskViewMode
+{
+    View,
+    Management
+}

@@ -1,0 +1,6 @@
+namespace TelvoLia.SDK.Events;
+
+/// <summary>
+/// Carries no data; signals that copying a response finished.
+/// </summary>
+public record ResponseCopyCompleted();

@@ -1,0 +1,6 @@
+namespace TelvoLia.SDK.Events;
+
+/// <summary>
+/// Carries no data; no error details travel with this event.
+/// </summary>
+public record ResponseCopyFailed();

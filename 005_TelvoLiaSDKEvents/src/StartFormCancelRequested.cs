@@ -1,0 +1,6 @@
+namespace TelvoLia.SDK.Events;
+
+/// <summary>
+/// Carries no data; signals that starting a form was cancelled.
+/// </summary>
+public record StartFormCancelRequested();

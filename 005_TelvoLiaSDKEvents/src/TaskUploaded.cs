@@ -1,0 +1,6 @@
+namespace TelvoLia.SDK.Events;
+
+/// <summary>
+/// Carries only TaskId, because no second id is returned for tasks.
+/// </summary>
+public record TaskUploaded(long TaskId);

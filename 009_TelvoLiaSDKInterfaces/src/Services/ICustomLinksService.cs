@@ -1,0 +1,14 @@
+namespace TelvoLia.SDK.Interfaces.Services;
+
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+/// <summary>
+/// Supplies extra title and URL pairs for display; an empty sequence means there are no links to
+/// show.
+/// </summary>
+public interface ICustomLinksService
+{
+    Task<IEnumerable<(string Title, string Url)>> GetCustomLinks(CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,937 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+using LanguageExt;
+using LanguageExt.UnsafeValueAccess;
+using static LanguageExt.Prelude;
+using TelvoLia.SDK.Core;
+using TelvoLia.SDK.DAL.Networking;
+using TelvoLia.SDK.DAL.Services.History;
+using TelvoLia.SDK.DataModels;
+using TelvoLia.SDK.DeepLinks;
+using TelvoLia.SDK.DTO;
+using TelvoLia.SDK.Events;
+using TelvoLia.SDK.Interfaces;
+using TelvoLia.SDK.Interfaces.UI;
+using TelvoLia.SDK.Interfaces.UI.Dashboards;
+using TelvoLia.SDK.Interfaces.UI.Forms;
+using TelvoLia.SDK.Interfaces.UI.History;
+using TelvoLia.SDK.Interfaces.UI.History.Chains;
+using TelvoLia.SDK.Interfaces.UI.Login;
+using TelvoLia.SDK.Interfaces.UI.Tasks;
+using TelvoLia.SDK.Synchronization;
+using LanguageExt.Pretty;
+using TelvoLia.SDK.Core.Managers.UpdateMgr;
+using TelvoLia.SDK.DataModels.Auth;
+using TelvoLia.SDK.DataModels.Forms;
+using TelvoLia.SDK.DataModels.Tasks;
+using TelvoLia.SDK.DTO.Entities.Tasks;
+using TelvoLia.SDK.DTO.Enums;
+using TelvoLia.SDK.Interfaces.Adapters;
+using TelvoLia.SDK.Interfaces.Events;
+using TelvoLia.SDK.UI.Extensions;
+using TelvoLia.SDK.UI.Views.Dialogs;
+using TelvoLia.SDK.UI.Views.Pages;
+
+namespace TelvoLia.SDK.UI.ViewModels;
+
+public partial class RootViewModel : ViewModelBase, IRootViewModel
+{
+    private async Task ExecuteDeepLinkSequence(DeepLinkSequence sequence)
+    {
+        // Steps run in order, and each one awaits the previous step's navigation. If the link asks
+        // for a sync and the current view switches to "update", the remaining steps are dropped.
+        foreach (AppState step in sequence.Sequence)
+        {
+            await MoveToAppState(sequence.DeepLink, step);
+            if (sequence.DeepLink.Sync && CurrentLanguageView.Equals("update"))
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Collapses the sequence to a single target step. The team-task check runs first: when no team
+    /// task is available for the loaded definitions, the result is Home no matter what the link
+    /// asks for.
+    /// </summary>
+    private async Task<Arr<AppState>> OptimizeDeepLinkSequence(DeepLinkSequence sequence)
+    {
+        // if Arr contains Home, then the current user doesn't have any Team Tasks, since tasks subordinates are resolved on server.
+        if (!await _taskManagementService.IsTeamTaskAvailable(TasksViewModel.TaskDefinitions
+                .Select(a => a.TaskDefinitionId).ToArray()))
+            return new List<AppState> { AppState.Home }.ToArr();
+
+        // Walks from the deepest step back toward the start, so the most specific step that can be
+        // reached wins. Example: for [Tasks, TaskManagement, TaskEdit], if the task is found, the
+        // result is [TaskEdit]. If only the definition is found, the result is [TaskManagement].
+        foreach (var step in sequence.Sequence.Reverse())
+        {
+            // Only TaskEdit, TaskManagement and Task can pass this check. Every other step returns
+            // false and is skipped, so a sequence made only of those other steps ends at Home.
+            if (await IsManagedDeepLinkStepAvailable(sequence.DeepLink, step))
+                return new List<AppState> { step }.ToArr();
+        }
+
+        return new List<AppState> { AppState.Home }.ToArr();
+        
+    }
+
+    private async Task<bool> IsManagedDeepLinkStepAvailable(ParsedDeepLink deepLink, AppState state)
+    {
+        return state switch
+        {
+            AppState.TaskEdit => await deepLink.TaskId.MatchAsync(
+                async taskId => await _tasksService.GetTask(taskId, CancellationToken) != null,
+                () => false),
+
+            AppState.TaskManagement => await deepLink.TaskDefinitionId.MatchAsync(
+                    async taskDefinitionId => await _tasksService.GetTaskDefinition(taskDefinitionId, CancellationToken) != null,
+                    () => false),
+
+            AppState.Task => await IsTaskViewDeepLinkStepAvailable(),
+
+            _ => false
+        };
+
+        async Task<bool> IsTaskViewDeepLinkStepAvailable()
+        {
+            // A managed view needs only the task itself to exist.
+            if (deepLink.TaskViewMode.Match(tvm => tvm == TaskViewMode.Managed, () => false) &&
+                await deepLink.TaskId.MatchAsync(
+                    async taskId => await _tasksService.GetTask(taskId, CancellationToken) != null,
+                    () => false))
+                return true;
+
+            // A read-only view needs a response id in the link and a form that can still be used.
+            // The task id is not consulted on this path.
+            return deepLink.TaskViewMode.Match(tmv => tmv == TaskViewMode.Readonly && deepLink.ResponseId.IsSome, () => false)
+                && await deepLink.FormId.MatchAsync(
+                    async formId => await _formsService.IsFormAvailableForUsage(formId, CancellationToken), 
+                    () => false);
+        }
+    }
+
+    private async Task MoveToAppState(ParsedDeepLink deepLink, AppState state)
+    {
+        switch (state)
+        {
+            case AppState.Tasks:
+                // Single requires the link's definition id to match exactly one loaded definition,
+                // otherwise it throws. Without an id, the first definition is taken, which also
+                // throws when the list is empty.
+                TasksViewModel.SelectedTaskDefinition = deepLink.TaskDefinitionId.Match(
+                    Some: id => TasksViewModel.TaskDefinitions.Single(a=>a.TaskDefinitionId == id),
+                    None: ()=> TasksViewModel.TaskDefinitions.First());
+
+                TasksExpanded = true;
+
+                var metadata = 
+                    deepLink.TaskDefinitionId.Match(
+                        Some: tdid => _metadataLoader.ResolveDefinitionId(tdid, deepLink.TaskDefinitionType),
+                        None: ()=>Option<MetadataLoadedEventArgs>.None
+                    );
+
+                // This load runs without being awaited, so the step can move on before the extra
+                // metadata arrives. Do may therefore run after the later code in this case.
+                deepLink.LoadMetadata.IfSome(async request =>
+                {
+                    var loadMetadataSucceed = await _metadataLoader.LoadAdditionalMetadata(request);
+                    loadMetadataSucceed.IfSome(Do);
+                });
+
+                metadata.IfSome(Do);
+
+                // Points the pending sequence at the resolved definition id, so later steps of the
+                // same link use it, and then tells listeners the metadata is ready.
+                void Do(MetadataLoadedEventArgs appDefinitions)
+                {
+                    _deepLinkService.DeepLinkSequence.IfSome(deepLinkSequence =>
+                    {
+                        deepLinkSequence.DeepLink = deepLink.Copy(
+                            TaskDefinitionId: appDefinitions.TaskDefinitionId);
+                    });
+
+                    EventBus.Publish(new MetadataLoaded(
+                        appDefinitions.AppDefinitionsViewModel,
+                        appDefinitions.TaskDefinitionId));
+                }
+
+                break;
+
+            case AppState.Task:
+                
+                // The task lookup is awaited before the view opens. The view receives the Option
+                // as it is, and None opens it with no task.
+                var task = await deepLink.TaskId.Match(
+                    Some: tid => _tasksService.GetTask(tid, CancellationToken),
+                    None: ()=>Task.FromResult(Option<MyTask>.None));
+
+                deepLink.LoadMetadata.IfSome(async request =>
+                {
+                    var loadMetadataSucceed = await _metadataLoader.LoadAdditionalMetadata(request);
+                    loadMetadataSucceed.IfSome(Do);
+                });
+
+                // if task is received - we have it's task definition
+                task.MatchSome(t=>
+                {
+                    _metadataLoader.ResolveDefinitionId(t.ModelContract.TaskDefinitionId, deepLink.TaskDefinitionType)
+                        .IfSome(Do);
+                });
+
+                // This write keeps the link's own definition id. It runs synchronously, before a
+                // Do that awaits the metadata load, so that later Do can still override it.
+                _deepLinkService.DeepLinkSequence.IfSome(deepLinkSequence =>
+                {
+                    deepLinkSequence.DeepLink = deepLink.Copy(
+                        TaskDefinitionId: deepLink.TaskDefinitionId);
+                });
+                
+                await BottomSheetTaskViewService.Show(
+                            task: task,
+                            appId: deepLink.AppId,
+                            taskDefinitionType: deepLink.TaskDefinitionType,
+                            taskViewMode: deepLink.TaskViewMode,
+                            taskViewType: deepLink.TaskViewType,
+                            initialTaskAction: deepLink.TaskViewAction);
+                
+                void Do(MetadataLoadedEventArgs appDefinitions)
+                {
+                    _deepLinkService.DeepLinkSequence.IfSome(deepLinkSequence =>
+                    {
+                        deepLinkSequence.DeepLink = deepLink.Copy(
+                            TaskDefinitionId: appDefinitions.TaskDefinitionId);
+                    });
+
+                    EventBus.Publish(new MetadataLoaded(
+                        appDefinitions.AppDefinitionsViewModel,
+                        appDefinitions.TaskDefinitionId));
+                }
+
+                break;
+
+            case AppState.Form:
+                if (deepLink.LoadMetadata.IsSome)
+                {
+                    // Here the metadata load is awaited, unlike the Tasks and Task steps, so the
+                    // form list reflects it before a form is picked.
+                    var status = await _metadataLoader.LoadAdditionalMetadata((LoadMetadataRequest)deepLink.LoadMetadata);
+                    status.IfSome(x =>
+                    {
+                        _deepLinkService.DeepLinkSequence.IfSome(deepLinkSequence =>
+                        {
+                            deepLinkSequence.DeepLink = deepLink.Copy(
+                                TaskDefinitionId: x.TaskDefinitionId);
+                        });
+
+                        EventBus.Publish(new MetadataLoaded(
+                            x.AppDefinitionsViewModel,
+                            x.TaskDefinitionId));
+                    });
+                }
+
+                // Sets both this view model's and FormsViewModel's selection. First throws if no
+                // form has the link's id, or if the list is empty when the id is absent.
+                FormsViewModel.SelectedForm = deepLink.FormId.Match(Some: id => { SelectedForm = Some<IFormViewModel>(FormsViewModel.Forms.First(a=>a.Model.Id == id)); return SelectedForm;},
+                    None: () =>
+                    { SelectedForm = Some<IFormViewModel>(FormsViewModel.Forms.First()); return SelectedForm; });
+                FormsExpanded = true;
+                break;
+
+            case AppState.Response:
+
+                if (deepLink.LoadMetadata.IsSome)
+                {
+                    var status = await _metadataLoader.LoadAdditionalMetadata((LoadMetadataRequest)deepLink.LoadMetadata);
+                    if (status.IsSome)
+                    {
+                        _deepLinkService.DeepLinkSequence.IfSome(deepLinkSequence =>
+                        {
+                            deepLinkSequence.DeepLink = deepLink.Copy(
+                                TaskDefinitionId: status.ValueUnsafe().TaskDefinitionId);
+                        });
+                    }
+                }
+
+                // Produces a form only when the response id, the form id and the fetched response
+                // are all present. A missing piece keeps the current selection.
+                var responseResult = 
+                       from responseId in deepLink.ResponseId 
+                       from formId in deepLink.FormId
+                       from response in _responsesService.GetResponse(responseId, CancellationToken)
+                       select FormsViewModel.Forms.First(f => f.Model.Id == formId);
+
+                // Select Response
+                
+                SelectedForm = responseResult.Match(a=>Some<IFormViewModel>(a), 
+                    ()=>СurrentlySelectedFormViewModel);
+
+                if (SelectedForm.IsSome)
+                {
+                    FormsViewModel.SelectedForm = SelectedForm;
+                    // Opens the first item of the selected form's history chain. First throws if
+                    // that chain has no items.
+                    await SelectedForm.ValueUnsafe().SelectedHistoryChain
+                        .HistoryItems.First().Open();
+                    
+                    FormsExpanded = true;
+                }
+
+                break;
+        }
+
+    }
+
+    /// <summary>
+    /// Checks that the link's final state can be opened: the referenced entity must exist and its
+    /// tab must be visible. postSync lets a Home link that requested a sync pass once the sync has
+    /// finished. Any state not listed passes.
+    /// </summary>
+    private async Task<bool> CheckLinkTargetAvailability(DeepLinkSequence sequence, bool postSync = false)
+    {
+        return sequence.DeepLink.AppState switch
+        {
+            AppState.Home => postSync || !sequence.DeepLink.Sync,
+            
+            AppState.Forms => FormsTabVisible,
+            AppState.Tasks => TasksTabVisible,
+            AppState.AddResponse => await FormAvailable(sequence) && FormsTabVisible,
+            AppState.TaskManagement => IsDeepLinkManaged(sequence.DeepLink)
+                                       || (await TaskDefinitionAvailable(sequence) && TasksTabVisible),
+            
+            AppState.Task => IsDeepLinkManaged(sequence.DeepLink) || 
+                             (await TaskAvailable(sequence) && TasksTabVisible),
+            
+            AppState.TaskEdit =>IsDeepLinkManaged(sequence.DeepLink) || 
+                                (await TaskAvailable(sequence) && TasksTabVisible),
+            
+            AppState.RespondToTask => await TaskAvailable(sequence) && TasksTabVisible,
+
+            AppState.Response => await ResponseAvailable(sequence) && FormsTabVisible,
+            AppState.ResponseEdit => await ResponseAvailable(sequence) && FormsTabVisible,
+            AppState.Form => await FormAvailable(sequence) && FormsTabVisible,
+
+            _ => true
+        };
+    }
+
+    private static bool IsDeepLinkManaged(ParsedDeepLink deepLink)
+    {
+        return deepLink.TaskViewMode.Match(mode => mode == TaskViewMode.Managed, () => false);
+    }
+
+    private async Task<bool> FormAvailable(DeepLinkSequence sequence)
+    {
+        var formAvailability = 
+            from formId in sequence.DeepLink.FormId
+            select _formsService.IsFormAvailableForUsage(formId, CancellationToken) ;
+        
+        return await formAvailability.MatchAsync(formId => formId, () => false);
+    }
+
+    private async Task<bool> ResponseAvailable(DeepLinkSequence sequence)
+    {
+        // The response check also requires the form, so a response whose form is no longer usable
+        // counts as unavailable. A missing response id yields false without any call.
+        var resp =
+            from responseId in sequence.DeepLink.ResponseId
+            select async () =>
+                await FormAvailable(sequence)
+                && (await _responsesService.GetResponses(responseId, CancellationToken)).Any();
+        
+        return await resp.MatchAsync(async f => await f(), () => false);
+    }
+    
+    private async Task<bool> TaskAvailable(DeepLinkSequence sequence)
+    {
+        // Both the task id and the definition id must be present. A link carrying only a task id
+        // fails here even if the task exists.
+        var tas =
+            from taskId in sequence.DeepLink.TaskId
+            from tdId in sequence.DeepLink.TaskDefinitionId
+            select async () =>
+                 await TaskDefinitionAvailable(sequence)
+                 && ((await _tasksService.GetTask(taskId, CancellationToken)) != null);
+
+        return await tas.MatchAsync(async f => await f(), () => false);
+    }
+    
+    private async Task<bool> TaskDefinitionAvailable(DeepLinkSequence sequence)
+    {
+        var result =
+            from tdId in sequence.DeepLink.TaskDefinitionId
+            select async () => 
+                (await _tasksService.GetTaskDefinition(tdId, CancellationToken)) != null;
+
+        return await result.MatchAsync(async f => await f(), () => false);
+    }
+
+    /// <summary>
+    /// Logout is refused while a sync runs. Otherwise the server's auth settings and then the
+    /// portal's settings must load before the dialog appears. Each failure shows its own
+    /// notification and stops the flow.
+    /// </summary>
+    private void PerformDeepLinkLogout(LogoutNeeded @event)
+    {
+        switch (SyncInProgress)
+        {
+            case true:
+                NegativeNotification(NotificationTypes.LogoutDuringOperationIsNotAllowed);
+                break;
+
+            default:
+                _deepLinkService.DeepLinkSequence.IfSome(async sequence =>
+                {
+                    (await _userService.GetServerAuthSettings(sequence.DeepLink.ServerURL,
+                        CancellationTokenSource?.Token ?? CancellationToken.None)).Match(async settings =>
+                    {
+                        (await _userService.GetPortalSettings(sequence.DeepLink.ServerURL, sequence.DeepLink.PortalId,
+                            CancellationTokenSource?.Token ?? CancellationToken.None)).Match(
+                            portalSettings =>
+                            {
+                                // Only an explicit false blocks the logout; an unset value lets it
+                                // through.
+                                if (portalSettings.AvailableOffline == false)
+                                {
+                                    NegativeNotification(NotificationTypes.OfflineLoginIsNotAvailable);
+                                    return;
+                                }
+
+                                if (!CheckVotingState())
+                                    return;
+
+                                // The dialog is created on the UI thread because this callback
+                                // runs after awaited network calls.
+                                UIInvoke(() => ShowDeepLinkLogoutDialog());
+                            }, error => NegativeNotification(NotificationTypes.CouldNotGetPortalConfiguration));
+                    }, error => NegativeNotification(NotificationTypes.CouldNotGetAccount));
+                });
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Decides whether the current screen may be left for the logout. Editing screens block it and
+    /// show a dialog. Viewing screens navigate back first. Any other state passes.
+    /// </summary>
+    private bool CheckVotingState()
+    {
+        switch (_navigationService.CurrentAppState)
+        {
+            case AppState.AddResponse:
+            case AppState.TaskEdit:
+                // Adding a response or editing a task is blocked only while the voting page is
+                // actually shown.
+                if (IsOnVoting())
+                {
+                    ShowCannotProcessDeepLinkDueToEditModeDialog();
+                    return false;
+                }
+                break;
+            
+            case AppState.RespondToTask:            
+            case AppState.Form:
+            case AppState.ResponseEdit:
+                ShowCannotProcessDeepLinkDueToEditModeDialog();
+                return false;
+
+            case AppState.Task:
+            case AppState.Response:
+                _navigationService.GoBack();
+                break;
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Reads the frame content on the UI thread, since WPF content may only be touched there.
+    /// </summary>
+    private bool IsOnVoting() => this.UIInvoke(() => MainWindow.Instance.RootFrame.Content is VotingPage);
+
+    private void ShowCannotProcessDeepLinkDueToEditModeDialog()
+    {
+        new CustomDialog(EventBus, new CustomDialogRequest(
+                ResourceHandler.GetResource<string>("DeepLink.CannotProcessDeepLinkDueToEditModeDialog.Title"),
+                ResourceHandler.GetResource<string>("DeepLink.CannotProcessDeepLinkDueToEditModeDialog.Message"),
+                new[]
+                {
+                    CommonDialogs.CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.Ok, true)
+                })
+            , kind => Task.CompletedTask)
+            .ShowDialogEx();
+    }
+
+    private void ShowDeepLinkLogoutDialog()
+    {
+        var dialog = new CustomDialog(EventBus, GetDeepLinkLogoutDialogRequest(), async kind =>
+        {
+            switch (kind)
+            {
+                // The order matters: prefill the login, cancel network traffic, end the user's
+                // scope, close storages, sign out, then detach handlers and show login. Storages
+                // close only after communications have stopped.
+                case CustomDialogButtonKind.Ok:
+                    EventBus.Publish(new LoginPrefillNeeded());
+
+                    _userService.CancelAllCommunications();
+
+                    EventBus.EndLifetimeScope(UserContext);
+
+                    _dmStorageManager.CloseAllStorages();
+
+                    await _userService.UserSignOut(CancellationTokenSource?.Token ?? CancellationToken.None);
+
+                    UnsubscribeBusinessLayerEvents();
+                    _navigationService.NavigateTo<ILoginPage>();
+
+                    break;
+                // Cancelling drops the pending link from the startup parameters and from the
+                // service, so it is not replayed later.
+                case CustomDialogButtonKind.Cancel:
+                    NegativeNotification(NotificationTypes.DeepLinkWasExecutionCanceled);
+                    _startupParameters.DeepLink = None;
+                    _deepLinkService.SetDeepLinkSequenceToNone();
+                    break;
+            }
+        });
+
+        dialog.ShowDialogEx();
+    }
+
+    /// <summary>
+    /// Detaches the handlers this view model added for deep links and sync. It must run before a
+    /// new user session subscribes again, or both sets of handlers would fire.
+    /// </summary>
+    public void UnsubscribeBusinessLayerEvents()
+    {
+        EventBus.Unsubscribe<LogoutNeeded>(PerformDeepLinkLogout); 
+        EventBus.Unsubscribe<DeepLinkExecutionNeeded>(OnDeepLinkExecutionNeeded);
+        EventBus.Unsubscribe<DeepLinkValidationFailed>(NotifyDeepLinkValidationFailed);
+        EventBus.Unsubscribe<SyncRequested>(OnSyncRequested);
+
+
+        SettingsViewModel.UnsubscribeEvents();
+    }
+
+    /// <summary>
+    /// Runs on the UI thread because the collections and DataContexts are bound to views.
+    /// </summary>
+    public void DoPostLogoutCleanup()
+    {
+        UIInvoke(() =>
+        {
+            // Tasks is null-guarded here, while Forms and TaskDefinitions are assumed to exist.
+            TasksViewModel.Tasks?.Clear();
+            FormsViewModel.Forms.Clear();
+            TasksViewModel.TaskDefinitions.Clear();
+
+            // ReSharper disable twice HeuristicUnreachableCode
+            if (_settingsPage is not null)
+            {
+                _settingsPage.DataContext = null;
+            }
+            if (FormsPage is not null)
+            {
+                FormsPage.DataContext = null;
+            }
+
+            if (TasksPage is not null)
+            {
+                TasksPage.DataContext = null;
+            }
+        });
+    }
+
+    private CustomDialogRequest GetDeepLinkLogoutDialogRequest()
+    {
+        return new CustomDialogRequest(
+            ResourceHandler.GetResource<string>("DeepLink.GetDeepLinkLogoutDialog.Title"),
+            ResourceHandler.GetResource<string>("DeepLink.GetDeepLinkLogoutDialog.Message"),
+            new[]
+            {
+                new CustomDialogButton(
+                    CustomDialogButtonKind.Ok,
+                    ResourceHandler.GetResource<string>("DeepLink.GetDeepLinkLogoutDialog.LogoutButtonLabel"),
+                    isDefault: true),
+                CommonDialogs.CustomDialogButtonExtensions.GetCancelButton(CustomDialogButtonKind.Cancel, false)                        
+            });
+    }
+
+    #region ILogSource
+
+    /// <summary>
+    /// The contexts are lambdas, so each log entry reads the values current at the time it is
+    /// written, not at creation.
+    /// </summary>
+    protected override ILogger CreateLogger(ILogger parrentLogger)
+    {
+        return parrentLogger
+            .ForFuncContext("TasksExpanded", () => TasksExpanded)
+            .ForFuncContext("FormsExpanded", () => FormsExpanded)
+            .ForFuncContext("SelectedForm.Id", () => 
+                SelectedForm.MatchUnsafe(formVM => formVM.Model.Id, ()=> default(long?)))
+            .ForFuncContext("SelectedTaskDefinition.TaskDefinitionId",
+                ()      => TasksViewModel == null 
+                        ? (object)"not defined"
+                        : SelectedTaskDefinition?.Model.TaskDefinitionId);
+    }
+
+    private void LogEnvironmentInformation()
+    {
+        var osInfo = Environment.OSVersion;
+        var bit = Environment.Is64BitOperatingSystem ? "64" : "32";
+        var appVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+        var myComputer = new Microsoft.VisualBasic.Devices.ComputerInfo();
+
+        // The used figures are computed as total minus available. The first seven placeholders
+        // take the positional arguments, so these differences are already built into the template
+        // text.
+        Logger.Information(
+        "Environment. OSName:{osVersionString}, OSVersion:{osVersion}, " +
+            "OSArchitecture:{bit}, AppVersion:{appVersion}, Total physical memory: {totalPhysicalMemory}," +
+            " Total virtual memory: {totalVirtualMemory}, Available physical memory: {availablePhysicalMemory}," +
+            $" Used physical memory: {myComputer.TotalPhysicalMemory - myComputer.AvailablePhysicalMemory}," +
+            $" Used virtual memory: {myComputer.TotalVirtualMemory - myComputer.AvailableVirtualMemory}",
+            osInfo.VersionString, osInfo.Version,
+            bit, appVersion, myComputer.TotalPhysicalMemory, myComputer.TotalVirtualMemory,
+            myComputer.AvailablePhysicalMemory);
+    }
+
+    #endregion
+
+    #region Properties
+
+    public string Username
+    {
+        get
+        {
+            // Prefers the sync settings login and falls back to the account name when that login
+            // is null or the settings are absent.
+            return _userService.SyncSettings
+                .Match(
+                    Some: a => a.Login ?? _userService.Account.Username,
+                    None: () => _userService.Account.Username);
+        }
+    }
+
+    public ICustomLinksViewModel CustomLinksViewModel { get; private set; }
+    public bool CustomLinksAvailable => CustomLinksViewModel?.Items.Count > 0;
+
+    /// <summary>
+    /// With no sync settings loaded, every tab counts as hidden, so deep links to forms or tasks
+    /// are rejected.
+    /// </summary>
+    public bool FormsTabVisible => _userService.SyncSettings.Match(
+        Some: a => a.FormsTabVisible,
+        None: () => false);
+
+    public bool TasksTabVisible => _userService.SyncSettings.Match(
+        Some: a => a.TasksTabVisible,
+        None: () => false);
+
+    public bool DashboardsTabVisible => _userService.SyncSettings.Match(
+        Some: a => a.DashboardsTabVisible,
+        None: () => false);
+
+    public IFormsViewModel FormsViewModel { get; }
+    public ITasksViewModel TasksViewModel { get; }
+    public ITasksViewModel ManagedTasksViewModel { get; }
+    public IDashboardsViewModel DashboardsViewModel { get; }
+    public ISettingsViewModel SettingsViewModel { get; }
+
+    public Option<IFormViewModel> SelectedForm
+    {
+        get => FormsViewModel.SelectedForm;
+        set
+        {
+            Logger.Information("[UI] executing command: {command}", UICommands.FormSelect);
+
+            // Assigning None falls back to FormsViewModel's own pick instead of clearing the
+            // selection.
+            FormsViewModel.SelectedForm = value
+                .Match(formVM => Some(formVM), () => FormsViewModel.GetSelectedForm());
+
+
+            SelectedForm.IfSome(_ =>
+            {
+                // The app navigates to the forms page only when that page is already current,
+                // which updates the app state for the new form.
+                if (FormsSelected)
+                    UpdateAppState(this.NavigateTo<IFormsPage>());
+            });
+
+            OnPropertyChanged(nameof(SelectedForm));
+        }
+    }
+
+    public ITaskDefinitionViewModel SelectedTaskDefinition
+    {
+        get => TasksViewModel?.SelectedTaskDefinition;
+        set
+        {
+            // Null is ignored except for a change notification, which lets bindings snap back to
+            // the current value.
+            if (value == null)
+            {
+                OnPropertyChanged(nameof(SelectedTaskDefinition));
+                return;
+            }
+
+            Logger.Information("[UI] executing command: {command}", UICommands.TaskDefinitionSelect);
+
+            // Refreshes the count of the definition being left, before the selection changes.
+            TasksViewModel.SelectedTaskDefinition.UpdateTasksCount();
+            // The Send priority makes the loading flag update right away instead of waiting behind
+            // queued dispatcher work.
+            this.UIInvoke(() => TasksViewModel.TasksLoadInProgress = true, DispatcherPriority.Send);
+            TasksViewModel.SelectedTaskDefinition = value;
+            ManagedTasksViewModel.SelectedTaskDefinition = value;
+            
+            if (TasksTabVisible)
+                UpdateAppState(this.NavigateTo<ITasksPage>());
+            
+            OnPropertyChanged(nameof(SelectedTaskDefinition));
+            this.UIInvoke(() => TasksViewModel.TasksLoadInProgress = false, DispatcherPriority.Send);
+
+            // Team tasks exist only for managed definitions, so selecting an unmanaged one
+            // switches the view back to the user's own tasks.
+            if (!SelectedTaskDefinition.Managed && IsTeamTasksSelected)
+            {
+                SwitchToMyTasksCommand.Execute(null);
+            }
+        }
+    }
+
+    public double NavPaneContentMaxHeight
+    {
+        get => _navpaneContentMaxHeight;
+        set
+        {
+            _navpaneContentMaxHeight = value;
+            OnPropertyChanged(nameof(NavPaneContentMaxHeight));
+        }
+    }
+
+    public double NavPaneFixedRowsHeight
+    {
+        get => _navpaneFixedRowsHeight;
+        set
+        {
+            _navpaneFixedRowsHeight = value;
+            OnPropertyChanged(nameof(NavPaneFixedRowsHeight));
+        }
+    }
+
+    public int NavPaneWidth
+    {
+        get => _navpaneWidth;
+        set
+        {
+            _navpaneWidth = value;
+            OnPropertyChanged(nameof(NavPaneWidth));
+        }
+    }
+
+    public bool TasksExpanded
+    {
+        get => _tasksExpanded;
+        set
+        {
+            // Expanding one section collapses the others. The setters call each other, so a true
+            // value assigns false to the rest; the false branch does not cascade, so there is no
+            // loop.
+            _tasksExpanded = value;
+            if (value)
+            {
+                FormsExpanded = false;
+                SettingsSelected = false;
+            }
+
+            OnPropertyChanged(nameof(TasksExpanded));
+            OnPropertyChanged(nameof(TasksSelected));
+            OnPropertyChanged(nameof(FormsSelected));
+        }
+    }
+
+    /// <summary>
+    /// Computed from the current page on the UI thread. Setters that change the selection raise
+    /// these names as well so bindings refresh.
+    /// </summary>
+    public bool TasksSelected => this.UIInvoke(() => CurrentPage is ITasksPage);
+    public bool FormsSelected => this.UIInvoke(() => CurrentPage is IFormsPage);
+
+    public bool FormsExpanded
+    {
+        get => _formsExpanded;
+        set
+        {
+            _formsExpanded = value;
+            if (value)
+            {
+                TasksExpanded = false;
+                SettingsSelected = false;
+            }
+
+            OnPropertyChanged(nameof(FormsExpanded));
+            OnPropertyChanged(nameof(TasksSelected));
+            OnPropertyChanged(nameof(FormsSelected));
+        }
+    }
+
+    public double TasksTabOpacity
+    {
+        get => _tasksTabOpacity;
+        set
+        {
+            _tasksTabOpacity = value;
+            OnPropertyChanged(nameof(TasksTabOpacity));
+        }
+    }
+
+    public double FormsTabOpacity
+    {
+        get => _tasksTabOpacity;
+        set
+        {
+            _tasksTabOpacity = value;
+            OnPropertyChanged(nameof(FormsTabOpacity));
+        }
+    }
+
+    public bool TabsMetadataLoaded
+    {
+        get => _tabsMetadataLoaded;
+        set
+        {
+            _tabsMetadataLoaded = value;
+            OnPropertyChanged(nameof(TabsMetadataLoaded));
+        }
+    }
+
+    public bool FormsMetadataLoaded
+    {
+        get => _formsMetadataLoaded;
+        set
+        {
+            _formsMetadataLoaded = value;
+            OnPropertyChanged(nameof(FormsMetadataLoaded));
+        }
+    }
+
+    public bool TaskDefinitionsMetadataLoaded
+    {
+        get => _taskDefinitionsMetadataLoaded;
+        set
+        {
+            _taskDefinitionsMetadataLoaded = value;
+            OnPropertyChanged(nameof(TaskDefinitionsMetadataLoaded));
+        }
+    }
+
+    public bool SettingsSelected
+    {
+        get => _settingsSelected;
+        set
+        {
+            _settingsSelected = value;
+            if (value)
+            {
+                FormsExpanded = false;
+                TasksExpanded = false;
+                DashboardsSelected = false;
+            }
+
+            OnPropertyChanged(nameof(SettingsSelected));
+            OnPropertyChanged(nameof(TasksSelected));
+            OnPropertyChanged(nameof(FormsSelected));
+        }
+    }
+
+    public bool DashboardsSelected
+    {
+        get => _dashboardsSelected;
+        set
+        {
+            _dashboardsSelected = value;
+            if (value)
+            {
+                FormsExpanded = false;
+                TasksExpanded = false;
+                SettingsSelected = false;
+            }
+
+            OnPropertyChanged(nameof(DashboardsSelected));
+            OnPropertyChanged(nameof(TasksSelected));
+            OnPropertyChanged(nameof(FormsSelected));
+            OnPropertyChanged(nameof(SettingsSelected));
+
+            // Published on every set, including when the value did not change.
+            EventBus.Publish(new DashboardsStateChanged(DashboardsSelected));
+        }
+    }
+
+    public bool CustomLinksPanelSelected
+    {
+        get => _customLinksPanelSelected;
+        set
+        {
+            _customLinksPanelSelected = value;
+            OnPropertyChanged(nameof(CustomLinksPanelSelected));
+        }
+    }
+
+    public bool NavPaneShifted
+    {
+        get => _navPaneShifted;
+        set
+        {
+            // Logs only actual changes, but still raises the change notification on every set.
+            if (_navPaneShifted != value)
+                Logger.Information("[UI] executing command: {command}, newValue: {newValue}. ", UICommands.ShiftApplicationRight, value);
+            _navPaneShifted = value;
+            OnPropertyChanged(nameof(NavPaneShifted));
+        }
+    }
+
+    public bool NavPaneExpanded
+    {
+        get => _navPaneExpanded;
+        set
+        {
+            if (_navPaneExpanded != value)
+                Logger.Information("[UI] executing command: {command}, newValue: {newValue}. ", UICommands.ExpandNavigationPaneToMouse, value);
+            _navPaneExpanded = value;
+            OnPropertyChanged(nameof(NavPaneExpanded));
+
+            // Published on every set, even when the value is the same.
+            EventBus.Publish(new NavPaneExpandedStateChanged(value));
+        }
+    }
+
+    public int NavPaneShift
+    {
+        get => _navpaneShift;
+        set
+        {
+            _navpaneShift = value;
+            OnPropertyChanged(nameof(NavPaneShift));
+        }
+    }
+
+    
+    public bool UploadStageStarted
+    {
+        get => _uploadStageStarted;
+        set
+        {
+            _uploadStageStarted = value;
+            OnPropertyChanged(nameof(UploadStageStarted));
+        }
+    }
+
+    #endregion
+}

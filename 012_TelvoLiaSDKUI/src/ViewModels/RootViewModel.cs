@@ -1,0 +1,376 @@
+using System;
+using System.Collections.Concurrent;
+using System.Data;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using LanguageExt;
+using Serilog;
+using TelvoLia.Common;
+using TelvoLia.SDK.DTO;
+using TelvoLia.SDK.DTO.Entities;
+using TelvoLia.SDK.DTO.Entities.Forms;
+using TelvoLia.SDK.DTO.Entities.Tasks;
+using TelvoLia.SDK.Events;
+using TelvoLia.SDK.Interfaces;
+using TelvoLia.SDK.Interfaces.ApiGW;
+using TelvoLia.SDK.Interfaces.DAL;
+using TelvoLia.SDK.Interfaces.Services;
+using TelvoLia.SDK.Interfaces.Services.Analytics;
+using TelvoLia.SDK.Interfaces.Services.DeepLinks;
+using TelvoLia.SDK.Interfaces.Services.Feature;
+using TelvoLia.SDK.Interfaces.Services.Forms;
+using TelvoLia.SDK.Interfaces.Services.Interop;
+using TelvoLia.SDK.Interfaces.Services.TaskManagement;
+using TelvoLia.SDK.Interfaces.Services.Tasks;
+using TelvoLia.SDK.Interfaces.Services.Users;
+using TelvoLia.SDK.Interfaces.Synchronization;
+using TelvoLia.SDK.Interfaces.UI;
+using TelvoLia.SDK.Interfaces.UI.Forms;
+using TelvoLia.SDK.Interfaces.UI.Tasks;
+using TelvoLia.SDK.Synchronization;
+using TelvoLia.SDK.UI.Timers;
+using static LanguageExt.Prelude;
+
+namespace TelvoLia.SDK.UI.ViewModels;
+
+public partial class RootViewModel : ViewModelBase, IRootViewModel
+{
+    private static string SyncSuccessMessage => ResourceHandler.GetResource<string>("Tasks.SyncCallout.SyncSuccessMessage");
+    private static string SyncFailMessage => ResourceHandler.GetResource<string>("Tasks.SyncCallout.SyncFailMessage");
+    private static string SyncCancelMessage => ResourceHandler.GetResource<string>("Tasks.SyncCallout.SyncCancelMessage");
+    private static string UploadAllSuccessMessage => ResourceHandler.GetResource<string>("Upload.UploadAllSuccessMessage");
+    private static string UploadAllFailMessage => ResourceHandler.GetResource<string>("Upload.UploadAllFailMessage");
+    private static string UploadAllCancelMessage => ResourceHandler.GetResource<string>("Upload.UploadAllCancelMessage");
+    private static string StopUploadAllDialogTitle => ResourceHandler.GetResource<string>("Upload.StopUploadAllDialogTitle");
+    private static string StopUploadAllDialogMessage => ResourceHandler.GetResource<string>("Upload.StopUploadAllDialogMessage");
+    private static string StopSyncDialogTitle => ResourceHandler.GetResource<string>("Tasks.SyncCallout.StopSyncDialogTitle");
+    private static string StopSyncDialogMessage => ResourceHandler.GetResource<string>("Tasks.SyncCallout.StopSyncDialogMessage");
+    /// <summary>
+    /// The queue is concurrent because callout notifications can be queued from threads other than
+    /// the UI thread.
+    /// </summary>
+    ConcurrentQueue<CalloutNotificationContext> _calloutNotificationsQueue = new ConcurrentQueue<CalloutNotificationContext>();
+
+    public bool ForceFullSyncAsSingleActionFeatureAvailable {
+        get {
+            return _featureService.IsFeatureAvaiable(AppFeatures.ForceFullSyncAsSingleAction);
+        }
+    }
+
+    private async Task<SyncInfo> Synchronize(SyncType syncType, Option<SyncSubType> syncSubType,
+            SyncTriggeredBy triggeredBy, CancellationTokenSource cancellationTokenSource)
+    {
+        var syncContext = CreateSyncContext(UserContext, EventBus, Logger, syncType, triggeredBy, cancellationTokenSource);
+
+        // The flag is cleared before the run starts, so it stays cleared even if the sync fails or
+        // is cancelled.
+        _userService.ForcedSyncAfterLogin = false;
+
+        var result = await _syncService.Run(syncContext, syncSubType, RunAttachmentDownloaderAsync, DownloadAttachmentsAsync);
+        return result;
+    }
+
+    private ISyncContext CreateSyncContext(IUserContext userContext, IEventBus eventBus, ILogger logger, SyncType syncType, SyncTriggeredBy triggeredBy, CancellationTokenSource cancellationTokenSource)
+    {
+        var c = new SyncContext(syncType, triggeredBy, eventBus, _apiGW, _userService.Account.AccessToken,
+                _settingsService, _dal, _fileManager, _featureService, _storageManager, _dmStorageManager,
+                cancellationTokenSource, _attachmentDownloader, _responseUploader, _taskUploader, _logUploader, _logStorageRoot.Value,
+                _answersService, _userService.Account, logger, WinApiImports.DeviceId);
+
+        // When the user has no stored sync settings, a default SyncSettings instance is used, so
+        // the context never holds none.
+        c.SetSyncSettings(_userService.SyncSettings.Match(a => a, () => new SyncSettings()));
+
+        return c;
+    }
+
+    private void ResetBulkActionsSelection()
+    {
+        TasksViewModel.BulkActionsViewModel.ClearSelectionCommand.Execute(TasksViewModel.BulkActionsViewModel);
+        ManagedTasksViewModel.BulkActionsViewModel.ClearSelectionCommand.Execute(ManagedTasksViewModel.BulkActionsViewModel);
+    }
+
+    private void ShowNewFetureNotificationsAndUserFeedbacks()
+    {
+        ShowBulkActionsNotificationAndFeedback();
+    }
+    private void ShowBulkActionsNotificationAndFeedback()
+    {
+        // The announcement is shown at most once. The flag is stored before the event is
+        // published, so a failure in publishing will not repeat it.
+        if (!_interopService.IsBulkActionsFeatureNotificationShown())
+        {
+            _interopService.SetBulkActionsFeatureNotificationShown();
+            _analyticsService.TrackBulkActionsNewFeatureNotification();
+
+            EventBus.Publish(new PositiveNotificationWithHyperlinkRequested(
+                NotificationTypes.BulkActionsNewFeatureNotification,
+                header: GetResource("BulkActionsFeatureNotificationHeader"),
+                text: GetResource("BulkActionsFeatureNotificationText"),
+                hyperlinkText: GetResource("BulkActionsFeatureNotificationHyperlinkText"),
+                hyperlink: "https://help.docs.example/hc/latest/?contextKey=bulk-actions-windows&version=latest"));
+        }
+
+        // The feedback request waits until bulk actions have been used at least once, and then it
+        // too is shown only once.
+        if (!_interopService.IsBulkActionsFeedbackNotificationShown())
+        {
+            var bulkActionsUsageCount = _interopService.GetBulkActionsUsageCount();
+
+            if (bulkActionsUsageCount > 0)
+            {
+                _interopService.SetBulkActionsFeedbackNotificationShown();
+
+                EventBus.Publish(new PositiveNotificationWithHyperlinkRequested(
+                    NotificationTypes.BulkActionsFeedbackNotification,
+                    header: GetResource("BulkActionsFeeadbackHeader"),
+                    text: GetResource("BulkActionsFeeadbackText"),
+                    hyperlinkText: GetResource("BulkActionsFeeadbackHyperlinkText"),
+                    hyperlink: "https://survey.docs.example/f/feedback/"));
+            }
+        }
+    }
+
+    public Option<SyncSubType> SyncSubTypeNone => Option<SyncSubType>.None;
+    /// <summary>
+    /// A sync type of None with the Default trigger is the parameter that starts the command
+    /// without a specific sync type.
+    /// </summary>
+    public static (Option<SyncType> Type, SyncTriggeredBy TrigerredBy) DefaultSyncType => (Option<SyncType>.None, SyncTriggeredBy.Default);
+
+    private void PreProcessInput(object sender, PreProcessInputEventArgs e)
+    {
+        // Only pointer clicks, wheel and key events count as activity. Focus-change events derive
+        // from KeyboardEventArgs, so they must come before the KeyboardEventArgs arm, or focus
+        // moves alone would keep the session alive.
+        var restartLoginTimer = e.StagingItem.Input switch
+        {
+            MouseButtonEventArgs => true,
+            MouseWheelEventArgs => true,
+            KeyboardFocusChangedEventArgs => false,
+            KeyboardInputProviderAcquireFocusEventArgs => false,
+            KeyboardEventArgs => true,
+            _ => false
+        };
+
+        // Input that arrives while another window is active does not restart the countdown.
+        if (restartLoginTimer && WinApiImports.IsApplicationActive())
+        {
+            // The old timer is disposed before a new one is made, so only one logout countdown
+            // runs at a time.
+            _loginExpirationTimer?.Dispose();
+            // A zero or negative expiration turns the auto-logout off: the old timer is dropped
+            // and no new one is created.
+            if (_logoutExpiration > 0)
+            {
+                // The timer gets 1000 as its period and _logoutExpiration as its limit, and it
+                // publishes through EventBus.
+                _loginExpirationTimer = new ForceLogoutTimer(EventBus, 1000, _logoutExpiration);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The logout is moved to the UI thread. The true argument is passed to LogoutCommand as its
+    /// parameter.
+    /// </summary>
+    private void DoLogout() => UIInvoke(() => LogoutCommand.Execute(true));
+
+    /// <summary>
+    /// Only the side that matches the managed argument gets its selection refreshed, though both
+    /// lists are set to AllTasksTD. The page navigation and the refresh events come after both
+    /// selections are set.
+    /// </summary>
+    private async Task NavigateToTasks(bool managed)
+    {
+        DashboardsSelected = false;
+        IsTeamTasksSelected = false;
+        await TasksViewModel.SetSelectedTaskDefinition(TasksViewModel.AllTasksTD, !managed);
+        await ManagedTasksViewModel.SetSelectedTaskDefinition(TasksViewModel.AllTasksTD, managed);
+        NavigateTo<ITasksPage>();
+        EventBus.Publish(new TDListRefreshRequested());
+        EventBus.Publish(new SelectedTaskDefinitionChanged(TasksViewModel.AllTasksTD.TaskDefinitionId));
+    }
+
+    private async Task SwitchToTeamTasks(bool invokedByDeepLink)
+    {
+        var settings = await _settingsService.GetSettingsAsync();
+
+        // Settings are read off the UI thread. The view-model and page changes that follow run on
+        // the UI thread.
+        await UIInvoke(() =>
+        {
+            // A deep link opened while offline clears the team list so that stale tasks are not
+            // shown. Other paths keep the list.
+            if (invokedByDeepLink)
+                if (!_interopService.GetInternetConnectionState())
+                    ManagedTasksViewModel.Tasks.Clear();
+
+            ManagedTasksViewModel.SetDefaultSorting();
+            ManagedTasksViewModel.IsCardView = settings.TaskCardViewActive;
+            ManagedTasksViewModel.ResetTasksFilters(isFromDeepLink: true);
+            IsTeamTasksSelected = true;
+            // The task is not awaited here; it is returned from the lambda, so the outer await
+            // waits for the selection to finish.
+            var tdsel = ManagedTasksViewModel.SetSelectedTaskDefinition(TasksViewModel.SelectedTaskDefinition, !invokedByDeepLink);
+            // The tasks page is repointed at the team view model, so later bindings on that page
+            // read team data.
+            TasksPage.DataContext = ManagedTasksViewModel;
+            SearchService.ContextSearchPhrase = null;
+            (ManagedTasksViewModel as ISearchable)?.Clear();
+            OnPropertyChanged(nameof(IsFilterByTextSupport));
+            OnPropertyChanged(nameof(ContextSearchWatermark));
+            return tdsel;
+        });
+    }
+
+    /// <summary>
+    /// The command runs on the UI thread, because sync requests can be raised from any thread.
+    /// </summary>
+    private void OnSyncRequested(SyncRequested @event) => UIInvoke(() => StartSyncCommand.Execute((Some(@event.Type), @event.TriggeredBy)));
+
+    long _logoutExpiration;
+
+    /// <summary>
+    /// Each task definition is marked as loading, and it is set inactive until the first sync is
+    /// done. When it has a form, the form's load flags are reset and its tasks are invalidated.
+    /// ToArray takes a snapshot before InvalidateAll runs. When TasksViewModel is null, this
+    /// returns Unit.Default.
+    /// </summary>
+    Unit MarkTDsAsLoading() =>
+        TasksViewModel?.TaskDefinitions.Iter(td =>
+        {
+            td.Loading = true;
+            td.IsInactive = !Synced;
+            if (td.HasAttachedForm && td.FormViewModel != null)
+            {
+                td.FormViewModel.ResourcesLoaded = false;
+                td.FormViewModel.DataModelsLoaded = false;
+                td.FormViewModel.UpdateFormState();
+                TasksViewModel.Tasks.Filter(task => task?.TaskDefinitionId == td.TaskDefinitionId).ToArray().Iter(task => task.InvalidateAll());
+            }
+        }) ?? Unit.Default;
+
+    /// <summary>
+    /// Every form is marked as loading, and its responses, resources and data models are flagged as
+    /// not loaded. When FormsViewModel is null, this returns Unit.Default.
+    /// </summary>
+    Unit MarkFormsAsLoading() =>
+        FormsViewModel?.Forms.Iter(formVM =>
+        {
+            formVM.Loading = true;
+            formVM.ResponsesLoaded = false;
+            formVM.ResourcesLoaded = false;
+            formVM.DataModelsLoaded = false;
+            formVM.UpdateFormState();
+        }) ?? Unit.Default;
+
+    /// <summary>
+    /// The pane is expanded to 320 and the content is pushed right by the same 320, so the two sit
+    /// side by side.
+    /// </summary>
+    public void ShiftNavPane()
+    {
+        NavPaneWidth = 320;
+        NavPaneShift = 320;
+        NavPaneShifted = true;
+        NavPaneExpanded = true;
+    }
+
+    /// <summary>
+    /// The pane is expanded to 320 over the content, which keeps only the 48 offset of the
+    /// minimized rail.
+    /// </summary>
+    public void OverlayNavPane()
+    {
+        NavPaneWidth = 320;
+        NavPaneShift = 48;
+        NavPaneShifted = false;
+        NavPaneExpanded = true;
+    }
+
+    /// <summary>
+    /// This collapses the pane to the 48 rail, and the content offset matches it.
+    /// </summary>
+    public void MinimizeNavPane()
+    {
+        NavPaneWidth = 48;
+        NavPaneShift = 48;
+        NavPaneShifted = false;
+        NavPaneExpanded = false;
+    }
+
+    private readonly IBlankPage _blankPage;
+    private readonly IPage _settingsPage;
+    string _currentPageTitle;
+    private bool _logoutStarted;
+    private IRootFrameNavigationService _rootFrameNavigationService;
+    private MyTaskFactory _taskFactory;
+    private TeamTaskFactory _teamTaskFactory;
+    private bool _uploadAllCalloutNotificationVisibility;
+    private bool _syncCalloutNotificationVisibility;
+    private string _calloutNotificationMessage;
+    private IDomainDialogService _domainDialogService;
+    private IStorageManager<IDbConnection> _dmStorageManager;
+    private ITaskManagementService _taskManagementService;
+    private ITasksService _tasksService;
+    private IUploader<ILogUploadContext, string> _logUploader;
+    private IDataLayer _dal;
+    private IResponsesService _responsesService;
+    private IAnswersService _answersService;
+    private AppStartupParameters _startupParameters;
+    private IDeepLinkService _deepLinkService;
+    private IStorageManager<IFileManager> _storageManager;
+    private IFormsService _formsService;
+    private IUserService _userService;
+    private IMainNavigationService _navigationService;
+    private IFileManager _fileManager;
+    private IAnalyticsService _analyticsService;
+    private IUploader<IFormResponseUploadContext, FormResponse> _responseUploader;
+    private IFeatureService _featureService;
+    private IInteropService _interopService;
+    private ISettingsService _settingsService;
+    private ISyncService _syncService;
+    private IAttachmentDownloader _attachmentDownloader;
+    private IUploader<ITaskUploadContext, MyTask> _taskUploader;
+    private IApiGW _apiGW;
+    private IUserBrandingManager _brandingManager;
+    private LogStorageRoot _logStorageRoot;
+
+    string _uploadAllStage;
+    bool _isDeepLinkExecutionInProgress;
+    CalloutNotificationContext _currentCalloutNotification;
+    DateTime _calloutNotificationShowStarted;
+    int _uploadAllProgress;
+    string _syncSubStage;
+    bool _uploadStageCompleted;
+    bool _syncSettingsStageCompleted;
+    bool _downloadStageCompleted;
+    int _syncProgress;
+    bool _uploadStageStarted;
+    bool _syncSettingsStageStarted;
+    bool _downloadStageStarted;
+    bool _syncSettingsStageInitialState;
+    bool _downloadStageInitialState;
+    int _navpaneWidth;
+    int _navpaneShift;
+    bool _navPaneExpanded;
+    bool _navPaneShifted;
+    bool _tasksExpanded;
+    bool _formsExpanded;
+    bool _settingsSelected;
+    bool _dashboardsSelected;
+    bool _customLinksPanelSelected;
+    SyncStages _syncStage;
+    double _navpaneContentMaxHeight;
+    double _navpaneFixedRowsHeight;
+    bool _tabsMetadataLoaded;
+    bool _formsMetadataLoaded;
+    bool _taskDefinitionsMetadataLoaded;
+    double _tasksTabOpacity;
+    bool _synced;
+    bool _isTeamTasksSelected;
+    ForceLogoutTimer _loginExpirationTimer;
+}
