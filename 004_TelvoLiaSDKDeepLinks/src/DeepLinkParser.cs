@@ -45,14 +45,14 @@ namespace TelvoLia.SDK.DeepLinks
 				.Match(
 					Right: result => ExtractServerUrl(result)
 						.Match(
-							Right: serverParsed => ExtractPortalId(serverParsed.Rest)
+							Right: serverParsed => ExtractPortalId(serverParsed.Remaining)
 								.Match(
-									Right: portalIdParsed => ExtractSyncNoSync(portalIdParsed.Rest)
+									Right: portalIdParsed => ExtractSyncNoSync(portalIdParsed.Remaining)
 										.Match(
-											Right: syncNoSyncParsed => ExtractLinkBranch(syncNoSyncParsed.Rest)
+											Right: syncNoSyncParsed => ExtractLinkBranch(syncNoSyncParsed.Remaining)
 												.Match(
 													Right: branch => ProcessBranch(branch.Branch, 
-																						branch.Rest, 
+																						branch.Remaining, 
 																						serverParsed.Value, 
 																						portalIdParsed.Value, 
 																						syncNoSyncParsed.Value),
@@ -75,7 +75,7 @@ namespace TelvoLia.SDK.DeepLinks
 		{
 			switch (parameter) {
 				case DeepLinkParameters.Any:
-					return ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, AppState.PortalSelection));
+					return ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, AppState.Default));
 				case DeepLinkParameters.Tasks:
 					return ParseTasksLink(source, serverUrl, portalId, sync);
 				case DeepLinkParameters.Form:
@@ -185,14 +185,14 @@ namespace TelvoLia.SDK.DeepLinks
 			return result;
 		}
 
-		public static Either<string, (string Value, string[] Rest)> ExtractServerUrl(string[] parameters)
+		public static Either<string, (string Value, string[] Remaining)> ExtractServerUrl(string[] parameters)
 		{
 			return ExtractNextParameterWithValue(parameters, DeepLinkParameters.Server)
 				.Match(
 					Some: parameter => !ValidateURL(parameter.Value) 
-						? Left<string, (string Value, string[] Rest)>(InvalidServerUrl)
-						: Right<string, (string Value, string[] Rest)>(("https://" + parameter.Value, parameter.Rest)),
-					None: () => Left<string, (string Value, string[] Rest)>(ServerUrlNotFound)							
+						? Left<string, (string Value, string[] Remaining)>(InvalidServerUrl)
+						: Right<string, (string Value, string[] Remaining)>(("https://" + parameter.Value, parameter.Remaining)),
+					None: () => Left<string, (string Value, string[] Remaining)>(ServerUrlNotFound)							
 				);
 		}
 
@@ -203,12 +203,12 @@ namespace TelvoLia.SDK.DeepLinks
 			return Uri.TryCreate("https://" + serverUrl, UriKind.Absolute, out _);
 		}
 
-		public static Either<string, (long Value, string[] Rest)> ExtractPortalId(string[] parameters) 
+		public static Either<string, (long Value, string[] Remaining)> ExtractPortalId(string[] parameters) 
 		{
 			return ExtractLongParameter(parameters, DeepLinkParameters.Portal, PortalIDNotFound, InvalidPortalId); 
 		}
 
-		public static Either<string, (long Value, string[] Rest)> ExtractLongParameter(string[] parameters, DeepLinkParameters parameter, string parameterNotFoundMessage, string invalidParameterValueMessage)
+		public static Either<string, (long Value, string[] Remaining)> ExtractLongParameter(string[] parameters, DeepLinkParameters parameter, string parameterNotFoundMessage, string invalidParameterValueMessage)
 		{
 			// The name segment and its value are consumed together. A missing pair and a
 			// non-numeric value produce different messages.
@@ -216,37 +216,37 @@ namespace TelvoLia.SDK.DeepLinks
 				.Match(
 					Some: parsedParameter => ParseLong(parsedParameter.Value)
 						.Match(
-							Some: longValue => Right<string, (long Value, string[] Rest)>((longValue, parsedParameter.Rest)),
-							None: () => Left<string, (long Value, string[] Rest)>(invalidParameterValueMessage)
+							Some: longValue => Right<string, (long Value, string[] Remaining)>((longValue, parsedParameter.Remaining)),
+							None: () => Left<string, (long Value, string[] Remaining)>(invalidParameterValueMessage)
 						),
-					None: () => Left<string, (long Value, string[] Rest)>(parameterNotFoundMessage)
+					None: () => Left<string, (long Value, string[] Remaining)>(parameterNotFoundMessage)
 				); 
 		}
 
-		public static Either<string, (long Value, string[] Rest)> ExtractLongValue(string[] parameters, string parameterNotFoundMessage, string invalidParameterValueMessage)
+		public static Either<string, (long Value, string[] Remaining)> ExtractLongValue(string[] parameters, string parameterNotFoundMessage, string invalidParameterValueMessage)
 		{
 			return ExtractNextValue(parameters)
 				.Match(
 					Some: parsedParameter => ParseLong(parsedParameter.Value)
 						.Match(
-							Some: longValue => Right<string, (long Value, string[] Rest)>((longValue, parsedParameter.Rest)),
-							None: () => Left<string, (long Value, string[] Rest)>(invalidParameterValueMessage)
+							Some: longValue => Right<string, (long Value, string[] Remaining)>((longValue, parsedParameter.Remaining)),
+							None: () => Left<string, (long Value, string[] Remaining)>(invalidParameterValueMessage)
 						),
-					None: () => Left<string, (long Value, string[] Rest)>(parameterNotFoundMessage)
+					None: () => Left<string, (long Value, string[] Remaining)>(parameterNotFoundMessage)
 				); 
 		}
 
-		public static Either<string, (bool Value, string[] Rest)> ExtractSyncNoSync(string[] parameters)
+		public static Either<string, (bool Value, string[] Remaining)> ExtractSyncNoSync(string[] parameters)
 		{
 			// The flag is optional. sync gives true, while nosync or no flag gives false. With no
 			// flag, nothing is consumed.
 			return ExtractNextParameterWithoutValue(parameters, DeepLinkParameters.Sync)
 				.Match(
-					Some: rest => Right<string, (bool Value, string[] Rest)>((true, rest)),
+					Some: rest => Right<string, (bool Value, string[] Remaining)>((true, rest)),
 					None: () => ExtractNextParameterWithoutValue(parameters, DeepLinkParameters.Nosync)
 						.Match(
-							Some: rest => Right<string, (bool Value, string[] Rest)>((false, rest)),
-							None: () => Right<string, (bool Value, string[] Rest)>((false, parameters))
+							Some: rest => Right<string, (bool Value, string[] Remaining)>((false, rest)),
+							None: () => Right<string, (bool Value, string[] Remaining)>((false, parameters))
 						)
 				);
 		}
@@ -258,9 +258,9 @@ namespace TelvoLia.SDK.DeepLinks
 				.Match(
 					Some: taskDefinitionId => ParseLong(taskDefinitionId.Value)
 						.Match(
-							Some: id => ExtractTasksViewMode(taskDefinitionId.Rest)
+							Some: id => ExtractTasksViewMode(taskDefinitionId.Remaining)
 								.Match(
-									Right: viewMode => ExtractTaskId(viewMode.Rest, serverUrl, portalId, sync, id, viewMode.Value)
+									Right: viewMode => ExtractTaskId(viewMode.Remaining, serverUrl, portalId, sync, id, viewMode.Value)
 										.Match(
 											Right: result => result,
 											Left: error => ParseError(error)
@@ -269,7 +269,7 @@ namespace TelvoLia.SDK.DeepLinks
 								),							
 							None: () => ParseError(InvalidTaskDefinitionId)
 						),
-					None: () => ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, AppState.TaskDefinitionView))
+					None: () => ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, AppState.MyTasks))
 				);
 		}
 
@@ -284,7 +284,7 @@ namespace TelvoLia.SDK.DeepLinks
 				.Match(
 					Some: rest => ExtractLongValue(parameters, TaskIdNotFound, InvalidTaskId)
 						.Match(
-							Right: taskId => ExtractNextParameterWithoutValue(taskId.Rest, DeepLinkParameters.Form, true)
+							Right: taskId => ExtractNextParameterWithoutValue(taskId.Remaining, DeepLinkParameters.Form, true)
 								.Match(
 									Some: rest => TryExtractTaskCustomParameters(rest, serverUrl, portalId, sync, taskDefinitionId, viewMode, taskId.Value)
 										.Match(
@@ -292,12 +292,12 @@ namespace TelvoLia.SDK.DeepLinks
 											Left: error => ParseError(error)
 										),
 									None: () => ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, 
-										AppState.TaskDetailsView, 
+										AppState.Task, 
 										taskDefinitionId, viewMode, taskId.Value, None))
 								),
 							Left: error => ParseError(error)
 						),
-					None: () => ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, AppState.TaskListView, taskDefinitionId, viewMode))
+					None: () => ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, AppState.TaskDefinition, taskDefinitionId, viewMode))
 				);
 		}
 
@@ -307,7 +307,7 @@ namespace TelvoLia.SDK.DeepLinks
 				.Match(
 					Some: formId => {
 						var item = formId.Value;
-						var rest = formId.Rest;
+						var rest = formId.Remaining;
 						// The form id may have the query attached, as in "7?LQID=1&a=b". The id is
 						// cut before the marker, and the query becomes the only remaining segment.
 						if (formId.Value.Contains("?LQID=1")) {
@@ -320,17 +320,17 @@ namespace TelvoLia.SDK.DeepLinks
 									.Match(
 										Right: actionParameter => ToResponseAction(actionParameter.Branch) switch {
 											ResponseActions.None => 
-												ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, AppState.Form, id, ToResponseAction(actionParameter.Branch), None)),
+												ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, AppState.Form, id, ToResponseAction(actionParameter.Branch), Option<long>.None)),
 											ResponseActions.New =>
-												TryExtractCustomParameters(actionParameter.Rest, serverUrl, portalId, sync, id, ToResponseAction(actionParameter.Branch), None),
-											_ => ExtractResponseId(actionParameter.Rest, serverUrl, portalId, sync, id, ToResponseAction(actionParameter.Branch))
+												TryExtractCustomParameters(actionParameter.Remaining, serverUrl, portalId, sync, id, ToResponseAction(actionParameter.Branch), None),
+											_ => ExtractResponseId(actionParameter.Remaining, serverUrl, portalId, sync, id, ToResponseAction(actionParameter.Branch))
 										},
 										Left: error => ParseError(error)
 									),
 								None: () => ParseError(InvalidFormId)
 							);
 					},
-					None: () => ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, AppState.FormsView))
+					None: () => ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, AppState.Forms))
 				);
 		}
 
@@ -365,9 +365,9 @@ namespace TelvoLia.SDK.DeepLinks
 			// Only New, View and Edit are valid here; anything else throws instead of returning an
 			// error. The callers reach this only with those three actions.
 			return action switch {
-				ResponseActions.View => AppState.FormView,
-				ResponseActions.Edit => AppState.FormEdit,
-				ResponseActions.New => AppState.FormNew,
+				ResponseActions.View => AppState.ViewResponse,
+				ResponseActions.Edit => AppState.EditResponse,
+				ResponseActions.New => AppState.NewResponse,
 				_ => throw new ArgumentException("Response actions for existing response should be only View or Edit", nameof(action))
 			};
 		}
@@ -385,9 +385,9 @@ namespace TelvoLia.SDK.DeepLinks
 					Some: customParams => !customParams.Value.StartsWith("?LQID=1") 
 												? ParseError(InvalidCustomResponseParameters) 
 												: ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, 
-													viewMode == TaskViewMode.View ? AppState.TaskView : AppState.TaskManagement, 
+													viewMode == TaskViewMode.View ? AppState.ViewTaskResponse : AppState.EditTaskResponse, 
 													taskDefinitionId, viewMode, taskId, Some(customParams.Value))),
-					None: () => ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, viewMode == TaskViewMode.View ? AppState.TaskView : AppState.TaskManagement, 
+					None: () => ParsedResult(new ParsedDeepLink(serverUrl, portalId, sync, viewMode == TaskViewMode.View ? AppState.ViewTaskResponse : AppState.EditTaskResponse, 
 													taskDefinitionId, viewMode, taskId, None))
 				);
 		}
@@ -476,31 +476,31 @@ namespace TelvoLia.SDK.DeepLinks
 				None: () => None);
 		}
 
-		private static Either<string, (TaskViewMode Value, string[] Rest)> ExtractTasksViewMode(string[] source)
+		private static Either<string, (TaskViewMode Value, string[] Remaining)> ExtractTasksViewMode(string[] source)
 		{
 			// An empty source means the default View mode.
 			return source.HeadOrNone().Match(
 				Some: name => ToDeepLinkParameter(name, new DeepLinkParameters[] { DeepLinkParameters.Admin_View, DeepLinkParameters.Task_View})
 					.Match(
-						Some: parameter => Right<string, (TaskViewMode Value, string[] Rest)>((parameter.ToTaskViewMode(), source.Tail().ToArray())),
-						None: () => Left<string, (TaskViewMode Value, string[] Rest)>(InvalidTaskViewMode)
+						Some: parameter => Right<string, (TaskViewMode Value, string[] Remaining)>((parameter.ToTaskViewMode(), source.Tail().ToArray())),
+						None: () => Left<string, (TaskViewMode Value, string[] Remaining)>(InvalidTaskViewMode)
 					),
-				None: () => Right<string, (TaskViewMode Value, string[] Rest)>((TaskViewMode.View, source.Tail().ToArray())) );
+				None: () => Right<string, (TaskViewMode Value, string[] Remaining)>((TaskViewMode.View, source.Tail().ToArray())) );
 		}
 
-		private static Either<string, (DeepLinkParameters Branch, string[] Rest)> ExtractLinkBranch(string[] source)
+		private static Either<string, (DeepLinkParameters Branch, string[] Remaining)> ExtractLinkBranch(string[] source)
 		{
 			// An empty source is not an error. It yields Any, which leads to portal selection.
 			return source.HeadOrNone().Match(
 				Some: name => ToDeepLinkParameter(name)
 					.Match(
-						Some: parameter => Right<string, (DeepLinkParameters Branch, string[] Rest)>((parameter, source.Tail().ToArray())),
-						None: () => Left<string, (DeepLinkParameters Branch, string[] Rest)>(InvalidLinkBranch)
+						Some: parameter => Right<string, (DeepLinkParameters Branch, string[] Remaining)>((parameter, source.Tail().ToArray())),
+						None: () => Left<string, (DeepLinkParameters Branch, string[] Remaining)>(InvalidLinkBranch)
 					),
-				None: () => Right<string, (DeepLinkParameters Branch, string[] Rest)>((DeepLinkParameters.Any, source)));
+				None: () => Right<string, (DeepLinkParameters Branch, string[] Remaining)>((DeepLinkParameters.Any, source)));
 		}
 
-		private static Either<string, (DeepLinkParameters Branch, string[] Rest)> ExtractResponseAction(string[] source)
+		private static Either<string, (DeepLinkParameters Branch, string[] Remaining)> ExtractResponseAction(string[] source)
 		{
 			return source.HeadOrNone().Match(
 				Some: name => {
@@ -508,25 +508,25 @@ namespace TelvoLia.SDK.DeepLinks
 					var rest = source.Tail().ToArray();
 					// An empty segment, such as the trailing "" kept by RemoveEmptyEntries, means
 					// New.
-					if (item == string.Empty) return Right<string, (DeepLinkParameters Branch, string[] Rest)>((DeepLinkParameters.New, rest) );
+					if (item == string.Empty) return Right<string, (DeepLinkParameters Branch, string[] Remaining)>((DeepLinkParameters.New, rest) );
 					// A query glued to the action is split off, as in "view?LQID=1". Only the text
 					// after the first '?' is kept, with a '?' put back in front.
 					if(name.Contains('?')) {
 						var splittedName = name.Split('?');
 						item = splittedName.Head();
 						rest = new string[] { "?" + splittedName.Last() };
-						if(item == string.Empty) return Right<string, (DeepLinkParameters Branch, string[] Rest)>((DeepLinkParameters.New, rest) ); // can be /form/12345/?LQID=1 or even /form/?LQID
+						if(item == string.Empty) return Right<string, (DeepLinkParameters Branch, string[] Remaining)>((DeepLinkParameters.New, rest) ); // can be /form/12345/?LQID=1 or even /form/?LQID
 					} 
 					return ToDeepLinkParameter(item, new DeepLinkParameters[] { DeepLinkParameters.New, DeepLinkParameters.View, DeepLinkParameters.Edit })
 					.Match(
-						Some: parameter => Right<string, (DeepLinkParameters Branch, string[] Rest)>((parameter, rest)),
-						None: () => Left<string, (DeepLinkParameters Branch, string[] Rest)>(InvalidResponseAction)
+						Some: parameter => Right<string, (DeepLinkParameters Branch, string[] Remaining)>((parameter, rest)),
+						None: () => Left<string, (DeepLinkParameters Branch, string[] Remaining)>(InvalidResponseAction)
 					);
 				},
-				None: () => Right<string, (DeepLinkParameters Branch, string[] Rest)>((DeepLinkParameters.Any, source)));
+				None: () => Right<string, (DeepLinkParameters Branch, string[] Remaining)>((DeepLinkParameters.Any, source)));
 		}
 
-		private static Option<(string Value, string[] Rest)> ExtractNextParameterWithValue(string[] source, DeepLinkParameters expectedParameter)
+		private static Option<(string Value, string[] Remaining)> ExtractNextParameterWithValue(string[] source, DeepLinkParameters expectedParameter)
 		{
 			// The value segment is taken as-is, with no check that it is not itself a parameter
 			// name.
@@ -542,7 +542,7 @@ namespace TelvoLia.SDK.DeepLinks
 				None: () => None);
 		}
 
-		private static Option<(string Value, string[] Rest)> ExtractNextValue(string[] source)
+		private static Option<(string Value, string[] Remaining)> ExtractNextValue(string[] source)
 		{
 			return source.HeadOrNone().Match(
 				Some: value => Some((value, source.Tail().ToArray())),

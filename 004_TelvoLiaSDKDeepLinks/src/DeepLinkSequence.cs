@@ -9,24 +9,22 @@ public record DeepLinkSequence(ParsedDeepLink DeepLink, Arr<AppState> Sequence);
 
 public static class DeepLinkSequenceGenerator
 {
+    // Each template leads from sign-in through the home screen to the deepest state a link can name;
+    // a link's sequence is its template cut after the link's own state.
     static readonly AppState[][] _templates = 
     [
-        [AppState.ServerSelect, AppState.AppConfiguration, AppState.LoginProgress, AppState.SyncData, AppState.PortalSelect, AppState.RootMenu ],                               // Login, Sync
-        [AppState.ServerSelect, AppState.AppConfiguration, AppState.LoginProgress, AppState.SyncData, AppState.PortalSelect, AppState.RootMenu, AppState.Actions ],           // Login, Sync, Task
-        [AppState.ServerSelect, AppState.AppConfiguration, AppState.PortalSelect, AppState.ConnectionLost, AppState.RootMenu ],                                               // Sync
-        [AppState.ServerSelect, AppState.AppConfiguration, AppState.PortalSelect, AppState.ConnectionLost, AppState.RootMenu, AppState.Actions, AppState.TaskResponses ],     // Sync, Task
-        [AppState.ServerSelect, AppState.AppConfiguration, AppState.LoginProgress, AppState.PortalSelect, AppState.RootMenu ],                                                 // Login
-        [AppState.ServerSelect, AppState.AppConfiguration, AppState.LoginProgress, AppState.PortalSelect, AppState.RootMenu, AppState.Actions ],                             // Login, Task
-        [AppState.ServerSelect, AppState.AppConfiguration, AppState.PortalSelect, AppState.ConnectionLost, AppState.RootMenu, AppState.Actions ]                               // Task
+        [AppState.Login, AppState.Default, AppState.Forms, AppState.Form, AppState.NewResponse ],                                        // Form, new response
+        [AppState.Login, AppState.Default, AppState.Forms, AppState.Form, AppState.ViewResponse ],                                       // Form, view response
+        [AppState.Login, AppState.Default, AppState.Forms, AppState.Form, AppState.EditResponse ],                                       // Form, edit response
+        [AppState.Login, AppState.Default, AppState.MyTasks, AppState.TaskDefinition, AppState.Task, AppState.ViewTaskResponse ],        // Task, task form
+        [AppState.Login, AppState.Default, AppState.MyTasks, AppState.TaskDefinition, AppState.Task, AppState.EditTaskResponse ]         // Task, managed task form
     ];
 
     public static Option<DeepLinkSequence> GenerateSequence(ParsedDeepLink deepLink, bool loginNeeded) =>
         _templates.Find(template => template.Any(state => state == deepLink.AppState))
-                  .Match(
+                  .Map(
                       template => new DeepLinkSequence(deepLink,
-                        new Arr<AppState>(template.Filter(state => loginNeeded || state != AppState.LoginProgress)  // Remove LoginProgress when not needed
+                        new Arr<AppState>(template.Filter(state => loginNeeded || state != AppState.Login)  // Remove Login when not needed
                                                    .TakeWhile(state => state != deepLink.AppState)                  // Stop at target state
-                                                   .Append(deepLink.AppState))),                                    // Add target state
-                      static () => None
-                  );
+                                                   .Append(deepLink.AppState))));                                   // Add target state
 }

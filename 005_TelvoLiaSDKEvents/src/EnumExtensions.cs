@@ -13,14 +13,14 @@ public static class EnumExtensions
     /// </summary>
     extension(VotingState state)
     {
-        // NON_VOTING maps to "loading", not its own name; any unlisted value throws.
+        // Loading maps to "loading"; any unlisted value throws.
         public string JsString
             => state switch
             {
-                VotingState.OPEN => "open",
-                VotingState.NON_VOTING => "loading",
-                VotingState.CLOSING => "closing",
-                VotingState.CLOSED => "closed",
+                VotingState.Open => "open",
+                VotingState.Loading => "loading",
+                VotingState.Closing => "closing",
+                VotingState.Closed => "closed",
                 _ => throw new ArgumentException(state.ToString())
             };
     }
@@ -30,13 +30,13 @@ public static class EnumExtensions
     /// </summary>
     extension(SyncType syncType)
     {
-        // INCREMENTAL is shortened to "INCR"; other labels match the member names.
+        // Incremental is shortened to "INCR"; the others are written in capitals.
         public string LogFormat
             => syncType switch
             {
-                SyncType.FULL => "FULL",
-                SyncType.INCREMENTAL => "INCR",
-                SyncType.UPLOAD => "UPLOAD",
+                SyncType.Full => "FULL",
+                SyncType.Incremental => "INCR",
+                SyncType.UploadOnly => "UPLOAD",
                 _ => throw new ArgumentException($"Unsupported sync type: {syncType}")
             };
     }
@@ -50,13 +50,13 @@ public static class EnumExtensions
         public ManagedTasksSortFields ManagedSortField
             => source switch
             {
-                TasksSortFields.MOTION => ManagedTasksSortFields.MOTION,
-                TasksSortFields.LAST_SAVED => ManagedTasksSortFields.LAST_SAVED,
-                TasksSortFields.STARTED => ManagedTasksSortFields.STARTED,
-                TasksSortFields.FORMS_COUNT => ManagedTasksSortFields.FORMS_COUNT,
-                TasksSortFields.ALPHABET => ManagedTasksSortFields.ALPHABET,
-                TasksSortFields.DATE => ManagedTasksSortFields.DATE,
-                TasksSortFields.ACTIVITY => ManagedTasksSortFields.ACTIVITY,
+                TasksSortFields.Summary => ManagedTasksSortFields.SUMMARY,
+                TasksSortFields.DueDate => ManagedTasksSortFields.DUE_DATE,
+                TasksSortFields.Status => ManagedTasksSortFields.STATUS,
+                TasksSortFields.CustomProperty => ManagedTasksSortFields.CUSTOM,
+                TasksSortFields.AssignDate => ManagedTasksSortFields.ASSIGN_DATE,
+                TasksSortFields.Assignee => ManagedTasksSortFields.ASSIGNEE,
+                TasksSortFields.TaskDefinitionName => ManagedTasksSortFields.TASK_TYPE,
                 _ => throw new NotSupportedException()
             };
     }

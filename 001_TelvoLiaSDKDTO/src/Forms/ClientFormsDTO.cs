@@ -9,9 +9,6 @@ using Serilog;
 using System.Linq.Expressions;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Forms;
-using TelvoLia.SDK.DTO.LicenseKeys;
-using TelvoLia.SDK.DTO.Subscriptions;
-using TelvoLia.SDK.DTO.Users;
 namespace TelvoLia.SDK.DTO.Forms;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using TelvoLia.SDK.Shared.Conversions;
 
 namespace TelvoLia.SDK.DTO.Forms
 {

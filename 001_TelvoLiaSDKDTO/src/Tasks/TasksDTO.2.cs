@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json.Serialization;
 using System.Xml.Serialization;
-using TelvoLia.SDK.DTO.Mapi;
 
 namespace TelvoLia.SDK.DTO.Tasks;
 

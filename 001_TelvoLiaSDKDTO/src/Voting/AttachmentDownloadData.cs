@@ -1,4 +1,3 @@
-using TelvoLia.SDK.DTO.Validations;
 
 namespace TelvoLia.SDK.DTO.Voting;
 

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using TelvoLia.SDK.DTO.Validations;
 
 namespace TelvoLia.SDK.DTO.Voting;
 

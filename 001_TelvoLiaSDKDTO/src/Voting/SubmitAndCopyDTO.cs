@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using TelvoLia.SDK.DTO.Validations;
 namespace TelvoLia.SDK.DTO.Voting;
 
 /// <summary>
