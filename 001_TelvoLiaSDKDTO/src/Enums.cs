@@ -61,7 +61,8 @@ public enum AttachmentState
     BothServerAndClient,
     DeletedOnClient,
     ReplacedOnClient,
-    OnlyClient
+    OnlyClient,
+    Deleted
 }
 
 public enum SyncTriggeredBy
@@ -81,6 +82,7 @@ public enum ResponseStatus
 {
     IN_PROGRESS = 1,
     COMPLETED = 2,
+    PENDING_APPROVAL = 3,
     AUTO_CREATED = 300
 }
 
@@ -194,7 +196,9 @@ public enum SyncType
 {
     UploadOnly,
     Full,
-    Incremental
+    Incremental,
+    New,
+    SkipResources
 }
 
 public enum SyncSubType
@@ -301,7 +305,8 @@ public enum CleanupRules
 {
     ALWAYS,
     DELETE_AFTER_UPLOAD,
-    DELETE_AFTER_DAYS
+    DELETE_AFTER_DAYS,
+    NEVER
 }
 
 /// <summary>

@@ -6,7 +6,6 @@ using TelvoLia.SDK.DAL.Extensions;
 using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.DTO.Entities.DataModels;
 using TelvoLia.SDK.DTO.Entities.Forms;
-using TelvoLia.SDK.DTO.Entities.ManagedReports;
 using TelvoLia.SDK.DTO.Entities.SharedResources;
 using TelvoLia.SDK.DTO.Entities.Tasks;
 using TelvoLia.SDK.Interfaces.DAL;

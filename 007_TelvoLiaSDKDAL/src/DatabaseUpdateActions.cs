@@ -277,7 +277,7 @@ namespace TelvoLia.SDK.DAL
                     NameFormula TEXT,
                     ViewId INTEGER,
                     ViewVersion TEXT,
-                    INTEGER, Snapshot INTEGER,
+                    Snapshot INTEGER,
                     LastSynced INTEGER,
                     Filters TEXT
                 )";
@@ -712,8 +712,8 @@ namespace TelvoLia.SDK.DAL
 				foreach (var response in responses)
 				{
 					// The new status is derived from the old Uploaded flag alone. Any response
-					// that was not uploaded becomes NotUploaded.
-					response.UploadStatus = response.Uploaded ? UploadStatus.Uploaded : UploadStatus.NotUploaded;
+					// that was not uploaded becomes No.
+					response.UploadStatus = response.Uploaded ? UploadStatus.Yes : UploadStatus.No;
 					connection.Update(response, tran);
 				}
 				tran.Commit();

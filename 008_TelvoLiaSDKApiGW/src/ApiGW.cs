@@ -31,7 +31,7 @@ using TelvoLia.SDK.Interfaces.ApiGW;
 using static LanguageExt.Prelude;
 using static TelvoLia.Common.Extensions.HttpRequestExtensions;
 using static TelvoLia.Common.Extensions.TaskExtensions;
-using ApiEndpoints = TelvoLia.SDK.DTO.Endpoints;
+using ApiEndpoints = TelvoLia.SDK.ApiGW.Endpoints;
 using Tasks = TelvoLia.SDK.DTO.Tasks;
 
 namespace TelvoLia.SDK.ApiGW
@@ -133,7 +133,7 @@ namespace TelvoLia.SDK.ApiGW
         /// </summary>
         public async Task<IDownloadResult> GetAsync(ILogger logger, string uri, string authToken, CancellationToken cancellationToken,
             int timeout = 1200000, bool legacyAuthMethod = false, Action<int> portionDownloaded = null, string mimetypeByExtension = null)
-            => await RunWithRetryExcluding(() => GetAsyncInternal(logger, uri, authToken, cancellationToken, timeout, legacyAuthMethod, portionDownloaded, mimetypeByExtension),
+            => await TelvoLia.Common.Extensions.TaskExtensions.RunWithRetryExcluding(() => GetAsyncInternal(logger, uri, authToken, cancellationToken, timeout, legacyAuthMethod, portionDownloaded, mimetypeByExtension),
                 [typeof(OperationCanceledException)], logger);
 
         public async Task<IDownloadResult> GetAsyncInternal(ILogger logger, string uri, string authToken, CancellationToken cancellationToken,
@@ -218,7 +218,7 @@ namespace TelvoLia.SDK.ApiGW
                         if (count == 0)
                             break;
 
-                        Array.Copy(buffer, 0, data, offset, count);
+                        System.Array.Copy(buffer, 0, data, offset, count);
                         offset += count;
                         // This is an integer percentage that truncates. Example: 1000 bytes read
                         // in 333-byte pieces gives 33, 66, 99 and then 100, and only the 100
@@ -256,7 +256,7 @@ namespace TelvoLia.SDK.ApiGW
         public async Task<TResult> GetAsync<TResult>(ILogger logger, string uri, string authToken,
             CancellationToken cancellationToken,
             int timeout = 1200000, bool legacyAuthMethod = false)
-            => await RunWithRetryExcluding(() => GetAsyncInternal<TResult>(logger, uri, authToken, cancellationToken, timeout, legacyAuthMethod),
+            => await TelvoLia.Common.Extensions.TaskExtensions.RunWithRetryExcluding(() => GetAsyncInternal<TResult>(logger, uri, authToken, cancellationToken, timeout, legacyAuthMethod),
                 [typeof(OperationCanceledException)], logger);
 
 
@@ -438,7 +438,7 @@ namespace TelvoLia.SDK.ApiGW
             int timeout = 1200000, bool legacyAuthMode = false) => await PostAsyncInternal<TResult>(logger, uri, authToken, requestContent, cancellationToken, timeout, legacyAuthMode);
         public async Task<TResult> PostAsyncWithRetryPolicy<TResult>(ILogger logger, string uri, string authToken, HttpContent requestContent, CancellationToken cancellationToken,
             int timeout = 1200000, bool legacyAuthMode = false)
-            => await RunWithRetryExcluding(() => PostAsyncInternal<TResult>(logger, uri, authToken, requestContent, cancellationToken, timeout, legacyAuthMode),
+            => await TelvoLia.Common.Extensions.TaskExtensions.RunWithRetryExcluding(() => PostAsyncInternal<TResult>(logger, uri, authToken, requestContent, cancellationToken, timeout, legacyAuthMode),
                 [typeof(OperationCanceledException)], logger);
 
         public async Task<TResult> PostAsyncInternal<TResult>(ILogger logger, string uri, string authToken, HttpContent requestContent, CancellationToken cancellationToken,
@@ -1249,8 +1249,17 @@ namespace TelvoLia.SDK.ApiGW
         /// </summary>
         public Task SendGA4Event(GA4Event @event, ILogger logger, CancellationToken cancellationToken) =>
             PostAsync<GA4Events>(logger,
-                "https://www.google-analytics.com/mp/collect?measurement_id=YOUR_MEASUREMENT_ID&api_secret=YOUR_API_SECRET",
+                GA4Uri(),
                 null, new GA4Events(_httpClientFactory.GetDeviceId(), new[] { @event }), cancellationToken);
+
+        /// <summary>
+        /// The environment variable TELVOLIA_GA4_URL, when set (e.g. http://127.0.0.1:5080), takes the
+        /// place of the scheme, host and port of Endpoints.Analytics.GA4.
+        /// </summary>
+        private static string GA4Uri() =>
+            Environment.GetEnvironmentVariable("TELVOLIA_GA4_URL") is { Length: > 0 } host
+                ? host.TrimEnd('/') + ApiEndpoints.Analytics.GA4.Substring(new Uri(ApiEndpoints.Analytics.GA4).GetLeftPart(UriPartial.Authority).Length)
+                : ApiEndpoints.Analytics.GA4;
 
     }
 

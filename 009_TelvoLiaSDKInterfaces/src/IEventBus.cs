@@ -24,13 +24,13 @@ public interface IEventBus
     /// <summary>
     /// Each Subscribe returns the bus itself, so calls can be chained.
     /// </summary>
-    IEventBus Subscribe<TEvent>(Action<TEvent> handler, SubscriptionLifetime lifetime, ILifetimeScope scope = null) where TEvent : class;
+    IEventBus Subscribe<TEvent>(Action<TEvent> handler, SubscriptionLifetime lifetime = SubscriptionLifetime.Permanent, ILifetimeScope scope = null) where TEvent : class;
     /// <summary>
     /// The predicate filters events before the handler runs.
     /// </summary>
-    IEventBus Subscribe<TEvent>(Action<TEvent> handler, Func<TEvent, bool> predicate, SubscriptionLifetime lifetime, ILifetimeScope scope = null) where TEvent : class;
-    IEventBus Subscribe<TEvent>(Func<TEvent, Task> asyncHandler, SubscriptionLifetime lifetime, ILifetimeScope scope = null) where TEvent : class;
-    IEventBus Subscribe<TEvent>(Func<TEvent, Task> asyncHandler, Func<TEvent, bool> predicate, SubscriptionLifetime lifetime, ILifetimeScope scope = null) where TEvent : class;
+    IEventBus Subscribe<TEvent>(Action<TEvent> handler, Func<TEvent, bool> predicate, SubscriptionLifetime lifetime = SubscriptionLifetime.Permanent, ILifetimeScope scope = null) where TEvent : class;
+    IEventBus Subscribe<TEvent>(Func<TEvent, Task> asyncHandler, SubscriptionLifetime lifetime = SubscriptionLifetime.Permanent, ILifetimeScope scope = null) where TEvent : class;
+    IEventBus Subscribe<TEvent>(Func<TEvent, Task> asyncHandler, Func<TEvent, bool> predicate, SubscriptionLifetime lifetime = SubscriptionLifetime.Permanent, ILifetimeScope scope = null) where TEvent : class;
     /// <summary>
     /// Removing a handler needs the same delegate instance that was subscribed.
     /// </summary>

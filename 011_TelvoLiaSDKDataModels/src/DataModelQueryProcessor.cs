@@ -116,8 +116,8 @@ public class DataModelQueryProcessor : IDataModelQueryProcessor
          (dataModel, columns) => _sqlBuilder.BuildDirectModelLoadQuery(dataModel, query, _filterBuilder, columns),
         (rows) => rows.Count() <= query.Value.Limit,
         (rows, count) => new DirectDataModelLoadQueryResponse(
-            count: count,
-            dataPortion: ExtractColumnsPortion(rows, GetColumns(rows), query)
+            Total: count,
+            Items: ExtractColumnsPortion(rows, GetColumns(rows), query)
        ));
 
     private async Task<Either<ErrorResponse, Response>> ProcessQuery(

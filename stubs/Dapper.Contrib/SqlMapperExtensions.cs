@@ -71,7 +71,9 @@ public static class SqlMapperExtensions
         var names = string.Join(", ", map.Columns.Select(c => $"[{c.Name}]"));
         var values = string.Join(", ", map.Columns.Select(c => "@" + c.Name));
         var sql = $"INSERT INTO [{map.Table}] ({names}) VALUES ({values}); SELECT last_insert_rowid();";
-        return connection.ExecuteScalar<long>(sql, ParametersOf(map, entityToInsert, false), transaction);
+        var id = connection.ExecuteScalar<long>(sql, ParametersOf(map, entityToInsert, false), transaction);
+        map.Key.SetValue(entityToInsert, Convert.ChangeType(id, Nullable.GetUnderlyingType(map.Key.PropertyType) ?? map.Key.PropertyType));
+        return id;
     }
 
     public static bool Update<T>(this IDbConnection connection, T entityToUpdate, IDbTransaction transaction = null) where T : class

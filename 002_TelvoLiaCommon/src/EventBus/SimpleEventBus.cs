@@ -139,7 +139,7 @@ public class SimpleEventBus : IEventBus
             subscriptions.Clear();
         });
 
-        // This also drops custom scopes, so a later Multiple subscription recreates its scope
+        // This also drops custom scopes, so a later Scoped subscription recreates its scope
         // implicitly.
         _subscriptions.Clear();
     }
@@ -200,14 +200,14 @@ public class SimpleEventBus : IEventBus
 
     private ILifetimeScope GetScope(SubscriptionLifetime lifetime, ILifetimeScope? lifeTimeScope)
     {
-        // Multiple requires a caller-supplied scope. Passing null throws instead of falling back
+        // Scoped requires a caller-supplied scope. Passing null throws instead of falling back
         // to the permanent scope.
         return lifetime switch
         {
             SubscriptionLifetime.Permanent => _permanentScope,
             SubscriptionLifetime.OneTime => _oneTimeScope,
-            SubscriptionLifetime.Multiple when lifeTimeScope != null => lifeTimeScope,
-            SubscriptionLifetime.Multiple when lifeTimeScope == null => throw new ArgumentNullException(nameof(lifeTimeScope)),
+            SubscriptionLifetime.Scoped when lifeTimeScope != null => lifeTimeScope,
+            SubscriptionLifetime.Scoped when lifeTimeScope == null => throw new ArgumentNullException(nameof(lifeTimeScope)),
             _ => throw new NotSupportedException($"Lifetime {lifetime} is not supported"),
         };
     }
@@ -226,7 +226,7 @@ public class SimpleEventBus : IEventBus
                     // that handler is removed, including ones with different predicates.
                     foreach (var subscriber in subscribers.ToArray().Filter(k => k.Value?.IsEqual(action) ?? false))
                     {
-                        subscribers.TryRemove(subscriber.Key, out _);
+                        subscribers.TryRemove(subscriber.Key, out var _);
                     }
 
                     return subscribers;

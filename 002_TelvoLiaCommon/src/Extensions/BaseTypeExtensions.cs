@@ -20,10 +20,10 @@ public static class BaseTypeExtensions
 				return baseType switch
 				{
 					BaseType.Boolean => typeof(bool?),
-					BaseType.Int64 => typeof(long?),
+					BaseType.Long => typeof(long?),
 					BaseType.Decimal => typeof(decimal?),
-					BaseType.Int32 => typeof(int?),
-					BaseType.DateTimeOffset => typeof(long?),
+					BaseType.Int => typeof(int?),
+					BaseType.Date => typeof(long?),
 					BaseType.String => typeof(string),
 					_ => throw new ArgumentException($"Unsupported column base type =>  {nameof(baseType)}")
 				};
@@ -39,10 +39,10 @@ public static class BaseTypeExtensions
 				return baseType switch
 				{
 					BaseType.Boolean => Integer,
-					BaseType.Int64 => Integer,
+					BaseType.Long => Integer,
 					BaseType.Decimal => Numeric,
-					BaseType.Int32 => Integer,
-					BaseType.DateTimeOffset => Integer,
+					BaseType.Int => Integer,
+					BaseType.Date => Integer,
 					BaseType.String => Text,
 					_ => throw new ArgumentException($"Unsupported column base type =>  {nameof(baseType)}")
 				};

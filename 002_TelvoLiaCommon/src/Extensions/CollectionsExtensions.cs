@@ -41,7 +41,7 @@ public static class CollectionsExtensions
 
         IEnumerable<TSource> Iterate()
         {
-            var knownKeys = new HashSet<TKey>();
+            var knownKeys = new System.Collections.Generic.HashSet<TKey>();
             foreach (var element in source)
             {
                 // The first element seen for each key is kept and later duplicates are dropped.

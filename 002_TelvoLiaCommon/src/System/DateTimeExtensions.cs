@@ -136,11 +136,11 @@ namespace System
         /// </summary>
         public static bool IsInRange(this DateTime value, Option<DateTime> from, Option<DateTime> to)
             => from.Match(
-                    some: f => f <= value,
-                    none: () => true)
+                    Some: f => f <= value,
+                    None: () => true)
                 && to.Match(
-                    some: t => value <= t,
-                    none: () => true);
+                    Some: t => value <= t,
+                    None: () => true);
 
         extension(DateTime value)
         {

@@ -34,7 +34,7 @@ public abstract class AbstractTaskFilter : IAbstractTaskFilter, ICloneable
         var found = to.FirstOrDefault(_ => _.PropertyName == PropertyName);
         if (found != null)
         {
-            if (FilterType == TaskFilterType.GeneralFilter)
+            if (FilterType == TaskFilterType.General)
             {
                 found.MergeValues(
                     (GetConfiguration() as IEnumerable<FilterValueViewModelBase>));

@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 namespace TelvoLia.Common.TaskFilters;
 
 public class DateTaskFilter(string label)
-    : TaskFilterBase<long>(TaskFilterType.DateFilter, label)
+    : TaskFilterBase<long>(TaskFilterType.Date, label)
 {
     public Option<DateFilterType> DateFilterKind { get; set; }
     public Option<DateTime> From { get; set; }
@@ -45,16 +45,16 @@ public class DateTaskFilter(string label)
                     return type switch
                     {
                         DateFilterType.Range => date.IsInRange(From, To),
-                        DateFilterType.ThisMonth => date.IsInCurrentMonth,
-                        DateFilterType.LastMonth => date.IsInPreviousMonth,
-                        DateFilterType.ThisWeek => date.IsInCurrentWeek,
+                        DateFilterType.CurrentMonth => date.IsInCurrentMonth,
+                        DateFilterType.PreviousMonth => date.IsInPreviousMonth,
+                        DateFilterType.CurrentWeek => date.IsInCurrentWeek,
                         DateFilterType.NextWeek => date.IsInNextWeek,
                         DateFilterType.Today => date.IsToday,
                         DateFilterType.Yesterday => date.IsYesterday,
                         DateFilterType.Tomorrow => date.IsTomorrow,
                         DateFilterType.NextMonth => date.IsInNextMonth,
-                        DateFilterType.LastWeek => date.IsInPreviousWeek,
-                        DateFilterType.Never => date == new DateTime(),
+                        DateFilterType.PreviousWeek => date.IsInPreviousWeek,
+                        DateFilterType.NoDate => date == new DateTime(),
                         _ => throw new InvalidOperationException(
                             $"Date filter type {type} is not supported")
                     };
@@ -82,16 +82,17 @@ public class DateTaskFilter(string label)
     {
         // Any argument that is not this exact tuple type is ignored silently, leaving the filter
         // unchanged.
-        if (values is Tuple<Option<DateFilterType>, Option<DateTime>, Option<DateTime>> tuple)
+        if (values is Tuple<Option<DateFilterType>, Option<DateTime>, Option<DateTime>, bool> tuple)
         {
             DateFilterKind = tuple.Item1;
             From = tuple.Item2;
             To = tuple.Item3;
+            IsIncludeEmptyValue = tuple.Item4;
         }
     }
 
     public override object GetConfiguration()
     {
-        return new Tuple<Option<DateFilterType>, Option<DateTime>, Option<DateTime>>(DateFilterKind, From, To);
+        return new Tuple<Option<DateFilterType>, Option<DateTime>, Option<DateTime>, bool>(DateFilterKind, From, To, IsIncludeEmptyValue);
     }
 }

@@ -4,7 +4,7 @@ namespace TelvoLia.Common.TaskFilters;
 
 public class NumericTaskFilter : TaskFilterBase<double>
 {
-	public NumericTaskFilter(string label) : base(TaskFilterType.NumericRange, label)
+	public NumericTaskFilter(string label) : base(TaskFilterType.Numeric, label)
 	{
 	}
 
@@ -32,7 +32,7 @@ public class NumericTaskFilter : TaskFilterBase<double>
 			val => From.Match(from => val >= from, () => true) &&
 					  To.Match(to => to >= val, () => true),
 			() => From.Match(val => false, () => true) &&
-					 To.Match(val => true, () => true));
+					 To.Match(val => false, () => true));
 	}
 
 	public override void Configure(object values)

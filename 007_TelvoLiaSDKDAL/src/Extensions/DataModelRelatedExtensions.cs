@@ -69,6 +69,25 @@ public static class DataModelRelatedExtensions
         return (IDataModelValue)dynamicInstance;
     }
 
+    /// <summary>
+    /// The SQLite expression that shows the column's value as displayed: dates (stored as ticks)
+    /// through strftime in the column's format, numbers through WAFORMATDECIMAL, the rest through
+    /// WAFORMATVALUE. NULL gives '' so the result can be joined with ||. withAlias appends the c_
+    /// column name as alias.
+    /// </summary>
+    public static string GetFormat(this DataModelColumn column, bool withAlias)
+    {
+        var name = column.ColumnId.GetColumnNameById();
+        static string Quote(string value) => $"'{value?.Replace("'", "''")}'";
+        var format = column.BaseType switch
+        {
+            BaseType.Date or BaseType.DATE_V3 => $"ifnull(strftime({Quote(_dateFormatsMapping.Find(column.UTFormat ?? string.Empty).IfNone("%Y-%m-%d"))}, ({name} - {_unixDateTimeOffset}) / 10000000, 'unixepoch'), '')",
+            BaseType.Decimal or BaseType.Long or BaseType.Int => $"WAFORMATDECIMAL({name}, {Quote(column.UTThousandDivider)}, {Quote(string.IsNullOrEmpty(column.DecimalDivider) ? "." : column.DecimalDivider)}, {(column.BaseType == BaseType.Decimal ? column.UTDecimals : 0)}, {Quote(column.UTPrefix)}, {Quote(column.UTSuffix)})",
+            _ => $"WAFORMATVALUE({name})"
+        };
+        return withAlias ? $"{format} {name}" : format;
+    }
+
     #endregion Public Methods
 
     /// <summary>

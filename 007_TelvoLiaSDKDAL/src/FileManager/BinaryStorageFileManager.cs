@@ -1,6 +1,5 @@
 using LanguageExt;
 using Serilog;
-using TelvoLia.SDK.DAL.Document;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Extensions;
 using TelvoLia.SDK.Interfaces.DAL;

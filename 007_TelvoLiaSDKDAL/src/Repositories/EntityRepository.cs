@@ -26,6 +26,10 @@ public class EntityRepository<T> : EntityRepositoryBase, IEntityRepository<T>
         }
     }
 
+    public EntityRepository(IDbConnection connection) : this(connection, new AccountDBLockObject())
+    {
+    }
+
     public Task<T> GetAsync(long id, CancellationToken cancellationToken = default)
     {
         // The work runs synchronously before the task is returned, so the token is never checked

@@ -25,7 +25,7 @@ public class LiteDBTemporaryFileManager : ITemporaryFileManager
 
             // The embedded database lives at "<tempPath>\temp.db".
             _database = new LiteDatabase(_tempPath + "\\temp.db");
-            _database.Engine.Shrink();
+            _database.Rebuild();
         }
         catch (Exception ex)
         {

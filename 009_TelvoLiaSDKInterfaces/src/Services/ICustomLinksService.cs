@@ -5,10 +5,10 @@ using System.Threading;
 using System.Threading.Tasks;
 
 /// <summary>
-/// Supplies extra title and URL pairs for display; an empty sequence means there are no links to
+/// Supplies extra URL and title pairs for display; an empty sequence means there are no links to
 /// show.
 /// </summary>
 public interface ICustomLinksService
 {
-    Task<IEnumerable<(string Title, string Url)>> GetCustomLinks(CancellationToken cancellationToken = default);
+    Task<IEnumerable<(string Url, string Title)>> GetCustomLinks(CancellationToken cancellationToken = default);
 }

@@ -1,7 +1,6 @@
 using System.Windows;
 using LanguageExt;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Entities.Settings;
 using TelvoLia.SDK.DTO.Voting;
 using TelvoLia.SDK.Interfaces.ApiGW;
 using TelvoLia.SDK.Interfaces.UI.Forms;

@@ -31,27 +31,27 @@ namespace TelvoLia.SDK.DataModels.Builders
         /// </summary>
         private readonly Dictionary<Operators, string> _operatorsMapping = new Dictionary<Operators, string>()
         {
-            {Operators.Greater, ">"},
-            {Operators.GreaterOrEquals, ">="},
-            {Operators.Less, "<"},
-            {Operators.LessOrEquals, "<="},
-            {Operators.Like, "like"},
-            {Operators.NotLike, "not like"},
+            {Operators.After, ">"},
+            {Operators.After_Or_Equals, ">="},
+            {Operators.Before, "<"},
+            {Operators.Before_Or_Equals, "<="},
+            {Operators.Contains, "like"},
+            {Operators.Not_Contains, "not like"},
             {Operators.Equals, "="},
             {Operators.In, "in"},
-            {Operators.NotEquals, "<>"},
-            {Operators.NotIn, "not in"}
+            {Operators.Not_Equals, "<>"},
+            {Operators.Not_In, "not in"}
         };
 
         /// <summary>
         /// Pairs an operator with a base type it does not apply to: ordering comparisons are listed
-        /// against Text columns.
+        /// against String columns.
         /// </summary>
         private readonly LanguageExt.Map<Operators, BaseType> _operatorsInapplicability = Map(
-                (Operators.Greater, BaseType.Text),
-                (Operators.GreaterOrEquals, BaseType.Text),
-                (Operators.Less, BaseType.Text),
-                (Operators.LessOrEquals, BaseType.Text));
+                (Operators.After, BaseType.String),
+                (Operators.After_Or_Equals, BaseType.String),
+                (Operators.Before, BaseType.String),
+                (Operators.Before_Or_Equals, BaseType.String));
 
         /// <inheritdoc />
         public string Build(DataModelQuery query, IEnumerable<DataModelColumn> columns)
@@ -100,7 +100,7 @@ namespace TelvoLia.SDK.DataModels.Builders
         private static string FormatValueForOperator(FilterOperatorNode node, IEnumerable<DataModelColumn> columns)
         {
             var columnBaseType = GetColumnBaseType(node, columns);
-            var collate = columnBaseType == BaseType.Text && !node.IsCaseSensitive ? " COLLATE NOCASE " : string.Empty;
+            var collate = columnBaseType == BaseType.String && !node.IsCaseSensitive ? " COLLATE NOCASE " : string.Empty;
             const string quote = "'";
 
             switch (node.Operator)
@@ -108,11 +108,11 @@ namespace TelvoLia.SDK.DataModels.Builders
                 // Date lists are compared as day-start tick counts rather than as the raw strings,
                 // so these cases must come before the general In/NotIn case.
                 case Operators.In when columnBaseType == BaseType.Date:
-                case Operators.NotIn when columnBaseType == BaseType.Date:
+                case Operators.Not_In when columnBaseType == BaseType.Date:
                     return $"({string.Join(", ", node.Value.Select(c => quote + FormatDateForInNotInOperators(c, GetColumn(node.ColumnId, columns)) + quote))})";
 
-                case Operators.Like:
-                case Operators.NotLike:
+                case Operators.Contains:
+                case Operators.Not_Contains:
                     // Like wraps the value in % on both sides, so it matches anywhere in the text.
                     // Only the first value is used.
                     return quote + "%" +
@@ -121,7 +121,7 @@ namespace TelvoLia.SDK.DataModels.Builders
                            quote + collate;
 
                 case Operators.In:
-                case Operators.NotIn:
+                case Operators.Not_In:
                     // List items are trimmed and quoted one by one. For example, values " a",
                     // "b'c" give ('a', 'b''c').
                     return $"({string.Join(", ", node.Value.Map(c => quote + EscapeSingleQuote(c.Trim()) + quote))})";
@@ -183,9 +183,9 @@ namespace TelvoLia.SDK.DataModels.Builders
 
         /// <summary>
         /// XCONTACT_NAME_COMPLEX is the computed alias from SQLiteValuesFormatBuilder, not a model
-        /// column, so it is treated as Text without a lookup.
+        /// column, so it is treated as String without a lookup.
         /// </summary>
         private static BaseType GetColumnBaseType(FilterOperatorNode node, IEnumerable<DataModelColumn> columns) =>
-        node.ColumnId == "XCONTACT_NAME_COMPLEX" ? BaseType.Text : GetColumn(node.ColumnId, columns).BaseType;
+        node.ColumnId == "XCONTACT_NAME_COMPLEX" ? BaseType.String : GetColumn(node.ColumnId, columns).BaseType;
     }
 }

@@ -45,7 +45,7 @@ public interface IFeatureService
 
     bool IsFeatureAvaiable(AppFeatures feature);
 
-    IEnumerable<(AppFeatures Feature, bool Avaiable)> GetFeatures();
+    IEnumerable<(AppFeatures feature, bool enabled)> GetFeatures();
 
-    (int Limit, bool Best) GetItemDownloadLimitations();
+    (int limit, bool enabled) GetItemDownloadLimitations();
 }

@@ -22,10 +22,10 @@ public interface ITaskManagementService
     Task<bool> ChangeTaskDueDate(TaskDTO task, DateTimeOffset newDueDate, bool silentMode, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Returns the offline id, source data and creation date needed to open the task's response, or
+    /// Returns the response URL, respondent name and update date needed to open the task's response, or
     /// a failure inside the Result.
     /// </summary>
-    Task<Result<(string ResponseOfflineID, string SourceData, DateTime CreationDate)>> GetManagedTaskResponseParams(TaskDTO task, CancellationToken cancellationToken);
+    Task<Result<(string ResponseUrl, string RespondentName, DateTime UpdateDate)>> GetManagedTaskResponseParams(TaskDTO task, CancellationToken cancellationToken);
     
     Task<IEnumerable<TaskHistoryDTO>> GetTaskHistory(TaskDTO task, CancellationToken cancellationToken);
 

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using LanguageExt;
 using TelvoLia.SDK.DTO.Auth;
 using TelvoLia.SDK.DTO.Entities;
+using AuthError = TelvoLia.SDK.DTO.Auth.AuthError;
 
 namespace TelvoLia.SDK.Interfaces.Services.Users
 {
@@ -24,7 +25,7 @@ namespace TelvoLia.SDK.Interfaces.Services.Users
         /// <summary>
         /// Sync and SyncSettings are None until LoadSync or LoadSyncSettings has filled them.
         /// </summary>
-        Option<Sync> Sync { get; }
+        Option<TelvoLia.SDK.DTO.Entities.Sync> Sync { get; }
 
         Option<SyncSettings> SyncSettings { get; }
 

@@ -94,11 +94,6 @@ namespace TelvoLia.SDK.Interfaces.UI.Tasks.Filters
     }
 
 
-    public interface ITaskFilterSet
-    {
-        IFiltersSet GetFilterSet();
-    }
-
     public interface ITaskFilterViewModelBase : IAbstractViewModel, System.ComponentModel.INotifyPropertyChanged
     {
         TaskFilterType FilterType { get; }

@@ -1,0 +1,42 @@
+// Stand-in for the MahApps.Metro package (not served here): the MetroWindow root of MainWindow,
+// Camera and BarCodeCamera (a plain Window; only Window members are used), TreeHelper.FindChild,
+// and the XAML namespace MainWindow.xaml maps to MahApps.Metro.Controls.
+using System.Windows;
+using System.Windows.Markup;
+using System.Windows.Media;
+
+[assembly: XmlnsDefinition("http://metro.mahapps.com/winfx/xaml/controls", "MahApps.Metro.Controls")]
+
+namespace MahApps.Metro.Controls
+{
+    public class MetroWindow : Window
+    {
+    }
+
+    public static class TreeHelper
+    {
+        /// <summary>
+        /// Depth-first search of the visual tree below parent for the first T; with a non-empty
+        /// childName only a FrameworkElement of that Name matches. Null when none is found.
+        /// </summary>
+        public static T FindChild<T>(DependencyObject parent, string childName) where T : DependencyObject
+        {
+            if (parent == null)
+                return null;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T match && (string.IsNullOrEmpty(childName) || (child as FrameworkElement)?.Name == childName))
+                    return match;
+                var found = FindChild<T>(child, childName);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+    }
+}
+
+// Imported by WpfWebView.9.cs and the ResponseViewModel/TeamTaskViewModel files; nothing in them is used.
+namespace MahApps.Metro.Controls.Dialogs { internal static class NamespaceMarker { } }
+namespace MahApps.Metro.IconPacks { internal static class NamespaceMarker { } }
