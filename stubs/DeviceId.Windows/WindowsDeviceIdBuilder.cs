@@ -1,7 +1,6 @@
 // Stand-in for the DeviceId.Windows and DeviceId.Windows.Wmi packages (not served here): OnWindows
 // and the processor id, motherboard serial number, system drive serial number and system UUID
-// components that WinApiImports adds. Component names and values are those of the packages, so
-// the id string a device gets stays the same.
+// components that WinApiImports adds, written from those calls.
 using DeviceId.Windows.Wmi.Components;
 
 namespace DeviceId

@@ -1,6 +1,6 @@
 // Stand-in for the WMI components of the DeviceId.Windows.Wmi package (not served here): each
-// reads its value through System.Management as the package does (several values sorted and
-// joined with commas; null when there is none).
+// reads its value through System.Management (several values sorted and joined with commas; null
+// when there is none).
 using System.Management;
 
 namespace DeviceId.Windows.Wmi.Components
