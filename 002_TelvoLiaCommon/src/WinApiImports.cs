@@ -90,6 +90,8 @@ public static class WinApiImports
 
     public static string GetDeviceModel()
     {
+        // WMI exists on Windows only; elsewhere the model is unknown, as when WMI has no answer.
+        if (!OperatingSystem.IsWindows()) return "Unknown";
         return new ManagementObjectSearcher("SELECT Model FROM Win32_ComputerSystem")
             .Get()
             .Cast<ManagementObject>()

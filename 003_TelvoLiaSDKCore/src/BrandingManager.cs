@@ -23,6 +23,11 @@ public class BrandingManager : IBrandingManager
 
     private IFileManager _brandingFileManager;
 
+    public BrandingManager(IFileManager brandingFileManager)
+    {
+        _brandingFileManager = brandingFileManager;
+    }
+
     public async Task LoadLastAppliedAsync(CancellationToken cancellationToken = default)
     {
         // Cleared first, so when no logo is stored the result is null rather than the previous

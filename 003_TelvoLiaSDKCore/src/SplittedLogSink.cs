@@ -8,7 +8,6 @@ using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.UI;
 
 namespace TelvoLia.SDK.Core;
-using static Common.TextAndBusinessLogic.Text.TextHelper;
 using static LanguageExt.Prelude;
 
 /// <summary>
@@ -73,7 +72,7 @@ public class SplittedLogSink : ILogEventSink, IDisposable
         var logDirectoryPath = _getUserLogDirectory();
         return logDirectoryPath.Match(
             userLogDirectory => Some(new LogFilePortion(
-                $"{userLogDirectory}\\{DateTime.UtcNow.Ticks}.log",
+                Path.Combine(userLogDirectory, $"{DateTime.UtcNow.Ticks}.log"),
                 _maxFileSize)),
             () => None);
     }

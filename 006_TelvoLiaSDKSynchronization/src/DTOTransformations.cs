@@ -24,7 +24,6 @@ using LanguageExt.UnsafeValueAccess;
 using TelvoLia.SDK.DTO.Extensions;
 using TelvoLia.SDK.DTO.Settings;
 using TelvoLia.SDK.DTO.SharedResources;
-using TelvoLia.SDK.Synchronization.Utils.Responses;
 using ResultDTO = TelvoLia.SDK.DTO.Forms.ResultDTO;
 
 namespace TelvoLia.SDK.Synchronization
@@ -54,7 +53,7 @@ namespace TelvoLia.SDK.Synchronization
                  AllowPin = portal.AllowPin.Value,
                  AllowUploadSingleResponse = portal.AllowUploadSingleResponse.Match(val => val, () => true),
                  AutosaveResponses = portal.AutosaveResponses.Match(val => val, () => false),
-                 CleanUpRule = portal.GC.CleanUpRule.Match(val => val, () => CleanupRules.None),
+                 CleanUpRule = portal.GC.CleanUpRule.Match(val => val, () => CleanupRules.NEVER),
                  NativeAppColor = portal.NativeAppColor,
                  DefaultLanguage = portal.Languages.DefaultLanguage,
                  DownloadFiles = portal.DownloadFiles.Value,
@@ -66,7 +65,7 @@ namespace TelvoLia.SDK.Synchronization
                  SupportedLanguages = string.Join(",", portal.Languages.SupportedLanguages),
                  TasksTabName = portal.Tabs.Tasks?.Name,
                  DashboardsTabName = portal.Tabs.Dashboards?.Name,
-                 UploadedFilesTtlInDays = portal.GC.TtlInDays.Match(val => val, () => int.MaxValue),
+                 UploadedFilesTtlInDays = portal.GC.TtlInDays.Match(val => val, () => TimeSpan.MaxValue.Days),
                  Login = user.Login,
                  ContactId = user.ContactId.Value,
                  FormsTabVisible = portal.Tabs.Forms != null,
@@ -148,7 +147,7 @@ namespace TelvoLia.SDK.Synchronization
                 ResponsesCount = formDTO.Settings.ResponsesCount.Match(val => val, () => 0),
                 ResponsesLimit = formDTO.Settings.ResponsesLimit.Match(val => val, () => int.MaxValue),
                 SingleVoting = formDTO.Settings.SingleVoting.Match(val => val, () => false),
-                Status = FormStatus.Created,
+                Status = FormStatus.Incomplete,
                 TaskDefinitionBound = taskDefinitionBound,
                 NewVersionAvailable = false
             };
@@ -292,14 +291,14 @@ namespace TelvoLia.SDK.Synchronization
             var fields = dataModelRowDTO.Fields.Select(field =>
             {
                 // Local column names are "c_" followed by the column id.
-                var columnName = GetColumnNameById(field.ColumnId.Value, "c_");
+                var columnName = DataModelRelatedExtensions.GetColumnNameById(field.ColumnId.Value, "c_");
                 // Every column id in the row must be in modelColumnTypes. An unknown id makes the
                 // indexer throw KeyNotFoundException.
                 var modelColumnBaseType = modelColumnTypes[field.ColumnId.Value];
                 // The value is dynamic so that the overload of CreateDataModelValueByValueType is
                 // chosen from the runtime type of the parsed value.
                 dynamic parsedValue = ParseFieldValueByBaseType(modelColumnBaseType, field.Value);
-                IDataModelValue valueToInsert = CreateDataModelValueByValueType(columnName, parsedValue, columnMappings);
+                IDataModelValue valueToInsert = DataModelRelatedExtensions.CreateDataModelValueByValueType(columnName, parsedValue, columnMappings);
                 return valueToInsert;
             }).ToArray();
 
@@ -330,8 +329,8 @@ namespace TelvoLia.SDK.Synchronization
                 Label = responseDTO.Label,
                 OfflineId = responseDTO.OfflineId,
                 OnlineId = responseDTO.Id,
-                Status = responseDTO.Status == DTO.ResponseStatus.PendingApproval ?
-                    DTO.ResponseStatus.Completed :
+                Status = responseDTO.Status == DTO.ResponseStatus.PENDING_APPROVAL ?
+                    DTO.ResponseStatus.COMPLETED :
                     responseDTO.Status,
                 RawStatus = responseDTO.Status,
                 Traces = JsonConvert.SerializeObject(
@@ -342,7 +341,7 @@ namespace TelvoLia.SDK.Synchronization
                     }),
                 UpdateDate = responseDTO.Updated.ToUniversalTime().Ticks,
                 Uploaded = true,
-                UploadStatus = UploadStatus.Completed,
+                UploadStatus = UploadStatus.Yes,
                 AttachmentsUrl = responseDTO.AttachmentsUrl,
                 Url = responseDTO.Url, 
                 MasterOfflineId = responseDTO.MasterRespondentOfflineId
@@ -377,7 +376,7 @@ namespace TelvoLia.SDK.Synchronization
                 ResponseOfflineId = response.OfflineId,
                 ResponseOnlineId = response.OnlineId,
                 Size = attachmentDTO.Size.GetValueOrDefault(),
-                State = AttachmentState.Uploaded,
+                State = AttachmentState.BothServerAndClient,
                 Version = attachmentDTO.Version
             };
 
@@ -419,7 +418,7 @@ namespace TelvoLia.SDK.Synchronization
                 // type with an empty format.
                 long questionId = -1;
                 var valueFormat = string.Empty;
-                var valueType = ValueType.String;
+                var valueType = ValueType.STRING;
 
                 if (e.MappedFormItem != null)
                 {
@@ -502,7 +501,7 @@ namespace TelvoLia.SDK.Synchronization
                 Version = dto.Value.Version,
                 ViewDate = dto.Value.ViewDate?.Ticks ?? 0,             
                 IsModified = false,
-                UploadStatus = UploadStatus.Completed
+                UploadStatus = UploadStatus.Yes
             };
             return task;
         }
@@ -665,7 +664,7 @@ namespace TelvoLia.SDK.Synchronization
                         return intResult >= 1;
                     throw new ArgumentException("Expected boolean value but got " + value);
 
-                case BaseType.DateTime:
+                case BaseType.Date:
                     // Only the calendar date is kept. For "2024-03-05T23:30:00+02:00" the result
                     // is the ticks of 2024-03-05 at midnight, taken in the value's own offset with
                     // no conversion to UTC.
@@ -767,7 +766,7 @@ namespace TelvoLia.SDK.Synchronization
         /// </summary>
         public static Action<TaskDefinition> GetTDPermissionUpdateAction(TaskPermitDTOV3 dto) => dto.Name switch
         {
-            TaskDefinitionPermissions.Assign =>td => {
+            TaskDefinitionPermissions.AssignTo =>td => {
                 td.Assign = true;
                 // Only the first item's view is used. If there are no items, AssignedViewId keeps
                 // its current value.

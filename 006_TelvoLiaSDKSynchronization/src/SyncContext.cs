@@ -91,7 +91,7 @@ namespace TelvoLia.SDK.Synchronization
             Logger = logger ?? throw new ArgumentNullException(nameof(logger));
             SyncType = syncType;
             TriggeredBy = triggeredBy;
-            SyncState = SyncState.InProgress;
+            SyncState = SyncState.Started;
             AnswersService = answersService;
 
             SubscribeOnEvents();
@@ -126,7 +126,7 @@ namespace TelvoLia.SDK.Synchronization
         public IAnswersService AnswersService { get; }
         public string DeviceUUID { get; }
         /// <summary>
-        /// Aborted never overwrites Canceled, so a failure that follows a cancel still reports the
+        /// Failed never overwrites Canceled, so a failure that follows a cancel still reports the
         /// run as canceled.
         /// </summary>
         public void FailSync(SyncStagesInternal stage, Exception e)
@@ -135,7 +135,7 @@ namespace TelvoLia.SDK.Synchronization
             Exception = e;
 
             if(SyncState != SyncState.Canceled)
-                SyncState = SyncState.Aborted;
+                SyncState = SyncState.Failed;
 
             // Cancels only once, since a second Cancel would have no effect, then stops queued
             // uploads so that no work continues after the failure.
@@ -153,14 +153,14 @@ namespace TelvoLia.SDK.Synchronization
         }
 
         /// <summary>
-        /// Canceled never overwrites Aborted, which makes the first terminal state win between fail
+        /// Canceled never overwrites Failed, which makes the first terminal state win between fail
         /// and cancel.
         /// </summary>
         public void CancelSync(SyncStagesInternal stage)
         {
             Stage = stage;
 
-            if (SyncState != SyncState.Aborted)
+            if (SyncState != SyncState.Failed)
                 SyncState = SyncState.Canceled;
 
             if (CancellationTokenSource?.IsCancellationRequested == false)
@@ -176,13 +176,13 @@ namespace TelvoLia.SDK.Synchronization
         }
 
         /// <summary>
-        /// A run that was already aborted or canceled keeps that state. It only unsubscribes and
+        /// A run that was already failed or canceled keeps that state. It only unsubscribes and
         /// leaves the detail result alone.
         /// </summary>
         public void SucceedSync()
         {
-            if(!SyncState.In(SyncState.Aborted, SyncState.Canceled))
-                SyncState = SyncState.Succeed;
+            if(!SyncState.In(SyncState.Failed, SyncState.Canceled))
+                SyncState = SyncState.Succeeded;
 
             UnsubscribeEvents();
         }
@@ -191,7 +191,7 @@ namespace TelvoLia.SDK.Synchronization
         private void SubscribeOnEvents()
         {
             EventBus.Subscribe<Synchronization.DataFlow.DataModelSyncContext>(OnDataModelLoaded,
-                SubscriptionLifetime.Manual, this);
+                SubscriptionLifetime.Scoped, this);
         }
 
         private void UnsubscribeEvents()
@@ -205,7 +205,7 @@ namespace TelvoLia.SDK.Synchronization
         /// </summary>
         private async Task OnDataModelLoaded(Synchronization.DataFlow.DataModelSyncContext @event)
         {
-            await Synchronization.DataFlow.DataModels.UpdateDataModel(this, Logger, GetDMStorageId(@event.Model), @event, shared: false, mustOverwrite: true);
+            await Synchronization.DataFlow.DataModels.UpdateDataModel(this, Logger, GetDMStorageId(@event.Model), @event, copyFromStorage: false, mainStorage: true);
         }
 
         /// <summary>

@@ -73,8 +73,8 @@ namespace TelvoLia.SDK.Synchronization
                 await _syncSemaphore.WaitAsync();
 
                 context.EventBus.BeginLifetimeScope(context);
-                context.EventBus.Subscribe<SyncCancellationRequested>(x => { context.CancellationTokenSource?.Cancel(); }, SubscriptionLifetime.Forever, null);
-                context.EventBus.Publish(new SyncStateChanged(SyncState.Active));
+                context.EventBus.Subscribe<SyncCancellationRequested>(x => { context.CancellationTokenSource?.Cancel(); }, SubscriptionLifetime.Permanent, null);
+                context.EventBus.Publish(new SyncStateChanged(SyncState.Started));
 
                 this.Context = context;
                 this.Context.DAL.ClearRepositoryCache();
@@ -123,7 +123,7 @@ namespace TelvoLia.SDK.Synchronization
                 try
                 {
                     await context.ApiGW.UploadSyncInfo(
-                    context.Logger, new SyncCreateDTO(Assembly.GetEntryAssembly().GetName().Version.ToString(3), new SyncDeviceInfoDTO(WinApiImports.DeviceId, WinApiImports.GetDeviceModel(), Platform.Windows, Environment.OSVersion.ToString()), MapToSyncInfoType(context.SyncType)), new CancellationTokenSource().Token);
+                    context.Logger, new SyncCreateDTO(Assembly.GetEntryAssembly().GetName().Version.ToString(3), new SyncDeviceInfoDTO(WinApiImports.DeviceId, WinApiImports.GetDeviceModel(), Platform.WINDOWS, Environment.OSVersion.ToString()), MapToSyncInfoType(context.SyncType)), new CancellationTokenSource().Token);
                 }
                 catch (Exception ex)
                 {
@@ -131,9 +131,9 @@ namespace TelvoLia.SDK.Synchronization
                 }
             }
 
-            // Log upload is skipped only for a terminated sync; failed and successful runs both
+            // Log upload is skipped only for a canceled sync; failed and successful runs both
             // upload logs.
-            if (context.SyncState != SyncState.Terminated)
+            if (context.SyncState != SyncState.Canceled)
             {
                 await onBeforeLogUploadStarting();
                 StartLogsUpload(this.Context.UserLogsDirectory);
@@ -164,9 +164,9 @@ namespace TelvoLia.SDK.Synchronization
 
         private ActionBlock<ISyncContext> GenerateSyncSequenceBlock(SyncType syncType) => syncType switch
         {
-            SyncType.Upload => Core.CreateBlockSequenceForUploadOnly(),
-            SyncType.Full => Core.CreateBlockSequenceForFullorIncrementalSync(),
-            SyncType.Incremental => Core.CreateBlockSequenceForFullorIncrementalSync(),
+            SyncType.UploadOnly => DataFlow.Core.CreateBlockSequenceForUploadOnly(),
+            SyncType.Full => DataFlow.Core.CreateBlockSequenceForFullorIncrementalSync(),
+            SyncType.Incremental => DataFlow.Core.CreateBlockSequenceForFullorIncrementalSync(),
             _ => throw new ArgumentException("Unsupported SyncType syncType")
         };
 
@@ -276,9 +276,9 @@ namespace TelvoLia.SDK.Synchronization
 
         internal static SyncInfoType MapToSyncInfoType(SyncType syncType) => syncType switch
         {
-            SyncType.Full => SyncInfoType.Full,
-            SyncType.Incremental => SyncInfoType.Incremental,
-            SyncType.Upload => SyncInfoType.Upload,
+            SyncType.Full => SyncInfoType.FULL,
+            SyncType.Incremental => SyncInfoType.INCREMENTAL,
+            SyncType.UploadOnly => SyncInfoType.UPLOAD,
             _ => throw new NotSupportedException(syncType.LogFormat)
         };
 
@@ -288,7 +288,7 @@ namespace TelvoLia.SDK.Synchronization
         internal static string GetLogFormat(SyncType syncType) => syncType switch
         {
             SyncType.Incremental => "INCR",
-            SyncType.Upload => "UPLOAD",
+            SyncType.UploadOnly => "UPLOAD",
             _ => "FULL"
         };
 

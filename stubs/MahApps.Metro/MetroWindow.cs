@@ -1,6 +1,6 @@
 // Stand-in for the MahApps.Metro package (not served here): the MetroWindow root of MainWindow,
-// Camera and BarCodeCamera (a plain Window; only Window members are used), TreeHelper.FindChild,
-// and the XAML namespace MainWindow.xaml maps to MahApps.Metro.Controls.
+// Camera and BarCodeCamera (a plain Window; only Window members are used), TreeHelper.FindChild
+// and GetChildObjects, and the XAML namespace MainWindow.xaml maps to MahApps.Metro.Controls.
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Media;
@@ -19,7 +19,7 @@ namespace MahApps.Metro.Controls
         /// Depth-first search of the visual tree below parent for the first T; with a non-empty
         /// childName only a FrameworkElement of that Name matches. Null when none is found.
         /// </summary>
-        public static T FindChild<T>(DependencyObject parent, string childName) where T : DependencyObject
+        public static T FindChild<T>(this DependencyObject parent, string childName) where T : DependencyObject
         {
             if (parent == null)
                 return null;
@@ -33,6 +33,19 @@ namespace MahApps.Metro.Controls
                     return found;
             }
             return null;
+        }
+
+        /// <summary>
+        /// The direct children: logical ones of a FrameworkElement or ContentElement, visual ones of
+        /// any other element.
+        /// </summary>
+        public static IEnumerable<DependencyObject> GetChildObjects(this DependencyObject parent)
+        {
+            if (parent is FrameworkElement or FrameworkContentElement)
+                return LogicalTreeHelper.GetChildren(parent).OfType<DependencyObject>();
+            if (parent is not Visual)
+                return [];
+            return Enumerable.Range(0, VisualTreeHelper.GetChildrenCount(parent)).Select(i => VisualTreeHelper.GetChild(parent, i));
         }
     }
 }

@@ -14,6 +14,7 @@ using Xunit;
 namespace TelvoLia.Tests;
 
 /// <summary>ApiGW joined as 010's AppStartup joins it, against stubs/PortalServer in process.</summary>
+[Collection("TELVOLIA_GA4_URL")]
 public sealed class ApiGWTests : IDisposable
 {
     private static readonly Serilog.ILogger Log = Serilog.Core.Logger.None;

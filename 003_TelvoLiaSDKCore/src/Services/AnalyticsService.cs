@@ -42,7 +42,7 @@ public class AnalyticsService : IAnalyticsService
                     // loop.
                     try
                     {
-                        await _apiGW.SendGA4Event(e, _logger);
+                        await _apiGW.SendGA4Event(e, _logger, CancellationToken.None);
                         // Raised only after a successful send, on the loop's thread-pool thread.
                         // An exception from a handler is logged as a send error.
                         OnEventTracked?.Invoke(e);
@@ -69,27 +69,28 @@ public class AnalyticsService : IAnalyticsService
         _events.Writer.TryWrite(CreateParameteredEventByName("sync_complete", parameters));
         return;
 
-        // Import and Export ignore the subtype. Common with no subtype counts as a full sync.
+        // Incremental and Full ignore the subtype; a new sync and one that reloaded the shared
+        // resources count as full. UploadOnly with no subtype counts as uploading all.
         string GetSyncType(global::TelvoLia.SDK.DTO.SyncType type, Option<SyncSubType> syncSubType) => type switch
         {
-            global::TelvoLia.SDK.DTO.SyncType.Import => SyncEventType.Import.ToString("g").ToLower(),
-            global::TelvoLia.SDK.DTO.SyncType.Export => SyncEventType.Export.ToString("g").ToLower(),
-            global::TelvoLia.SDK.DTO.SyncType.Common when syncSubType.IsNone => SyncEventType.FullSync.ToString("g").ToLower(),
-            global::TelvoLia.SDK.DTO.SyncType.Common when syncSubType.IsSome => syncSubType.Match(subType => subType switch
+            global::TelvoLia.SDK.DTO.SyncType.Incremental => SyncEventType.Incremental.ToString("g").ToLower(),
+            global::TelvoLia.SDK.DTO.SyncType.Full or global::TelvoLia.SDK.DTO.SyncType.New or global::TelvoLia.SDK.DTO.SyncType.SkipResources => SyncEventType.Full.ToString("g").ToLower(),
+            global::TelvoLia.SDK.DTO.SyncType.UploadOnly when syncSubType.IsNone => SyncEventType.Upload_All.ToString("g").ToLower(),
+            global::TelvoLia.SDK.DTO.SyncType.UploadOnly when syncSubType.IsSome => syncSubType.Match(subType => subType switch
             {
-                SyncSubType.DeviceChanged => SyncEventType.AwosAwtToLts.ToString("g").ToLower(),
-                SyncSubType.ProcessActivated => SyncEventType.LtsToAwosAwt.ToString("g").ToLower(),
+                SyncSubType.AutoUpload => SyncEventType.Upload_Automatic.ToString("g").ToLower(),
+                SyncSubType.SingleUpload => SyncEventType.Single_Upload.ToString("g").ToLower(),
                 _ => throw new NotSupportedException($"Sync type: {type:g} with sync subtype: {subType:g} is not supported"),
-            }, () => SyncEventType.FullSync.ToString("g").ToLower()),
+            }, () => SyncEventType.Upload_All.ToString("g").ToLower()),
             _ => throw new NotSupportedException($"Sync type: {type:g} is not supported")
         };
 
         // Maps states to lowercase EventStatus names such as "success".
         string GetSyncStatus(SyncState state) => state switch
         {
-            SyncState.CompletedSuccessfully => EventStatus.Success.ToString("g").ToLower(),
-            SyncState.CompletedPartially => EventStatus.Partial.ToString("g").ToLower(),
-            SyncState.Failed => EventStatus.Failure.ToString("g").ToLower(),
+            SyncState.Succeeded => EventStatus.Success.ToString("g").ToLower(),
+            SyncState.Canceled => EventStatus.Cancelled.ToString("g").ToLower(),
+            SyncState.Failed => EventStatus.Failed.ToString("g").ToLower(),
             _ => throw new NotSupportedException($"Sync state: {state:g} is not supported"),
         };
     }

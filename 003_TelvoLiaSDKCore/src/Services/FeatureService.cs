@@ -13,19 +13,19 @@ public class FeatureService(IDataLayer dataLayer, IApiGW apiGW, ILogger logger) 
     private AppFeatures[] _features = [];
     private readonly Dictionary<AppFeatures, AppFeature> _preconfiguredFeatures = new()
     {
-        [AppFeatures.ChatTranslation] = new AppFeature(AppFeatures.ChatTranslation, AppFeatureState.WrongState, false),
-        [AppFeatures.MobileNotifications] = new AppFeature(AppFeatures.MobileNotifications, AppFeatureState.WrongState, false),
-        [AppFeatures.BulkActions] = new AppFeature(AppFeatures.BulkActions, AppFeatureState.WrongState, false),
-        [AppFeatures.OnlineNotesAmendingPastGraph] = new AppFeature(AppFeatures.OnlineNotesAmendingPastGraph, AppFeatureState.WrongState, false),
+        [AppFeatures.ExportToPDF_Windows] = new AppFeature(AppFeatures.ExportToPDF_Windows, AppFeatureState.Forced, false),
+        [AppFeatures.fullsync_action_windows_opx283] = new AppFeature(AppFeatures.fullsync_action_windows_opx283, AppFeatureState.Forced, false),
+        [AppFeatures.task_details_Windows_opx398] = new AppFeature(AppFeatures.task_details_Windows_opx398, AppFeatureState.Forced, false),
+        [AppFeatures.TD_filtering_windows_opx485] = new AppFeature(AppFeatures.TD_filtering_windows_opx485, AppFeatureState.Forced, false),
 
-        [AppFeatures.OnlineRecordAmending] = new AppFeature(AppFeatures.OnlineRecordAmending, AppFeatureState.Available, false),
-        [AppFeatures.OfflineRecordAmending] = new AppFeature(AppFeatures.OfflineRecordAmending, AppFeatureState.Available, false),
-        [AppFeatures.MultiTenancy] = new AppFeature(AppFeatures.MultiTenancy, AppFeatureState.Available, false),
-        [AppFeatures.WorkflowTriggering] = new AppFeature(AppFeatures.WorkflowTriggering, AppFeatureState.Available, false),
-        [AppFeatures.CoordinatedDataSync] = new AppFeature(AppFeatures.CoordinatedDataSync, AppFeatureState.Available, false),
-        [AppFeatures.ContentCaching] = new AppFeature(AppFeatures.ContentCaching, AppFeatureState.Available, false),
-        [AppFeatures.VendorNotifications] = new AppFeature(AppFeatures.VendorNotifications, AppFeatureState.Available, false),
-        [AppFeatures.PacsImages] = new AppFeature(AppFeatures.PacsImages, AppFeatureState.Available, false)
+        [AppFeatures.export_to_pdf_page_selection_idea913] = new AppFeature(AppFeatures.export_to_pdf_page_selection_idea913, AppFeatureState.Default, false),
+        [AppFeatures.portal_forms_visibility_opx667] = new AppFeature(AppFeatures.portal_forms_visibility_opx667, AppFeatureState.Default, false),
+        [AppFeatures.win_100items_to_sync_opx603] = new AppFeature(AppFeatures.win_100items_to_sync_opx603, AppFeatureState.Default, false),
+        [AppFeatures.win_500items_to_sync_opx603] = new AppFeature(AppFeatures.win_500items_to_sync_opx603, AppFeatureState.Default, false),
+        [AppFeatures.win_getMore_opx647] = new AppFeature(AppFeatures.win_getMore_opx647, AppFeatureState.Default, false),
+        [AppFeatures.customize_rbr_file_name_opx677] = new AppFeature(AppFeatures.customize_rbr_file_name_opx677, AppFeatureState.Default, false),
+        [AppFeatures.win_unattached_notification_opx698] = new AppFeature(AppFeatures.win_unattached_notification_opx698, AppFeatureState.Default, false),
+        [AppFeatures.advanced_image_markup_opx686] = new AppFeature(AppFeatures.advanced_image_markup_opx686, AppFeatureState.Default, false)
     };
     private readonly SemaphoreSlim _updateSemaphore = new(1, 1);
 
@@ -47,10 +47,10 @@ public class FeatureService(IDataLayer dataLayer, IApiGW apiGW, ILogger logger) 
                 .Match(syncSettings => JsonConvert.DeserializeObject<AppFeatures[]>(syncSettings.Features ?? string.Empty) ?? [],
                 () => []);
 
-            // Only features that are not preconfigured, or are preconfigured as Available, are
-            // asked of the server; WrongState ones never are.
+            // Only features that are not preconfigured, or are preconfigured as Default, are
+            // asked of the server; Forced ones never are.
             var preconfiguredFeaturesNamesToFetch = Enum.GetValues(typeof(AppFeatures)).Cast<AppFeatures>()
-                .Filter(feature => !_preconfiguredFeatures.ContainsKey(feature) || _preconfiguredFeatures[feature].FeatureState == AppFeatureState.Available)
+                .Filter(feature => !_preconfiguredFeatures.ContainsKey(feature) || _preconfiguredFeatures[feature].FeatureState == AppFeatureState.Default)
                 .Map(feature => Enum.GetName(typeof(AppFeatures), feature))
                 .Join(",");
 
@@ -81,11 +81,11 @@ public class FeatureService(IDataLayer dataLayer, IApiGW apiGW, ILogger logger) 
                 }
             });
 
-            // WrongState features are always appended as enabled, whatever the server or cache
+            // Forced features are always appended as enabled, whatever the server or cache
             // said.
             _features = availablePreconfiguredFeatures.Filter(feature => feature.value)
                 .Map(feature => feature.feature)
-                .Append(_preconfiguredFeatures.Values.Filter(feature => feature.FeatureState == AppFeatureState.WrongState).Map(feature => feature.Feature))
+                .Append(_preconfiguredFeatures.Values.Filter(feature => feature.FeatureState == AppFeatureState.Forced).Map(feature => feature.Feature))
                 .ToArray();
 
             // The settings row is read again here rather than reused from the first read, then
@@ -122,14 +122,14 @@ public class FeatureService(IDataLayer dataLayer, IApiGW apiGW, ILogger logger) 
     }
 
     /// <summary>
-    /// MultiTenancy alone gives 100; WorkflowTriggering gives 500 with or without MultiTenancy;
+    /// win_100items alone gives 100; win_500items gives 500 with or without win_100items;
     /// neither gives int.MaxValue and disabled.
     /// </summary>
     public (int limit, bool enabled) GetItemDownloadLimitations() =>
-        IsFeatureAvaiable(AppFeatures.MultiTenancy) switch
+        IsFeatureAvaiable(AppFeatures.win_100items_to_sync_opx603) switch
         {
-            true when !IsFeatureAvaiable(AppFeatures.WorkflowTriggering) => (limit: 100, enabled: true),
-            _ when IsFeatureAvaiable(AppFeatures.WorkflowTriggering) => (limit: 500, enabled: true),
+            true when !IsFeatureAvaiable(AppFeatures.win_500items_to_sync_opx603) => (limit: 100, enabled: true),
+            _ when IsFeatureAvaiable(AppFeatures.win_500items_to_sync_opx603) => (limit: 500, enabled: true),
             _ => (limit: int.MaxValue, enabled: false)
         };
 
@@ -137,6 +137,6 @@ public class FeatureService(IDataLayer dataLayer, IApiGW apiGW, ILogger logger) 
     /// Lists only preconfigured features, each with whether it is currently in _features.
     /// </summary>
     public IEnumerable<(AppFeatures feature, bool enabled)> GetFeatures() =>
-        _preconfiguredFeatures.Values.Filter(featureState => featureState.FeatureState != AppFeatureState.Unknown)
+        _preconfiguredFeatures.Values.Filter(featureState => featureState.FeatureState != AppFeatureState.Deprecated)
             .Map(featureState => (feature: featureState.Feature, enabled: IsFeatureAvaiable(featureState.Feature)));
 }

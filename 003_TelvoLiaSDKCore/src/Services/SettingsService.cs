@@ -6,14 +6,10 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using TelvoLia.Common.Extensions;
-using TelvoLia.SDK.DAL.Paths;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Db;
 using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.DTO.Stats;
-using TelvoLia.SDK.EventManager;
 using TelvoLia.SDK.Interfaces.Services;
-using TelvoLia.SDK.Services;
 
 namespace TelvoLia.SDK.Core.Services
 {
@@ -160,22 +156,22 @@ namespace TelvoLia.SDK.Core.Services
 		private static UserSettings GetDefaultUserSettings()
 		{
 			return new UserSettings(
-				AddAutoAnswer: false,
-				EnableSounds: false,
-				ShowCoordinates: false,
-				IsNewAlertDisplayed: false,
-				TrackInterval: 0L,
-				LastTimeIOSConfigurationAlertWasShown: 0L,
-				SyncSurveysInBackground: true,
-				SynPeriodInYears: -1L,
-				TasksSortField: TasksSortFields.OrderNumber,
-				TasksSortDirection: TasksSortDirection.DESC,
-				ServiceCenterCode: null,
+				ForceFullSync: false,
+				UploadWhenOnline: false,
+				Autosave: false,
+				AutosaveIsSetByUser: false,
+				LastUpload: 0L,
+				LastDownload: 0L,
+				TaskCardViewActive: false,
+				TaskDefinitionFilter: 0L,
+				TasksSortField: TasksSortFields.DueDate,
+				TasksSortDirection: TasksSortDirection.Descending,
+				TasksSortFieldCustomProperty: null,
 				Language: "en",
-				DataGridConfigs: null,
+				DataGridConfig: null,
 				ExportToPDFDelay: 2L,
-				UnreadAlertsCount: 0,
-				TransitionSyncTimestamps: new Dictionary<long, long>(),
+				ItemsDownloadLimit: 0,
+				AvailableItems: new Dictionary<long, long>(),
 				[]
 			);
 		}

@@ -10,7 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TelvoLia.Common;
 using TelvoLia.Common.Extensions;
-using TelvoLia.Common.MimeTypes;
+using MimeTypeMap = HeyRed.Mime.MimeTypesMap;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Forms;
@@ -236,13 +236,13 @@ namespace TelvoLia.SDK.Synchronization.DataFlow {
 				var cancellationToken = context.CancellationTokenSource.Token;
 				var getWithRetry =
 					() => _apiGW.GetAsync(_logger, context.Url, _getAccessToken().Value, cancellationToken,
-						progress:
+						portionDownloaded:
 						progress => EventBus.Publish(
 							new AttachmentDownloadProgressChanged(context.Attachment.ResponseOfflineId, context.Attachment.Id, progress)));
 				//Download
 				var data = await getWithRetry.RunWithRetry(new[] { typeof(ObjectDisposedException) }, _logger);
 				await _fileManager.AddOrUpdateFile(context.StorageKey, context.Filename,
-					data.Data, token: cancellationToken); //download && store asset file
+					data.Data, string.Empty, cancellationToken); //download && store asset file
 				//Markup
 				await context.MarkupUrl.Match(async url => {
 					await DownloadAndStoreMarkup(context, url, $"markup_{context.Filename}");
@@ -262,20 +262,20 @@ namespace TelvoLia.SDK.Synchronization.DataFlow {
 				var thumbFilename = $"thumb_{context.Attachment.LocalFileName}";
 				var markupFilename = $"markup_{context.Attachment.LocalFileName}";
 				await _thumbnailResolver.ResolveThumbnail(
-					path: $"{_fileManager.GetStorageRoot()}\\{context.StorageKey}\\{context.Filename}",
+					fileName: $"{_fileManager.GetStorageRoot()}\\{context.StorageKey}\\{context.Filename}",
 					mimeType: data.MimeType,
-					isThumbStored: () => _fileManager.FileExists(context.StorageKey, thumbFilename),
-					isMarkupStored: () => _fileManager.FileExists(context.StorageKey, markupFilename),
-					attachmentData: _fileManager.GetFileAsByteArray(context.StorageKey, context.Attachment.LocalFileName, context.CancellationTokenSource.Token),
-					markupData: _fileManager.GetFileAsByteArray(context.StorageKey, markupFilename, context.CancellationTokenSource.Token),
-					thumbResolved: async thumbData => {
+					checkThumbnailExistance: () => _fileManager.FileExists(context.StorageKey, thumbFilename),
+					checkMarkupExistance: () => _fileManager.FileExists(context.StorageKey, markupFilename),
+					getImageData: _fileManager.GetFileAsByteArray(context.StorageKey, context.Attachment.LocalFileName, context.CancellationTokenSource.Token),
+					getMarkupData: _fileManager.GetFileAsByteArray(context.StorageKey, markupFilename, context.CancellationTokenSource.Token),
+					storeThumbnail: async thumbData => {
 						await _fileManager.AddOrUpdateFile(context.StorageKey,
 							thumbFilename,
-							thumbData, token: context.CancellationTokenSource.Token);
+							thumbData, string.Empty, context.CancellationTokenSource.Token);
 					},
-					filename: context.Attachment.LocalFileName);
+					storageId: context.Attachment.LocalFileName);
 				context.Attachment.MimeType = data.MimeType;
-				context.Attachment.State = AttachmentState.Downloaded;
+				context.Attachment.State = AttachmentState.BothServerAndClient;
 				await _dal.FormsAttachments.UpdateAsync(context.Attachment);
 				context.Completed = true;
 				_logger.Information($"[Attachment downloader] Successfully downloaded {context.Url}");
@@ -326,7 +326,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow {
 		}
 
 		private async Task RollbackAttachmentDownload(IFormAttachmentSyncContext context) {
-			context.Attachment.State = AttachmentState.NotDownloaded;
+			context.Attachment.State = AttachmentState.OnlyServer;
 			await _dal.FormsAttachments.UpdateAsync(context.Attachment);
 			await DeleteFileFromStorage(context.StorageKey, context.Filename);
 			EventBus.Publish(new AttachmentDownloadCanceled(context.Attachment.ResponseOfflineId, context.Attachment.Id));
@@ -345,9 +345,9 @@ namespace TelvoLia.SDK.Synchronization.DataFlow {
 				var markupData = await _apiGW.GetAsync(_logger, $"{_apiGW.ServerUrl}/gw{url}",
 					_getAccessToken().Value,
 					context.CancellationTokenSource.Token,
-					contentTypeOverride: MimeTypeMap.GetMimeType(Path.GetExtension(filename)));
+					mimetypeByExtension: MimeTypeMap.GetMimeType(Path.GetExtension(filename)));
 				await _fileManager.AddOrUpdateFile(context.StorageKey, filename,
-					markupData.Data, token: context.CancellationTokenSource.Token);
+					markupData.Data, string.Empty, context.CancellationTokenSource.Token);
 				context.Attachment.MarkupUrl = url;
 			}
 			catch (Exception exc) {

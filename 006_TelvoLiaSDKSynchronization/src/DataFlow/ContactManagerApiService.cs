@@ -13,7 +13,6 @@ using TelvoLia.SDK.DTO.DataModels;
 using TelvoLia.SDK.DTO.Settings;
 using TelvoLia.SDK.DTO.Tasks;
 using TelvoLia.SDK.Interfaces.Synchronization;
-using TelvoLia.SDK.Synchronization.DataFlow.Context.DataModels;
 
 namespace TelvoLia.SDK.Synchronization.DataFlow;
 

@@ -109,7 +109,7 @@ public static class Core
             // Any other failure marks the task UploadFailed and persists it before rethrowing, so
             // the failed state survives a restart. The update uses a default token so it still
             // runs when the upload token is cancelled.
-            context.Task.UploadStatus = UploadStatus.UploadFailed;
+            context.Task.UploadStatus = UploadStatus.Failed;
             _ = await context.DAL.MyTasks.UpdateAsync(context.Task, default);
             throw;
         }
@@ -155,7 +155,7 @@ public static class Core
             TransformBlock<ISyncContext, ISyncContext> finalBlock = new((contextToFinalize) =>
             {
                 contextToFinalize.SucceedSync();
-                context.EventBus.Publish(new SyncStageChanged(SyncStages.SuccessfullyFinished));
+                context.EventBus.Publish(new SyncStageChanged(SyncStages.Download));
                 return contextToFinalize;
             });
 
@@ -180,7 +180,7 @@ public static class Core
 
             if (context.CancellationTokenSource.IsCancellationRequested)
             {
-                context.CancelSync(SyncStagesInternal.Error);
+                context.CancelSync(SyncStagesInternal.MainSequence);
             }
             else
             {
@@ -199,7 +199,7 @@ public static class Core
         catch (AggregateException agrEx)
         {
             logger.Fatal(agrEx);
-            context.FailSync(SyncStagesInternal.Error, agrEx);
+            context.FailSync(SyncStagesInternal.MainSequence, agrEx);
 
             if (context.CurrentSync is not null)
             {
@@ -211,7 +211,7 @@ public static class Core
         }
         catch (OperationCanceledException)
         {
-            context.CancelSync(SyncStagesInternal.Error);
+            context.CancelSync(SyncStagesInternal.MainSequence);
 
             if (context.CurrentSync is not null)
             {
@@ -224,7 +224,7 @@ public static class Core
         catch (Exception ex)
         {
             logger.Fatal(ex, $"{context.SyncType} sync. An exception occured");
-            context.FailSync(SyncStagesInternal.Error, ex);
+            context.FailSync(SyncStagesInternal.MainSequence, ex);
 
             if (context.CurrentSync is not null)
             {
@@ -307,19 +307,19 @@ public static class Core
         }
         catch (OperationCanceledException)
         {
-            context.CancelSync(SyncStagesInternal.Error);
+            context.CancelSync(SyncStagesInternal.MainSequence);
             throw;
         }
         catch (AggregateException agrEx)
         {
             logger.Fatal(agrEx);
-            context.FailSync(SyncStagesInternal.Error, agrEx);
+            context.FailSync(SyncStagesInternal.MainSequence, agrEx);
             throw;
         }
         catch (Exception ex)
         {
             logger.Fatal(ex, $"{context.SyncType} sync. An exception occured");
-            context.FailSync(SyncStagesInternal.Error, ex);
+            context.FailSync(SyncStagesInternal.MainSequence, ex);
             throw;
         }
     });
@@ -407,7 +407,7 @@ public static class Core
         var tasks = (await context.DAL.MyTasks.GetManyAsync(e => e.IsModified)).ToArray();
         var responsesWithoutBoundedTask = responses.Filter(@_ => !tasks.Any(task => task.ResponseOfflineId == @_.OfflineId)).ToArray();
 
-        return tasks.Length + responsesWithoutBoundedTask.Length + (context.SyncType == SyncType.IncrementalSync ? 1 : 0);
+        return tasks.Length + responsesWithoutBoundedTask.Length + (context.SyncType == SyncType.Incremental ? 1 : 0);
     }
 
     internal static TransformBlock<ISyncContext, ISyncContext> CreateBlockToSyncSettingsStage(
@@ -462,13 +462,13 @@ public static class Core
         }
         catch (OperationCanceledException)
         {
-            context.CancelSync(SyncStagesInternal.SyncSettings);
+            context.CancelSync(SyncStagesInternal.Settings);
             throw;
         }
         catch (Exception e)
         {
             logger.Fatal("An exception occured");
-            context.FailSync(SyncStagesInternal.SyncSettings, e);
+            context.FailSync(SyncStagesInternal.Settings, e);
             throw;
         }
     });
@@ -498,7 +498,7 @@ public static class Core
                     context.DAL.MyTaskStatuses,
                     context.FileManager);
             }
-            else if (context.SyncSettings.CleanUpRule == CleanupRules.ResultsData)
+            else if (context.SyncSettings.CleanUpRule == CleanupRules.ALWAYS)
             {
                 await DataCleaning.RemoveResultsAndAttachmentsFromCompletedResponsesAndClosedTasks(context.AnswersService,
                     context.DAL.FormsResponses,
@@ -508,7 +508,7 @@ public static class Core
                     context.FileManager,
                     context.CancellationTokenSource.Token);
             }
-            else if (context.SyncSettings.CleanUpRule == CleanupRules.EntireResponse)
+            else if (context.SyncSettings.CleanUpRule == CleanupRules.DELETE_AFTER_DAYS)
             {
                 await DataCleaning.RemoveResultsAttachmentsForOutdatedResponses(
                     context.AnswersService, 
@@ -540,12 +540,12 @@ public static class Core
 
             logger.Information("Finished");
             context.NotifySyncProgressChanged(logger, 66);
-            context.EventBus.Publish(new SyncStageChanged(SyncStages.LoadMetadata));
+            context.EventBus.Publish(new SyncStageChanged(SyncStages.Settings));
             return context;
         }
         catch (OperationCanceledException)
         {
-            context.CancelSync(SyncStagesInternal.Cleanup);
+            context.CancelSync(SyncStagesInternal.DataCleaning);
             throw;
         }
         catch (Exception ex)
@@ -553,7 +553,7 @@ public static class Core
             // logger is declared inside the try block, so this catch logs through the context
             // logger instead.
             context.Logger.Fatal(ex, $"{context.SyncType} sync. An exception occured");
-            context.FailSync(SyncStagesInternal.Cleanup, ex);
+            context.FailSync(SyncStagesInternal.DataCleaning, ex);
             throw;
         }
     }, blockOptions);
@@ -599,7 +599,7 @@ public static class Core
             // result is used below to detect version changes.
             context.Forms = (await context.ApiGW.GetFormsModifiedAsync(
                     logger,
-                    new ClientFormsDTO(Array.Empty<ClientFormDTO>()),
+                    new ClientFormsDTO(System.Array.Empty<ClientFormDTO>()),
                     context.CancellationTokenSource.Token).IfFailThrow())
                 .Modified.Items;
 
@@ -620,7 +620,7 @@ public static class Core
 
             // Only a full sync fetches the complete lists of data models and contact managers from
             // the server. An empty string is passed as the filter.
-            if (context.SyncType == SyncType.FullSync)
+            if (context.SyncType == SyncType.Full)
             {
                 context.AllDataModels = Some((await DataModels.GetModelsFromServer(logger, context, string.Empty, dataModelsAPIService, blockOptions)))!;
                 context.AllContactManagers = Some((await DataModels.GetModelsFromServer(logger, context, string.Empty, contactManagerApiService, blockOptions)))!;
@@ -655,13 +655,13 @@ public static class Core
         }
         catch (OperationCanceledException)
         {
-            context.CancelSync(SyncStagesInternal.Error);
+            context.CancelSync(SyncStagesInternal.MainSequence);
             throw;
         }
         catch (Exception ex)
         {
             logger.Fatal(ex, $"{context.SyncType} sync. An exception occured");
-            context.FailSync(SyncStagesInternal.Error, ex);
+            context.FailSync(SyncStagesInternal.MainSequence, ex);
             throw;
         }
     };
@@ -816,6 +816,7 @@ public static class Core
                         _.ContactManager.Snapshot),
                         () => _.ContactManager)
                 )
+                .DistinctBy(model => $"{model.ModelId}_{model.ViewId}")
                 .ToArray();
 
                 logger.Information($"Contact Managers count: {contactManagers.Length}");
@@ -835,13 +836,13 @@ public static class Core
             }
             catch (OperationCanceledException)
             {
-                context.CancelSync(SyncStagesInternal.LoadTaskDefinitionsMetadata);
+                context.CancelSync(SyncStagesInternal.TasksDefinitions);
                 throw;
             }
             catch (AggregateException agrEx)
             {
                 logger.Fatal(agrEx);
-                context.FailSync(SyncStagesInternal.LoadTaskDefinitionsMetadata, agrEx);
+                context.FailSync(SyncStagesInternal.TasksDefinitions, agrEx);
                 throw;
             }
         };
@@ -907,10 +908,10 @@ public static class Core
                 (int maxItemsToFetch, bool limitItemsToFetch) = context.FeatureService.GetItemDownloadLimitations();
 
                 int savedLimit = int.Max(context.SettingsService.GetSettings().ItemsDownloadLimit, maxItemsToFetch);
-                int actualLimit = context.TriggeredBy != SyncTriggeredBy.OpenAppWithFirstRun && limitItemsToFetch ? savedLimit : 500;
+                int actualLimit = context.TriggeredBy != SyncTriggeredBy.ReloadAll && limitItemsToFetch ? savedLimit : 500;
                 int offset = 0;
                 var dto = await GetAllTasks(tdId, actualLimit, offset, log);
-                var portion = dto.Tasks ?? Array.Empty<TaskDTO>();
+                var portion = dto.Tasks ?? System.Array.Empty<TaskDTO>();
 
                 try
                 {
@@ -932,7 +933,7 @@ public static class Core
 
                     result.Add(portion);
 
-                    if (portion.Length < actualLimit || !(context.TriggeredBy == SyncTriggeredBy.OpenAppWithFirstRun) && limitItemsToFetch)
+                    if (portion.Length < actualLimit || !(context.TriggeredBy == SyncTriggeredBy.ReloadAll) && limitItemsToFetch)
                     {
                         break;
                     }
@@ -945,7 +946,7 @@ public static class Core
             }
 
             async Task<TaskDTO[]> GetTasks(long tdId, int limit, int offset, ILogger log) =>
-                (await context.ApiGW.GetTasksAsync(log, tdId, false, limit, offset, cancellationToken)).Tasks ?? Array.Empty<TaskDTO>();
+                (await context.ApiGW.GetTasksAsync(log, tdId, false, limit, offset, cancellationToken)).Tasks ?? System.Array.Empty<TaskDTO>();
 
             async Task<TasksDTO> GetAllTasks(long tdId, int limit, int offset, ILogger log) =>
             await context.ApiGW.GetTasksAsync(log, tdId, false, limit, offset, cancellationToken);
@@ -1095,13 +1096,13 @@ public static class Core
         }
         catch (OperationCanceledException)
         {
-            context.SyncContext.CancelSync(SyncStagesInternal.LoadFormsMetadata);
+            context.SyncContext.CancelSync(SyncStagesInternal.Forms);
             throw;
         }
         catch (AggregateException agrEx)
         {
             logger.Fatal(agrEx);
-            context.SyncContext.FailSync(SyncStagesInternal.LoadFormsMetadata, agrEx);
+            context.SyncContext.FailSync(SyncStagesInternal.Forms, agrEx);
             throw;
 
         }
@@ -1129,7 +1130,7 @@ public static class Core
             BufferBlock<DataModelSyncContext> modelsMetadataBufferBlock = new();
             BufferBlock<ISyncContext> resultBufferBlock = new();
 
-            if (context.SyncType == SyncType.FullSync)
+            if (context.SyncType == SyncType.Full)
             {
                 await DataModels.RemoveUnusedModels(context, logger);
             }
@@ -1186,19 +1187,19 @@ public static class Core
         }
         catch (OperationCanceledException)
         {
-            context.CancelSync(SyncStagesInternal.LoadDataModelMetadata);
+            context.CancelSync(SyncStagesInternal.DataModels);
             throw;
         }
         catch (AggregateException agrEx)
         {
             logger.Fatal(agrEx);
-            context.FailSync(SyncStagesInternal.LoadDataModelMetadata, agrEx);
+            context.FailSync(SyncStagesInternal.DataModels, agrEx);
             throw;
         }
         catch (Exception ex)
         {
             logger.Fatal(ex.Message);
-            context.FailSync(SyncStagesInternal.LoadDataModelMetadata, ex);
+            context.FailSync(SyncStagesInternal.DataModels, ex);
             throw;
         }
     };
@@ -1283,14 +1284,14 @@ public static class Core
             getMetadataBlock.LinkTo(
                     transformResourcesDTOToEntitiesBlock,
                     linkOptions,
-                    metadata => metadata.Version != context.CurrentSync.SharedResourcesVersion || context.SyncType == SyncType.FullSync);
+                    metadata => metadata.Version != context.CurrentSync.SharedResourcesVersion || context.SyncType == SyncType.Full);
 
             // This is the exact negation of the link condition above, so the metadata always has a
             // target.
             getMetadataBlock.LinkTo(
                     noNeedToSyncBlock,
                     linkOptions,
-                    metadata => metadata.Version == context.CurrentSync.SharedResourcesVersion && context.SyncType != SyncType.FullSync);
+                    metadata => metadata.Version == context.CurrentSync.SharedResourcesVersion && context.SyncType != SyncType.Full);
 
             transformResourcesDTOToEntitiesBlock.LinkTo(
                 noNeedToDownloadBlock,
@@ -1335,19 +1336,19 @@ public static class Core
         }
         catch (OperationCanceledException)
         {
-            context.CancelSync(SyncStagesInternal.LoadSharedResources);
+            context.CancelSync(SyncStagesInternal.SharedResources);
             throw;
         }
         catch (AggregateException agrEx)
         {
             logger.Fatal(agrEx);
-            context.FailSync(SyncStagesInternal.LoadSharedResources, agrEx);
+            context.FailSync(SyncStagesInternal.SharedResources, agrEx);
             throw;
         }
         catch (Exception ex)
         {
             logger.Fatal(ex.Message);
-            context.FailSync(SyncStagesInternal.LoadSharedResources, ex);
+            context.FailSync(SyncStagesInternal.SharedResources, ex);
             throw;
         }
     };
@@ -1371,7 +1372,7 @@ public static class Core
         TransformBlock<ISyncContext, ISyncContext> finishBlock) => new((_) =>
     {
         logger.Information("Version of shared resources is already up to date. No sync needed.");
-        _ = finishBlock.Post(context);
+        finishBlock.Post(context);
         finishBlock.Complete();
         return context;
     }, blockOptions);
@@ -1384,7 +1385,7 @@ public static class Core
          };
 
     /// <summary>
-    /// A new sync record starts as Unfinished and needs a full sync. LastSynced is stored as
+    /// A new sync record starts as Started and needs a full sync. LastSynced is stored as
     /// local-time ticks.
     /// </summary>
     private static async Task<Sync> CreateNewSync(ILogger logger, ISyncContext context)
@@ -1393,7 +1394,7 @@ public static class Core
         {
             SharedResourcesVersion = string.Empty,
             SyncVersion = context.NewSyncVersion,
-            State = SyncState.Unfinished,
+            State = SyncState.Started,
             FullSyncNeeded = true,
             LastSynced = DateTime.Now.Ticks,
         };
@@ -1409,7 +1410,7 @@ public static class Core
     private static void UpdateSyncState(Sync currentSync, SyncState syncState)
     {
         currentSync.State = syncState;
-        currentSync.FullSyncNeeded = currentSync.FullSyncNeeded && syncState != SyncState.Finished;
+        currentSync.FullSyncNeeded = currentSync.FullSyncNeeded && syncState != SyncState.Succeeded;
     }
 
     /// <summary>
@@ -1472,14 +1473,14 @@ public static class Core
     private static Action<TaskDefinitionSyncContext> SaveTaskDefinition(ILogger logger, ISyncContext context) => async (_) =>
     {
         context.EventBus.Subscribe<DataModelLoadCompleted>(_.UpdateContactManager, @event =>
-            @event.ModelId == _.TaskDefinition.ContactManagerModelId && (@event.ViewId == _.TaskDefinition.ContactManagerViewId || @event.ViewId == _.TaskDefinition.AssignedViewId), lifetime: DTO.SubscriptionLifetime.Local, context: context);
+            @event.ModelId == _.TaskDefinition.ContactManagerModelId && (@event.ViewId == _.TaskDefinition.ContactManagerViewId || @event.ViewId == _.TaskDefinition.AssignedViewId), lifetime: DTO.SubscriptionLifetime.Scoped, scope: context);
 
         await CleanAllTaskDefinitionsMetadata(logger, context, _);
 
-        _ = await context.TryToCallAsync(logger, context.DAL.TaskDefinitions.InsertAsync(_.TaskDefinition));
-        _ = await context.TryToCallAsync(logger, context.DAL.TaskDefinitionCustomProperties.InsertManyAsync(_.CustomProperties));
-        _ = await context.TryToCallAsync(logger, context.DAL.TaskDefinitionFilterColumns.InsertManyAsync(_.FilterColumns));
-        _ = await context.TryToCallAsync(logger, context.DAL.MyTaskStatuses.InsertManyAsync(_.TaskStatuses));
+        await context.TryToCallAsync(logger, context.DAL.TaskDefinitions.InsertAsync(_.TaskDefinition));
+        await context.TryToCallAsync(logger, context.DAL.TaskDefinitionCustomProperties.InsertManyAsync(_.CustomProperties));
+        await context.TryToCallAsync(logger, context.DAL.TaskDefinitionFilterColumns.InsertManyAsync(_.FilterColumns));
+        await context.TryToCallAsync(logger, context.DAL.MyTaskStatuses.InsertManyAsync(_.TaskStatuses));
     };
 
     private static TaskDefinitionSyncContext TransformTaskDefinitionDTOToEntities(

@@ -95,7 +95,7 @@ public static class DataCleaning
         // This selects Saved responses that have no task, plus responses of closed tasks in any
         // status. Unlike the method below, pinned and not-yet-uploaded responses are not spared.
         var responsesToClean = await formsResponsesDal.GetManyAsync(_ =>
-            (_.Status == ResponseStatus.Saved &&
+            (_.Status == ResponseStatus.COMPLETED &&
             !tasks.Any(task => task.ResponseOfflineId == _.OfflineId)) ||
             closedTasks.Any(task => task.ResponseOfflineId == _.OfflineId)
         );
@@ -140,7 +140,7 @@ public static class DataCleaning
         var responses = await formsResponsesDal.GetManyAsync(_ =>
             (!_.Pinned &&
             _.Uploaded &&
-            _.Status == ResponseStatus.Saved &&
+            _.Status == ResponseStatus.COMPLETED &&
             !tasks.Any(task => task.ResponseOfflineId == _.OfflineId)) ||
             closedTasks.Any(task => task.ResponseOfflineId == _.OfflineId), token);
         var responseIds = responses.Map(e => e.OfflineId).ToArray();
@@ -156,7 +156,7 @@ public static class DataCleaning
 
         // Attachment records are kept but reset to Unknown, while their files went with
         // DeleteAllForStorageKey above.
-        attachmentsToClean.Iter(e => e.State = AttachmentState.Unknown);
+        attachmentsToClean.Iter(e => e.State = AttachmentState.OnlyServer);
 
         await formsAttachmentsDal.UpdateManyAsync(attachmentsToClean, token);
     }
@@ -172,7 +172,7 @@ public static class DataCleaning
         // Only Active forms are grouped, and only FormIds with more than one Active version are
         // processed.
         var forms = (await formsDal.GetAllAsync())
-            .Where(e => e.Status == FormStatus.Active)
+            .Where(e => e.Status == FormStatus.Complete)
             .ToLookup(e => e.FormId, e => e)
             .Where(e => e.Count() > 1);
 
@@ -353,7 +353,7 @@ public static class DataCleaning
 
         return await dal.GetManyAsync(e =>
             now - e.UpdateDate >= responsesTTL &&
-            e.Status == ResponseStatus.Saved);
+            e.Status == ResponseStatus.COMPLETED);
     }
 
     /// <summary>

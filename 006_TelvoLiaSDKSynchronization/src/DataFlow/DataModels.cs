@@ -67,13 +67,13 @@ public static class DataModels
 			}
 			catch (OperationCanceledException)
 			{
-				context.CancelSync(SyncStagesInternal.GetModelsMetadata);
+				context.CancelSync(SyncStagesInternal.DataModels);
 				throw;
 			}
 			catch (Exception exc)
 			{
 				logger.Error(exc, $"{nameof(DTOTransformations.DTOToDataModel)}: An exception occured");
-				context.FailSync(SyncStagesInternal.GetModelsMetadata, exc);
+				context.FailSync(SyncStagesInternal.DataModels, exc);
 				throw;
 			}
 		};
@@ -142,7 +142,7 @@ public static class DataModels
 							}
 							catch (OperationCanceledException)
 							{
-								context.CancelSync(SyncStagesInternal.GetModelsMetadata);
+								context.CancelSync(SyncStagesInternal.DataModels);
 								throw;
 							}
 							catch (Exception exc)
@@ -150,7 +150,7 @@ public static class DataModels
 								logger.Error(exc, nameof(DTOTransformations.DTOToDataModelColumn)
 								                  + $" column {columnDto.Id}: "
 								                  + $"an exception occured");
-								context.FailSync(SyncStagesInternal.GetModelsMetadata, exc);
+								context.FailSync(SyncStagesInternal.DataModels, exc);
 								throw;
 							}
 						})
@@ -158,12 +158,12 @@ public static class DataModels
 			}
 			catch (OperationCanceledException)
 			{
-				context.CancelSync(SyncStagesInternal.GetModelsMetadata);
+				context.CancelSync(SyncStagesInternal.DataModels);
 				throw;
 			}
 			catch (Exception exc)
 			{
-				context.FailSync(SyncStagesInternal.GetModelsMetadata, exc);
+				context.FailSync(SyncStagesInternal.DataModels, exc);
 				throw;
 			}
 		};
@@ -215,19 +215,19 @@ public static class DataModels
 			}
 			catch (OperationCanceledException)
 			{
-				context.CancelSync(SyncStagesInternal.GetModelsMetadata);
+				context.CancelSync(SyncStagesInternal.DataModels);
 				throw;
 			}
 			catch (AggregateException agrEx)
 			{
 				logger.Fatal(agrEx, "SaveModelMetadataBlock");
-				context.FailSync(SyncStagesInternal.GetModelsMetadata, agrEx);
+				context.FailSync(SyncStagesInternal.DataModels, agrEx);
 				throw;
 			}
 			catch (Exception exc)
 			{
 				logger.Error(exc, "SaveModelMetadataBlock: an exception occured");
-				context.FailSync(SyncStagesInternal.GetModelsMetadata, exc);
+				context.FailSync(SyncStagesInternal.DataModels, exc);
 				throw;
 			}
 		};
@@ -343,13 +343,76 @@ public static class DataModels
 			}
 			catch (OperationCanceledException)
 			{
-				context.CancelSync(SyncStagesInternal.GetModelsMetadata);
+				context.CancelSync(SyncStagesInternal.DataModels);
 				throw;
 			}
 			catch (Exception exc)
 			{
 				logger.Fatal(exc.Message);
-				context.FailSync(SyncStagesInternal.GetModelsMetadata, exc);
+				context.FailSync(SyncStagesInternal.DataModels, exc);
+				throw;
+			}
+		};
+
+	public static Func<DataModelSyncContext, Task<ISyncContext>> GetAndSaveModelValuesIncrementally(
+		ILogger logger,
+		ISyncContext context,
+		string stageName,
+		IDataModelApiService apiService,
+		BufferBlock<ISyncContext> resultsBufferBlock,
+		DataflowLinkOptions linkOptions,
+		ExecutionDataflowBlockOptions blockOptions) =>
+		async metadata =>
+		{
+			try
+			{
+				logger.Information($"Performing incremental sync for data model id: {metadata.Model.ModelId};" +
+				                   $" view id: {metadata.Model.ViewId}");
+
+				// The server is asked which of the rows held in the main storage it deleted, then
+				// for the rows changed since the stored snapshot, page by page as in the full load.
+				var repository = context.DAL.GetDataModelRowsRepository(metadata.Model, metadata.Columns, context.GetDMStorageId(metadata.Model));
+				metadata.ExistingRowIds = (await repository.GetAllAsync(blockOptions.CancellationToken)).Map(row => row.Id).ToArray();
+				metadata.DeletedRows = await GetRowsDeletedOnServer(logger, context, apiService, metadata, blockOptions.CancellationToken);
+
+				var rows = new List<DataModelRowDTO>();
+				DataModelRowDTO[] portion;
+				long sinceId = 0;
+				do
+				{
+					portion = await RetreiveDataModelRowsPortion(logger, context, metadata,
+						apiService, sinceId, DefaultDataModelGetValuesLimit, metadata.Snapshot, blockOptions.CancellationToken);
+					rows.AddRange(portion);
+					sinceId = portion.Length > 0 ? portion[^1].Id!.Value : sinceId;
+				}
+				while (portion.Length >= DefaultDataModelGetValuesLimit);
+
+				metadata.Rows = rows.Map(row =>
+						DTOTransformations.DTOToDataModelRow(
+							row,
+							metadata.ColumnMapping,
+							metadata.ColumnTypes))
+					.ToArray();
+
+				context.LoadedDataModels.Add(metadata);
+
+				await context.EventBus.PublishAndWait(metadata);
+				await context.EventBus.PublishAndWait(new DataModelLoaded(metadata.Model.ModelId, metadata.Model.ViewId));
+				await context.EventBus.PublishAndWait(new DataModelLoadCompleted(metadata.Model.ModelId, metadata.Model.ViewId));
+
+				DataflowBlock.Post(resultsBufferBlock, context);
+				resultsBufferBlock.Complete();
+				return context;
+			}
+			catch (OperationCanceledException)
+			{
+				context.CancelSync(SyncStagesInternal.DataModels);
+				throw;
+			}
+			catch (Exception exc)
+			{
+				logger.Fatal(exc.Message);
+				context.FailSync(SyncStagesInternal.DataModels, exc);
 				throw;
 			}
 		};
@@ -718,13 +781,13 @@ public static class DataModels
 		}
 		catch (OperationCanceledException)
 		{
-			syncContext.CancelSync(SyncStagesInternal.GetModelsMetadata);
+			syncContext.CancelSync(SyncStagesInternal.DataModels);
 			throw;
 		}
 		catch (Exception exc)
 		{
 			logger.Fatal(exc.Message);
-			syncContext.FailSync(SyncStagesInternal.GetModelsMetadata, exc);
+			syncContext.FailSync(SyncStagesInternal.DataModels, exc);
 			throw;
 		}
 	}

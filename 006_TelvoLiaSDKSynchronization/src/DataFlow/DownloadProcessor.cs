@@ -17,6 +17,7 @@ public class DownloadProcessor<TPortion, TResult> : Interfaces.Synchronization.I
     private readonly Func<TPortion, bool> _isCompleted;
     private readonly SemaphoreSlim _completionSemaphore = new(1, 1);
     private readonly Channel<TPortion> _channel = Channel.CreateUnbounded<TPortion>();
+    private Exception _error;
 
     public DownloadProcessor(Func<Task<TPortion>> getPortion, Func<TPortion, Task> store, Func<TPortion, bool> isCompleted, Func<Task<TResult>> getResults)
     {
@@ -36,14 +37,23 @@ public class DownloadProcessor<TPortion, TResult> : Interfaces.Synchronization.I
     {
         TPortion portion;
 
-        do
+        try
         {
-            portion = await _getPortion();
-            // The channel is unbounded, so this write completes at once and fetching never waits
-            // for storing.
-            _ = _channel.Writer.WriteAsync(portion);
+            do
+            {
+                portion = await _getPortion();
+                // The channel is unbounded, so this write completes at once and fetching never waits
+                // for storing.
+                _ = _channel.Writer.WriteAsync(portion);
+            }
+            while (!_isCompleted(portion));
         }
-        while (!_isCompleted(portion));
+        catch (Exception ex)
+        {
+            // A failed fetch ends the fetching; GetResults rethrows it once the stored portions
+            // are drained.
+            _error = ex;
+        }
         _channel.Writer.Complete();
     }
 
@@ -58,8 +68,8 @@ public class DownloadProcessor<TPortion, TResult> : Interfaces.Synchronization.I
             }
             else
             {
-                // Reached only after the writer completes and the channel drains. If getPortion
-                // throws, this never happens and GetResults waits forever.
+                // Reached only after the writer completes and the channel drains, also when
+                // getPortion threw.
                 _ = _completionSemaphore.Release();
                 break;
             }
@@ -69,6 +79,10 @@ public class DownloadProcessor<TPortion, TResult> : Interfaces.Synchronization.I
     public async Task<TResult> GetResults()
     {
         await _completionSemaphore.WaitAsync();
+        if (_error is not null)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(_error);
+        }
         return await _getResults();
     }
 }

@@ -80,7 +80,7 @@ public class FormSyncContext
                             {
                                 // Copying from storage is allowed only when this form is a new
                                 // version of an existing one and the event permits it.
-                                await TelvoLia.SDK.Synchronization.DataFlow.DataModels.UpdateDataModel(SyncContext, Logger, $"{Id}_{Version}", @event, IsANewVersionOfExisting && @event.MayBeCopiedFromStorage );
+                                await TelvoLia.SDK.Synchronization.DataFlow.DataModels.UpdateDataModel(SyncContext, Logger, $"{Id}_{Version}", @event, IsANewVersionOfExisting && @event.MayBeCopiedFromStorage, false);
 
                                 // The key is removed only after the update finishes, so the
                                 // dictionary empties only after every model has been written.
@@ -113,7 +113,7 @@ public class FormSyncContext
         // Forms with a newer version available skip the copy, and outside SkipResources only Open
         // forms get it.
         if (Form.NewVersionAvailable) return;
-        if (SyncContext.SyncType != DTO.SyncType.SkipResources && Form.Status != FormStatus.Open) return;
+        if (SyncContext.SyncType != DTO.SyncType.SkipResources && Form.Status != FormStatus.Incomplete) return;
 
         // only add/update files that are already in the db 
         bool isNewVersion(SharedResource resource) => resource.Version == SyncContext.NewSharedResourcesSyncVersion;
@@ -142,8 +142,8 @@ public class FormSyncContext
         Logger.Verbose($"DEBUG !!!!! Form id: {Id} => Status: {Form.Status:g}; Shared: {SharedResourcesLoaded}; Resources: {ResourcesLoaded}; DMs: {DataModelsLoaded}");
         return Form.Status switch
         {
-            FormStatus.Downloaded => SyncContext.EventBus.Publish(new FormLoadCompleted(Id, Version)),
-            FormStatus.Open when SharedResourcesLoaded && ResourcesLoaded && DataModelsLoaded => SyncContext.EventBus.Publish(new FormLoadCompletedInternal(Id, Version)),
+            FormStatus.Complete => SyncContext.EventBus.Publish(new FormLoadCompleted(Id, Version)),
+            FormStatus.Incomplete when SharedResourcesLoaded && ResourcesLoaded && DataModelsLoaded => SyncContext.EventBus.Publish(new FormLoadCompletedInternal(Id, Version)),
             _ => Unit.Default
         };
     }

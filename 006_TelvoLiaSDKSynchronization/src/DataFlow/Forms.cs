@@ -14,14 +14,12 @@ using Newtonsoft.Json.Serialization;
 using Serilog;
 using TelvoLia.Common.Extensions;
 using TelvoLia.SDK.ApiGW;
-using TelvoLia.SDK.DataFlow;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Entities.Tasks;
 using TelvoLia.SDK.DTO.Forms;
 using TelvoLia.SDK.DTO.SharedResources;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Events.FormResources;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.ApiGW;
 using TelvoLia.SDK.Interfaces.DAL;
@@ -60,15 +58,15 @@ public static class Forms
                     .AddStorage(GetFormSignature(formDto.Id!.Value, formDto.Version!))
                     .IfSome(manager => formSyncContext.FileManager = manager);
 
-                context.EventBus.Subscribe<DataModelSyncContext>(formSyncContext.OnDataModelLoaded, SubscriptionLifetime.SyncStage, context);
+                context.EventBus.Subscribe<DataModelSyncContext>(formSyncContext.OnDataModelLoaded, SubscriptionLifetime.Scoped, context);
                 context.EventBus.Subscribe<SyncStageChanged>(formSyncContext.OnSyncStateChanged,
-                                                             SubscriptionLifetime.SyncStage,
+                                                             SubscriptionLifetime.Scoped,
                                                              context);
 
                 // When shared resources are already loaded, no subscription is made; instead the
                 // handler is called directly below, after the completion handler is registered.
                 if (!context.SharedResourcesLoaded) {
-                    context.EventBus.Subscribe<SharedResourcesLoaded>(formSyncContext.OnSharedResourcesLoaded, SubscriptionLifetime.SyncStage, context);
+                    context.EventBus.Subscribe<SharedResourcesLoaded>(formSyncContext.OnSharedResourcesLoaded, SubscriptionLifetime.Scoped, context);
                 }
 
                 // Runs only for the event matching this form's id and version; it marks this
@@ -76,7 +74,7 @@ public static class Forms
                 // files included.
                 context.EventBus.Subscribe<FormLoadCompletedInternal>(async @event =>
                                                                          {
-                                                                             formSyncContext.Form.Status = FormStatus.Downloaded;
+                                                                             formSyncContext.Form.Status = FormStatus.Complete;
                                                                              formSyncContext.Form.LastSynced = context.CurrentSync.LastSynced;
                                                                              formSyncContext.Form.NewVersionAvailable = false;
                                                                              await context.DAL.Forms.UpdateAsync(formSyncContext.Form);
@@ -87,7 +85,7 @@ public static class Forms
                                                                              context.EventBus.Publish(new FormLoadCompleted(formSyncContext.Id, formSyncContext.Version));
                                                                          },
                                                                          @event => @event.FormId == formSyncContext.Id && @event.Version == formSyncContext.Version,
-                                                                         SubscriptionLifetime.SyncStage,
+                                                                         SubscriptionLifetime.Scoped,
                                                                          context);
 
                 // Called by hand because the SharedResourcesLoaded event has already passed; it
@@ -170,10 +168,10 @@ public static class Forms
 
                 var forms1 = syncContext.Forms;
                 // Forms referenced by task definitions are fetched one by one and appended to
-                // those already in the sync context; a form in both lists appears twice.
+                // those already in the sync context; a form in both lists is kept once.
                 var forms2 = await context.Forms.Map(_ => syncContext.ApiGW!.GetFormAsync(logger, _.Id!.Value, blockOptions.CancellationToken)).WhenAll(blockOptions.CancellationToken);
 
-                var forms = forms1.Concat(forms2);
+                var forms = forms1.Concat(forms2).DistinctBy(e => e.Id);
 
                 logger.Information($"Task forms count: {forms2.Length}");
                 logger.Information("Retrieving forms metadata finished");
@@ -182,19 +180,19 @@ public static class Forms
             }
             catch (OperationCanceledException)
             {
-                context.SyncContext.CancelSync(SyncStagesInternal.LoadingFormsResources);
+                context.SyncContext.CancelSync(SyncStagesInternal.Forms);
                 throw;
             }
             catch (ApiGWServerException exc)
             {
                 logger.Error(exc, "An ApiGW exception occured");
-                context.SyncContext.FailSync(SyncStagesInternal.LoadingFormsResources, exc);
+                context.SyncContext.FailSync(SyncStagesInternal.Forms, exc);
                 throw;
             }
             catch (Exception exc)
             {
                 logger.Error(exc, "An exception occured");
-                context.SyncContext.FailSync(SyncStagesInternal.LoadingFormsResources, exc);
+                context.SyncContext.FailSync(SyncStagesInternal.Forms, exc);
                 throw;
             }
         };
@@ -249,10 +247,10 @@ public static class Forms
                                         // downloaded, or on a New sync; otherwise the version is
                                         // treated as complete and its resources-loaded and
                                         // data-models-loaded events are raised at once.
-                                        if (formFromDb.Status == FormStatus.NotDownloaded || formSyncContext.SyncContext.SyncType == SyncType.New) {
+                                        if (formFromDb.Status == FormStatus.Incomplete || formSyncContext.SyncContext.SyncType == SyncType.New) {
                                             await context.DAL.Forms.UpdateAsync(formSyncContext.Form);
                                         } else {
-                                            formSyncContext.Form.Status = FormStatus.Downloaded;
+                                            formSyncContext.Form.Status = FormStatus.Complete;
                                             context.EventBus.Publish(new FormResourcesLoaded(formSyncContext.Id, formSyncContext.Version));
                                             context.EventBus.Publish(new FormDataModelsLoaded(formSyncContext.Id, formSyncContext.Version));
                                             formSyncContext.Logger.Information($"[{stageName}] No need to update form {formSyncContext.Id} metadata");
@@ -343,12 +341,12 @@ public static class Forms
                 return formsSyncContexts;
             }
             catch (OperationCanceledException) {
-                context.CancelSync(SyncStagesInternal.LoadingFormsResources);
+                context.CancelSync(SyncStagesInternal.Forms);
                 throw;
             }
             catch (Exception exc) {
                 logger.Fatal(exc, "An error occured when downloading form's resources");
-                context.FailSync(SyncStagesInternal.LoadingFormsResources, exc);
+                context.FailSync(SyncStagesInternal.Forms, exc);
                 // Errors other than cancellation fail the sync but return the input, so the
                 // pipeline goes on.
                 return formsSyncContexts;
@@ -461,8 +459,8 @@ public static class Forms
                                                                                       url,
                                                                                       isExternalResource ? string.Empty : context.AuthToken,
                                                                                       cancellationToken,
-                                                                                      maxTime: 1200000,
-                                                                                      withAuthToken: !isExternalResource));
+                                                                                      timeout: 1200000,
+                                                                                      legacyAuthMethod: !isExternalResource));
 
                                 cache[url] = downloadResult;
 
@@ -480,12 +478,12 @@ public static class Forms
                 return resourcesContexts;
             }
             catch (OperationCanceledException) {
-                context.CancelSync(SyncStagesInternal.LoadingFormsResources);
+                context.CancelSync(SyncStagesInternal.Forms);
                 throw;
             }
             catch (Exception exc) {
                 logger.Fatal(exc, "An error occured when downloading form's resources");
-                context.FailSync(SyncStagesInternal.LoadingFormsResources, exc);
+                context.FailSync(SyncStagesInternal.Forms, exc);
                 // Errors are logged and the batch is passed on, so the save stage may get
                 // resources with no data.
                 return resourcesContexts;
@@ -554,12 +552,12 @@ public static class Forms
                 await getAndSaveFormResponsesBlock.Completion;
             }
             catch (OperationCanceledException) {
-                context.CancelSync(SyncStagesInternal.LoadingFormsResources);
+                context.CancelSync(SyncStagesInternal.Forms);
                 throw;
             }
             catch (Exception exc) {
                 logger.Fatal(exc, $"{context.SyncType} sync. An exception occured");
-                context.FailSync(SyncStagesInternal.LoadingFormsResources, exc);
+                context.FailSync(SyncStagesInternal.Forms, exc);
                 throw;
             }
 
@@ -654,7 +652,7 @@ public static class Forms
                                                     {
                                                         // With no bound task and HideCompleted on, completed
                                                         // responses get no answers at all.
-                                                        if (context.SyncSettings.HideCompleted && response.Status == ResponseStatus.Completed) {
+                                                        if (context.SyncSettings.HideCompleted && response.Status == ResponseStatus.COMPLETED) {
                                                             return;
                                                         }
 
@@ -662,7 +660,7 @@ public static class Forms
                                                         // refreshed only if it was updated in the last 30
                                                         // days; responses that are not completed are always
                                                         // passed to the cleanup rules.
-                                                        if (!IsResponseOlderThan30Days(response) || response.Status != ResponseStatus.Completed) {
+                                                        if (!IsResponseOlderThan30Days(response) || response.Status != ResponseStatus.COMPLETED) {
                                                             await ApplyCleanupRulesToResults(context,
                                                                                              response,
                                                                                              formContext.Logger,
@@ -748,7 +746,7 @@ public static class Forms
         // task is closed and the response is at least 30 days old.
         return cleanupRule switch
         {
-            CleanupRules.IfCompleted => boundTask.Pinned || !hasClosedBoundTask,
+            CleanupRules.ALWAYS => boundTask.Pinned || !hasClosedBoundTask,
             _ => boundTask.Pinned || !(IsResponseOlderThan30Days(response) && hasClosedBoundTask)
         };
     }
@@ -782,8 +780,8 @@ public static class Forms
         // IfCompleted, status Completed, and the caller allowing completed ones to be cleaned.
         if (response.Pinned == false &&
             response.Uploaded &&
-            context.SyncSettings.CleanUpRule == CleanupRules.IfCompleted &&
-            response.Status == ResponseStatus.Completed &&
+            context.SyncSettings.CleanUpRule == CleanupRules.ALWAYS &&
+            response.Status == ResponseStatus.COMPLETED &&
             cleanCompleted) {
             await context.AnswersService.SetResponseAnswers(response.OfflineId, String.Empty);
             context.FileManager.RemoveStorageKey(response.OfflineId);
@@ -808,23 +806,23 @@ public static class Forms
         }
 
         var cleanupRule = context.SyncSettings.CleanUpRule;
-        var isCompleted = response.Status == ResponseStatus.Completed;
+        var isCompleted = response.Status == ResponseStatus.COMPLETED;
         // Ages are worked out in ticks; for example a TTL of 7 days is 7 × 864,000,000,000 =
         // 6,048,000,000,000 ticks.
-        var isExpiredCompleted = cleanupRule == CleanupRules.IfOlderThanTtl &&
+        var isExpiredCompleted = cleanupRule == CleanupRules.DELETE_AFTER_DAYS &&
                                  now - response.UpdateDate >= responsesTTL &&
                                  isCompleted;
 
         return cleanupRule switch
         {
-            CleanupRules.Never => true,
+            CleanupRules.NEVER => true,
 
-            CleanupRules.IfOlderThanTtl
+            CleanupRules.DELETE_AFTER_DAYS
                 => haveClosedBoundTask
                     ? now - taskUpdateDate < responsesTTL
                     : !isExpiredCompleted || updateForCompleted,
 
-            CleanupRules.IfCompleted => updateForCompleted || !isCompleted,
+            CleanupRules.ALWAYS => updateForCompleted || !isCompleted,
             _ => throw new NotImplementedException("Unknown CleanupRule")
         };
     }
@@ -841,7 +839,7 @@ public static class Forms
         // Outside a push-triggered sync, when the feature limits downloads, only one page is
         // fetched, of the saved limit; the saved limit is never lower than the feature maximum.
         // Push syncs, or syncs with no limit, page through everything 500 at a time.
-        int actualLimit = context.TriggeredBy != SyncTriggeredBy.Push && limitItemsToFetch
+        int actualLimit = context.TriggeredBy != SyncTriggeredBy.ReloadAll && limitItemsToFetch
             ? savedLimit
             : 500;
 
@@ -868,7 +866,7 @@ public static class Forms
 
             // Stop after the first page when the download limit applies, so the total may be
             // larger than what is stored locally.
-            if (context.TriggeredBy != SyncTriggeredBy.Push && limitItemsToFetch)
+            if (context.TriggeredBy != SyncTriggeredBy.ReloadAll && limitItemsToFetch)
             {
                 break;
             }
@@ -990,7 +988,7 @@ public static class Forms
                 else {
                     var fileExists = context.FileManager.FileExists(attachment.ResponseOfflineId, attachment.LocalFileName);
                     if (!fileExists) {
-                        attachment.State = AttachmentState.NotDownloaded;
+                        attachment.State = AttachmentState.OnlyServer;
                     }
                     else {
                         // The MIME type is kept from the stored row because no download takes
@@ -1003,7 +1001,7 @@ public static class Forms
                 }
             }
             catch (OperationCanceledException) {
-                context.CancelSync(SyncStagesInternal.LoadingFormsResources);
+                context.CancelSync(SyncStagesInternal.Forms);
                 throw;
             }
             catch (Exception exc) {
@@ -1047,12 +1045,12 @@ public static class Forms
         // On a New sync the version and local-file checks are skipped: the file is downloaded
         // whenever the response is not completed and file download is on.
         if (context.SyncType == SyncType.New) {
-            return !(response.Status == ResponseStatus.Completed || !context.SyncSettings.DownloadFiles);
+            return !(response.Status == ResponseStatus.COMPLETED || !context.SyncSettings.DownloadFiles);
         }
 
         return response.Status switch
         {
-            ResponseStatus.Completed => false,
+            ResponseStatus.COMPLETED => false,
             _ => context.SyncSettings.DownloadFiles && (doesntExistLocally || versionChanged)
         };
     }
@@ -1114,8 +1112,8 @@ public static class Forms
         var forms = await context.DAL.Forms.GetAllAsync();
         // A NotDownloaded version is removed only when some version of the same form is
         // Downloaded, so a form with no finished version keeps its partial row.
-        var completeForms = forms.Filter(e => e.Status == FormStatus.Downloaded);
-        var formsToRemove = forms.Filter(e => e.Status == FormStatus.NotDownloaded && completeForms.Any(form => form.FormId == e.FormId));
+        var completeForms = forms.Filter(e => e.Status == FormStatus.Complete);
+        var formsToRemove = forms.Filter(e => e.Status == FormStatus.Incomplete && completeForms.Any(form => form.FormId == e.FormId));
         await RemoveUnusedFormsMetadata(logger, context, formsToRemove, removeFiles: true);
     }
 }

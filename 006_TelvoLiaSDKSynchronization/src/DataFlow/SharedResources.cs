@@ -85,19 +85,19 @@ public static class SharedResources
         }
         catch (OperationCanceledException)
         {
-            cancelSync(SyncStagesInternal.DownloadResources);
+            cancelSync(SyncStagesInternal.SharedResources);
             throw;
         }
         catch (AggregateException agrEx)
         {
             logger.Fatal(agrEx, "SaveFileDataToStorageBlock");
-            failSync(SyncStagesInternal.DownloadResources, agrEx);
+            failSync(SyncStagesInternal.SharedResources, agrEx);
             throw;
         }
         catch (Exception ex)
         {
             logger.Error(ex, "SaveFileDataToStorageBlock: an exception occured");
-            failSync(SyncStagesInternal.DownloadResources, ex);
+            failSync(SyncStagesInternal.SharedResources, ex);
             throw;
         }
 
@@ -120,19 +120,19 @@ public static class SharedResources
         }
         catch (OperationCanceledException)
         {
-            cancelSync(SyncStagesInternal.DownloadResources);
+            cancelSync(SyncStagesInternal.SharedResources);
             throw;
         }
         catch (AggregateException agrEx)
         {
             logger.Fatal(agrEx, entity.Path ?? "");
-            failSync(SyncStagesInternal.DownloadResources, agrEx);
+            failSync(SyncStagesInternal.SharedResources, agrEx);
             throw;
         }
         catch (Exception ex)
         {
             logger.Error(ex, "DownloadFilesBlock: an exception occured");
-            failSync(SyncStagesInternal.DownloadResources, ex);
+            failSync(SyncStagesInternal.SharedResources, ex);
             throw;
         }
     };
@@ -164,7 +164,7 @@ public static class SharedResources
 
             // In a full sync, a resource is skipped only when its file already exists and a row
             // with the same Path exists for this version; otherwise every entity is returned.
-            if (syncType == SyncType.FullSync)
+            if (syncType == SyncType.Full)
             {
                 return entities.Where(entity => !(syncType != SyncType.SkipResources && fileManager.FileExists(entity.Version, entity.LocalPath))
                                                 || !existingInDb.Any(e => e.Path == entity.Path)).ToList();
@@ -174,13 +174,13 @@ public static class SharedResources
         }
         catch (OperationCanceledException)
         {
-            cancelSync(SyncStagesInternal.DownloadResources);
+            cancelSync(SyncStagesInternal.SharedResources);
             throw;
         }
         catch (Exception ex)
         {
             logger.Error(ex, "TransformResourcesDTOToEntitiesBlock: an exception occured");
-            failSync(SyncStagesInternal.DownloadResources, ex);
+            failSync(SyncStagesInternal.SharedResources, ex);
             throw;
         }
     };

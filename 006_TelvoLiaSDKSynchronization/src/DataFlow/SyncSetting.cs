@@ -5,7 +5,6 @@ using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.DTO.Settings;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces.Synchronization;
-using TelvoLia.SDK.Synchronization.DTO;
 
 namespace TelvoLia.SDK.Synchronization.DataFlow;
 

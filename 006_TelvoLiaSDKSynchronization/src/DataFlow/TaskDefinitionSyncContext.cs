@@ -2,7 +2,6 @@ using Serilog;
 using TelvoLia.SDK.DTO.Entities.Tasks;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces.Synchronization;
-using TelvoLia.SDK.Synchronization.DTO.Entities;
 
 namespace TelvoLia.SDK.Synchronization.DataFlow;
 
@@ -31,14 +30,14 @@ public class TaskDefinitionSyncContext
         TaskStatuses = taskStatuses;
         // The subscription is tied to the sync context, and the handler below removes it, so this
         // object doesn't outlive the sync through the event bus.
-        this.SyncContext.EventBus.Subscribe<SyncStateChanged>(OnSyncStateChanged, SDK.DTO.SubscriptionLifetime.Add, syncContext);
+        this.SyncContext.EventBus.Subscribe<SyncStateChanged>(OnSyncStateChanged, SDK.DTO.SubscriptionLifetime.Scoped, syncContext);
     }
 
     private void OnSyncStateChanged(SyncStateChanged @event)
     {
         // All references are cleared here, so after these states SyncContext and TaskDefinition
         // are null and UpdateContactManager would fail if called.
-        if (@event.State is SDK.DTO.SyncState.Completed or SDK.DTO.SyncState.Synchronized or SDK.DTO.SyncState.SynchronizingPartially)
+        if (@event.State is SDK.DTO.SyncState.Succeeded or SDK.DTO.SyncState.Failed)
         {
             this.SyncContext.EventBus.Unsubscribe<SyncStateChanged>(OnSyncStateChanged);
             // Unsubscribes UpdateContactManager even though this class never subscribes it, so

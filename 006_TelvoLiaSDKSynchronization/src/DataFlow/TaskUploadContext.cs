@@ -20,37 +20,31 @@ namespace TelvoLia.SDK.Synchronization.DataFlow;
 /// Everything one task upload needs: services, settings, the task itself and its cancellation
 /// source.
 /// </summary>
-public record TaskUploadContext : UploadContextBase<MyTask>, ITaskUploadContext
+public record TaskUploadContext
+(
+    IEventBus EventBus,
+    IDataLayer DAL,
+    Interfaces.DAL.IFileManager FileManager,
+    IApiGW ApiGW,
+    ISettingsService SettingsService,
+    SyncSettings SyncSettings,
+    string DeviceUUID,
+    MyTask Task,
+    SyncType SyncType,
+    TimeSpan ServerTimeZoneOffset,
+    IAnswersService AnswersService,
+    // Wrapped in Some so the source can never be null; Uploader cancels and waits through it.
+    Some<CancellationTokenSource> CTS,
+    Action<int> OnUploadProgressChanged
+) : UploadContextBase<MyTask>(
+        $"Task.Id.{Task.Id}",
+        Task,
+        CTS.Value,
+        _ => {},
+        () => {},
+        () => {}
+), ITaskUploadContext
 {
-    public IEventBus EventBus { get; init; }
-
-    public IDataLayer DAL { get; init; }
-
-    public Interfaces.DAL.IFileManager FileManager { get; init; }
-
-    public IApiGW ApiGW { get; init; }
-
-    public ISettingsService SettingsService { get; init; }
-
-    public SyncSettings SyncSettings { get; init; }
-
-    public string DeviceUUID { get; init; }
-
-    public MyTask Task { get; init; }
-
-    public SyncType SyncType { get; init; }
-
-    public TimeSpan ServerTimeZoneOffset { get; init; }
-
-    public IAnswersService AnswersService { get; init; }
-
-    /// <summary>
-    /// Wrapped in Some so the source can never be null; Uploader cancels and waits through it.
-    /// </summary>
-    public Some<CancellationTokenSource> CTS { get; init; }
-
-    public Action<int> OnUploadProgressChanged { get; init; }
-
     /// <summary>
     /// Uploader log lines print the context through this, so they show the task id.
     /// </summary>

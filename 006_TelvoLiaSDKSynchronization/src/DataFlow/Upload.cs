@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Core;
+using static TelvoLia.SDK.Synchronization.DataFlow.Core;
 using LanguageExt;
 using Newtonsoft.Json;
 using Serilog;
@@ -58,7 +58,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                 {
                     logger.Information($"try on response {response.OfflineId}");
                     // The delete uses the response's OnlineId, not its OfflineId.
-                    await syncContext.ApiGW.DeleteResultAsync(logger, response.OnlineId, syncContext.CancellationTokenSource.Token);
+                    await syncContext.ApiGW.DeleteFormResponseAsync(logger, response.FormId, response.OnlineId, syncContext.CancellationTokenSource.Token);
                     logger.Information("delete succeeded");
                 }
                 catch (ApiGWServerException apiGWServerException)
@@ -140,7 +140,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                     logger.Information($"Count of non synced responses: {nonSyncedResponses.Count()}");
                     // Each response gets its own new CancellationTokenSource, so the sync-wide
                     // source does not reach the per-response upload. The per-item callback does
-                    // nothing; completion is reported through onBackGroundUploadSuccess instead.
+                    // nothing; completion is reported through onUploadSuccess instead.
                     await UploadNonSyncedItems(context.ResponseUploader,
                                                nonSyncedResponses,
                                                response => new FormResponseUploadContext(context.EventBus,
@@ -155,9 +155,9 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                                                                                          context.AnswersService,
                                                                                          new CancellationTokenSource (),
                                                                                          _ => {},
-                                                                                         onRetryUploadSuccessfull: () => context.EventBus.Publish(new ResponseUploadCancelled(response.OfflineId)),
-                                                                                         onRetryUploadFailed: () => context.EventBus.Publish(new ResponseUploadCancelled(response.OfflineId)),
-                                                                                         onBackGroundUploadSuccess: _ => context.NotifyItemUploaded()),
+                                                                                         OnUploadFailed: () => context.EventBus.Publish(new ResponseUploadCancelled(response.OfflineId)),
+                                                                                         OnUploadCancelled: () => context.EventBus.Publish(new ResponseUploadCancelled(response.OfflineId)),
+                                                                                         onUploadSuccess: _ => context.NotifyItemUploaded()),
                                                (_, __) => {},
                                                context.CancellationTokenSource.Token);
                     logger.Information("Upload non-synced responses completed.");
@@ -167,7 +167,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                 {
                     // The stage is marked cancelled before the exception is rethrown, so the
                     // caller still sees the cancellation.
-                    context.CancelSync(SyncStagesInternal.UploadResults);
+                    context.CancelSync(SyncStagesInternal.Upload);
                     throw;
                 }
                 catch (Exception ex)
@@ -175,14 +175,14 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                     // Failure is logged and recorded on the context, then rethrown so later stages
                     // do not run.
                     logger.Fatal(ex, $"{context.SyncType} sync. An exception occured");
-                    context.FailSync(SyncStagesInternal.UploadResults, ex);
+                    context.FailSync(SyncStagesInternal.Upload, ex);
                     throw;
                 }
             };
 
         /// <summary>
         /// Builds the stage that uploads tasks flagged IsModified. When it finishes, it publishes
-        /// SyncStages.None as the stage.
+        /// SyncStages.Upload as the stage.
         /// </summary>
         public static Func<ISyncContext, Task<ISyncContext>> UploadNonSyncedTasks(ILogger logger) =>
             async context =>
@@ -215,18 +215,18 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                                                context.CancellationTokenSource.Token);
 
                     logger.Information("Upload non-synced tasks completed.");
-                    context.EventBus.Publish(new SyncStageChanged(SyncStages.None));
+                    context.EventBus.Publish(new SyncStageChanged(SyncStages.Upload));
                     return context;
                 }
                 catch (OperationCanceledException)
                 {
-                    context.CancelSync(SyncStagesInternal.UploadResults);
+                    context.CancelSync(SyncStagesInternal.Upload);
                     throw;
                 }
                 catch (Exception ex)
                 {
                     logger.Fatal(ex, $"{context.SyncType} sync. An exception occured");
-                    context.FailSync(SyncStagesInternal.UploadResults, ex);
+                    context.FailSync(SyncStagesInternal.Upload, ex);
                     throw;
                 }
             };
@@ -245,8 +245,8 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                 // or not held in storage, are left out.
                 var attachments = (await context.DAL.FormsAttachments
                                                      .GetManyAsync(attachment => attachment.ResponseOfflineId == response.OfflineId
-                                                                                       && attachment.State != AttachmentState.NotFromStorageAttachment
-                                                                                       && attachment.State != AttachmentState.Synchronized))
+                                                                                       && attachment.State != AttachmentState.OnlyServer
+                                                                                       && attachment.State != AttachmentState.BothServerAndClient))
                                                      .ToArray();
 
                 logger.Information($"Fetched {attachments.Length} response attachments");
@@ -316,8 +316,8 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                     var attachmentsFromDb = await context.DAL.FormsAttachments.GetManyAsync(e => e.ResponseOfflineId == response.OfflineId);
 
                     // Clean up logic
-                    if (context.SyncSettings.CleanUpRule == CleanupRules.DeleteAfterUpload
-                        && response.Status == ResponseStatus.Completed
+                    if (context.SyncSettings.CleanUpRule == CleanupRules.DELETE_AFTER_UPLOAD
+                        && response.Status == ResponseStatus.COMPLETED
                         && !response.Pinned)
                     {
                         // Only completed responses that are not pinned lose their local files and
@@ -329,7 +329,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                         // When files are kept, attachments marked for deletion become Deleted now
                         // that the server has the new result.
                         await attachmentsFromDb
-                            .Filter(e => e.State == AttachmentState.MarkedAsDeleted)
+                            .Filter(e => e.State == AttachmentState.DeletedOnClient)
                             .Map(async a =>
                             {
                                 a.State = AttachmentState.Deleted;
@@ -373,19 +373,13 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
             {
                 // The online id is captured before any await, so the attachment rows get the value
                 // the task had when this upload started.
-                var responseOnlineId = task.ResponseOnlineId;
+                var responseOnlineId = task.ResponseId;
                 var attachments = (await context.DAL.FormsAttachments
                                                     .GetManyAsync(attachment => attachment.ResponseOfflineId == task.ResponseOfflineId
-                                                                                    && attachment.State != AttachmentState.NotFromStorageAttachment
-                                                                                    && attachment.State != AttachmentState.Synchronized,
+                                                                                    && attachment.State != AttachmentState.OnlyServer
+                                                                                    && attachment.State != AttachmentState.BothServerAndClient,
                                                                     cancellationToken))
                                                     .ToArray();
-
-                // An OnlineId of 0 means the response is not on the server, so no lookup is made
-                // and responseDTO stays null.
-                var responseDTO = task.ResponseOnlineId == 0
-                                      ? null
-                                      : await context.ApiGW.TryGetResultAsync(logger, task.ResponseOnlineId, cancellationToken);
 
                 var semaphore = new SemaphoreSlim(30);
 
@@ -402,7 +396,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                         }
                         catch (Exception ex)
                         {
-                            logger.Error($"Attachment upload for Task => {task.TaskId}; TD => {task.TaskDefinitionId}; Response => {task.ResponseOfflineId}; FormId => {task.FormId}; Filename={attachment.FileName};  failed with: {ex.Message}");
+                            logger.Error($"Attachment upload for Task => {task.TaskId}; TD => {task.TaskDefinitionId}; Response => {task.ResponseOfflineId}; Filename={attachment.FileName};  failed with: {ex.Message}");
                             throw;
                         }
                         finally
@@ -434,81 +428,29 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                 var taskDefinitions = await context.DAL.TaskDefinitions.GetManyAsync(e => e.TaskDefinitionId == task.TaskDefinitionId, cancellationToken);
                 var taskDefinition = taskDefinitions.First();
 
+                // The bound response, read from the local database with its answers and uploaded
+                // attachments, is sent with the task; a task without one sends none.
+                var boundResponse = (await context.DAL.FormsResponses.GetManyAsync(e => e.OfflineId == task.ResponseOfflineId, cancellationToken)).FirstOrDefault();
+                var responseDTO = boundResponse is null ? null : await GetClientResponseDTO(context.DAL, context.AnswersService, context.DeviceUUID, boundResponse);
+
                 // This is the full create payload. It is only used when the task has no online id
                 // yet.
-                var dto = new TaskCreateDTO(
-                    taskDefinition.OnlineTaskDefinitionId,
-                    task.Title,
-                    task.Uuid,
-                    status.OnlineStatusId,
-                    task.IsDirectStatusUpdate,
-                    task.Recipient.Match(e => e,
-                                         () => taskDefinition.ResponsibleParty.Recipient.ToNullablePrimitive()),
-                    task.Die,
-                    task.AssignedTo.Map(e => new[] { e }).IfNone(() => Array.Empty<OrganizationUnitMembersAddDTO>()),
-                    task.CustomOrganizationUnits.Map(e => new[] { e }).IfNone(() => Array.Empty<OrganizationUnitMembersAddDTO>()),
-                    task.NotificationShowMode,
-                    task.NotificationShowTimeMode,
-                    task.Description,
-                    task.LatestDie,
-                    task.FormId,
-                    task.IsActive,
-                    task.LocalId,
-                    task.PrioritySetByUserRole,
-                    task.StatusSetByUserRole,
-                    task.Transfers.With(e => !e.IsEmpty).Map(transfers => transfers.Map(e => new OrganizationUnitMembersAddDTO(e.Transferrer.Match(() => null, some => some.Id), e.Date, e.ResultsUploadDate)).ToArray()),
-                    task.DelegatedFrom.Map(e => new TaskCreateDTOForDelegatedFrom(e.StatusHistoryId, e.TaskId)),
-                    task.Results.Match(e => e.Select(e => e.ResultId).Max(), () => task.ResponseOfflineId),
-                    task.Priority,
-                    new TaskPropertiesDTO(Text: task.Text,
-                                          Date: task.Date,
-                                          Time: task.Time,
-                                          Lat: task.Lat,
-                                          Lon: task.Lon,
-                                          ExpLat: task.ExpLat,
-                                          ExpLon: task.ExpLon,
-                                          NumberValue: task.NumberValue,
-                                          ForeignKey: task.ForeignKey == "00000000-0000-0000-0000-000000000000" || string.IsNullOrEmpty(task.ForeignKey)
-                                                      ? null
-                                                      : task.ForeignKey,
-                                          DecimalKey: task.DecimalKey,
-                                          CustomOUKey: task.CustomOUKey,
-                                          DefinitionKey: task.DefinitionKey,
-                                          SubTaskKey: task.SubTaskKey,
-                                          CreatedBy: task.CreatedBy,
-                                          InitialLat: task.InitialLat,
-                                          InitialLon: task.InitialLon,
-                                          InitialExpLat: task.InitialExpLat,
-                                          InitialExpLon: task.InitialExpLon,
-                                          UserKey: task.UserKey,
-                                          UserRole: task.UserRole.Match(() => context.UserRole, some => some),
-                                          Timestamp: task.Timestamp,
-                                          ResourceKey: task.ResourceKey,
-                                          OpenedTimestamp: task.OpenedTimestamp,
-                                          NotificationTime: task.NotificationTime,
-                                          Json: task.Json,
-                                          PlannedStart: task.PlannedStart,
-                                          PlannedEnd: task.PlannedEnd,
-                                          ActualDurationMs: task.ActualDurationMs,
-                                          PlanDurationMs: task.PlanDurationMs,
-                                          ParentTaskOnlineId: task.ParentTaskOnlineId > 0 ? task.ParentTaskOnlineId : null,
-                                          PropValues: taskPropertyValues.Select(propertyValue => new TaskPropertyValuesDTO(propertyValue.PropDefId, propertyValue.Value)).ToArray()),
-                    responseDTO is not null ? responseDTO.FormDefinitionId : 0);
+                var dto = task.TaskId == 0 ? DTOTransformations.TaskToTaskCreateDTO(task, taskDefinition, responseDTO, context.ServerTimeZoneOffset) : null;
 
             // Transform to get modified fields and request type depending on them
-            var taskDTO = task.OnlineId == 0
+            var taskDTO = task.TaskId == 0
                               ? GetTaskDTO(task, responseDTO, null, taskPropertyValues, context.ServerTimeZoneOffset)
                               : GetTaskDTO(task, responseDTO, task.ChangedFields.Split(','), taskPropertyValues, context.ServerTimeZoneOffset);
 
-            // A new task, with OnlineId 0, is sent in full. An existing task sends only the fields
+            // A new task, with TaskId 0, is sent in full. An existing task sends only the fields
             // in its comma-separated ChangedFields.
-            var onlineId = await TryCreateOrUpdateTask(dto, taskDTO, taskDefinition.OnlineTaskDefinitionId, context.ApiGW, logger, cancellationToken);
+            var onlineId = await TryCreateOrUpdateTask(dto, taskDTO, taskDefinition.TaskDefinitionId, context.ApiGW, logger, cancellationToken);
             
             logger.Information($"Task {task.TaskId} uploaded");
 
             // The id comes back from the create, or stays the existing one on update. It must be
             // set before the task is saved as uploaded.
-            task.OnlineId = onlineId.OnlineTaskId;
+            task.TaskId = onlineId.Id;
 
             await MarkTaskAsUploaded(context.DAL, task);
 
@@ -528,15 +470,11 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
         {
             if (taskDTO.Id == 0)
             {
-                // A failed permission lookup counts as no permission, and the create is still
-                // attempted with that flag.
-                var anyPermitted = await GetTaskCreationPermission(logger, apiGW, taskDefinitionId, cancellationToken);
-
                 Option<long> taskOnlineId;
 
                 try
                 {
-                    taskOnlineId = await apiGW.TryCreateTaskAsync(logger, dto, anyPermitted, cancellationToken);
+                    taskOnlineId = (await apiGW.CreateTaskAsync(logger, dto, taskDefinitionId, cancellationToken)).Id;
                 }
                 catch (ApiGWServerException ex) when (ex.ServerResponse.StatusCode == 403)
                 {
@@ -557,7 +495,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
 
                         return taskDTO;
                     },
-                    None: () => throw new ApiGWServerException(new ServerResponse(403, "403 Forbidden Due to unsufficient permissions to create task")));
+                    None: () => throw new ApiGWServerException(new ServerResponseDTO(403, "FORBIDDEN", "403 Forbidden Due to unsufficient permissions to create task", null, string.Empty, 403), "403 Forbidden Due to unsufficient permissions to create task"));
             }
 
             await apiGW.UpdateTaskAsync(logger, taskDTO, cancellationToken);
@@ -601,7 +539,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
         {
             task.IsModified = false;
             task.ChangedFields = string.Empty;
-            task.UploadStatus = UploadStatus.Completed;
+            task.UploadStatus = UploadStatus.Yes;
 
             await dal.MyTasks.UpdateAsync(task);
         }
@@ -626,7 +564,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                                                                     FormResponse response,
                                                                     IEnumerable<FormAttachment> attachments)
         {
-            attachments.Iter(e => e.State = AttachmentState.NotFromStorageAttachment);
+            attachments.Iter(e => e.State = AttachmentState.OnlyServer);
             await dal.FormsAttachments.UpdateManyAsync(attachments);
             fileManager.DeleteAllForStorageKey(response.OfflineId);
 
@@ -705,14 +643,55 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
 
             var absentAttachments = await context.DAL.FormsAttachments
                                                      .GetManyAsync(e => e.ResponseOfflineId == response.OfflineId
-                                                                          && e.State != AttachmentState.NotFromStorageAttachment
+                                                                          && e.State != AttachmentState.OnlyServer
                                                                           && !context.FileManager.FileExists(response.OfflineId, e.LocalFileName));
 
             absentAttachments.Iter(e => logger.Error($"Attachment {e.FileName} of response {response.OfflineId} is absent in storage"));
 
             // Upload or update result
 
-            var uploadedAttachments = await context.DAL.FormsAttachments
+            var clientResponseDTO = await GetClientResponseDTO(context.DAL, context.AnswersService, context.DeviceUUID, response);
+
+            try
+            {
+                // A response without an online id is created; one the server already holds is
+                // updated under its id. Either way the online id and the uploaded state are
+                // stored, so the next sync does not send it again.
+                if (response.OnlineId == 0)
+                {
+                    response.OnlineId = (await context.ApiGW.UploadFormResultsAsync(logger, response.FormId, clientResponseDTO, context.CancellationTokenSource.Token)).Id;
+                }
+                else
+                {
+                    await context.ApiGW.UpdateFormResponseAsync(logger, response.OnlineId, clientResponseDTO, context.CancellationTokenSource.Token);
+                }
+
+                await MarkResponseAsUploaded(context.DAL, response);
+            }
+            catch (ApiGWServerException e) when (e.ServerResponse.StatusCode == 403)
+            {
+                notifyUploadResult = false;
+                // After a 403, the response is not retried: it counts as uploaded, but no success
+                // is reported.
+                await MarkResponseAsUploaded(context.DAL, response);
+            }
+            catch (ApiGWServerException e) when (e.ServerResponse.StatusCode == 404)
+            {
+                notifyUploadResult = false;
+                // A 404 also sets Deleted, so the next delete pass handles it.
+                await MarkResponseAsUploadedAndDeleted(context.DAL, response);
+            }
+
+            return notifyUploadResult;
+        }
+
+        /// <summary>
+        /// The upload body of a response: its answers from the answers store and every attachment
+        /// that has a FileId. Dates are sent as UTC in round-trip format.
+        /// </summary>
+        private static async Task<ClientResponseDTO?> GetClientResponseDTO(IDataLayer dal, IAnswersService answersService, string deviceUUID, FormResponse response)
+        {
+            var uploadedAttachments = await dal.FormsAttachments
                                                        .GetManyAsync(e => e.ResponseOfflineId == response.OfflineId
                                                                             && e.FileId > 0);
 
@@ -733,51 +712,17 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                                                               )).ToArray();
 
             // Empty answers are sent as a null result, not an empty array.
-            var result = string.IsNullOrEmpty(response.Answers)
+            var answers = (await answersService.GetResponseAnswers(response.OfflineId)).IfNone(string.Empty);
+            var result = string.IsNullOrEmpty(answers)
                             ? null
-                            : JsonConvert.DeserializeObject<ResultDTO[]>(response.Answers);
+                            : JsonConvert.DeserializeObject<ResultDTO[]>(answers);
 
-            try
-            {
-                await context.ApiGW.TryCreateResponseAsync(logger,
-                                                           response.FormId,
-                                                           response.UserKey,
-                                                           response.OfflineId,
-                                                           context.DeviceUUID,
-                                                           response.TimeStamp,
-                                                           response.TimeZone,
-                                                           response.Duration,
-                                                           result ?? null,
-                                                           attachmentsDTO,
-                                                           context.UserRole,
-                                                           new byte[0], // compatibility staff
-                                                           response.WorkTeam,
-                                                           response.Origin,
-                                                           response.SendingOuKey,
-                                                           response.SenderKey,
-                                                           response.IsUploadedFromPortal,
-                                                           response.AppVersion == string.Empty
-                                                           ? response.FormVersion.ToString()
-                                                           : response.AppVersion,
-                                                           response.FormVersion,
-                                                           response.Flags.Apply(e => new ResultFlagsDTO(e.Draft, e.Inprogress, e.Incomplete, e.Complete, e.InvalidResponse, e.ContainsCompensation)),
-                                                           context.CancellationTokenSource.Token);
-            }
-            catch (ApiGWServerException e) when (e.ServerResponse.StatusCode == 403)
-            {
-                notifyUploadResult = false;
-                // After a 403, the response is not retried: it counts as uploaded, but no success
-                // is reported.
-                await MarkResponseAsUploaded(context.DAL, response);
-            }
-            catch (ApiGWServerException e) when (e.ServerResponse.StatusCode == 404)
-            {
-                notifyUploadResult = false;
-                // A 404 also sets Deleted, so the next delete pass handles it.
-                await MarkResponseAsUploadedAndDeleted(context.DAL, response);
-            }
-
-            return notifyUploadResult;
+            return DTOTransformations.ResponseToUploadDTO(deviceUUID,
+                                                          response,
+                                                          result,
+                                                          attachmentsDTO,
+                                                          new DateTimeOffset(response.CreateDate, TimeSpan.Zero).ToString("o"),
+                                                          new DateTimeOffset(response.UpdateDate, TimeSpan.Zero).ToString("o"));
         }
 
         /// <summary>
@@ -787,7 +732,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
         internal static async Task MarkResponseAsUploaded(IDataLayer dal, FormResponse response)
         {
             response.Uploaded = true;
-            response.UploadStatus = UploadStatus.Completed;
+            response.UploadStatus = UploadStatus.Yes;
             response.Changed = false;
 
             await dal.FormsResponses.UpdateAsync(response);
@@ -800,7 +745,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
         internal static async Task MarkResponseAsUploadedAndDeleted(IDataLayer dal, FormResponse response)
         {
             response.Uploaded = true;
-            response.UploadStatus = UploadStatus.Completed;
+            response.UploadStatus = UploadStatus.Yes;
             response.Changed = false;
             response.Deleted = true;
 

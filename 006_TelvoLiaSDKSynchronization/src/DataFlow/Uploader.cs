@@ -86,7 +86,7 @@ public class Uploader<TContext, TEntity> : IUploader<TContext, TEntity> where TC
                         var result = !uploadTask.IsFaulted && !uploadTask.IsCanceled && uploadTask.Result;
                         onUploaded(context.Entity, result);
                         Logger.Information($"{Name} {context} removed from upload queue");
-                        return uploadTask.Result;
+                        return result;
                     });
 
                     // Added to the running set before leaving the waiting set, so the item is not

@@ -75,7 +75,7 @@ namespace TelvoLia.SDK.Synchronization.Thumbnails
             catch (Exception)
             {
                 var defaultThumbnailProvider = new DefaultThumbnailProvider();
-                return await defaultThumbnailProvider.GetThumbnail(filePath, mimeType, checkThumbnailExistance, () => false, Task.FromResult(Some(Array.Empty<byte>())), Task.FromResult(Some(Array.Empty<byte>())), async data => { }, storageId);
+                return await defaultThumbnailProvider.GetThumbnail(filePath, mimeType, checkThumbnailExistance, () => false, Task.FromResult(Some(System.Array.Empty<byte>())), Task.FromResult(Some(System.Array.Empty<byte>())), async data => { }, storageId);
             }
 
             return Path.GetFileName(thumbFilename);

@@ -55,7 +55,7 @@ public class FormsService : IFormsService
   public async Task<bool> IsFormAvailableForUsage(long formId, CancellationToken cancellationToken)
   {
     var formEntitiesOption =
-      await _formRepository.GetManyAsync(c => c.FormId == formId && c.Status == FormStatus.Active, cancellationToken);
+      await _formRepository.GetManyAsync(c => c.FormId == formId && c.Status == FormStatus.Complete, cancellationToken);
 
     // A form counts as usable if any version of it has Active status.
     return formEntitiesOption.HeadOrNone().IsSome;
@@ -73,7 +73,7 @@ public class FormsService : IFormsService
     return entities
       .GroupBy(form => form.FormId)
       .Select(group => group
-        .Where(form => form.Status == FormStatus.Active)
+        .Where(form => form.Status == FormStatus.Complete)
         .OrderByDescending(form => form.Id)
         .HeadOrNone()
         .Match(

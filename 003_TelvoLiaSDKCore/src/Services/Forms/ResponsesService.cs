@@ -149,12 +149,12 @@ namespace TelvoLia.SDK.Core.Services.Forms
                     OnlineId = -1,
                     PageIndex = 0,
                     Pinned = false,
-                    Status = ResponseStatus.Pending,
-                    RawStatus = ResponseStatus.Pending,
+                    Status = ResponseStatus.IN_PROGRESS,
+                    RawStatus = ResponseStatus.IN_PROGRESS,
                     Traces = response.Traces,
                     UpdateDate = copyTime,
                     Uploaded = false,
-                    UploadStatus = UploadStatus.NotUploaded
+                    UploadStatus = UploadStatus.No
                 };
 
                 // Only attachments that pass attachmentFilter are copied. The rest of the
@@ -177,7 +177,7 @@ namespace TelvoLia.SDK.Core.Services.Forms
                     ResponseOfflineId = newOffilneId,
                     ResponseOnlineId = -1,
                     Size = c.Size,
-                    State = AttachmentState.Queued,
+                    State = AttachmentState.OnlyClient,
                     Version = string.Empty
                 });
                 // The response row is inserted before any attachment rows, so rollback always has
@@ -344,7 +344,7 @@ namespace TelvoLia.SDK.Core.Services.Forms
 
                 if (!silentMode)
                 {
-                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.ResponseDeleted));
+                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.ResponseSuccessfullyDeleted));
                 }
             }
         }
@@ -362,7 +362,7 @@ namespace TelvoLia.SDK.Core.Services.Forms
 
                 if (!silentMode)
                 {
-                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.ResponseDeleted));
+                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.ResponseSuccessfullyDeleted));
                 }
             }
             catch (Exception e)
@@ -371,7 +371,7 @@ namespace TelvoLia.SDK.Core.Services.Forms
 
                 if (!silentMode)
                 {
-                    _eventBus.Publish(new NegativeNotificationRequested(NotificationTypes.ResponseDeletedSynced));
+                    _eventBus.Publish(new NegativeNotificationRequested(NotificationTypes.ResponseDeleteFailed));
                 }
             }
         }
@@ -512,7 +512,7 @@ namespace TelvoLia.SDK.Core.Services.Forms
                 attachment.QuestionId = dto.QuestionId.GetValueOrDefault();
                 attachment.AnswerId = dto.AnswerId.GetValueOrDefault();
                 attachment.MarkupUrl = dto.Markup?.DownloadUrl;
-                attachment.State = AttachmentState.Pending;
+                attachment.State = AttachmentState.OnlyServer;
 
                 await
                 attachmentsFromDb.Find(c => c.QuestionId == attachment.QuestionId && c.AnswerId == attachment.AnswerId && c.FileName == attachment.FileName)
@@ -546,7 +546,7 @@ namespace TelvoLia.SDK.Core.Services.Forms
               .MatchAsync(async response =>
               {
                   response.Uploaded = true;
-                  response.UploadStatus = UploadStatus.Finished;
+                  response.UploadStatus = UploadStatus.Yes;
                   response.Changed = false;
 
                   return await _dal.FormsResponses.UpdateAsync(response, cancellationToken);
@@ -608,7 +608,7 @@ namespace TelvoLia.SDK.Core.Services.Forms
                 _getSyncSettings(),
                 _deviceId,
                 response,
-                SyncType.Manual,
+                SyncType.UploadOnly,
                 _answersService,
                 new CancellationTokenSource(),
                  uploadProgressChanged,

@@ -61,8 +61,8 @@ namespace TelvoLia.SDK.Core.Services.Sync
                     _getSyncSettings(),
                     _deviceId,
                     task,
-                    SyncType.Auto,
-                    UiHelperExtensions.ServerTimeZoneOffset(_getSyncSettings()?.TimeZoneId),
+                    SyncType.UploadOnly,
+                    (_getSyncSettings()?.TimeZoneId).ServerTimeZoneOffset,
                     _answersService,
                     cancellationTokenSource,
                     onUploadProgressChanged

@@ -131,7 +131,7 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
                     propertyId,
                     new ValuesFilterDTO<string>(
                         null,
-                        dateFilterType.MatchUnsafe<string[]>(type => type == DateFilterType.Empty ? [null] : null, () => null),
+                        dateFilterType.MatchUnsafe<string[]>(type => type == DateFilterType.NoDate ? [null] : null, () => null),
                         GetDateTaskFilterRangeDTO(dateFilterType, from, to)
                     )
                  );
@@ -146,7 +146,7 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
             filterToCheck switch
             {
                 GeneralTaskFilter<ICustomPropertyViewModel> generalTaskFilter => generalTaskFilter.Values?.Any(val => val.IsSelected) ?? false,
-                DateTaskFilter dateTaskFilter => dateTaskFilter.DateFilterKind.Match(kind => kind != DateFilterType.NotSet, () => false),
+                DateTaskFilter dateTaskFilter => dateTaskFilter.DateFilterKind.Match(kind => kind != DateFilterType.None, () => false),
                 NumericTaskFilter numericTaskFilter => numericTaskFilter.From.IsSome || numericTaskFilter.To.IsSome,
                 _ => throw new NotSupportedException($"{filterToCheck.GetType()} filter type is not supported"),
             };
@@ -155,15 +155,15 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
         {
             var field = sortField.ManagedSortField;
             // Nulls always sort last, whatever the direction.
-            var nullsPositions = NullsPositions.Last;
-            var order = direction == TasksSortDirection.Asc
-                ? TasksSearchOrder.Asc
-                : TasksSearchOrder.Desc;
+            var nullsPositions = NullsPositions.LAST;
+            var order = direction == TasksSortDirection.Ascending
+                ? TasksSearchOrder.ASC
+                : TasksSearchOrder.DESC;
             long? sortByPropertyId = null;
 
             // The property id is sent only when sorting by a custom property. For other fields it
             // stays null even if a propertyId is passed.
-            if (sortField == TasksSortFields.Property)
+            if (sortField == TasksSortFields.CustomProperty)
                 sortByPropertyId = propertyId;
 
             return new TasksSearchSortDTO(field, nullsPositions, order, sortByPropertyId);
@@ -253,15 +253,15 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
                                                                 .Match(
                                                                     Some: kind => kind switch
                                                                     {
-                                                                        DateFilterType.NotSet => Optional(GetQuickDueDateFilter(haveToBound)),
-                                                                        DateFilterType.Empty => Optional(GetQuickDueDateFilter(haveToBound)),
-                                                                        DateFilterType.UserDefined => Optional(GetOptionalDateRangeFilter((dateFilter as DateTaskFilter).From, (dateFilter as DateTaskFilter).To)),
-                                                                        DateFilterType.ThisMonth => Optional(GetDateRangeFilter(DateTime.Now.BeginOfCurrentMonth, DateTime.Now.EndOfCurrentMonth)),
+                                                                        DateFilterType.None => Optional(GetQuickDueDateFilter(haveToBound)),
+                                                                        DateFilterType.NoDate => Optional(GetQuickDueDateFilter(haveToBound)),
+                                                                        DateFilterType.Range => Optional(GetOptionalDateRangeFilter((dateFilter as DateTaskFilter).From, (dateFilter as DateTaskFilter).To)),
+                                                                        DateFilterType.CurrentMonth => Optional(GetDateRangeFilter(DateTime.Now.BeginOfCurrentMonth, DateTime.Now.EndOfCurrentMonth)),
                                                                         DateFilterType.NextMonth => Optional(GetDateRangeFilter(DateTime.Now.BeginOfNextMonth, DateTime.Now.EndOfNextMonth)),
-                                                                        DateFilterType.LastMonth => Optional(GetDateRangeFilter(DateTime.Now.BeginOfPreviousMonth, DateTime.Now.EndOfPreviousMonth)),
-                                                                        DateFilterType.ThisWeek => Optional(GetDateRangeFilter(DateTime.Now.BeginOfWeek, DateTime.Now.EndOfWeek)),
+                                                                        DateFilterType.PreviousMonth => Optional(GetDateRangeFilter(DateTime.Now.BeginOfPreviousMonth, DateTime.Now.EndOfPreviousMonth)),
+                                                                        DateFilterType.CurrentWeek => Optional(GetDateRangeFilter(DateTime.Now.BeginOfWeek, DateTime.Now.EndOfWeek)),
                                                                         DateFilterType.NextWeek => Optional(GetDateRangeFilter(DateTime.Now.BeginOfNextWeek, DateTime.Now.EndOfNextWeek)),
-                                                                        DateFilterType.LastWeek => Optional(GetDateRangeFilter(DateTime.Now.BeginOfPreviousWeek, DateTime.Now.EndOfPreviousWeek)),
+                                                                        DateFilterType.PreviousWeek => Optional(GetDateRangeFilter(DateTime.Now.BeginOfPreviousWeek, DateTime.Now.EndOfPreviousWeek)),
                                                                         DateFilterType.Yesterday => Optional(GetDateRangeFilter(DateTime.Now.Date.AddDays(-1), DateTime.Now.AddDays(-1).EndOfDay)),
                                                                         DateFilterType.Today => Optional(GetDateRangeFilter(DateTime.Now.Date, DateTime.Now.EndOfDay)),
                                                                         DateFilterType.Tomorrow => Optional(GetDateRangeFilter(DateTime.Now.Date.AddDays(1), DateTime.Now.AddDays(1).EndOfDay)),
@@ -287,15 +287,15 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
                 dateFilterType.MatchUnsafe(
                         kind => kind switch
                         {
-                            DateFilterType.NotSet => null,
-                            DateFilterType.Empty => null,
-                            DateFilterType.UserDefined => GetOptionalDateRangeFilter(from, to),
-                            DateFilterType.ThisMonth => GetDateRangeFilter(DateTime.Now.BeginOfCurrentMonth, DateTime.Now.EndOfCurrentMonth),
+                            DateFilterType.None => null,
+                            DateFilterType.NoDate => null,
+                            DateFilterType.Range => GetOptionalDateRangeFilter(from, to),
+                            DateFilterType.CurrentMonth => GetDateRangeFilter(DateTime.Now.BeginOfCurrentMonth, DateTime.Now.EndOfCurrentMonth),
                             DateFilterType.NextMonth => GetDateRangeFilter(DateTime.Now.BeginOfNextMonth, DateTime.Now.EndOfNextMonth),
-                            DateFilterType.LastMonth => GetDateRangeFilter(DateTime.Now.BeginOfPreviousMonth, DateTime.Now.EndOfPreviousMonth),
-                            DateFilterType.ThisWeek => GetDateRangeFilter(DateTime.Now.BeginOfWeek, DateTime.Now.EndOfWeek),
+                            DateFilterType.PreviousMonth => GetDateRangeFilter(DateTime.Now.BeginOfPreviousMonth, DateTime.Now.EndOfPreviousMonth),
+                            DateFilterType.CurrentWeek => GetDateRangeFilter(DateTime.Now.BeginOfWeek, DateTime.Now.EndOfWeek),
                             DateFilterType.NextWeek => GetDateRangeFilter(DateTime.Now.BeginOfNextWeek, DateTime.Now.EndOfNextWeek),
-                            DateFilterType.LastWeek => GetDateRangeFilter(DateTime.Now.BeginOfPreviousWeek, DateTime.Now.EndOfPreviousWeek),
+                            DateFilterType.PreviousWeek => GetDateRangeFilter(DateTime.Now.BeginOfPreviousWeek, DateTime.Now.EndOfPreviousWeek),
                             DateFilterType.Yesterday => GetDateRangeFilter(DateTime.Now.Date.AddDays(-1), DateTime.Now.AddDays(-1).EndOfDay),
                             DateFilterType.Today => GetDateRangeFilter(DateTime.Now.Date, DateTime.Now.EndOfDay),
                             DateFilterType.Tomorrow => GetDateRangeFilter(DateTime.Now.Date.AddDays(1), DateTime.Now.AddDays(1).EndOfDay),

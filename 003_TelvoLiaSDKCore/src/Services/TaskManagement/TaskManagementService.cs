@@ -49,7 +49,7 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
                 if (!silentMode)
                 {
                     _eventBus.Publish(new ManagedTaskAssignedToMe(task.Id));
-                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.TaskAssignedToMe));
+                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.TaskAssignToMeCompletedSuccessfully));
                 }
             }
             catch (OperationCanceledException) when (silentMode) { throw; }
@@ -85,7 +85,7 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
                 if (!silentMode)
                 {
                     _eventBus.Publish(new ManagedTaskDueDateChanged(task.Id));
-                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.TaskDueDateSet));
+                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.ChangeDueDateAppliedSuccessfully));
                 }
 
                 return true;
@@ -98,7 +98,7 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
 
                 if (!silentMode)
                 {
-                    _eventBus.Publish(new NegativeNotificationRequested(NotificationTypes.TaskSetDueDateFailed));
+                    _eventBus.Publish(new NegativeNotificationRequested(NotificationTypes.ChangeFailedToApply));
                 }
 
                 return false;
@@ -177,7 +177,7 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
                 if (!silentMode)
                 {
                     _eventBus.Publish(new ManagedTaskReassigned(task.Id));
-                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.TaskReassigned));
+                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.TaskReassignCompletedSuccessfully));
                 }
             }
             catch (OperationCanceledException) when (silentMode) { throw; }
@@ -209,7 +209,7 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
                 if (!silentMode)
                 {
                     _eventBus.Publish(new ManagedTaskUnassigned(task.Id));
-                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.TaskUnassigned));
+                    _eventBus.Publish(new PositiveNotificationRequested(NotificationTypes.TaskUnassignCompletedSuccessfully));
                 }
             }
             catch (OperationCanceledException) when (silentMode) { throw; }

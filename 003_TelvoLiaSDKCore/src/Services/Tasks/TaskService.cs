@@ -90,7 +90,7 @@ public class TaskService : ITaskService
             task.IsModified = true;
             // Set here explicitly because the field-tracking call that would set it may be
             // skipped.
-            task.UploadStatus = UploadStatus.NotUploaded;
+            task.UploadStatus = UploadStatus.No;
             task.Updated = DateTimeOffset.UtcNow.Ticks;
 
             if (!isResponseModified)
@@ -169,7 +169,7 @@ public class TaskService : ITaskService
         // Only runs when a response exists for the task's offline id; with none, only the task
         // changes.
         await (await _responsesService.GetResponse(task.ResponseOfflineId))
-            .IfSomeAsync(response => newPinState ? _responsesService.PinResponse(response) : _responsesService.UnPinResponse(response));
+            .IfSomeAsync(response => newPinState ? _responsesService.PinResponse(response, CancellationToken.None) : _responsesService.UnPinResponse(response, CancellationToken.None));
 
         _logger.Verbose($"TD {task.TaskDefinitionId}; Task Id: {task.TaskId}; Pin state changed => {newPinState}");
     }
@@ -253,8 +253,9 @@ public class TaskService : ITaskService
     }
 
     /// <summary>
-    /// ChangedFields holds a JSON array of field names with no duplicates. Adding "StatusId" to
-    /// ["ViewDate"] gives ["ViewDate","StatusId"]; adding it again changes nothing.
+    /// ChangedFields holds comma-separated field names with no duplicates, as the task upload
+    /// splits them. Adding "StatusId" to "ViewDate" gives "ViewDate,StatusId"; adding it again
+    /// changes nothing.
     /// </summary>
     public void UpdateModifiedTaskFields(MyTask task, string modifiedField)
     {
@@ -263,9 +264,7 @@ public class TaskService : ITaskService
 
         if (!string.IsNullOrEmpty(task.ChangedFields))
         {
-            // The stored value must deserialize to a non-null array; "null" text would fail on the
-            // next line.
-            modifiedFields = JsonConvert.DeserializeObject<string[]>(task.ChangedFields);
+            modifiedFields = task.ChangedFields.Split(',');
 
             if (!modifiedFields!.Any(c => c == modifiedField))
             {
@@ -281,25 +280,25 @@ public class TaskService : ITaskService
             modifiedFields = new[] { modifiedField };
         }
 
-        task.ChangedFields = JsonConvert.SerializeObject(modifiedFields);
+        task.ChangedFields = string.Join(",", modifiedFields);
 
         // Every change except a view marks the task for upload again.
         if (modifiedField != nameof(task.ViewDate))
         {
-            task.UploadStatus = UploadStatus.NotUploaded;
+            task.UploadStatus = UploadStatus.No;
         }
     }
 
     public async Task UpdateTaskFromForm(MyTask task, TaskUpdatedFromForm updateInfo, string defaultTaskSummary, CancellationToken cancellationToken)
     {
         task.IsModified = true;
-        task.UploadStatus = UploadStatus.NotUploaded;
+        task.UploadStatus = UploadStatus.No;
 
         updateInfo.StatusId.IfSome(statusId =>
         {
             _logger.Information($"Task {task.TaskId} status based on form is to {statusId}");
             // A status from a form records both Response and StatusId as changed.
-            UpdateModifiedTaskFields(task, nameof(task.Response));
+            UpdateModifiedTaskFields(task, "Response");
             task.StatusId = statusId;
             UpdateModifiedTaskFields(task, nameof(task.StatusId));
 

@@ -1,10 +1,6 @@
 using LanguageExt;
 using TelvoLia.SDK.DAL;
-using TelvoLia.SDK.DTO.Entities.Core;
-using TelvoLia.SDK.DTO.Entities.Settings;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Synchronization.Responses;
-using TelvoLia.SDK.DTO.Tasks.Responses;
 using TelvoLia.SDK.Interfaces.DAL;
 using TelvoLia.SDK.Interfaces.Services.Tasks;
 

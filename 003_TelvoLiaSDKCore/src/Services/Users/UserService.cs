@@ -59,6 +59,8 @@ using ILifetimeScope = Autofac.ILifetimeScope;
 
 namespace TelvoLia.SDK.Core.Services.Users;
 
+using Sync = TelvoLia.SDK.DTO.Entities.Sync;
+
 public class UserService : IUserService
 {
     public const string ApiGWVersion = "3";
@@ -283,7 +285,7 @@ public class UserService : IUserService
             // The server message is followed by any detailed messages. Literal backslash-r and
             // backslash-n sequences become real line breaks so that the text shows on several
             // lines.
-            var messages = new[] { gwEx.ServerResponse.Message }.Concat(gwEx.ServerResponse.Error?.Messages ?? Array.Empty<string>())
+            var messages = new[] { gwEx.ServerResponse.Message }.Concat(gwEx.ServerResponse.Error?.Messages ?? System.Array.Empty<string>())
                                                                 .Map(message => message.Replace("\\r", "\r").Replace("\\n", "\n")).ToArray();
 
             return string.Join("\r\n", messages);
@@ -374,6 +376,7 @@ public class UserService : IUserService
 
     public async Task<IUserContext> UserSignInWithSAML(Account account, CancellationToken cancellationToken, string lang)
     {
+        account.ContactId = await GetContactId(account) ?? 0;
         Account = account;
         (UserContext, _currentScope) = await CreateUserContextAndScope(account, CreateApiGW(account));
 
@@ -413,10 +416,15 @@ public class UserService : IUserService
             // Portals that do not allow offline use are rejected before any credentials are sent.
             if (!authSettings.AvailableOffline)
             {
-                return new AuthError(DTO.AuthError.General, _resourceHandler.GetResource<string>("BusinessLayer.PortalIsNotAvailableOfflineErrorMessage"));
+                return new AuthError(DTO.AuthError.Other, _resourceHandler.GetResource<string>("BusinessLayer.PortalIsNotAvailableOfflineErrorMessage"));
             }
 
             var result = await apiGW.SignInAsync(_logger, account.PortalId, account.Username, password, string.Empty, cancellationToken);
+            account.AccessToken = result.Token;
+            account.RefreshToken = result.RefreshToken;
+            // The user's folder and database are named after the contact id, so it is fetched
+            // before the scope is built.
+            account.ContactId = await GetContactId(account) ?? 0;
 
             Account = account;
             (UserContext, _currentScope) = await CreateUserContextAndScope(account, apiGW);
@@ -425,8 +433,6 @@ public class UserService : IUserService
 
             // When Temporary is null, no password change is required.
             var passwordChangedRequired = result.Temporary is { } val ? val : false;
-            account.AccessToken = result.Token;
-            account.RefreshToken = result.RefreshToken;
             // A missing expiry is stored as 0.
             account.ExpiresIn = (int)(result.ExpiresIn ?? 0);
             // An account signed in with a temporary password stays logged out until ChangePassword
@@ -453,12 +459,12 @@ public class UserService : IUserService
         catch (HttpRequestException httpEx)
         {
             _logger.Fatal($"An exception occured during user sign-in: {httpEx.Message} - {httpEx.StackTrace}");
-            return new AuthError(DTO.AuthError.Network, NetworkErrorMessage);
+            return new AuthError(DTO.AuthError.Other, NetworkErrorMessage);
         }
         catch (Exception ex)
         {
             _logger.Fatal($"An exception occured during user sign-in: {ex.Message} - {ex.StackTrace}");
-            return new AuthError(DTO.AuthError.Credentials, LoginIncorrectErrorMessage);
+            return new AuthError(DTO.AuthError.LoginPassword, LoginIncorrectErrorMessage);
         }
     }
 
@@ -640,7 +646,7 @@ public class UserService : IUserService
             account.CryptoKey = cryptoKey ?? GenerateCryptoKey().Encrypt();
         }
 
-        var dbPath = userDirectory + @"\" + "User.db";
+        var dbPath = Path.Combine(userDirectory, "User.db");
 
         if (!File.Exists(dbPath))
         {
@@ -751,7 +757,7 @@ public class UserService : IUserService
         var syncOption = syncList.HeadOrNone();
         // Without a stored sync row, the user is treated as never synced and a full sync is
         // required.
-        Sync = syncOption.Match(sync => sync, () => new Sync { State = SyncState.NeverSynced, FullSyncNeeded = true });
+        Sync = syncOption.Match(sync => sync, () => new Sync { State = SyncState.None, FullSyncNeeded = true });
     }
 
     public async Task LoadSyncSettings()
@@ -845,10 +851,10 @@ public class UserService : IUserService
         // as a network problem.
         return ex.ServerResponse.StatusCode switch
         {
-            401 => DTO.AuthError.Credentials,
-            422 => DTO.AuthError.Credentials,
-            404 => DTO.AuthError.General,
-            _ => DTO.AuthError.Network
+            401 => DTO.AuthError.LoginPassword,
+            422 => DTO.AuthError.LoginPassword,
+            404 => DTO.AuthError.Other,
+            _ => DTO.AuthError.Other
         };
     }
 

@@ -7,12 +7,8 @@ using LanguageExt;
 using Microsoft.Win32;
 using Serilog;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Db;
-using TelvoLia.SDK.EventManager;
-using TelvoLia.SDK.Events.Voting;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Synchronization.Thumbnails;
-using TelvoLia.SDK.Voting;
 using Path = System.IO.Path;
 
 namespace TelvoLia.SDK.Core.Services.Voting
@@ -103,7 +99,7 @@ namespace TelvoLia.SDK.Core.Services.Voting
         /// </summary>
         public static int GetQueryIndex(this string url)
         {
-            return url.FoldBackUntil(0, (index, c) => ++index, c => c == '_') + 1;
+            return url.FoldBackUntil(0, (index, c) => ++index, (char c) => c == '_') + 1;
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ using TelvoLia.SDK.ApiGW;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.Interfaces.DAL;
-using TelvoLia.SDK.Core.Services.Voting.MarkupActivity;
+using LanguageExt;
 using TelvoLia.SDK.Interfaces.UI;
 
 using static LanguageExt.Prelude;
@@ -151,7 +151,7 @@ public class WebViewResourceHandler : IWebViewResourceHandler
             long currentUnixTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             OfflineFile offlineFileMetadata = new($"http://fcstorage/{filename}", ttl, currentUnixTimestamp, currentUnixTimestamp, context);
             await _fileManager.AddOrUpdateFile("fcstorage", filename, data,
-                JsonConvert.SerializeObject(offlineFileMetadata, _serializerSettings));
+                JsonConvert.SerializeObject(offlineFileMetadata, _serializerSettings), CancellationToken.None);
 
             return Create200DownloadResult(string.Empty, [], true);
         }
@@ -163,7 +163,7 @@ public class WebViewResourceHandler : IWebViewResourceHandler
 
     private async Task<IDownloadResult> HandleFileStorageGetRequest(IWebViewRequest request) =>
         !IsStorageRelativePath(GetFilenameFromUrl(request)) ? Create404DownloadResult() :
-        await (await _fileManager.GetFileAsByteArray("fcstorage", GetFilenameFromUrl(request))).MatchAsync<byte[], IDownloadResult>(async data =>
+        await (await _fileManager.GetFileAsByteArray("fcstorage", GetFilenameFromUrl(request), CancellationToken.None)).MatchAsync<byte[], IDownloadResult>(async data =>
         {
             var filename = GetFilenameFromUrl(request);
             await (_fileManager.GetFileMetadata("fcstorage", filename)).IfSomeAsync(async _ =>
@@ -228,7 +228,7 @@ public class WebViewResourceHandler : IWebViewResourceHandler
             return await (_storageManager.GetStorage($"{resource.FormId}_{resource.FormVersion}"))
                    .MatchAsync(async formFileManager => await formFileManager.GetFileAsByteArray($"{resource.FormId}_{resource.FormVersion}", resource.LocalPath, new CancellationTokenSource().Token),
                        () => None);
-        }, () => default);
+        }, () => Option<byte[]>.None);
     }
 
     private static Func<FormResource, bool> IsFormResource(string requestUrl) =>
@@ -264,8 +264,8 @@ public class WebViewResourceHandler : IWebViewResourceHandler
 
     public static async Task<byte[]> TryGetFileAsByteArray(IFileManager fileManager, string storageKey, string filename)
     {
-        Option<byte[]> result = await fileManager.GetFileAsByteArray(storageKey, filename);
-        return result.Match(data => data, Array.Empty<byte>);
+        Option<byte[]> result = await fileManager.GetFileAsByteArray(storageKey, filename, CancellationToken.None);
+        return result.Match(data => data, System.Array.Empty<byte>);
     }
 
     private Task<IDownloadResult> GetWaSurveyJs() => Task.FromResult(Create200DownloadResult("text/javascript", _waSurveyJs.Value, true));
