@@ -6,4 +6,4 @@ namespace TelvoLia.SDK.DTO;
 public record CustomDialogRequest(
     string Title,
     string Message,
-    CustomDialogButton[] Buttons);
+    params CustomDialogButton[] Buttons);

@@ -327,7 +327,7 @@ public enum BaseType
 
 public enum TasksSortFields
 {
-    DueDate, Uploaded, ReadUnread, Status, TaskDefinitionName, Summary, AssignDate, CustomProperty, Assignee
+    DueDate, Uploaded, ReadUnread, Status, TaskDefinitionName, Summary, AssignDate, CustomProperty, Assignee, Progress, Pin
 }
 
 public enum AuthError

@@ -5,5 +5,16 @@ namespace TelvoLia.SDK.DTO
     /// <summary>
     /// The gallery's question, its image answers and the position of the one to show first.
     /// </summary>
-    public record GalleryRequestDTO(int Position, GalleryItemDTO Question, GalleryItemDTO[] Answers);
+    public record GalleryRequestDTO(int Position, GalleryItemDTO Question, GalleryItemDTO[] Answers)
+    {
+        /// <summary>
+        /// Moved by the gallery's navigation.
+        /// </summary>
+        public int Position { get; set; } = Position;
+
+        /// <summary>
+        /// Sent by the page; the voting clears it when the response is open read-only.
+        /// </summary>
+        public bool IsEditable { get; set; }
+    }
 }

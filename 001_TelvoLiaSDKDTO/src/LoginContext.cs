@@ -9,5 +9,6 @@ namespace TelvoLia.SDK.DTO
         public long PortalId { get; set; }
         public bool IsSSO { get; set; }
         public string Username { get; set; }
+        public string Password { get; set; }
     }
 }

@@ -1,8 +1,10 @@
 using Autofac;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -20,7 +22,7 @@ using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Microsoft.Win32;
-using NDesk.Options;
+using Mono.Options;
 using Serilog;
 using Serilog.Events;
 using Serilog.Sinks.File;
@@ -85,6 +87,26 @@ namespace TelvoLia.App.WPF
 					await ProcessAppStartupParameters(args)
 						.IfSomeAsync(async parameters =>
 						{
+							// A second instance forwards its deep link to the primary over a named
+							// pipe and exits before it builds the container or resolves a main window.
+							if (WinApiImports.ProcessAlreadyRunning())
+							{
+								// send data to primary, exiting
+								await _deepLink
+									.IfSomeAsync(async deepLink => await PassDeepLinkToAlreadyRunningProcess(deepLink));
+
+								// Shutdown only after the pipe write has been awaited, so the link
+								// is handed over before the process ends.
+								Current.Shutdown();
+								return;
+							}
+
+							// The languages are the App's resource entries, named by their cultures.
+							SDK.UI.Localization.Localization.Languages = global::TelvoLia.App.WPF.Properties.Resources.ResourceManager
+								.GetResourceSet(CultureInfo.InvariantCulture, true, true).Cast<DictionaryEntry>()
+								.Map(entry => CultureInfo.GetCultureInfo((string)entry.Key))
+								.Map(culture => new Language(culture.Name, culture.NativeName, culture.EnglishName, culture.Name == "en", culture.TextInfo.IsRightToLeft))
+								.ToList();
 							Container = AppStartup.BuildContainer(_eventBus, _dialogService, parameters, TryCheckForAppUpdate, Current.Dispatcher.Invoke);
 							
 							var _crashTrackingInitTask = InitializeAppCenter();
@@ -103,29 +125,16 @@ namespace TelvoLia.App.WPF
 							// affects later reads of this field.
 							_logLevel = LogEventLevel.Fatal;
 
-							// A second instance forwards its deep link to the primary over a named
-							// pipe and exits without resolving or showing a main window.
-							if (WinApiImports.ProcessAlreadyRunning())
-							{
-								// send data to primary, exiting
-								await _deepLink
-									.IfSomeAsync(async deepLink => await PassDeepLinkToAlreadyRunningProcess(deepLink));
+							_eventBus.Subscribe<LanguageChanging>(SwitchLanguage)
+								.Subscribe<TabsCustomNameUpdated>(ConverterLogic.OnTabsCustomNameUpdated);
 
-								// Shutdown only after the pipe write has been awaited, so the link
-								// is handed over before the process ends.
-								Current.Shutdown();
-							}
-							else
-							{
-								_eventBus.Subscribe<LanguageChanging>(SwitchLanguage)
-									.Subscribe<TabsCustomNameUpdated>(ConverterLogic.OnTabsCustomNameUpdated);
+							MainWindow = Container.Resolve<MainWindow>();
+							// The notification service reads the main window, so it is created once the window exists.
+							Container.Resolve<INotificationService>();
 
-								MainWindow = Container.Resolve<MainWindow>();
-
-								// Queued on the dispatcher so the window is shown after the
-								// Startup handler returns.
-								_ = Dispatcher.InvokeAsync(ShowMainWindow);
-							}
+							// Queued on the dispatcher so the window is shown after the
+							// Startup handler returns.
+							_ = Dispatcher.InvokeAsync(ShowMainWindow);
 						});
 				}
 				catch (OptionException e)
@@ -222,7 +231,7 @@ namespace TelvoLia.App.WPF
 					(LogEventLevel v) => _logLevel = v
 				},
 				{ "logBody", "Log request and response body",
-					(bool v) => _logRequestBody = new FeatureConfig().DevTools & v
+					v => _logRequestBody = new FeatureConfig().DevTools & v != null
 				},
 				{ "help", "Show this message and exit",
 					v =>
@@ -244,7 +253,7 @@ namespace TelvoLia.App.WPF
 					v => _additionalLogging = true},
 				{ "deeplink=", "Open deep link", v => _deepLink = v.IsNullOrEmpty() ? None : v },
 				
-				{"auth_type=", "Prefill server auth type" , (AuthType v) => _IsSSO = v == AuthType.SSO},
+				{"auth_type=", "Prefill server auth type" , (AuthType v) => _IsSSO = v == AuthType.SAML},
 				{"server=", "Prefill server url", v => _serverName = v},
 				{"portalid=", "Prefill portal Id", (long v) => _portalId = v},
 				{"user=", "Prefill username", v => _username = v},
@@ -352,8 +361,8 @@ namespace TelvoLia.App.WPF
 		private void SwitchLanguage(LanguageChanging language)
 		{
 			var uiCulture = language.LangId;
-			Localization.UILanguage = uiCulture;
-			Localization.SwitchLanguage(uiCulture, Resources.MergedDictionaries, global::TelvoLia.App.WPF.Properties.Resources.ResourceManager);
+			SDK.UI.Localization.Localization.UILanguage = uiCulture;
+			SDK.UI.Localization.Localization.SwitchLanguage(uiCulture, Resources.MergedDictionaries, global::TelvoLia.App.WPF.Properties.Resources.ResourceManager);
 			_eventBus.Publish(new LanguageChanged(uiCulture));
 		}
 

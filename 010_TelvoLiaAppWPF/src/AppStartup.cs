@@ -144,7 +144,8 @@ namespace TelvoLia.App.WPF
 
             builder.Register(ar => ar.Resolve<IEventBus>().DefaultScope).SingleInstance();
 
-            builder.RegisterType<NotificationService>().As<INotificationService>().SingleInstance().AutoActivate();
+            // Not AutoActivate: the service reads the main window, so App resolves it once the window exists.
+            builder.RegisterType<NotificationService>().As<INotificationService>().SingleInstance();
 
             builder.Register(_ => dialogService).As<ICommonDialogService>().SingleInstance();
 
@@ -278,6 +279,7 @@ namespace TelvoLia.App.WPF
             // This is not a single instance: each resolve reads UserContext again from the user
             // service.
             builder.Register(ar => ar.Resolve<IUserService>().UserContext).As<IUserContext>();
+            builder.Register<TelvoLia.SDK.Interfaces.ILifetimeScope, DefaultLifetimeScope>();
 
             builder.RegisterSI<IMainViewModel, MainViewModel>();
 
@@ -344,8 +346,6 @@ namespace TelvoLia.App.WPF
 
             builder.RegisterPD<IBarcodeCameraDialog, BarCodeCamera>();
 
-            builder.RegisterPD<IBarcodeCameraDialog, BarCodeCamera>();
-
             builder.RegisterPD<ICameraDialog, Camera>();
 
             builder.RegisterPD<IChangeLanguageDialog, ChangeLanguageDialog>();
@@ -359,10 +359,11 @@ namespace TelvoLia.App.WPF
             builder.RegisterPD<ICopyResponseDialog, CopyResponseDialog>();
 
             // The factories pass their arguments as TypedParameters, so each argument type has to
-            // be distinct and has to match a constructor parameter of the resolved class.
+            // be distinct and has to match a constructor parameter of the resolved class; the two
+            // flags of a history item share a type, so they go by name.
             builder.RegisterFactory<TaskHistoryItemFactory>(_ => (model, isCreationItem, newHistoryDesign) =>
                 _.Resolve<ITaskHistoryItemViewModel>(TypedParameter.From(model),
-                    TypedParameter.From(isCreationItem), TypedParameter.From(newHistoryDesign)));
+                    new NamedParameter("isCreationItem", isCreationItem), new NamedParameter("newHistoryDesign", newHistoryDesign)));
 
             builder.RegisterFactory<ExtendedResponseFactory>(_ => (formVm, response, editAllowed, taskDTO, task) =>
                 _.Resolve<IResponseViewModel>(TypedParameter.From(formVm), TypedParameter.From(response),
@@ -458,6 +459,7 @@ namespace TelvoLia.App.WPF
             builder.RegisterPD<IMyTaskViewModel, MyTaskViewModel>((inst, ctx) =>
                 inst.TasksViewModel = ctx.Resolve<IMyTasksViewModel>());
             builder.RegisterPD<ITaskDefinitionViewModel, TaskDefinitionViewModel>();
+            builder.Register<ITaskDefinitionsViewModel, TaskDefinitionsViewModel>();
 
             builder.RegisterPD<ITeamTasksFiltersViewModel, TeamFiltersViewModel>();
             builder.RegisterPD<IMyTasksFiltersViewModel, FiltersViewModel>();
@@ -507,8 +509,6 @@ namespace TelvoLia.App.WPF
             });
 
             builder.Register<IViewModelService, ViewModelService>();
-
-            builder.Register<ITeamTasksViewModel, TeamTasksViewModel>();
 
             builder.Register<ITeamTasksViewModel, TeamTasksViewModel>((inst, ctx) =>
             {

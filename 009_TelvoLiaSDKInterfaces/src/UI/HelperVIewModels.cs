@@ -8,6 +8,8 @@ namespace TelvoLia.SDK.Interfaces.UI
 {
     public interface ICustomDialogButtonViewModel : IAbstractViewModel, INotifyPropertyChanged
     {
+        CustomDialogButton CustomDialogButton { get; }
+
         Style Style { get; }
     }
 

@@ -124,10 +124,10 @@ namespace TelvoLia.SDK.UI.Commands
                 GetResource("Logout.DialogTitle"),
                 message,
                 new CustomDialogButton(
-                    CustomDialogButtonKind.Yes,
+                    CustomDialogButtonKind.POSITIVE,
                     GetResource("Logout.LogoutButtonLabel"),
                     !this.IsAnySyncInProgress()),
-                new CustomDialogButton(CustomDialogButtonKind.No,
+                new CustomDialogButton(CustomDialogButtonKind.NEGATIVE,
                 GetResource("CustomDialog.CancelButtonLabel"),
                 this.IsAnySyncInProgress()));
 
@@ -135,7 +135,7 @@ namespace TelvoLia.SDK.UI.Commands
             {
                 switch (kind)
                 {
-                    case CustomDialogButtonKind.Yes:
+                    case CustomDialogButtonKind.POSITIVE:
                         // The busy state is read again at click time, because uploads or sync may
                         // have ended while the dialog was open.
                         await Logout(this.IsAnySyncInProgress());
@@ -206,7 +206,7 @@ namespace TelvoLia.SDK.UI.Commands
             _navigationService.NavigateTo<ILoginPage>(Some<Action<ILoginPage>>(async (page) =>
             {
                 await page.ViewModel.ApplyBranding();
-                page.ViewModel.PrefillLastLoggedParams(await _userService.GetAccount());
+                page.ViewModel.PrefillLastLoggedParams(await _userService.GetAccount(cts.Token));
                 page.ViewModel.InvalidateAll();
             }));
             System.GC.Collect();

@@ -91,7 +91,7 @@ namespace TelvoLia.SDK.UI.Controls
                 return (new System.Windows.Point(position.X, position.Y), new Size(w, h));
             }, 
             (width, heigth, desiredWidth, desiredHeight) => new Rect(
-                    width - width / 2,
+                    desiredWidth - width / 2,
                     desiredHeight - heigth / 2,
                     width,
                     heigth
@@ -119,7 +119,7 @@ namespace TelvoLia.SDK.UI.Controls
                 return (new System.Windows.Point(position.X, position.Y), new Size(w, size.Height));
             }, 
             (width, heigth, desiredWidth, desiredHeight) => new Rect(
-                    width / 2,
+                    desiredWidth - width / 2,
                     0,
                     width,
                     heigth
@@ -145,7 +145,7 @@ namespace TelvoLia.SDK.UI.Controls
             }, 
             (width, heigth, desiredWidth, desiredHeight) => new Rect(
                 0,
-                heigth / 2,
+                desiredHeight - heigth / 2,
                 width,
                 heigth
                 ));

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using TelvoLia.SDK.DTO.Entities.Entries;
 using TelvoLia.SDK.DTO.Entities.Tasks;
 
 namespace TelvoLia.SDK.UI.Controls

@@ -10,7 +10,6 @@ using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Extensions;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces;
-using TelvoLia.SDK.Interfaces.EventAggregation;
 using TelvoLia.SDK.Interfaces.Services.Tasks;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.UI.Controls;
@@ -170,9 +169,9 @@ namespace TelvoLia.SDK.UI.Converters
         {
             switch (val)
             {
-                case UploadStatus.Uploaded:
+                case UploadStatus.Yes:
                     return GetResource("Tasks.CardView.UploadedStatusYesLabel");
-                case UploadStatus.New:
+                case UploadStatus.No:
                     return GetResource("Tasks.CardView.UploadedStatusNoLabel");
                 case UploadStatus.Failed:
                     return GetResource("Tasks.CardView.UploadedStatusFailedLabel");
@@ -185,9 +184,9 @@ namespace TelvoLia.SDK.UI.Converters
         {
             switch (val)
             {
-                case UploadStatus.Uploaded:
+                case UploadStatus.Yes:
                     return GetResource("Tasks.TaskDetails.UploadedStatusYesLabel");
-                case UploadStatus.New:
+                case UploadStatus.No:
                     return GetResource("Tasks.TaskDetails.UploadedStatusNoLabel");
                 case UploadStatus.Failed:
                     return GetResource("Tasks.TaskDetails.UploadedStatusFailedLabel");
@@ -200,11 +199,11 @@ namespace TelvoLia.SDK.UI.Converters
         {
             switch (val)
             {
-                case Uploading:
+                case Upload:
                     return GetResource("SyncStageToReadableConverter.Uploading");
-                case SettingUp:
+                case Settings:
                     return GetResource("SyncStageToReadableConverter.SettingUp");
-                case Downloading:
+                case Download:
                     return GetResource("SyncStageToReadableConverter.Downloading");
                 default:
                     throw new NotSupportedException($"{nameof(SyncStages)}.{val} is currently not supported");
@@ -236,11 +235,11 @@ namespace TelvoLia.SDK.UI.Converters
                     return GetResource("TasksSortFieldToReadableConverter.ReadUnread") ?? "";
                 case TasksSortFields.Uploaded:
                     return GetResource("TasksSortFieldToReadableConverter.Uploaded") ?? "";
-                case TasksSortFields.TaskStatus:
+                case TasksSortFields.Status:
                     return GetResource("TasksSortFieldToReadableConverter.TaskStatus") ?? "";
-                case TasksSortFields.TaskType:
+                case TasksSortFields.TaskDefinitionName:
                     return GetResource("TasksSortFieldToReadableConverter.TaskType") ?? "";
-                case TasksSortFields.TaskSummary:
+                case TasksSortFields.Summary:
                     return GetResource("TasksSortFieldToReadableConverter.TaskSummary") ?? "";
                 case TasksSortFields.CustomProperty:
                     return customPropertyName ?? "";
@@ -320,7 +319,7 @@ namespace TelvoLia.SDK.UI.Converters
                     var columnName = ((Binding)((DataGridBoundColumn) column).Binding).Path.Path;
                     // Converts the column's pixel width into an approximate character budget,
                     // scaled against ten wide "W" characters.
-                    var columnWidth = (MyTasksViewModel.GetColumnWidth(columnName, ValueType.String).Value /
+                    var columnWidth = (MyTasksViewModel.GetColumnWidth(columnName, ValueType.STRING).Value /
                                       MyTasksViewModel._gridColumnMeasureWidth) *
                                       "WWWWWWWWWW".Length;
 

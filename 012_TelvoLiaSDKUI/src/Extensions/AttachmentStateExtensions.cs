@@ -16,15 +16,16 @@ namespace TelvoLia.SDK.UI.Extensions
             {
                 get
                 {
-                    // New, uploadable and uploading attachments share the on-device string. Any
-                    // state not listed throws, and the Loading constant is never returned here.
+                    // Client-only, replaced and downloaded attachments share the on-device string; one
+                    // deleted on the client is empty. Any state not listed throws, and the Loading
+                    // constant is never returned here.
                     return state switch
                     {
-                        AttachmentState.Uploadable => ExistsOnDevice,
-                        AttachmentState.New => ExistsOnDevice,
-                        AttachmentState.UploadInProgress => ExistsOnDevice,
-                        AttachmentState.DownloadNeeded => ExistsOnServer,
-                        AttachmentState.Empty => Empty,
+                        AttachmentState.ReplacedOnClient => ExistsOnDevice,
+                        AttachmentState.OnlyClient => ExistsOnDevice,
+                        AttachmentState.BothServerAndClient => ExistsOnDevice,
+                        AttachmentState.OnlyServer => ExistsOnServer,
+                        AttachmentState.DeletedOnClient => Empty,
                         _ => throw new NotSupportedException(nameof(state))
                     };
                 }

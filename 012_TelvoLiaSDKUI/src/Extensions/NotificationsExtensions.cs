@@ -10,25 +10,32 @@ namespace TelvoLia.SDK.UI.Extensions
     {
         private static readonly IResourceHandler _resourceHandler = new ResourceHandler();
         /// <summary>
-        /// Maps a bulk action and its outcome to the matching Sent, Success or Failed type. Any
-        /// type without a bulk-action pairing yields None.
+        /// Upload is the one bulk action the program also runs on its own, so its failed items stay
+        /// selected.
         /// </summary>
-        public static Option<NotificationTypes> GetResultNotificationType(this NotificationTypes notificationType, bool success)
+        public static bool IsAutomaticTask(this NotificationTypes notificationType) => notificationType == NotificationTypes.BulkUploadInProgress;
+
+        /// <summary>
+        /// Maps a bulk action (its in-progress type; assign-to-me and unassign are the reassign
+        /// variants) and its outcome to the matching Successful or Failed type. Any type without a
+        /// bulk-action pairing yields None.
+        /// </summary>
+        public static Option<NotificationTypes> GetResultNotificationType(NotificationTypes notificationType, bool success)
         {
             return notificationType switch
             {
-                NotificationTypes.BulkActionReassignInformation when success => NotificationTypes.BulkActionReassignInformationSent,
-                NotificationTypes.BulkActionReassignInformation when !success => NotificationTypes.BulkActionReassignInformationFailed,
-                NotificationTypes.BulkActionReassignAll when !success => NotificationTypes.BulkActionReassignAllFailed,
-                NotificationTypes.BulkActionReassignAll when success => NotificationTypes.BulkActionReassignAllSuccess,
-                NotificationTypes.BulkActionReassign when !success => NotificationTypes.BulkActionReassignFailed,
-                NotificationTypes.BulkActionReassign when success => NotificationTypes.BulkActionReassignSuccess,
-                NotificationTypes.BulkActionChangeDueDate when !success => NotificationTypes.BulkActionChangeDueDateFailed,
-                NotificationTypes.BulkActionChangeDueDate when success => NotificationTypes.BulkActionChangeDueDateSuccess,
-                NotificationTypes.BulkActionChangeStatus when !success => NotificationTypes.BulkActionChangeStatusFailed,
-                NotificationTypes.BulkActionChangeStatus when success => NotificationTypes.BulkActionChangeStatusSuccess,
-                NotificationTypes.BulkActionUpload when !success => NotificationTypes.BulkActionUploadFailed,
-                NotificationTypes.BulkActionUpload when success => NotificationTypes.BulkActionUploadSuccess,
+                NotificationTypes.BulkUnassignInProgress when success => NotificationTypes.BulkUnassignSuccessful,
+                NotificationTypes.BulkUnassignInProgress when !success => NotificationTypes.BulkUnassignFailed,
+                NotificationTypes.BulkAssignToMeInProgress when !success => NotificationTypes.BulkAssignToMeFailed,
+                NotificationTypes.BulkAssignToMeInProgress when success => NotificationTypes.BulkAssignToMeSuccessful,
+                NotificationTypes.BulkReassignInProgress when !success => NotificationTypes.BulkReassignFailed,
+                NotificationTypes.BulkReassignInProgress when success => NotificationTypes.BulkReassignSuccessful,
+                NotificationTypes.BulkChangeDueDateInProgress when !success => NotificationTypes.BulkChangeDueDateFailed,
+                NotificationTypes.BulkChangeDueDateInProgress when success => NotificationTypes.BulkChangeDueDateSuccessful,
+                NotificationTypes.BulkChangeStatusInProgress when !success => NotificationTypes.BulkChangeStatusFailed,
+                NotificationTypes.BulkChangeStatusInProgress when success => NotificationTypes.BulkChangeStatusSuccessful,
+                NotificationTypes.BulkUploadInProgress when !success => NotificationTypes.BulkUploadFailed,
+                NotificationTypes.BulkUploadInProgress when success => NotificationTypes.BulkUploadSuccessful,
                 _ => None
             };
         }
@@ -39,12 +46,12 @@ namespace TelvoLia.SDK.UI.Extensions
             // success message.
             public Option<string> SuccessMessageFormat => notificationType switch
             {
-                NotificationTypes.BulkActionReassignInformationSent => _resourceHandler.GetResource<string>("Toast.BulkActionReassignSuccessMessage"),
-                NotificationTypes.BulkActionReassignAllSuccess => _resourceHandler.GetResource<string>("Toast.BulkActionReassignSuccessMessage"),
-                NotificationTypes.BulkActionReassignSuccess => _resourceHandler.GetResource<string>("Toast.BulkActionReassignSuccessMessage"),
-                NotificationTypes.BulkActionChangeDueDateSuccess => _resourceHandler.GetResource<string>("Toast.BulkActionChangeDueDateSuccessMessage"),
-                NotificationTypes.BulkActionChangeStatusSuccess => _resourceHandler.GetResource<string>("Toast.BulkActionChangeStatusSuccessMessage"),
-                NotificationTypes.BulkActionUploadSuccess => _resourceHandler.GetResource<string>("Toast.BulkActionUploadSuccessMessage"),
+                NotificationTypes.BulkUnassignSuccessful => _resourceHandler.GetResource<string>("Toast.BulkActionReassignSuccessMessage"),
+                NotificationTypes.BulkAssignToMeSuccessful => _resourceHandler.GetResource<string>("Toast.BulkActionReassignSuccessMessage"),
+                NotificationTypes.BulkReassignSuccessful => _resourceHandler.GetResource<string>("Toast.BulkActionReassignSuccessMessage"),
+                NotificationTypes.BulkChangeDueDateSuccessful => _resourceHandler.GetResource<string>("Toast.BulkActionChangeDueDateSuccessMessage"),
+                NotificationTypes.BulkChangeStatusSuccessful => _resourceHandler.GetResource<string>("Toast.BulkActionChangeStatusSuccessMessage"),
+                NotificationTypes.BulkUploadSuccessful => _resourceHandler.GetResource<string>("Toast.BulkActionUploadSuccessMessage"),
                 _ => None
             };
 
@@ -52,12 +59,12 @@ namespace TelvoLia.SDK.UI.Extensions
             // type yields None.
             public Option<string> CancelMessageFormat => notificationType switch
             {
-                NotificationTypes.BulkActionReassignInformationFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignCancelMessage"),
-                NotificationTypes.BulkActionReassignAllFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignCancelMessage"),
-                NotificationTypes.BulkActionReassignFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignCancelMessage"),
-                NotificationTypes.BulkActionChangeDueDateFailed => _resourceHandler.GetResource<string>("Toast.BulkActionChangeDueDateCancelMessage"),
-                NotificationTypes.BulkActionChangeStatusFailed => _resourceHandler.GetResource<string>("Toast.BulkActionChangeStatusCancelMessage"),
-                NotificationTypes.BulkActionUploadFailed => _resourceHandler.GetResource<string>("Toast.BulkActionUploadCancelMessage"),
+                NotificationTypes.BulkUnassignFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignCancelMessage"),
+                NotificationTypes.BulkAssignToMeFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignCancelMessage"),
+                NotificationTypes.BulkReassignFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignCancelMessage"),
+                NotificationTypes.BulkChangeDueDateFailed => _resourceHandler.GetResource<string>("Toast.BulkActionChangeDueDateCancelMessage"),
+                NotificationTypes.BulkChangeStatusFailed => _resourceHandler.GetResource<string>("Toast.BulkActionChangeStatusCancelMessage"),
+                NotificationTypes.BulkUploadFailed => _resourceHandler.GetResource<string>("Toast.BulkActionUploadCancelMessage"),
                 _ => None
             };
 
@@ -65,12 +72,12 @@ namespace TelvoLia.SDK.UI.Extensions
             // also has a failure text.
             public Option<string> FailureMessageFormat => notificationType switch
             {
-                NotificationTypes.BulkActionReassignInformationFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignFailureMessage"),
-                NotificationTypes.BulkActionReassignAllFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignFailureMessage"),
-                NotificationTypes.BulkActionReassignFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignFailureMessage"),
-                NotificationTypes.BulkActionChangeDueDateFailed => _resourceHandler.GetResource<string>("Toast.BulkActionChangeDueDateFailureMessage"),
-                NotificationTypes.BulkActionChangeStatusFailed => _resourceHandler.GetResource<string>("Toast.BulkActionChangeStatusFailureMessage"),
-                NotificationTypes.BulkActionUploadFailed => _resourceHandler.GetResource<string>("Toast.BulkActionUploadFailureMessage"),
+                NotificationTypes.BulkUnassignFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignFailureMessage"),
+                NotificationTypes.BulkAssignToMeFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignFailureMessage"),
+                NotificationTypes.BulkReassignFailed => _resourceHandler.GetResource<string>("Toast.BulkActionReassignFailureMessage"),
+                NotificationTypes.BulkChangeDueDateFailed => _resourceHandler.GetResource<string>("Toast.BulkActionChangeDueDateFailureMessage"),
+                NotificationTypes.BulkChangeStatusFailed => _resourceHandler.GetResource<string>("Toast.BulkActionChangeStatusFailureMessage"),
+                NotificationTypes.BulkUploadFailed => _resourceHandler.GetResource<string>("Toast.BulkActionUploadFailureMessage"),
                 _ => None
             };
         }

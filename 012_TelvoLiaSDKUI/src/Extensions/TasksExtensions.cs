@@ -79,6 +79,24 @@ namespace TelvoLia.SDK.UI.Extensions
         private static Action _emptyAction = () => { };
 
         /// <summary>
+        /// Runs the bulk action on the task; true once it has completed. A cancelled run throws
+        /// AggregateException, which the bulk actions processor counts as cancelled.
+        /// </summary>
+        public static async Task<bool> PerformTask(this ITaskViewModel task, BulkAction action, CancellationToken cancellationToken)
+        {
+            try
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                await action(task, cancellationToken);
+                return true;
+            }
+            catch (OperationCanceledException e)
+            {
+                throw new AggregateException(e);
+            }
+        }
+
+        /// <summary>
         /// Returns a shared no-op action when none of the assignee actions are visible, so callers
         /// can invoke the result without a null check.
         /// </summary>

@@ -15,7 +15,7 @@ namespace TelvoLia.SDK.UI.Localization
 {
     public static class Localization
     {
-        public static IList<Language> Languages { get; }
+        public static IList<Language> Languages { get; set; }
 
         /// <summary>
         /// When no entry matches the current culture's two-letter code, the language marked
@@ -39,7 +39,7 @@ namespace TelvoLia.SDK.UI.Localization
         public static string UILanguage { get; set; }
 
         /// <summary>
-        /// The id is lowercased to form the resource name, so resource keys must be lowercase.
+        /// The id is the resource name as given, so pt-BR and id-ID keep their case.
         /// Returns false when the resource is missing, is not a byte array or does not load as a
         /// LocalizationResourceDictionary.
         /// </summary>
@@ -48,7 +48,7 @@ namespace TelvoLia.SDK.UI.Localization
             System.Collections.ObjectModel.Collection<ResourceDictionary> dictionaries,
             System.Resources.ResourceManager rm)
         {
-            var dictionary = LoadLocalizationDictionary(rm, langId.ToLower());
+            var dictionary = LoadLocalizationDictionary(rm, langId);
 
             return dictionary
                 .Match(dict => SwitchLanguageInternal(dictionaries, dict), () => false);

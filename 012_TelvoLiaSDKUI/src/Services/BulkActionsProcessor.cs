@@ -52,7 +52,7 @@ public class BulkActionsProcessor : IBulkActionsProcessor
             _tasksInProgress.Clear();
 
             _eventBus.Publish(new TasksInvalidationRequested());
-        }, SubscriptionLifetime.ParentLifetimeScope, lifetimeScope);
+        }, SubscriptionLifetime.Scoped, lifetimeScope);
     }
 
     /// <summary>
@@ -193,7 +193,7 @@ public class BulkActionsProcessor : IBulkActionsProcessor
                     {
                         _interopService.SetBulkActionsFeedbackNotificationShown();
 
-                        _eventBus.Publish(new PositiveNotificationWithHyperlinkRequested(NotificationTypes.PermanentNotification,
+                        _eventBus.Publish(new PositiveNotificationWithHyperlinkRequested(NotificationTypes.UserFeedbackRequested,
                             _resourceHandler.GetResource<string>("BulkActionsFeeadbackHeader"),
                             _resourceHandler.GetResource<string>("BulkActionsFeeadbackText"),
                             _resourceHandler.GetResource<string>("BulkActionsFeeadbackHyperlinkText"),

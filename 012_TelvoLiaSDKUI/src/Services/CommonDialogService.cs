@@ -46,11 +46,11 @@ public class CommonDialogService : ICommonDialogService
         new CustomDialog(_eventBus, new(
             title,
             message,
-            CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.Positive, true),
-            CustomDialogButtonExtensions.GetCancelButton(CustomDialogButtonKind.Neutral, false)),
+            CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.POSITIVE, true),
+            CustomDialogButtonExtensions.GetCancelButton(CustomDialogButtonKind.NEUTRAL, false)),
             async kind =>
             {
-                if (kind == CustomDialogButtonKind.Positive)
+                if (kind == CustomDialogButtonKind.POSITIVE)
                 {
                     okAction();
                 }
@@ -69,13 +69,13 @@ public class CommonDialogService : ICommonDialogService
         new CustomDialog(_eventBus, new(
             _resourceHandler.GetResource<string>(@event.MessageKey),
             _resourceHandler.GetResource<string>(@event.TitleKey),
-            CustomDialogButtonExtensions.GetCustomButton(@event.LeftButtonTitleKey, CustomDialogButtonKind.Positive, true),
-            CustomDialogButtonExtensions.GetCustomButton(@event.RightButtonTitleKey, CustomDialogButtonKind.Negative, false)),
+            CustomDialogButtonExtensions.GetCustomButton(@event.LeftButtonTitleKey, CustomDialogButtonKind.POSITIVE, true),
+            CustomDialogButtonExtensions.GetCustomButton(@event.RightButtonTitleKey, CustomDialogButtonKind.NEGATIVE, false)),
             async kind =>
             {
                 // The left button is mapped to Positive, so every other result runs the
                 // right-button action.
-                if (kind == CustomDialogButtonKind.Positive)
+                if (kind == CustomDialogButtonKind.POSITIVE)
                 {
                     @event.LeftButtonAction?.Invoke();
                 }
@@ -96,11 +96,11 @@ public class CommonDialogService : ICommonDialogService
         new CustomDialog(_eventBus, new(
             title,
             message,
-            new(CustomDialogButtonKind.Positive, positiveActionTitle, true),
-            new(CustomDialogButtonKind.Negative, negativeActionTitle, false)),
+            new(CustomDialogButtonKind.POSITIVE, positiveActionTitle, true),
+            new(CustomDialogButtonKind.NEGATIVE, negativeActionTitle, false)),
             async kind =>
             {
-                if (kind == CustomDialogButtonKind.Positive)
+                if (kind == CustomDialogButtonKind.POSITIVE)
                 {
                     okAction();
                 }
@@ -118,7 +118,7 @@ public class CommonDialogService : ICommonDialogService
         new CustomDialog(_eventBus, new(
             title ?? CustomDialog.WarningTitle,
             message,
-            CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.Positive, true)),
+            CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.POSITIVE, true)),
             async kind =>
             {
                 okAction?.Invoke();
@@ -131,7 +131,7 @@ public class CommonDialogService : ICommonDialogService
         new CustomDialog(_eventBus, new(
             CustomDialog.ErrorTitle,
             message,
-            CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.Positive, true)),
+            CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.POSITIVE, true)),
             async kind =>
             {
                 okAction?.Invoke();
@@ -144,7 +144,7 @@ public class CommonDialogService : ICommonDialogService
         new CustomDialog(_eventBus, new(
             CustomDialog.SuccessTitle,
             message,
-            CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.Positive, true)),
+            CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.POSITIVE, true)),
             async kind =>
             {
                 okAction?.Invoke();
@@ -160,7 +160,7 @@ public class CommonDialogService : ICommonDialogService
         return new CustomDialog(_eventBus, new(
             title,
             message,
-            CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.Positive, true)),
+            CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.POSITIVE, true)),
             async kind =>
             {
                 okAction?.Invoke();

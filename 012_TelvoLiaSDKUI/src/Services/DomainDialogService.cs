@@ -1,4 +1,6 @@
 using Autofac;
+using LanguageExt;
+using TelvoLia.Common;
 using TelvoLia.SDK.DTO.Entities.Tasks;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces;
@@ -9,6 +11,7 @@ using TelvoLia.SDK.Interfaces.UI.Gallery;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.Interfaces.UI.Tasks.Filters;
 using TelvoLia.SDK.UI.Extensions;
+using static LanguageExt.Prelude;
 
 namespace TelvoLia.SDK.UI.Services;
 
@@ -23,6 +26,20 @@ public partial class DomainDialogService(IEventBus eventBus, IComponentContext s
            ? dialog.Barcode
            : None,
            () => None);
+
+    /// <summary>
+    /// The camera dialog, or None after a warning when no camera is found.
+    /// </summary>
+    private Option<T> GetCameraDialog<T>() where T : ICommonCameraDialog
+    {
+        var dialog = scope.Resolve<T>();
+        if (dialog.CameraAvailable)
+            return dialog;
+        eventBus.Publish(new WarningDialogRequested(
+            resourceHandler.GetResource<string>(ResourceKeys.Voting.CameraNotFoundDialogMessage),
+            resourceHandler.GetResource<string>(ResourceKeys.Voting.CameraNotFoundDialogTitle)));
+        return None;
+    }
 
     public Option<string> ShowCameraDialog()
         => GetCameraDialog<ICameraDialog>().Match(

@@ -13,8 +13,6 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Serilog;
 using TelvoLia.Common;
-using TelvoLia.SDK.DAL.Services;
-using TelvoLia.SDK.DataModels.Services.UITaskService;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Extensions;
@@ -203,11 +201,11 @@ public class ExportService : IExportService
             attachmentDownloader: _attachmentDownloader,
             viewModelService: _viewModelService,
             domainDialogService: _domainDialogService,
-            jsEngine: jsEngine,
+            webEngine: jsEngine,
             temporaryFileManager: _temporaryFileManager,
             fileManager: _fileManager,
             webViewResourceHandler: _webViewResourceHandler,
-            rootViewModel: responseViewModel,
+            formResponseViewModel: responseViewModel,
             taskService: taskService,
             tasksService: _tasksService,
             formsService: _formsService,
@@ -216,8 +214,8 @@ public class ExportService : IExportService
             responseFactory: responseFactory,
             dmCache: _dmCache,
             dataModelsService: _dataModelsService,
-            initParameters: new VotingInitParams(
-                VotingMode.PDFExport,
+            initParams: new VotingInitParams(
+                VotingMode.View,
                 answers.Match(a => a, () => string.Empty),
                 string.Empty,
                 false,
@@ -369,7 +367,7 @@ public class ExportService : IExportService
             // user picks a name.
             InProgress = false;
 
-            if (_featureService.IsFeatureAvaiable(AppFeatures.ShowExportDialogToPdf))
+            if (_featureService.IsFeatureAvaiable(AppFeatures.customize_rbr_file_name_opx677))
             {
                 // The user's name gets ".pdf" appended. When no name is returned, the default name
                 // in the downloads folder is used.
@@ -431,8 +429,8 @@ public class ExportService : IExportService
         // for them to load.
         return responseViewModel.Attachments
             .Filter(a => questionsIds.Contains(a.QuestionId) &&
-                         a.State != AttachmentState.DELETED &&
-                         a.State != AttachmentState.DELETE_PENDING)
+                         a.State != AttachmentState.Deleted &&
+                         a.State != AttachmentState.DeletedOnClient)
             .ToList();
     }
 

@@ -233,7 +233,7 @@ public class NotificationService : INotificationService
                     NotificationType = NotificationTypes.UploadSuccess,
                     Message = _resourceHandler.GetResource<string>("Toast.TaskSuccessfullyUploadedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.TaskSuccessfullyUploadedGroupingMessage"),
-                    ImageResourceName = "notificationUploadSucсessDrawingImage"
+                    ImageResourceName = "notificationUploadSuccessDrawingImage"
                 }),
                 (NotificationTypes.UploadFail, new NotificationInfo
                 {
@@ -372,7 +372,7 @@ public class NotificationService : INotificationService
                     NotificationType = NotificationTypes.ResponseUploadSuccess,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyUploadedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyUploadedGroupingMessage"),
-                    ImageResourceName = "notificationUploadSucсessDrawingImage"
+                    ImageResourceName = "notificationUploadSuccessDrawingImage"
                 }),
                 (NotificationTypes.ResponseUploadFail, new NotificationInfo
                 {

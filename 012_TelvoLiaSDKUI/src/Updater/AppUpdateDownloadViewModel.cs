@@ -28,14 +28,14 @@ public class AppUpdateDownloadViewModel : AbstractViewModel
         InstallUpdateCommand = new ActionCommand<AppUpdateDownloadViewModel>(() => EventBus.Publish(new AppUpdateInstallAndRelaunch()), this);
 
         EventBus.Subscribe<AppUpdateDownloadProgressChanged>(OnDownloadProgressChanged);
-        // The Static lifetime keeps the subscription for as long as the bus lives. A second view
+        // The Permanent lifetime keeps the subscription for as long as the bus lives. A second view
         // model would also react to every completion.
         EventBus.Subscribe<AppUpdateDownloadCompleted>(@event =>
         {
             IsDownloaded = true;
             // Refreshes the derived labels, which have no change notification of their own.
             InvalidateAll();
-        }, SubscriptionLifetime.Static);
+        }, SubscriptionLifetime.Permanent);
     }
 
     private void OnDownloadProgressChanged(AppUpdateDownloadProgressChanged @event)

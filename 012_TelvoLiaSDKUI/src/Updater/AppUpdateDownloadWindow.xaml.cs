@@ -24,13 +24,13 @@ public partial class AppUpdateDownloadWindow : Window, IDownloadProgress
                 Close();
                 this.EnableWindow();
             });
-        }, SubscriptionLifetime.Static);
+        }, SubscriptionLifetime.Permanent);
         ViewModel.EventBus.Subscribe<AppUpdateInstallAndRelaunch>(@event =>
         {
             Application.Current.Dispatcher.Invoke(this.EnableWindow);
             // This is raised on the thread that published the event, not on the dispatcher.
             InstallAndRelaunch?.Invoke(this, new EventArgs());
-        }, SubscriptionLifetime.Static);
+        }, SubscriptionLifetime.Permanent);
         // The main window becomes the owner and is disabled only while it is active. Otherwise the
         // window opens on its own.
         if (Application.Current.MainWindow.IsActive)

@@ -18,11 +18,11 @@ namespace TelvoLia.SDK.UI.Updater
 			RemindMeLaterCommand = new ActionCommand<UpdateAvailableViewModel>(() =>
 			{
 				EventBus.Publish(new AppUpdateAction(AppUpdateEvents.RemindMeLater));
-			}, this, UICommands.UpdateAppRemindMeLater);
+			}, this, UICommands.AppUpdateRemindMeLater);
 			InstallUpdateCommand = new ActionCommand<UpdateAvailableViewModel>(() =>
 			{
 				EventBus.Publish(new AppUpdateAction(AppUpdateEvents.InstallUpdate));
-			}, this, UICommands.UpdateAppInstallUpdate);
+			}, this, UICommands.AppUpdateInstallUpdate);
 		}
 
 		public AppCastItem AppCastItem { get; }

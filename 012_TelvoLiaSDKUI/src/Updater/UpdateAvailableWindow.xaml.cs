@@ -21,7 +21,7 @@ namespace TelvoLia.SDK.UI.Updater
 			DataContext = ViewModel;
 			Result = UpdateAvailableResult.None;
 
-			viewModel.EventBus.Subscribe<AppUpdateAction>(NotifyUserResponded, SubscriptionLifetime.Singleton);
+			viewModel.EventBus.Subscribe<AppUpdateAction>(NotifyUserResponded, SubscriptionLifetime.Permanent);
 			if (Application.Current.MainWindow.IsActive)
 			{
 				Owner = Application.Current.MainWindow;

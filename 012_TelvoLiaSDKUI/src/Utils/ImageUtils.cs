@@ -10,6 +10,7 @@ using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using TelvoLia.Common.Extensions;
+using TelvoLia.SDK.Interfaces.UI.Gallery;
 
 namespace TelvoLia.SDK.UI.Utils;
 
@@ -20,7 +21,7 @@ public static class ImageUtils
     /// Multiplying by Identity leaves the value unchanged. A non-invertible matrix (for example a
     /// zero scale) makes Invert throw.
     /// </summary>
-    public static Matrix GetMatrixDiff(Transform currentTransform)
+    public static Matrix GetMatrixDiff(this Transform currentTransform)
     {
         // Clone first so that inverting never touches the caller's transform.
         var moveMatrix = currentTransform.Clone().Value;

@@ -24,9 +24,9 @@ public static class PageRangeUtils
     }
 
     /// <summary>
-    /// This expects input that already passed IsRangeValid, because int.Parse throws on bad text. A
-    /// range end is capped at pageCount, but a single page or a range start is not. Duplicates are
-    /// kept, so "1-3,2" gives 1,2,2,3.
+    /// This expects input that already passed IsRangeValid, because int.Parse throws on bad text.
+    /// Only pages 1 to pageCount are kept, each once and in order, so "1-3,2,9" with 5 pages gives
+    /// 1,2,3.
     /// </summary>
     public static IEnumerable<int> ParseRanges(string range, int pageCount)
     {
@@ -58,7 +58,7 @@ public static class PageRangeUtils
             }
         }
 
-        return fullRange.Order();
+        return fullRange.Where(page => page >= 1 && page <= pageCount).Distinct().Order();
     }
 
     private static bool ValidateRange(string ranges)
@@ -109,7 +109,7 @@ public static class PageRangeUtils
     // Чтобы все было валидно не должно быть полных диапазонов с обратным порядком (типа 4-1) или с одинаковыми значениями (1-1)
     private static bool ValidateSubRanges(int[][] subranges)
     {
-        // Sub-ranges of any other length, such as "1-2-3", are rejected.
-        return subranges.All(a => a.Length == 1 || (a.Length == 2 && a[0] < a[1]));
+        // Sub-ranges of any other length, such as "1-2-3", are rejected, and so is page 0.
+        return subranges.All(a => (a.Length == 1 || (a.Length == 2 && a[0] < a[1])) && a[0] > 0);
     }
 }

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
 using LanguageExt;
-using TelvoLia.SDK.Core.Entities;
 using Application = System.Windows.Application;
 
 namespace TelvoLia.SDK.UI.ViewModels

@@ -52,10 +52,10 @@ namespace TelvoLia.SDK.UI.ViewModels
             Logger = CreateLogger(parrentLogger.ForContext(GetType()));
             // A language change raises change notification for every property so bound localized
             // text refreshes.
-            eventBus.Subscribe<LanguageChanged>(@event => InvalidateAll(), SubscriptionLifetime.Owner, lifetimeScope)
-                .Subscribe<GlobalCancellationRequested>(OnGlobalCancellationRequested, SubscriptionLifetime.Owner, lifetimeScope)
-                .Subscribe<NotificationAreaStateChanged>(@event => HasVisibleNotifications = @event.HasNotifications, SubscriptionLifetime.Owner, lifetimeScope)
-                .Subscribe<NavPaneExpandedStateChanged>(@event => NavpaneExpanded = @event.IsExpanded, SubscriptionLifetime.Owner, lifetimeScope);
+            eventBus.Subscribe<LanguageChanged>(@event => InvalidateAll(), SubscriptionLifetime.Scoped, lifetimeScope)
+                .Subscribe<GlobalCancellationRequested>(OnGlobalCancellationRequested, SubscriptionLifetime.Scoped, lifetimeScope)
+                .Subscribe<NotificationAreaStateChanged>(@event => HasVisibleNotifications = @event.HasNotifications, SubscriptionLifetime.Scoped, lifetimeScope)
+                .Subscribe<NavPaneExpandedStateChanged>(@event => NavpaneExpanded = @event.IsExpanded, SubscriptionLifetime.Scoped, lifetimeScope);
         }
 
         public ImageSource LogoImage
@@ -226,7 +226,7 @@ namespace TelvoLia.SDK.UI.ViewModels
 
         protected void NotifyDeepLinkValidationFailed(DeepLinkValidationFailed deepLinkValidationFailed)
         {
-            NegativeNotification(NotificationTypes.DeeplinkValidationError);
+            NegativeNotification(NotificationTypes.DeepLinkValidationFailed);
         }
 
         public void NegativeNotification(NotificationTypes notificationType)

@@ -24,7 +24,7 @@ namespace TelvoLia.SDK.UI.ViewModels
             _url = customLinkInfo.Url;
 
             // The command receives this view model as its parameter.
-            OpenLinkCommand = new ParameteredRelayCommand<ICustomLinkViewModel, string>(a => a.StartProcessUsingShellExecute(), this, UICommands.Open);
+            OpenLinkCommand = new ParameteredRelayCommand<ICustomLinkViewModel, string>(a => a.StartProcessUsingShellExecute(), this, UICommands.CustomLink);
         }
 
         public string Label => _label;

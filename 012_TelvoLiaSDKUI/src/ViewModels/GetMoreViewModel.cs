@@ -40,7 +40,7 @@ namespace TelvoLia.SDK.UI.ViewModels
                     IsSyncing = @event.State.In(SyncState.Started);
                     InvalidateAll();
                 }),
-                SubscriptionLifetime.AppInstance,
+                SubscriptionLifetime.Scoped,
                 (ILifetimeScope)UserContext);
 
             GetMoreCommand = new RelayCommand<IGetMoreViewModel>(async @_ =>
@@ -58,10 +58,10 @@ namespace TelvoLia.SDK.UI.ViewModels
                     await settingsService.UpdateSettings(newLimit);
                     // A full sync is requested so items past the old limit get fetched under the
                     // new one.
-                    EventBus.Publish(new SyncRequested(SyncType.Everything, SyncTriggeredBy.EngineAutostart));
+                    EventBus.Publish(new SyncRequested(SyncType.Full, SyncTriggeredBy.GetMore));
                 },
-                Some((IGetMoreViewModel)this),
-                UICommands.GetMore,
+                this,
+                UICommands.GetMoreItems,
                 Some(() => true));
         }
 
@@ -81,7 +81,7 @@ namespace TelvoLia.SDK.UI.ViewModels
         {
             get
             {
-                if (!_featureService.IsFeatureAvaiable(AppFeatures.DownloadGet) || IsSyncing)
+                if (!_featureService.IsFeatureAvaiable(AppFeatures.win_getMore_opx647) || IsSyncing)
                     return false;
 
                 var (count, limit, isLocked) = _getParams();

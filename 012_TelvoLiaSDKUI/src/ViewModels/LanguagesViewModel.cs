@@ -40,13 +40,13 @@ namespace TelvoLia.SDK.UI.ViewModels
             SelectLanguageCommand = new ParameteredRelayCommand<ILanguagesViewModel, ILanguageViewModel>(p =>
             {
                 SelectedLanguage = p;
-            }, Some((ILanguagesViewModel)this), UICommands.SelectedLanguage);
+            }, this, UICommands.LanguageChooserUserControlSelectLanguageCommand);
 
             ClearSearchFieldCommand = new ActionCommand<ILanguagesViewModel>(() =>
             {
                 // Null empties the filter, so the full list shows and the clear button hides.
                 SearchString = null;
-            }, Some((ILanguagesViewModel)this), UICommands.ClearSearchField);
+            }, Some((ILanguagesViewModel)this), UICommands.LanguageChooserUserControlClearSearchFieldCommand);
         }
 
         public ICommand SelectLanguageCommand { get; }

@@ -34,12 +34,12 @@ namespace TelvoLia.SDK.UI.ViewModels
             SelectAllCommand = new ActionCommand<IMainViewModel>(() =>
             {
                 EventBus.Publish(new SelectAllTasksRequested());
-            }, Some((IMainViewModel)this), UICommands.SelectAllTasks);
+            }, Some((IMainViewModel)this), UICommands.TasksSelectAll);
 
             ClearSelectionCommand = new ActionCommand<IMainViewModel>(() =>
             {
                 EventBus.Publish(new ClearTasksSelectionRequested());
-            }, Some((IMainViewModel)this), UICommands.ClearTasksSelection);
+            }, Some((IMainViewModel)this), UICommands.ClearSelection);
 
             EventBus.Subscribe<AppStateChanged>(OnAppStateChanged);
         }
@@ -87,7 +87,7 @@ namespace TelvoLia.SDK.UI.ViewModels
         }
 
 
-        public Option<(double Width, double Height, WindowState State)> RestoreWindowPositionAndState()
+        public Option<(double width, double height, WindowState WindowState)> RestoreWindowPositionAndState()
         {
             try
             {

@@ -14,59 +14,27 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Serilog;
-using Serilog.Templates;
-using Serilog.Templates.Themes;
 using Serilog.Configuration;
 using ToastNotifications;
 using ToastNotifications.Messages;
 using TelvoLia.Common;
-using TelvoLia.Common.Converters;
-using TelvoLia.Common.ExtensionMethods;
-using TelvoLia.Common.MarkupExtensions;
-using TelvoLia.Common.Tools.Authentication;
-using TelvoLia.Common.Tools.FileProcessing;
 using TelvoLia.SDK.DAL;
-using TelvoLia.SDK.DAL.CitrixAPI;
 using TelvoLia.SDK.DataModels;
-using TelvoLia.SDK.DataModels.UODM;
 using TelvoLia.SDK.DeepLinks;
-using TelvoLia.SDK.DeepLinks.OpenUI;
-using TelvoLia.SDK.Dtos;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Stats;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Events.Settings;
-using TelvoLia.SDK.Events.SyncRequests;
-using TelvoLia.SDK.ExtensionMethods;
-using TelvoLia.SDK.Infrastructure;
 using TelvoLia.SDK.Interfaces;
-using TelvoLia.SDK.Interfaces.Dtos;
-using TelvoLia.SDK.Interfaces.Settings;
 using TelvoLia.SDK.Interfaces.Synchronization;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.Display.Fields;
 using TelvoLia.SDK.Interfaces.UI.Forms;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.UI.Commands;
 using TelvoLia.SDK.UI.Controls;
-using TelvoLia.SDK.UI.ExtensionMethods;
-using TelvoLia.SDK.UI.Forms;
-using TelvoLia.SDK.UI.Presentation.EventProviders;
 using TelvoLia.SDK.UI.Services;
 using TelvoLia.SDK.UI.Timers;
-using TelvoLia.SDK.UI.Tools;
 using TelvoLia.SDK.UI.ViewModels.Dashboards;
-using TelvoLia.SDK.UI.ViewModels.ExternalUri;
-using TelvoLia.SDK.UI.ViewModels.Filters;
 using TelvoLia.SDK.UI.ViewModels.Forms;
-using TelvoLia.SDK.UI.ViewModels.History;
-using TelvoLia.SDK.UI.ViewModels.Settings;
-using TelvoLia.SDK.UI.ViewModels.Tasks.DisplayAttributesGroups;
-using TelvoLia.SDK.UI.Views.Designing.Dashboards;
-using TelvoLia.SDK.UI.Views.Designing.Filters;
-using TelvoLia.SDK.UI.Views.Designing.History;
-using TelvoLia.SDK.UI.Views.Webpages;
-using TelvoLia.SDK.UI.Views.Windows;
 using static LanguageExt.Prelude;
 
 
@@ -78,19 +46,9 @@ namespace TelvoLia.SDK.UI.ViewModels
 
         private void BindEvents()
         {
-            // The configuration is saved and the progress indicator hidden before the
-            // LogoutStarted check, so both still happen when a later event arrives during a
-            // logout. The filter and the inner check both guard against a second logout, because
-            // the filter runs before the async handler starts.
+            // The filter guards against a second logout while one is under way.
             EventBus.Subscribe<LogoutByUnauthorizedRequested>(
-            async @event =>
-            {
-                BootstrapConfiguration.Save();
-                MahAppsProgressIndicator.Hide();
-                if (LogoutStarted) return;
-                LogoutMessage = AbstractViewModel.GetResource("LoginErrorInvalidCredentials");
-                await this.PerformLogout(DeepLinkOrigin.None);
-            },
+                OnLogoutByUnauthorizedRequested,
                 @event => !LogoutStarted,
                 SubscriptionLifetime.Permanent,
                 null);
@@ -110,8 +68,8 @@ namespace TelvoLia.SDK.UI.ViewModels
             // Once lifetime: only the first inactivity event logs the user out; later ones are not
             // handled.
             EventBus.Subscribe<ForceLogoutByUserInactivityRequested>(
-                async @event => await this.PerformLogout(DeepLinkOrigin.None),
-                SubscriptionLifetime.Once,
+                OnForceLogoutByUserInactivityRequested,
+                SubscriptionLifetime.OneTime,
                 null
             );
 
@@ -130,14 +88,12 @@ namespace TelvoLia.SDK.UI.ViewModels
                 SubscriptionLifetime.Scoped,
                 UserContext);
 
-            // The command states are refreshed only after the sync routine has finished, so
-            // upload, upload-all and backup availability reflect the new sync state.
+            // The bound states are refreshed only after the sync routine has finished, so upload-all
+            // and sync availability reflect the new sync state.
             EventBus.Subscribe<SyncStateChanged>(async @event =>
                 {
                     await SyncStateChangedPerformRoutine(@event);
-                    UploadCommand.RaiseCanExecuteChanged();
-                    UploadAllCommand.RaiseCanExecuteChanged();
-                    BackupCommand.RaiseCanExecuteChanged();
+                    InvalidateAll();
                 },
                 SubscriptionLifetime.Scoped,
                 UserContext);
@@ -154,8 +110,8 @@ namespace TelvoLia.SDK.UI.ViewModels
             EventBus.Subscribe<SwitchToTeamTasksRequested>(@event => SwitchToTeamTasksCommand.Execute(this), SubscriptionLifetime.Scoped, UserContext);
             EventBus.Subscribe<TaskModified>(@event => { InvalidateAll(); }, SubscriptionLifetime.Scoped, UserContext);
 
-            // Upload-all requests always run with the All sub-type.
-            EventBus.Subscribe<UploadAllRequested>(@event => UploadAllCommand.Execute(Some(SyncSubType.All)), SubscriptionLifetime.Scoped, UserContext);
+            // Upload-all requests always run without a sub-type, which means everything.
+            EventBus.Subscribe<UploadAllRequested>(@event => UploadAllCommand.Execute(Option<SyncSubType>.None), SubscriptionLifetime.Scoped, UserContext);
             EventBus.Subscribe<UploadAllProgressChanged>(UpdateUploadAllProgress, SubscriptionLifetime.Scoped, UserContext);
 
             EventBus.Subscribe<SyncProgressChanged>(UpdateSyncProgress, SubscriptionLifetime.Scoped, UserContext);
@@ -315,11 +271,11 @@ namespace TelvoLia.SDK.UI.ViewModels
         private IStartFormItemViewModel[] GetStartFormItems(Option<IViewModelBase> selection) =>
             FormsViewModel.Forms
                 .Filter(formVM => formVM.IsVisible)
-                .Map(formVM => new StartFormItemViewModel(formVM, selection, () => GetDisabledStartFormItemMessage(formVM.IsInactive)))
+                .Map(formVM => CreateFormStartItem(formVM, selection))
                 .Append(
                     TasksViewModel.TaskDefinitions
                         .Filter(tdVM => tdVM.Model.CreateTask && tdVM.HasAttachedForm)
-                        .Map(tdVM => new StartFormItemViewModel(tdVM, selection, () => GetDisabledStartFormItemMessage(GetTDState(tdVM))))
+                        .Map(tdVM => CreateTaskDefinitionStartItem(tdVM, selection))
                 )
                 .OrderBy(item => item.Title)
                 .ToArray();
@@ -333,7 +289,7 @@ namespace TelvoLia.SDK.UI.ViewModels
         /// </summary>
         private async Task<IEnumerable<IStartFormItemViewModel>> GetRecentStartFormItems(IStartFormItemViewModel[] startFormItems) =>
             startFormItems.Length < 5
-                ? Array.Empty<IStartFormItemViewModel>()
+                ? System.Array.Empty<IStartFormItemViewModel>()
                 : await _settingsService.GetUsageHistory()
                     .Match(
                         history => 
@@ -345,7 +301,7 @@ namespace TelvoLia.SDK.UI.ViewModels
                                 .Map(total =>  GetStartFormItemById(total.ItemType, total.ItemId, startFormItems))
                                 .Filter(item => item.IsSome)
                                 .Bind(item => item),
-                        () => Array.Empty<IStartFormItemViewModel>()
+                        () => System.Array.Empty<IStartFormItemViewModel>()
                     );
 
         /// <summary>

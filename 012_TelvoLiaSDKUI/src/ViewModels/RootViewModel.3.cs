@@ -10,41 +10,21 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Windows;
 using ToastNotifications;
-using TelvoLia.Common.Helpers;
-using TelvoLia.SDK.DAL.Interfaces;
-using TelvoLia.SDK.DataModels.Filtering.Users;
 using TelvoLia.SDK.DeepLinks;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Responses;
 using TelvoLia.SDK.DTO.Tasks;
-using TelvoLia.SDK.DTO.Users;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Interfaces.System;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.AppBar;
-using TelvoLia.SDK.Interfaces.UI.AppBar.Commands;
-using TelvoLia.SDK.Interfaces.UI.AppBar.SyncStatus;
-using TelvoLia.SDK.Interfaces.UI.Filtering;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Interfaces.UI.Notifications;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
-using TelvoLia.SDK.Interfaces.UI.Windows;
-using TelvoLia.SDK.Interfaces.Users;
-using TelvoLia.SDK.Messages;
 using TelvoLia.SDK.Synchronization;
 using TelvoLia.SDK.UI.Extensions;
-using TelvoLia.SDK.UI.ViewModels.UsersModule;
 using TelvoLia.SDK.UI.Views;
-using TelvoLia.SDK.UI.Windows;
 using static LanguageExt.Prelude;
-using static TelvoLia.Common.Constants;
-using static TelvoLia.Common.Helpers.Delegates;
-using static TelvoLia.SDK.Synchronization.Definitions.SyncDefinitions;
 using File = System.IO.File;
-using SortDirection = TelvoLia.SDK.DTO.SortDirection;
 
 namespace TelvoLia.SDK.UI.ViewModels;
 
@@ -62,9 +42,9 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
             // even if a lookup or cast throws.
             await TasksViewModel.TDLoadSemaphore.WaitAsync();
 
-            // When the form exists, the matching task definition is flagged as having an attached
-            // form; when it does not, the matching task definition gets the inactive actions
-            // instead. The async lambdas only run synchronous work, so awaiting Match adds no
+            // When the form exists, the matching task definition gets its form view model; when it
+            // does not, the matching task definition's state is refreshed, which marks it
+            // inactive. The async lambdas only run synchronous work, so awaiting Match adds no
             // extra ordering.
             await FormsViewModel.Forms
                 .ToArray()
@@ -73,72 +53,21 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                     async formVM => TasksViewModel.TaskDefinitions
                         .ToArray()
                         .Find(tdVM => tdVM.Model.FormId == formVM.Model.FormId)
-                        .Iter(tdVM => tdVM.HasAttachedForm = true),
+                        .Iter(tdVM => tdVM.SetFormViewModel(formVM)),
                     async () => TasksViewModel.TaskDefinitions
                         .ToArray()
                         .Find(tdVM => tdVM.Model.FormId == @event.FormId)
-                        .Iter(async tdVM => await TasksViewModel.DoTDInactiveActions(tdVM)));
+                        .Iter(tdVM => tdVM.UpdateTDState()));
 
-            // Only task definitions flagged above are wired to the cached data models, so a form
-            // that was not found never gets a data model here.
+            // Only a task definition given its form above is refreshed and has its resources
+            // marked loaded.
             await TasksViewModel.TaskDefinitions
                 .ToArray()
-                .Find(tdVM => tdVM.HasAttachedForm && tdVM.Model.FormId == @event.FormId)
+                .Find(tdVM => tdVM.HasAttachedForm && tdVM.Model.FormId == @event.FormId && tdVM.FormViewModel != null)
                 .IfSomeAsync(async tdVM =>
                 {
                     UIInvoke(tdVM.UpdateTDState);
                     tdVM.FormViewModel.ResourcesLoaded = true;
-
-                    // A task definition with its own model id and either a view id or an assigned
-                    // view id gets its data model elsewhere, so it keeps only the state and
-                    // resource updates made above.
-                    if (tdVM.Model.ContactManagerModelId != default && (tdVM.Model.ContactManagerViewId != default || tdVM.Model.AssignedViewId != default))
-                    {
-                        return;
-                    }
-
-                    var resourceCache = MemoryCache.Default;
-                    var dataModelsKeys = GetDataModelsCacheKey(LoadContext.Tasks);
-                    // Both cache reads may return null when the tasks context has not been cached
-                    // yet; each falls back to an empty value instead of throwing.
-                    var dataModelsToUpdate = (DataModel?)resourceCache.Get(dataModelsKeys.DataModel);
-
-                    dataModelsToUpdate = dataModelsToUpdate ?? new DataModel();
-
-                    // Keeps only the root's children whose model id is listed in the form's child
-                    // ids, so the form sees just the data models it references.
-                    var currentModel = tdVM.FormViewModel.Model with
-                    {
-                        DataModel = dataModelsToUpdate.RootModel with
-                        {
-                            Children = dataModelsToUpdate.RootModel.Children.Where(model =>
-                                tdVM.FormViewModel.Model.DataModelChildIds.Contains(model
-                                    .ContactManagerModelId))
-                        }
-                    };
-
-                    var dataModelRootVMs =
-                        (DataModelViewModel[]?)resourceCache.Get(dataModelsKeys.DataModelViewModels) ??
-                        Array.Empty<DataModelViewModel>();
-
-                    // Reuses the cached view model that matches model id, view id and assigned
-                    // view id all three; if none matches, a new one is built around the filtered
-                    // model.
-                    var dataModelVM = dataModelRootVMs.Find(model =>
-                            model.Model.ContactManagerModelId == tdVM.FormViewModel.Model.ContactManagerModelId &&
-                            model.Model.ContactManagerViewId == tdVM.FormViewModel.Model.ContactManagerViewId &&
-                            model.Model.AssignedViewId == tdVM.FormViewModel.Model.AssignedViewId)
-                        .IfNone(() => new DataModelViewModel(serviceProvider: _serviceProvider)
-                        {
-                            Model = currentModel.DataModel
-                        });
-
-                    tdVM.FormViewModel.DataModel = dataModelVM;
-                    tdVM.FormViewModel.DataModelLoaded = true;
-                    // The record is replaced with a copy before the view model is set on its data
-                    // model, so the view model ends up on the data model the form now holds.
-                    tdVM.FormViewModel.Model = tdVM.FormViewModel.Model with { DataModel = currentModel.DataModel };
-                    tdVM.FormViewModel.Model.DataModel.ViewModel = dataModelVM;
                 });
         }
         finally
@@ -281,7 +210,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         var hasFormsBefore = FormsViewModel.Forms.Any();
         // Captured before StartLoadContent replaces the forms, so the before/after comparison
         // below sees the old list.
-        var oldFormsVersions = FormsViewModel.Forms.ToArray() ?? Array.Empty<IFormViewModel>();
+        var oldFormsVersions = FormsViewModel.Forms.ToArray() ?? System.Array.Empty<IFormViewModel>();
 
         FormsMetadataLoaded = true;
 
@@ -359,7 +288,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         await _userService.LoadSyncSettings();
         InvalidateAll();
         TasksViewModel.InvalidateAll();
-        TasksViewModel.ResetTasksFilters(resetTasksSort: true);
+        TasksViewModel.ResetTasksFilters();
         FormsViewModel.InvalidateAll();
 
         TabsMetadataLoaded = true;
@@ -398,20 +327,20 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     private void UpdateSyncStage(SyncStageChanged @event)
     {
         // Each stage event marks that stage done and starts the next, advancing progress in
-        // thirds: Started goes to 33, SyncSettings to 66, Download to 100. Other stages change
+        // thirds: Upload goes to 33, Settings to 66, Download to 100. Other stages change
         // nothing.
         switch (@event.Stage)
         {
-            case SyncStages.Started:
+            case SyncStages.Upload:
                 UploadStageCompleted = true;
                 UploadStageStarted = false;
 
                 SyncSettingStageStarted = true;
                 SyncProgress = 33;
-                SyncStage = SyncStages.SyncSettings;
+                SyncStage = SyncStages.Settings;
 
                 break;
-            case SyncStages.SyncSettings:
+            case SyncStages.Settings:
                 SyncSettingStageCompleted = true;
                 SyncSettingStageStarted = false;
 
@@ -497,7 +426,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
             // later.
             if (SyncInProgress)
             {
-                NegativeNotification(NotificationTypes.SyncInProgress);
+                NegativeNotification(NotificationTypes.DeepLinkCannotBeProcessedDueToSyncInProgress);
                 return;
             }
 
@@ -521,12 +450,12 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
             // available.
             if (sequence.DeepLink.Sync)
             {
-                EventBus.Publish(new SyncRequested(SyncType.Before, SyncTriggeredBy.TabSync));
+                EventBus.Publish(new SyncRequested(SyncType.Incremental, SyncTriggeredBy.DeepLink));
                 return;
             }
 
             await ExecuteDeepLinkSequence(sequence);
-            NegativeNotification(NotificationTypes.DataNotAvailable);
+            NegativeNotification(NotificationTypes.DeepLinkTargetNotFound);
         });
     }
     #endregion

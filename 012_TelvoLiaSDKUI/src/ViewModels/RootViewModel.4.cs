@@ -6,10 +6,9 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using LanguageExt;
 using LanguageExt.UnsafeValueAccess;
+using Serilog;
 using static LanguageExt.Prelude;
 using TelvoLia.SDK.Core;
-using TelvoLia.SDK.DAL.Networking;
-using TelvoLia.SDK.DAL.Services.History;
 using TelvoLia.SDK.DataModels;
 using TelvoLia.SDK.DeepLinks;
 using TelvoLia.SDK.DTO;
@@ -18,20 +17,11 @@ using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Dashboards;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Interfaces.UI.History;
-using TelvoLia.SDK.Interfaces.UI.History.Chains;
 using TelvoLia.SDK.Interfaces.UI.Login;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.Synchronization;
 using LanguageExt.Pretty;
-using TelvoLia.SDK.Core.Managers.UpdateMgr;
-using TelvoLia.SDK.DataModels.Auth;
-using TelvoLia.SDK.DataModels.Forms;
-using TelvoLia.SDK.DataModels.Tasks;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Enums;
-using TelvoLia.SDK.Interfaces.Adapters;
-using TelvoLia.SDK.Interfaces.Events;
 using TelvoLia.SDK.UI.Extensions;
 using TelvoLia.SDK.UI.Views.Dialogs;
 using TelvoLia.SDK.UI.Views.Pages;
@@ -43,39 +33,47 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     private async Task ExecuteDeepLinkSequence(DeepLinkSequence sequence)
     {
         // Steps run in order, and each one awaits the previous step's navigation. If the link asks
-        // for a sync and the current view switches to "update", the remaining steps are dropped.
+        // for a sync and a sync has started, the remaining steps are dropped and the link is kept
+        // for the run after that sync.
         foreach (AppState step in sequence.Sequence)
         {
             await MoveToAppState(sequence.DeepLink, step);
-            if (sequence.DeepLink.Sync && CurrentLanguageView.Equals("update"))
-                break;
+            if (sequence.DeepLink.Sync && SyncInProgress)
+                return;
         }
+
+        // Both the service and the startup parameters are cleared so the same link is not replayed
+        // by a later sync.
+        _deepLinkService.SetDeepLinkSequenceToNone();
+        _startupParameters.DeepLink = None;
     }
 
     /// <summary>
     /// Collapses the sequence to a single target step. The team-task check runs first: when no team
-    /// task is available for the loaded definitions, the result is Home no matter what the link
+    /// task is available for the loaded definitions, the result is Default no matter what the link
     /// asks for.
     /// </summary>
     private async Task<Arr<AppState>> OptimizeDeepLinkSequence(DeepLinkSequence sequence)
     {
-        // if Arr contains Home, then the current user doesn't have any Team Tasks, since tasks subordinates are resolved on server.
+        // if Arr contains Default, then the current user doesn't have any Team Tasks, since tasks subordinates are resolved on server.
         if (!await _taskManagementService.IsTeamTaskAvailable(TasksViewModel.TaskDefinitions
-                .Select(a => a.TaskDefinitionId).ToArray()))
-            return new List<AppState> { AppState.Home }.ToArr();
+                .Select(a => a.TaskDefinitionId).ToArray(), CancellationToken))
+            return new List<AppState> { AppState.Default }.ToArr();
 
         // Walks from the deepest step back toward the start, so the most specific step that can be
-        // reached wins. Example: for [Tasks, TaskManagement, TaskEdit], if the task is found, the
-        // result is [TaskEdit]. If only the definition is found, the result is [TaskManagement].
+        // reached wins. Example: for [MyTasks, TaskDefinition, EditTaskResponse], if the task is
+        // found, the result is [EditTaskResponse]. If only the definition is found, the result is
+        // [TaskDefinition].
         foreach (var step in sequence.Sequence.Reverse())
         {
-            // Only TaskEdit, TaskManagement and Task can pass this check. Every other step returns
-            // false and is skipped, so a sequence made only of those other steps ends at Home.
+            // Only EditTaskResponse, TaskDefinition and Task can pass this check. Every other step
+            // returns false and is skipped, so a sequence made only of those other steps ends at
+            // Default.
             if (await IsManagedDeepLinkStepAvailable(sequence.DeepLink, step))
                 return new List<AppState> { step }.ToArr();
         }
 
-        return new List<AppState> { AppState.Home }.ToArr();
+        return new List<AppState> { AppState.Default }.ToArr();
         
     }
 
@@ -83,12 +81,12 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     {
         return state switch
         {
-            AppState.TaskEdit => await deepLink.TaskId.MatchAsync(
-                async taskId => await _tasksService.GetTask(taskId, CancellationToken) != null,
+            AppState.EditTaskResponse => await deepLink.TaskId.MatchAsync(
+                async taskId => (await _tasksService.GetTask(taskId, CancellationToken)).IsSome,
                 () => false),
 
-            AppState.TaskManagement => await deepLink.TaskDefinitionId.MatchAsync(
-                    async taskDefinitionId => await _tasksService.GetTaskDefinition(taskDefinitionId, CancellationToken) != null,
+            AppState.TaskDefinition => await deepLink.TaskDefinitionId.MatchAsync(
+                    async taskDefinitionId => (await _tasksService.GetTaskDefinition(taskDefinitionId, CancellationToken)).IsSome,
                     () => false),
 
             AppState.Task => await IsTaskViewDeepLinkStepAvailable(),
@@ -99,187 +97,88 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         async Task<bool> IsTaskViewDeepLinkStepAvailable()
         {
             // A managed view needs only the task itself to exist.
-            if (deepLink.TaskViewMode.Match(tvm => tvm == TaskViewMode.Managed, () => false) &&
+            if (deepLink.TaskViewMode.Match(tvm => tvm == TaskViewMode.Management, () => false) &&
                 await deepLink.TaskId.MatchAsync(
-                    async taskId => await _tasksService.GetTask(taskId, CancellationToken) != null,
+                    async taskId => (await _tasksService.GetTask(taskId, CancellationToken)).IsSome,
                     () => false))
                 return true;
 
             // A read-only view needs a response id in the link and a form that can still be used.
             // The task id is not consulted on this path.
-            return deepLink.TaskViewMode.Match(tmv => tmv == TaskViewMode.Readonly && deepLink.ResponseId.IsSome, () => false)
+            return deepLink.TaskViewMode.Match(tmv => tmv == TaskViewMode.View && deepLink.ResponseId.IsSome, () => false)
                 && await deepLink.FormId.MatchAsync(
                     async formId => await _formsService.IsFormAvailableForUsage(formId, CancellationToken), 
                     () => false);
         }
     }
 
+    /// <summary>
+    /// Each state navigates where its name says: home, the tasks list, a task definition, a task,
+    /// a task's form, the forms list, a form, or a new, viewed or edited response.
+    /// </summary>
     private async Task MoveToAppState(ParsedDeepLink deepLink, AppState state)
     {
+        this.deepLink = deepLink;
         switch (state)
         {
-            case AppState.Tasks:
-                // Single requires the link's definition id to match exactly one loaded definition,
-                // otherwise it throws. Without an id, the first definition is taken, which also
-                // throws when the list is empty.
-                TasksViewModel.SelectedTaskDefinition = deepLink.TaskDefinitionId.Match(
-                    Some: id => TasksViewModel.TaskDefinitions.Single(a=>a.TaskDefinitionId == id),
-                    None: ()=> TasksViewModel.TaskDefinitions.First());
+            case AppState.Default:
+                MoveToDefaultPage(true);
+                break;
 
+            case AppState.MyTasks:
                 TasksExpanded = true;
+                if (isDeepLinkManaged)
+                    await NavigateTasksTo();
+                else
+                    await NavigateToTasks(false);
+                break;
 
-                var metadata = 
-                    deepLink.TaskDefinitionId.Match(
-                        Some: tdid => _metadataLoader.ResolveDefinitionId(tdid, deepLink.TaskDefinitionType),
-                        None: ()=>Option<MetadataLoadedEventArgs>.None
-                    );
-
-                // This load runs without being awaited, so the step can move on before the extra
-                // metadata arrives. Do may therefore run after the later code in this case.
-                deepLink.LoadMetadata.IfSome(async request =>
-                {
-                    var loadMetadataSucceed = await _metadataLoader.LoadAdditionalMetadata(request);
-                    loadMetadataSucceed.IfSome(Do);
-                });
-
-                metadata.IfSome(Do);
-
-                // Points the pending sequence at the resolved definition id, so later steps of the
-                // same link use it, and then tells listeners the metadata is ready.
-                void Do(MetadataLoadedEventArgs appDefinitions)
-                {
-                    _deepLinkService.DeepLinkSequence.IfSome(deepLinkSequence =>
-                    {
-                        deepLinkSequence.DeepLink = deepLink.Copy(
-                            TaskDefinitionId: appDefinitions.TaskDefinitionId);
-                    });
-
-                    EventBus.Publish(new MetadataLoaded(
-                        appDefinitions.AppDefinitionsViewModel,
-                        appDefinitions.TaskDefinitionId));
-                }
-
+            case AppState.TaskDefinition:
+                // Without an id in the link, the first definition is taken.
+                await deepLink.TaskDefinitionId
+                    .Match(id => TasksViewModel.TaskDefinitions.Find(a => a.TaskDefinitionId == id),
+                        () => TasksViewModel.TaskDefinitions.HeadOrNone())
+                    .IfSomeAsync(td => NavigateToTaskDefinition(isDeepLinkManaged, td, () => Task.CompletedTask));
                 break;
 
             case AppState.Task:
-                
-                // The task lookup is awaited before the view opens. The view receives the Option
-                // as it is, and None opens it with no task.
-                var task = await deepLink.TaskId.Match(
-                    Some: tid => _tasksService.GetTask(tid, CancellationToken),
-                    None: ()=>Task.FromResult(Option<MyTask>.None));
-
-                deepLink.LoadMetadata.IfSome(async request =>
+            case AppState.ViewTaskResponse:
+            case AppState.EditTaskResponse:
+                // The task lookup is awaited before the view opens. A task's form is opened for the
+                // form states only; a missing task shows the default page.
+                var task = await NavigateToTask(isDeepLinkManaged);
+                if (task.IsNone)
                 {
-                    var loadMetadataSucceed = await _metadataLoader.LoadAdditionalMetadata(request);
-                    loadMetadataSucceed.IfSome(Do);
-                });
-
-                // if task is received - we have it's task definition
-                task.MatchSome(t=>
-                {
-                    _metadataLoader.ResolveDefinitionId(t.ModelContract.TaskDefinitionId, deepLink.TaskDefinitionType)
-                        .IfSome(Do);
-                });
-
-                // This write keeps the link's own definition id. It runs synchronously, before a
-                // Do that awaits the metadata load, so that later Do can still override it.
-                _deepLinkService.DeepLinkSequence.IfSome(deepLinkSequence =>
-                {
-                    deepLinkSequence.DeepLink = deepLink.Copy(
-                        TaskDefinitionId: deepLink.TaskDefinitionId);
-                });
-                
-                await BottomSheetTaskViewService.Show(
-                            task: task,
-                            appId: deepLink.AppId,
-                            taskDefinitionType: deepLink.TaskDefinitionType,
-                            taskViewMode: deepLink.TaskViewMode,
-                            taskViewType: deepLink.TaskViewType,
-                            initialTaskAction: deepLink.TaskViewAction);
-                
-                void Do(MetadataLoadedEventArgs appDefinitions)
-                {
-                    _deepLinkService.DeepLinkSequence.IfSome(deepLinkSequence =>
-                    {
-                        deepLinkSequence.DeepLink = deepLink.Copy(
-                            TaskDefinitionId: appDefinitions.TaskDefinitionId);
-                    });
-
-                    EventBus.Publish(new MetadataLoaded(
-                        appDefinitions.AppDefinitionsViewModel,
-                        appDefinitions.TaskDefinitionId));
+                    Sad();
+                    break;
                 }
 
+                var taskVM = task.IfNoneUnsafe((ITaskViewModel)null);
+                if (state == AppState.Task)
+                    await NavigateToTask(isDeepLinkManaged, taskVM.TaskDefinition, taskVM, () => Task.CompletedTask);
+                else
+                    await NavigateToTask(isDeepLinkManaged, taskVM.TaskDefinition, taskVM);
                 break;
 
-            case AppState.Form:
-                if (deepLink.LoadMetadata.IsSome)
-                {
-                    // Here the metadata load is awaited, unlike the Tasks and Task steps, so the
-                    // form list reflects it before a form is picked.
-                    var status = await _metadataLoader.LoadAdditionalMetadata((LoadMetadataRequest)deepLink.LoadMetadata);
-                    status.IfSome(x =>
-                    {
-                        _deepLinkService.DeepLinkSequence.IfSome(deepLinkSequence =>
-                        {
-                            deepLinkSequence.DeepLink = deepLink.Copy(
-                                TaskDefinitionId: x.TaskDefinitionId);
-                        });
-
-                        EventBus.Publish(new MetadataLoaded(
-                            x.AppDefinitionsViewModel,
-                            x.TaskDefinitionId));
-                    });
-                }
-
-                // Sets both this view model's and FormsViewModel's selection. First throws if no
-                // form has the link's id, or if the list is empty when the id is absent.
-                FormsViewModel.SelectedForm = deepLink.FormId.Match(Some: id => { SelectedForm = Some<IFormViewModel>(FormsViewModel.Forms.First(a=>a.Model.Id == id)); return SelectedForm;},
-                    None: () =>
-                    { SelectedForm = Some<IFormViewModel>(FormsViewModel.Forms.First()); return SelectedForm; });
+            case AppState.Forms:
+                NavigateToFormsCommand.Execute(null);
                 FormsExpanded = true;
                 break;
 
-            case AppState.Response:
+            case AppState.Form:
+                GetManagedForm().Match(form => NavigateToForm(form, () => { }), () => Sad());
+                break;
 
-                if (deepLink.LoadMetadata.IsSome)
-                {
-                    var status = await _metadataLoader.LoadAdditionalMetadata((LoadMetadataRequest)deepLink.LoadMetadata);
-                    if (status.IsSome)
-                    {
-                        _deepLinkService.DeepLinkSequence.IfSome(deepLinkSequence =>
-                        {
-                            deepLinkSequence.DeepLink = deepLink.Copy(
-                                TaskDefinitionId: status.ValueUnsafe().TaskDefinitionId);
-                        });
-                    }
-                }
+            case AppState.NewResponse:
+                NavigateToCachedResponse();
+                break;
 
-                // Produces a form only when the response id, the form id and the fetched response
-                // are all present. A missing piece keeps the current selection.
-                var responseResult = 
-                       from responseId in deepLink.ResponseId 
-                       from formId in deepLink.FormId
-                       from response in _responsesService.GetResponse(responseId, CancellationToken)
-                       select FormsViewModel.Forms.First(f => f.Model.Id == formId);
+            case AppState.ViewResponse:
+                OpenResponseByDeeplink(false);
+                break;
 
-                // Select Response
-                
-                SelectedForm = responseResult.Match(a=>Some<IFormViewModel>(a), 
-                    ()=>СurrentlySelectedFormViewModel);
-
-                if (SelectedForm.IsSome)
-                {
-                    FormsViewModel.SelectedForm = SelectedForm;
-                    // Opens the first item of the selected form's history chain. First throws if
-                    // that chain has no items.
-                    await SelectedForm.ValueUnsafe().SelectedHistoryChain
-                        .HistoryItems.First().Open();
-                    
-                    FormsExpanded = true;
-                }
-
+            case AppState.EditResponse:
+                OpenResponseByDeeplink(true);
                 break;
         }
 
@@ -287,31 +186,31 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
     /// <summary>
     /// Checks that the link's final state can be opened: the referenced entity must exist and its
-    /// tab must be visible. postSync lets a Home link that requested a sync pass once the sync has
-    /// finished. Any state not listed passes.
+    /// tab must be visible. postSync lets a Default link that requested a sync pass once the sync
+    /// has finished. Any state not listed passes.
     /// </summary>
     private async Task<bool> CheckLinkTargetAvailability(DeepLinkSequence sequence, bool postSync = false)
     {
         return sequence.DeepLink.AppState switch
         {
-            AppState.Home => postSync || !sequence.DeepLink.Sync,
+            AppState.Default => postSync || !sequence.DeepLink.Sync,
             
             AppState.Forms => FormsTabVisible,
-            AppState.Tasks => TasksTabVisible,
-            AppState.AddResponse => await FormAvailable(sequence) && FormsTabVisible,
-            AppState.TaskManagement => IsDeepLinkManaged(sequence.DeepLink)
+            AppState.MyTasks => TasksTabVisible,
+            AppState.NewResponse => await FormAvailable(sequence) && FormsTabVisible,
+            AppState.TaskDefinition => IsDeepLinkManaged(sequence.DeepLink)
                                        || (await TaskDefinitionAvailable(sequence) && TasksTabVisible),
             
             AppState.Task => IsDeepLinkManaged(sequence.DeepLink) || 
                              (await TaskAvailable(sequence) && TasksTabVisible),
             
-            AppState.TaskEdit =>IsDeepLinkManaged(sequence.DeepLink) || 
+            AppState.EditTaskResponse =>IsDeepLinkManaged(sequence.DeepLink) || 
                                 (await TaskAvailable(sequence) && TasksTabVisible),
             
-            AppState.RespondToTask => await TaskAvailable(sequence) && TasksTabVisible,
+            AppState.ViewTaskResponse => await TaskAvailable(sequence) && TasksTabVisible,
 
-            AppState.Response => await ResponseAvailable(sequence) && FormsTabVisible,
-            AppState.ResponseEdit => await ResponseAvailable(sequence) && FormsTabVisible,
+            AppState.ViewResponse => await ResponseAvailable(sequence) && FormsTabVisible,
+            AppState.EditResponse => await ResponseAvailable(sequence) && FormsTabVisible,
             AppState.Form => await FormAvailable(sequence) && FormsTabVisible,
 
             _ => true
@@ -320,53 +219,42 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
     private static bool IsDeepLinkManaged(ParsedDeepLink deepLink)
     {
-        return deepLink.TaskViewMode.Match(mode => mode == TaskViewMode.Managed, () => false);
+        return deepLink.TaskViewMode.Match(mode => mode == TaskViewMode.Management, () => false);
     }
 
     private async Task<bool> FormAvailable(DeepLinkSequence sequence)
     {
-        var formAvailability = 
-            from formId in sequence.DeepLink.FormId
-            select _formsService.IsFormAvailableForUsage(formId, CancellationToken) ;
-        
-        return await formAvailability.MatchAsync(formId => formId, () => false);
+        return await sequence.DeepLink.FormId.MatchAsync(
+            formId => _formsService.IsFormAvailableForUsage(formId, CancellationToken),
+            () => false);
     }
 
     private async Task<bool> ResponseAvailable(DeepLinkSequence sequence)
     {
         // The response check also requires the form, so a response whose form is no longer usable
-        // counts as unavailable. A missing response id yields false without any call.
-        var resp =
-            from responseId in sequence.DeepLink.ResponseId
-            select async () =>
-                await FormAvailable(sequence)
-                && (await _responsesService.GetResponses(responseId, CancellationToken)).Any();
-        
-        return await resp.MatchAsync(async f => await f(), () => false);
+        // counts as unavailable. A missing response or form id yields false without any call.
+        return await sequence.DeepLink.ResponseId.MatchAsync(
+            async responseId => await FormAvailable(sequence)
+                && (await _responsesService.GetResponses(sequence.DeepLink.FormId.IfNone(0), CancellationToken)).Any(response => response.OnlineId == responseId),
+            () => false);
     }
     
     private async Task<bool> TaskAvailable(DeepLinkSequence sequence)
     {
         // Both the task id and the definition id must be present. A link carrying only a task id
         // fails here even if the task exists.
-        var tas =
-            from taskId in sequence.DeepLink.TaskId
-            from tdId in sequence.DeepLink.TaskDefinitionId
-            select async () =>
-                 await TaskDefinitionAvailable(sequence)
-                 && ((await _tasksService.GetTask(taskId, CancellationToken)) != null);
-
-        return await tas.MatchAsync(async f => await f(), () => false);
+        return await sequence.DeepLink.TaskId.MatchAsync(
+            async taskId => sequence.DeepLink.TaskDefinitionId.IsSome
+                && await TaskDefinitionAvailable(sequence)
+                && (await _tasksService.GetTask(taskId, CancellationToken)).IsSome,
+            () => false);
     }
     
     private async Task<bool> TaskDefinitionAvailable(DeepLinkSequence sequence)
     {
-        var result =
-            from tdId in sequence.DeepLink.TaskDefinitionId
-            select async () => 
-                (await _tasksService.GetTaskDefinition(tdId, CancellationToken)) != null;
-
-        return await result.MatchAsync(async f => await f(), () => false);
+        return await sequence.DeepLink.TaskDefinitionId.MatchAsync(
+            async tdId => (await _tasksService.GetTaskDefinition(tdId, CancellationToken)).IsSome,
+            () => false);
     }
 
     /// <summary>
@@ -379,7 +267,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         switch (SyncInProgress)
         {
             case true:
-                NegativeNotification(NotificationTypes.LogoutDuringOperationIsNotAllowed);
+                NegativeNotification(NotificationTypes.DeepLinkCannotBeProcessedDueToSyncInProgress);
                 break;
 
             default:
@@ -396,7 +284,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                                 // through.
                                 if (portalSettings.AvailableOffline == false)
                                 {
-                                    NegativeNotification(NotificationTypes.OfflineLoginIsNotAvailable);
+                                    NegativeNotification(NotificationTypes.DeepLinkPortalIsNotAvailableOffline);
                                     return;
                                 }
 
@@ -406,8 +294,8 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                                 // The dialog is created on the UI thread because this callback
                                 // runs after awaited network calls.
                                 UIInvoke(() => ShowDeepLinkLogoutDialog());
-                            }, error => NegativeNotification(NotificationTypes.CouldNotGetPortalConfiguration));
-                    }, error => NegativeNotification(NotificationTypes.CouldNotGetAccount));
+                            }, error => NegativeNotification(NotificationTypes.DeepLinkPortalNotFound));
+                    }, error => NegativeNotification(NotificationTypes.DeepLinkServerNotFound));
                 });
                 break;
         }
@@ -421,8 +309,8 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     {
         switch (_navigationService.CurrentAppState)
         {
-            case AppState.AddResponse:
-            case AppState.TaskEdit:
+            case AppState.NewResponse:
+            case AppState.EditTaskResponse:
                 // Adding a response or editing a task is blocked only while the voting page is
                 // actually shown.
                 if (IsOnVoting())
@@ -432,14 +320,13 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 }
                 break;
             
-            case AppState.RespondToTask:            
-            case AppState.Form:
-            case AppState.ResponseEdit:
+            case AppState.ViewTaskResponse:
+            case AppState.EditResponse:
                 ShowCannotProcessDeepLinkDueToEditModeDialog();
                 return false;
 
             case AppState.Task:
-            case AppState.Response:
+            case AppState.ViewResponse:
                 _navigationService.GoBack();
                 break;
         }
@@ -459,7 +346,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 ResourceHandler.GetResource<string>("DeepLink.CannotProcessDeepLinkDueToEditModeDialog.Message"),
                 new[]
                 {
-                    CommonDialogs.CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.Ok, true)
+                    CommonDialogs.CustomDialogButtonExtensions.GetOkButton(CustomDialogButtonKind.POSITIVE, true)
                 })
             , kind => Task.CompletedTask)
             .ShowDialogEx();
@@ -474,7 +361,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 // The order matters: prefill the login, cancel network traffic, end the user's
                 // scope, close storages, sign out, then detach handlers and show login. Storages
                 // close only after communications have stopped.
-                case CustomDialogButtonKind.Ok:
+                case CustomDialogButtonKind.POSITIVE:
                     EventBus.Publish(new LoginPrefillNeeded());
 
                     _userService.CancelAllCommunications();
@@ -491,8 +378,8 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                     break;
                 // Cancelling drops the pending link from the startup parameters and from the
                 // service, so it is not replayed later.
-                case CustomDialogButtonKind.Cancel:
-                    NegativeNotification(NotificationTypes.DeepLinkWasExecutionCanceled);
+                case CustomDialogButtonKind.NEUTRAL:
+                    NegativeNotification(NotificationTypes.DeepLinkCannotBeProcessed);
                     _startupParameters.DeepLink = None;
                     _deepLinkService.SetDeepLinkSequenceToNone();
                     break;
@@ -554,10 +441,10 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
             new[]
             {
                 new CustomDialogButton(
-                    CustomDialogButtonKind.Ok,
+                    CustomDialogButtonKind.POSITIVE,
                     ResourceHandler.GetResource<string>("DeepLink.GetDeepLinkLogoutDialog.LogoutButtonLabel"),
-                    isDefault: true),
-                CommonDialogs.CustomDialogButtonExtensions.GetCancelButton(CustomDialogButtonKind.Cancel, false)                        
+                    IsDefault: true),
+                CommonDialogs.CustomDialogButtonExtensions.GetCancelButton(CustomDialogButtonKind.NEUTRAL, false)                        
             });
     }
 
@@ -585,7 +472,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         var osInfo = Environment.OSVersion;
         var bit = Environment.Is64BitOperatingSystem ? "64" : "32";
         var appVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-        var myComputer = new Microsoft.VisualBasic.Devices.ComputerInfo();
+        var myComputer = new ComputerInfo();
 
         // The used figures are computed as total minus available. The first seven placeholders
         // take the positional arguments, so these differences are already built into the template
@@ -599,6 +486,32 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
             osInfo.VersionString, osInfo.Version,
             bit, appVersion, myComputer.TotalPhysicalMemory, myComputer.TotalVirtualMemory,
             myComputer.AvailablePhysicalMemory);
+    }
+
+    /// <summary>
+    /// The machine's memory figures, read with GlobalMemoryStatusEx as the Visual Basic
+    /// ComputerInfo does; that class is part of Windows Forms, which this project does not use.
+    /// </summary>
+    private sealed class ComputerInfo
+    {
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        private struct MemoryStatusEx
+        {
+            public uint Length, MemoryLoad;
+            public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtendedVirtual;
+        }
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);
+
+        private MemoryStatusEx _status = new() { Length = (uint)System.Runtime.InteropServices.Marshal.SizeOf<MemoryStatusEx>() };
+
+        public ComputerInfo() => GlobalMemoryStatusEx(ref _status);
+
+        public ulong TotalPhysicalMemory => _status.TotalPhys;
+        public ulong AvailablePhysicalMemory => _status.AvailPhys;
+        public ulong TotalVirtualMemory => _status.TotalVirtual;
+        public ulong AvailableVirtualMemory => _status.AvailVirtual;
     }
 
     #endregion
@@ -648,7 +561,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         get => FormsViewModel.SelectedForm;
         set
         {
-            Logger.Information("[UI] executing command: {command}", UICommands.FormSelect);
+            Logger.Information("[UI] executing command: {command}", UICommands.NavPaneSelectForm);
 
             // Assigning None falls back to FormsViewModel's own pick instead of clearing the
             // selection.
@@ -681,7 +594,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 return;
             }
 
-            Logger.Information("[UI] executing command: {command}", UICommands.TaskDefinitionSelect);
+            Logger.Information("[UI] executing command: {command}", UICommands.NavPaneSelectTaskDefinition);
 
             // Refreshes the count of the definition being left, before the selection changes.
             TasksViewModel.SelectedTaskDefinition.UpdateTasksCount();
@@ -891,7 +804,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         {
             // Logs only actual changes, but still raises the change notification on every set.
             if (_navPaneShifted != value)
-                Logger.Information("[UI] executing command: {command}, newValue: {newValue}. ", UICommands.ShiftApplicationRight, value);
+                Logger.Information("[UI] executing command: {command}, newValue: {newValue}. ", UICommands.NavPaneShift, value);
             _navPaneShifted = value;
             OnPropertyChanged(nameof(NavPaneShifted));
         }
@@ -903,7 +816,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         set
         {
             if (_navPaneExpanded != value)
-                Logger.Information("[UI] executing command: {command}, newValue: {newValue}. ", UICommands.ExpandNavigationPaneToMouse, value);
+                Logger.Information("[UI] executing command: {command}, newValue: {newValue}. ", UICommands.NavPaneExpand, value);
             _navPaneExpanded = value;
             OnPropertyChanged(nameof(NavPaneExpanded));
 

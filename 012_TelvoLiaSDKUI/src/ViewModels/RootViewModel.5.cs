@@ -6,24 +6,16 @@ using Microsoft.Xaml.Behaviors.Core;
 using NetSparkle;
 using Newtonsoft.Json;
 using ToastNotifications.Messages;
-using TelvoLia.Common.Converters;
 using TelvoLia.Common.Extensions;
-using TelvoLia.SDK.DataModels.Constants;
-using TelvoLia.SDK.DataModels.Entities;
-using TelvoLia.SDK.DataModels.Internal;
 using TelvoLia.SDK.DeepLinks;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.UI.Behaviors;
 using TelvoLia.SDK.UI.Extensions;
-using TelvoLia.SDK.UI.ViewModels.Common;
-using TelvoLia.SDK.UI.ViewModels.Messages;
 using TelvoLia.SDK.UI.Views.Dialogs;
-using TelvoLia.SDK.UI.Views.Dialogs.Old;
 using TelvoLia.SDK.UI.Views.Pages;
 using TelvoLia.SDK.UI.Views.Pages.Forms;
-using TelvoLia.SDK.UI.Views.Pages.Settings;
 using TelvoLia.SDK.UI.Views.Pages.Tasks;
 using System;
 using System.Collections.Concurrent;
@@ -34,19 +26,13 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using TelvoLia.SDK.Core.Abstractions;
 using TelvoLia.SDK.DataModels;
-using TelvoLia.SDK.Events.Args;
 using TelvoLia.SDK.Interfaces;
-using TelvoLia.SDK.Interfaces.Helpers;
-using TelvoLia.SDK.Interfaces.Infrastructure;
 using TelvoLia.SDK.Interfaces.Services;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Dashboards;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Interfaces.UI.Settings;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
-using TelvoLia.SDK.UI.Helpers;
 using TelvoLia.SDK.UI.ViewModels.CommonDialogs;
 using TelvoLia.SDK.UI.ViewModels.Dashboards;
 using TelvoLia.SDK.UI.ViewModels.Forms;
@@ -229,22 +215,21 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     }
 
     /// <summary>
-    /// The sync icon hides during a background sync, meaning any sync type other than
-    /// Synchronization, and also whenever the failed or cancelled marker is showing.
+    /// The sync icon hides during a background sync, meaning an upload-only one, and also whenever the failed or cancelled marker is showing.
     /// </summary>
-    public bool SyncImageVisible => (!SyncInProgress || _syncService.Context.SyncType == SyncType.Synchronization) && !SyncNotSucceedVisibility;
+    public bool SyncImageVisible => (!SyncInProgress || _syncService.Context.SyncType != SyncType.UploadOnly) && !SyncNotSucceedVisibility;
 
     /// <summary>
     /// Only applies when no sync is running and the user's last sync ended Failed or Cancelled.
     /// With no sync recorded it is false.
     /// </summary>
-    public bool SyncNotSucceedVisibility => !SyncInProgress && _userService.Sync.Match(sync => sync.State is SyncState.Failed or SyncState.Cancelled, () => false);
+    public bool SyncNotSucceedVisibility => !SyncInProgress && _userService.Sync.Match(sync => sync.State is SyncState.Failed or SyncState.Canceled, () => false);
 
     /// <summary>
-    /// The main progress bar is for background syncs only, and it gives way to the sync callout
+    /// The main progress bar is for background (upload-only) syncs only, and it gives way to the sync callout
     /// while that callout is open.
     /// </summary>
-    public bool MainProgressVisibility => SyncInProgress && _syncService.Context.SyncType != SyncType.Synchronization && !IsSyncCalloutOpened;
+    public bool MainProgressVisibility => SyncInProgress && _syncService.Context.SyncType == SyncType.UploadOnly && !IsSyncCalloutOpened;
 
     public bool SyncCalloutNotificationVisibilityAccordingToWindowState => SyncCalloutNotificationVisibility && CalloutMayBeShown();
 
@@ -338,19 +323,19 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
     /// <summary>
     /// Bulk task actions always disable upload-all. During a sync it stays enabled only for the
-    /// Synchronization sync type; otherwise it needs at least one non-uploaded response or task.
+    /// foreground (not upload-only) sync; otherwise it needs at least one non-uploaded response or task.
     /// </summary>
-    public bool UploadAllIsEnabled => TasksViewModel.BulkActionsViewModel.ActionsInProgress ? false : SyncInProgress ? _syncService.Context.SyncType == SyncType.Synchronization : NonUploadedResponsesCount > 0 || NonUploadedTasksCount > 0;
+    public bool UploadAllIsEnabled => TasksViewModel.BulkActionsViewModel.ActionsInProgress ? false : SyncInProgress ? _syncService.Context.SyncType != SyncType.UploadOnly : NonUploadedResponsesCount > 0 || NonUploadedTasksCount > 0;
 
     public bool NotUploadedItemsCounterVisible => NotUploadedItemsCount > 0 && !SyncInProgress;
 
     public int NotUploadedItemsCount => NonUploadedResponsesCount + NonUploadedTasksCount;
 
-    public bool SyncIsEnabled => (!_syncService.IsSyncInProgress || _syncService.Context.SyncType != SyncType.Synchronization) && !TasksViewModel.BulkActionsViewModel.ActionsInProgress;
+    public bool SyncIsEnabled => (!_syncService.IsSyncInProgress || _syncService.Context.SyncType == SyncType.UploadOnly) && !TasksViewModel.BulkActionsViewModel.ActionsInProgress;
 
     public bool SyncInProgress => _syncService.IsSyncInProgress;
 
-    public bool SyncAnimationInProgress => _syncService.IsSyncInProgress && _syncService.Context.SyncType != SyncType.Synchronization;
+    public bool SyncAnimationInProgress => _syncService.IsSyncInProgress && _syncService.Context.SyncType == SyncType.UploadOnly;
 
     public bool IsDeepLinkExecutionInProgress
     {
@@ -459,10 +444,10 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     /// </summary>
     private void UpdateAppState(IPage page) => _navigationService.CurrentAppState = page switch
     {
-        ITasksPage => SelectedTaskDefinition?.TaskDefinitionId != -1L ? AppState.TasksFilled : AppState.TasksBlank,
-        IFormsPage => SelectedForm == null ? AppState.FormsBlank : AppState.FormsFilled,
-        SettingsPage => AppState.Settings,
-        BlankPage => AppState.Blank,
+        ITasksPage => SelectedTaskDefinition?.TaskDefinitionId != -1L ? AppState.TaskDefinition : AppState.MyTasks,
+        IFormsPage => SelectedForm == null ? AppState.Forms : AppState.Form,
+        ISettingsPage => AppState.Settings,
+        IBlankPage => AppState.Default,
         _ => throw new ArgumentException($"{page.GetType()} - unsupported page type")
     };
 
@@ -470,12 +455,12 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
     private CustomDialogRequest GetStopUploadOrSyncDialogRequest(string title, string message) => new(title, message, new[]
     {
-        new CustomDialogButton(CustomDialogButtonKind.Confirmative, ResourceHandler.GetResource<string>("Upload.StopUploadOrSyncDialog.StopButtonLabel"), true),
+        new CustomDialogButton(CustomDialogButtonKind.POSITIVE, ResourceHandler.GetResource<string>("Upload.StopUploadOrSyncDialog.StopButtonLabel"), true),
         CustomDialogButtonExtensions.GetCancelButton()
     });
 
     /// <summary>
-    /// Only Succeeded, Failed, SynchronizationFailed and Cancelled queue a callout. Any other state
+    /// Only Succeeded, Failed and Canceled queue a callout. Any other state
     /// shows nothing, and every callout stays up for 5000 ms.
     /// </summary>
     private void ShowSyncCalloutNotification(SyncState syncState)
@@ -483,13 +468,13 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         switch (syncState)
         {
             case SyncState.Succeeded:
-                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.Sync, SyncSuccessMessage, delayInMilliseconds: 5000, imageResourceKey: "calloutSyncSuccessDrawingImage"));
+                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.Sync, SyncSuccessMessage, lifetime: 5000, imageResourceName: "calloutSyncSuccessDrawingImage"));
                 break;
-            case SyncState.Failed or SyncState.SynchronizationFailed:
-                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.Sync, SyncFailMessage, delayInMilliseconds: 5000, imageResourceKey: "calloutSyncErrorDrawingImage"));
+            case SyncState.Failed:
+                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.Sync, SyncFailMessage, lifetime: 5000, imageResourceName: "calloutSyncErrorDrawingImage"));
                 break;
-            case SyncState.Cancelled:
-                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.Sync, SyncCancelMessage, delayInMilliseconds: 5000, imageResourceKey: "calloutSyncErrorDrawingImage"));
+            case SyncState.Canceled:
+                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.Sync, SyncCancelMessage, lifetime: 5000, imageResourceName: "calloutSyncErrorDrawingImage"));
                 break;
         }
     }
@@ -503,85 +488,17 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         switch (syncState)
         {
             case SyncState.Succeeded:
-                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.UploadAll, UploadAllSuccessMessage, delayInMilliseconds: 5000, imageResourceKey: "calloutUploadAllSuccessDrawingImage"));
+                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.UploadAll, UploadAllSuccessMessage, lifetime: 5000, imageResourceName: "calloutUploadAllSuccessDrawingImage"));
                 break;
             case SyncState.Failed:
-            case SyncState.SynchronizationFailed:
-                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.UploadAll, UploadAllFailMessage, delayInMilliseconds: 5000, imageResourceKey: "calloutSyncErrorDrawingImage"));
+                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.UploadAll, UploadAllFailMessage, lifetime: 5000, imageResourceName: "calloutSyncErrorDrawingImage"));
                 break;
-            case SyncState.Cancelled:
-                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.UploadAll, UploadAllCancelMessage, delayInMilliseconds: 5000, imageResourceKey: "calloutSyncErrorDrawingImage"));
+            case SyncState.Canceled:
+                _calloutNotificationsQueue.Enqueue(new CalloutNotificationContext(CalloutNotificationTarget.UploadAll, UploadAllCancelMessage, lifetime: 5000, imageResourceName: "calloutSyncErrorDrawingImage"));
                 break;
         }
     }
 
-    /// <summary>
-    /// Shows queued callouts one at a time. Each one sets its message, makes its target visible and
-    /// swaps in its image, waits its own delay, then hides the target again. Once the queue is
-    /// empty it idles for up to 5000 ms before looking again, until the token is cancelled.
-    /// </summary>
-    private async Task CalloutNotificationsWorker()
-    {
-        do
-        {
-            while (_calloutNotificationsQueue.TryDequeue(out var context))
-            {
-                switch (context.Target)
-                {
-                    case CalloutNotificationTarget.Sync:
-                        CalloutNotificationMessage = context.Message;
-                        SyncCalloutNotificationVisibility = true;
-                        // The image is read from _currentCalloutNotification, so CalloutImage has
-                        // to be raised by hand after this field changes.
-                        _currentCalloutNotification = CalloutResourceProvider.GetImageFor(context.ImageResourceKey);
-                        OnPropertyChanged(nameof(CalloutImage));
-                        break;
-                    case CalloutNotificationTarget.UploadAll:
-                        CalloutNotificationMessage = context.Message;
-                        UploadAllCalloutNotificationVisibility = true;
-                        _currentCalloutNotification = CalloutResourceProvider.GetImageFor(context.ImageResourceKey);
-                        OnPropertyChanged(nameof(CalloutImage));
-                        break;
-                }
-
-                // A cancelled token ends the wait with an exception, so the callout that is
-                // showing is never hidden here.
-                await Task.Delay(context.DelayInMilliseconds, CancellationToken);
-
-                switch (context.Target)
-                {
-                    case CalloutNotificationTarget.Sync:
-                        SyncCalloutNotificationVisibility = false;
-                        break;
-                    case CalloutNotificationTarget.UploadAll:
-                        UploadAllCalloutNotificationVisibility = false;
-                        break;
-                }
-            }
-
-            // Awaited through TryDelay so the idle wait between queue checks goes through
-            // _calloutNotificationsWorkerS1 rather than a plain Task.Delay.
-            await TaskExtensions.TryDelay(_calloutNotificationsWorkerS1, 5000, CancellationToken);
-        } while (!CancellationToken.IsCancellationRequested);
-    }
-
-    #region ContextSearch
-
-    /// <summary>
-    /// The first arm matches any non-null page that is not ISearchable, which takes in the tasks
-    /// and forms page arms below unless the page itself implements ISearchable. A null page falls
-    /// through to the plain search label.
-    /// </summary>
-    private string GetContextSearchWatermark() => CurrentPage switch
-    {
-        { } when !(CurrentPage is ISearchable) => GetResource("TopToolBar.SearchLabel"),
-        ITasksPage { DataContext: MyTasksViewModel tmvm } => $"{GetResource("TopToolBar.SearchInLabel")} {tmvm.SelectedTaskDefinition.Title}",
-        IFormsPage { DataContext: FormsViewModel fvm } => $"{GetResource("TopToolBar.SearchInLabel")} {fvm.SelectedSubGroup?.Name ?? fvm.SelectedGroup?.Name ?? FormsViewModel.FormsLabel}",
-        IDashboardsPage { DataContext: DashboardsViewModel } => $"{GetResource("TopToolBar.SearchInLabel")} {DashboardsViewModel.DashboardsLabel}",
-        _ => GetResource("TopToolBar.SearchLabel")
-    };
-
-    #endregion ContextSearch
 
     public Option<ITasksViewModel> GetActiveTasksViewModel() => CurrentPage switch
     {

@@ -14,55 +14,31 @@ using Serilog.Events;
 using TelvoLia.SDK.Core;
 using TelvoLia.SDK.DataModels;
 using TelvoLia.SDK.DeepLinks;
-using TelvoLia.SDK.DeepLinks.DTO;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Attachments;
-using TelvoLia.SDK.DTO.CustomLinks;
 using TelvoLia.SDK.DTO.Entities;
-using TelvoLia.SDK.DTO.Entities.Chats;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Extensions;
 using TelvoLia.SDK.DTO.Tasks;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Interfaces.SDK;
 using TelvoLia.SDK.Interfaces.Services;
 using TelvoLia.SDK.Interfaces.Services.Analytics;
-using TelvoLia.SDK.Interfaces.Services.Attachments;
-using TelvoLia.SDK.Interfaces.Services.AttachmentsFilesCleanup;
 using TelvoLia.SDK.Interfaces.Services.Feature;
 using TelvoLia.SDK.Interfaces.Services.Forms;
-using TelvoLia.SDK.Interfaces.Services.Forms.Candidates;
-using TelvoLia.SDK.Interfaces.Services.Forms.Cases;
-using TelvoLia.SDK.Interfaces.Services.Forms.Synergies;
-using TelvoLia.SDK.Interfaces.Services.Forms.Votings;
 using TelvoLia.SDK.Interfaces.Services.Interop;
-using TelvoLia.SDK.Interfaces.Services.Notifications;
 using TelvoLia.SDK.Interfaces.Services.Users;
-using TelvoLia.SDK.Interfaces.SQLite;
 using TelvoLia.SDK.Interfaces.Synchronization;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.AppState;
-using TelvoLia.SDK.Interfaces.UI.CustomLinks;
 using TelvoLia.SDK.Interfaces.UI.Dashboards;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Interfaces.UI.Notifications;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.Synchronization;
+using TelvoLia.SDK.UI.Extensions;
 using TelvoLia.SDK.UI.Behaviors;
-using TelvoLia.SDK.UI.HtmlScriptingEngine;
-using TelvoLia.SDK.UI.Models;
 using TelvoLia.SDK.UI.ViewModels.Dashboards;
 using TelvoLia.SDK.UI.ViewModels.Forms;
-using TelvoLia.SDK.UI.ViewModels.Notifications;
-using TelvoLia.SDK.UI.ViewModels.Notifications.Toast;
 using TelvoLia.SDK.UI.ViewModels.Tasks;
-using TelvoLia.SDK.UI.Views.Dashboards;
-using TelvoLia.SDK.UI.Views.Forms;
-using TelvoLia.SDK.UI.Views.Notifications;
-using TelvoLia.SDK.UI.Views.Tasks;
-using TelvoLia.SDK.UI.Views.UserControls.Notifications;
 using static LanguageExt.Prelude;
-using static TelvoLia.SDK.DTO.Extensions.ErrorAggregationExtensions;
 
 namespace TelvoLia.SDK.UI.ViewModels;
 
@@ -75,14 +51,14 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         SelectedForm.Match(
             formVM =>
             {
-                NavigateTo<IFormsPage>(initialize: true);
+                NavigateTo<IFormsPage>();
                 EventBus.Publish(new FormsListRefreshRequested());
             },
             () => { SelectedForm = FormsViewModel?.Forms.HeadOrNone() ?? None; });
     }
 
     private void NavigateToTasksWithoutRefresh() =>
-        NavigateToTasks(refresh: false);
+        NavigateToTasks(false);
 
     private void NavigateToTeamTasks()
     {
@@ -90,7 +66,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         {
             ResetBulkActionsSelection();
 
-            this.SwitchToTeamTasks(refresh: false);
+            this.SwitchToTeamTasks(invokedByDeepLink: false);
 
             InvalidateAll();
         }
@@ -142,12 +118,12 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
             DashboardsSelected = false;
 
-            FormsViewModel.StartLoadContent(loadCriticalContent: true);
+            FormsViewModel.StartLoadContent();
 
             if (SelectedForm.IsNone)
             {
                 // The default selection is the first form that is not published.
-                SelectedForm = FormsViewModel?.Forms.Filter(f => f.Model.Status != FormStatus.Published).HeadOrNone() ?? None;
+                SelectedForm = FormsViewModel?.Forms.Filter(f => f.Model.Status != FormStatus.Complete).HeadOrNone() ?? None;
             }
 
             if (!FormsSelected)
@@ -192,7 +168,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
         // With a download limitation in force, the stored item download limit is reset to 0 before
         // syncing, unless the sync was itself triggered by a settings change.
-        if (featureLimitationApplied && triggeredBy != SyncTriggeredBy.SyncSettingsChanged)
+        if (featureLimitationApplied && triggeredBy != SyncTriggeredBy.GetMore)
         {
             var currentSettings = _settingsService.GetSettings();
 
@@ -261,12 +237,12 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         // Only an explicit Full request forces a full sync. None or any other explicit type falls
         // back to Smart.
         var forceFullSync = explicitSyncType.Match(syncType => syncType == SyncType.Full, () => false);
-        var syncType = forceFullSync ? SyncType.Full : SyncType.Smart;
+        var syncType = forceFullSync ? SyncType.Full : SyncType.Incremental;
 
         // The stored data grid column widths and order are cleared before every sync.
         settings = settings with
         {
-            DataGridConfig = new DataGridConfig(Array.Empty<DataGridColumnResizeInfo>(), Array.Empty<DataGridColumnOrderInfo>())
+            DataGridConfig = new DataGridConfig(System.Array.Empty<DataGridColumnResizeInfo>(), System.Array.Empty<DataGridColumnOrderInfo>())
         };
 
         await _settingsService.UpdateSettings(settings);
@@ -275,7 +251,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
         // The sync task is not awaited. The continuation runs after completion while Sync has
         // already returned, so a fault in the continuation is not surfaced here.
-        Synchronize(syncType, triggeredBy: triggeredBy, cancellationTokenSource: cts).ContinueWith(async t =>
+        Synchronize(syncType, SyncSubTypeNone, triggeredBy: triggeredBy, cancellationTokenSource: cts).ContinueWith(async t =>
         {
             var syncInfo = await t;
 
@@ -300,13 +276,9 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                     SelectedForm == null &&
                     TasksViewModel.TaskDefinitions.Count > 0)
                 {
-                    // Refresh waits for forms and chats loading first. Null tasks are replaced
-                    // with completed ones so WhenAll does not receive null.
-                    await Task.WhenAll(TasksViewModel.FormsLoadTask ?? Task.CompletedTask, CustomLinksViewModel.LoadingChatsTask ?? Task.CompletedTask);
-
                     await FormsViewModel?.RefreshData();
-                    await TasksViewModel.RefreshData();
-                    await CustomLinksViewModel?.RefreshData();
+                    await TasksViewModel.LoadContentAsync(None, None);
+                    await CustomLinksViewModel?.StartLoadingContent();
                 }
             });
         });
@@ -322,7 +294,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
         if (Synced)
         {
-            if (form.Model.Status == FormStatus.Published)
+            if (form.Model.Status == FormStatus.Complete)
             {
                 form.ResourcesLoaded = true;
                 form.DataModelsLoaded = true;
@@ -334,7 +306,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
                 var prevVersionForm =
                     formPrevVersions.Where(a =>
-                        a.FormId == form.Model.FormId && a.Status == FormStatus.Published &&
+                        a.FormId == form.Model.FormId && a.Status == FormStatus.Complete &&
                         a.Version != form.Model.Version).HeadOrNone();
 
                 prevVersionForm.IfSome(prevVersionForm =>
@@ -388,12 +360,12 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
         // Awaited here, unlike the full sync, because the callout and the refresh depend on the
         // resulting SyncState.
-        var syncInfo = await Synchronize(SyncType.UploadOnly, syncSubType: syncSubType, cancellationTokenSource: new CancellationTokenSource());
+        var syncInfo = await Synchronize(SyncType.UploadOnly, syncSubType: syncSubType, triggeredBy: SyncTriggeredBy.Default, cancellationTokenSource: new CancellationTokenSource());
 
         await UIInvokeAsync(async () =>
         {
             UploadAllProgress = 100;
-            EventBus.Publish(new UploadAllCalloutStateChangeRequested(IsUploadCalloutOpened: false));
+            EventBus.Publish(new UploadAllCalloutStateChangeRequested(IsOpen: false));
 
             //for upload all canceled we still need to refresh data, since some submissions are still uploaded
             await FormsViewModel.RefreshData();
@@ -401,7 +373,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
             EventBus.Publish(new UploadAllCompleted(syncInfo.SyncState));
             // Fire-and-forget: the task list reload is not awaited, so the callout notification
             // below does not wait for it.
-            TasksViewModel.LoadContentAsync(selectedTaskDefinitionId: None, ctx: None).ConfigureAwait(false);
+            TasksViewModel.LoadContentAsync(None, None).ConfigureAwait(false);
 
             InvalidateAll();
 
@@ -423,7 +395,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         InvokeStopDialog(StopUploadAllDialogTitle, StopUploadAllDialogMessage,
             async buttonKind =>
             {
-                if (buttonKind == CustomDialogButtonKind.Yes)
+                if (buttonKind == CustomDialogButtonKind.POSITIVE)
                 {
                     CancelSyncCommand.Execute(this);
                 }
@@ -435,7 +407,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         InvokeStopDialog(StopSyncDialogTitle, StopSyncDialogMessage,
             async buttonKind =>
             {
-                if (buttonKind == CustomDialogButtonKind.Yes)
+                if (buttonKind == CustomDialogButtonKind.POSITIVE)
                 {
                     CancelSyncCommand.Execute(this);
                 }
@@ -517,7 +489,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         // change that leaves voting, scoped to the user context.
         if (_navigationService.CurrentAppState.IsVotingState)
         {
-            EventBus.Subscribe((AppStateChanged @event) => DoLogout(), @event => !@event.Current.IsVotingState,
+            EventBus.Subscribe<AppStateChanged>(DoLogoutOnAppStateChanged, @event => !@event.NewState.IsVotingState,
                 scope: UserContext);
         }
         else

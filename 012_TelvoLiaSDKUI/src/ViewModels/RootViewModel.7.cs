@@ -116,7 +116,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
             Summary = tdVM.Model.DefaultTaskSummary,
             Description = tdVM.Model.DefaultTaskDescription,
             TaskDefinitionId = tdVM.TaskDefinitionId,
-            UploadStatus = UploadStatus.New,
+            UploadStatus = UploadStatus.No,
             ViewDate = now.Ticks,
             Updated = now.Ticks
         };
@@ -132,7 +132,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         (IResponseViewModel responseVM, string query) = tdVM.FormViewModel.GetResponseAndQuery(tdVM.FormViewModel, responseOfflineId, taskDTO);
 
         // The cast throws if the factory returns something that is not an ITaskViewModel.
-        ITaskViewModel taskVM = (ITaskViewModel)this._taskFactory.Invoke(task, tdVM, Array.Empty<MyTaskPropertyValue>(), this.Username, responseVM.Model);
+        ITaskViewModel taskVM = (ITaskViewModel)this._taskFactory.Invoke(task, tdVM, System.Array.Empty<MyTaskPropertyValue>(), this.Username, responseVM.Model);
         // Events are bound before the task is attached to the response, so changes made in the
         // form reach the task list.
         this.TasksViewModel.BindTaskViewModelEvents(taskVM);

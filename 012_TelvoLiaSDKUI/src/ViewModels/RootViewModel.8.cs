@@ -2,38 +2,16 @@ using LanguageExt;
 using PdfSharp.Drawing;
 using ToastNotifications;
 using TelvoLia.Common;
-using TelvoLia.SDK.Accessibility;
-using TelvoLia.SDK.Client;
-using TelvoLia.SDK.Client.Api;
-using TelvoLia.SDK.DataModels.Forms;
-using TelvoLia.SDK.DataModels.Users;
 using TelvoLia.SDK.DeepLinks;
+using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Forms;
-using TelvoLia.SDK.DTO.Job;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.Dialogs;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Interfaces.UI.System;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
-using TelvoLia.SDK.LocalizedContent;
-using TelvoLia.SDK.Logging;
-using TelvoLia.SDK.Serialization;
-using TelvoLia.SDK.UI.Dialogs;
-using TelvoLia.SDK.UI.Navigation.Hosts;
-using TelvoLia.SDK.UI.Navigation.Page_Headers.Selectors;
-using TelvoLia.SDK.UI.ViewModels.Account;
 using TelvoLia.SDK.UI.ViewModels.Forms;
-using TelvoLia.SDK.UI.ViewModels.Notifications;
-using TelvoLia.SDK.UI.ViewModels.PushNotifications;
-using TelvoLia.SDK.UI.ViewModels.RecentContent;
-using TelvoLia.SDK.UI.ViewModels.Related_Content;
-using TelvoLia.SDK.UI.ViewModels.Settings;
-using TelvoLia.SDK.UI.ViewModels.Sites;
 using TelvoLia.SDK.UI.ViewModels.Tasks;
 using TelvoLia.SDK.UI.Views;
-using TelvoLia.SDK.UI.Views.SelectReturnPage;
-using TelvoLia.SDK.UX.Views.Components;
 using System.Drawing;
 using System.Net.Sockets;
 using System.Threading.Channels;
@@ -42,10 +20,6 @@ using System.Windows.Controls;
 using static LanguageExt.Prelude;
 using Button = System.Windows.Controls.Button;
 using Clipboard = System.Windows.Clipboard;
-using Contact = TelvoLia.Common.Contact;
-using ContentLibraryItemDTO = TelvoLia.SDK.DTO.Job.ContentLibraryItemDTO;
-using DataFormat = TelvoLia.SDK.DataModels.Forms.DataFormat;
-using FieldDTOExtensions = TelvoLia.SDK.Serialization.FieldDTOExtensions;
 using Panel = System.Windows.Controls.Panel;
 using Size = System.Windows.Size;
 using Task = System.Threading.Tasks.Task;
@@ -54,6 +28,23 @@ namespace TelvoLia.SDK.UI.ViewModels;
 
 public partial class RootViewModel : ViewModelBase, IRootViewModel
 {
+    /// <summary>
+    /// The deep link whose steps are being executed.
+    /// </summary>
+    private ParsedDeepLink deepLink;
+
+    private bool isDeepLinkManaged => IsDeepLinkManaged(deepLink);
+
+    /// <summary>
+    /// The link's target cannot be opened: the user is told and the default page is shown.
+    /// </summary>
+    private Unit Sad()
+    {
+        NegativeNotification(NotificationTypes.DeepLinkTargetNotFound);
+        MoveToDefaultPage(true);
+        return Unit.Default;
+    }
+
     private async Task NavigateTasksTo()
     {
         // navigate to managed task tab, clear out selected task TD, then navigate to tasks page
@@ -62,7 +53,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
             // Resetting to the all-tasks definition before navigating clears any previously
             // selected definition in the managed list.
             await ManagedTasksViewModel.SetSelectedTaskDefinition(TasksViewModel.AllTasksTD, false);
-            NavigateTo<ITasksPage>(intraSite: true);
+            NavigateTo<ITasksPage>();
             // Waits until the definition list has refreshed so later selection finds current data.
             await EventBus.PublishAndWait(new TDListRefreshRequested());
         }
@@ -80,8 +71,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     {
         // Without a task id in the deep link no lookup is made and None is returned.
         return await deepLink.TaskId.MatchAsync(async taskid => 
-            await (managed ? ManagedTasksViewModel.TaskActionButtonsVM.TaskViewModel: TasksViewModel.TaskActionButtonsVM.TaskViewModel)
-                .GetTask(false, taskid),
+            (managed ? ManagedTasksViewModel : TasksViewModel).Tasks.Find(task => task.TaskId == taskid),
             () => None);
     }
 
@@ -131,7 +121,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 }
                 else
                 {
-                    await Sad();
+                    Sad();
                 }
             }
             else
@@ -142,9 +132,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 form.PrefillInfo = deepLink.CustomParameters
                     .Match(
                         customParams =>
-                            Some(new ResponsePrefillInfo(
-                                formId: 0,
-                                customParams: customParams) as IResponsePrefillInfo),
+                            Some(new ResponsePrefillInfo(0, customParams) as IResponsePrefillInfo),
                         () => None);
 
                 // Fill-out is preferred over view; if neither button is visible the link cannot be
@@ -159,7 +147,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 }
                 else
                 {
-                    await Sad();
+                    Sad();
                 }
             }
         });
@@ -167,10 +155,10 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     private Unit NavigateToForm(IFormViewModel form, Action onNavigationCompleted)
     {
         // select the form even if we are not enlisted
-        FormsViewModel.StartLoadContent(loadSiteSpecific: true); // ensure forms page is loaded for smoother transition
-        NavigateTo<IFormsPage>(onNavigationCompleted, intraSite: true); // navigate to forms page
+        FormsViewModel.StartLoadContent(); // ensure forms page is loaded for smoother transition
+        NavigateTo<IFormsPage>(Some(onNavigationCompleted)); // navigate to forms page
         // The form is selected even when the user is not enlisted in it.
-        SelectedForm = form.Some();
+        SelectedForm = Some(form);
         FormsExpanded = true;
 
         // Returns Unit so it can be used as a Match branch.
@@ -186,9 +174,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                     form.PrefillInfo = deepLink.CustomParameters
                         .Match(
                             customParams =>
-                                Some(new ResponsePrefillInfo(
-                                    formId: 0,
-                                    customParams: customParams) as IResponsePrefillInfo),
+                                Some(new ResponsePrefillInfo(0, customParams) as IResponsePrefillInfo),
                             () => None);
                     form.AddResponseCommand.Execute(form); // opens new response page
                 }),
@@ -208,9 +194,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                         form.PrefillInfo = deepLink.CustomParameters
                             .Match(
                                 customParams =>
-                                    Some(new ResponsePrefillInfo(
-                                        formId: 0,
-                                        customParams: customParams) as IResponsePrefillInfo),
+                                    Some(new ResponsePrefillInfo(0, customParams) as IResponsePrefillInfo),
                                 () => None);
 
                         // Edit is used only when asked for and allowed; otherwise the response
@@ -233,22 +217,13 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     }
 
     /// <summary>
-    /// Finds the form VM of the deep link, by its form id if it has one,
-    /// otherwise by the site and form locators in its URI.
+    /// Finds the form VM of the deep link by its form id; a link without one finds none.
     /// </summary>
     private Option<IFormViewModel> GetManagedForm()
     {
-        // With no form id, the form is matched by URI segments; for "/fo/site/form/..." Segments
-        // is ["/", "fo/", "site/", "form/", ...], so index 2 is the site and 3 the form, both with
-        // their trailing slash.
         return deepLink.FormId.Match(formId =>
             FormsViewModel.Forms.Find(formVM => formVM.Model.FormId == formId),
-            () => deepLink.OriginalURI.Segments.Length > 2 ?
-                // /fo/{siteLocator}/{formLocator}/ro/response...
-                ListExtensions.Find(FormsViewModel.Forms, form =>
-                        form.Model.SiteLocator == deepLink.OriginalURI.Segments[2] &&
-                        form.Model.FormLocator == deepLink.OriginalURI.Segments[3]) :
-                Option<IFormViewModel>.None);
+            () => Option<IFormViewModel>.None);
     }
 
     private Option<IResponseViewModel> GetResponse(IFormViewModel form)

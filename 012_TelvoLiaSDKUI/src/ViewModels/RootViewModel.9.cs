@@ -18,41 +18,14 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using TelvoLia.Common;
 using TelvoLia.Common.Extensions;
-using TelvoLia.SDK.DTO.Common;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities;
-using TelvoLia.SDK.DTO.Events;
-using TelvoLia.SDK.DTO.Events.Interview;
-using TelvoLia.SDK.DTO.Events.Task;
-using TelvoLia.SDK.DTO.Events.Team;
-using TelvoLia.SDK.DTO.Events.Ticket;
-using TelvoLia.SDK.DTO.Interviewing.Catalogues;
-using TelvoLia.SDK.DTO.Interviewing.InterviewOverview;
-using TelvoLia.SDK.DTO.Responses;
-using TelvoLia.SDK.DTO.Synchronization;
-using TelvoLia.SDK.DTO.SyncReports;
 using TelvoLia.SDK.DTO.Tasks;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Events.Abstractions;
-using TelvoLia.SDK.Events.Application;
-using TelvoLia.SDK.Events.Common;
-using TelvoLia.SDK.Events.Interview;
-using TelvoLia.SDK.Events.Task;
-using TelvoLia.SDK.Interfaces.Factories;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.Attachments;
-using TelvoLia.SDK.Interfaces.UI.Catalogues;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Interfaces.UI.InterviewOverview;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
-using TelvoLia.SDK.UI.Services.Abstractions;
-using TelvoLia.SDK.UI.Services.Implementations;
 using TelvoLia.SDK.DeepLinks;
-using TelvoLia.SDK.UI.States;
-using TelvoLia.SDK.UI.Views.ControlsVer2;
-using TelvoLia.SDK.UI.Views.Custom;
-using TelvoLia.SDK.UI.Views.Windows;
-using TelvoLia.SDK.UI.ViewModels.Filtering;
 using TelvoLia.SDK.UI.ViewModels.TaskManagement;
 
 namespace TelvoLia.SDK.UI.ViewModels
@@ -73,9 +46,9 @@ namespace TelvoLia.SDK.UI.ViewModels
             TaskDefinitionsMetadataLoaded = true;
             TabsMetadataLoaded = true;
             
-            // Every form reloads its metadata concurrently; the lists below are invalidated only
+            // Every form reloads its responses concurrently; the lists below are invalidated only
             // after all reloads finish.
-            await FormsViewModel.Forms.Map(f => f.ReloadMetadata()).WhenAll();
+            await FormsViewModel.Forms.Map(f => f.LoadReponses()).WhenAll();
 
             TasksViewModel.TaskDefinitions.Iter(td =>
             {
@@ -116,13 +89,13 @@ namespace TelvoLia.SDK.UI.ViewModels
 
             // The deep link runs after the sync state and views are updated, so its steps see
             // refreshed data.
-            if (syncInfo.SyncState == SyncState.Success)
+            if (syncInfo.SyncState == SyncState.Succeeded)
                 await _deepLinkService
                     .DeepLinkSequence
                     .Match(
                         Some: async (sequence) =>
                         {
-                            if (syncInfo.SyncState == SyncState.Success)
+                            if (syncInfo.SyncState == SyncState.Succeeded)
                                 await ExecuteDeepLinkSequence(sequence);
                         },
                         None: async () => {});
@@ -153,6 +126,7 @@ namespace TelvoLia.SDK.UI.ViewModels
                 if (_calloutNotificationsQueue.TryDequeue(out var notification))
                 {
                     _currentCalloutNotification = notification;
+                    OnPropertyChanged(nameof(CalloutImage));
 
                     CalloutNotificationMessage = _currentCalloutNotification.Message;
 
@@ -170,96 +144,6 @@ namespace TelvoLia.SDK.UI.ViewModels
                             break;
                     }
                 }
-            }
-        }
-
-        /// <summary>
-        /// Replays a deep link as a sequence of app states, one per step, then checks the target
-        /// and clears the pending link.
-        /// </summary>
-        private async Task ExecuteDeepLinkSequence(DeepLinkSequence sequence)
-        {
-            try
-            {
-                // Reset in finally, so an exception in any step still clears the flag.
-                IsDeepLinkExecutionInProgress = true;
-
-                var dl = new
-                {
-                    sequence,
-                    queue = new Queue<AppState>(sequence.Sequence)
-                };
-
-                // Unchecking the switch on the main window moves the task view from list to cards
-                // before navigation starts.
-                await dl.sequence.DeepLink.TaskViewMode.IfSomeAsync(async tvm => {
-                    if (tvm == TaskViewMode.Cards && TasksViewModel.TaskViewMode == TaskViewMode.List)
-                    {
-                        await UIInvokeAsync(
-                            () =>
-                            {
-                                ((MainWindow)Application.Current.MainWindow).TaskViewModeSwitchCheckbox.IsChecked = false;
-                            });
-                    }
-                });
-
-                while(dl.queue.Count > 0)
-                {
-                    var state = dl.queue.Dequeue();
-
-                    // When the sequence has no DeepLinkRecord step but opens settings or an
-                    // interview overview, each step goes through the switch below. Any other step
-                    // in such a sequence sets no state but is still logged.
-                    if (!dl.sequence.Sequence.Contains(AppState.DeepLinkRecord)
-                        && dl.sequence.Sequence.Any(a => a == AppState.SettingsViewOpen || a == AppState.InterviewOverviewOpen))
-                    {
-                        await UIInvokeAsync(
-                            async () =>
-                            {
-                                switch (state)
-                                {
-                                    case AppState.SettingsViewOpen:
-                                        _appStateManager.SetState(AppState.SettingsViewOpen);
-
-                                        // A new settings list view model is created on each such
-                                        // step.
-                                        var slVM = _settingsListViewModelFactory.CreateViewModel();
-                                        SettingsViewModel.CurrentViewModel = slVM;
-                                        break;
-                                    case AppState.InterviewOverviewOpen:
-                                        _appStateManager.SetState(AppState.InterviewOverviewOpen);
-
-                                        await OpenInterviewOverviewHandler();
-                                        break;
-                                }
-                            });
-                    }
-                    else
-                    {
-                        await UIInvoke(
-                            () => _appStateManager.SetState(state));
-                    }
-
-                    Logger.Information($"DEEP LINK STEP EXECUTED: {state:F}");
-                }
-
-                // Runs after all steps; a false result shows a negative notification but the link
-                // is still cleared.
-                var deepLink = await CheckLinkTargetAvailability(sequence, true);
-
-                if (!deepLink)
-                {
-                    NegativeNotification(NotificationTypes.DeepLinkNotAvailable);
-                }
-
-                // Both the service and the startup parameters are cleared so the same link is not
-                // replayed by a later sync.
-                _deepLinkService.SetDeepLinkSequenceToNone();
-                _startupParameters.DeepLink = Prelude.None;
-            }
-            finally
-            {
-                IsDeepLinkExecutionInProgress = false;
             }
         }
     }

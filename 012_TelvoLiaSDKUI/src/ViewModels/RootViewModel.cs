@@ -27,9 +27,12 @@ using TelvoLia.SDK.Interfaces.Services.Tasks;
 using TelvoLia.SDK.Interfaces.Services.Users;
 using TelvoLia.SDK.Interfaces.Synchronization;
 using TelvoLia.SDK.Interfaces.UI;
+using TelvoLia.SDK.Interfaces.UI.Dashboards;
 using TelvoLia.SDK.Interfaces.UI.Forms;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.Synchronization;
+using TelvoLia.SDK.Core;
+using TelvoLia.SDK.UI.Commands;
 using TelvoLia.SDK.UI.Timers;
 using static LanguageExt.Prelude;
 
@@ -55,7 +58,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
     public bool ForceFullSyncAsSingleActionFeatureAvailable {
         get {
-            return _featureService.IsFeatureAvaiable(AppFeatures.ForceFullSyncAsSingleAction);
+            return _featureService.IsFeatureAvaiable(AppFeatures.fullsync_action_windows_opx283);
         }
     }
 
@@ -68,7 +71,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         // is cancelled.
         _userService.ForcedSyncAfterLogin = false;
 
-        var result = await _syncService.Run(syncContext, syncSubType, RunAttachmentDownloaderAsync, DownloadAttachmentsAsync);
+        var result = await _syncService.Run(syncContext, syncSubType, ResetAppLogPortion, LoadSyncData);
         return result;
     }
 
@@ -106,11 +109,11 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
             _analyticsService.TrackBulkActionsNewFeatureNotification();
 
             EventBus.Publish(new PositiveNotificationWithHyperlinkRequested(
-                NotificationTypes.BulkActionsNewFeatureNotification,
-                header: GetResource("BulkActionsFeatureNotificationHeader"),
-                text: GetResource("BulkActionsFeatureNotificationText"),
-                hyperlinkText: GetResource("BulkActionsFeatureNotificationHyperlinkText"),
-                hyperlink: "https://help.docs.example/hc/latest/?contextKey=bulk-actions-windows&version=latest"));
+                NotificationTypes.NewFeatureNotification,
+                Header: GetResource("BulkActionsFeatureNotificationHeader"),
+                Text: GetResource("BulkActionsFeatureNotificationText"),
+                HyperlinkText: GetResource("BulkActionsFeatureNotificationHyperlinkText"),
+                Hyperlink: "https://help.docs.example/hc/latest/?contextKey=bulk-actions-windows&version=latest"));
         }
 
         // The feedback request waits until bulk actions have been used at least once, and then it
@@ -124,11 +127,11 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 _interopService.SetBulkActionsFeedbackNotificationShown();
 
                 EventBus.Publish(new PositiveNotificationWithHyperlinkRequested(
-                    NotificationTypes.BulkActionsFeedbackNotification,
-                    header: GetResource("BulkActionsFeeadbackHeader"),
-                    text: GetResource("BulkActionsFeeadbackText"),
-                    hyperlinkText: GetResource("BulkActionsFeeadbackHyperlinkText"),
-                    hyperlink: "https://survey.docs.example/f/feedback/"));
+                    NotificationTypes.UserFeedbackRequested,
+                    Header: GetResource("BulkActionsFeeadbackHeader"),
+                    Text: GetResource("BulkActionsFeeadbackText"),
+                    HyperlinkText: GetResource("BulkActionsFeeadbackHyperlinkText"),
+                    Hyperlink: "https://survey.docs.example/f/feedback/"));
             }
         }
     }
@@ -210,7 +213,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
             ManagedTasksViewModel.SetDefaultSorting();
             ManagedTasksViewModel.IsCardView = settings.TaskCardViewActive;
-            ManagedTasksViewModel.ResetTasksFilters(isFromDeepLink: true);
+            ManagedTasksViewModel.ResetTasksFilters();
             IsTeamTasksSelected = true;
             // The task is not awaited here; it is returned from the lambda, so the outer await
             // waits for the selection to finish.
@@ -373,4 +376,128 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     bool _synced;
     bool _isTeamTasksSelected;
     ForceLogoutTimer _loginExpirationTimer;
+
+    /// <summary>
+    /// Resolved in the user's scope, where every service below is registered. The events are bound,
+    /// the callout queue starts and, right after a sign-in, the first sync is started.
+    /// </summary>
+    public RootViewModel(IEventBus eventBus, IUserContext userContext, ILogger logger,
+        IUserService userService, IMainNavigationService navigationService, IRootFrameNavigationService rootFrameNavigationService,
+        IDomainDialogService domainDialogService, ISyncService syncService, ISettingsService settingsService,
+        IFeatureService featureService, IInteropService interopService, IAnalyticsService analyticsService, IApiGW apiGW,
+        IDataLayer dal, IFileManager fileManager, IStorageManager<IFileManager> storageManager, IStorageManager<IDbConnection> dmStorageManager,
+        IAttachmentDownloader attachmentDownloader, IUploader<IFormResponseUploadContext, FormResponse> responseUploader,
+        IUploader<ITaskUploadContext, MyTask> taskUploader, IUploader<ILogUploadContext, string> logUploader, LogStorageRoot logStorageRoot,
+        IAnswersService answersService, IResponsesService responsesService, IFormsService formsService, ITasksService tasksService,
+        ITaskManagementService taskManagementService, IDeepLinkService deepLinkService, AppStartupParameters startupParameters,
+        IUserBrandingManager brandingManager, MyTaskFactory taskFactory, TeamTaskFactory teamTaskFactory,
+        IFormsViewModel formsViewModel, IMyTasksViewModel tasksViewModel, ITeamTasksViewModel managedTasksViewModel,
+        IDashboardsViewModel dashboardsViewModel, ISettingsViewModel settingsViewModel, ICustomLinksViewModel customLinksViewModel,
+        IFormsPage formsPage, ITasksPage tasksPage, IBlankPage blankPage, ISettingsPage settingsPage, ISearchService searchService)
+        : base(eventBus, userContext, logger)
+    {
+        _userService = userService;
+        _navigationService = navigationService;
+        _rootFrameNavigationService = rootFrameNavigationService;
+        _domainDialogService = domainDialogService;
+        _syncService = syncService;
+        _settingsService = settingsService;
+        _featureService = featureService;
+        _interopService = interopService;
+        _analyticsService = analyticsService;
+        _apiGW = apiGW;
+        _dal = dal;
+        _fileManager = fileManager;
+        _storageManager = storageManager;
+        _dmStorageManager = dmStorageManager;
+        _attachmentDownloader = attachmentDownloader;
+        _responseUploader = responseUploader;
+        _taskUploader = taskUploader;
+        _logUploader = logUploader;
+        _logStorageRoot = logStorageRoot;
+        _answersService = answersService;
+        _responsesService = responsesService;
+        _formsService = formsService;
+        _tasksService = tasksService;
+        _taskManagementService = taskManagementService;
+        _deepLinkService = deepLinkService;
+        _startupParameters = startupParameters;
+        _brandingManager = brandingManager;
+        _taskFactory = taskFactory;
+        _teamTaskFactory = teamTaskFactory;
+        _blankPage = blankPage;
+        _settingsPage = settingsPage;
+
+        FormsViewModel = formsViewModel;
+        TasksViewModel = tasksViewModel;
+        ManagedTasksViewModel = managedTasksViewModel;
+        DashboardsViewModel = dashboardsViewModel;
+        SettingsViewModel = settingsViewModel;
+        CustomLinksViewModel = customLinksViewModel;
+        FormsPage = formsPage;
+        TasksPage = tasksPage;
+        SearchService = searchService;
+
+        var context = Some<IRootViewModel>(this);
+        StartFormCommand = new ActionCommand<IRootViewModel>(PublishStartFormRequested, context, UICommands.StartForm);
+        LogoutCommand = new LogoutCommand<IRootViewModel>(eventBus, userService, userContext, navigationService, syncService,
+            attachmentDownloader, taskUploader, storageManager, fileManager, this, dmStorageManager, responseUploader, logUploader, this);
+        ToggleMyTasksList = new ActionCommand<IRootViewModel>(OnToggleMyTasksList, context, UICommands.ToggleTasksList);
+        ToggleFormsList = new ActionCommand<IRootViewModel>(ToggleFormsExpanded, context, UICommands.ToggleFormsList);
+        NavigateToTasksCommand = new ActionCommand<IRootViewModel>(NavigateToTasksWithoutRefresh, context, UICommands.NavigateToTasks);
+        SwitchToTeamTasksCommand = new ActionCommand<IRootViewModel>(NavigateToTeamTasks, context, UICommands.SwitchToTeamTasks);
+        SwitchToMyTasksCommand = new ActionCommand<IRootViewModel>(NavigateToOwnTasks, context, UICommands.SwitchToMyTasks);
+        NavigateToFormsCommand = new ActionCommand<IRootViewModel>(NavigateToForms, context, UICommands.NavigateToForms);
+        NavigateToDashboardsCommand = new ActionCommand<IRootViewModel>(NavigateToDashboards, context, UICommands.NavigateToDashboards);
+        NavigateToSettingsCommand = new ActionCommand<IRootViewModel>(NavigateToSettings, context, UICommands.NavigateToSettings);
+        ToggleCustomLinksVisisbilityCommand = new ActionCommand<IRootViewModel>(ToggleCustomLinksPanel, context, UICommands.ToggleCustomLinksVisisbility);
+        // The parameter is the explicit sync type (None for a standard sync) and what triggered it.
+        StartSyncCommand = new ParameteredRelayCommand<IRootViewModel, (Option<SyncType>, SyncTriggeredBy)>(Sync,
+            new Some<IRootViewModel>(this), UICommands.StartSync, Some<Func<bool>>(CanSync));
+        CancelSyncCommand = new ActionCommand<IRootViewModel>(RequestSyncCancellation, context, UICommands.CancelSync);
+        UploadAllCommand = new ParameteredRelayCommand<IRootViewModel, Option<SyncSubType>>(UploadAll,
+            new Some<IRootViewModel>(this), UICommands.UploadAll, Some<Func<bool>>(CanUploadAll));
+        ShowStopUploadAllDialogCommand = new ActionCommand<IRootViewModel>(CancelUploadAll, context, UICommands.ShowStopUploadAllDialog);
+        ShowStopSyncDialogCommand = new ActionCommand<IRootViewModel>(CancelSync, context, UICommands.ShowStopSyncDialog);
+        ToggleNavpaneShiftCommand = new ActionCommand<IRootViewModel>(ToggleNavPane, context, UICommands.NavPaneShift);
+        HelpCommand = new HelpCommand<IRootViewModel>(this);
+        ContextSearchCommand = new ParameteredRelayCommand<IRootViewModel, string>(ApplyContextSearch,
+            new Some<IRootViewModel>(this), UICommands.ContextSearch);
+        ContextSearchClearCommand = new ActionCommand<IRootViewModel>(ClearContextSearch, context, UICommands.ContextSearchClear);
+
+        BindEvents();
+        SubscribeToPreProcessInput();
+        _ = ShowCalloutHandler();
+
+        // After a sign-in the first sync starts at once.
+        if (_userService.ForcedSyncAfterLogin)
+        {
+            StartSyncCommand.Execute((Option<SyncType>.None, SyncTriggeredBy.Default));
+        }
+    }
+
+    /// <summary>
+    /// A finished sync other than an upload-only one is applied: metadata marked loaded, lists
+    /// reloaded and the result callout queued.
+    /// </summary>
+    private async Task SyncStateChangedPerformRoutine(SyncStateChanged @event)
+    {
+        if (@event.State is SyncState.Succeeded or SyncState.Failed or SyncState.Canceled
+            && _syncService.Context?.SyncType != SyncType.UploadOnly)
+        {
+            var syncInfo = new SyncInfo(_syncService.Context?.SyncType ?? SyncType.Incremental, None, @event.State, TimeSpan.Zero);
+            await UIInvoke(() => DoSync(syncInfo));
+        }
+    }
+
+    /// <summary>
+    /// Gives the task definition the view model of its form as stored now; false when the form is
+    /// not stored.
+    /// </summary>
+    private async Task<bool> UpdateTDFormViewModel(long formId, ITaskDefinitionViewModel tdVM) =>
+        (await _formsService.GetForm(formId)).Match(form =>
+        {
+            UIInvoke(() => tdVM.SetFormViewModel(FormsViewModel.GetFormViewModel(form, false)));
+            return true;
+        }, () => false);
 }

@@ -10,7 +10,6 @@ using TelvoLia.SDK.Core;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Extensions;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.Services;
 using TelvoLia.SDK.Interfaces.Services.Feature;
@@ -91,7 +90,7 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
         {
             if (_unsupportedOsVersion) return;
             _appUpdater.CheckForNewVersion();
-        }, this, UICommands.SettingsCheckForUpdates);
+        }, this, UICommands.AppUpdateFromSettings);
 
         ChangeLanguageCommand = new ActionCommand<ISettingsViewModel>(async () =>
         {
@@ -104,14 +103,14 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
             // ChangeLanguageWithSync.
             if (ChangeLanguageWithSync)
             {
-                EventBus.Publish(new SyncRequested(SyncType.FullSync, SyncTriggeredBy.User));
+                EventBus.Publish(new SyncRequested(SyncType.Full, SyncTriggeredBy.LangChange));
             }
-        }, this, UICommands.SettingsChangeLanguage);
+        }, this, UICommands.ChangeLanguage);
 
         ForceFullSyncAsSingleActionCommand = new ActionCommand<ISettingsViewModel>(() =>
         {
-            EventBus.Publish(new SyncRequested(SyncType.FullSync, SyncTriggeredBy.ChangedAction));
-        }, this, UICommands.SettingsForceFullSync);
+            EventBus.Publish(new SyncRequested(SyncType.Full, SyncTriggeredBy.ReloadAll));
+        }, this, UICommands.StartForcedSyncAsSingleOption);
 
         SubscribeEvents();
 
@@ -128,7 +127,7 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
         _userService.Sync.Match(sync =>
         {
             if (sync.State != SyncState.None && 
-                sync.State != SyncState.InProgress)
+                sync.State != SyncState.Started)
             {
                 var (uploadMessage, downloadMessage) = GetAlertMessages(sync.State, false, sync.SyncDetailResult, LastDownloadAlertMessage, Logger);
                 LastUploadAlertMessage = uploadMessage;
@@ -286,7 +285,7 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
                 _ => value
             };
     
-    public bool ExportToPDFFeatureEnabled => _featureService.IsFeatureAvaiable(AppFeatures.PdfExport);
+    public bool ExportToPDFFeatureEnabled => _featureService.IsFeatureAvaiable(AppFeatures.ExportToPDF_Windows);
     public bool UnsupportedOsVersion => _unsupportedOsVersion;
 
     public ICommand ForceFullSyncAsSingleActionCommand { get; }
@@ -316,12 +315,12 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
     public void SubscribeEvents() 
         => 
             EventBus
-                .Subscribe<SyncStateChanged>(OnSyncStageChanged, SubscriptionLifetime.Context, UserContext)
-                .Subscribe<UploadAllCompleted>(OnUploadAllCompleted, SubscriptionLifetime.Context, UserContext)
-                .Subscribe<SelectedLanguageChanged>(OnSelectedLanguageChanged, SubscriptionLifetime.Context, UserContext)
-                .Subscribe<SyncStateChanged>((@event) => LoadContent(), @event => @event.State == SyncState.Completed, SubscriptionLifetime.Context, UserContext)
-                .Subscribe<ResponseUploaded>((@event) => LoadContent(), SubscriptionLifetime.Context, UserContext)
-                .Subscribe<TaskUploaded>((@event) => LoadContent(), SubscriptionLifetime.Context, UserContext);
+                .Subscribe<SyncStateChanged>(OnSyncStageChanged, SubscriptionLifetime.Scoped, UserContext)
+                .Subscribe<UploadAllCompleted>(OnUploadAllCompleted, SubscriptionLifetime.Scoped, UserContext)
+                .Subscribe<SelectedLanguageChanged>(OnSelectedLanguageChanged, SubscriptionLifetime.Scoped, UserContext)
+                .Subscribe<SyncStateChanged>((@event) => LoadContent(), @event => @event.State == SyncState.Succeeded, SubscriptionLifetime.Scoped, UserContext)
+                .Subscribe<ResponseUploaded>((@event) => LoadContent(), SubscriptionLifetime.Scoped, UserContext)
+                .Subscribe<TaskUploaded>((@event) => LoadContent(), SubscriptionLifetime.Scoped, UserContext);
 
     /// <summary>
     /// The dialog is skipped while the list is being rebuilt and on the first selection, where
@@ -376,10 +375,9 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
     /// </summary>
     public void UnsubscribeEvents()
     {
-        EventBus
-            .Unsubscribe<SyncStateChanged>(OnSyncStageChanged)
-            .Unsubscribe<UploadAllCompleted>(OnUploadAllCompleted)
-            .Unsubscribe<SelectedLanguageChanged>(OnSelectedLanguageChanged);
+        EventBus.Unsubscribe<SyncStateChanged>(OnSyncStageChanged);
+        EventBus.Unsubscribe<UploadAllCompleted>(OnUploadAllCompleted);
+        EventBus.Unsubscribe<SelectedLanguageChanged>(OnSelectedLanguageChanged);
     }
     #endregion
 
@@ -506,13 +504,13 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
         return
             (state, uploadAll, syncDetailsResult) switch
             {
-                (SyncState.Completed, true, _) => (null, lastDownloadAlertMessage),
-                (SyncState.Completed, false, _) => (null, null),
-                (SyncState.Cancelled, _, null) => (null, ResourceHandler.GetResource<string>("Settings.CancelledSyncRecommendedMessage")),
-                (SyncState.Cancelled, true, { } result) => result.ItemsToUpload == result.ItemsUploaded 
+                (SyncState.Succeeded, true, _) => (null, lastDownloadAlertMessage),
+                (SyncState.Succeeded, false, _) => (null, null),
+                (SyncState.Canceled, _, null) => (null, ResourceHandler.GetResource<string>("Settings.CancelledSyncRecommendedMessage")),
+                (SyncState.Canceled, true, { } result) => result.ItemsToUpload == result.ItemsUploaded 
                     ? (null, ResourceHandler.GetResource<string>("Settings.CancelledSyncRecommendedMessage")) 
                     : (ResourceHandler.GetResource<string>("Settings.CancelledSyncRecommendedMessage"), lastDownloadAlertMessage),
-                (SyncState.Cancelled, false, { } result) => result.ItemsToUpload == result.ItemsUploaded 
+                (SyncState.Canceled, false, { } result) => result.ItemsToUpload == result.ItemsUploaded 
                     ? (null, ResourceHandler.GetResource<string>("Settings.CancelledSyncRecommendedMessage")) 
                     : (ResourceHandler.GetResource<string>("Settings.CancelledSyncRecommendedMessage"), ResourceHandler.GetResource<string>("Settings.CancelledSyncRecommendedMessage")),
                 (SyncState.Failed, _, null) => (null, ResourceHandler.GetResource<string>("Settings.FailedSyncRecommendedMessage")),

@@ -80,7 +80,7 @@ namespace TelvoLia.SDK.UI.Voting
                             // offset in effect at creation.
                             return new VotingTaskDTO(taskId, statusId, summary, summaryExpression, description, descriptionExpression, new DateTimeOffset(task.Model.Created, DateTimeOffset.Now.Offset), null, task.Response is not null ? new ResponseDTO(task.Response.OnlineId, task.Response.OfflineId) : null);
                         }).ToArray(),
-                    () => Array.Empty<VotingTaskDTO>()).Apply(result=>JsonConvert.SerializeObject(result, _serializerSettings));
+                    () => System.Array.Empty<VotingTaskDTO>()).Apply(result=>JsonConvert.SerializeObject(result, _serializerSettings));
         }
 
         public string GetTaskDefinition(long formId)

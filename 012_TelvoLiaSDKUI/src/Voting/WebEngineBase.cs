@@ -142,7 +142,7 @@ namespace TelvoLia.SDK.UI.Voting
 
         public IFormViewModel FormModel { get; }
 
-        public bool IsAllowEditButtonVisible => FormModel.Model.AllowEditResponses && ResponseModel.Model.Status == ResponseStatus.Finished;
+        public bool IsAllowEditButtonVisible => FormModel.Model.AllowEditResponses && ResponseModel.Model.Status == ResponseStatus.COMPLETED;
 
         public long FormId => ResponseModel.Model.FormId;
 
@@ -227,7 +227,7 @@ namespace TelvoLia.SDK.UI.Voting
                 if (_downloadAllStarted)
                 {
                     _downloadAllStarted = false;
-                    PositiveNotification(NotificationTypes.DownloadAllAttachmentsFinished);
+                    PositiveNotification(NotificationTypes.DownloadAllFilesCompleted);
                 }
             }
         }
@@ -319,7 +319,7 @@ namespace TelvoLia.SDK.UI.Voting
                                             attachment.LocalFileName,
                                             new CancellationTokenSource().Token
                                         );
-                             return result.IfNone(() => Array.Empty<byte>());
+                             return result.IfNone(() => System.Array.Empty<byte>());
                          });
             var markupData = await (await _temporaryFileManager
                                    .GetFileAsByteArray("markup_" + attachment.LocalFileName))
@@ -330,7 +330,7 @@ namespace TelvoLia.SDK.UI.Voting
                                                       "markup_" + attachment.LocalFileName,
                                                       new CancellationTokenSource().Token
                                                   );
-                                       return result.IfNone(() => Array.Empty<byte>());
+                                       return result.IfNone(() => System.Array.Empty<byte>());
                                    });
             // When markup exists, it is composited over the image before writing, so the exported
             // file shows the annotations. This assumes the markup has the same size as the image.
@@ -355,7 +355,7 @@ namespace TelvoLia.SDK.UI.Voting
             var reload = PageIndex == pageIndex;
             PageIndex = pageIndex;
             ResponseModel.Model.PageIndex = pageIndex;
-            VotingState = VotingState.Normal;
+            VotingState = VotingState.Open;
             DoRedirect(pageIndex, reload);
         }
 
@@ -390,7 +390,7 @@ namespace TelvoLia.SDK.UI.Voting
                 // fields are still updated.
                 var status = td.IsClosedTaskStatus(dto.StatusId)
                              && td.Model.RequireFormSubmissionToCloseTask
-                             && ResponseModel.Status != ResponseStatus.Finished
+                             && ResponseModel.Status != ResponseStatus.COMPLETED
                                  ? Option<long>.None
                                  : dto.StatusId;
 
@@ -408,7 +408,7 @@ namespace TelvoLia.SDK.UI.Voting
 
             ResponseModel.Model.UpdateDate = DateTimeOffset.UtcNow.Ticks;
             ResponseModel.Model.Uploaded = false;
-            ResponseModel.Model.UploadStatus = UploadStatus.ToUpload;
+            ResponseModel.Model.UploadStatus = UploadStatus.No;
             ResponseModel.Model.Changed = true;
 
             // Deletions run before new attachments are saved. A replacement for the same question
@@ -421,12 +421,12 @@ namespace TelvoLia.SDK.UI.Voting
 
             // A new response is inserted only once. After SaveNewResponse sets Id, later saves in
             // Add mode take the update path.
-            if (VotingMode == VotingMode.Add && ResponseModel.Model.Id == 0)
+            if (VotingMode == VotingMode.New && ResponseModel.Model.Id == 0)
             {
                 var response = ResponseModel.Model;
                 response.Id = await _responsesService.SaveNewResponse(ResponseModel.Model, CancellationToken);
 
-                await ResponseModel.LoadAttachments(force: true);
+                await ResponseModel.LoadAttachments(None, force: true);
 
                 UIInvoke(() =>
                 {
@@ -443,7 +443,7 @@ namespace TelvoLia.SDK.UI.Voting
             else
             {
                 await _responsesService.UpdateResponse(ResponseModel.Model, CancellationToken);
-                await ResponseModel.LoadAttachments(force: true);
+                await ResponseModel.LoadAttachments(None, force: true);
             }
 
             await _answersService.SetResponseAnswers(ResponseModel.Model.OfflineId, _answers);
@@ -459,7 +459,7 @@ namespace TelvoLia.SDK.UI.Voting
             EventBus.Publish(new RootVMInvalidationRequested());
             // VotingState Close is set by CloseWithSave. The _closed flag makes navigation happen
             // only once, even if Save runs again while closing.
-            if (VotingState == VotingState.Close)
+            if (VotingState == VotingState.Closing)
             {
                 await UIInvokeAsync(async () =>
                 {
@@ -467,9 +467,9 @@ namespace TelvoLia.SDK.UI.Voting
                         return;
                     _closed = true;
 
-                    var reason = ResponseModel.Status == ResponseStatus.Finished
-                                     ? SubVotingReturnReason.FormSaveFinished
-                                     : SubVotingReturnReason.FormSavedButStillDraft;
+                    var reason = ResponseModel.Status == ResponseStatus.COMPLETED
+                                     ? SubVotingReturnReason.SUBMIT
+                                     : SubVotingReturnReason.SAVE;
 
                     // The close action runs immediately when returning to a master voting.
                     // Otherwise it runs after the back navigation finishes. When there is nothing
@@ -532,14 +532,14 @@ namespace TelvoLia.SDK.UI.Voting
                     EventBus.Subscribe<AttachmentDownloadCompleted>(
                         OnAttachmentDownloadCompleted,
                         @event => @event.ResponseOfflineId.Equals(_.attachment.ResponseOfflineId) && @event.Id.Equals(_.attachment.Id),
-                        SubscriptionLifetime.Persistent,
+                        SubscriptionLifetime.Permanent,
                         this
                     );
 
                     EventBus.Subscribe<AttachmentDownloadCanceled>(
                         OnAttachmentDownloadCanceled,
                         @event => @event.ResponseOfflineId.Equals(_.attachment.ResponseOfflineId) && @event.Id.Equals(_.attachment.Id),
-                        SubscriptionLifetime.Persistent,
+                        SubscriptionLifetime.Permanent,
                         this
                     );
 
@@ -548,7 +548,7 @@ namespace TelvoLia.SDK.UI.Voting
                         @event => @event.ResponseOfflineId.Equals(_.attachment.ResponseOfflineId)
                                   && @event.Id.Equals(_.attachment.Id)
                                   && @event.Progress < 100,
-                        SubscriptionLifetime.Persistent,
+                        SubscriptionLifetime.Permanent,
                         this
                     );
                 }
@@ -558,7 +558,7 @@ namespace TelvoLia.SDK.UI.Voting
                 // A negative progress value means the file is shown as still on the server. Values
                 // from 0 to 99 show as LOADING. A value of 100 keeps the stored state.
                 if (_.progress < 0)
-                    status = AttachmentState.OnServer.JsRepresentation;
+                    status = AttachmentState.OnlyServer.JsRepresentation;
                 else if (_.progress < 100)
                     status = "LOADING";
 
@@ -568,7 +568,7 @@ namespace TelvoLia.SDK.UI.Voting
                     status,
                     _.progress * 0.01f,
                     new ResultFileInfoDTO(
-                        (_.attachment.State != AttachmentState.OnServer
+                        (_.attachment.State != AttachmentState.OnlyServer
                              ? "wathumbnails/" +
                                "thumb_" +
                                $"{_.attachment.LocalFileName}" +
@@ -610,7 +610,7 @@ namespace TelvoLia.SDK.UI.Voting
                 // Completion is counted whether or not it succeeded. A failed download returns the
                 // attachment to OnServer so it can be downloaded again.
                 CompletedDownloads++;
-                attachment.State = @event.Success ? AttachmentState.OnDevice : AttachmentState.OnServer;
+                attachment.State = @event.Success ? AttachmentState.BothServerAndClient : AttachmentState.OnlyServer;
                 await NotifyJsAttachmentChanged(attachment, 100);
                 OnPropertyChanged(string.Empty);
                 ResponseModel.Attachments
@@ -672,7 +672,7 @@ namespace TelvoLia.SDK.UI.Voting
         {
             return await (await _formsService.GetForm(formId)).MatchAsync(async form =>
             {
-                if (form.Status == FormStatus.SyncInProgress)
+                if (form.Status == FormStatus.Incomplete)
                 {
                     return Left<string, string>("\"FORM_SYNCING\"");
                 }
@@ -719,7 +719,7 @@ namespace TelvoLia.SDK.UI.Voting
         {
             return await (await _formsService.GetForm(formId)).MatchAsync(async form =>
             {
-                if (form.Status == FormStatus.SyncInProgress)
+                if (form.Status == FormStatus.Incomplete)
                 {
                     return Left<string, string>("\"FORM_SYNCING\"");
                 }
@@ -741,7 +741,7 @@ namespace TelvoLia.SDK.UI.Voting
                                 CreateDate = ConvertFromUnixTimestamp(date).Ticks,
                                 UpdateDate = ConvertFromUnixTimestamp(date).Ticks,
                                 Uploaded = false,
-                                UploadStatus = UploadStatus.ToUpload,
+                                UploadStatus = UploadStatus.No,
                                 Pinned = false,
                                 Deleted = false,
                                 FormId = formId,
@@ -787,8 +787,8 @@ namespace TelvoLia.SDK.UI.Voting
                                       Timestamp = 0,
                                   };
 
-                                  await _responsesService.SaveNewAttachment(attachment);
-                                  await _fileManager.AddOrUpdateFile(offlineId, storageId, _.Data);
+                                  await _responsesService.SaveNewAttachment(attachment, CancellationToken);
+                                  await _fileManager.AddOrUpdateFile(offlineId, storageId, _.Data, string.Empty, CancellationToken);
 
                                   await StoreExternalAttachmentMarkup(offlineId, storageId, _.Markup);
                                   await GenerateThumbnailForExternalAttachment(offlineId, thumbResolver, attachment);
@@ -825,7 +825,7 @@ namespace TelvoLia.SDK.UI.Voting
                 {
                     // The first error is passed on and decoding stops. The remaining items are not
                     // examined.
-                    return decodeResult.Map(_ => Array.Empty<DecodedExternalAttachment>());
+                    return decodeResult.Map(_ => System.Array.Empty<DecodedExternalAttachment>());
                 }
 
                 decodeResult.IfRight(decodedAttachments.Add);
@@ -866,12 +866,12 @@ namespace TelvoLia.SDK.UI.Voting
         private async Task StoreExternalAttachmentMarkup(string offlineId, string storageId, Option<byte[]> markupData)
         {
             var markupFilename = $"markup_{storageId}";
-            await markupData.Match(data => _fileManager.AddOrUpdateFile(offlineId, markupFilename, data), () => _fileManager.DeleteFile(offlineId, markupFilename));
+            await markupData.Match(data => _fileManager.AddOrUpdateFile(offlineId, markupFilename, data, string.Empty, CancellationToken), () => _fileManager.DeleteFile(offlineId, markupFilename));
         }
 
         protected static bool TryDecodeMarkupContent(string markupContent, out byte[] markupData)
         {
-            markupData = Array.Empty<byte>();
+            markupData = System.Array.Empty<byte>();
 
             if (string.IsNullOrWhiteSpace(markupContent))
             {
@@ -891,7 +891,7 @@ namespace TelvoLia.SDK.UI.Voting
                 markupData = Convert.FromBase64String(base64Content);
                 return markupData.Length > 0;
             }
-            catch (FormatException)
+            catch (System.FormatException)
             {
                 return false;
             }
@@ -940,9 +940,9 @@ namespace TelvoLia.SDK.UI.Voting
                 attachment.MimeType,
                 () => _fileManager.FileExists(offlineId, thumbFilename),
                 () => _fileManager.FileExists(offlineId, markupFilename),
-                _fileManager.GetFileAsByteArray(offlineId, attachment.LocalFileName),
-                _fileManager.GetFileAsByteArray(offlineId, markupFilename),
-                async thumbData => { await _fileManager.AddOrUpdateFile(offlineId, thumbFilename, thumbData); },
+                _fileManager.GetFileAsByteArray(offlineId, attachment.LocalFileName, CancellationToken),
+                _fileManager.GetFileAsByteArray(offlineId, markupFilename, CancellationToken),
+                async thumbData => { await _fileManager.AddOrUpdateFile(offlineId, thumbFilename, thumbData, string.Empty, CancellationToken); },
                 attachment.LocalFileName,
                 false
             );
@@ -954,7 +954,7 @@ namespace TelvoLia.SDK.UI.Voting
         {
             return await (await _formsService.GetForm(formId)).MatchAsync(async form =>
             {
-                if (form.Status == FormStatus.SyncInProgress)
+                if (form.Status == FormStatus.Incomplete)
                 {
                     return Left<string, string>("\"FORM_SYNCING\"");
                 }
@@ -963,7 +963,7 @@ namespace TelvoLia.SDK.UI.Voting
                 // replacement is saved, because the slot holds only one attachment.
                 async Task deleteExistingAttachment(FormAttachment existingAttachment)
                 {
-                    await _responsesService.DeleteAttachment(existingAttachment);
+                    await _responsesService.DeleteAttachment(existingAttachment, CancellationToken);
                 }
 
                 async Task<Either<string, string>> updateResponse(FormResponse response, DecodedExternalAttachment[] decodedAttachments)
@@ -982,13 +982,13 @@ namespace TelvoLia.SDK.UI.Voting
                     _responsesService.SetResponseStatus(response, (ResponseStatus)status);
 
                     response.Uploaded = false;
-                    response.UploadStatus = UploadStatus.ToUpload;
+                    response.UploadStatus = UploadStatus.No;
                     response.Changed = true;
 
                     await _responsesService.UpdateResponse(response, CancellationToken);
 
                     var thumbResolver = new ThumbnailResolver();
-                    var existingAttachments = await _responsesService.GetAttachments(response);
+                    var existingAttachments = await _responsesService.GetAttachments(response, CancellationToken);
 
                     await decodedAttachments
                           .Map(async _ =>
@@ -1019,8 +1019,8 @@ namespace TelvoLia.SDK.UI.Voting
                                   Timestamp = 0,
                               };
 
-                              await _responsesService.SaveNewAttachment(attachment);
-                              await _fileManager.AddOrUpdateFile(response.OfflineId, storageId, _.Data);
+                              await _responsesService.SaveNewAttachment(attachment, CancellationToken);
+                              await _fileManager.AddOrUpdateFile(response.OfflineId, storageId, _.Data, string.Empty, CancellationToken);
                               await StoreExternalAttachmentMarkup(response.OfflineId, storageId, _.Markup);
                               await GenerateThumbnailForExternalAttachment(response.OfflineId, thumbResolver, attachment);
                           }).WhenAll();
@@ -1066,26 +1066,22 @@ namespace TelvoLia.SDK.UI.Voting
         {
             return (votingMode, _navigationService.CurrentAppState) switch
             {
-                (VotingMode.Edit, AppState.Voting) when ResponseModel.TaskViewModel != null => AppState.TasksEditResponse,
-                (VotingMode.Edit, AppState.Voting) => AppState.FormsEditResponse,
-                (VotingMode.Edit, AppState.TasksList) => AppState.TasksEditResponse,
-                (VotingMode.Edit, AppState.TasksSearch) => AppState.TasksEditResponse,
-                (VotingMode.Edit, AppState.TasksView) => AppState.TasksEditResponse,
-                (VotingMode.Edit, AppState.TasksViewResponse) => AppState.TasksEditResponse,
-                (VotingMode.Edit, AppState.FormsList) => AppState.FormsEditResponse,
-                (VotingMode.Edit, AppState.FormsSearch) => AppState.FormsEditResponse,
-                (VotingMode.Edit, AppState.FormsViewResponse) => AppState.FormsEditResponse,
-                (VotingMode.View, AppState.Voting) when ResponseModel.TaskViewModel != null => AppState.TasksViewResponse,
-                (VotingMode.View, AppState.Voting) => AppState.FormsViewResponse,
-                (VotingMode.View, AppState.TasksList) => AppState.TasksViewResponse,
-                (VotingMode.View, AppState.TasksSearch) => AppState.TasksViewResponse,
-                (VotingMode.View, AppState.TasksView) => AppState.TasksViewResponse,
-                (VotingMode.View, AppState.FormsList) => AppState.FormsViewResponse,
-                (VotingMode.View, AppState.FormsSearch) => AppState.FormsViewResponse,
-                (VotingMode.View, AppState.FormsEditResponse) => AppState.FormsViewResponse,
-                (VotingMode.View, AppState.FormsViewResponse) => AppState.FormsViewResponse,
-                (VotingMode.Add, _) => AppState.FormsView,
-                _ => AppState.FormsViewResponse
+                (VotingMode.Edit, AppState.NewResponse or AppState.ViewResponse or AppState.EditResponse or AppState.ViewTaskResponse or AppState.EditTaskResponse) when ResponseModel.TaskViewModel != null => AppState.EditTaskResponse,
+                (VotingMode.Edit, AppState.NewResponse or AppState.ViewResponse or AppState.EditResponse or AppState.ViewTaskResponse or AppState.EditTaskResponse) => AppState.EditResponse,
+                (VotingMode.Edit, AppState.MyTasks) => AppState.EditTaskResponse,
+                (VotingMode.Edit, AppState.TaskDefinition) => AppState.EditTaskResponse,
+                (VotingMode.Edit, AppState.Task) => AppState.EditTaskResponse,
+                (VotingMode.Edit, AppState.Forms) => AppState.EditResponse,
+                (VotingMode.Edit, AppState.Form) => AppState.EditResponse,
+                (VotingMode.View, AppState.NewResponse or AppState.ViewResponse or AppState.EditResponse or AppState.ViewTaskResponse or AppState.EditTaskResponse) when ResponseModel.TaskViewModel != null => AppState.ViewTaskResponse,
+                (VotingMode.View, AppState.NewResponse or AppState.ViewResponse or AppState.EditResponse or AppState.ViewTaskResponse or AppState.EditTaskResponse) => AppState.ViewResponse,
+                (VotingMode.View, AppState.MyTasks) => AppState.ViewTaskResponse,
+                (VotingMode.View, AppState.TaskDefinition) => AppState.ViewTaskResponse,
+                (VotingMode.View, AppState.Task) => AppState.ViewTaskResponse,
+                (VotingMode.View, AppState.Forms) => AppState.ViewResponse,
+                (VotingMode.View, AppState.Form) => AppState.ViewResponse,
+                (VotingMode.New, _) => AppState.Form,
+                _ => AppState.ViewResponse
             };
         }
 
@@ -1137,7 +1133,7 @@ namespace TelvoLia.SDK.UI.Voting
                 // If an added attachment reuses the same LocalFileName, the stored files now
                 // belong to the replacement and must be kept. Only the database row is removed in
                 // that case.
-                AddedAttachments.Find(added => added.LocalFileName == _.LocalFileName)
+                AddedAttachments.AsEnumerable().Find(added => added.LocalFileName == _.LocalFileName)
                                 .Match(added => { }, async () =>
                                 {
                                     // Each file is looked up in permanent storage first, keyed by
@@ -1168,7 +1164,7 @@ namespace TelvoLia.SDK.UI.Voting
         private async Task UpdateDownloadAllButtonState()
         {
             var attachmentsNotOnDevice = (await _responsesService.GetAttachments(ResponseModel.Model, CancellationToken))
-                .Filter(a => a.State == AttachmentState.OnServer)
+                .Filter(a => a.State == AttachmentState.OnlyServer)
                 .Count();
             var downloadProgress = _attachmentDownloader.GetResponseDownloadsProgress(ResponseIdStr);
 
@@ -1194,9 +1190,9 @@ namespace TelvoLia.SDK.UI.Voting
         protected async Task CloseWithoutSave()
         {
             UnsubscribeEvents();
-            LeaveVoting(SubVotingReturnReason.NoChange);
+            LeaveVoting(SubVotingReturnReason.BACK);
             ResponseModel.IsChanged = false;
-            await ResponseModel.LoadAttachments(force: true);
+            await ResponseModel.LoadAttachments(None, force: true);
             ResponseModel.NotifyFormViewModel();
             UnsubscribeEvents();
             Dispose();
@@ -1209,7 +1205,7 @@ namespace TelvoLia.SDK.UI.Voting
         protected void CloseWithSave()
         {
             UnsubscribeEvents();
-            VotingState = VotingState.Close;
+            VotingState = VotingState.Closing;
         }
 
         #region voting strings
@@ -1360,7 +1356,7 @@ namespace TelvoLia.SDK.UI.Voting
                                                                                                  .Append(AddedAttachments)
                                                                                                  .Filter(a => a.QuestionId == questionId
                                                                                                               && a.AnswerId == answerId
-                                                                                                              && a.State != AttachmentState.DeletedOnDevice)
+                                                                                                              && a.State != AttachmentState.DeletedOnClient)
                                                                                                  .Map(attachment =>
                                                                                                       $"{"Attachment deleted: "} " +
                                                                                                       $"RID => {ResponseModel.Model.OfflineId}; " +
@@ -1379,8 +1375,8 @@ namespace TelvoLia.SDK.UI.Voting
                          .Append(AddedAttachments)
                          .Filter(a => a.QuestionId == questionId
                                       && a.AnswerId == answerId
-                                      && a.State is AttachmentState.AddedOnDevice
-                                          or AttachmentState.ChangedOnDevice)
+                                      && a.State is AttachmentState.OnlyClient
+                                          or AttachmentState.ReplacedOnClient)
                          .Iter(async _ =>
                          {
                              var markupFilename = $"markup_{_.LocalFileName}";
@@ -1405,10 +1401,10 @@ namespace TelvoLia.SDK.UI.Voting
             attachments
                 .Filter(a => a.QuestionId == questionId
                              && a.AnswerId == answerId
-                             && a.State != AttachmentState.DeletedOnDevice)
+                             && a.State != AttachmentState.DeletedOnClient)
                 .Iter(async _ =>
                 {
-                    _.State = AttachmentState.DeletedOnDevice;
+                    _.State = AttachmentState.DeletedOnClient;
                     DeletedAttachments.Add(_);
                     if (AddedAttachments.Contains(_))
                     {
@@ -1451,10 +1447,10 @@ namespace TelvoLia.SDK.UI.Voting
         /// </summary>
         public async Task StartDownloadAllFiles()
         {
-            await ResponseModel.LoadAttachments(force: true);
+            await ResponseModel.LoadAttachments(None, force: true);
 
             var attachmentsToDownload = ResponseModel.Attachments
-                                                     .Filter(a => a.State == AttachmentState.OnServer)
+                                                     .Filter(a => a.State == AttachmentState.OnlyServer)
                                                      .Filter(a => !(_attachmentDownloader.IsAttachmentDownloading(a)));
 
             attachmentsToDownload.Iter(a => DownloadFile(a.QuestionId, a.AnswerId));
@@ -1797,11 +1793,11 @@ namespace TelvoLia.SDK.UI.Voting
         /// </summary>
         private AttachmentState GetAttachmentState(long questionId, long answerId)
         {
-            return DeletedAttachments.Find(a =>
+            return DeletedAttachments.AsEnumerable().Find(a =>
                                                   a.QuestionId == questionId
                                                   && a.AnswerId == answerId
                                       )
-                                     .Match(_ => AttachmentState.ChangedOnDevice, () => AttachmentState.AddedOnDevice);
+                                     .Match(_ => AttachmentState.ReplacedOnClient, () => AttachmentState.OnlyClient);
         }
 
         private async Task<Option<string>> GetFileToAttach(string type, AttachmentOptionsDTO options)
@@ -1840,7 +1836,7 @@ namespace TelvoLia.SDK.UI.Voting
                 new ResultAttachmentInfoDTO(
                     questionId,
                     answerId,
-                    AttachmentState.AddedOnDevice.JsRepresentation,
+                    AttachmentState.OnlyClient.JsRepresentation,
                     100,
                     new ResultFileInfoDTO(
                         "wathumbnails/" +

@@ -6,37 +6,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using TelvoLia.SDK.DAL;
-using TelvoLia.SDK.DataModels.ContentModels;
-using TelvoLia.SDK.DataModels.EntityModels;
-using TelvoLia.SDK.DataModels.EntityModels.Tasks;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Entities.Questions;
-using TelvoLia.SDK.DTO.Entities.Questions.Settings;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Locations.Statuses;
 using TelvoLia.SDK.DTO.Stats;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces.Services;
-using TelvoLia.SDK.Interfaces.Services.About;
-using TelvoLia.SDK.Interfaces.Services.Containers;
-using TelvoLia.SDK.Interfaces.Services.Date;
-using TelvoLia.SDK.Interfaces.Services.DBServices;
-using TelvoLia.SDK.Interfaces.Services.Recording;
-using TelvoLia.SDK.Interfaces.Services.Statistics;
-using TelvoLia.SDK.Interfaces.Services.Storage;
-using TelvoLia.SDK.Interfaces.Services.Synchronization;
-using TelvoLia.SDK.Interfaces.Services.WebEngine;
-using TelvoLia.SDK.Interfaces.System;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.FormModel;
-using TelvoLia.SDK.Interfaces.UI.Questions;
-using TelvoLia.SDK.Interfaces.UI.ResponseRenderer;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
-using TelvoLia.SDK.Interfaces.UI.TaskState;
-using TelvoLia.SDK.Interfaces.UI.Tiles;
-using TelvoLia.SDK.Interfaces.UI.Voting;
-using TelvoLia.SDK.Questions;
-using TelvoLia.SDK.State;
 using LanguageExt;
 using LanguageExt.Common;
 using TelvoLia.SDK.Core;
@@ -55,7 +31,7 @@ namespace TelvoLia.SDK.UI.Voting
         /// goes to the synchronization context; the catch below keeps save errors in the log
         /// instead.
         /// </summary>
-        public async void End(string? callBack)
+        public async void Save(string? callBack)
         {
             // Serializes overlapping save callbacks so two of them cannot race over _closed,
             // PostCloseAction or VotingMode. The finally block always releases the semaphore, even
@@ -68,7 +44,7 @@ namespace TelvoLia.SDK.UI.Voting
                 {
                     // Any status other than Saved is logged as "Submit". This only affects the log
                     // text, not the branching below.
-                    var responseStatus = ResponseModel.Status == ResponseStatus.Saved ? "Save" : "Submit";
+                    var responseStatus = ResponseModel.Status == ResponseStatus.IN_PROGRESS ? "Save" : "Submit";
                     
                     if (ResponseModel.TaskViewModel is { } responseTVM)
                         Logger.Verbose(
@@ -80,12 +56,11 @@ namespace TelvoLia.SDK.UI.Voting
                             $"Form: {FormModel.Model.FormId} version: {FormModel.Model.Version} => {responseStatus} " +
                             $" response with id: {ResponseModel.Model.OfflineId}");
 
-                    // Waits for the user to stop acting before the form is closed or the state is
-                    // changed under them.
-                    await WaitForUserToStopAction();
+                    // The response is stored before the form is closed or the state is changed.
+                    await Save();
                     
                     //Dashboard refreshing
-                    if (ResponseModel.Status == ResponseStatus.Submitted)
+                    if (ResponseModel.Status == ResponseStatus.COMPLETED)
                     {
                         await UIInvokeAsync(() =>
                         {
@@ -107,7 +82,7 @@ namespace TelvoLia.SDK.UI.Voting
                                 // Closes the form on the UI thread. The toast that follows a
                                 // submit is shown directly below rather than through
                                 // PostCloseAction.
-                                LeaveVoting(SubVotingReturnReason.CloseCommandClick);
+                                LeaveVoting(SubVotingReturnReason.SUBMIT);
                             }
 
                             ResponseModel.NotifyFormViewModel();
@@ -117,10 +92,10 @@ namespace TelvoLia.SDK.UI.Voting
                     }
                     
                     
-                    else if (ResponseModel.Status == ResponseStatus.Saved
+                    else if (ResponseModel.Status == ResponseStatus.IN_PROGRESS
                              && (int)ResponseModel.Model.RawStatus == 300)
                     {
-                        ResponseModel.Model.RawStatus = ResponseStatus.Saved;
+                        ResponseModel.Model.RawStatus = ResponseStatus.IN_PROGRESS;
                     }
 
                     // Both deferred actions are reset here so a toast queued by an earlier save
@@ -135,8 +110,8 @@ namespace TelvoLia.SDK.UI.Voting
                         // For a submit, it is shown immediately. Each branch is keyed on new
                         // versus edited (VotingMode) and response-only versus task-linked
                         // (TaskDTO).
-                        case ResponseStatus.Saved:
-                            if (VotingMode is VotingMode.Creation && TaskDTO.IsNull())
+                        case ResponseStatus.IN_PROGRESS:
+                            if (VotingMode is VotingMode.New && TaskDTO.IsNull())
                             {
                                 // A filtered-out response is hidden by the current list filter.
                                 // The toast action therefore navigates to and highlights it
@@ -145,13 +120,13 @@ namespace TelvoLia.SDK.UI.Voting
                                     PostCloseAction = Some<Action>(() =>
                                     {
                                         PositiveNotificationWithAction(
-                                            NotificationTypes.ResponseSavedWithTaskCreationWithResponseFiltered,
+                                            NotificationTypes.ResponseSuccessfullyCreatedButFilteredOut,
                                             () =>
                                             {
-                                                NavigateToResponses();
+                                                ShowRecentResponsesPage();
                                                 EventBus.Publish(
                                                     new ResponseHighlightingRequested(ResponseModel.Model.OfflineId));
-                                            }, () => true);
+                                            }, () => true, None);
                                         ExecuteResponseCloseAction();
                                     });
                                 else
@@ -163,7 +138,7 @@ namespace TelvoLia.SDK.UI.Voting
                                         // internet connection. The extra action dismisses the
                                         // highlight.
                                         PositiveNotificationWithAction(
-                                            NotificationTypes.ResponseSaveSuccessWithTaskCreation,
+                                            NotificationTypes.ResponseSuccessfullyCreated,
                                             () => ResponseModel.UploadCommand.Execute(ResponseModel),
                                             () =>
                                                 _interopService.GetInternetConnectionState(),
@@ -173,28 +148,28 @@ namespace TelvoLia.SDK.UI.Voting
                                         ExecuteResponseCloseAction();
                                     });
                             }
-                            else if (VotingMode is VotingMode.Editing && TaskDTO.IsNull())
+                            else if (VotingMode is VotingMode.Edit && TaskDTO.IsNull())
                             {
                                 if (ResponseModel.IsFilteredOut)
                                     PostCloseAction = Some<Action>(() =>
                                     {
                                         PositiveNotificationWithAction(
-                                            NotificationTypes.ResponseSavedWithResponseFiltered,
-                                            () => NavigateToResponses(), () => true);
+                                            NotificationTypes.ResponseSuccessfullyChangedButFilteredOutMessage,
+                                            () => ShowRecentResponsesPage(), () => true, None);
                                         ExecuteResponseCloseAction();
                                     });
                                 else
                                     PostCloseAction = Some<Action>(() =>
                                     {
                                         PositiveNotificationWithAction(
-                                            NotificationTypes.ResponseSaveSuccess, () =>
+                                            NotificationTypes.ResponseSuccessfullyChangedMessage, () =>
                                                 ResponseModel.UploadCommand.Execute(ResponseModel),
                                             () =>
-                                                _interopService.GetInternetConnectionState());
+                                                _interopService.GetInternetConnectionState(), None);
                                         ExecuteResponseCloseAction();
                                     });
                             }
-                            else if (VotingMode == VotingMode.Creation && !TaskDTO.IsNull())
+                            else if (VotingMode == VotingMode.New && !TaskDTO.IsNull())
                             {
                                 // On task-linked branches, filtering and uploads apply to the task
                                 // view model, not the response.
@@ -202,13 +177,13 @@ namespace TelvoLia.SDK.UI.Voting
                                     PostCloseAction = Some<Action>(() =>
                                     {
                                         PositiveNotificationWithAction(
-                                            NotificationTypes.ResponseSavedWithTaskFiltered,
+                                            NotificationTypes.RecentItemSuccessfullyCreatedButFilteredOut,
                                             () =>
                                             {
-                                                NavigateToTasks();
+                                                ShowRecentTasksPage();
                                                 EventBus.Publish(
                                                     new TaskHighlightingRequested(ResponseModel.TaskViewModel.Id));
-                                            }, () => true);
+                                            }, () => true, None);
                                         ExecuteResponseCloseAction();
                                     });
                                 else
@@ -218,7 +193,7 @@ namespace TelvoLia.SDK.UI.Voting
                                             .Publish(
                                                 new TaskHighlightingRequested(ResponseModel.TaskViewModel.Id));
                                         PositiveNotificationWithAction(
-                                            NotificationTypes.ResponseSaveSuccessWithTaskCreation, () =>
+                                            NotificationTypes.ResponseSuccessfullyCreated, () =>
                                             {
                                                 ResponseModel.TaskViewModel?.UploadTaskCommand.Execute(
                                                     ResponseModel
@@ -231,45 +206,45 @@ namespace TelvoLia.SDK.UI.Voting
                                         ExecuteResponseCloseAction();
                                     });
                             }
-                            else if (VotingMode == VotingMode.Editing && !TaskDTO.IsNull())
+                            else if (VotingMode == VotingMode.Edit && !TaskDTO.IsNull())
                             {
                                 if (ResponseModel.TaskViewModel.IsFilteredOut)
                                     PostCloseAction = Some<Action>(() =>
                                     {
                                         PositiveNotificationWithAction(
-                                            NotificationTypes.ResponseSavedWithTaskEditFiltered,
-                                            () => NavigateToTasks(), () => true);
+                                            NotificationTypes.ResponseTaskSuccessfullyChangedButFilteredOutMessage,
+                                            () => ShowRecentTasksPage(), () => true, None);
                                         ExecuteResponseCloseAction();
                                     });
                                 else
                                     PostCloseAction = Some<Action>(() =>
                                     {
                                         PositiveNotificationWithAction(
-                                            NotificationTypes.ResponseSaveSuccess, () =>
+                                            NotificationTypes.ResponseSuccessfullyChangedMessage, () =>
                                             {
                                                 ResponseModel.TaskViewModel?.UploadTaskCommand.Execute(
                                                     ResponseModel
                                                         .TaskViewModel);
                                             }, () =>
-                                                _interopService.GetInternetConnectionState());
+                                                _interopService.GetInternetConnectionState(), None);
                                         ExecuteResponseCloseAction();
                                     });
                             }
 
                             break;
-                        case ResponseStatus.Submitted:
-                            if (VotingMode == VotingMode.Creation && TaskDTO.IsNull())
+                        case ResponseStatus.COMPLETED:
+                            if (VotingMode == VotingMode.New && TaskDTO.IsNull())
                             {
                                 if (ResponseModel.IsFilteredOut)
                                 {
                                     PositiveNotificationWithAction(
-                                        NotificationTypes.ResponseSubmittedButFiltered,
+                                        NotificationTypes.ResponseSuccessfullySubmittedButFilteredOut,
                                         () =>
                                         {
-                                            NavigateToResponses();
+                                            ShowRecentResponsesPage();
                                             EventBus.Publish(
                                                 new ResponseHighlightingRequested(ResponseModel.Model.OfflineId));
-                                        }, () => true);
+                                        }, () => true, None);
                                 }
                                 else
                                 {
@@ -277,7 +252,7 @@ namespace TelvoLia.SDK.UI.Voting
                                         new ResponseHighlightingRequested(ResponseModel.Model.OfflineId));
 
                                     PositiveNotificationWithAction(
-                                        NotificationTypes.ResponseSubmitted,
+                                        NotificationTypes.ResponseSuccessfullySubmitted,
                                         () => ResponseModel.UploadCommand.Execute(ResponseModel),
                                         () => _interopService.GetInternetConnectionState(),
                                         Some<Action>(() => EventBus.Publish(
@@ -286,26 +261,26 @@ namespace TelvoLia.SDK.UI.Voting
 
                                 ExecuteResponseCloseAction();
                             }
-                            else if (VotingMode == VotingMode.Editing && TaskDTO.IsNull())
+                            else if (VotingMode == VotingMode.Edit && TaskDTO.IsNull())
                             {
                                 if (ResponseModel.IsFilteredOut)
                                 {
                                     PositiveNotificationWithAction(
-                                        NotificationTypes.ResponseSubmittedButFiltered,
-                                        () => NavigateToResponses(), () => true);
+                                        NotificationTypes.ResponseSuccessfullySubmittedButFilteredOut,
+                                        () => ShowRecentResponsesPage(), () => true, None);
                                 }
                                 else
                                 {
                                     PositiveNotificationWithAction(
-                                        NotificationTypes.ResponseSubmitted,
+                                        NotificationTypes.ResponseSuccessfullySubmitted,
                                         () => ResponseModel.UploadCommand.Execute(ResponseModel),
-                                        () => _interopService.GetInternetConnectionState());
+                                        () => _interopService.GetInternetConnectionState(), None);
                                 }
 
                                 ExecuteResponseCloseAction();
                             }
-                            else if ((VotingMode == VotingMode.Creation ||
-                                      VotingMode == VotingMode.Editing) && !TaskDTO.IsNull())
+                            else if ((VotingMode == VotingMode.New ||
+                                      VotingMode == VotingMode.Edit) && !TaskDTO.IsNull())
                             {
                                 // When a status change is pending, no toast is shown and the close
                                 // action is not run here. The upload runs after the status change
@@ -316,12 +291,12 @@ namespace TelvoLia.SDK.UI.Voting
                                     var votingMode = VotingMode;
                                     ResponseModel.TaskViewModel.PostStatusChangeRequestedAction = Some<Action<ITaskViewModel>>(ntvm => 
                                     {
-                                        if (votingMode is VotingMode.Creation)
+                                        if (votingMode is VotingMode.New)
                                         {
                                             ResponseModel.UploadCommand.Execute(ResponseModel);
                                         }
 
-                                        else if (votingMode is VotingMode.Editing)
+                                        else if (votingMode is VotingMode.Edit)
                                         {
                                             ntvm.UploadTaskCommand.Execute(ntvm);
                                         }
@@ -333,25 +308,25 @@ namespace TelvoLia.SDK.UI.Voting
                                     if (ResponseModel.TaskViewModel.IsFilteredOut)
                                     {
                                         PositiveNotificationWithAction(
-                                            NotificationTypes.ResponseSavedWithTaskButFiltered, () =>
+                                            NotificationTypes.ResponseTaskSuccessfullyChangedButFilteredOutMessage, () =>
                                             {
-                                                NavigateToTasks();
+                                                ShowRecentTasksPage();
                                                 // Highlighting is only requested for newly created
                                                 // tasks, never for edits.
-                                                if (VotingMode == VotingMode.Creation)
+                                                if (VotingMode == VotingMode.New)
                                                     EventBus.Publish(new TaskHighlightingRequested(
                                                         ResponseModel.TaskViewModel.Id));
-                                            }, () => true);
+                                            }, () => true, None);
                                     }
 
                                     else
                                     {
-                                        if (VotingMode == VotingMode.Creation)
+                                        if (VotingMode == VotingMode.New)
                                             EventBus.Publish(
                                                 new TaskHighlightingRequested(ResponseModel.TaskViewModel.Id));
 
                                         PositiveNotificationWithAction(
-                                            NotificationTypes.ResponseSubmitted, () =>
+                                            NotificationTypes.ResponseSuccessfullySubmitted, () =>
                                             {
                                                 ResponseModel.TaskViewModel?.UploadTaskCommand.Execute(
                                                     ResponseModel.TaskViewModel);
@@ -370,18 +345,18 @@ namespace TelvoLia.SDK.UI.Voting
 
                 // After the first save the view switches to Editing, so later saves of the same
                 // response take the edit branches and are not recorded in history again.
-                if (VotingMode == VotingMode.Creation)
+                if (VotingMode == VotingMode.New)
                 {
-                    VotingMode = VotingMode.Editing;
+                    VotingMode = VotingMode.Edit;
                     var taskDTO = TaskDTO;
 
                     // Response-only entries are keyed by form id and titled by the form. Task
                     // entries are keyed by task definition id, and the title falls back to an
                     // empty string when the definition is not found.
                     var (itemType, counter, title) = taskDTO is null
-                        ? (UsageHistoryItemType.RecordedResponse, ResponseModel.FormViewModel.Model.FormId,
+                        ? (UsageHistoryItemType.Form, ResponseModel.FormViewModel.Model.FormId,
                             ResponseModel.FormViewModel.Model.Title)
-                        : (UsageHistoryItemType.FromTaskResponse, TaskDTO.TaskDefinition.Id,
+                        : (UsageHistoryItemType.TaskDefinition, TaskDTO.TaskDefinition.Id,
                             (await _tasksService.GetTaskDefinition(TaskDTO.TaskDefinition.Id, CancellationToken))
                                 .Match(td => td.Title, () => string.Empty));
 
@@ -403,7 +378,7 @@ namespace TelvoLia.SDK.UI.Voting
                     EventBus.Publish(new AppCloseRequested());
                 }
 
-                else if (VotingState == VotingState.response_Submitted)
+                else if (VotingState == VotingState.Closed)
                 {
                     _needCloseWithoutSave = false;
                     UnsubscribeEvents();
@@ -422,7 +397,7 @@ namespace TelvoLia.SDK.UI.Voting
                     UnsubscribeEvents();
                     // Save-and-exit marks the response as submitted without running the deferred
                     // toast.
-                    VotingState = VotingState.response_Submitted;
+                    VotingState = VotingState.Closed;
                 }
 
                 _postSaveInternal.IfSome(a => a());

@@ -7,18 +7,12 @@ using System.Windows.Input;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.Services;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.Dialogs;
-using TelvoLia.SDK.Interfaces.UI.Events;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Interfaces.Voting;
 using TelvoLia.SDK.DAL;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Activity;
 using TelvoLia.SDK.DTO.DataModels;
 using TelvoLia.SDK.DTO.Entities.Forms;
-using TelvoLia.SDK.DTO.Events;
 using TelvoLia.SDK.DTO.Voting;
-using TelvoLia.SDK.UI.Common;
 using TelvoLia.SDK.UI.Views.Dialogs;
 using Newtonsoft.Json;
 using LanguageExt.UnsafeValueAccess;
@@ -26,7 +20,6 @@ using System.Windows;
 using TelvoLia.Common.Extensions;
 using LanguageExt;
 using Newtonsoft.Json.Linq;
-using TelvoLia.SDK.Interfaces.Controls;
 using TelvoLia.SDK.UI.Extensions;
 using TelvoLia.SDK.UI.Views.Pages;
 using static LanguageExt.Prelude;
@@ -81,39 +74,32 @@ namespace TelvoLia.SDK.UI.Voting
         public async void RedirectToForm(string submitAndCopyInfo)
         {
             var dto = JsonConvert.DeserializeObject<SubmitAndCopyDTO>(submitAndCopyInfo);
-            var attachments = dto!.ResultsMapping
-                .Filter(a => a.From.Type == "FILE")
-                .Map(a => new { a.From.QuestionId, a.From.AnswerId })
-                .ToArray();
+            var copy = new SubmitAndCopyState
+            {
+                Owner = this,
+                dto = dto,
+                attachments = dto!.ResultsMapping
+                    .Filter(a => a.From.Type == "FILE")
+                    .Map(a => (a.From.QuestionId, a.From.AnswerId))
+                    .ToArray(),
+                cts = new CancellationTokenSource()
+            };
             
             // Navigates back first, so the copy dialog and the copy run after this voting page has
             // been left.
             VotingGoBackCommand.Execute(this);
 
-            var cts = new CancellationTokenSource();
-            var copyDlg = UIInvoke(() => (ICopyResponseDialog)new CopyResponseDialog());
+            copy.copyDlg = UIInvoke(copy.CreateCopyDialog);
+            // The copy keeps the answers the mapping allows and only the selected attachments; it
+            // is opened once it is stored.
             var copyResponseTask = ResponseModel.FormViewModel.ResponsesService.CopyResponse(ResponseModel.Model,
-                new Func<string, Task>(_ => Task.CompletedTask), response =>
-                {
-                    // Metadata, the job reference and MDA32 are cleared on the clone, so the copy
-                    // does not carry them over from the submitted response.
-                    response.MetaValues.Clear();
-                    response.JobReference = null;
-                    response.MDA32 = null;
-                    
-                    copyDlg.UpdateClonedResponse(response);
-                    return Task.CompletedTask;
-                },
-                a => !attachments.IsEmptyOrNull() && attachments.Exists(b => b.QuestionId == a.QuestionId && b.AnswerId == a.AnswerId),
-                cts);
+                _ => Task.CompletedTask,
+                copy.CopyResponseAsync,
+                copy.IsAttachmentSelected,
+                copy.cts);
 
-            UIInvoke(() => copyDlg.ShowDialog(this, ValidationFunc, (o, _) =>
-            {
-                // Closing the dialog cancels the copy and blocks until the copy task finishes, so
-                // the task has settled before the dialog goes away.
-                cts.Cancel();
-                copyResponseTask.Wait();
-            }, copyResponseTask, PauseCommand, StopCommand, o => PendingDialog = o));
+            // Closing the dialog without a result cancels the copy.
+            UIInvoke(copy.ShowCopyDialog);
             
             await copyResponseTask;
             
@@ -355,13 +341,13 @@ namespace TelvoLia.SDK.UI.Voting
                 {
                     // A form still syncing cannot be opened; the callback receives FORM_SYNCING
                     // instead.
-                    if (form.Status is FormStatus.SyncAfter)
+                    if (form.Status is FormStatus.Incomplete)
                     {
                         ExecuteScript($"javascript:waSurvey._notifyCallbackWithResult({callbackId}, {"\"FORM_SYNCING\""});");
                         return;
                     }
                         
-                    var formViewModel = _viewModelService.GetFormViewModel(form);
+                    var formViewModel = _viewModelService.GetFormViewModel(form, true);
                     // This view is closed before navigating, so the target page replaces it.
                     Close();
                     
@@ -388,7 +374,7 @@ namespace TelvoLia.SDK.UI.Voting
         {
             UIInvoke(() =>
             {
-                _navigationService.NavigateToNewResponse(formViewModel, pageIndex, query, false);
+                new AddResponseState { formViewModel = formViewModel, pageIndex = pageIndex, query = query }.AddResponse();
             });
         }
 
@@ -396,10 +382,11 @@ namespace TelvoLia.SDK.UI.Voting
         {
             UIInvoke(() =>
             {
-                // ValueUnsafe assumes a view model exists for an id that was just found in the
-                // responses service.
-                var responseViewModel = GetResponseCommand(_viewModelService.GetResponseViewModel(responseOfflineId).ValueUnsafe(), readOnly);
-                _navigationService.NavigateToExistingResponse(formViewModel, responseViewModel, pageIndex, query);
+                new OpenResponseState
+                {
+                    Owner = this, formViewModel = formViewModel, pageIndex = pageIndex, query = query,
+                    responseOfflineId = responseOfflineId, readOnly = readOnly
+                }.OpenResponse();
             });
         }
         
@@ -466,13 +453,13 @@ namespace TelvoLia.SDK.UI.Voting
         private void OpenSubFormVoting(Form form, int formId, Option<string> responseOfflineId, string masterResponseOfflineId,
             SubVotingSettings settings, IPage masterPage, int callbackId, int failureCallbackId)
         {
-            if (form.Status is FormStatus.SyncAfter)
+            if (form.Status is FormStatus.Incomplete)
             {
                 NotifySubVotingFailure(callbackId, failureCallbackId, "FORM_SYNCING");
                 return;
             }
             
-            var formViewModel = _viewModelService.GetFormViewModel(form);
+            var formViewModel = _viewModelService.GetFormViewModel(form, true);
             // An existing response is opened only when it belongs to the requested form; otherwise
             // the call fails as NO_RESPONSE.
             responseOfflineId.Match(
@@ -514,8 +501,12 @@ namespace TelvoLia.SDK.UI.Voting
                 masterResponseOfflineId,
                 returnResult => OnSubVotingReturned(masterPage, callbackId, failureCallbackId, returnResult));
             
-            UIInvoke(() => _navigationService.NavigateToSubResponse(formViewModel, responseViewModel,
-                settings.PageIndex, settings.Query, settings.ReadOnly, subVoting));
+            UIInvoke(() => new SubVotingLaunchState
+            {
+                Owner = this, masterPage = masterPage, callbackId = callbackId, failureCallbackId = failureCallbackId,
+                formId = formId, responseViewModel = responseViewModel, subVoting = subVoting,
+                formViewModel = formViewModel, settings = settings
+            }.Launch());
         }
 
         private bool IsOwnPage(IPage page) =>
@@ -560,20 +551,31 @@ namespace TelvoLia.SDK.UI.Voting
 
         public string? GetSubFormConfig() =>
             _subVoting.Bind(a => a.ConfigJson).Fold((string?)null, (_, a) => a);
+
+        public bool IsSubVoting() => _subVoting.IsSome;
+
+        /// <summary>
+        /// The custom data goes back with the result; leaving runs the same way as the back button.
+        /// </summary>
+        public void BackToMasterVoting(string customDataJson)
+        {
+            _backToMasterRequested = true;
+            _subVotingCustomData = customDataJson;
+            UIInvoke(() => VotingGoBackCommand.Execute(this));
+        }
         
         /// <summary>
-        /// Returning is possible only in sub-voting and only when this view's page is in the back
-        /// stack; the reason is not used here.
+        /// Returning is possible only in sub-voting; the result goes back to the master once.
         /// </summary>
         protected override bool TryReturnToMasterVoting(SubVotingReturnReason reason) =>
-            _subVoting.Match(a => _navigationService.BackNavigation.Exists(IsOwnPage), () => false);
+            _subVoting.Match(a => new SubVotingReturnState { Owner = this, reason = reason }.ReturnToMaster(a), () => false);
         
         /// <summary>
         /// An autosaved response that has never been stored (id zero or less) reports no offline
         /// id.
         /// </summary>
         private string? GetSavedResponseOfflineId() =>
-            VotingMode == VotingMode.Autosave && ResponseModel.Model.Id <= 0 ? null : ResponseModel.Model.OfflineId;
+            VotingMode == VotingMode.New && ResponseModel.Model.Id <= 0 ? null : ResponseModel.Model.OfflineId;
 
         public void UseDefaultBackButtonLogic()
         {
@@ -641,10 +643,7 @@ namespace TelvoLia.SDK.UI.Voting
                 _serializerSettings);
         }
 
-        /// <summary>
-        /// In duplication mode no master id is reported, so the copy is not tied to the master.
-        /// </summary>
         private Option<string> SubVotingMasterResponseOfflineId =>
-            _subVoting.Bind(a => a.MasterResponseOfflineId).Filter(_ => !InDuplicationMode);
+            _subVoting.Bind(a => a.MasterResponseOfflineId);
     }
 }

@@ -13,37 +13,18 @@ using Newtonsoft.Json;
 using TelvoLia.Common.Extensions;
 using TelvoLia.SDK.DAL;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Configuration;
-using TelvoLia.SDK.DTO.ContextDataModels;
-using TelvoLia.SDK.DTO.Core.Extensions;
 using TelvoLia.SDK.DTO.DataModels;
-using TelvoLia.SDK.DTO.DataModels.v3;
-using TelvoLia.SDK.DTO.Entities.Documents;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Exceptions;
-using TelvoLia.SDK.DTO.Export;
 using TelvoLia.SDK.DTO.Extensions;
-using TelvoLia.SDK.DTO.Extensions.Api;
-using TelvoLia.SDK.DTO.Logging;
-using TelvoLia.SDK.DTO.Messaging;
-using TelvoLia.SDK.DTO.Notification;
-using TelvoLia.SDK.DTO.Utils;
 using TelvoLia.SDK.DTO.Voting;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces.Services;
 using TelvoLia.SDK.Interfaces.Services.Feature;
-using TelvoLia.SDK.Interfaces.Services.Infrastructure;
-using TelvoLia.SDK.Interfaces.Services.Voting;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Synchronization.Core;
 using TelvoLia.SDK.UI.Extensions;
-using TelvoLia.SDK.UI.Model;
-using TelvoLia.SDK.UI.Services.Infrastructure;
 using TelvoLia.SDK.UI.Utils;
-using TelvoLia.SDK.UI.ViewModels.v3;
 using static LanguageExt.Prelude;
-using SDKHelpers = TelvoLia.SDK.Interfaces.Guards.SDKHelpers;
 
 namespace TelvoLia.SDK.UI.Voting
 {
@@ -80,42 +61,22 @@ namespace TelvoLia.SDK.UI.Voting
         /// </summary>
         public async void GetExternalResponse(long formId, string responseOfflineId, int successCallbackId, int failureCallbackId)
         {
-            (await _formsService.GetForm(formId)).Match(
-                form =>
-                {
-                    var f = _formsService.GetCachedForm();
-                    var response = _responsesService.GetCachedResponse(responseOfflineId);
+            if ((await _formsService.GetForm(formId)).IsNone)
+            {
+                NotifyDataModelAsync("_notifyFailure", "\"NO_FORM\"", successCallbackId, failureCallbackId);
+                return;
+            }
 
-                    if (response is null)
-                    {
-                        // Failure codes are sent as quoted JSON string literals.
-                        NotifyDataModelAsync("_notifyFailure", "\"NO_RESPONSE\"", successCallbackId, failureCallbackId);
-                        return;
-                    }
+            var response = await _responsesService.GetResponseWithAllMetadata(formId, responseOfflineId, CancellationToken);
+            if (response.IsNone)
+            {
+                // Failure codes are sent as quoted JSON string literals.
+                NotifyDataModelAsync("_notifyFailure", "\"NO_RESPONSE\"", successCallbackId, failureCallbackId);
+                return;
+            }
 
-                    var statistics = new FormStatistics
-                    {
-                        Completed = response.CompletionPercentage,
-                        KeyAttribute = response.KeyAttribute,
-                        Code = response.Code
-                    };
-                    var info = new ExternalResponseInfo
-                    {
-                        Form = f,
-                        Statistics = statistics,
-                        IsFinalized = true,
-                    };
-
-                    var jsonData = info.ToJson(_serializerSettings);
-                    var arg1 = jsonData;
-
-                    NotifyDataModelAsync("_notifySuccess", arg1, successCallbackId, failureCallbackId);
-                },
-                () =>
-                {
-                    NotifyDataModelAsync("_notifyFailure", "\"NO_FORM\"", successCallbackId, failureCallbackId);
-                }
-            );
+            var info = await GetResponseInfo(response.IfNoneUnsafe((FormResponse)null));
+            NotifyDataModelAsync("_notifySuccess", JsonConvert.SerializeObject(info, _serializerSettings), successCallbackId, failureCallbackId);
         }
 
         public async void GetResponsesForForm(long formId, int successCallbackId, int failureCallbackId)
@@ -129,7 +90,7 @@ namespace TelvoLia.SDK.UI.Voting
 
             try
             {
-                var responses = await _responsesService.GetResponses(formId);
+                var responses = await _responsesService.GetResponses(formId, CancellationToken);
                 var dtos = new List<ExtendedResponseInfo>();
                 // Deleted responses are left out. Each remaining response is expanded in order,
                 // one after another.
@@ -149,95 +110,7 @@ namespace TelvoLia.SDK.UI.Voting
             }
         }
 
-        private async Task<ExtendedResponseInfo> GetExtendedResponseInfo(FormResponse response)
-        {
-            var questions = await _formsService.GetQuestions(response.FormId);
-            var results = _fieldsService.SelectAll(response.OfflineId).View();
-
-            var allAttachments = _attachmentsService.GetAttachments(response.OfflineId);
-
-            var attachmentList = questions.Filter(q => q.Type == QuestionType.Image)
-                    .Select(q =>
-                    {
-                        var field = results.Find(r => r.QuestionId == q.Id);
-                        return field switch
-                        {
-                            FormResult result => result.GetValue(q),
-                            _ => string.Empty,
-                        };
-                    })
-                    .Filter(v => !string.IsNullOrWhiteSpace(v))
-                    .Bind(v =>
-                    {
-                        try
-                        {
-                            // A failing split drops only this value and leaves the rest of the
-                            // list intact.
-                            return v.Split(FormConstants.AttachmentItemSeparator);
-                        }
-                        catch
-                        {
-                            return System.Array.Empty<string>();
-                        }
-                    })
-                    .Bind(id => id.Split(FormConstants.AttachmentSeparator))
-                    .Filter(s => s.Length == 4 && s[0] == "f" == true && !string.IsNullOrEmpty(s[1]) && !string.IsNullOrEmpty(s[3]))
-                    .Map(s =>
-                    {
-                        // A question id that does not parse becomes 0, so it matches only
-                        // attachments stored with question id 0.
-                        var questionId = long.TryParse(s[1], out var a) ? a : 0;
-                        // An empty or unparsable answer id becomes null, so it matches attachments
-                        // stored without an answer id.
-                        var answerId = long.TryParse(s[2], out var b) ? b : default(long?);
-
-                        var attachment = allAttachments.Find(a => a.QuestionId == questionId && a.AnswerId == answerId);
-                        // When no stored attachment matches the question and answer ids,
-                        // local_filename is left empty and the metadata is still returned.
-                        var filename = attachment is not null ? FormatAttachmentFilename(_fileManager, attachment.LocalFileName, attachment.ResponseOfflineId, version: string.Empty, "n_") : string.Empty;
-
-                        var data = new AttachmentMetadata(questionId, answerId, s[3]) with { local_filename = filename };
-
-                        return data;
-                    })
-                    .ToArray();
-
-            return new ExtendedResponseInfo
-            {
-                Code = response.Code,
-                Completed = response.CompletionPercentage,
-                Photos = attachmentList,
-                Form = await _formsService.GetForm(response.FormId),
-                FormId = response.FormId,
-                KeyAttribute = response.KeyAttribute,
-                PresentationId = response.PresentationId,
-                OfflineId = response.OfflineId,
-                Data = results,
-                LastUpdatedAt = response.LastUpdatedAt,
-                LastUsage = response.LastUsage,
-                Favorite = response.Favorite,
-                UploadJson = response.UploadJson,
-                NotUploadedPhotos = response.NotUploadedPhotos.Map(a => new AttachmentData(a.QuestionId, a.AnswerId, FormatAttachmentFilename(_fileManager, a.LocalFileName, a.ResponseOfflineId, true), a.SourceApiUri, GetResponseApiPath(a.ResponseApiUri, response.OnlineId, "fields"))).ToArray(),
-                ResponseUploadDeferred = response.ResponseUploadDeferred,
-                Deleted = response.Deleted,
-                Email = response.Email,
-                Label1 = response.Label1,
-                Label2 = response.Label2,
-                Label3 = response.Label3,
-                CreatedAt = response.CreatedAt,
-                ActiveSeconds = response.ActiveSeconds,
-                Progress = response.Progress,
-                EndDate = response.EndDate,
-                State = response.ResponseState,
-                ExternalId = response.ExternalId,
-                LastUpdateAt = response.LastUpdateAt,
-                LockId = response.LockId,
-                LockStatus = response.LockStatus,
-                LockedAt = response.LockedAt,
-                LockComment = response.LockComment,
-                UniqueToken = response.UniqueToken
-            };
-        }
+        private Task<ExtendedResponseInfo> GetExtendedResponseInfo(FormResponse response) => GetResponseInfo(response);
 
         private static string GetResponseApiPath(string storedPath, long onlineId, string resource)
         {
@@ -455,7 +328,7 @@ namespace TelvoLia.SDK.UI.Voting
                 _closed = true;
                 _needCloseWithoutSave = false;
                 UnsubscribeEvents();
-                LeaveVoting(SubVotingReturnReason.Close);
+                LeaveVoting(SubVotingReturnReason.BACK);
             }
 
             ResponseModel.NotifyFormViewModel();
@@ -464,7 +337,7 @@ namespace TelvoLia.SDK.UI.Voting
 
         private void ActionWithPositiveNotificationResponseFinalize()
         {
-            var type = NotificationTypes.ResponseFinalized;
+            var type = NotificationTypes.ResponseSuccessfullySubmitted;
             // Selecting the notification opens the recent responses page and then highlights this
             // response there.
             System.Action action = () =>
@@ -473,7 +346,7 @@ namespace TelvoLia.SDK.UI.Voting
                 EventBus.Publish(new ResponseHighlightingRequested(ResponseModel.Model.OfflineId));
             };
             Func<bool> shouldShow = () => true;
-            PositiveNotificationWithAction(type, action, shouldShow);
+            PositiveNotificationWithAction(type, action, shouldShow, None);
             // The notification is raised before the close action runs, so it is queued while the
             // response is still open.
             ExecuteResponseCloseAction();
@@ -485,7 +358,7 @@ namespace TelvoLia.SDK.UI.Voting
             // Upload runs only while an internet connection is reported. Dismissing the
             // notification removes the highlight that was published just above.
             PositiveNotificationWithAction(
-                NotificationTypes.ResponseUploaded,
+                NotificationTypes.ResponseSuccessfullyUploaded,
                 () => ResponseModel.UploadCommand.Execute(ResponseModel),
                 () => _interopService.GetInternetConnectionState(),
                 Some<System.Action>(() => EventBus.Publish(new ResponseHighlightingDismissRequested(ResponseModel.Model.OfflineId)))
@@ -495,12 +368,12 @@ namespace TelvoLia.SDK.UI.Voting
 
         private void ActionWithNegativeNotificationResponseFinalize()
         {
-            var type = NotificationTypes.ResponseFinalizeFailed;
+            var type = NotificationTypes.ChangeFailedToApply;
             System.Action action = () => ShowRecentResponsesPage();
             Func<bool> shouldShow = () => true;
             // A failed finalize uses the same notification call as a success, with the failure
             // type and no highlight.
-            PositiveNotificationWithAction(type, action, shouldShow);
+            PositiveNotificationWithAction(type, action, shouldShow, None);
             ExecuteResponseCloseAction();
         }
 
@@ -510,14 +383,14 @@ namespace TelvoLia.SDK.UI.Voting
             PositiveNotificationWithAction(
                 NotificationTypes.ResponseUploadFailed,
                 () => ResponseModel.UploadCommand.Execute(ResponseModel),
-                () => _interopService.GetInternetConnectionState()
+                () => _interopService.GetInternetConnectionState(), None
             );
             ExecuteResponseCloseAction();
         }
 
         private void ActionWithPositiveNotificationTaskFinalize()
         {
-            var type = NotificationTypes.TaskFinalized;
+            var type = NotificationTypes.ResponseSuccessfullySubmitted;
             System.Action action = () =>
             {
                 ShowRecentTasksPage();
@@ -526,7 +399,7 @@ namespace TelvoLia.SDK.UI.Voting
                 EventBus.Publish(new TaskHighlightingRequested(ResponseModel.TaskViewModel!.Id));
             };
             Func<bool> func = () => true;
-            PositiveNotificationWithAction(type, action, func);
+            PositiveNotificationWithAction(type, action, func, None);
             ExecuteResponseCloseAction();
         }
 
@@ -536,7 +409,7 @@ namespace TelvoLia.SDK.UI.Voting
             // removes that highlight.
             EventBus.Publish(new TaskHighlightingRequested(ResponseModel.TaskViewModel!.Id));
             PositiveNotificationWithAction(
-                NotificationTypes.ResponseUploaded,
+                NotificationTypes.ResponseSuccessfullyUploaded,
                 () =>
                 {
                     ResponseModel.TaskViewModel?.UploadTaskCommand.Execute(ResponseModel.TaskViewModel);
@@ -549,10 +422,10 @@ namespace TelvoLia.SDK.UI.Voting
 
         private void ActionWithNegativeNotificationTaskFinalize()
         {
-            var type = NotificationTypes.TaskFinalizeFailed;
+            var type = NotificationTypes.ChangeFailedToApply;
             System.Action action = () => ShowRecentTasksPage();
             Func<bool> func = () => true;
-            PositiveNotificationWithAction(type, action, func);
+            PositiveNotificationWithAction(type, action, func, None);
             ExecuteResponseCloseAction();
         }
 
@@ -561,7 +434,7 @@ namespace TelvoLia.SDK.UI.Voting
             PositiveNotificationWithAction(
                 NotificationTypes.ResponseUploadFailed,
                 () => ResponseModel.TaskViewModel?.UploadTaskCommand.Execute(ResponseModel.TaskViewModel),
-                () => _interopService.GetInternetConnectionState()
+                () => _interopService.GetInternetConnectionState(), None
             );
             ExecuteResponseCloseAction();
         }
@@ -609,7 +482,7 @@ namespace TelvoLia.SDK.UI.Voting
         {
             ShowRecentTasksPage();
             // The task is highlighted only in immediate voting mode.
-            if (VotingMode == VotingMode.Immediate)
+            if (VotingMode == VotingMode.New)
             {
                 EventBus.Publish(new TaskHighlightingRequested(ResponseModel.TaskViewModel.Id));
             }

@@ -37,7 +37,7 @@ namespace TelvoLia.SDK.UI.Voting
 
             internal ResultDTO[] DeserializeResults(string rawResults) => JsonConvert.DeserializeObject<ResultDTO[]>(rawResults);
 
-            internal ResultDTO[] NoResults() => Array.Empty<ResultDTO>();
+            internal ResultDTO[] NoResults() => System.Array.Empty<ResultDTO>();
 
             internal AttachmentData ToAttachmentData(FormAttachment a) => new AttachmentData(a.QuestionId, a.AnswerId, a.FileName, null, null);
         }
@@ -53,16 +53,16 @@ namespace TelvoLia.SDK.UI.Voting
                 // filter instead of offering upload.
                 if (task.IsFilteredOut)
                 {
-                    Owner.PositiveNotificationWithAction(NotificationTypes.TaskHiddenByFilter, ShowHiddenTask, () => true, Option<Action>.None, Option<string>.None);
+                    Owner.PositiveNotificationWithAction(NotificationTypes.ResponseTaskSuccessfullyChangedButFilteredOutMessage, ShowHiddenTask, () => true, Option<Action>.None, Option<string>.None);
                 }
-                else if (votingMode == TelvoLia.SDK.DTO.VotingMode.BackOffice)
+                else if (votingMode == TelvoLia.SDK.DTO.VotingMode.Edit)
                 {
                     // Back-office mode highlights the task before offering upload; the dismiss
                     // action removes the highlight again.
                     Owner.EventBus.Publish(new TaskHighlightingRequested(Owner.ResponseModel.TaskViewModel.Id));
                     // The upload action is offered only while the interop service reports an
                     // internet connection.
-                    Owner.PositiveNotificationWithAction(NotificationTypes.BackOfficeTaskReadyForUpload,
+                    Owner.PositiveNotificationWithAction(NotificationTypes.ResponseSuccessfullyChangedMessage,
                         () => Owner.ResponseModel.TaskViewModel?.UploadTaskCommand.Execute(Owner.ResponseModel.TaskViewModel),
                         () => Owner._interopService.GetInternetConnectionState(),
                         Some<Action>(() => Owner.EventBus.Publish(new TaskHighlightingDismissRequested(Owner.ResponseModel.TaskViewModel.Id))),
@@ -70,7 +70,7 @@ namespace TelvoLia.SDK.UI.Voting
                 }
                 else
                 {
-                    Owner.PositiveNotificationWithAction(NotificationTypes.TaskReadyForUpload,
+                    Owner.PositiveNotificationWithAction(NotificationTypes.ResponseSuccessfullyChangedMessage,
                         () => Owner.ResponseModel.TaskViewModel?.UploadTaskCommand.Execute(Owner.ResponseModel.TaskViewModel),
                         () => Owner._interopService.GetInternetConnectionState(),
                         Some<Action>(() => Owner.EventBus.Publish(new TaskHighlightingDismissRequested(Owner.ResponseModel.TaskViewModel.Id))),
@@ -86,7 +86,7 @@ namespace TelvoLia.SDK.UI.Voting
                 Owner.ClearTaskFilter();
                 // The task is highlighted again after the filter is cleared, but only in
                 // back-office mode.
-                if (votingMode == TelvoLia.SDK.DTO.VotingMode.BackOffice)
+                if (votingMode == TelvoLia.SDK.DTO.VotingMode.Edit)
                 {
                     Owner.EventBus.Publish(new TaskHighlightingRequested(Owner.ResponseModel.TaskViewModel.Id));
                 }
@@ -118,14 +118,14 @@ namespace TelvoLia.SDK.UI.Voting
                 // subset only.
                 await Owner._answersService.SetResponseAnswers(response.OfflineId, JsonConvert.SerializeObject(allowedresults, new JsonSerializerSettings() { NullValueHandling = NullValueHandling.Ignore, ContractResolver = new CamelCasePropertyNamesContractResolver() }));
 
-                // The copy is marked Uploaded and saved before the view model is built, so the
+                // The copy is marked complete and saved before the view model is built, so the
                 // factory and the form list see the new status.
-                response.RawStatus = TelvoLia.SDK.DTO.ResponseStatus.Uploaded;
+                response.RawStatus = TelvoLia.SDK.DTO.ResponseStatus.COMPLETED;
                 await Owner._responsesService.UpdateResponse(response, Owner.CancellationToken);
                 Owner.ResponseModel.NotifyFormViewModel();
 
-                // The copy is opened as a master response.
-                var copiedResponseViewModel = Owner._responseFactory(Owner.ResponseModel.FormViewModel, response, isMasterResponse: true);
+                // The copy is opened with editing allowed.
+                var copiedResponseViewModel = Owner._responseFactory(Owner.ResponseModel.FormViewModel, response, editAllowed: true);
 
                 // Navigation, attachment loading and the dialog result all touch the UI, so they
                 // run together on the UI thread.
@@ -137,7 +137,7 @@ namespace TelvoLia.SDK.UI.Voting
                     // Answers are read again after the write above, so the reopened voting starts
                     // from the filtered set.
                     string answers = (await Owner._answersService.GetResponseAnswers(copiedResponseViewModel.Model.OfflineId)).Match(a => a, () => string.Empty);
-                    Owner._navigationService.NavigateToVoting(copiedResponseViewModel, new VotingStartupParameters(TelvoLia.SDK.DTO.VotingMode.BackOffice, answers, queryValue: string.Empty, true), Option<Action>.None);
+                    Owner._navigationService.NavigateToVoting(copiedResponseViewModel, new VotingStartupParameters(TelvoLia.SDK.DTO.VotingMode.Edit, answers, string.Empty, true, null), Option<Action>.None);
                     // update existing responses
                     copiedResponseViewModel.FormViewModel.FormsViewModel.InvalidateAll();
 
@@ -280,7 +280,7 @@ namespace TelvoLia.SDK.UI.Voting
             {
                 // The flag is set before the sub-voting request is sent.
                 Owner._subVotingOpened = true;
-                Owner._navigationService.RequestSubVoting(new SubVotingRequest(masterPage, formId, responseViewModel.Bind(StaticCallbacks.Instance.SelectOfflineId), subVoting));
+                Owner._navigationService.RequestSubVoting(new SubVotingRequest(masterPage, formId, responseViewModel.Map(response => response.Model.OfflineId), subVoting));
 
                 // Sub-voting always starts at page 0; a null query becomes an empty string.
                 formViewModel.PrefillInfo = Some<IResponsePrefillInfo>(new ResponsePrefillInfo(0, settings.Query ?? string.Empty));
@@ -306,7 +306,7 @@ namespace TelvoLia.SDK.UI.Voting
                 {
                     Owner._returnedToMasterVoting = true;
                     subVoting.ReturnToMaster(new SubVotingResult(
-                        Owner._backToMasterRequested ? SubVotingReturnReason.BackToMaster : reason,
+                        Owner._backToMasterRequested ? SubVotingReturnReason.CUSTOM : reason,
                         Owner._subVotingCustomData,
                         Owner.ResponseModel.Model.OfflineId));
                 }

@@ -21,7 +21,7 @@ namespace TelvoLia.SDK.UI.Voting
         /// </summary>
         private async Task PerformPreSaveActions(CustomDialogButtonKind kind, Action postSaveAction)
         {
-            if (kind == CustomDialogButtonKind.Confirm)
+            if (kind == CustomDialogButtonKind.POSITIVE)
             {
                 // Stored before the script runs so that it is already in place when the page
                 // answers the save request.
@@ -130,12 +130,12 @@ namespace TelvoLia.SDK.UI.Voting
         {
             // Find yields the first match on question and answer id, so duplicates beyond it are
             // ignored.
-            await ResponseModel.Model.Attachments.Find(a => a.QuestionId == questionId && a.AnswerId == answerId && a.State != AttachmentState.Deleted)
+            await ResponseModel.Attachments.Find(a => a.QuestionId == questionId && a.AnswerId == answerId && a.State != AttachmentState.Deleted)
                 .Match(async attachment =>
                     {
                         var attachmentContent = attachment.State switch
                         {
-                            AttachmentState.Uploaded
+                            AttachmentState.OnlyServer
                             => await DownloadAttachment(attachment),
                             _ => await GetAttachmentFromStorage(attachment),
                         };
@@ -166,12 +166,12 @@ namespace TelvoLia.SDK.UI.Voting
         /// </summary>
         private async Task ProcessGetAttachmentDownloadInfoRequest(long questionId, long answerId, int successCallbackId, int failureCallbackId)
         {
-            await ResponseModel.Model.Attachments.Find(a => a.QuestionId == questionId && a.AnswerId == answerId && a.State != AttachmentState.Deleted)
+            await ResponseModel.Attachments.Find(a => a.QuestionId == questionId && a.AnswerId == answerId && a.State != AttachmentState.Deleted)
                 .Match(async attachment =>
                     {
                         var attachmentContent = attachment.State switch
                         {
-                            AttachmentState.Uploaded
+                            AttachmentState.OnlyServer
                                 => await DownloadAttachment(attachment),
                             _ => await GetAttachmentFromStorage(attachment)
                         };

@@ -12,11 +12,7 @@ using ZXing.QrCode;
 using System.Drawing;
 using Serilog;
 using TelvoLia.SDK.DTO.Entities.Forms;
-using TelvoLia.SDK.Interfaces.DAL.HostAppDataCoordination;
-using TelvoLia.SDK.Interfaces.MobilityCore;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.UI.Messager;
-using TelvoLia.SDK.UI.Models.ModelMetadata;
 using TelvoLia.SDK.DataModels;
 using TelvoLia.SDK.DTO;
 

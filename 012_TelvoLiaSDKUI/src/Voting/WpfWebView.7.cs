@@ -9,7 +9,6 @@ using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Voting;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Extensions;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.UI.Extensions;

@@ -9,23 +9,16 @@ using Newtonsoft.Json;
 using ZXing;
 using System.IO;
 using System.Windows;
-using TelvoLia.SDK.DTO.Attributes;
 using System.Diagnostics;
 using Microsoft.Web.WebView2.Core;
 using System.Threading;
 using TelvoLia.SDK.DTO.Voting;
-using TelvoLia.SDK.Extensions;
 using Microsoft.Win32;
 
-using MDParagraph = TelvoLia.SDK.DTO.Markdown.Paragraph;
-using TelvoLia.SDK.DTO.Markdown;
 using NetSparkleUpdater.Enums;
 using System.Collections.Concurrent;
-using WebApi = TelvoLia.SDK.DTO.Webservices.Service;
 using System.Windows.Controls;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.Interface;
-using TelvoLia.SDK.Controls.WebEngines;
 
 using WebEngineCoreView = System.Windows.Controls.Control;
 using ZXing.Windows.Compatibility;
@@ -41,9 +34,9 @@ namespace TelvoLia.SDK.UI.Voting {
 
         public async Task<ExtendedResponseInfo> GetResponseInfoByOfflineId(string offlineId) {
             var response = await _responsesService
-                .GetResponseByOfflineId(offlineId);
+                .GetResponse(offlineId, CancellationToken);
 
-            return await GetResponseInfo(response);
+            return await GetResponseInfo(response.IfNoneUnsafe((FormResponse)null));
         }
 
         public async Task<ExtendedResponseInfo> GetResponseInfo(FormResponse response) {
@@ -56,7 +49,7 @@ namespace TelvoLia.SDK.UI.Voting {
             // A missing trace string is read as an empty array, so the page always receives a
             // list.
             var rawTraces = JsonConvert.DeserializeObject<ResponseTraceDTO[]>(response.Traces ?? "[]");
-            var attachments = (await _responsesService.GetAttachments(response)).Map(
+            var attachments = (await _responsesService.GetAttachments(response, CancellationToken)).Map(
                 a => new AttachmentData(
                     a.QuestionId,
                     a.AnswerId,
@@ -84,53 +77,11 @@ namespace TelvoLia.SDK.UI.Voting {
             );
         }
 
-        private async Task QueryChanged(
-            string query,
-            bool resetPageIndex = false,
-            Option<Action> onWebViewInitialized = default
-        ) {
-            // Before the web view is ready, no script runs. The callback is queued so it can fire
-            // once the core view exists. Without a callback, the call is simply dropped.
-            if (!IsWebViewReady) {
-                if (onWebViewInitialized.IsSome) {
-                    _waitQueue.Enqueue(newCoreWebView => {
-                        onWebViewInitialized.IfSome(callback => callback());
-                        return Task.CompletedTask;
-                    });
-                }
-                return;
-            }
-
-            await UIInvokeAsync(() =>
-                _webEngine.ExecuteScriptAsync($"waSurvey.qrAnswerScanned()")
-            );
-            // A query that does not parse as a boolean counts as false, so it opens the response
-            // view instead of going back.
-            bool.TryParse(query, out var isBack);
-            if (isBack) {
-                await UIInvokeAsync(
-                    () => _webEngine
-                          .EvaluateScriptAsync("javascript:waSurvey.notifyBackButtonPressed();")
-                );
-            } else {
-                OpenResponseView();
-            }
-        }
-
-        private async void OnDownloadButtonClicked(FormAttachment attachment) {
-            DownloadAllButtonEnabled = true;
-            InvalidateAll();
-            attachment.State = AttachmentState.Downloading;
-            await UIInvokeAsync(
-                async () => await NotifyJsAttachmentChanged(attachment, 100)
-            );
-        }
-
         private async Task OpenAttachment(FormAttachment attachment) {
-            // An attachment that is still downloading cannot be saved or opened yet, so the user
-            // is told instead.
-            if (attachment.State == AttachmentState.Downloading) {
-                NegativeNotification(NotificationTypes.AttachmentStateNotDownloaded);
+            // An attachment not yet downloaded cannot be saved or opened, so the user is told
+            // instead.
+            if (attachment.State == AttachmentState.OnlyServer) {
+                NegativeNotification(NotificationTypes.AttachmentNotDownloaded);
                 return;
             }
 
@@ -138,7 +89,7 @@ namespace TelvoLia.SDK.UI.Voting {
             OpenFileInExplorer(attachment.Name);
         }
 
-        private async void DownloadAllFiles() {
+        public async void DownloadAllFiles() {
             DownloadAllButtonEnabled = false;
             _downloadAllStarted = true;
 
@@ -151,7 +102,7 @@ namespace TelvoLia.SDK.UI.Voting {
             _exportToPdfCancellationToken?.Cancel();
 
             await UIInvokeAsync(() => {
-                ExportToPdfAsync();
+                _ = ExportToPdf(true);
             });
         }
 
@@ -188,53 +139,6 @@ namespace TelvoLia.SDK.UI.Voting {
                 Logger.Verbose("An exception occured during processing back button logic: "+ex.Message);
                 VotingGoBackCommand.Execute(this);
             }
-        }
-
-        private async Task ProcessOpenAttachRequested(VotingOpenAttachRequested @event, WebMessageReceivedEventArgs args) {
-            @event.Logger.Verbose(
-                $"Voting form attachment requested to be shown. VotingFormGuid={@event.VotingFormGuid}, IsPreview={@event.IsPreview}, Thumbnail={@event.ThumbnailUrl}, ResponseGuid={@event.ResponseGuid}"
-            );
-
-            var attachments = (await _responsesService.GetAttachmentsFromMasterResponse(@event.ResponseGuid))
-               .ToArray();
-
-            if (attachments.Length == 0) {
-                return;
-            }
-
-            // In preview mode, the attachment whose local file name appears in the thumbnail URL
-            // is chosen. Otherwise the first one is used.
-            var attachment = @event.IsPreview
-                ? attachments.FirstOrDefault(_ => @event.ThumbnailUrl.Contains(_.LocalFileName))
-                : attachments.FirstOrDefault();
-
-            if (attachment is null) {
-                return;
-            }
-
-
-            // This waits up to 5 seconds, checking every 250 ms, for the local file to have a path
-            // and exist on disk.
-            Watch.Set("Voting form attachment");
-            while (
-                Watch.GetElapsedMilliseconds() < TimeSpan.FromSeconds(5).TotalMilliseconds &&
-                (
-                    attachment.LocalPath is not { Length: > 0 } ||
-                    !File.Exists(attachment.LocalPath)
-                )
-            ) {
-                await Task.Run(() => Thread.Sleep(TimeSpan.FromMilliseconds(250)));
-            }
-            Watch.Log();
-
-            // The event is published only when the file is actually present. After a timeout, the
-            // request ends with no message sent.
-            if (!File.Exists(attachment.LocalPath)) {
-                return;
-            }
-
-            @event.Payload = attachment;
-            await _eventSequencer.Publish(@event);
         }
 
     }

@@ -6,8 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using LanguageExt;
-using TelvoLia.SDK.DAL.DataProviders;
-using TelvoLia.SDK.DAL.Managers;
 using TelvoLia.SDK.DAL.Extensions;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.Services.Analytics;
@@ -16,35 +14,20 @@ using TelvoLia.SDK.UI.Extensions;
 using TelvoLia.SDK.UI.ViewModels;
 using TelvoLia.SDK.UI.Views.Dialogs;
 using TelvoLia.SDK.DTO;
-using static TelvoLia.SDK.UI.Resources;
-using TelvoLia.SDK.Services.Files;
-using TelvoLia.SDK.UI.Voting.MVVM.View.Gallery;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.DTO.Analytics;
 using TelvoLia.SDK.Interfaces.Services;
 using System.Windows;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
-using TelvoLia.SDK.Services;
 using TelvoLia.SDK.UI.Utils;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Extensions;
-using TelvoLia.SDK.Interfaces.UI.ViewModels;
-using TelvoLia.SDK.Localization;
 using TelvoLia.SDK.Interfaces.Services.Forms;
-using TelvoLia.SDK.Interfaces.Services.Responses;
 using TelvoLia.SDK.Interfaces.Services.Tasks;
-using TelvoLia.SDK.DAL.Utils;
 using TelvoLia.SDK.DTO.Attachments;
-using TelvoLia.SDK.DTO.Dtos;
 using TelvoLia.SDK.DTO.Tasks;
 using TelvoLia.SDK.Synchronization;
-using TelvoLia.Common.Services.Serialization;
-using DTO.MigrationDTO;
-using TelvoLia.SDK.DTO.Events;
-using TelvoLia.SDK.DTO.Events.Forms;
-using TelvoLia.SDK.Interfaces.EventBus.Forms;
-using TelvoLia.SDK.UI.InterOp.EventBus;
 using static LanguageExt.Prelude;
 
 namespace TelvoLia.SDK.UI.Voting
@@ -148,7 +131,7 @@ namespace TelvoLia.SDK.UI.Voting
             var pageCount = await GetPageCount();
             // Without the page-range feature every page is exported. Both branches wrap the result
             // in Some, so the IfSome below always runs.
-            var selection = _featureService.IsFeatureAvaiable(AppFeatures.FormExportPagesRange)
+            var selection = _featureService.IsFeatureAvaiable(AppFeatures.export_to_pdf_page_selection_idea913)
                 ? Some(await GetPagesToExport(pageCount))
                 : Some(PageRangeUtils.GetAllPages(pageCount));
             selection.IfSome(a => StartExportToPDF(allowCancel, a));
@@ -209,24 +192,10 @@ namespace TelvoLia.SDK.UI.Voting
                         GetExportToPdfDialogRequest(),
                         async buttonKind =>
                         {
-                            if (buttonKind == CustomDialogButtonKind.Primary)
-                            {
-                                // The form is reloaded in view mode after a successful save, so
-                                // the export reflects the stored response. If the save fails,
-                                // nothing is exported.
-                                var response = await SaveResponse(false);
-                                await response.MatchAsync(async _ =>
-                                {
-                                    await LoadForm(false, Query, ResponseModel.Model.OfflineId);
-                                    ExportToPdfInViewMode(allowCancel, selection);
-                                });
-                            }
-                            else if (buttonKind == CustomDialogButtonKind.Secondary)
-                            {
-                                // The secondary choice exports abandoned responses first and runs
-                                // the view-mode export as its continuation.
-                                await ExportAbandonedResponses((_ => ExportToPdfInViewMode(allowCancel, selection)), true);
-                            }
+                            // The page is asked to save, and the export runs once the save has
+                            // finished, so it reflects the stored response. If the save fails,
+                            // nothing is exported.
+                            await PerformPreSaveActions(buttonKind, new PdfExportState { Owner = this, allowCancel = allowCancel, selection = selection }.ExportAfterSave);
                         })
                     .ShowDialogEx();
             }
@@ -259,7 +228,8 @@ namespace TelvoLia.SDK.UI.Voting
                             NotificationTypes.ExportToPdfSuccessfully,
                             () => fileName.StartProcessUsingShellExecute(),
                             () => true,
-                            actionText: string.Format(msg, Path.GetFileName(fileName))
+                            None,
+                            message: string.Format(msg, Path.GetFileName(fileName))
                         );
                     },
                     exception =>
@@ -269,13 +239,13 @@ namespace TelvoLia.SDK.UI.Voting
                         if (exception is OperationCanceledException)
                         {
                             _analyticsService.TrackExportToPDF(EventStatus.Cancelled, DateTime.Now - startTime);
-                            PositiveNotification(NotificationTypes.ExportToPdfCancelledSuccessfully);
+                            PositiveNotification(NotificationTypes.ExportToPdfCancelled);
                         }
                         else
                         {
-                            _analyticsService.TrackExportToPDF(EventStatus.Error, DateTime.Now - startTime);
+                            _analyticsService.TrackExportToPDF(EventStatus.Failed, DateTime.Now - startTime);
                             Logger.Error(exception, "Cannot export to pdf.");
-                            NegativeNotification(NotificationTypes.ExportToPdfFailure);
+                            NegativeNotification(NotificationTypes.ExportToPdfFailed);
                         }
                     });
             }, _exportToPdfCancellationToken, ExportToPDFDebugMode);
@@ -314,8 +284,6 @@ namespace TelvoLia.SDK.UI.Voting
         }
 
         public bool IsDownloadAllButtonVisible() => DownloadAllButtonVisible;
-
-        public void DownloadAllFiles() => StartDownloadAllFiles();
 
         /// <summary>
         /// A change to any property in _observedPropertiesForToolbarListener also tells the page to
@@ -357,19 +325,9 @@ namespace TelvoLia.SDK.UI.Voting
             int failureCallbackId
         )
         {
-            var forms = await _formsService.GetForm(formId);
-            forms.Match(
-                form =>
-                {
-                    var result = _viewModelService.GetRespondentResults(form, offlineRespondentId);
-                    NotifyDataModel("_notifySuccess", result, successCallbackId);
-                }, () =>
-                {
-                    // A form that cannot be loaded ends the view with a critical error, and
-                    // failureCallbackId is never called.
-                    ExitOnCriticalError(Resources.ErrorOnLoadingForm);
-                }
-            );
+            // The respondent's stored answers are sent; a missing form or response is reported
+            // through failureCallbackId.
+            await ProcessGetFormByOfflineRespondentIdRequest(offlineRespondentId, formId, successCallbackId, failureCallbackId);
         }
 
         public async void DeleteResponse(long formId, string offlineRespondentId, int successCallbackId, int failureCallbackId)
@@ -380,18 +338,7 @@ namespace TelvoLia.SDK.UI.Voting
                 ExecuteNotifyFailure("\"Cannot delete current response\"", successCallbackId, failureCallbackId);
                 return;
             }
-            var responseData = await _responsesService.GetResponse(offlineRespondentId, default);
-            responseData.Match(
-                response =>
-                {
-                    DeleteResponse(
-                        response,
-                        _ => { },
-                        () => ExecuteNotifyFailure("\"Cannot delete response\"", successCallbackId, failureCallbackId)
-                    );
-                },
-                () => ExecuteNotifyFailure("\"Cannot load response\"", successCallbackId, failureCallbackId)
-            );
+            await ProcessDeleteFormByOfflineRespondentIdRequest(offlineRespondentId, successCallbackId, failureCallbackId);
         }
 
         public bool IsPDFExport() => _isExportMode;
@@ -414,16 +361,16 @@ namespace TelvoLia.SDK.UI.Voting
                 var attachments = AddedAttachments.Append(ResponseModel.Attachments);
                 await attachments.Find(a => a.QuestionId == questionId && a.AnswerId == answerId)
                     .Match(
-                        async attachment => await await DownloadAttachment(attachment)
-                            .BindAsync(data => GetGalleryImageAsByteArray(questionId, answerId, data).ToAsync())
-                            .BindAsync(data => GetStringContent(Some(data), binary).ToAsync())
-                            .MatchAsync(
-                                async content =>
+                        async attachment => await DownloadAttachment(attachment).ToAsync()
+                            .Bind(data => GetGalleryImageAsByteArray(questionId, answerId, data).ToAsync())
+                            .Bind(data => GetStringContent(Some(data), binary).ToAsync())
+                            .Match(
+                                content =>
                                 {
                                     NotifyDataModel("_notifySuccess", content, successCallbackId);
                                 },
                                 () => ExecuteNotifyFailure("NOT_FOUND", successCallbackId, failureCallbackId)),
-                        () => ExecuteNotifyFailure("NOT_FOUND", successCallbackId, failureCallbackId)
+                        () => Task.FromResult(ExecuteNotifyFailureUnit("NOT_FOUND", successCallbackId, failureCallbackId))
                     );
             }
             finally
@@ -446,12 +393,12 @@ namespace TelvoLia.SDK.UI.Voting
                 var attachments = AddedAttachments.Append(ResponseModel.Attachments);
                 await attachments.Find(a => a.QuestionId == questionId && a.AnswerId == answerId)
                     .Match(
-                        async attachment => await await DownloadAttachment(attachment)
-                            .BindAsync(data => GetGalleryImageAsByteArray(questionId, answerId, data).ToAsync())
-                            .MatchAsync(
-                                async content => NotifyDataModel("_notifySuccess", $"data:image/png;base64,{Convert.ToBase64String(content)}", successCallbackId),
+                        async attachment => await DownloadAttachment(attachment).ToAsync()
+                            .Bind(data => GetGalleryImageAsByteArray(questionId, answerId, data).ToAsync())
+                            .Match(
+                                content => NotifyDataModel("_notifySuccess", $"data:image/png;base64,{Convert.ToBase64String(content)}", successCallbackId),
                                 () => ExecuteNotifyFailure("NOT_FOUND", successCallbackId, failureCallbackId)),
-                        () => ExecuteNotifyFailure("NOT_FOUND", successCallbackId, failureCallbackId)
+                        () => Task.FromResult(ExecuteNotifyFailureUnit("NOT_FOUND", successCallbackId, failureCallbackId))
                     );
             }
             finally
@@ -549,11 +496,11 @@ namespace TelvoLia.SDK.UI.Voting
                     // which also sees attachments added but not yet saved.
                     if (ResponseModel?.Model?.OfflineId != responseOfflineId)
                     {
-                        await await DownloadExternalAttachment(_, questionId, answerId)
-                                .BindAsync(data => GetGalleryImageAsByteArray(questionId, answerId, data).ToAsync())
-                                .BindAsync(data => GetStringContent(Some(data), binary).ToAsync())
-                                .MatchAsync(
-                            async content =>
+                        await DownloadExternalAttachment(_, questionId, answerId).ToAsync()
+                                .Bind(data => GetGalleryImageAsByteArray(questionId, answerId, data).ToAsync())
+                                .Bind(data => GetStringContent(Some(data), binary).ToAsync())
+                                .Match(
+                            content =>
                             {
                                 NotifyDataModel("_notifySuccess", content, successCallbackId);
                             },
@@ -565,7 +512,7 @@ namespace TelvoLia.SDK.UI.Voting
                     }
 
                 },
-                () => ExecuteNotifyFailure("NOT_FOUND", successCallbackId, failureCallbackId)
+                () => Task.FromResult(ExecuteNotifyFailureUnit("NOT_FOUND", successCallbackId, failureCallbackId))
             );
 
         }
@@ -584,10 +531,10 @@ namespace TelvoLia.SDK.UI.Voting
             forms.Match(
                 async form =>
                 {
-                    await await DownloadExternalAttachment(form, responseOfflineId, questionId, answerId)
-                            .BindAsync(data => GetGalleryImageAsByteArray(form, questionId, answerId, data).ToAsync())
-                            .MatchAsync(
-                        async content => NotifyDataModel("_notifySuccess", $"data:image/png;base64,{Convert.ToBase64String(content)}", successCallbackId),
+                    await DownloadExternalAttachment(form, responseOfflineId, questionId, answerId).ToAsync()
+                            .Bind(data => GetGalleryImageAsByteArray(form, questionId, answerId, data).ToAsync())
+                            .Match(
+                        content => NotifyDataModel("_notifySuccess", $"data:image/png;base64,{Convert.ToBase64String(content)}", successCallbackId),
                         () => ExecuteNotifyFailure("NOT_FOUND", successCallbackId, failureCallbackId));
                 },
                 () => ExecuteNotifyFailure("NOT_FOUND", successCallbackId, failureCallbackId));
@@ -674,7 +621,7 @@ namespace TelvoLia.SDK.UI.Voting
                 {
                     await File.WriteAllTextAsync(tempFile, content);
                 }
-                await AddAttachmentFromFile(tempFile, "GALLERY", questionId, answerId, new AttachmentOptionsDTO());
+                await AddAttachmentFromFile(tempFile, "GALLERY", questionId, answerId, new AttachmentOptionsDTO(null, null, null, null, false, null, null, null, null, null, null, null));
                 NotifyDataModelAsync("_notifySuccess", $"\"{tempFile}\"", successCallbackId, failureCallbackId);
             }
             catch (Exception ex)
@@ -710,7 +657,7 @@ namespace TelvoLia.SDK.UI.Voting
                                            .Match(
                                                 async _ => await SaveMarkupContent(_, markupContent, successCallbackId, failureCallbackId),
                                                 async () => await RemoveMarkupContent(
-                                                                        FormQuestionAttachmentFabric.GenerateAttachmentFromOnlyQuestionAnswer(questionId, answerId, ResponseModel.Model.OfflineId),
+                                                                        new FormAttachment { QuestionId = questionId, AnswerId = answerId, ResponseOfflineId = ResponseModel.Model.OfflineId },
                                                                         successCallbackId,
                                                                         failureCallbackId)
                                               );
@@ -784,7 +731,7 @@ namespace TelvoLia.SDK.UI.Voting
             // create new version of the attachment
             var modified = attachment.Copy();
             modified.Id = 0;
-            modified.State = AttachmentState.Modified;
+            modified.State = AttachmentState.ReplacedOnClient;
             modified.Version = string.Empty;
             modified.LocalFileName = DTOTransformations.GenerateFormAttachmentSignature(
                 modified.Name,

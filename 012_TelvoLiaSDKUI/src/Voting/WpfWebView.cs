@@ -21,13 +21,10 @@ using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Extensions;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Events.CustomDialogs;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.ApiGW;
 using TelvoLia.SDK.Interfaces.DAL;
 using TelvoLia.SDK.Interfaces.DataModels;
-using TelvoLia.SDK.Interfaces.Events.CustomDialogs;
-using TelvoLia.SDK.Interfaces.Scripting;
 using TelvoLia.SDK.Interfaces.Services;
 using TelvoLia.SDK.Interfaces.Services.Analytics;
 using TelvoLia.SDK.Interfaces.Services.DataModels;
@@ -38,12 +35,8 @@ using TelvoLia.SDK.Interfaces.Services.Tasks;
 using TelvoLia.SDK.Interfaces.Synchronization;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.TaskForms.Dialogs;
-using TelvoLia.SDK.UI.Events;
 using TelvoLia.SDK.UI.Extensions;
-using TelvoLia.SDK.UI.Scripting;
 using TelvoLia.SDK.UI.Services;
-using TelvoLia.SDK.UI.Services.Voting;
 using TelvoLia.SDK.UI.ViewModels;
 using TelvoLia.SDK.UI.ViewModels.CommonDialogs;
 using TelvoLia.SDK.UI.Views;
@@ -173,8 +166,8 @@ namespace TelvoLia.SDK.UI.Voting
                 _isEditMode = false;
             }
 
-            _subVoting.IfSome(config => ResponseModel.Model.MasterOfflineId = config.MasterResponseOfflineId);
-            _exportToPDFFeatureAvailable = _featureService.IsFeatureAvaiable(AppFeatures.ExportToPDF);
+            _subVoting.Bind(config => config.MasterResponseOfflineId).IfSome(masterOfflineId => ResponseModel.Model.MasterOfflineId = masterOfflineId);
+            _exportToPDFFeatureAvailable = _featureService.IsFeatureAvaiable(AppFeatures.ExportToPDF_Windows);
             _exportService = new ExportService(
                     eventBus: EventBus,
                     account: account,
@@ -192,7 +185,7 @@ namespace TelvoLia.SDK.UI.Voting
                     temporaryFileManager: _temporaryFileManager,
                     fileManager: _fileManager,
                     domainDialogService: _domainDialogService,
-                    dataModelService: dataModelsService
+                    dataModelsService: dataModelsService
             );
 
             InitializeAsync(initParams.Query, initParams.ResetPageIndex, initParams.OnWebViewInitialized);
@@ -202,6 +195,8 @@ namespace TelvoLia.SDK.UI.Voting
         {
             return Uri.TryCreate(uri, UriKind.RelativeOrAbsolute, out Uri _);
         }
+
+        private void TrackRequestMetric(string url) => Logger.Verbose($"[Voting] resource served: {url}");
 
         private async Task<Option<IDownloadResult>> OnWebResourceRequested(IWebViewRequest request)
         {
@@ -216,7 +211,7 @@ namespace TelvoLia.SDK.UI.Voting
                 return Option<IDownloadResult>.None;
             }
 
-            var result = await _webViewResourceHandler.GetResource(request, ResponseModel.FormViewModel.FileManager, ResponseModel.FormViewModel.Model, ResponseModel.Model.OfflineId, IsLocalAttachment);
+            var result = await _webViewResourceHandler.GetResource(request, ResponseModel.FormViewModel.FileManager, ResponseModel.FormViewModel.Model, ResponseModel.Model.OfflineId, IsLocalAttachment, CancellationToken);
 
             if (!request.noContentDisposition && !string.IsNullOrEmpty(result.ContentDisposition))
             {
@@ -302,15 +297,15 @@ namespace TelvoLia.SDK.UI.Voting
                                                 {
                                                     switch (kind)
                                                     {
-                                                        case CustomDialogButtonKind.Yes:
+                                                        case CustomDialogButtonKind.POSITIVE:
                                                             AppCloseRequested = true;
-                                                            VotingState = VotingState.Cancel;
+                                                            VotingState = VotingState.Closing;
                                                             args.Cancel = true;
                                                             break;
-                                                        case CustomDialogButtonKind.Cancel:
+                                                        case CustomDialogButtonKind.NEUTRAL:
                                                             args.Cancel = true;
                                                             break;
-                                                        case CustomDialogButtonKind.No:
+                                                        case CustomDialogButtonKind.NEGATIVE:
                                                             break;
                                                     }
 
@@ -331,9 +326,9 @@ namespace TelvoLia.SDK.UI.Voting
                        ResourceHandler.GetResource<string>("Voting.VotingGoBackDialogMessage"),
                        new[]
                        {
-                           CustomDialogButtonKind.Yes.GetYesButton(true),
-                           CustomDialogButtonKind.No.GetNoButton(false),
-                           CustomDialogButtonKind.Cancel.GetCancelButton(false)
+                           CustomDialogButtonExtensions.GetYesButton(CustomDialogButtonKind.POSITIVE, true),
+                           CustomDialogButtonExtensions.GetNoButton(CustomDialogButtonKind.NEGATIVE, false),
+                           CustomDialogButtonExtensions.GetCancelButton(CustomDialogButtonKind.NEUTRAL, false)
                        }
                );
 
@@ -343,8 +338,8 @@ namespace TelvoLia.SDK.UI.Voting
                        ResourceHandler.GetResource<string>("CustomDialog.SaveBeforeExportToPdfMessage"),
                        new[]
                        {
-                           new CustomDialogButton(CustomDialogButtonKind.Yes, ResourceHandler.GetResource<string>("CustomDialog.SaveBeforeExportToPdfButtonLabel"), true),
-                           CustomDialogButtonKind.Cancel.GetCancelButton(false)
+                           new CustomDialogButton(CustomDialogButtonKind.POSITIVE, ResourceHandler.GetResource<string>("CustomDialog.SaveBeforeExportToPdfButtonLabel"), true),
+                           CustomDialogButtonExtensions.GetCancelButton(CustomDialogButtonKind.NEUTRAL, false)
                        }
                );
 
@@ -352,7 +347,7 @@ namespace TelvoLia.SDK.UI.Voting
         {
             if (@event.Available && !DownloadAllButtonEnabled)
             {
-                var cFilesToDownload = ResponseModel.Attachments.Count(a => a.State == AttachmentState.Pending);
+                var cFilesToDownload = ResponseModel.Attachments.Count(a => a.State == AttachmentState.OnlyServer);
                 var downloadProgress = _attachmentDownloader.GetResponseDownloadsProgress(ResponseIdStr);
                 if (cFilesToDownload > (downloadProgress.Total - downloadProgress.Completed))
                 {
@@ -382,9 +377,9 @@ namespace TelvoLia.SDK.UI.Voting
         public ICommand CancelExportToPdfCommand { get; private set; }
         public bool EditButtonVisible => 
             IsViewMode && !_exportService.InProgress && _editAllowed && 
-            (IsTaskBound ? (ResponseModel.TaskViewModel.TaskDefinition.Model.ModifyClosedTask || !ResponseModel.TaskViewModel.IsClosed) : (FormModel.Model.AllowEditResponses || ResponseModel.Status != ResponseStatus.Complete));
+            (IsTaskBound ? (ResponseModel.TaskViewModel.TaskDefinition.Model.ModifyClosedTask || !ResponseModel.TaskViewModel.IsClosed) : (FormModel.Model.AllowEditResponses || ResponseModel.Status != ResponseStatus.COMPLETED));
 
-        public override bool DownloadAllButtonVisible => !_exportService.InProgress && ResponseModel.Attachments.Any(a => a.State == AttachmentState.Pending);
+        public override bool DownloadAllButtonVisible => !_exportService.InProgress && ResponseModel.Attachments.Any(a => a.State == AttachmentState.OnlyServer);
         public bool ExportToPdfVisible => !_exportService.InProgress && _exportToPDFFeatureAvailable;
         public bool ExportToPdfEnabled => !IsLoading && !DownloadProgressVisible;
         public string ExportToPdfButtonToolTip => ExportToPdfEnabled || !DownloadProgressVisible ? null : GetResource("ToolTip.ExportToPdfButtonWhenDownloading");
@@ -463,7 +458,7 @@ namespace TelvoLia.SDK.UI.Voting
                 return;
             }
 
-            if (ResponseModel.Status == ResponseStatus.Complete)
+            if (ResponseModel.Status == ResponseStatus.COMPLETED)
             {
                 if (!FormModel.Model.TaskDefinitionBound)
                 {
@@ -485,7 +480,7 @@ namespace TelvoLia.SDK.UI.Voting
             await _dmCache.GetResource(GetFormSignature(), jsonParams).Match<Task>(
                 async result =>
                 {
-                    _ = NotifyDataModelAsync(result.ResponseType, result.Response, successCallbackId, failureCallbackId);
+                    NotifyDataModelAsync(result.ResponseType, result.Response, successCallbackId, failureCallbackId);
                     await Task.CompletedTask;
                 },
                 async () => await HandleQueryAsync(_queryProcessor.ProcessFiltersQuery(DeserializeDataModelQuery(jsonParams), GetFormSignature()), successCallbackId, failureCallbackId, jsonParams));
@@ -501,7 +496,7 @@ namespace TelvoLia.SDK.UI.Voting
             await _dmCache.GetResource(GetFormSignature(), jsonParams).Match<Task>(
                 async result =>
                 {
-                    _ = NotifyDataModelAsync(result.ResponseType, result.Response, successCallbackId, failureCallbackId);
+                    NotifyDataModelAsync(result.ResponseType, result.Response, successCallbackId, failureCallbackId);
                     await Task.CompletedTask;
                 },
                 async () => await HandleQueryAsync(_queryProcessor.ProcessFinalSelectQuery(DeserializeDataModelQuery(jsonParams), GetFormSignature()), successCallbackId, failureCallbackId, jsonParams));
@@ -517,7 +512,7 @@ namespace TelvoLia.SDK.UI.Voting
             await _dmCache.GetResource(GetFormSignature(), jsonParams).Match<Task>(
                 async result =>
                 {
-                    _ = NotifyDataModelAsync(result.ResponseType, result.Response, successCallbackId, failureCallbackId);
+                    NotifyDataModelAsync(result.ResponseType, result.Response, successCallbackId, failureCallbackId);
                     await Task.CompletedTask;
                 },
                 async () => await HandleQueryAsync(_queryProcessor.ProcessFullModelQuery(DeserializeDataModelQuery(jsonParams), GetFormSignature()), successCallbackId, failureCallbackId, jsonParams));
@@ -534,7 +529,7 @@ namespace TelvoLia.SDK.UI.Voting
 
             if (jsonParams is null)
             {
-                _ = NotifyDataModelAsync("_notifyFailure", JsonConvert.SerializeObject(new ErrorResponse("params is null"), _serializerSettings), successCallbackId, cancelCallbackId);
+                NotifyDataModelAsync("_notifyFailure", JsonConvert.SerializeObject(new ErrorResponse("params is null"), _serializerSettings), successCallbackId, cancelCallbackId);
                 IsLoading = false;
                 return;
             }
@@ -542,7 +537,7 @@ namespace TelvoLia.SDK.UI.Voting
             await _dmCache.GetResource(GetFormSignature(), jsonParams).Match<Task>(
                 async result =>
                 {
-                    _ = NotifyDataModelAsync(result.ResponseType, result.Response, successCallbackId, cancelCallbackId);
+                    NotifyDataModelAsync(result.ResponseType, result.Response, successCallbackId, cancelCallbackId);
                     await Task.CompletedTask;
                 },
                 async () =>
@@ -591,7 +586,7 @@ namespace TelvoLia.SDK.UI.Voting
 
         private async Task OnNavigationCompleted()
         {
-            VotingState = VotingState.Ready;
+            VotingState = VotingState.Open;
             ShowNativeSpinner = false;
             await NotifyEvent("stateChanged");
         }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using TelvoLia.SDK.Core;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.UI;
@@ -24,11 +25,11 @@ public class CustomDialogViewModel: AbstractViewModel, ICustomDialogViewModel {
     // One view model per requested button, kept in request order, which is the display order.
     Buttons              = customDialogRequest.Buttons.Select(a => new CustomDialogButtonViewModel(EventBus, a, defaultButtonStyle, accentButtonStyle)).ToArray();
 
-    ButtonPressedCommand = new ActionCommand<ICustomDialogButtonViewModel>(delegate(ICustomDialogButtonViewModel args) {
+    ButtonPressedCommand = new ParameteredRelayCommand<ICustomDialogViewModel, ICustomDialogButtonViewModel>(delegate(ICustomDialogButtonViewModel args) {
                                                                              // Only the button kind is passed back; a null
                                                                              // callback makes presses do nothing.
                                                                              onButtonPressed?.Invoke(args.CustomDialogButton.Kind);
-                                                                           }
+                                                                           }, this, UICommands.CustomDialogButtonPressed
                                                                           );
   }
 

@@ -46,7 +46,7 @@ public class DashboardViewModel : ViewModelBase, IDashboardViewModel {
     // while online; offline presses only raise a notification.
     ViewCommand = new ActionCommand<IDashboardViewModel>(delegate {
                                                            if (!interopService.GetInternetConnectionState()) {
-                                                             NegativeNotification(NotificationTypes.OfflineDashboardView);
+                                                             NegativeNotification(NotificationTypes.ActionNotAvailableOffline);
                                                            } else {
                                                              navigationService.NavigateTo<IDashboardPage>([TypedParameter.From((IDashboardViewModel)this)]);
                                                            }
@@ -60,7 +60,7 @@ public class DashboardViewModel : ViewModelBase, IDashboardViewModel {
     EventBus.Subscribe<DashboardBrowserInitialized>(delegate(DashboardBrowserInitialized @event) {
                                                       Address = new Uri(_url);
                                                     },
-                                                    SubscriptionLifetime.Scope,
+                                                    SubscriptionLifetime.Scoped,
                                                     UserContext);
     // The back button starts hidden; the page or browser logic can show it later.
     IsBackButtonVisible = false;

@@ -55,11 +55,11 @@ public class DashboardsViewModel : ViewModelBase, IDashboardsViewModel, ISearcha
         _dashboardFactory = dashboardFactory;
         _interopService = interopService;
         LoadDashboardCommand = new ActionCommand<IDashboardsViewModel>(async () => await StartLoadContentAsync(),
-            this, UICommands.LoadDashboardCommand);
+            this, UICommands.LoadDashboard);
         EventBus
-            .Subscribe<InternetConnectionStateChanged>(OnInternetConnectionStateChanged, lifetime: SubscriptionLifetime.UserContext, lifetimeScope: UserContext)
-            .Subscribe<DashboardsStateChanged>(OnDashboardsStateChanged, lifetime: SubscriptionLifetime.UserContext, lifetimeScope: UserContext)
-            .Subscribe<NavPaneExpandedStateChanged>(OnNavPaneExpandedStateChanged, lifetime: SubscriptionLifetime.UserContext, lifetimeScope: UserContext);
+            .Subscribe<InternetConnectionStateChanged>(OnInternetConnectionStateChanged, lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
+            .Subscribe<DashboardsStateChanged>(OnDashboardsStateChanged, lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
+            .Subscribe<NavPaneExpandedStateChanged>(OnNavPaneExpandedStateChanged, lifetime: SubscriptionLifetime.Scoped, scope: UserContext);
     }
 
     public bool NavPaneExpanded
@@ -105,7 +105,7 @@ public class DashboardsViewModel : ViewModelBase, IDashboardsViewModel, ISearcha
             }
             else
             {
-                NegativeNotification(NotificationTypes.InternetConnectionRequired);
+                NegativeNotification(NotificationTypes.InternetConnectionNotAvailable);
             }
         }
     }

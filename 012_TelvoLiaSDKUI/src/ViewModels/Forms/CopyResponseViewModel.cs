@@ -17,7 +17,7 @@ public class CopyResponseViewModel : ViewModelBase, ICopyResponseViewModel
         CancelCopyCommand = new ActionCommand<ICopyResponseViewModel>(
             () => EventBus.Publish(new ResponseCopyCancelled()),
             this,
-            UICommands.CancelResponseCopy);
+            UICommands.ResponseCopyCancel);
     }
 
     public ICommand CancelCopyCommand { get; }

@@ -1,6 +1,29 @@
+using System.Runtime.CompilerServices;
+using System.Windows.Data;
+using System.Windows.Input;
+using LanguageExt;
+using Serilog;
+using TelvoLia.Common.Extensions;
+using TelvoLia.SDK.Core;
+using TelvoLia.SDK.DAL.Extensions;
+using TelvoLia.SDK.DTO;
+using TelvoLia.SDK.DTO.Entities.Forms;
+using TelvoLia.SDK.DTO.Voting;
+using TelvoLia.SDK.Interfaces;
+using TelvoLia.SDK.Interfaces.DAL;
+using TelvoLia.SDK.Interfaces.Services;
+using TelvoLia.SDK.Interfaces.Services.Feature;
+using TelvoLia.SDK.Interfaces.Services.Forms;
+using TelvoLia.SDK.Interfaces.Services.Users;
+using TelvoLia.SDK.Interfaces.UI;
+using TelvoLia.SDK.Interfaces.UI.Forms;
+using TelvoLia.SDK.UI.Collections;
+using TelvoLia.SDK.UI.Commands;
+using TelvoLia.SDK.UI.Voting;
+
 namespace TelvoLia.SDK.UI.ViewModels.Forms;
 
-public class FormViewModel : ViewModelBase, IFormViewModel
+public class FormViewModel : ViewModelBase, IFormViewModel, ISearchable
 {
     private readonly SortedObservableCollection<IResponseViewModel> _responses = new();
     private readonly SemaphoreSlim _responsesLoadSemaphore = new(1);
@@ -54,7 +77,7 @@ public class FormViewModel : ViewModelBase, IFormViewModel
         AddResponseCommand = new RelayCommand<IFormViewModel>(
             formVM => AddResponse(formVM, LanguageExt.Prelude.None),
             this,
-            UICommands.OpenAddResponseForm
+            UICommands.FormAddResponse
         );
 
         _form = form;
@@ -75,36 +98,34 @@ public class FormViewModel : ViewModelBase, IFormViewModel
         DataModelsLoaded = true;
 
         // All of these handlers compare against Model.FormId at the time the event arrives, except
-        // the sync filter, which captures the constructor's form.FormId.
+        // the sync filter, which reacts to every successful sync.
         EventBus.Subscribe<Events.ResponseListReloadRequested>(
             async @event => await LoadReponses(),
             @event => @event.FormId == Model.FormId,
-            SubscriptionLifetime.Forwarded,
+            SubscriptionLifetime.Scoped,
             UserContext
         ).Subscribe<Events.ResponseChanged>(
             @event => UIInvoke(() => Responses.Sort()),
             @event => @event.FormId == Model.FormId,
-            SubscriptionLifetime.Forwarded,
+            SubscriptionLifetime.Scoped,
             UserContext
         ).Subscribe<Events.SyncStateChanged>(
             @event =>
             {
-                // A sync that moved from InProgress to Success counts as a completed load, and the
-                // whole view is refreshed.
+                // A sync that succeeded counts as a completed load, and the whole view is
+                // refreshed.
                 ResponsesLoaded = true;
 
                 InvalidateAll();
             },
-            @event => @event.SyncState == WSyncState.Success
-                      && @event.PreviousState == WSyncState.InProgress
-                      && @event.ItemId == form.FormId,
-            SubscriptionLifetime.Forwarded,
+            @event => @event.State == SyncState.Succeeded,
+            SubscriptionLifetime.Scoped,
             UserContext
         ).Subscribe<Events.FormStateChanged>(
             async @event
-                => NativeVotingConfig = await _formsService.GetNativeVotingConfig(Model.FormId, Model.Version),
+                => NativeVotingConfig = await _formsService.GetNativeVotingConfig(Model.FormId, Model.Version, CancellationToken),
             @event => @event.FormId == Model.FormId,
-            SubscriptionLifetime.Forwarded,
+            SubscriptionLifetime.Scoped,
             UserContext
         );
 
@@ -144,7 +165,7 @@ public class FormViewModel : ViewModelBase, IFormViewModel
     {
         var (response, query) = GetResponseAndQuery(formViewModel, uid, taskDTO);
         response.OnResponseClosedAction = onSaveAction;
-        _navigationService.NavigateToVoting(response, new VotingStartupParameters(query: query, newResponse: true, taskDTO: taskDTO));
+        _navigationService.NavigateToVoting(response, new VotingStartupParameters(VotingMode.New, string.Empty, query, true, taskDTO));
         return response;
     }
 
@@ -153,7 +174,7 @@ public class FormViewModel : ViewModelBase, IFormViewModel
         string query,
         VotingTaskDTO taskDTO)
     {
-        _navigationService.NavigateToVoting(responseViewModel, new VotingStartupParameters(query: query, newResponse: true, taskDTO: taskDTO));
+        _navigationService.NavigateToVoting(responseViewModel, new VotingStartupParameters(VotingMode.New, string.Empty, query, true, taskDTO));
     }
 
     public (IResponseViewModel, string) GetResponseAndQuery(
@@ -167,9 +188,9 @@ public class FormViewModel : ViewModelBase, IFormViewModel
             OfflineId = uid,
             Changed = true,
             Uploaded = false,
-            UploadStatus = UploadStatus.NotUploaded,
+            UploadStatus = UploadStatus.No,
             Pinned = false,
-            Status = ResponseStatus.InProgress,
+            Status = ResponseStatus.IN_PROGRESS,
             Deleted = false,
             FormId = formViewModel.Model.FormId,
             LastSynced = 0,
@@ -189,7 +210,7 @@ public class FormViewModel : ViewModelBase, IFormViewModel
             () => (string.Empty, 0)
         );
 
-        var responseViewModel = _responseFactory.Invoke(this, newResponse);
+        var responseViewModel = _responseFactory.Invoke(this, newResponse, true);
         responseViewModel.TaskDTO = taskDTO;
 
         // A new ResponseDeleted subscription is added for every response created here and in
@@ -198,7 +219,7 @@ public class FormViewModel : ViewModelBase, IFormViewModel
         EventBus.Subscribe<Events.ResponseDeleted>(
             DoPostDeleteActions,
             @event => @event.FormId == Model.FormId,
-            SubscriptionLifetime.Forwarded,
+            SubscriptionLifetime.Scoped,
             UserContext
         );
 
@@ -306,7 +327,7 @@ public class FormViewModel : ViewModelBase, IFormViewModel
         // The form is inactive while it is loading, while resources or data models are missing, or
         // while it is not downloaded. The assignment goes through UIInvoke because the setters
         // raise UI notifications.
-        UIInvoke(() => IsInactive = Loading || !ResourcesLoaded || !DataModelsLoaded || Model.Status == FormStatus.NotDownloaded);
+        UIInvoke(() => IsInactive = Loading || !ResourcesLoaded || !DataModelsLoaded || Model.Status == FormStatus.Incomplete);
 
         // Every state update publishes FormStateChanged, and this form's own subscription then
         // fetches NativeVotingConfig again.
@@ -356,15 +377,15 @@ public class FormViewModel : ViewModelBase, IFormViewModel
     /// </summary>
     public int ResponsesCount => KioskMode
         ? Responses
-            .Filter(a => a.Status != ResponseStatus.Completed)
+            .Filter(a => a.Status != ResponseStatus.COMPLETED)
             .Count()
         : Responses.Count;
 
     public bool HaveNotUploadedResponses => Responses.Any(a => a.Model.Changed);
 
-    public bool IsDownloaded => Model.Status is FormStatus.Downloaded;
+    public bool IsDownloaded => Model.Status is FormStatus.Complete;
 
-    public bool IsNotAvailableVisible => !_syncService.IsSyncInProgress && Model.Status is FormStatus.NotDownloaded;
+    public bool IsNotAvailableVisible => !_syncService.IsSyncInProgress && Model.Status is FormStatus.Incomplete;
 
     public bool IsNotSyncedProperlyVisible => !_syncService.IsSyncInProgress && NewVersionAvailable;
 
@@ -443,11 +464,11 @@ public class FormViewModel : ViewModelBase, IFormViewModel
                 },
                 () =>
                 {
-                    var responseViewModel = _responseFactory.Invoke(this, _);
+                    var responseViewModel = _responseFactory.Invoke(this, _, true);
                     EventBus.Subscribe<Events.ResponseDeleted>(
                         DoPostDeleteActions,
                         @event => @event.FormId == Model.FormId,
-                        SubscriptionLifetime.Forwarded,
+                        SubscriptionLifetime.Scoped,
                         UserContext);
 
                     responsesToAdd.Add(responseViewModel);
@@ -557,7 +578,7 @@ public class FormViewModel : ViewModelBase, IFormViewModel
 
     public IResponsesService ResponsesService => _responsesService;
 
-    public bool IsVisible => _featureService.IsFeatureAvaiable(AppFeatures.VisibilityDates) ? CheckFormVisibility(Model) : true;
+    public bool IsVisible => _featureService.IsFeatureAvaiable(AppFeatures.portal_forms_visibility_opx667) ? CheckFormVisibility(Model) : true;
 
     /// <summary>
     /// A form with no visibility dates is always visible. Otherwise it must fall strictly between

@@ -3,66 +3,26 @@ using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.Resources;
 using TelvoLia.SDK.Core;
-using TelvoLia.SDK.DataModels.Resources;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Analitycs;
-using TelvoLia.SDK.DTO.DeepLinks;
 using TelvoLia.SDK.DTO.Entities;
-using TelvoLia.SDK.DTO.Entities.Audios;
-using TelvoLia.SDK.DTO.Entities.Barcodes;
-using TelvoLia.SDK.DTO.Entities.CustomActions;
 using TelvoLia.SDK.DTO.Entities.DataModels;
 using TelvoLia.SDK.DTO.Entities.Forms;
-using TelvoLia.SDK.DTO.Entities.Labels;
-using TelvoLia.SDK.DTO.Entities.Locations;
-using TelvoLia.SDK.DTO.Entities.Videos;
-using TelvoLia.SDK.DTO.Entities.WorklfowStates;
-using TelvoLia.SDK.DTO.Geolocation;
-using TelvoLia.SDK.DTO.SDU;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Events.Agent;
-using TelvoLia.SDK.Events.Forms;
-using TelvoLia.SDK.Events.Resources;
-using TelvoLia.SDK.Events.Responses;
-using TelvoLia.SDK.Events.SDU;
-using TelvoLia.SDK.Events.Sync;
-using TelvoLia.SDK.Events.Userservice;
 using TelvoLia.SDK.Interfaces;
-using TelvoLia.SDK.Interfaces.Analytics;
-using TelvoLia.SDK.Interfaces.Common;
 using TelvoLia.SDK.Interfaces.DataModels;
-using TelvoLia.SDK.Interfaces.Infrastructure.Crashlytics;
-using TelvoLia.SDK.Interfaces.Localization;
-using TelvoLia.SDK.Interfaces.Scan;
 using TelvoLia.SDK.Interfaces.Services;
-using TelvoLia.SDK.Interfaces.Services.Deeplinks;
-using TelvoLia.SDK.Interfaces.Services.Files;
 using TelvoLia.SDK.Interfaces.Services.Forms;
-using TelvoLia.SDK.Interfaces.Services.Geolocation;
-using TelvoLia.SDK.Interfaces.Services.Http;
-using TelvoLia.SDK.Interfaces.Services.Media;
-using TelvoLia.SDK.Interfaces.Services.Onboarding;
-using TelvoLia.SDK.Interfaces.Services.RecognitionServices;
-using TelvoLia.SDK.Interfaces.Services.ResourcesService;
-using TelvoLia.SDK.Interfaces.Services.Responses;
-using TelvoLia.SDK.Interfaces.Services.SDU;
-using TelvoLia.SDK.Interfaces.Services.Security;
-using TelvoLia.SDK.Interfaces.Services.Share;
 using TelvoLia.SDK.Interfaces.Services.Users;
-using TelvoLia.SDK.Interfaces.Sync;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Interfaces.UI.ResponseHandlers;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
-using TelvoLia.SDK.Interfaces.UI.Tasks.TaskPager;
-using TelvoLia.SDK.Interfaces.Users;
 using TelvoLia.SDK.Synchronization;
 using TelvoLia.SDK.UI.Collections;
 using static LanguageExt.Prelude;
 
 namespace TelvoLia.SDK.UI.ViewModels.Forms;
 
-public class FormsViewModel : ViewModelBase, IFormsViewModel
+public class FormsViewModel : ViewModelBase, IFormsViewModel, ISearchable
 {
     private readonly IFormsService _formsService;
     private LanguageExt.Option<IFormViewModel> _selectedFormViewModel;
@@ -103,11 +63,11 @@ public class FormsViewModel : ViewModelBase, IFormsViewModel
             return (0, 0, ViewScroledToEnd);
         }, () => (0, 0, ViewScroledToEnd)));
 
-        eventBus.Subscribe<ShowRecentResponsesRequested>(_ => ShowRecent(), container: UserContext)
-            .Subscribe<ResponseUploaded>(_ => InvalidateAll(), container: UserContext)
+        eventBus.Subscribe<ShowRecentResponsesRequested>(_ => ShowRecent(), lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
+            .Subscribe<ResponseUploaded>(_ => InvalidateAll(), lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
             .Subscribe<FormsViewScrollStateChanged>(
                 e => ViewScroledToEnd = e.ScrolledToEnd, 
-                container: UserContext)
+                lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
             .Subscribe<SyncStateChanged>(_ =>
             {
                 // After a sync the collection view is refreshed on the UI thread, filtering is
@@ -118,7 +78,7 @@ public class FormsViewModel : ViewModelBase, IFormsViewModel
                 eventBus.Publish(new UpdateFiltering());
                 Forms.Iter(a => a.InvalidateAll());
                 InvalidateAll();
-            }, container: UserContext);
+            }, lifetime: SubscriptionLifetime.Scoped, scope: UserContext);
     }
 
     protected override Serilog.ILogger CreateLogger(Serilog.ILogger parrentLogger)
@@ -190,7 +150,7 @@ public class FormsViewModel : ViewModelBase, IFormsViewModel
             if (_inProgressFilterApplied != value)
             {
                 Logger.Information("[UI] executing command: {command}, newValue {newValue}.",
-                    UICommands.SetInProgressFilter,
+                    UICommands.FormsFilterByInProgress,
                     value);
             }
             _inProgressFilterApplied = value;
@@ -206,7 +166,7 @@ public class FormsViewModel : ViewModelBase, IFormsViewModel
             if (_completedFilterApplied != value)
             {
                 Logger.Information("[UI] executing command: {command}, newValue {newValue}.",
-                    UICommands.SetCompletedFilter,
+                    UICommands.FormsFilterByCompleted,
                     value);
             }
             _completedFilterApplied = value;
@@ -222,7 +182,7 @@ public class FormsViewModel : ViewModelBase, IFormsViewModel
             if (_notUploadedFilterApplied != value)
             {
                 Logger.Information("[UI] executing command: {command}, newValue {newValue}.",
-                    UICommands.SetNotUploadedFilter,
+                    UICommands.FormsFilterByNotUploaded,
                     value);
             }
             // NotUploadedFilterEnabled depends on this flag, so it is re-raised too.
@@ -240,7 +200,7 @@ public class FormsViewModel : ViewModelBase, IFormsViewModel
             if (_recentFilterApplied != value)
             {
                 Logger.Information("[UI] executing command: {command}, newValue {newValue}.",
-                    UICommands.SetRecentFilter,
+                    UICommands.FormsFilterByRecent,
                     value);
             }
             _recentFilterApplied = value;

@@ -12,9 +12,6 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
     using DTO.Extensions;
     using DTO.Tasks;
     using SDK.Events;
-    using Interfaces.UI.Scope.User;
-    using Interfaces.UI.Scope.Public;
-    using Interfaces.UI.Scope.UserWorkspace;
     using LanguageExt;
     using static LanguageExt.Prelude;
     using MahApps.Metro.IconPacks;
@@ -125,7 +122,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
         /// therefore the completely separated and self-sufficient single response upload
         /// has to be forbidden when a respective one is in progress
         /// </summary>
-        public bool CancelUploadCommandVisibility => !(_syncService.IsSyncInProgress && _syncService.Context.SyncType == SyncType.FullSync);
+        public bool CancelUploadCommandVisibility => !(_syncService.IsSyncInProgress && _syncService.Context.SyncType == SyncType.Full);
 
         /// <summary>
         /// Gets or sets the progress of the response upload in percent, as an integer between 0 and 100 (or beyond, but who cares really).
@@ -166,12 +163,12 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
         /// <summary>
         /// True if status is InProgress
         /// </summary>
-        public bool IsInProgress => Model.Status == ResponseStatus.InProgress;
+        public bool IsInProgress => Model.Status == ResponseStatus.IN_PROGRESS;
         
         /// <summary>
         /// True if status is completed
         /// </summary>
-        public bool IsCompleted => Model.Status == ResponseStatus.Completed;
+        public bool IsCompleted => Model.Status == ResponseStatus.COMPLETED;
 
         #region Visibility of commands
 
@@ -183,7 +180,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
         /// <summary>
         /// Editing of response is prohibited in form is in StatusReadonly
         /// </summary>
-        public bool EditCommandVisibility => Status != ResponseStatus.Completed || this.FormViewModel.Model.AllowEditResponses;
+        public bool EditCommandVisibility => Status != ResponseStatus.COMPLETED || this.FormViewModel.Model.AllowEditResponses;
 
         /// <summary>
         /// If the response can be uploaded
@@ -237,7 +234,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
         /// <summary>
         /// You can delete only response not in progress, in progress ones are never sent to server
         /// </summary>
-        public bool DeleteCommandVisibility => Status != ResponseStatus.Completed || this.FormViewModel.Model.AllowDeleteResponses;
+        public bool DeleteCommandVisibility => Status != ResponseStatus.COMPLETED || this.FormViewModel.Model.AllowDeleteResponses;
 
         #endregion
 
@@ -247,8 +244,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
         /// Can be edited
         /// </summary>
         public bool CanBeEdited =>
-            Model.Status == ResponseStatus.Completed && this.FormViewModel.Model.AllowEditResponses ||
-            Model.Status == ResponseStatus.InProgress;
+            Model.Status == ResponseStatus.COMPLETED && this.FormViewModel.Model.AllowEditResponses ||
+            Model.Status == ResponseStatus.IN_PROGRESS;
 
         /// <summary>
         /// Can be uploaded
@@ -259,8 +256,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
         /// Can be deleted
         /// </summary>
         public bool CanBeDeleted =>
-            Model.Status == ResponseStatus.Completed && this.FormViewModel.Model.AllowDeleteResponses ||
-            Model.Status == ResponseStatus.InProgress;
+            Model.Status == ResponseStatus.COMPLETED && this.FormViewModel.Model.AllowDeleteResponses ||
+            Model.Status == ResponseStatus.IN_PROGRESS;
 
         /// <summary>
         /// Can be pinned
@@ -305,7 +302,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
         /// A group stays expanded for pinned, not completed, or not yet uploaded responses. Only
         /// completed, uploaded, unpinned ones collapse.
         /// </summary>
-        public bool ExpandedGroup => Model.Pinned || Model.Status != ResponseStatus.Completed || !Model.Uploaded;
+        public bool ExpandedGroup => Model.Pinned || Model.Status != ResponseStatus.COMPLETED || !Model.Uploaded;
 
         public ResponseStatus Status => Model.Status;
 
@@ -319,11 +316,11 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
         {
             get
             {
-                    if (Status == ResponseStatus.Completed)
+                    if (Status == ResponseStatus.COMPLETED)
                     {
                         return GetResource("Forms.CompletedLabel");
                     }
-                    else if (Status == ResponseStatus.InProgress)
+                    else if (Status == ResponseStatus.IN_PROGRESS)
                     {
                         return GetResource("Forms.InProgressLabel");
                     }
@@ -652,10 +649,10 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                         query = string.Empty;
                     }
 
-                    await GoToVoting(responseViewModel, VotingMode.Readonly, responseViewModel.EditAllowed, query, pageIndex);
+                    await GoToVoting(responseViewModel, VotingMode.View, responseViewModel.EditAllowed, query, pageIndex);
                 },
                 this,
-                UI.ViewVoting,
+                UI.ResponseView,
                 Prelude.Some(() => Uploading == false)
             );
 
@@ -679,7 +676,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                         await GoToVoting(responseViewModel, VotingMode.Edit, responseViewModel.EditAllowed, query, pageIndex);
                     },
                 this,
-                UI.EditVoting
+                UI.ResponseEdit
             );
 
             UploadCommand = new RelayCommand<IResponseViewModel>(
@@ -706,12 +703,12 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                         responseViewModel.Uploading = true;
 
                         // UploadResponse is not awaited here. Its outcome is handled only through
-                        // the onError, onCancelled and onSuccess callbacks, and each one runs
+                        // the uploadFailed, uploadCancelled and uploadSuccess callbacks, and each one runs
                         // DoPostuploadActions on a worker thread.
                         _responsesService.UploadResponse(responseViewModel.Model,
                                                                      progress => UploadProgress = progress,
                                                                      // If an individual upload fails, then we report that the upload failed
-                                                                     onError: () => Task.Run(async () =>
+                                                                     uploadFailed: () => Task.Run(async () =>
                                                                      {
                                                                          NegativeNotification(NotificationTypes.ResponseUploadFailed);
                                                                          // A failed or cancelled upload passes false, so the
@@ -720,34 +717,34 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
 
                                                                          var duration = DateTime.Now - startTime;
                                                                          _analyticsService.TrackSyncEvent(new SyncInfo(
-                                                                             SyncType.FullSync, 
-                                                                             SyncSubType.ResponseUpload, 
-                                                                             SyncState.SyncFailed,
+                                                                             SyncType.Full, 
+                                                                             SyncSubType.SingleUpload, 
+                                                                             SyncState.Failed,
                                                                              duration));
                                                                      }),
                                                                      // Then we show "upload cancelled" dialog which has a bit more meaning from the user's perspective
-                                                                     onCancelled: () => Task.Run(async () =>
+                                                                     uploadCancelled: () => Task.Run(async () =>
                                                                      {
                                                                          NegativeNotification(NotificationTypes.ResponseUploadCancelled);
                                                                          await DoPostuploadActions(responseViewModel.Model.OfflineId, false);
 
                                                                          var duration = DateTime.Now - startTime;
                                                                          _analyticsService.TrackSyncEvent(new SyncInfo(
-                                                                             SyncType.FullSync, 
-                                                                             SyncSubType.ResponseUpload, 
-                                                                             SyncState.Cancelled,
+                                                                             SyncType.Full, 
+                                                                             SyncSubType.SingleUpload, 
+                                                                             SyncState.Canceled,
                                                                              duration));
                                                                      }),
-                                                                     onSuccess: (_) => Task.Run(async () =>
+                                                                     uploadSuccess: (_) => Task.Run(async () =>
                                                                      {
-                                                                         PositiveNotification(NotificationTypes.ResponseUploadSucceeded);
+                                                                         PositiveNotification(NotificationTypes.ResponseSuccessfullyUploaded);
                                                                          await DoPostuploadActions(responseViewModel.Model.OfflineId, true);
 
                                                                          var duration = DateTime.Now - startTime;
                                                                          _analyticsService.TrackSyncEvent(new SyncInfo(
-                                                                             SyncType.FullSync, 
-                                                                             SyncSubType.ResponseUpload, 
-                                                                             SyncState.SyncSucceeded,
+                                                                             SyncType.Full, 
+                                                                             SyncSubType.SingleUpload, 
+                                                                             SyncState.Succeeded,
                                                                              duration));
                                                                      }));
 
@@ -755,7 +752,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                         FormViewModel.FormsViewModel.InvalidateAll();
                     },
                 this,
-                UI.UploadResponse,
+                UI.ResponseUpload,
                 None
             );
 
@@ -768,7 +765,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                     responseViewModel.Uploading = false;
                 },
                 this,
-                UI.CancelUpload
+                UI.ResponseCancelUpload
             );
 
             CopyCommand = new RelayCommand<IResponseViewModel>(
@@ -809,7 +806,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
 
                                 await copiedResponseViewModel.LoadAttachments(None, force: true);
 
-                                PositiveNotification(NotificationTypes.ResponseCopied);
+                                PositiveNotification(NotificationTypes.ResponseSuccessfullyCopied);
 
                                 await UIInvokeAsync(async () =>
                                 {
@@ -817,9 +814,9 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                                     var answers = answersOption.Match(a => a, () => string.Empty);
 
                                     _mainNavigationService.NavigateToVoting(
-                                        vm: copiedResponseViewModel,
-                                        votingParameters: new VotingStartupParameters(VotingMode.Edit, answers, string.Empty, true, null, null),
-                                        previousPageAction: None
+                                        responseViewModel: copiedResponseViewModel,
+                                        startupParameters: new VotingStartupParameters(VotingMode.Edit, answers, string.Empty, true, null, null),
+                                        onNavigationCompleted: None
                                     );
                                 });
                             },
@@ -831,11 +828,11 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                         if (result && !copyDlg.ShowDialogEx())
                         {
                             cts.Cancel();
-                            NegativeNotification(NotificationTypes.ResponseCopyingCancelled);
+                            NegativeNotification(NotificationTypes.ResponseCopyCancelled);
                         }                       
                     },
                 this,
-                UICommands.CopyResponse
+                UICommands.ResponseCopy
             );
 
             TogglePinCommand = new RelayCommand<IResponseViewModel>(
@@ -857,7 +854,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                     FormViewModel.InvalidateAll();
                 },
                 this,
-                UICommands.PinResponse
+                UICommands.ResponseTogglePin
             );
 
             DeleteCommand = new RelayCommand<IResponseViewModel>(
@@ -873,7 +870,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                         new CustomDialogRequest(
                             DeleteResponseDialogTitle,
                             DeleteResponseDialogMessage,
-                            new[] { new CustomDialogButton(CustomDialogButtonKind.Negative, DeletePermanentlyButtonText, true), CustomDialogButtonExtensions.GetCancelButton(CustomDialogButtonKind.Affirmative, false) }
+                            new[] { new CustomDialogButton(CustomDialogButtonKind.NEGATIVE, DeletePermanentlyButtonText, true), CustomDialogButtonExtensions.GetCancelButton(CustomDialogButtonKind.POSITIVE, false) }
                         ),
                         async (buttonPressed) =>
                         {
@@ -881,7 +878,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                             {
                                 switch (buttonPressed)
                                 {
-                                    case CustomDialogButtonKind.Negative:
+                                    case CustomDialogButtonKind.NEGATIVE:
                                         // The response is deleted only for the Negative button,
                                         // which is the "delete permanently" button. Cancel maps to
                                         // Affirmative and does nothing.
@@ -905,7 +902,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
                     ).ShowDialogEx();
                 },
                 this,
-                UI.DeleteResponse,
+                UI.ResponseDelete,
                 Prelude.Some<Func<bool>>(() => _updateSemaphore.CurrentCount > 0));
         }
 
@@ -936,7 +933,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
             // offline. Otherwise && binds tighter than ||: local answers must exist and every
             // attachment must be in one of the two listed uploaded states.
             return responseViewModel.Model.OnlineId < 0 || (await _answersService.GetResponseAnswers(responseViewModel.Model.OfflineId)).IsSome
-                    && responseViewModel.Attachments.All(a => a.State.In(AttachmentState.AddedAndUploaded, AttachmentState.AddedButReupload));
+                    && responseViewModel.Attachments.All(a => a.State.In(AttachmentState.BothServerAndClient, AttachmentState.ReplacedOnClient));
         }
 
         /// <summary>
@@ -999,9 +996,9 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
             var answersStr = (await _answersService.GetResponseAnswers(responseViewModel.Model.OfflineId)).Match(a => a, () => string.Empty);
 
             _mainNavigationService.NavigateToVoting(
-                vm: responseViewModel,
-                votingParameters: new VotingStartupParameters(votingMode, answersStr, query, editAllowed, responseViewModel.TaskDTO, null),
-                previousPageAction: None
+                responseViewModel: responseViewModel,
+                startupParameters: new VotingStartupParameters(votingMode, answersStr, query, editAllowed, responseViewModel.TaskDTO, null),
+                onNavigationCompleted: None
             );
         }
 

@@ -37,7 +37,7 @@ public class StartFormItemViewModel : AbstractViewModel, IStartFormItemViewModel
         {
             IsSelected = true;
             EventBus.Publish(new StartSelectedFormRequested());
-        }, this, UICommands.StartFormCommand);
+        }, this, UICommands.StartSelectedForm);
     }
 
     #region IStartFormItemViewModel

@@ -25,13 +25,13 @@ public class StartFormViewModel : ViewModelBase, IStartFormViewModel
 {
     public StartFormViewModel(IEventBus eventBus, IUserContext userContext, ILogger logger, StartFromViewModelParameters parameters) : base(eventBus, userContext, logger)
     {
-        StartCommand = new ActionCommand<IStartFormViewModel>(OnStartSelectedForm, this, UICommands.StartFormCommand);
-        CancelCommand = new ActionCommand<IStartFormViewModel>(OnCancel, this, UICommands.CancelStartFormCommand);
+        StartCommand = new ActionCommand<IStartFormViewModel>(OnStartSelectedForm, this, UICommands.StartSelectedForm);
+        CancelCommand = new ActionCommand<IStartFormViewModel>(OnCancel, this, UICommands.CancelStartForm);
         _items.AddRange(parameters.Items);
         _recentItems.AddRange(parameters.RecentItems);
         EventBus
-            .Subscribe<FormStateChanged>(OnFormsStateChanged, lifetime: SubscriptionLifetime.UserContext, lifetimeScope: UserContext)
-            .Subscribe<TDStateChanged>(OnTimeEffortsStateChanged, lifetime: SubscriptionLifetime.UserContext, lifetimeScope: UserContext);
+            .Subscribe<FormStateChanged>(OnFormsStateChanged, lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
+            .Subscribe<TDStateChanged>(OnTimeEffortsStateChanged, lifetime: SubscriptionLifetime.Scoped, scope: UserContext);
     }
 
     #region IStartFormViewModel

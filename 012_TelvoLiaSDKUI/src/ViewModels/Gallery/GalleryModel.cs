@@ -21,13 +21,16 @@ using LanguageExt.Common;
 using TelvoLia.SDK.UI.Voting;
 using TelvoLia.SDK.Interfaces.DAL;
 using TelvoLia.SDK.Interfaces.UI.Gallery;
-using TelvoLia.SDK.Interfaces.DAL.Common;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.UI.Extensions;
 using TelvoLia.SDK.DAL.Extensions;
 using TelvoLia.SDK.Synchronization;
+using TelvoLia.SDK.Core;
+using TelvoLia.SDK.Interfaces;
+using TelvoLia.SDK.UI.Commands;
+using static LanguageExt.Prelude;
 
 namespace TelvoLia.SDK.UI.ViewModels.Gallery
 {
@@ -134,6 +137,79 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
         public WebEngineBase WebEngine { get; }
         public Window View { get; set; }
         public bool ResponseOpenedInViewMode => WebEngine.IsViewMode;
+
+        /// <summary>
+        /// Built by the web engine when the page opens the gallery; it shows the requested answer
+        /// first. Rotating outside edit mode and saving write a new attachment through the engine.
+        /// </summary>
+        public GalleryModel(IEventBus eventBus, IUserContext userContext, ITemporaryFileManager tempFileManager,
+            IFileManager fileManager, GalleryRequestDTO galleryRequest, FormAttachment[] formAttachments,
+            WebEngineBase webEngine, ILogger logger) : base(eventBus, userContext, logger)
+        {
+            _tempFileManager = tempFileManager;
+            _fileManager = fileManager;
+            GalleryRequest = galleryRequest;
+            FormAttachments = formAttachments;
+            WebEngine = webEngine;
+            IsEditable = galleryRequest.IsEditable;
+            _history = new History();
+            _strokes = new StrokeCollection();
+            _selectedColor = new SolidColorBrush(Colors.Red);
+            _selectedThickness = 4;
+            _isCropRectHorizontal = true;
+            _galleryViewPage = new GalleryViewPage(this);
+            _galleryEditPage = new GalleryEditPage(this);
+
+            CloseWindowCommand = new ActionCommand<IGalleryViewModel>(() => { CloseWindow(); EventBus.Publish(new BackFromGallery()); }, this, UICommands.GalleryCloseWindow);
+            ViewBackCommand = new ActionCommand<IGalleryViewModel>(() => EventBus.Publish(new BackFromGallery()), this, UICommands.GalleryBack);
+            BackCommand = new ActionCommand<IGalleryViewModel>(CloseWindow, this, UICommands.GalleryBack);
+            CancelCommand = new ActionCommand<IGalleryViewModel>(() => { ResetAll(); IsEditMode = false; }, this, UICommands.GalleryCancel);
+            EditCommand = new ActionCommand<IGalleryViewModel>(() =>
+            {
+                IsEditMode = true;
+                EditingImage = Image.Clone();
+                EditingMarkup = Markup?.Clone();
+                _currentCropRect = new Rect(0, 0, _realImageWidth, _realImageHeight);
+                _isCropRectHorizontal = true;
+            }, this, UICommands.GalleryEdit, Some(() => IsEditable && Image != null));
+            DownloadCommand = new ActionCommand<IGalleryViewModel>(async () =>
+            {
+                var dialog = new Microsoft.Win32.SaveFileDialog { FileName = Attachment.FileName };
+                if (dialog.ShowDialogEx() == true)
+                {
+                    await (await FileUtils.GetFileAsArray(_fileManager, _tempFileManager, Attachment.ResponseOfflineId, Attachment.LocalFileName))
+                        .IfSomeAsync(data => File.WriteAllBytesAsync(dialog.FileName, data));
+                }
+            }, this, UICommands.GalleryDownload);
+            RotateCommand = new ActionCommand<IGalleryViewModel>(DoRotate(), this, UICommands.GalleryRotate, Some(() => IsEditable), Constants.AnalyticEvents.Gallery.Rotate);
+            RotateWithoutSaveCommand = new ActionCommand<IGalleryViewModel>(() => Rotate(270), this, UICommands.GalleryRotateWithoutSave, None, Constants.AnalyticEvents.Gallery.Rotate);
+            CropCommand = new ActionCommand<IGalleryViewModel>(() => IsCropMode = !IsCropMode, this, UICommands.GalleryCrop, None, Constants.AnalyticEvents.Gallery.Crop);
+            NavigateLeftCommand = new ActionCommand<IGalleryViewModel>(() =>
+            {
+                GalleryRequest.Position--;
+                SetCurrentAttachment(GalleryRequest.Position);
+            }, this, UICommands.GalleryNavigateLeft, Some(() => NavigationLeftEnabled));
+            NavigateRightCommand = new ActionCommand<IGalleryViewModel>(() =>
+            {
+                GalleryRequest.Position++;
+                SetCurrentAttachment(GalleryRequest.Position);
+            }, this, UICommands.GalleryNavigateRight, Some(() => NavigationRightEnabled));
+            SelectedColorCommand = new ParameteredRelayCommand<IGalleryViewModel, SolidColorBrush>(brush => SelectedColor = brush, this, UICommands.GallerySetFillColor);
+            TextStyleCommand = new ParameteredRelayCommand<IGalleryViewModel, GalleryTextStyles>(style => TextStyle = style, this, UICommands.GallerySetTextStyle);
+            SelectedThicknessCommand = new ParameteredRelayCommand<IGalleryViewModel, double>(thickness => SelectedThickness = thickness, this, UICommands.GallerySetLineSize);
+            UndoCommand = new ActionCommand<IGalleryViewModel>(Undo, this, UICommands.GalleryUndo, Some(() => IsUndoAvailable), Constants.AnalyticEvents.Gallery.Undo);
+            RedoCommand = new ActionCommand<IGalleryViewModel>(Redo, this, UICommands.GalleryRedo, Some(() => IsRedoAvailable), Constants.AnalyticEvents.Gallery.Redo);
+            ClearMarkupCommand = new ActionCommand<IGalleryViewModel>(ClearMarkup, this, UICommands.GalleryClearMarkup, Some(() => IsClearMarkupAvailable), Constants.AnalyticEvents.Gallery.ClearMarkup);
+            FlipHorizontalCommand = new ActionCommand<IGalleryViewModel>(() => Flip(true), this, UICommands.GalleryFlipHorizontal, None, Constants.AnalyticEvents.Gallery.Flip);
+            FlipVerticalCommand = new ActionCommand<IGalleryViewModel>(() => Flip(false), this, UICommands.GalleryFlipVertical, None, Constants.AnalyticEvents.Gallery.Flip);
+            SaveCommand = new ActionCommand<IGalleryViewModel>(async () => await Save(), this, UICommands.GallerySave, Some(() => IsModified), Constants.AnalyticEvents.Gallery.Save);
+            ResetAllCommand = new ActionCommand<IGalleryViewModel>(ResetAll, this, UICommands.GalleryResetAll, None, Constants.AnalyticEvents.Gallery.ResetAll);
+            ZoomInCommand = new ActionCommand<IGalleryViewModel>(() => EventBus.Publish(new GalleryZoomInRequested()), this, UICommands.GalleryZoomIn);
+            ZoomOutCommand = new ActionCommand<IGalleryViewModel>(() => EventBus.Publish(new GalleryZoomOutRequested()), this, UICommands.GalleryZoomOut);
+            ZoomResetCommand = new ActionCommand<IGalleryViewModel>(() => EventBus.Publish(new GalleryZoomResetRequested()), this, UICommands.GalleryZoomReset);
+
+            SetCurrentAttachment(GalleryRequest.Position);
+        }
         #region Binding properties
         public bool IsEditable
         {
@@ -504,12 +580,12 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                     "Do you want to save changes for the current image?",
                     new CustomDialogButton[]
                     {
-                            CommonDialogs.CustomDialogButtonExtensions.GetSaveButton(CustomDialogButtonKind.Positive, true),
-                            CommonDialogs.CustomDialogButtonExtensions.GetDiscardButton(CustomDialogButtonKind.Neutral, false),
+                            CommonDialogs.CustomDialogButtonExtensions.GetSaveButton(CustomDialogButtonKind.POSITIVE, true),
+                            CommonDialogs.CustomDialogButtonExtensions.GetDiscardButton(CustomDialogButtonKind.NEUTRAL, false),
                     }
                 ), async (kind) =>
                 {
-                    if (kind == CustomDialogButtonKind.Positive)
+                    if (kind == CustomDialogButtonKind.POSITIVE)
                     {
                         await Save();
                     }
@@ -713,11 +789,11 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                             {
                                 var rotated = Attachment.Copy();
                                 // The rotated copy is stored as a new attachment. Id 0, state
-                                // Created and an empty Version mark it as new, and the file name
+                                // OnlyClient and an empty Version mark it as new, and the file name
                                 // is derived from those fields, so it differs from the source file
                                 // name.
                                 rotated.Id = 0;
-                                rotated.State = AttachmentState.Created;
+                                rotated.State = AttachmentState.OnlyClient;
                                 rotated.Version = string.Empty;
                                 rotated.LocalFileName = DTOTransformations.GenerateFormAttachmentSignature(rotated.Name, rotated.QuestionId, rotated.AnswerId, rotated.Version);
 
@@ -815,7 +891,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                 EditInProgress = true;
                 FormAttachment modified = Attachment.Copy();
                 modified.Id = 0;
-                modified.State = AttachmentState.Created;
+                modified.State = AttachmentState.OnlyClient;
                 modified.Version = string.Empty;
                 modified.LocalFileName = DTOTransformations.GenerateFormAttachmentSignature(modified.Name, modified.QuestionId, modified.AnswerId, modified.Version);
                 await (await FileUtils.GetFileAsArray(_fileManager, _tempFileManager, Attachment.ResponseOfflineId, Attachment.LocalFileName)).IfSomeAsync(async (imageData) =>

@@ -100,7 +100,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
         {
             // While the splash is up, the window cannot be closed, so the session restore below is
             // never cut off halfway.
-            MainWindow.Instance.Closing += (_, args) =>
+            Application.Current.MainWindow.Closing += (_, args) =>
             {
                 // Prevent the closing of the application in the splash screen
                 if (SplashVisible)
@@ -122,10 +122,10 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
             _isPortalIdError = false;
             _isLoginPasswordError = false;
 
-            GoToServerChangeCommand = new ActionCommand<ILoginViewModel>(GoToServerChange, this, UICommands.UICommand000);
-            SwithInfoSectionVisibilityCommand = new ActionCommand<ILoginViewModel>(() => InfoSectionVisible = !InfoSectionVisible, this, UICommands.UICommand001);
-            GoToPasswordReminderCommand = new ActionCommand<ILoginViewModel>(() => _mainNavigationService.NavigateTo<IPasswordRecoveryPage>(), this, UICommands.UICommand002);
-            LoginCommand = new ActionCommand<ILoginViewModel>(Login, this, UICommands.UICommand003);
+            GoToServerChangeCommand = new ActionCommand<ILoginViewModel>(GoToServerChange, this, UICommands.LoginGoToServerChange);
+            SwithInfoSectionVisibilityCommand = new ActionCommand<ILoginViewModel>(() => InfoSectionVisible = !InfoSectionVisible, this, UICommands.LoginSwithInfoSectionVisibility);
+            GoToPasswordReminderCommand = new ActionCommand<ILoginViewModel>(() => _mainNavigationService.NavigateTo<IPasswordRecoveryPage>(), this, UICommands.LoginGoToPasswordReminder);
+            LoginCommand = new ActionCommand<ILoginViewModel>(Login, this, UICommands.Login);
 
             LoginContext = new LoginContext();
 
@@ -135,7 +135,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
                 {
                     EventBus.Unsubscribe<LoginPrefillNeeded>(PrefillLoginParams);
                     EventBus.Unsubscribe<DeepLinkValidationFailed>(NotifyDeepLinkValidationFailed);
-                }, SubscriptionLifetime.ApplicationWide)
+                }, SubscriptionLifetime.Permanent)
                 .Subscribe<UserDatabaseUpdateStarted>((_) => DatabaseUpdateInProgress = true)
                 .Subscribe<UserDatabaseUpdateCompleted>((_) => DatabaseUpdateInProgress = false);
 
@@ -284,10 +284,10 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
                         // user, and the previous user may not belong to it.
                         LoginContext.Username = string.Empty;
                         // SSO mode follows the server's auth type, not the deep link.
-                        LoginContext.IsSSO = settings.Type == AuthType.SSO;
+                        LoginContext.IsSSO = settings.Type == AuthType.SAML;
                         InvalidateAll();
-                    }, error => NegativeNotification(NotificationTypes.Operation32Error));
-                }, error => NegativeNotification(NotificationTypes.Operation31Error));
+                    }, error => NegativeNotification(NotificationTypes.DeepLinkPortalNotFound));
+                }, error => NegativeNotification(NotificationTypes.DeepLinkServerNotFound));
             });
         }
 
@@ -464,7 +464,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
             {
                 ShowWarningDialog("The app version is not certified for the portal you are trying to log in to. " +
                     "Please use  Android or iOS app or the classic version of the Windows app",
-                    "Unsupported app", null, MainWindow.Instance);
+                    "Unsupported app", null, Application.Current.MainWindow);
                 return;
             }
 
@@ -494,7 +494,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
                 {
                     // Branding is loaded before the password change page opens so that page is
                     // already branded.
-                    if (result.IsPasswordChangePendingAction)
+                    if (result.isTemporary)
                     {
                         await _brandingManager.LoadLastAppliedAsync();
                         _mainNavigationService.NavigateTo<IPasswordChangePage>();
@@ -513,8 +513,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
                     ErrorMessage = result.ErrorMessage;
                     // Only these two errors highlight a field border. Other errors show only the
                     // message.
-                    IsPortalIdError = result.Error == TelvoLia.SDK.DTO.AuthError.InvalidFormComServer;
-                    IsLoginPasswordError = result.Error == TelvoLia.SDK.DTO.AuthError.InvalidLoginPassword;
+                    IsPortalIdError = result.Error == TelvoLia.SDK.DTO.AuthError.PortalId;
+                    IsLoginPasswordError = result.Error == TelvoLia.SDK.DTO.AuthError.LoginPassword;
                 });
             }
             else

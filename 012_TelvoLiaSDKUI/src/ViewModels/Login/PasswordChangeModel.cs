@@ -4,7 +4,7 @@ using System;
 using System.Windows.Input;
 using System.Windows.Media;
 using TelvoLia.SDK.Core;
-using TelvoLia.SDK.DTO.Constants;
+using static TelvoLia.SDK.DTO.Constants;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.Services;
@@ -56,10 +56,10 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
                 // Runs after both branches, so the save button becomes available again after a
                 // failure.
                 viewModel.RequestInProgress = false;
-            }, this, UICommands.PasswordChangeSaveButton);
+            }, this, UICommands.PasswordChangeSave);
 
             CancelCommand = new ActionCommand<IPasswordChangeViewModel>(() =>
-                _mainNavigationService.GoBack(), this, UICommands.PasswordChangeCancelButton);
+                _mainNavigationService.GoBack(), this, UICommands.PasswordChangeCancel);
         }
 
         protected override ILogger CreateLogger(ILogger parrentLogger) => parrentLogger;

@@ -6,7 +6,7 @@ using System.Net.Http;
 using System.Windows.Input;
 using TelvoLia.SDK.Core;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Constants;
+using static TelvoLia.SDK.DTO.Constants;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.Services;
@@ -43,12 +43,12 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
             _userService = userService;
 
             SendTemporaryPasswordCommand = new RelayCommand<IPasswordRecoveryViewModel>(
-                RequestTemporaryPassword(), this, UICommands.PasswordRecoverySendButton);
+                RequestTemporaryPassword(), this, UICommands.SendTemporaryPassword);
 
             CancelCommand = new ActionCommand<IPasswordRecoveryViewModel>(() =>
             {
                 _mainNavigationService.GoBack();
-            }, this, UICommands.PasswordResetCancelButton);
+            }, this, UICommands.TemporaryPasswordCancel);
 
             // The fields start as copies of the context; the context changes only after a
             // successful request, so cancelling leaves it as it was.

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using TelvoLia.SDK.Core;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Constants;
+using static TelvoLia.SDK.DTO.Constants;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.Services;
@@ -43,7 +43,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
             SSOLoginUrl = new Uri(parameters.SSOLoginUrl);
 
             GoBackCommand = new ActionCommand<ISSOLoginViewModel>(() =>
-                _mainNavigationService.GoBack(), this, UICommands.SSOLoginGoBackButton);
+                _mainNavigationService.GoBack(), this, UICommands.SSOLoginGoBack);
 
             FirstFrameLoaded = false;
             // The spinner stays visible until the first frame of the sign-in page loads.

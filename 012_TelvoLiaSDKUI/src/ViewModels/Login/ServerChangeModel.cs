@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using TelvoLia.SDK.Core;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Constants;
+using static TelvoLia.SDK.DTO.Constants;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.Services;
@@ -36,10 +36,10 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
             _userService = userService;
 
             ServerChangeCommand = new RelayCommand<IServerChangeViewModel>(
-                TryChangeServer(parameters.ChangeServerUrl), this, UICommands.ServerChangeDoneButton);
+                TryChangeServer(parameters.ChangeServerUrl), this, UICommands.ServerChange);
 
             CancelServerChangeCommand = new RelayCommand<IServerChangeViewModel>(
-                CancelServerChange(), this, UICommands.ServerChangeCancelButton);
+                CancelServerChange(), this, UICommands.CancelServerChange);
 
             ServerUrl = parameters.ServerUrl;
         }

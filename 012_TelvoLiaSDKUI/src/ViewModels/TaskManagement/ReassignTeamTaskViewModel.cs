@@ -77,7 +77,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 					}
 				},
 				this,
-				UICommands.ActionOpenDialog
+				UICommands.OpenAssigneeFilterDialog
 			);
 
 			ClearAllFiltersCommand = new ActionCommand<IReassignTaskViewModel>
@@ -88,7 +88,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 					LoadContentAsync(Option<DataModelFilterValueDTO[]>.None);
 				},
 				this,
-				UICommands.ActionClearAllFilters
+				UICommands.ClearAllFilters
 			);
 		}
 

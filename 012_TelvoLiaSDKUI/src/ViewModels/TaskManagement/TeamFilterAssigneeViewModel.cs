@@ -16,7 +16,6 @@ using TelvoLia.SDK.DTO.DataModels;
 using TelvoLia.SDK.DTO.Tasks;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.ApiGW;
-using TelvoLia.SDK.Interfaces.Tasks;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.UI.Builders;
 using TelvoLia.SDK.UI.Collections;
@@ -135,7 +134,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                         columnDto =>
                             columnDto.BaseType.GetValueOrDefault() ==
                             BaseType.Date
-                            ? BaseType.Datetime : columnDto.BaseType.GetValueOrDefault()
+                            ? BaseType.Date : columnDto.BaseType.GetValueOrDefault()
                     );
 
                 var selectedFilters = ManagedTaskReassignFilterBuilder.GetSelectedFilters(Filters, ContactManagerColumnTypes);
@@ -187,7 +186,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                     // The indexer throws if the column list has no entry for this ColumnId. That
                     // exception is caught and only logged below, so the filters are left as they
                     // were.
-                    if (ContactManagerColumnTypes[dto.ColumnId] == BaseType.Datetime)
+                    if (ContactManagerColumnTypes[dto.ColumnId] == BaseType.Date)
                     {
                         // Interpret the date using a culture-agnostic DateTimeOffset via InvariantCulture
                         // Serialize it over the wire using ISO 8601 string format which embeds the timezone offset
@@ -275,7 +274,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                 });
                 StartLoadContent();
                 IsApplyButtonEnabled = true;
-            }, this, UICommands.clear_all);
+            }, this, UICommands.ClearAllFilters);
         }
 
         private static CMValue[] TryParseAndFormatDates(IEnumerable<ICMValue> values) => values.Map(val =>

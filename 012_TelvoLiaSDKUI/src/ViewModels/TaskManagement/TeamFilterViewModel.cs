@@ -35,7 +35,7 @@ public class TeamFilterViewModel: ViewModelBase, IFilterViewModel
         });
         
         // Clearing goes through the setter, so it raises the same notifications as a user change.
-        ClearFilterCommand = new ActionCommand<IFilterViewModel>(() => SelectedValue = null, this, UICommands.Edit);
+        ClearFilterCommand = new ActionCommand<IFilterViewModel>(() => SelectedValue = null, this, UICommands.AssigneeFilterClear);
     }
     
     public bool ClearAllInProgress { get; set; }

@@ -62,7 +62,7 @@ public class TeamTaskFilterSetProvider : ITaskFilterSet
         // is built.
         var cts = new CancellationTokenSource();
 
-        var tdDtos = await _apiGW.GetTaskDefinitionsAsync<TaskDefinitionsDTO>(_tasksViewModel.Logger, true, cts.Token);
+        var tdDtos = await _apiGW.GetTaskDefinitionsAsync(_tasksViewModel.Logger, int.MaxValue, 0, true, cts.Token);
         var tdIds = tdDtos.TaskDefinitions.Map(td => td.Id).ToArray();
 
         var statuses = GetStatuses(tdIds, tdDtos);
@@ -145,7 +145,7 @@ public class TeamTaskFilterSetProvider : ITaskFilterSet
 
         // custom properties
 
-        var filterSet = new FilterSet(filters);
+        var filterSet = new FilterSet { Filters = filters.ToArray() };
 
         // All custom-property lookups run at once; a throw in any of them, including the
         // NotSupportedException for an unlisted value type, fails the whole call instead of
@@ -162,7 +162,7 @@ public class TeamTaskFilterSetProvider : ITaskFilterSet
         // The set is rebuilt so the returned FilterSet holds the custom-property filters appended
         // after the fixed ones; the local function still sees the earlier set through its captured
         // variable.
-        filterSet = new FilterSet(filters);
+        filterSet = new FilterSet { Filters = filters.ToArray() };
 
         return Right<FilterSetError, IFiltersSet>(filterSet);
 
@@ -185,14 +185,14 @@ public class TeamTaskFilterSetProvider : ITaskFilterSet
 
                 return valueType switch
                 {
-                    ValueType.Date => GetDateCustomPropertyTaskFilter(customProperty),
-                    ValueType.Decimal => GetNumericCustomPropertyTaskFilter(customProperty),
-                    ValueType.Integer => GetNumericCustomPropertyTaskFilter(customProperty),
-                    ValueType.PositiveDecimal => GetNumericCustomPropertyTaskFilter(customProperty),
-                    ValueType.PositiveInteger => GetNumericCustomPropertyTaskFilter(customProperty),
-                    ValueType.String => await GetGeneralCustomPropertyTaskFilter(customProperty, cts.Token),
-                    ValueType.Text => await GetGeneralCustomPropertyTaskFilter(customProperty, cts.Token),
-                    ValueType.Email => await GetGeneralCustomPropertyTaskFilter(customProperty, cts.Token),
+                    ValueType.DATE => GetDateCustomPropertyTaskFilter(customProperty),
+                    ValueType.NUMBER => GetNumericCustomPropertyTaskFilter(customProperty),
+                    ValueType.PERCENT => GetNumericCustomPropertyTaskFilter(customProperty),
+                    ValueType.AMOUNT => GetNumericCustomPropertyTaskFilter(customProperty),
+                    ValueType.NUMBER_NATURAL => GetNumericCustomPropertyTaskFilter(customProperty),
+                    ValueType.STRING => await GetGeneralCustomPropertyTaskFilter(customProperty, cts.Token),
+                    ValueType.BIG_TEXT => await GetGeneralCustomPropertyTaskFilter(customProperty, cts.Token),
+                    ValueType.EMAIL => await GetGeneralCustomPropertyTaskFilter(customProperty, cts.Token),
                     _ => throw new NotSupportedException($"Value type {customProperty.MappedFormItem.ValueType:F} is not supported")
                 };
             });
@@ -335,7 +335,7 @@ public class TeamTaskFilterSetProvider : ITaskFilterSet
     /// </summary>
     private bool _currentUserIsAssignee(FilterValueViewModel<TaskAssigneeFilterValueDTO> assignee) => assignee.Value.ContactId == GetSyncSettingContactId();
 
-    private bool VisibleDueDateFilter() => _tasksViewModel.SelectedTaskDefinition.TaskDefinitionId == -1 && _featureService.IsFeatureAvaiable(AppFeatures.ShowDueDateInList);
+    private bool VisibleDueDateFilter() => _tasksViewModel.SelectedTaskDefinition.TaskDefinitionId == -1 && _featureService.IsFeatureAvaiable(AppFeatures.task_details_Windows_opx398);
 
     /// <summary>
     /// Falls back to 0 when there are no sync settings, so the added current-user entry then

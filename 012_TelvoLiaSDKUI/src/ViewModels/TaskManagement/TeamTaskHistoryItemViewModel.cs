@@ -60,7 +60,7 @@ public class TeamTaskHistoryItemViewModel : AbstractViewModel, ITaskHistoryItemV
         TaskHistoryItemActorValueDTO actorValueDTO => actorValueDTO.ActorValue.Name,
         TaskHistoryItemDateValueDTO dateValueDTO => dateValueDTO.DateValue.Date.ToString("d"),
         TaskHistoryItemStringValueDTO stringValueDTO when string.IsNullOrWhiteSpace(stringValueDTO.StringValue) => GetResource("Empty"),
-        TaskHistoryItemStringValueDTO stringValueDTO when fieldType == TaskHistoryItemFieldTypes.DueDate =>
+        TaskHistoryItemStringValueDTO stringValueDTO when fieldType == TaskHistoryItemFieldTypes.DUEDATE =>
              stringValueDTO.StringValue[0..^6].Split('T').Join(" "),
         TaskHistoryItemStringValueDTO stringValueDTO => stringValueDTO.StringValue,
         null => GetResource("Empty"),
@@ -74,12 +74,12 @@ public class TeamTaskHistoryItemViewModel : AbstractViewModel, ITaskHistoryItemV
     /// </summary>
     private static string TaskHistoryItemPropertyToReadable(TaskHistoryItemFieldTypes type, Option<TaskHistoryCustomPropertyDTO> customProperty, bool newHistoryDesign) => type switch
     {
-        TaskHistoryItemFieldTypes.Summary => GetResource("Tasks.SortControl.SummaryLabel"),
-        TaskHistoryItemFieldTypes.Description => GetResource("Tasks.History.DescriptionFieldLabel"),
-        TaskHistoryItemFieldTypes.Assignee => GetResource("Tasks.History.AssigneeFieldLabel"),
-        TaskHistoryItemFieldTypes.DueDate => GetResource("Tasks.Details.DueDateLabel"),
-        TaskHistoryItemFieldTypes.Project => GetResource("Tasks.Details.StatusLabel"),
-        TaskHistoryItemFieldTypes.CustomProperty => customProperty.Match(cp => newHistoryDesign ? $@"{GetResource("Tasks.History.Property")} {cp.Title}" : cp.Title, () => string.Empty),
+        TaskHistoryItemFieldTypes.SUMMARY => GetResource("Tasks.SortControl.SummaryLabel"),
+        TaskHistoryItemFieldTypes.DESCRIPTION => GetResource("Tasks.History.DescriptionFieldLabel"),
+        TaskHistoryItemFieldTypes.CONTACT => GetResource("Tasks.History.AssigneeFieldLabel"),
+        TaskHistoryItemFieldTypes.DUEDATE => GetResource("Tasks.Details.DueDateLabel"),
+        TaskHistoryItemFieldTypes.STATUS => GetResource("Tasks.Details.StatusLabel"),
+        TaskHistoryItemFieldTypes.CUSTOM => customProperty.Match(cp => newHistoryDesign ? $@"{GetResource("Tasks.History.Property")} {cp.Title}" : cp.Title, () => string.Empty),
         _ => throw new NotSupportedException($"Unsupported field type {type:f}")
     };
 }

@@ -12,16 +12,13 @@ using Serilog;
 using TelvoLia.Common.Attributes;
 using TelvoLia.Common.Extensions;
 using TelvoLia.SDK.Core;
-using TelvoLia.SDK.Core.Extensions;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.HistoryMessage;
 using TelvoLia.SDK.DTO.Tasks;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces.Services;
 using TelvoLia.SDK.Interfaces.Services.Feature;
-using TelvoLia.SDK.Interfaces.Services.SyncServices.Events;
 using TelvoLia.SDK.Interfaces.Services.Tasks;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Forms;
@@ -30,15 +27,146 @@ using TelvoLia.SDK.Synchronization;
 using TelvoLia.SDK.UI.Converters;
 using TelvoLia.SDK.UI.Extensions;
 using TelvoLia.SDK.UI.ViewModels.Tasks;
-using TelvoLia.SDK.UI.ViewModels.Tasks.TaskHistoryItems;
-using TelvoLia.SDK.UI.Views.Pages.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using TelvoLia.SDK.Interfaces;
+using TelvoLia.SDK.Interfaces.Services.Interop;
+using TelvoLia.SDK.Interfaces.Services.TaskManagement;
+using TelvoLia.SDK.Interfaces.Services.Users;
+using TelvoLia.SDK.UI.Commands;
 
 namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 {
     public partial class TeamTaskViewModel : GenericViewModel<TaskDTO>, ITeamTaskViewModel
     {
+        private readonly IUserService _userService;
+        private readonly IInteropService _interopService;
+        private readonly ITaskManagementService _taskManagementService;
+        private readonly IMainNavigationService _navigationService;
+        private readonly IFeatureService _featureService;
+        private readonly TaskHistoryItemFactory _taskHistoryItemFactory;
+        private IEnumerable<ITaskHistoryItemViewModel> _history, _displayedHistory;
+        private bool _isSelected, _historySelected, _taskHistoryLoadInProgress, _commandInProgress;
+
+        public TeamTaskViewModel(
+            IEventBus eventBus,
+            IUserContext userContext,
+            IUserService userService,
+            IInteropService interopService,
+            ITaskManagementService taskManagementService,
+            IMainNavigationService navigationService,
+            IFeatureService featureService,
+            IDomainDialogService domainDialogService,
+            TaskHistoryItemFactory taskHistoryItemFactory,
+            ReassignTeamTaskVMFactory reassignTeamTaskVMFactory,
+            ITeamTasksViewModel tasksViewModel,
+            TaskDTO task,
+            ITaskDefinitionViewModel taskDefinitionViewModel,
+            ILogger logger) : base(eventBus, userContext, logger, task)
+        {
+            _userService = userService;
+            _interopService = interopService;
+            _taskManagementService = taskManagementService;
+            _navigationService = navigationService;
+            _featureService = featureService;
+            _taskHistoryItemFactory = taskHistoryItemFactory;
+            TasksViewModel = tasksViewModel;
+            TaskDefinition = taskDefinitionViewModel;
+            // One entry per manager property, in the order of the table's custom property columns.
+            CustomPropertiesViewModels = [.. taskDefinitionViewModel.CustomProperties.Values.OrderBy(a => a.Id).Filter(a => a.Manager && a.QuestionId >= 0)
+                .Map(property => new CustomPropertyViewModel
+                {
+                    Label = property.Title,
+                    Definition = property,
+                    Value = task.CustomValues?.FirstOrDefault(value => value.Id == property.PropertyId)?.Value
+                })];
+            CustomPropertiesViewModelsFiltered = CustomPropertiesViewModels;
+            CustomPropertiesViewModelsDetailsView = [.. CustomPropertiesViewModels.Filter(a => !string.IsNullOrEmpty(a.Value))];
+
+            SelectTaskCommand = new RelayCommand<ITaskViewModel>(_ => { IsSelected = !IsSelected; HideContextMenu(); }, this, UICommands.TaskSelect);
+            OpenTaskDetailsCommand = new RelayCommand<ITaskViewModel>(_ =>
+            {
+                TasksViewModel.SelectedTask = this;
+                TasksViewModel.TaskDetailsViewVisible = true;
+            }, this, UICommands.TasksOpenTaskDetailsView);
+            MainActionCommand = new ActionCommand<ITaskViewModel>(() => GetMainAction()(), this, UICommands.TaskViewForm);
+            AltMainActionCommand = MainActionCommand;
+            MassSelectionActionCommand = new ActionCommand<ITaskViewModel>(() => TasksViewModel.PerformMassSelection(this), this, UICommands.TaskSelect);
+            ViewFormCommand = new RelayCommand<ITaskViewModel>(async _ => { HideContextMenu(); await ViewTaskResponse(this); }, this, UICommands.TaskViewForm);
+            ChangeAssigneeCommand = new RelayCommand<ITaskViewModel>(_ => this.GetChangeAssigneeAction()(), this, UICommands.TaskReassign);
+            AssignToMeCommand = new RelayCommand<ITaskViewModel>(async _ =>
+            {
+                CloseActionMenu();
+                await _taskManagementService.AssignTaskToMe(Model, false, CancellationToken);
+            }, this, UICommands.TaskAssignToMe);
+            UnassignCommand = new RelayCommand<ITaskViewModel>(_ =>
+            {
+                CloseActionMenu();
+                MyTaskViewModel.GetUnassingDialog(EventBus, Summary, async buttonKind =>
+                {
+                    if (buttonKind is CustomDialogButtonKind.POSITIVE)
+                        await _taskManagementService.UnassignTask(Model, false, CancellationToken);
+                }).ShowDialogEx();
+            }, this, UICommands.TaskUnassign);
+            ReassignCommand = new RelayCommand<ITaskViewModel>(async _ =>
+            {
+                CloseActionMenu();
+                await domainDialogService.ShowReassignDialog(reassignTeamTaskVMFactory(TaskDefinition, AssigneeId, TaskId))
+                    .IfSomeAsync(assigneeId => _taskManagementService.ReassignTask(Model, assigneeId, false, CancellationToken));
+            }, this, UICommands.TaskReassign);
+            ChangeDueDateCommand = new RelayCommand<ITaskViewModel>(async _ =>
+            {
+                CloseActionMenu();
+                await domainDialogService.ShowChangeDueDateDialog().IfSomeAsync(ChangeTaskDueDate);
+            }, this, UICommands.TaskChangeDue);
+            DetailsTabSelectionChangedCommand = new ParameteredRelayCommand<ITaskViewModel, TaskDetailsPanels>(async panel =>
+            {
+                HistorySelected = panel == TaskDetailsPanels.History;
+                if (HistorySelected) await LoadTaskHistory();
+            }, this, UICommands.TasksDetailsViewSelectedTabChanged);
+            // Switches between the first history entry and the whole history.
+            ToggleTaskHistoryList = new ActionCommand<ITaskViewModel>(() =>
+            {
+                if (DisplayedHistory?.Count() == History?.Count()) SetFirstTaskHistoryItem();
+                else DisplayedHistory = History;
+            }, this, UICommands.Unknown);
+        }
+
+        public ITaskDefinitionViewModel TaskDefinition { get; }
+        public ITasksViewModel TasksViewModel { get; }
+        public ICustomPropertyViewModel[] CustomPropertiesViewModels { get; }
+        public ICustomPropertyViewModel[] CustomPropertiesViewModelsFiltered { get; }
+        public ICustomPropertyViewModel[] CustomPropertiesViewModelsDetailsView { get; }
+        public IDictionary<string, string> FoundProperties { get; } = new Dictionary<string, string>();
+        public ICustomPropertyViewModel FirstFoundCustomProperty { get; set; }
+        public ICustomPropertyViewModel FirstFoundHiddenCustomProperty { get; set; }
+        public List<ICustomPropertyViewModel> FoundCustomProperties { get; } = [];
+        public string SearchPhrase { get; set; }
+        public bool IsGeneralPropertyFound { get; set; }
+        public Option<Action<ITaskViewModel>> PostStatusChangeRequestedAction { get; set; }
+        public CancellationTokenSource UploadCTS { get; set; }
+
+        public ICommand SelectTaskCommand { get; }
+        public ICommand OpenTaskDetailsCommand { get; }
+        public ICommand MainActionCommand { get; }
+        public ICommand AltMainActionCommand { get; }
+        public ICommand MassSelectionActionCommand { get; }
+        public ICommand ViewFormCommand { get; }
+        public ICommand ChangeAssigneeCommand { get; }
+        public ICommand AssignToMeCommand { get; }
+        public ICommand UnassignCommand { get; }
+        public ICommand ReassignCommand { get; }
+        public ICommand ChangeDueDateCommand { get; }
+        public ICommand DetailsTabSelectionChangedCommand { get; }
+        public ICommand ToggleTaskHistoryList { get; }
+        // Team tasks are not pinned, uploaded, filled out or given a status here.
+        public ICommand PinUnpinTaskCommand { get; }
+        public ICommand ChangeTaskStatusCommand { get; }
+        public ICommand UploadTaskCommand { get; }
+        public ICommand CancelUploadTaskCommand { get; }
+        public ICommand FilloutFormCommand { get; }
+
         /// <summary>
         /// Pick the click action in priority order. A task that cannot be selected does nothing.
         /// Opening the form wins only while no bulk selection is running. During a bulk selection a
@@ -67,7 +195,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
         {
             if (TasksViewModel.IsCardView)
             {
-                var mainPage = TasksViewModel.CurrentPage as TasksCardViewPage;
+                var mainPage = TasksViewModel.CurrentPage as ITasksCardViewPage;
                 // ensure if this is called before the page has loaded
                 if (mainPage.TaskContextMenu != null)
                 {
@@ -80,7 +208,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
             }
             else
             {
-                var mainPage = TasksViewModel.CurrentPage as TasksTableViewPage;
+                var mainPage = TasksViewModel.CurrentPage as ITasksTableViewPage;
                 // ensure if this is called before the page has loaded
                 if (mainPage.TaskContextMenu != null)
                 {
@@ -107,21 +235,21 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
         {
             if (!_interopService.GetInternetConnectionState())
             {
-                NegativeNotification(NotificationTypes.ManagedTaskRBROpenFailed);
+                NegativeNotification(NotificationTypes.ActionNotAvailableOffline);
                 return;
             }
             if (Model.Response is not null)
             {
-                Result<(string URL, string ResponseId, DateTime ResponseDate)> responseParams = await _taskManagementService.GetManagedTaskResponseParams(Model, CancellationTokenSource?.Token ?? default);
+                Result<(string ResponseUrl, string RespondentName, DateTime UpdateDate)> responseParams = await _taskManagementService.GetManagedTaskResponseParams(Model, CancellationTokenSource?.Token ?? default);
                 // On failure, log the error and show a warning dialog. Unit.Default is returned so
                 // both branches of Match give a value.
                 responseParams.Match(
                 Succ: responseParams => _navigationService.NavigateToRBR(
                     new TeamTaskRBRInfo(
-                        responseParams.ResponseDate.ToShortDateString(),
-                        string.Empty,
-                        responseParams.ResponseId),
-                    new TeamTaskRBRUrl(responseParams.URL)),
+                        responseParams.UpdateDate.ToShortDateString(),
+                        responseParams.RespondentName,
+                        string.Empty),
+                    new TeamTaskRBRUrl(responseParams.ResponseUrl)),
                 Fail: ex =>
                 {
                     Logger.Error($"An exception occured when trying to open RBR for response {Model.Response.OfflineId}: {ex.Message}");
@@ -301,7 +429,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
         public bool Uploading { get => false; set { } }
         public int UploadProgress { get => 0; set { } }
 
-        public UploadStatus UploadStatus => UploadStatus.Uploaded;
+        public UploadStatus UploadStatus => UploadStatus.Yes;
 
         public bool ViewFormButtonVisible => TaskDefinition.Model.FormId > 0;
 
@@ -498,7 +626,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 
                 // Take last item as this is the oldest report in the history.
                 TaskHistoryDTO creationItem = items.LastOrDefault();
-                History = items.Map(itemDTO => _taskHistoryItemFactory(itemDTO, itemDTO == creationItem, _featureService.IsFeatureAvaiable(AppFeatures.TaskChangeAssignee)))
+                History = items.Map(itemDTO => _taskHistoryItemFactory(itemDTO, itemDTO == creationItem, _featureService.IsFeatureAvaiable(AppFeatures.task_details_Windows_opx398)))
                     .ToArray();
                 // DisplayedHistory is rebuilt from History, so it must run after History is
                 // assigned.

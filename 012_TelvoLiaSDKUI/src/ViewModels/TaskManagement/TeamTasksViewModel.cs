@@ -35,6 +35,16 @@ using TelvoLia.SDK.UI.Services;
 using TelvoLia.SDK.UI.ViewModels.Tasks;
 using static LanguageExt.Prelude;
 using ValueType = TelvoLia.SDK.DTO.ValueType;
+using System.Windows.Input;
+using TelvoLia.SDK.Interfaces.ApiGW;
+using TelvoLia.SDK.Interfaces.Services;
+using TelvoLia.SDK.Interfaces.Services.Analytics;
+using TelvoLia.SDK.Interfaces.Services.Interop;
+using TelvoLia.SDK.Interfaces.Services.Tasks;
+using TelvoLia.SDK.Interfaces.Services.Users;
+using TelvoLia.SDK.UI.Collections;
+using TelvoLia.SDK.UI.Commands;
+using TelvoLia.SDK.Core;
 
 namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 {
@@ -42,6 +52,171 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
         ITeamTasksViewModel,
         ISearchable
     {
+        private readonly IUserService _userService;
+        private readonly IMyTasksViewModel _tasksViewModel;
+        private readonly ITasksManagementService _tasksManagementService;
+        private readonly ITaskManagementService _taskManagementService;
+        private readonly IFeatureService _featureService;
+        private readonly IInteropService _interopService;
+        private readonly ISettingsService _settingsService;
+        private readonly ISyncService _syncService;
+        private readonly IDomainDialogService _domainDialogService;
+        private readonly TeamTaskFactory _taskFactory;
+        private readonly ReassignTeamTaskVMFactory _reassignTeamTaskVMFactory;
+        private readonly ObservableCollection<ITaskDefinitionViewModel> _taskDefinitions;
+        private readonly ThreadSafeObservableCollection<ITaskViewModel> _tasks = new();
+        private readonly SemaphoreSlim _taskLoadSemaphore = new(1, 1);
+        private readonly SemaphoreSlim TaskPortionRequestSemaphore = new(1, 1);
+        private readonly ConcurrentQueue<ManagedTasksPortionNeeded> _requestQueue = new();
+        private readonly object _portionRequestLockObject = new();
+        private static readonly double _gridColumnMeasureWidth;
+        private IEnumerable<ITaskDefinitionViewModel> _taskDefinitionViewModels = [];
+        private ManagedTasksPortionReceived _lastReceivedTasksPortionEvent;
+        private long _lastPortionOffset, _lastPortionLimit;
+        private string _searchPhrase;
+        private ITaskViewModel _selectedTask;
+        private ITaskDefinitionViewModel _selectedTaskDefinition;
+        private IPage _currentPage;
+        private Style _defaultGridCellStyle, _selectorGridCellStyle;
+        private TasksSortFields _tasksSortField;
+        private TasksSortDirection _tasksSortDirection;
+        private string _tasksSortFieldCustomProperty, _tasksSortFieldCustomPropertyTitle;
+        private double _horizontalScrollBarMargin;
+        private bool _isCardView, _taskDetailsViewVisible, _tasksLoadInProgress, _allTasksSelected, _allTasksSelectionInProgress, _canUserReorderGridColumns, _isEmptySearchResult, _teamTasksSelected, _overdueTasksFilterVisibility;
+        private bool _showShadowForFirstColumn, _showHorizontalShadow, _uploadActionIsInToolbarOverflow, _changeDueDateActionIsInToolbarOverflow, _changeStatusActionIsInToolbarOverflow, _unassignActionIsInToolbarOverflow;
+
+        public TeamTasksViewModel(
+            IEventBus eventBus,
+            IUserContext userContext,
+            IUserService userService,
+            IMyTasksViewModel tasksViewModel,
+            ITasksManagementService tasksManagementService,
+            ITaskManagementService taskManagementService,
+            IFeatureService featureService,
+            IInteropService interopService,
+            ISettingsService settingsService,
+            ISyncService syncService,
+            IDomainDialogService domainDialogService,
+            IAnalyticsService analyticsService,
+            IBulkActionsProcessor bulkActionsProcessor,
+            IApiGW apiGW,
+            TeamTaskFactory taskFactory,
+            ReassignTeamTaskVMFactory reassignTeamTaskVMFactory,
+            TeamTasksFiltersVMFactory tasksFilterVMFactory,
+            IFilterSetService<ManagedTasksFilterSet> filterSetService,
+            GetMoreViewModelFactory getMoreViewModelFactory,
+            ILogger logger) : base(eventBus, userContext, logger)
+        {
+            _userService = userService;
+            _tasksViewModel = tasksViewModel;
+            _tasksManagementService = tasksManagementService;
+            _taskManagementService = taskManagementService;
+            _featureService = featureService;
+            _interopService = interopService;
+            _settingsService = settingsService;
+            _syncService = syncService;
+            _domainDialogService = domainDialogService;
+            _taskFactory = taskFactory;
+            _reassignTeamTaskVMFactory = reassignTeamTaskVMFactory;
+            // Team tasks are listed under the same task definitions as the user's own tasks.
+            _taskDefinitions = tasksViewModel.TaskDefinitions;
+            FilterSet = new FilterSet();
+            CanUserReorderGridColumns = true;
+            SetDefaultSorting();
+            GetMoreViewModel = getMoreViewModelFactory(() => (0, 0, ViewScroledToEnd));
+
+            BulkActionsViewModel = new BulkActionsViewModel(EventBus, true, UserContext, analyticsService, Logger, bulkActionsProcessor,
+                BulkTaskAssignToMe, BulkTasksChangeDueDate, BulkTasksChangeDueDatePreparation, null, null, null,
+                BulkTasksReassign, BulkTasksReassignPreparation, BulkTaskUnassign, null, null,
+                () => LoadContentAsync(GetSelectedTDId(), Option<SelectedTaskContext>.None));
+
+            SwitchToMyTasksCommand = new ActionCommand<ITasksViewModel>(() => EventBus.Publish(new SwitchToMyTasksRequested()), this, UICommands.SwitchToMyTasks);
+            SwitchToTeamTasksCommand = new ActionCommand<ITasksViewModel>(() => EventBus.Publish(new SwitchToTeamTasksRequested()), this, UICommands.SwitchToTeamTasks);
+            ToggleViewCommand = new ParameteredRelayCommand<ITasksViewModel, bool>(async isCardView =>
+            {
+                var settings = await _settingsService.GetSettingsAsync();
+                await _settingsService.UpdateSettings(settings with { TaskCardViewActive = isCardView });
+                EventBus.Publish(new ViewModeToggled(isCardView));
+            }, this, UICommands.TasksToggleView);
+            // Team tasks are sorted by the server, so a new sort reloads the list.
+            ChangeSortFieldCommand = new ParameteredRelayCommand<ITasksViewModel, TasksSortFields>(async sortField =>
+            {
+                TasksSortField = sortField;
+                await LoadContentAsync(GetSelectedTDId(), GetSelectedTask());
+            }, this, UICommands.TasksChangeSortField);
+            ChangeSortDirectionCommand = new ParameteredRelayCommand<ITasksViewModel, TasksSortDirection>(async sortDirection =>
+            {
+                _tasksSortDirection = sortDirection;
+                OnPropertyChanged(nameof(TasksSortDirection));
+                await LoadContentAsync(GetSelectedTDId(), GetSelectedTask());
+            }, this, UICommands.TasksChangeSortDirection);
+            CloseTaskDetailsViewCommand = new ActionCommand<ITasksViewModel>(() => TaskDetailsViewVisible = false, this, UICommands.TasksCloseTaskDetailsView);
+            NavigateLeftCommand = new ActionCommand<ITasksViewModel>(() => { if (NavigateLeftCommandEnabled) SelectedTask = Tasks[Tasks.IndexOf(SelectedTask) - 1]; }, this, UICommands.Unknown);
+            NavigateRightCommand = new ActionCommand<ITasksViewModel>(() => { if (NavigateRightCommandEnabled) SelectedTask = Tasks[Tasks.IndexOf(SelectedTask) + 1]; }, this, UICommands.Unknown);
+            ToggleOpenTasksFilterCommand = new ActionCommand<ITasksViewModel>(async () => { OpenTasksFilterApplied = !OpenTasksFilterApplied; await UpdateFiltering(); }, this, UICommands.TasksToggleOpenFilter);
+            ToggleOverdueTasksFilterCommand = new ActionCommand<ITasksViewModel>(async () => { OverdueTasksFilterApplied = !OverdueTasksFilterApplied; await UpdateFiltering(); }, this, UICommands.TasksToggleOverdueFilter);
+            ToggleUnassignedTasksFilterCommand = new ActionCommand<ITasksViewModel>(async () => { UnassignedTasksFilterApplied = !UnassignedTasksFilterApplied; await UpdateFiltering(); }, this, UICommands.TasksToggleUnassignedFilter);
+            ToggleAssignedToMeTasksFilterCommand = new ActionCommand<ITasksViewModel>(async () => { AssignedToMeTasksFilterApplied = !AssignedToMeTasksFilterApplied; await UpdateFiltering(); }, this, UICommands.TasksToggleAssignedToMeFilter);
+            ToggleAssignedToOthersTasksFilterCommand = new ActionCommand<ITasksViewModel>(async () => { AssignedToOthersTasksFilterApplied = !AssignedToOthersTasksFilterApplied; await UpdateFiltering(); }, this, UICommands.TasksToggleAssignedToOthersFilter);
+            OpenFiltersDialogCommand = new ActionCommand<ITasksViewModel>(async () =>
+            {
+                var filtersViewModel = tasksFilterVMFactory(filterSetService, new TeamTaskFilterSetProvider(this, _featureService, apiGW, _userService));
+                // The team filters load their data themselves, so the dialog is not told they are loaded.
+                if (_domainDialogService.ShowFiltersDialog(filtersViewModel, false))
+                    await ApplyFilters(filtersViewModel);
+            }, this, UICommands.TeamTasksOpenFiltersDialog);
+            // Selecting all asks for every remaining portion; each arriving portion selects its tasks.
+            ToggleSelectAllCommand = new ActionCommand<ITasksViewModel>(() =>
+            {
+                Tasks.Iter(task => task.IsSelected = AllTasksSelected);
+                AllTasksSelectionInProgress = AllTasksSelected;
+                if (AllTasksSelected) EventBus.Publish(new ManagedTasksPortionNeeded(true));
+            }, this, UICommands.TasksToggleSelectAll);
+            SelectAllCommand = new ActionCommand<ITasksViewModel>(() =>
+            {
+                if (AllTasksSelected) return;
+                AllTasksSelected = true;
+                ToggleSelectAllCommand.Execute(this);
+            }, this, UICommands.TasksSelectAll);
+
+            SubscribeEvents();
+            _ = Task.Run(TaskLoadWorker);
+        }
+
+        public ITasksCardViewPage CardViewPage { get; set; }
+        public ITasksTableViewPage TableViewPage { get; set; }
+        public ITaskDefinitionViewModel AllTasksTD { get => _tasksViewModel.AllTasksTD; set => _tasksViewModel.AllTasksTD = value; }
+        public IBulkActionsViewModel BulkActionsViewModel { get; }
+        public IGetMoreViewModel GetMoreViewModel { get; }
+        public IFiltersSet FilterSet { get; private set; }
+        public ObservableCollection<DataGridColumn> Columns { get; private set; }
+        public ObservableCollection<ITaskDefinitionCustomPropertyViewModel> CustomProperties { get; private set; }
+        public ObservableCollection<ITaskDefinitionCustomPropertyViewModel> CustomPropertiesForCardView { get; private set; }
+        public ITaskDefinitionViewModel TaskDefinitionFilterViewModel => SelectedTaskDefinition;
+        public long TasksSortFieldCustomPropertyId { get; set; }
+        public SemaphoreSlim TDLoadSemaphore => _tasksViewModel.TDLoadSemaphore;
+
+        public ICommand CloseTaskDetailsViewCommand { get; }
+        public ICommand ChangeSortFieldCommand { get; }
+        public ICommand ChangeSortDirectionCommand { get; }
+        public ICommand ToggleViewCommand { get; }
+        public ICommand NavigateLeftCommand { get; }
+        public ICommand NavigateRightCommand { get; }
+        public ICommand ToggleOpenTasksFilterCommand { get; }
+        public ICommand ToggleUnreadTasksFilterCommand { get; }
+        public ICommand ToggleNotUploadedTasksFilterCommand { get; }
+        public ICommand ToggleUnassignedTasksFilterCommand { get; }
+        public ICommand ToggleAssignedToMeTasksFilterCommand { get; }
+        public ICommand ToggleAssignedToOthersTasksFilterCommand { get; }
+        public ICommand ToggleOverdueTasksFilterCommand { get; }
+        public ICommand ToggleRecentTasksFilterCommand { get; }
+        public ICommand ToggleCreatedByMeTasksFilterCommand { get; }
+        public ICommand OpenFiltersDialogCommand { get; }
+        public ICommand ToggleSelectAllCommand { get; }
+        public ICommand SelectAllCommand { get; }
+        public ICommand SwitchToTeamTasksCommand { get; }
+        public ICommand SwitchToMyTasksCommand { get; }
+
         private async Task BulkTasksChangeDueDate(ITaskViewModel task, DateTime newDueDate, CancellationToken cancellationToken)
         {
             await _taskManagementService.ChangeTaskDueDate(GetTaskModel(task), newDueDate, true, cancellationToken);
@@ -106,20 +281,20 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
         private void SubscribeEvents()
         {
             EventBus.Subscribe<TasksViewStateChanged>(@event => IsTeamTasksSelected = @event.TeamTasksSelected,
-                    lifetimeScope: UserContext, subscriptionLifetime: SubscriptionLifetime.UserSession)
-                .Subscribe<TaskUnSelected>(@event => AllTasksSelected = false, subscriptionLifetime: SubscriptionLifetime.UserSession, lifetimeScope: UserContext)
-                .Subscribe<ManagedTaskReassigned>(OnTaskReassigned, subscriptionLifetime: SubscriptionLifetime.UserSession, lifetimeScope: UserContext)
-                .Subscribe<ManagedTaskDueDateChanged>(OnTaskDueDateChanged, subscriptionLifetime: SubscriptionLifetime.UserSession, lifetimeScope: UserContext)
-                .Subscribe<ManagedTaskAssignedToMe>(OnTaskAssignedToMe, subscriptionLifetime: SubscriptionLifetime.UserSession, lifetimeScope: UserContext)
-                .Subscribe<ManagedTaskUnassigned>(OnTaskUnassigned, subscriptionLifetime: SubscriptionLifetime.UserSession, lifetimeScope: UserContext)
-                .Subscribe<ViewModeToggled>(OnViewModeToggled, subscriptionLifetime: SubscriptionLifetime.UserSession, lifetimeScope: UserContext)
+                    scope: UserContext, lifetime: SubscriptionLifetime.Scoped)
+                .Subscribe<TaskUnSelected>(@event => AllTasksSelected = false, lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
+                .Subscribe<ManagedTaskReassigned>(OnTaskReassigned, lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
+                .Subscribe<ManagedTaskDueDateChanged>(OnTaskDueDateChanged, lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
+                .Subscribe<ManagedTaskAssignedToMe>(OnTaskAssignedToMe, lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
+                .Subscribe<ManagedTaskUnassigned>(OnTaskUnassigned, lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
+                .Subscribe<ViewModeToggled>(OnViewModeToggled, lifetime: SubscriptionLifetime.Scoped, scope: UserContext)
                 .Subscribe<InternetConnectionStateChanged>(
                     async @event =>
                     {
                         InvalidateAll();
                         if (!@event.Available)
                         {
-                            NegativeNotification(NotificationTypes.NoInternetConnection);
+                            NegativeNotification(NotificationTypes.InternetConnectionNotAvailable);
                         }
                         else
                         {
@@ -127,21 +302,21 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                         }
                     },
                     @event => IsTeamTasksSelected,
-                    SubscriptionLifetime.UserSession,
+                    SubscriptionLifetime.Scoped,
                     UserContext
                 ).Subscribe<LanguageChanged>
                 (@event => UIInvokeAsync(
                         async () => await LoadContentAsync(GetSelectedTDId(), Option<SelectedTaskContext>.None)),
                     @event => IsTeamTasksSelected,
-                    lifetimeScope: UserContext,
-                    subscriptionLifetime: SubscriptionLifetime.UserSession)
+                    scope: UserContext,
+                    lifetime: SubscriptionLifetime.Scoped)
                 .Subscribe<ManagedTasksPortionReceived>(OnManagedTasksPortionReceived,
-                    lifetimeScope: UserContext,
-                    subscriptionLifetime: SubscriptionLifetime.UserSession
+                    scope: UserContext,
+                    lifetime: SubscriptionLifetime.Scoped
                 ).Subscribe<ManagedTasksPortionNeeded>(OnManagedTasksPortionNeeded,
                     @event => IsTeamTasksSelected,
-                    lifetimeScope: UserContext,
-                    subscriptionLifetime: SubscriptionLifetime.UserSession
+                    scope: UserContext,
+                    lifetime: SubscriptionLifetime.Scoped
                 );
         }
 
@@ -260,18 +435,18 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                         // Repeats the filter, sort, search and status context of the last received
                         // portion so appended pages match the list already shown.
                         var portion = await _tasksManagementService.GetTasksPortion(
-                            tasks: _tasksManagementService.GetTaskSearchDTO(
+                            tasksSearchDTO: _tasksManagementService.GetTaskSearchDTO(
                                 _userService.SyncSettings.Match(a => a.ContactId, () => 0),
                                 FilterExtensions.GetTdIdsToRequest(_lastReceivedTasksPortionEvent.TaskDefinitionId, GetTDIds(),
-                                    FilterSet, _featureService.IsFeatureAvaiable(AppFeatures.ViewAllTasks)),
+                                    FilterSet, _featureService.IsFeatureAvaiable(AppFeatures.TD_filtering_windows_opx485)),
                                 _lastReceivedTasksPortionEvent.ManagementRules, _lastReceivedTasksPortionEvent.TaskStatuses,
                                 FilterSet, TasksSortField, TasksSortDirection, TasksSortFieldCustomPropertyId,
                                 _searchPhrase, 100, newOffset),
                             taskDefinitionId: _lastReceivedTasksPortionEvent.TaskDefinitionId,
                             managementRules: _lastReceivedTasksPortionEvent.ManagementRules,
-                            taskStatuses: _lastReceivedTasksPortionEvent.TaskStatuses,
-                            taskToKeepSelected: Option<SelectedTaskContext>.None,
-                            selectAllTasks: @event.LoadAll,
+                            statuses: _lastReceivedTasksPortionEvent.TaskStatuses,
+                            selectedTaskContext: Option<SelectedTaskContext>.None,
+                            loadAll: @event.LoadAll,
                             cancellationToken: CancellationTokenSource?.Token ?? CancellationToken.None
                         );
 
@@ -373,8 +548,8 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
         public IPage                                           CurrentPage                           { get => _currentPage; private set { _currentPage = value; OnPropertyChanged();}}
         public int                                             FiltersAppliedCount                   => FilterSet.GetAppliedFiltersCount();
         public bool                                            HideCompleted                         => false;
-        public bool                                            IsAscendingSorting                    => TasksSortDirection == TasksSortDirection.Asc;
-        public bool                                            IsDescendingSorting                   => TasksSortDirection == TasksSortDirection.Desc;
+        public bool                                            IsAscendingSorting                    => TasksSortDirection == TasksSortDirection.Ascending;
+        public bool                                            IsDescendingSorting                   => TasksSortDirection == TasksSortDirection.Descending;
         public bool                                            IsCardView                            { get => _isCardView; set { _isCardView = value; OnPropertyChanged();  OnPropertyChanged(nameof(SwitchToCardViewEnabled));  OnPropertyChanged(nameof(SwitchToTableViewEnabled));}}
         public bool                                            IsManaged                             => true;
         public bool                                            IsShowHideClosedTasksButtonVisible    => false;
@@ -654,7 +829,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                 // A new token source is used for each load; background requests read the current
                 // one, so they take the token of whichever load set it last.
                 CancellationTokenSource = new CancellationTokenSource();
-                var tdIdsTorequest = FilterExtensions.GetTdIdsToRequest(taskDefinitionId, GetTDIds(), FilterSet, _featureService.IsFeatureAvaiable(AppFeatures.ViewAllTasks));
+                var tdIdsTorequest = FilterExtensions.GetTdIdsToRequest(taskDefinitionId, GetTDIds(), FilterSet, _featureService.IsFeatureAvaiable(AppFeatures.TD_filtering_windows_opx485));
                 var managementRules = await _tasksManagementService.GetTaskDefinitionsMetadata(tdIdsTorequest, false, CancellationTokenSource?.Token ?? CancellationToken.None);
                 
                 // The counters load in a separate task that is not awaited, so the list is not
@@ -727,7 +902,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                 // Results are not returned here; they arrive through ManagedTasksPortionReceived,
                 // which fills the list and clears TasksLoadInProgress.
                 var portion = await _tasksManagementService.GetTasksPortion(
-                    tasks: _tasksManagementService.GetTaskSearchDTO(
+                    tasksSearchDTO: _tasksManagementService.GetTaskSearchDTO(
                         _userService.SyncSettings.Match(a => a.ContactId, () => 0),
                         tdIdsTorequest,
                         managementRules, 
@@ -742,9 +917,9 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                     ),
                     taskDefinitionId:taskDefinitionId,
                     managementRules: managementRules,
-                    taskStatuses: statuses,
-                    taskToKeepSelected: selectedTaskToKeep,
-                    selectAllTasks: false,
+                    statuses: statuses,
+                    selectedTaskContext: selectedTaskToKeep,
+                    loadAll: false,
                     cancellationToken: CancellationTokenSource?.Token ?? CancellationToken.None
                 );
             }
@@ -814,7 +989,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 
             Columns.Map(a => a as DataGridBoundColumn)
                 .Find(a => (a.Binding as Binding)?.Path?.Path == sortFieldName)
-                .IfSome(a => a.SortDirection = TasksSortDirection == TasksSortDirection.Asc ? ListSortDirection.Ascending : ListSortDirection.Descending);
+                .IfSome(a => a.SortDirection = TasksSortDirection == TasksSortDirection.Ascending ? ListSortDirection.Ascending : ListSortDirection.Descending);
         });
 
         private ObservableCollection<DataGridColumn> CreateDataGridColumns(
@@ -997,11 +1172,11 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                 _                    => customPropertyType.Match(
                     type => type switch
                     {
-                        ValueType.Value => 1,
-                        ValueType.Integer => 1,
-                        ValueType.DateTime => 1,
-                        ValueType.Date => 1,
-                        ValueType.Boolean => 1,
+                        ValueType.NUMBER => 1,
+                        ValueType.NUMBER_NATURAL => 1,
+                        ValueType.AMOUNT => 1,
+                        ValueType.DATE => 1,
+                        ValueType.PERCENT => 1,
                         _ => 1.5
                     },
                     () => 1.5
@@ -1026,7 +1201,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
         public void ResetTasksFilters(bool openFilterApplied = true)
         {
             FilterSet.ResetQuickFilters();
-            FilterSet.Filters = Array.Empty<IAbstractTaskFilter>();
+            FilterSet.Filters = System.Array.Empty<IAbstractTaskFilter>();
             OpenTasksFilterApplied = openFilterApplied;
         }
 
@@ -1079,10 +1254,10 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 
         public void SetDefaultSorting()
         {
-            TasksSortField = TasksSortFields.CreateDate;
+            TasksSortField = TasksSortFields.AssignDate;
             // The backing field is set directly so the change-direction command does not run; the
             // caller reloads.
-            _tasksSortDirection = TasksSortDirection.Desc;
+            _tasksSortDirection = TasksSortDirection.Descending;
             TasksSortFieldCustomProperty = string.Empty;
         }
 
@@ -1219,8 +1394,8 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
         public bool BulkActionsFeatureAvailable => true;
 
         public bool SelectAllCommandAvailable => Tasks.Count > 0;
-        public bool OldTaskDetailsViewVisible => TaskDetailsViewVisible && !_featureService.IsFeatureAvaiable(AppFeatures.NewTaskDetailsView);
-        public bool NewTaskDetailsViewVisible => TaskDetailsViewVisible && _featureService.IsFeatureAvaiable(AppFeatures.NewTaskDetailsView);
+        public bool OldTaskDetailsViewVisible => TaskDetailsViewVisible && !_featureService.IsFeatureAvaiable(AppFeatures.task_details_Windows_opx398);
+        public bool NewTaskDetailsViewVisible => TaskDetailsViewVisible && _featureService.IsFeatureAvaiable(AppFeatures.task_details_Windows_opx398);
 
         public bool IsTaskQuickFiltersEnabled => TasksExtensions.IsTaskQuickFiltersEnabled(this, _interopService, _syncService);
 

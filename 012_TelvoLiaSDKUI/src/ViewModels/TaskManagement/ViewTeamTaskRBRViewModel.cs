@@ -23,7 +23,7 @@ public class ViewTeamTaskRBRViewModel : ViewModelBase, IViewTeamTaskRBRViewModel
 
         // Going back is delegated to the navigation service; the command is tied to the Refresh UI
         // command.
-        GoBackCommand = new ActionCommand<IViewTeamTaskRBRViewModel>(() => navigationService.GoBack(), this, UICommands.Refresh);
+        GoBackCommand = new ActionCommand<IViewTeamTaskRBRViewModel>(() => navigationService.GoBack(), this, UICommands.ManagedTaskViewRBRGoBack);
     }
 
     public ICommand GoBackCommand { get; }

@@ -101,15 +101,15 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                             AbstractViewModel.GetResource("Toast.BulkTasksActionInProgress"),
                             AbstractViewModel.GetResource("Toast.BulkTasksActionAssignToMe")),
                         AbstractViewModel.GetResource("Toast.BulkTasksActionAssignee"),
-                        NotificationTypes.BulkAction_AssignToMe
+                        NotificationTypes.BulkAssignToMeInProgress
                         );
                     // Usage is tracked after the batch has been handed to the processor.
                     _analyticsService.TrackBulkActionExecuted(
                         GetBulkActionsSource(),
-                        BulkActionType.AssignToMe
+                        BulkActionType.Assign_To_Me
                         );
                 }, 
-                Some((IBulkActionsViewModel)this) , UICommands.AssignToMe
+                Some((IBulkActionsViewModel)this) , UICommands.BulkAssignToMe
             );
             ChangeDueDateCommand = new ActionCommand<IBulkActionsViewModel>( 
                 async void () =>
@@ -127,15 +127,15 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                                 AbstractViewModel.GetResource("Toast.BulkTasksActionInProgress"),
                                 AbstractViewModel.GetResource("Toast.BulkTasksActionChangeDueDate")),
                             AbstractViewModel.GetResource("Tasks.SortControl.DueDateLabel"),
-                            NotificationTypes.BulkAction_ChangeDueDate
+                            NotificationTypes.BulkChangeDueDateInProgress
                             );
                         _analyticsService.TrackBulkActionExecuted(
                             GetBulkActionsSource(),
-                            BulkActionType.ChangeDueDate
+                            BulkActionType.Due_Date
                             );
                     });
                 }, 
-                Some((IBulkActionsViewModel)this) , UICommands.ChangeDueDate
+                Some((IBulkActionsViewModel)this) , UICommands.BulkChangeDueDate
             );
             ChangeStatusCommand = new ActionCommand<IBulkActionsViewModel>( 
                 async void () =>
@@ -152,15 +152,15 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                                 AbstractViewModel.GetResource("Toast.BulkTasksActionInProgress"),
                                 AbstractViewModel.GetResource("Toast.BulkTasksActionChangeStatus")),
                             AbstractViewModel.GetResource("Tasks.SortControl.StatusLabel"),
-                            NotificationTypes.BulkAction_ChangeStatus
+                            NotificationTypes.BulkChangeStatusInProgress
                             );
                         _analyticsService.TrackBulkActionExecuted(
                             GetBulkActionsSource(),
-                            BulkActionType.ChangeStatus
+                            BulkActionType.Status
                             );
                     });
                 }, 
-                Some((IBulkActionsViewModel)this) , UICommands.ChangeStatus
+                Some((IBulkActionsViewModel)this) , UICommands.BulkChangeStatus
             );
             PinCommand = new ActionCommand<IBulkActionsViewModel>(
                 () =>
@@ -171,14 +171,14 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                             AbstractViewModel.GetResource("Toast.BulkTasksActionInProgress"),
                             AbstractViewModel.GetResource("Toast.BulkTasksActionPin")),
                          AbstractViewModel.GetResource("Toast.BulkTasksActionPinState"),
-                         NotificationTypes.BulkAction_Pin
+                         NotificationTypes.BulkPinInProgress
                          );
                     _analyticsService.TrackBulkActionExecuted(
                         GetBulkActionsSource(),
                         BulkActionType.Pin
                         );
                 },
-                Some((IBulkActionsViewModel)this) , UICommands.Pin
+                Some((IBulkActionsViewModel)this) , UICommands.BulkPin
             );
             ReassignCommand = new ActionCommand<IBulkActionsViewModel>( 
                 async void () =>
@@ -195,7 +195,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                                 AbstractViewModel.GetResource("Toast.BulkTasksActionInProgress"),
                                 AbstractViewModel.GetResource("Toast.BulkTasksActionReassign")),
                             AbstractViewModel.GetResource("Toast.BulkTasksActionAssignee"),
-                            NotificationTypes.BulkAction_Reassign
+                            NotificationTypes.BulkReassignInProgress
                             );
                         _analyticsService.TrackBulkActionExecuted(
                             GetBulkActionsSource(),
@@ -203,7 +203,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                             );
                     });
                 }, 
-                Some((IBulkActionsViewModel)this) , UICommands.Reassign
+                Some((IBulkActionsViewModel)this) , UICommands.BulkReassign
             );
             UnassignCommand = new ActionCommand<IBulkActionsViewModel>(
                 () =>
@@ -214,14 +214,14 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                             AbstractViewModel.GetResource("Toast.BulkTasksActionInProgress"),
                             AbstractViewModel.GetResource("Toast.BulkTasksActionUnassign")),
                         AbstractViewModel.GetResource("Toast.BulkTasksActionAssignee"),
-                        NotificationTypes.BulkAction_Unassign
+                        NotificationTypes.BulkUnassignInProgress
                         );
                     _analyticsService.TrackBulkActionExecuted(
                         GetBulkActionsSource(),
                         BulkActionType.Unassign
                         );
                 },
-                Some((IBulkActionsViewModel)this) , UICommands.Unassign
+                Some((IBulkActionsViewModel)this) , UICommands.BulkUnassing
             );
             UnPinCommand = new ActionCommand<IBulkActionsViewModel>(
                 () =>
@@ -232,14 +232,14 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                             AbstractViewModel.GetResource("Toast.BulkTasksActionInProgress"),
                             AbstractViewModel.GetResource("Toast.BulkTasksActionUnPin")),
                          AbstractViewModel.GetResource("Toast.BulkTasksActionPinState"),
-                         NotificationTypes.BulkAction_UnPin
+                         NotificationTypes.BulkUnPinInProgress
                          );
                     _analyticsService.TrackBulkActionExecuted(
                         GetBulkActionsSource(),
                         BulkActionType.Pin
                         );
                 },
-                Some((IBulkActionsViewModel)this) , UICommands.UnPin
+                Some((IBulkActionsViewModel)this) , UICommands.BulkUnPin
             );
             UploadCommand = new ActionCommand<IBulkActionsViewModel>(
                 () =>
@@ -250,21 +250,21 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                             AbstractViewModel.GetResource("Toast.BulkTasksActionInProgress"),
                             AbstractViewModel.GetResource("Toast.BulkTasksActionUpload")),
                         AbstractViewModel.GetResource("Toast.BulkTasksActionPinState"),
-                        NotificationTypes.BulkAction_Upload
+                        NotificationTypes.BulkUploadInProgress
                         );
                     _analyticsService.TrackBulkActionExecuted(
                         GetBulkActionsSource(),
                         BulkActionType.Upload
                         );
                 },
-                Some((IBulkActionsViewModel)this) , UICommands.Upload
+                Some((IBulkActionsViewModel)this) , UICommands.BulkUpload
             );
             // Any sync state change drops the current selection, because the selected task view
             // models may no longer match the synced data. A change in the notification area only
             // re-raises bindings, since it affects PanelMessage.
             EventBus
-                .Subscribe((SyncStateChanged @event) => ClearSelectionCommand.Execute(this) , SubscriptionLifetime.Scope, UserContext)
-                .Subscribe((NotificationAreaStateChanged @event) => InvalidateAll() , SubscriptionLifetime.Scope, UserContext);
+                .Subscribe((SyncStateChanged @event) => ClearSelectionCommand.Execute(this) , SubscriptionLifetime.Scoped, UserContext)
+                .Subscribe((NotificationAreaStateChanged @event) => InvalidateAll() , SubscriptionLifetime.Scoped, UserContext);
         }
         private readonly List<ITaskViewModel> _selectedTasks = [];
         /// <summary>
@@ -396,7 +396,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
         /// Analytics distinguish the managed view from the user's own tasks by the flag fixed at
         /// construction.
         /// </summary>
-        private BulkActionSource GetBulkActionsSource() => _isManaged ? BulkActionSource.ManagedSection : BulkActionSource.MyTasksSection;
+        private BulkActionSource GetBulkActionsSource() => _isManaged ? BulkActionSource.Team_tasks : BulkActionSource.My_tasks;
 
         public bool IsAnyActionAvaiable() =>
             AssignToMeCommandAvailable ||

@@ -61,7 +61,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 Status = status;
                 // Picking a status writes it to the parent's CurrentStatus, whose setter calls
                 // InvalidateAll.
-                CurrentStatusChangedCommand = new RelayCommand<ITaskStatusViewModel>(a => parentViewModel.CurrentStatus = a, this, UICommands.Save);
+                CurrentStatusChangedCommand = new RelayCommand<ITaskStatusViewModel>(a => parentViewModel.CurrentStatus = a, this, UICommands.TaskChangeStatus);
             }
 
             protected override ILogger CreateLogger(ILogger parentLogger)

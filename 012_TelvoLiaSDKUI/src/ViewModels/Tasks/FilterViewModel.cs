@@ -37,7 +37,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                     SelectedValue = null;
                 },
                 this,
-                UICommands.ClearFilter);
+                UICommands.AssigneeFilterClear);
         }
 
         protected override Log.ILogger CreateLogger(Log.ILogger parrentLogger)

@@ -1,4 +1,3 @@
-using Common.Extensions;
 using LanguageExt;
 using LanguageExt.UnsafeValueAccess;
 using TelvoLia.Common.TaskFilters;
@@ -10,7 +9,6 @@ using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.Interfaces.Services.Tasks;
 using ValueType = TelvoLia.SDK.DTO.ValueType;
 using static LanguageExt.Prelude;
-using static TelvoLia.Common.Extensions.LinqExtensions;
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks;
 
@@ -91,7 +89,7 @@ public class MyTaskFilterSetProvider : ITaskFilterSet
         // Task Definition
         existingFilters.AddOrUpdateFilter<GeneralTaskFilter<TaskDefinition>>(
             () => _tasksViewModel.SelectedTaskDefinition.TaskDefinitionId == -1
-                  && _featureService.IsFeatureAvaiable(AppFeatures.MyTasksFilterTaskDefinitions)
+                  && _featureService.IsFeatureAvaiable(AppFeatures.TD_filtering_windows_opx485)
             , x => x.FilterType == TaskFilterType.General && x.Label == TaskDefinitionsLabel && x.PropertyName == "TaskDefinitionName" && x is GeneralTaskFilter<TaskDefinition>
             , () =>
             {
@@ -180,9 +178,9 @@ public class MyTaskFilterSetProvider : ITaskFilterSet
                     switch (customProperty.ValueType)
                     {
                         // List, string and text values all become pick-list filters.
-                        case ValueType.List:
-                        case ValueType.String:
-                        case ValueType.Text:
+                        case ValueType.EMAIL:
+                        case ValueType.STRING:
+                        case ValueType.BIG_TEXT:
 
                             existingFilters.AddOrUpdateFilter<GeneralTaskFilter<CustomPropertyViewModel>>(
                                 () => true,
@@ -196,7 +194,7 @@ public class MyTaskFilterSetProvider : ITaskFilterSet
                             , existingFilter => filters.Add(existingFilter));
                             break;
 
-                        case ValueType.DateTime:
+                        case ValueType.DATE:
 
                             // A date filter for this property name is created only if none is
                             // already in the output list, which keeps two properties from
@@ -211,10 +209,10 @@ public class MyTaskFilterSetProvider : ITaskFilterSet
                             , existingFilter => filters.Add(existingFilter));
                             break;
 
-                        case ValueType.Double:
-                        case ValueType.Float:
-                        case ValueType.Int:
-                        case ValueType.Dollar:
+                        case ValueType.NUMBER:
+                        case ValueType.PERCENT:
+                        case ValueType.NUMBER_NATURAL:
+                        case ValueType.AMOUNT:
 
                             // The same one-per-property-name rule applies to numeric filters.
                             existingFilters.AddOrUpdateFilter<NumericTaskFilter>(
@@ -246,7 +244,7 @@ public class MyTaskFilterSetProvider : ITaskFilterSet
         // A property with no non-blank value on any shown task gets no values at all, not even the
         // "not specified" entry.
         if (!cpValues.TryGetValue(propertyId, out var propertyValues))
-            return Array.Empty<FilterValueViewModel<CustomPropertyViewModel>>();
+            return System.Array.Empty<FilterValueViewModel<CustomPropertyViewModel>>();
 
         // The "not specified" entry always comes first, ahead of the sorted real values.
         return emptyValue.Append(propertyValues

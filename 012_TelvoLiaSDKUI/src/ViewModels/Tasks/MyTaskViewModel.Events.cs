@@ -12,10 +12,10 @@ public partial class MyTaskViewModel
         if (@event.OfflineId != Model.ResponseOfflineId) return;
 
         Model.IsModified = true;
-        _taskService.UpdateModifiedTaskFields(Model, nameof(MyTask.Response));
+        _taskService.UpdateModifiedTaskFields(Model, Constants.TaskResponseModifiedFieldName);
         // The task is flagged modified and queued for upload before it is saved, so the stored
         // state includes the pending upload.
-        Model.UploadStatus = UploadStatus.WaitingForUpload;
+        Model.UploadStatus = UploadStatus.No;
 
         await _taskService.UpdateTask(Model, CancellationToken);
 

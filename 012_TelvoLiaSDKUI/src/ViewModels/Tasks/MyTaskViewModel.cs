@@ -1,10 +1,143 @@
 using TelvoLia.SDK.Core;
 using System.Windows.Media;
 using static LanguageExt.Prelude;
+using TelvoLia.SDK.DTO;
+using TelvoLia.SDK.DTO.Entities.Tasks;
+using TelvoLia.SDK.Events;
+using TelvoLia.SDK.Interfaces;
+using TelvoLia.SDK.Interfaces.UI;
+using TelvoLia.SDK.Interfaces.UI.Tasks;
+using TelvoLia.Common;
+using TelvoLia.Common.Attributes;
+using TelvoLia.SDK.UI.Voting;
+using TelvoLia.SDK.UI.Views.Dialogs;
+using TelvoLia.SDK.UI.Converters;
+using System.Windows.Input;
+using LanguageExt;
+using TelvoLia.SDK.DTO.Entities.Forms;
+using TelvoLia.SDK.Interfaces.Services;
+using TelvoLia.SDK.Interfaces.Services.Analytics;
+using TelvoLia.SDK.Interfaces.Services.Interop;
+using TelvoLia.SDK.Interfaces.Services.Tasks;
+using TelvoLia.SDK.Interfaces.Services.Users;
+using TelvoLia.SDK.Interfaces.Synchronization;
+using TelvoLia.SDK.Interfaces.UI.Forms;
+using TelvoLia.SDK.UI.Commands;
+using TelvoLia.SDK.UI.Extensions;
+using TelvoLia.SDK.DTO.Extensions;
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks;
 public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploadable
 {
+    private readonly IUserService _userService;
+    private readonly ITaskService _taskService;
+    private readonly ITasksService _tasksService;
+    private readonly ISyncService _syncService;
+    private readonly IInteropService _interopService;
+    private readonly IAnalyticsService _analyticsService;
+    private readonly IDomainDialogService _domainDialogService;
+    private readonly ReassignMyTaskVMFactory _reassignTaskVMFactory;
+    private readonly IUploader<ITaskUploadContext, MyTask> _taskUploader;
+    private MyTask _model;
+    private string _assigneeFormatted;
+    private bool _isSelected, _isHighlighted, _uploading, _commandInProgress;
+    private int _uploadProgress;
+
+    public MyTaskViewModel(
+        IEventBus eventBus,
+        IUserContext userContext,
+        IUserService userService,
+        ITaskService taskService,
+        ITasksService tasksService,
+        ISyncService syncService,
+        IInteropService interopService,
+        IAnalyticsService analyticsService,
+        IDomainDialogService domainDialogService,
+        ReassignMyTaskVMFactory reassignTaskVMFactory,
+        IUploader<ITaskUploadContext, MyTask> taskUploader,
+        ExtendedResponseFactory responseFactory,
+        MyTask task,
+        ITaskDefinitionViewModel taskDefinitionViewModel,
+        IEnumerable<MyTaskPropertyValue> properties,
+        string assignee,
+        FormResponse response,
+        Serilog.ILogger logger) : base(eventBus, userContext, logger)
+    {
+        _userService = userService;
+        _taskService = taskService;
+        _tasksService = tasksService;
+        _syncService = syncService;
+        _interopService = interopService;
+        _analyticsService = analyticsService;
+        _domainDialogService = domainDialogService;
+        _reassignTaskVMFactory = reassignTaskVMFactory;
+        _taskUploader = taskUploader;
+        _model = task;
+        TaskDefinition = taskDefinitionViewModel;
+        _assigneeFormatted = assignee;
+        Response = response;
+        SetCustomProperties(properties);
+        // A task whose definition has a form opens its response through a response view model.
+        if (taskDefinitionViewModel.HasAttachedForm)
+        {
+            FormResponseViewModel = responseFactory(taskDefinitionViewModel.FormViewModel, response, IsEditAllowed(), GetTaskDTO(task, taskDefinitionViewModel), this);
+        }
+        CreateCommands();
+
+        EventBus.Subscribe<ResponseChanged>(OnResponseChanged, SubscriptionLifetime.Scoped, UserContext)
+            .Subscribe<TelvoLia.SDK.DTO.Tasks.TaskUpdatedFromForm>(OnTaskUpdatedFromForm, SubscriptionLifetime.Scoped, UserContext)
+            .Subscribe<TaskUploadStarted>(OnTaskUploadStarted, SubscriptionLifetime.Scoped, UserContext)
+            .Subscribe<TaskUploadProgressChanged>(OnTaskUploadProgressChanged, SubscriptionLifetime.Scoped, UserContext)
+            .Subscribe<TaskUploaded>(OnTaskUploaded, SubscriptionLifetime.Scoped, UserContext)
+            .Subscribe<TaskHighlightingRequested>(OnTaskHighlightingRequested, SubscriptionLifetime.Scoped, UserContext)
+            .Subscribe<TaskHighlightingDismissRequested>(OnTaskHighlightingDismissRequested, SubscriptionLifetime.Scoped, UserContext)
+            .Subscribe<TasksSelectionCleared>(OnTasksSelectionCleared, SubscriptionLifetime.Scoped, UserContext)
+            .Subscribe<TasksSelectionStarted>(OnTasksSelectionStarted, SubscriptionLifetime.Scoped, UserContext)
+            .Subscribe<TasksInvalidationRequested>(OnTasksInvalidationRequested, SubscriptionLifetime.Scoped, UserContext)
+            // A status change asked for while the task's form was open is offered once the app state changes.
+            .Subscribe<AppStateChanged>(OnAppStateChanged, _ => StatusChangeRequested, SubscriptionLifetime.Scoped, UserContext);
+    }
+
+    public ITaskDefinitionViewModel TaskDefinition { get; }
+    public ITasksViewModel TasksViewModel { get; set; }
+    public IResponseViewModel FormResponseViewModel { get; }
+    public FormResponse Response { get; set; }
+    public MyTaskPropertyValue[] CustomProperties { get; private set; }
+    public ICustomPropertyViewModel[] CustomPropertiesViewModels { get; private set; }
+    public ICustomPropertyViewModel[] CustomPropertiesViewModelsFiltered { get; private set; }
+    public ICustomPropertyViewModel[] CustomPropertiesViewModelsDetailsView { get; private set; }
+    public IDictionary<string, string> FoundProperties { get; } = new Dictionary<string, string>();
+    public ICustomPropertyViewModel FirstFoundCustomProperty { get; set; }
+    public ICustomPropertyViewModel FirstFoundHiddenCustomProperty { get; set; }
+    public List<ICustomPropertyViewModel> FoundCustomProperties { get; } = [];
+    public string SearchPhrase { get; set; }
+    public bool IsGeneralPropertyFound { get; set; }
+    public bool StatusChangeRequested { get; set; }
+    public Option<Action<ITaskViewModel>> PostStatusChangeRequestedAction { get; set; }
+    public CancellationTokenSource UploadCTS { get; set; }
+    public IEnumerable<ITaskHistoryItemViewModel> History => [];
+    public IEnumerable<ITaskHistoryItemViewModel> DisplayedHistory => [];
+
+    public RelayCommand<ITaskViewModel> SelectTaskCommand { get; private set; } ICommand ITaskViewModel.SelectTaskCommand => SelectTaskCommand;
+    public RelayCommand<ITaskViewModel> OpenTaskDetailsCommand { get; private set; } ICommand ITaskViewModel.OpenTaskDetailsCommand => OpenTaskDetailsCommand;
+    public RelayCommand<ITaskViewModel> PinUnpinTaskCommand { get; private set; } ICommand ITaskViewModel.PinUnpinTaskCommand => PinUnpinTaskCommand;
+    public RelayCommand<ITaskViewModel> ChangeTaskStatusCommand { get; private set; } ICommand ITaskViewModel.ChangeTaskStatusCommand => ChangeTaskStatusCommand;
+    public RelayCommand<ITaskViewModel> UnassignCommand { get; private set; } ICommand ITaskViewModel.UnassignCommand => UnassignCommand;
+    public RelayCommand<ITaskViewModel> ReassignCommand { get; private set; } ICommand ITaskViewModel.ReassignCommand => ReassignCommand;
+    public RelayCommand<ITaskViewModel> ChangeAssigneeCommand { get; private set; } ICommand ITaskViewModel.ChangeAssigneeCommand => ChangeAssigneeCommand;
+    public RelayCommand<ITaskViewModel> ChangeDueDateCommand { get; private set; } ICommand ITaskViewModel.ChangeDueDateCommand => ChangeDueDateCommand;
+    public RelayCommand<ITaskViewModel> UploadTaskCommand { get; private set; } ICommand ITaskViewModel.UploadTaskCommand => UploadTaskCommand;
+    public RelayCommand<ITaskViewModel> CancelUploadTaskCommand { get; private set; } ICommand ITaskViewModel.CancelUploadTaskCommand => CancelUploadTaskCommand;
+    public RelayCommand<ITaskViewModel> ViewFormCommand { get; private set; } ICommand ITaskViewModel.ViewFormCommand => ViewFormCommand;
+    public RelayCommand<ITaskViewModel> FilloutFormCommand { get; private set; } ICommand ITaskViewModel.FilloutFormCommand => FilloutFormCommand;
+    public ActionCommand<ITaskViewModel> MainActionCommand { get; private set; } ICommand ITaskViewModel.MainActionCommand => MainActionCommand;
+    public ActionCommand<ITaskViewModel> AltMainActionCommand { get; private set; } ICommand ITaskViewModel.AltMainActionCommand => AltMainActionCommand;
+    public ActionCommand<ITaskViewModel> MassSelectionActionCommand { get; private set; } ICommand ITaskViewModel.MassSelectionActionCommand => MassSelectionActionCommand;
+    // Own tasks have no history and no assign-to-me.
+    public ICommand AssignToMeCommand { get; }
+    public ICommand ToggleTaskHistoryList { get; }
+    public ICommand DetailsTabSelectionChangedCommand { get; }
+
     /// <summary>
     /// Editing is allowed when the definition lets closed tasks be modified, or when the status is
     /// known to be open. If TaskDefinition is null, the second test compares null to false, so
@@ -81,11 +214,11 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
     private object ParseValue(string value, TaskDefinitionCustomProperty taskDefinitionCustomProperty)
         => taskDefinitionCustomProperty.ValueType switch
         {
-            SDK.DTO.ValueType.Autocomplete => TryParseToNumber(value),
-            SDK.DTO.ValueType.Dropdown => TryParseToNumber(value),
-            SDK.DTO.ValueType.MultiSelect => TryParseToNumber(value),
-            SDK.DTO.ValueType.Numeric => TryParseToNumber(value),
-            SDK.DTO.ValueType.Date => TryParseToDate(value, taskDefinitionCustomProperty.ValueFormat),
+            SDK.DTO.ValueType.AMOUNT => TryParseToNumber(value),
+            SDK.DTO.ValueType.PERCENT => TryParseToNumber(value),
+            SDK.DTO.ValueType.NUMBER_NATURAL => TryParseToNumber(value),
+            SDK.DTO.ValueType.NUMBER => TryParseToNumber(value),
+            SDK.DTO.ValueType.DATE => TryParseToDate(value, taskDefinitionCustomProperty.ValueFormat),
             _ => value
         };
 
@@ -111,7 +244,7 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
         var requireFormSubmissionToCloseTask = taskDefinitionViewModel.Model.RequireFormSubmissionToCloseTask;
         var statusQuestionId = taskDefinitionViewModel.Model.StatusQuestionId;
         var array = taskDefinitionViewModel.CustomProperties.Map(a => new PropertyDTO(a.Value.PropertyId, a.Value.QuestionId, a.Value.AnswerId, a.Value.ValueType)).ToArray();
-        return new(id, statusId, summary, summaryExpression, property1, property2, offset, new TaskDefinitionDTO(taskDefinitionId, activeForDays, requireFormSubmissionToCloseTask, statusQuestionId, taskDefinitionViewModel.Statuses.Values.Map(a => new StatusDTO(a.StatusId, a.AnswerId, a.Closed, a.IsDefault)).ToArray(), array));
+        return new(id, statusId, summary, summaryExpression, property1, property2, offset, new TaskDefinitionDTO(taskDefinitionId, activeForDays, requireFormSubmissionToCloseTask, statusQuestionId, taskDefinitionViewModel.Statuses.Values.Map(a => new StatusDTO(a.StatusId, a.AnswerId, a.Closed, a.IsDefault)).ToArray(), array), null);
     }
 
     private void CreateCommands()
@@ -121,14 +254,14 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
             IsSelected = !IsSelected;
             InvalidateAll();
             HideContextMenu();
-        }, this, UICommands.SelectTask);
+        }, this, UICommands.TaskSelect);
         OpenTaskDetailsCommand = new(
             taskVm =>
             {
                 TasksViewModel.SelectedTask = this;
                 TasksViewModel.TaskDetailsViewVisible = true;
             },
-            this, UICommands.OpenTaskDetails);
+            this, UICommands.TasksOpenTaskDetailsView);
         PinUnpinTaskCommand = new(
             async taskViewModel =>
             {
@@ -136,7 +269,7 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
                 // NullReferenceException on the next line.
                 if (TasksViewModel.IsCardView)
                 {
-                    var cardview = TasksViewModel.CurrentPage as TasksCardViewPage;
+                    var cardview = TasksViewModel.CurrentPage as ITasksCardViewPage;
                     if (cardview.TaskContextMenu is not null)
                     {
                         cardview.TaskContextMenu.IsOpen = false;
@@ -144,7 +277,7 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
                 }
                 else
                 {
-                    var tableview = TasksViewModel.CurrentPage as TasksTableViewPage;
+                    var tableview = TasksViewModel.CurrentPage as ITasksTableViewPage;
                     if (tableview.TaskContextMenu is not null)
                     {
                         tableview.TaskContextMenu.IsOpen = false;
@@ -163,13 +296,13 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
                 }
                 InvalidateAll();
             },
-            this, UICommands.PinUnpinTask);
+            this, UICommands.TaskPinUnpin);
         ChangeTaskStatusCommand = new(
             async taskViewModel =>
             {
                 // The dialog learns whether the response is already published; the status is
                 // changed only if the user picks one.
-                await _domainDialogService.ShowChangeStatusDialog(taskViewModel.StatusId, taskViewModel.Response?.Status == ResponseStatus.Published, taskViewModel.TaskDefinition)
+                await _domainDialogService.ShowChangeStatusDialog(taskViewModel.StatusId, taskViewModel.Response?.Status == ResponseStatus.COMPLETED, taskViewModel.TaskDefinition)
                     .IfSomeAsync(async newStatus => await ChangeTaskStatus(false, newStatus));
             },
             this, UICommands.ChangeTaskStatus);
@@ -187,13 +320,13 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
                 new CustomDialog(EventBus, GetUnassignDialogRequest(taskViewModel.Summary),
                     async buttonKind =>
                     {
-                        if (buttonKind is CustomDialogButtonKind.Positive)
+                        if (buttonKind is CustomDialogButtonKind.POSITIVE)
                         {
                             await UnAssignTask(false, CancellationToken);
                         }
                     }).ShowDialogEx();
             },
-            this, UICommands.Unassign);
+            this, UICommands.TaskUnassign);
         ReassignCommand = new(
             taskViewModel =>
             {
@@ -208,32 +341,32 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
                             _reassignTaskVMFactory(taskViewModel.TaskDefinition, taskViewModel.AssigneeId, taskViewModel.Summary,
                                 async (buttonKind, assigneeId) =>
                                 {
-                                    if (buttonKind is CustomDialogButtonKind.Positive)
+                                    if (buttonKind is CustomDialogButtonKind.POSITIVE)
                                     {
                                         await ReassignTask(assigneeId);
                                     }
                                 }));
             },
-            this, UICommands.Reassign);
-        ChangeAssigneeCommand = new(taskViewModel => taskViewModel.GetChangeAssigneeAction()(), this, UICommands.Reassign);
+            this, UICommands.TaskReassign);
+        ChangeAssigneeCommand = new(taskViewModel => taskViewModel.GetChangeAssigneeAction()(), this, UICommands.TaskReassign);
         ChangeDueDateCommand = new(async taskViewModel =>
         {
             await _domainDialogService.ShowChangeDueDateDialog()
                 .IfSomeAsync(async newDueDate => { await ChangeTaskDueDate(newDueDate); });
-        }, this, UICommands.ChangeDueDate);
-        UploadTaskCommand = new(taskViewModel => UploadTask(false), this, UICommands.UploadTask);
+        }, this, UICommands.TaskChangeDue);
+        UploadTaskCommand = new(taskViewModel => UploadTask(false), this, UICommands.TaskUpload);
         CancelUploadTaskCommand = new(taskViewModel =>
         {
             // Both the local token source and the uploader are cancelled; the completion callback
             // then reads IsCancellationRequested to report "canceled" rather than "failed".
             UploadCTS?.Cancel();
             _taskUploader.Cancel(Model);
-        }, this, UICommands.CancelUploadTask);
+        }, this, UICommands.TaskCancelUpload);
         ViewFormCommand = new(async taskViewModel =>
         {
             HideContextMenu();
             await ViewTaskResponse(taskViewModel);
-        }, this, UICommands.ViewTaskForm);
+        }, this, UICommands.TaskViewForm);
         FilloutFormCommand = new(async taskViewModel =>
         {
             HideContextMenu();
@@ -243,19 +376,19 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
             FormResponseViewModel.TaskDTO = GetTaskDTO(Model, TaskDefinition);
             FormResponseViewModel.EditCommand.Execute(FormResponseViewModel);
             OnPropertyChanged(nameof(IsUnread));
-        }, this, UICommands.FilloutTaskForm);
-        MainActionCommand = new(() => GetMainAction()?.Invoke(), this, UICommands.ViewTaskForm);
+        }, this, UICommands.TaskFilloutForm);
+        MainActionCommand = new(() => GetMainAction()?.Invoke(), this, UICommands.TaskViewForm);
         // The alternate action passes selectionCommand true, so an unselected task is selected
         // instead of opened.
-        AltMainActionCommand = new(() => GetMainAction(true)?.Invoke(), this, UICommands.ViewTaskForm, Some((Func<bool>)(() => true)));
-        MassSelectionActionCommand = new(() => TasksViewModel.PerformMassSelection(this), this, UICommands.SelectTask, Some((Func<bool>)(() => true)));
+        AltMainActionCommand = new(() => GetMainAction(true)?.Invoke(), this, UICommands.TaskViewForm, Some((Func<bool>)(() => true)));
+        MassSelectionActionCommand = new(() => TasksViewModel.PerformMassSelection(this), this, UICommands.TaskSelect, Some((Func<bool>)(() => true)));
     }
 
     private void HideContextMenu()
     {
         if (TasksViewModel.IsCardView)
         {
-            var cardview = TasksViewModel.CurrentPage as TasksCardViewPage;
+            var cardview = TasksViewModel.CurrentPage as ITasksCardViewPage;
             if (cardview.TaskContextMenu is not null)
             {
                 cardview.TaskContextMenu.IsOpen = false;
@@ -268,7 +401,7 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
             return;
         }
 
-        var tableview = TasksViewModel.CurrentPage as TasksTableViewPage;
+        var tableview = TasksViewModel.CurrentPage as ITasksTableViewPage;
         if (tableview.TaskContextMenu is not null)
         {
             tableview.TaskContextMenu.IsOpen = false;
@@ -314,7 +447,7 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
         EventBus.Publish(new TaskModified(TaskId));
         if (!silentMode)
         {
-            PositiveNotification(NotificationTypes.TaskStatusChanged);
+            PositiveNotification(NotificationTypes.ChangeStatusAppliedSuccessfully);
         }
         return true;
     }
@@ -340,7 +473,7 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
 
         EventBus.Publish(new TaskReassigned(TaskId));
 
-        PositiveNotification(NotificationTypes.TaskReassigned);
+        PositiveNotification(NotificationTypes.TaskReassignCompletedSuccessfully);
 
         return true;
     }
@@ -369,7 +502,7 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
 
         if (!silentMode)
         {
-            PositiveNotification(NotificationTypes.TaskUnassigned);
+            PositiveNotification(NotificationTypes.TaskUnassignCompletedSuccessfully);
         }
 
         return true;
@@ -378,8 +511,8 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
     private static CustomDialogRequest GetUnassignDialogRequest(string label) => new(ResourceHandler.GetResource<string>("UnassignDialog.Title"),
             $"{ResourceHandler.GetResource<string>("UnassignDialog.ConfirmMessagePart1")} {label} {ResourceHandler.GetResource<string>("UnassignDialog.ConfirmMessagePart2")}",
                 [
-                    new(CustomDialogButtonKind.Positive, ResourceHandler.GetResource<string>("UnassignDialog.UnassignButtonLabel"), true),
-                    new(CustomDialogButtonKind.Negative, ResourceHandler.GetResource<string>("UnassignDialog.CancelButtonLabel"), false)
+                    new(CustomDialogButtonKind.POSITIVE, ResourceHandler.GetResource<string>("UnassignDialog.UnassignButtonLabel"), true),
+                    new(CustomDialogButtonKind.NEGATIVE, ResourceHandler.GetResource<string>("UnassignDialog.CancelButtonLabel"), false)
                 ]);
 
     public async Task<bool> ChangeTaskDueDate(DateTime newDueDate)
@@ -388,7 +521,7 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
         InvalidateAll();
         TasksViewModel.UpdateSortingOnViews();
         EventBus.Publish(new TaskModified(Model.TaskId));
-        PositiveNotification(NotificationTypes.TaskDueDateChanged);
+        PositiveNotification(NotificationTypes.ChangeDueDateAppliedSuccessfully);
         return true;
     }
 
@@ -423,19 +556,19 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
                         }
                         else if (!status && UploadCTS.IsCancellationRequested)
                         {
-                            NegativeNotification(NotificationTypes.TaskUploadCanceled);
+                            NegativeNotification(NotificationTypes.TaskUploadCancelled);
                         }
                         else
                         {
-                            PositiveNotification(NotificationTypes.TaskUploaded);
+                            PositiveNotification(NotificationTypes.TaskSuccessfullyUploaded);
                         }
 
                         // Duration covers the whole upload up to completion, measured with local
                         // wall-clock time.
                         var diff = DateTime.Now - startTime;
-                        _analyticsService.TrackSyncEvent(new SyncInfo(SyncType.TaskActions, SyncSubType.TaskUpload,
+                        _analyticsService.TrackSyncEvent(new SyncInfo(SyncType.UploadOnly, SyncSubType.SingleUpload,
                             status ?
-                                SyncState.CompletedSuccessfully :
+                                SyncState.Succeeded :
                                 UploadCTS.IsCancellationRequested ?
                                     SyncState.Canceled :
                                     SyncState.Failed, diff));
@@ -589,7 +722,7 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
     /// Fill-out and view are exclusive: view shows only when fill-out is hidden, that is, the
     /// response is published or the task is closed.
     /// </summary>
-    public bool FilloutButtonVisible => TaskDefinition.Model.FormId > 0 && !string.IsNullOrEmpty(Model.ResponseOfflineId) && Response is not null && Response.Status != ResponseStatus.Published && !IsClosed;
+    public bool FilloutButtonVisible => TaskDefinition.Model.FormId > 0 && !string.IsNullOrEmpty(Model.ResponseOfflineId) && Response is not null && Response.Status != ResponseStatus.COMPLETED && !IsClosed;
     public bool EditFormVisible => TaskDefinition.Model.FormId > 0 && !string.IsNullOrEmpty(Model.ResponseOfflineId) && Response is not null && ViewFormButtonVisible && (!IsClosed || TaskDefinition.Model.ModifyClosedTask);
     public bool ViewFormButtonVisible => TaskDefinition.Model.FormId > 0 && !string.IsNullOrEmpty(Model.ResponseOfflineId) && Response is not null && !FilloutButtonVisible;
     public bool ChangeStatusButtonVisible => TaskDefinition.Model.FormId == 0;
@@ -648,7 +781,7 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
 
     public bool IsUptodateVisible => TaskDefinition.IsUptodateVisible;
 
-    public bool IsUploadFailed => UploadStatus is UploadStatus.UploadFailed && _userService.SyncSettings.Match(a => a.AllowUploadSingleResponse, () => true);
+    public bool IsUploadFailed => UploadStatus is UploadStatus.Failed && _userService.SyncSettings.Match(a => a.AllowUploadSingleResponse, () => true);
 
     public bool CommandInProgress
     {

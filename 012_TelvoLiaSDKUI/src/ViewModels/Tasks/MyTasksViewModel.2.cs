@@ -18,28 +18,17 @@ using TelvoLia.SDK.Core;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Entities.Unit;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Forms.Tasks;
-using TelvoLia.SDK.Gateway;
-using TelvoLia.SDK.Gateway.DTO;
 using TelvoLia.SDK.Interfaces.Services.Feature;
-using TelvoLia.SDK.Extensions;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.Dialogs;
 using TelvoLia.SDK.Interfaces.UI.Forms;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
-using TelvoLia.SDK.Services.Offline.Models;
 using TelvoLia.SDK.Synchronization;
-using TelvoLia.SDK.UI.Dialogs.Reassign;
 using TelvoLia.SDK.UI.Extensions;
 using TelvoLia.SDK.UI.Services;
-using TelvoLia.SDK.UI.ViewModels.Folder;
 using TelvoLia.SDK.UI.Views;
-using Language = TelvoLia.SDK.DTO.Entities.Languages.Language;
 using Unit = LanguageExt.Unit;
 using ZXing.Aztec.Internal;
-using TelvoLia.Common.DataGrid;
 using TelvoLia.SDK.DataModels;
 using static LanguageExt.Prelude;
 
@@ -61,21 +50,21 @@ public partial class MyTasksViewModel
         // With no tasks, no dialog is shown and None is returned, which means nothing is changed.
         return tasks.HeadOrNone().Match(
             firstTask => _domainDialogService.ShowChangeStatusDialog(
-                    taskDefinitionId: null,
-                    showWidget: tasks.All(a => a.Status == firstTask.Status),
-                    taskDefinition: firstTask.TaskDefinition
+                    currentStatusId: null,
+                    allResponsesSubmitted: tasks.All(a => a.Response?.Status == ResponseStatus.COMPLETED),
+                    taskDefinitionViewModel: firstTask.TaskDefinition
                     ),
             () => None);
     }
 
     private async Task BulkTasksChangeStatus(ITaskViewModel task, MyTaskStatus newStatus, CancellationToken cancellationToken)
     {
-        await task.ChangeTaskStatus(saveChanges: true, newStatus);
+        await task.ChangeTaskStatus(silentMode: true, newStatus);
     }
 
     private async Task BulkTasksChangeDueDate(ITaskViewModel task, DateTime newDueDate, CancellationToken cancellationToken)
     {
-        await _taskService.ChangeTaskDueDate(GetTaskModel(task), newDueDate, saveChanges: true, cancellationToken);
+        await _taskService.ChangeTaskDueDate(GetTaskModel(task), newDueDate, silentMode: true, cancellationToken);
     }
 
     private async Task<Option<DateTime>> BulkTasksChangeDueDatePreparation(IEnumerable<ITaskViewModel> tasks)
@@ -105,7 +94,7 @@ public partial class MyTasksViewModel
                 $"{tasks.Count()} {GetResource("Tasks.MultipleUnassignReassingTasksLabel")}",
                 (buttonKind, assigneeId) =>
                 {
-                    if (buttonKind == CustomDialogButtonKind.ReassignTask)
+                    if (buttonKind == CustomDialogButtonKind.POSITIVE)
                     {
                         newAssigneeId = assigneeId;
                     }
@@ -129,7 +118,7 @@ public partial class MyTasksViewModel
             }
         }
 
-        var reassigned = await _taskService.ReassingTask(GetTaskModel(task), newAssigneeId, cancellationTokenSource: CancellationTokenSource);
+        var reassigned = await _taskService.ReassingTask(GetTaskModel(task), newAssigneeId, silentMode: true, cts: CancellationTokenSource);
         if (!reassigned)
         {
             throw new Exception("Task reassign failed");
@@ -172,11 +161,7 @@ public partial class MyTasksViewModel
         // is still raised either way.
         await Tasks.Find(a => a.TaskId == @event.TaskId).IfSomeAsync(async vm =>
         {
-            await DataAccessLayer.Task.GetModel(vm.TaskId).IfSomeAsync(async model =>
-            {
-                vm.TaskModel = model;
-                await (vm as MyTaskViewModel).OnModelUpdated(model);
-            });
+            (await _tasksService.GetTask(vm.TaskId, CancellationToken)).IfSome(model => (vm as MyTaskViewModel).Model = model);
         });
 
         OnPropertyChanged(nameof(Tasks));
@@ -191,7 +176,7 @@ public partial class MyTasksViewModel
 
     public void ResetTasksFilters(bool openFilterApplied = true)
     {
-        FilterSet = new();
+        FilterSet = new Common.TaskFilters.FilterSet();
         // In kiosk mode the open filter is always off, whatever the argument says.
         OpenTasksFilterApplied = !KioskMode() && openFilterApplied;
         UnreadTasksFilterApplied = false;
@@ -475,15 +460,15 @@ public partial class MyTasksViewModel
             view.IsLiveSorting = true;
         }
 
-        var sortFieldToSet = TasksSortField == TasksSortFields.Column
+        var sortFieldToSet = TasksSortField == TasksSortFields.CustomProperty
             ? TasksSortFieldCustomProperty
             : TasksSortField.ToString();
 
         var sortDescriptions = view.SortDescriptions as INotifyCollectionChanged;
-        var sortDirection = TasksSortDirection == TasksSortDirection.Asc ? ListSortDirection.Ascending : ListSortDirection.Descending;
+        var sortDirection = TasksSortDirection == TasksSortDirection.Ascending ? ListSortDirection.Ascending : ListSortDirection.Descending;
         // ensure we wont catch changes event
         sortDescriptions.CollectionChanged -= SortDescriptionsCollectionChanged;
-        if (TasksSortField == TasksSortFields.Column)
+        if (TasksSortField == TasksSortFields.CustomProperty)
         {
             CustomProperties?.Iter(a =>
             {
@@ -649,9 +634,9 @@ public partial class MyTasksViewModel
         }
     }
 
-    public bool IsAscendingSorting => TasksSortDirection == TasksSortDirection.Asc;
+    public bool IsAscendingSorting => TasksSortDirection == TasksSortDirection.Ascending;
 
-    public bool IsDescendingSorting => TasksSortDirection == TasksSortDirection.Desc;
+    public bool IsDescendingSorting => TasksSortDirection == TasksSortDirection.Descending;
 
     public TasksSortDirection TasksSortDirection
     {
@@ -682,13 +667,13 @@ public partial class MyTasksViewModel
             if (Logger is not null && _taskDetailsViewVisible != value)
             {
                 Logger?.Information("[UI] executing command: {command}",
-                    value ? UICommands.OpenTasksDetails : UICommands.CloseTasksDetails);
+                    value ? UICommands.TasksOpenTaskDetailsView : UICommands.TasksCloseTaskDetailsView);
             }
             _taskDetailsViewVisible = value;
             // While voting is in progress the app state is left unchanged.
             if (value && !_navigationService.AppIsOnVoting())
             {
-                _navigationService.CurrentAppState = AppState.TaskDetail;
+                _navigationService.CurrentAppState = AppState.Task;
             }
             OnPropertyChanged(nameof(TaskDetailsViewVisible));
             OnPropertyChanged(nameof(OldTaskDetailsViewVisible));
@@ -696,9 +681,9 @@ public partial class MyTasksViewModel
         }
     }
 
-    public bool OldTaskDetailsViewVisible => TaskDetailsViewVisible && !_featureService.IsFeatureAvaiable(AppFeatures.NewTasksDetail);
+    public bool OldTaskDetailsViewVisible => TaskDetailsViewVisible && !_featureService.IsFeatureAvaiable(AppFeatures.task_details_Windows_opx398);
 
-    public bool NewTaskDetailsViewVisible => TaskDetailsViewVisible && _featureService.IsFeatureAvaiable(AppFeatures.NewTasksDetail);
+    public bool NewTaskDetailsViewVisible => TaskDetailsViewVisible && _featureService.IsFeatureAvaiable(AppFeatures.task_details_Windows_opx398);
 
     public bool IsManaged => false;
 

@@ -15,27 +15,17 @@ using ToastNotifications;
 using TelvoLia.Common;
 using TelvoLia.Common.Extensions;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.AppUpdate;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Entities.Tasks.Create;
 using TelvoLia.SDK.DTO.Tasks;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Events.Interfaces;
 using TelvoLia.SDK.Interfaces;
-using TelvoLia.SDK.Interfaces.Loggers;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Forms;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.UI.Collections;
 using TelvoLia.SDK.UI.Extensions;
-using TelvoLia.SDK.UI.Interfaces;
-using TelvoLia.SDK.UI.Notifiers;
-using TelvoLia.SDK.UI.Resources.View.Forms.Controls;
-using TelvoLia.SDK.UI.Resources.View.UI.Tasks;
 using TelvoLia.SDK.UI.ViewModels.Forms;
-using TelvoLia.SDK.UI.ViewModels.Settings;
-using static TelvoLia.SDK.DTO.Entities.Form.FormComponentEntity;
 using BaseSettings = TelvoLia.SDK.DTO.Entities.Settings;
 using Task = System.Threading.Tasks.Task;
 
@@ -112,8 +102,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                         TableViewPage.UpdateSorting();
                         ResizeColumns(TableViewPage.Columns, TableViewPage.GridActualWidth);
                     });
-                    HorizontalScrollBarMargin = GetGridHorizontalScrollBarLeftMargin();
-                    TableViewPage.FrozenColumnCount = CalculateFrozenColumnsCount();
+                    HorizontalScrollBarMargin = (this as ITasksViewModel).GetGridHorizontalScrollBarLeftMargin();
+                    TableViewPage.FrozenColumnCount = (this as ITasksViewModel).CalculateFrozenColumnsCount();
                 });
 
                 // This dereference relies on the fallback above, which keeps
@@ -151,7 +141,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
             ((INotifyCollectionChanged)view.SortDescriptions).CollectionChanged -= SortDescriptionsCollectionChanged;
             // Only the first sort description other than "Pinned" sets the direction. If none is
             // left, _tasksSortDirection keeps its previous value.
-            view.SortDescriptions.Filter(a => a.PropertyName != "Pinned").HeadOrNone().IfSome(s => _tasksSortDirection = s.Direction == ListSortDirection.Ascending ? TasksSortDirection.ASC : TasksSortDirection.DESC);
+            view.SortDescriptions.Filter(a => a.PropertyName != "Pinned").HeadOrNone().IfSome(s => _tasksSortDirection = s.Direction == ListSortDirection.Ascending ? TasksSortDirection.Ascending : TasksSortDirection.Descending);
             ((INotifyCollectionChanged)view.SortDescriptions).CollectionChanged += SortDescriptionsCollectionChanged;
         }
 
@@ -163,7 +153,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
             // The empty-flag key goes just ahead of "DueDate" and follows the current direction.
             // With ASC, tasks without a due date come before dated ones; with DESC they come
             // after. If there is no "DueDate" entry, nothing is inserted.
-            view.SortDescriptions.Find(a => a.PropertyName == "DueDate").IfSome(dueDate => view.SortDescriptions.Insert(view.SortDescriptions.IndexOf(dueDate), new SortDescription("IsDueDateEmpty", _tasksSortDirection == TasksSortDirection.ASC ? ListSortDirection.Ascending : ListSortDirection.Descending)));
+            view.SortDescriptions.Find(a => a.PropertyName == "DueDate").IfSome(dueDate => view.SortDescriptions.Insert(view.SortDescriptions.IndexOf(dueDate), new SortDescription("IsDueDateEmpty", _tasksSortDirection == TasksSortDirection.Ascending ? ListSortDirection.Ascending : ListSortDirection.Descending)));
         }
 
         public ObservableCollection<ITaskDefinitionViewModel> TaskDefinitions => _taskDefinitions!;
@@ -304,8 +294,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
             }
 
             var tasksEntity = await taskDefinitionId.MatchAsync(
-                 a => _tasksService.GetTaskListByTaskDefinitionAsync(a, CancellationToken),
-                 () => _tasksService.GetAllTaskListAsync(true, true, CancellationToken)
+                 a => _tasksService.GetTasks(a, CancellationToken),
+                 () => _tasksService.GetAllTasks(CancellationToken)
             );
             // Null entries are dropped, and a task id that appears more than once keeps only its
             // first entry.
@@ -329,7 +319,30 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
             var customPropertyValues = (await _tasksService.GetAllCustomPropertiesValues(CancellationToken))
                                         .GroupBy(value => value.TaskId)
                                         .ToDictionary(group => group.Key, group => group.ToArray());
+            // A task already listed keeps its view model; a new one gets one from the factory with
+            // its property values, its definition's assignee name and its response.
+            void CreateDataGrid2TaskExtraProps(MyTask task)
+            {
+                var response = task.ResponseOfflineId is not null && responses.TryGetValue(task.ResponseOfflineId, out var found) ? found : null;
+                var properties = customPropertyValues.TryGetValue(task.Id, out var values) ? values : [];
+                existingTasks.Find(taskVm => taskVm.Id == task.Id).Match(
+                    taskVm =>
+                    {
+                        ((MyTaskViewModel)taskVm).Model = task;
+                        taskVm.Response = response;
+                        taskVm.SetCustomProperties(properties);
+                    },
+                    () => TaskDefinitions.Find(td => td.TaskDefinitionId == task.TaskDefinitionId).IfSome(td =>
+                    {
+                        var assignee = assigneeNames.TryGetValue(task.TaskDefinitionId, out var name) && name != string.Empty ? name : fallbackAssigneeName;
+                        var taskVm = _taskFactory(task, td, properties, assignee, response);
+                        BindTaskViewModelEvents(taskVm);
+                        UIInvoke(() => Tasks!.Add(taskVm));
+                    }));
+            }
             tasks.Iter(CreateDataGrid2TaskExtraProps);
+            // Tasks no longer stored are dropped from the list.
+            existingTasks.Filter(taskVm => !tasks.Any(task => task.Id == taskVm.Id)).Iter(taskVm => UIInvoke(() => Tasks!.Remove(taskVm)));
 
             Columns = CreateDataGridColumns();
             OnPropertyChanged(nameof(Columns));
@@ -339,6 +352,16 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
             UIInvoke(() => ChangeTableDataContextAsync());
 
             AllTasksTD.UpdateTasksCount();
+        }
+
+        /// <summary>
+        /// Setting the table's data context again makes it rebind its rows and the new columns.
+        /// </summary>
+        private void ChangeTableDataContextAsync()
+        {
+            TableViewPage.DataContext = null;
+            TableViewPage.DataContext = this;
+            UpdateSortingOnViews();
         }
 
         private static string GetFallbackAssigneeName(IDictionary<long, string> assigneeNames)
@@ -367,18 +390,9 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
         {
             // Each filter compares against this task's id, so only events for this task reach
             // these handlers. The subscriptions live as long as the owning view model.
-            EventBus.Subscribe<TaskStatusChanged>(OnTaskStatusChanged, @event => @event.TaskId == newTaskVm.TaskId, lifetime: SubscriptionLifetime.OwnerVM, UserContext);
-            EventBus.Subscribe<TaskUnassigned>(TaskUnassigned, @event => @event.TaskId == newTaskVm.TaskId, lifetime: SubscriptionLifetime.OwnerVM, UserContext);
-            EventBus.Subscribe<TaskReassigned>(TaskReassigned, @event => @event.TaskId == newTaskVm.TaskId, lifetime: SubscriptionLifetime.OwnerVM, UserContext);
-        }
-
-        private async Task OnTaskStatusChanged(TaskStatusChanged @event)
-        {
-            var settings = await _settingsService.GetSettingsAsync();
-            // Only the task type saved as the current filter gets its status counts refreshed.
-            TaskDefinitions
-                .Find(a => a.TaskDefinitionId == settings.TaskDefinitionFilter)
-                .IfSome(selectedTaskDefinition => selectedTaskDefinition.UpdateStatusCount());
+            EventBus.Subscribe<TaskStatusChanged>(OnTaskStatusChanged, @event => @event.TaskId == newTaskVm.TaskId, lifetime: SubscriptionLifetime.Scoped, UserContext);
+            EventBus.Subscribe<TaskUnassigned>(TaskUnassigned, @event => @event.TaskId == newTaskVm.TaskId, lifetime: SubscriptionLifetime.Scoped, UserContext);
+            EventBus.Subscribe<TaskReassigned>(TaskReassigned, @event => @event.TaskId == newTaskVm.TaskId, lifetime: SubscriptionLifetime.Scoped, UserContext);
         }
 
         private void TaskPinStateChanged(TaskPinStateChanged @event) => UIInvoke(() => UpdateSortingOnViews());

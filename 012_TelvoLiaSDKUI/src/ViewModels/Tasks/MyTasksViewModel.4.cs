@@ -27,60 +27,29 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using TelvoLia.Common;
-using TelvoLia.SDK.DAL.Entities;
-using TelvoLia.SDK.DAL.Entities.File;
 using TelvoLia.SDK.DAL.Extensions;
-using TelvoLia.SDK.DAL.Requests;
-using TelvoLia.SDK.DAL.Serialization;
 using TelvoLia.SDK.DataModels;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Common.Attachments;
 using TelvoLia.SDK.DTO.Entities;
-using TelvoLia.SDK.DTO.Entities.Attachments;
-using TelvoLia.SDK.DTO.Entities.AutomaticTasks;
 using TelvoLia.SDK.DTO.Entities.DataModels;
 using TelvoLia.SDK.DTO.Entities.Forms;
-using TelvoLia.SDK.DTO.Entities.Localization;
-using TelvoLia.SDK.DTO.Entities.Notifications;
-using TelvoLia.SDK.DTO.Entities.Signatures;
-using TelvoLia.SDK.DTO.Entities.Support;
-using TelvoLia.SDK.DTO.Entities.Synchronization;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Entities.Tree;
-using TelvoLia.SDK.DTO.Entities.Users;
-using TelvoLia.SDK.DTO.Exceptions;
-using TelvoLia.SDK.Events.DataModelChanged;
-using TelvoLia.SDK.Events.GlobalData;
-using TelvoLia.SDK.Events.TaskDefinition;
-using TelvoLia.SDK.Events.TaskEvents;
-using TelvoLia.SDK.Events.TaskStateChanged;
 using TelvoLia.SDK.Interfaces;
-using TelvoLia.SDK.Interfaces.Core;
-using TelvoLia.SDK.Interfaces.Logging;
 using TelvoLia.SDK.Interfaces.Services;
-using TelvoLia.SDK.Interfaces.Services.Attachments;
 using TelvoLia.SDK.Interfaces.Services.DataModels;
 using TelvoLia.SDK.Interfaces.Services.Forms;
 using TelvoLia.SDK.Interfaces.Services.Tasks;
 using TelvoLia.SDK.Interfaces.Services.Users;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.Data.Extensions;
-using TelvoLia.SDK.Interfaces.UI.Data.Models;
-using TelvoLia.SDK.Interfaces.UI.Dialogs;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Interfaces.UI.Messages;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.Interfaces.UI.Tasks.Filters;
-using TelvoLia.SDK.Interfaces.UI.Tasks.Popups;
-using TelvoLia.SDK.Interfaces.UI.Users;
 using TelvoLia.SDK.Synchronization;
 using TelvoLia.SDK.UI.Commands;
 using TelvoLia.SDK.UI.Controls;
 using TelvoLia.SDK.UI.Converters;
 using TelvoLia.SDK.UI.Extensions;
-using TelvoLia.SDK.UI.Messages;
 using TelvoLia.SDK.UI.Services;
-using TelvoLia.SDK.UI.ViewModels.Support;
 using static LanguageExt.List;
 using static LanguageExt.Prelude;
 using Constants = TelvoLia.SDK.DTO.Constants;
@@ -91,6 +60,7 @@ using Path = System.IO.Path;
 using StringBuilder = System.Text.StringBuilder;
 using Task = System.Threading.Tasks.Task;
 using ValueType = TelvoLia.SDK.DTO.ValueType;
+using TelvoLia.SDK.DTO.DataModels;
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks;
 
@@ -99,87 +69,34 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks;
 /// </summary>
 public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel
 {
-    private async Task<ITaskViewModel> GenerateTaskViewModel(
-        MyTask task,
-        IEnumerable<MyTaskPropertyValue> customPropertyValues,
-        string assignee,
-        FormResponse response)
-    {
-        GuardHelper.ArgumentNotNull(() => task);
-
-        var taskDefinition = TaskDefinitions.GetDefinitionById(task.TaskDefinitionId);
-
-        // When the task type is known, the full view model is built with its form. If that fails,
-        // the error is logged and null is returned, so callers must expect null. When the type is
-        // unknown, a stub definition is used without a form, and custom properties are converted
-        // using the task's own default language.
-        return await taskDefinition.Match(
-            async taskDef =>
-            {
-                try
-                {
-                    // Custom property values are converted in the task type's default language,
-                    // not the user's language.
-                    var customProperties =
-                        _myTaskPropertyValueToTaskDefinitionCustomPropertiesConverter.Convert(customPropertyValues, taskDef.Model.DefaultLanguage.Code)
-                            .Map(cp => new MyTask.CustomProperty(cp.Title, cp.Value, cp.Type))
-                            .ToList();
-
-                    var taskViewModel = new MyTaskViewModel(
-                        task,
-                        response,
-                        customProperties,
-                        assignee,
-                        taskDef);
-
-                    // The form may be null when it cannot be loaded. It is still passed to
-                    // InitializeForm.
-                    var formViewModel = await GetFormViewModel(taskDef);
-
-                    await taskViewModel.InitializeForm(formViewModel);
-
-                    return taskViewModel;
-                }
-                catch (Exception e)
-                {
-                    Logger.Error(e, "Error creating task view model while processing task with id = \"{0}\".", task.TaskId);
-                }
-
-                return default;
-            },
-            async () =>
-            {
-                //return empty stub task view model
-                var customProperties =
-                    _myTaskPropertyValueToTaskDefinitionCustomPropertiesConverter.Convert(customPropertyValues, task.DefaultLanguage.Code)
-                        .Map(cp => new MyTask.CustomProperty(cp.Title, cp.Value, cp.Type))
-                        .ToList();
-
-                return new MyTaskViewModel(
-                    task,
-                    response,
-                    customProperties,
-                    assignee,
-                    new TaskDefinitionStubViewModel(task));
-            });
-    }
-
     private async Task<string> GetAssigneeNameFormatted(long assigneeId, TaskDefinition taskDefinition)
     {
         // When the contact-manager data model can't be found, the assignee name is an empty
         // string.
         return await (await _dataModelsService.GetDataModel(taskDefinition.ContactManagerModelId, taskDefinition.GetContactManagerViewId(), CancellationToken))
             .MatchAsync(
-                async cm => await GetAssigneeNameFormatted(assigneeId, cm),
+                async cm => await GetAssigneeNameFormatted(assigneeId, cm, taskDefinition.TaskDefinitionId),
                 () => string.Empty);
     }
 
-    private async Task<IFormViewModel?> GetFormViewModel(TaskDefinition taskDefinition)
-    {
-        var formModelRes = await _formsService.GetForm(taskDefinition.FormId);
-        // MatchUnsafe is used so that an absent form gives null instead of throwing.
-        return formModelRes.MatchUnsafe(form => _viewModelService.GetFormViewModel(form, false, false), () => null);
-    }
+    /// <summary>
+    /// The assignee's name as the contact manager's name formula shows it, read from the task
+    /// definition's copy of the contact manager; empty when the contact is not there.
+    /// </summary>
+    private async Task<string> GetAssigneeNameFormatted(long assigneeId, DataModel contactManager, long taskDefinitionId) =>
+        (await _queryProcessor.ProcessFinalSelectQuery(new DataModelQuery
+        {
+            ListId = contactManager.ModelId,
+            ViewId = contactManager.ViewId,
+            ValuesFormat = contactManager.NameFormula,
+            IndexStart = 0,
+            IndexEnd = int.MaxValue,
+            Filters = new QueryFilter { Logic = FilterLogic.Or, Nodes = [] }
+        }, $"{taskDefinitionId}"))
+        .Match(
+            response => (response as FinalSelectQueryResponse)?.Items.Find(item => item.Id == $"{assigneeId}").Map(item => item.Value).IfNone(string.Empty) ?? string.Empty,
+            _ => string.Empty,
+            () => string.Empty);
 
     /// <summary>
     /// Method for "unselect all" logic
@@ -401,11 +318,11 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel
                 type =>
                     type switch
                     {
-                        ValueType.Bool => (double)1,
-                        ValueType.Date => (double)1,
-                        ValueType.Double => (double)1,
-                        ValueType.Int => (double)1,
-                        ValueType.UserId => (double)1,
+                        ValueType.AMOUNT => (double)1,
+                        ValueType.DATE => (double)1,
+                        ValueType.NUMBER => (double)1,
+                        ValueType.NUMBER_NATURAL => (double)1,
+                        ValueType.PERCENT => (double)1,
                         _ => (double)1.5
                     },
             () => (double)1.5)

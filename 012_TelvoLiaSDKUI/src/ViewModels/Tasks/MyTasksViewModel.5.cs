@@ -9,63 +9,21 @@ using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TelvoLia.Common;
-using TelvoLia.Common.DAL;
-using TelvoLia.DeepLink;
-using TelvoLia.SDK.DAL.Entities;
-using TelvoLia.SDK.DAL.Entities.Tasks;
-using TelvoLia.SDK.DAL.Repositories.Tasks;
 using TelvoLia.SDK.DTO;
-using TelvoLia.SDK.DTO.Entities.Companies;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Requests.Tasks.Actions;
 using TelvoLia.SDK.DTO.Tasks;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Extensions;
 using TelvoLia.SDK.Interfaces.DataModels;
-using TelvoLia.SDK.Interfaces.Events;
-using TelvoLia.SDK.Interfaces.Services.Contexts;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.Contexts;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
-using TelvoLia.SDK.Repositories;
-using TelvoLia.SDK.Services.Files;
-using TelvoLia.SDK.UI.Handlers;
-using TelvoLia.SDK.UI.Infrastructure;
 using TelvoLia.SDK.UI.Services;
-using TelvoLia.SDK.UI.ViewModels.Work;
-using TelvoLia.SDK.Utilities;
 using TelvoLia.Common.Extensions;
-using TelvoLia.SDK.DTO.Entities.QuestionAttributes;
-using TelvoLia.SDK.DTO.Entities.Questions;
 using TelvoLia.SDK.Interfaces;
-using TelvoLia.SDK.Interfaces.DAL.Entities;
-using TelvoLia.SDK.Interfaces.Repositories;
 using TelvoLia.SDK.Interfaces.Services;
-using TelvoLia.SDK.Interfaces.Settings;
-using TelvoLia.SDK.Interfaces.SubscriptionFeatures;
-using TelvoLia.SDK.Interfaces.UI.Contact;
-using TelvoLia.SDK.Services;
-using TelvoLia.SDK.UI.ViewModels.Contacts;
-using TelvoLia.SDK.UI.ViewModels.ManageContexts;
-using TelvoLia.SDK.UI.ViewModels.ManageContexts.Tasks;
-using TelvoLia.SDK.UI.ViewModels.Messages;
-using TelvoLia.SDK.UI.Views.Controls.QuestionControls.Inputs;
 using TelvoLia.SDK.DataModels;
-using TelvoLia.SDK.Enumerations;
-using TelvoLia.SDK.Extensions.DTO;
-using TelvoLia.SDK.Repositories.Tasks;
-using TelvoLia.SDK.Settings.Application;
-using TelvoLia.SDK.UI.Views.Controls;
-using CustomPropertyValue = TelvoLia.Common.CustomPropertyValue;
-using Block = TelvoLia.Common.Form.Block;
 using ValueType = TelvoLia.SDK.DTO.ValueType;
-using TelvoLia.Common.Form;
 using TelvoLia.Common.TaskFilters;
-using TelvoLia.SDK.DTO.Entities.Sync;
-using TelvoLia.SDK.Interfaces.Services.Files;
-using TelvoLia.SDK.Interfaces.Services.Settings;
 using TelvoLia.SDK.Interfaces.Services.Sync;
-using TelvoLia.SDK.Services.Printing.Font;
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks
 {
@@ -134,7 +92,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                     {
                         filterSet.IsOutdated = true;
                     }
-                    else if (filter.FilterType == TaskFilterType.None && !toRemove.Contains(filter))
+                    else if (filter.FilterType == TaskFilterType.General && !toRemove.Contains(filter))
                     {
                         var values = UpdateGeneralFilterValues(taskFilterSets.TaskDefinitionId, filterSet, filter,
                             allStatuses, allCustomPropertiesValues, property!);
@@ -274,8 +232,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
         
         public void SetDefaultSorting()
         {
-            TasksSortField = TasksSortFields.CreatedDateCombined;
-            TasksSortDirection = TasksSortDirection.DESC;
+            TasksSortField = TasksSortFields.AssignDate;
+            TasksSortDirection = TasksSortDirection.Descending;
             TasksSortFieldCustomProperty = string.Empty;
         }
 
@@ -335,12 +293,12 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
             bool found = false;
             
             var customProperties = task.CustomPropertiesViewModelsFiltered.Where(a =>
-                a.Definition.ValueType.In(ValueType.text, ValueType.paragraph, ValueType.dropdown));
+                a.Definition.ValueType.In(ValueType.STRING, ValueType.BIG_TEXT, ValueType.EMAIL));
                     
             task.FoundCustomProperties.Clear();
                     
             customProperties
-                .Filter(a => a.Value != null && a.Value.Value?.ToString()?.Contains(searchPhrase!, StringComparison.InvariantCultureIgnoreCase) == true)
+                .Filter(a => a.Value != null && a.Value.Contains(searchPhrase!, StringComparison.InvariantCultureIgnoreCase) == true)
                 .Iter(a =>
                 {
                     found = true;

@@ -7,8 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Shell;
 using LanguageExt;
 using Serilog;
-using TelvoLia.SDK.DAL.Queries;
-using TelvoLia.SDK.DeepLinks.Validators;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.DTO.Entities.Forms;
@@ -16,18 +14,12 @@ using TelvoLia.SDK.DTO.Entities.Tasks;
 using TelvoLia.SDK.DTO.Tasks;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces;
-using TelvoLia.SDK.Interfaces.Core;
-using TelvoLia.SDK.Interfaces.DeepLinks;
-using TelvoLia.SDK.Interfaces.DI;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Forms;
-using TelvoLia.SDK.Interfaces.UI.Scenes;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.Interfaces.UI.Tasks.Filters;
-using TelvoLia.SDK.UI.Behaviours;
 using TelvoLia.SDK.UI.Collections;
 using TelvoLia.SDK.UI.Extensions;
-using TelvoLia.SDK.UI.Views.Tasks;
 
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks;
@@ -185,12 +177,12 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel, ISearc
         // The undecorated set holds the values the user chose. The decorated set is loaded next,
         // and those values are merged into it, so the dialog opens with the current choices. If
         // either load fails, no dialog is shown.
-        var currentFilterSetResult = await filtersSetProvider.GetFilterSet(decorate: false);
+        var currentFilterSetResult = await filtersSetProvider.GetFilterSet(skipExistingFilters: false);
         
         await currentFilterSetResult.Match(
             async currentFilterSet =>
             {
-                var actualFilterSetResult = await filtersSetProvider.GetFilterSet(decorate: true);
+                var actualFilterSetResult = await filtersSetProvider.GetFilterSet(skipExistingFilters: true);
                 
                 actualFilterSetResult.Match(actualFilterSet =>
                     {
@@ -279,7 +271,7 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel, ISearc
         TaskDefinitions.Iter(td => td.InvalidateAll());
         // Filters are rebuilt only when sync has finished, because other states may leave data
         // incomplete.
-        if (@event.State == SyncState.Finished)
+        if (@event.State == SyncState.Succeeded)
         {
             await RebuildFilters();
         }

@@ -9,10 +9,11 @@ using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.DTO.Entities.Tasks;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Extensions;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Forms;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
+using TelvoLia.SDK.Interfaces.Services.Tasks;
+using TelvoLia.SDK.Interfaces.Services.Users;
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks;
 
@@ -209,33 +210,6 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel
 
             OnPropertyChanged(nameof(TasksSortDirection));
         });
-    }
-
-    #endregion
-
-    #region Task definition
-
-    private ITaskDefinitionViewModel GetTaskDefinitionViewModel(
-        TaskDefinition model,
-        IEnumerable<MyTaskStatus> statuses,
-        IEnumerable<TaskDefinitionCustomProperty> customProperties,
-        IMyTasksViewModel tasksViewModel,
-        IFormViewModel? formViewModel)
-    {
-        // One view model is kept per TaskDefinitionId. An existing entry is updated in place with
-        // the new model, statuses and custom properties, so references held elsewhere remain
-        // valid; the form view model is used only when the entry is first created.
-        return _taskDefinitionViewModels.AddOrUpdate(
-            model.TaskDefinitionId,
-            tdId => _taskDefinitionFactory(model, statuses, customProperties, formViewModel),
-            (tdId, tdViewModel) =>
-            {
-                tdViewModel.Model = model;
-                tdViewModel.SetCustomProperties(customProperties);
-                tdViewModel.SetStatuses(statuses);
-
-                return tdViewModel;
-            });
     }
 
     #endregion

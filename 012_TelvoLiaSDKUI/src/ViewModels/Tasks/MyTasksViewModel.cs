@@ -8,18 +8,11 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using TelvoLia.SDK.Core;
-using TelvoLia.SDK.Core.Analytics;
-using TelvoLia.SDK.DAL.SyncBroker;
 using TelvoLia.SDK.DataModels;
-using TelvoLia.SDK.DataModels.Query;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Queries.DataModels;
 using TelvoLia.SDK.Events;
-using TelvoLia.SDK.Exceptions.Localizable;
-using TelvoLia.SDK.Exceptions.Localizable.Forms;
-using TelvoLia.SDK.Exceptions.Localizable.Tasks;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.Services;
 using TelvoLia.SDK.Interfaces.Services.Analytics;
@@ -31,12 +24,14 @@ using TelvoLia.SDK.Interfaces.Services.Tasks;
 using TelvoLia.SDK.Interfaces.Services.TaskManagement;
 using TelvoLia.SDK.Interfaces.Services.Users;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.Filters;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
-using TelvoLia.SDK.Localization;
 using TelvoLia.SDK.UI.Collections;
 using TelvoLia.SDK.UI.Commands;
-using TelvoLia.SDK.Utilities;
+using System.Collections.ObjectModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using TelvoLia.SDK.Interfaces.DataModels;
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks;
 
@@ -55,6 +50,71 @@ public partial class MyTasksViewModel :
     /// Allows one load of task types at a time.
     /// </summary>
     private readonly SemaphoreSlim TDLoadSemaphore = new(1, 1);
+    private readonly IMainNavigationService _navigationService;
+    private readonly TaskDefinitionFactory _taskDefinitionFactory;
+    private readonly MyTaskFactory _taskFactory;
+    private readonly IResponsesService _responsesService;
+    private readonly IFormsService _formsService;
+    private readonly ITasksManagementService _tasksManagementService;
+    private readonly IViewModelService _viewModelService;
+    private readonly IDomainDialogService _domainDialogService;
+    private readonly ReassignMyTaskVMFactory _reassignTaskVMFactory;
+    private readonly MyTasksFiltersVMFactory _tasksFilterVMFactory;
+    private readonly IFilterSetService<TasksFilterSet> _tasksFilterSetService;
+    private readonly IDataModelsService _dataModelsService;
+    private readonly IFeatureService _featureService;
+    private readonly ISettingsService _settingsService;
+    private readonly ISyncService _syncService;
+    private readonly ConcurrentDictionary<long, ITaskDefinitionViewModel> _tdViewModelsCache;
+    private readonly IDataModelQueryProcessor _queryProcessor;
+    internal static readonly double _gridColumnMeasureWidth;
+    private ThreadSafeObservableCollection<ITaskViewModel> _tasks;
+    private ITaskDefinitionViewModel _taskDefinitionFilterViewModel;
+    private ITaskViewModel _selectedTask;
+    private IPage _currentPage;
+    private Style _defaultGridCellStyle, _gridCellWithAlertIconStyle, _selectorGridCellStyle;
+    private Func<ITaskViewModel, bool> _filterByText;
+    private string _filterByTextPhrase;
+    private TasksSortFields _tasksSortField;
+    private TasksSortDirection _tasksSortDirection;
+    private string _tasksSortFieldCustomProperty, _tasksSortFieldCustomPropertyTitle;
+    private double _horizontalScrollBarMargin;
+    private bool _isCardView, _taskDetailsViewVisible, _tasksLoadInProgress, _allTasksSelected, _canUserReorderGridColumns, _isEmptySearchResult, viewScroledToEnd;
+    private bool _showShadowForFirstColumn, _showHorizontalShadow, _uploadActionIsInToolbarOverflow, _changeDueDateActionIsInToolbarOverflow, _changeStatusActionIsInToolbarOverflow, _unassignActionIsInToolbarOverflow;
+
+    public ITasksCardViewPage CardViewPage { get; set; }
+    public ITasksTableViewPage TableViewPage { get; set; }
+    public ITaskDefinitionViewModel AllTasksTD { get; set; }
+    public IBulkActionsViewModel BulkActionsViewModel { get; }
+    public IGetMoreViewModel GetMoreViewModel { get; }
+    public IFiltersSet FilterSet { get; private set; }
+    public ObservableCollection<DataGridColumn> Columns { get; private set; }
+    public ObservableCollection<ITaskDefinitionCustomPropertyViewModel> CustomProperties { get; private set; }
+    public ObservableCollection<ITaskDefinitionCustomPropertyViewModel> CustomPropertiesForCardView { get; private set; }
+    public ITaskDefinitionViewModel TaskDefinitionFilterViewModel { get => _taskDefinitionFilterViewModel; private set => _taskDefinitionFilterViewModel = value; }
+    public long TasksSortFieldCustomPropertyId { get; set; }
+    SemaphoreSlim ITasksViewModel.TDLoadSemaphore => TDLoadSemaphore;
+
+    public ICommand CloseTaskDetailsViewCommand { get; }
+    public ICommand ChangeSortFieldCommand { get; }
+    public ICommand ChangeSortDirectionCommand { get; }
+    public ICommand ToggleViewCommand { get; }
+    public ICommand NavigateLeftCommand { get; }
+    public ICommand NavigateRightCommand { get; }
+    public ICommand ToggleOpenTasksFilterCommand { get; }
+    public ICommand ToggleUnreadTasksFilterCommand { get; }
+    public ICommand ToggleNotUploadedTasksFilterCommand { get; }
+    public ICommand ToggleUnassignedTasksFilterCommand { get; }
+    public ICommand ToggleAssignedToMeTasksFilterCommand { get; }
+    public ICommand ToggleAssignedToOthersTasksFilterCommand { get; }
+    public ICommand ToggleOverdueTasksFilterCommand { get; }
+    public ICommand ToggleRecentTasksFilterCommand { get; }
+    public ICommand ToggleCreatedByMeTasksFilterCommand { get; }
+    public ICommand OpenFiltersDialogCommand { get; }
+    public ICommand ToggleSelectAllCommand { get; }
+    public ICommand SelectAllCommand { get; }
+    public ICommand SwitchToTeamTasksCommand { get; }
+    public ICommand SwitchToMyTasksCommand { get; }
 
     public MyTasksViewModel(
         IEventBus eventBus,
@@ -106,14 +166,14 @@ public partial class MyTasksViewModel :
         _settingsService = settingsService;
         _syncService = syncService;
 
-        // The paging view model takes GetPagingState as a callback, so paging state is read live
+        // The paging view model takes GetTasksCountState as a callback, so paging state is read live
         // from this instance each time it is needed.
-        GetMoreViewModel = getMoreViewModelFactory(GetPagingState);
+        GetMoreViewModel = getMoreViewModelFactory(GetTasksCountState);
         CanUserReorderGridColumns = true;
         // The property lookup cache is filled before the task collection and filters are set up.
         CreatePropertyInfoCache();
         // The task collection is created on the UI thread because it is bound to the view.
-        UIInvoke<ThreadSafeObservableCollection<ITaskViewModel>>(InitializeTasksCollection);
+        UIInvoke<ThreadSafeObservableCollection<ITaskViewModel>>(CreateTasksCollection);
         EventBus.Subscribe<ResponseListUpdated>(OnResponseListUpdated, SubscriptionLifetime.Scoped, UserContext);
         // Filters are reset before the stored settings are applied below.
         ResetTasksFilters(true);
@@ -152,21 +212,21 @@ public partial class MyTasksViewModel :
 
         SwitchToMyTasksCommand = new ActionCommand<ITasksViewModel>(SwitchToMyTasks, this, UICommands.SwitchToMyTasks);
         SwitchToTeamTasksCommand = new ActionCommand<ITasksViewModel>(SwitchToTeamTasks, this, UICommands.SwitchToTeamTasks);
-        ToggleViewCommand = new ParameteredRelayCommand<ITasksViewModel, bool>(ToggleView, this, UICommands.ToggleView);
-        ChangeSortFieldCommand = new ParameteredRelayCommand<ITasksViewModel, TasksSortFields>(ChangeSortField, this, UICommands.ChangeSortField);
-        ChangeSortDirectionCommand = new ParameteredRelayCommand<ITasksViewModel, TasksSortDirection>(ChangeSortDirection, this, UICommands.ChangeSortDirection);
-        CloseTaskDetailsViewCommand = new ActionCommand<ITasksViewModel>(CloseTaskDetailsView, this, UICommands.CloseTaskDetailsView);
-        ToggleOpenTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleOpenTasksFilter, this, UICommands.ToggleOpenTasksFilter);
-        ToggleUnreadTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleUnreadTasksFilter, this, UICommands.ToggleUnreadTasksFilter);
-        ToggleNotUploadedTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleNotUploadedTasksFilter, this, UICommands.ToggleNotUploadedTasksFilter);
-        ToggleOverdueTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleOverdueTasksFilter, this, UICommands.ToggleOverdueTasksFilter);
-        ToggleRecentTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleRecentTasksFilter, this, UICommands.ToggleRecentTasksFilter);
-        ToggleCreatedByMeTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleCreatedByMeTasksFilter, this, UICommands.ToggleCreatedByMeTasksFilter);
-        OpenFiltersDialogCommand = new ActionCommand<ITasksViewModel>(OpenFiltersDialog, this, UICommands.OpenFiltersDialog);
-        NavigateLeftCommand = new ActionCommand<ITasksViewModel>(NavigateLeft, this, UICommands.None);
-        NavigateRightCommand = new ActionCommand<ITasksViewModel>(NavigateRight, this, UICommands.None);
-        ToggleSelectAllCommand = new ActionCommand<ITasksViewModel>(ToggleSelectAll, this, UICommands.SelectAll);
-        SelectAllCommand = new ActionCommand<ITasksViewModel>(SelectAll, this, UICommands.SelectAll);
+        ToggleViewCommand = new ParameteredRelayCommand<ITasksViewModel, bool>(ToggleViewMode, this, UICommands.TasksToggleView);
+        ChangeSortFieldCommand = new ParameteredRelayCommand<ITasksViewModel, TasksSortFields>(ChangeSortField, this, UICommands.TasksChangeSortField);
+        ChangeSortDirectionCommand = new ParameteredRelayCommand<ITasksViewModel, TasksSortDirection>(ChangeSortDirection, this, UICommands.TasksChangeSortDirection);
+        CloseTaskDetailsViewCommand = new ActionCommand<ITasksViewModel>(CloseDetails, this, UICommands.TasksCloseTaskDetailsView);
+        ToggleOpenTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleOpenTasksFilter, this, UICommands.TasksToggleOpenFilter);
+        ToggleUnreadTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleUnreadTasksFilter, this, UICommands.TasksToggleUnreadFilter);
+        ToggleNotUploadedTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleNotUploadedTasksFilter, this, UICommands.TasksToggleNotUploadedFilter);
+        ToggleOverdueTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleOverdueTasksFilter, this, UICommands.TasksToggleOverdueFilter);
+        ToggleRecentTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleRecentTasksFilter, this, UICommands.TasksToggleRecentFilter);
+        ToggleCreatedByMeTasksFilterCommand = new ActionCommand<ITasksViewModel>(ToggleCreatedByMeTasksFilter, this, UICommands.TasksToggleCreatedByMeFilter);
+        OpenFiltersDialogCommand = new ActionCommand<ITasksViewModel>(OpenFiltersDialog, this, UICommands.TasksOpenFiltersDialog);
+        NavigateLeftCommand = new ActionCommand<ITasksViewModel>(NavigateLeft, this, UICommands.Unknown);
+        NavigateRightCommand = new ActionCommand<ITasksViewModel>(NavigateRight, this, UICommands.Unknown);
+        ToggleSelectAllCommand = new ActionCommand<ITasksViewModel>(ApplySelectAll, this, UICommands.TasksToggleSelectAll);
+        SelectAllCommand = new ActionCommand<ITasksViewModel>(SelectAllTasks, this, UICommands.TasksSelectAll);
 
         // Every subscription is scoped to the user context, so handlers stop with that context.
         // ViewModeToggled also passes a predicate, so only toggles for the task view reach
@@ -176,7 +236,7 @@ public partial class MyTasksViewModel :
             .Subscribe<ShowRecentTasksRequested>(OnShowRecentTasksRequested, SubscriptionLifetime.Scoped, UserContext)
             .Subscribe<TaskUnSelected>(OnTaskUnSelected, SubscriptionLifetime.Scoped, UserContext)
             .Subscribe<TasksViewStateChanged>(OnTasksViewStateChanged, SubscriptionLifetime.Scoped, UserContext)
-            .Subscribe<ViewModeToggled>(OnViewModeToggled, IsViewModeToggledForTasks, SubscriptionLifetime.Scoped, UserContext)
+            .Subscribe<ViewModeToggled>(OnViewModeToggled, ShouldHandleViewModeToggled, SubscriptionLifetime.Scoped, UserContext)
             .Subscribe<TaskUploaded>(OnTaskUploaded, SubscriptionLifetime.Scoped, UserContext)
             .Subscribe<TaskStatusChanged>(OnTaskStatusChanged, SubscriptionLifetime.Scoped, UserContext)
             .Subscribe<SelectedTaskDefinitionChanged>(OnSelectedTaskDefinitionChanged, SubscriptionLifetime.Scoped, UserContext)
@@ -184,10 +244,16 @@ public partial class MyTasksViewModel :
             .Subscribe<LanguageChanged>(OnLanguageChanged, SubscriptionLifetime.Scoped, UserContext)
             .Subscribe<TasksViewScrollStateChanged>(OnTasksViewScrollStateChanged, SubscriptionLifetime.Scoped, UserContext)
             .Subscribe<TabsMetadataLoaded>(OnTabsMetadataLoaded, SubscriptionLifetime.Scoped, UserContext);
-        // InitializeView is queued last, after the subscriptions are in place, so events raised
+        // SubscribeToMainWindowStateChanged is queued last, after the subscriptions are in place, so events raised
         // during initialisation are handled.
-        UIInvoke(InitializeView);
+        UIInvoke(SubscribeToMainWindowStateChanged);
     }
+
+    // Own tasks cannot be assigned to oneself in bulk, so that action does nothing.
+    private Task DefaultBulkAction(ITaskViewModel task, CancellationToken cancellationToken) => Task.CompletedTask;
+
+    // The processor finishes off the UI thread; the lists are then sorted and filtered again.
+    private void DefaultBulkActionCallback() => UIInvoke(UpdateSortingOnViews);
 
     public void SetTaskDefinitionFilterViewModel(ITaskDefinitionViewModel taskDefinitionViewModel) =>
         _taskDefinitionFilterViewModel =

@@ -11,7 +11,6 @@ using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.DataModels;
 using TelvoLia.SDK.DTO.Entities;
 using TelvoLia.SDK.DTO.Entities.Tasks;
-using TelvoLia.SDK.DTO.Entities.Tasks.Actions.ResourceSelection;
 using TelvoLia.SDK.DTO.Extensions;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces;
@@ -24,8 +23,8 @@ using TelvoLia.SDK.UI.Collections;
 using TelvoLia.SDK.UI.Commands;
 using TelvoLia.SDK.UI.Extensions;
 using TelvoLia.SDK.UI.Views.Dialogs;
-using TelvoLia.SDK.UI.Views.Tasks;
 using static LanguageExt.Prelude;
+using Serilog;
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks
 {
@@ -100,7 +99,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 _filterAssigneeViewModel.SaveFilterState();
                 if (_domainDialogService.ShowFilterAssigneeDialog(_filterAssigneeViewModel))
                     StartLoadContent();
-            }, Some<IReassignTaskViewModel>(this), UICommands.ReassignTaskOpenAssigneeFilterDialog);
+            }, Some<IReassignTaskViewModel>(this), UICommands.OpenAssigneeFilterDialog);
 
             ClearAllFiltersCommand = new ActionCommand<IReassignTaskViewModel>(() =>
             {
@@ -108,7 +107,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 // selected values and the next load is unfiltered.
                 _filterAssigneeViewModel.ClearAllFiltersCommand.Execute(this);
                 StartLoadContent();
-            }, Some<IReassignTaskViewModel>(this), UICommands.ReassignTaskClearAllFilters);
+            }, Some<IReassignTaskViewModel>(this), UICommands.ClearAllFilters);
             _confirmationAction = confirmationAction;
         }
 
@@ -124,7 +123,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
             {
                 // Set before the first await, so the value is already known when ShowDialogEx
                 // returns, even if the confirmation action is still running.
-                dialogResult = buttonKind == CustomDialogButtonKind.Ok;
+                dialogResult = buttonKind == CustomDialogButtonKind.POSITIVE;
                 // CurrentAssignee is assumed non-null here; the change button is enabled only when
                 // an assignee is selected.
                 await _confirmationAction.Invoke(buttonKind, CurrentAssignee.AssigneeId);
@@ -146,10 +145,10 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
         private static CustomDialogRequest GetReassignConfirmationDialogRequest(string label)
         {
             return new CustomDialogRequest(ResourceHandler.GetResource<string>("ReassignTaskDialog.DialogTitle"), label,
-                new CustomDialogButton(CustomDialogButtonKind.Ok,
+                new CustomDialogButton(CustomDialogButtonKind.POSITIVE,
                     ResourceHandler.GetResource<string>("ReassignTaskDialog.ReassignButtonLabel"), true),
-                new CustomDialogButton(CustomDialogButtonKind.Cancel,
-                    ResourceHandler.GetResource<string>("ReassignTaskDialog.CancelButtonLabel")));
+                new CustomDialogButton(CustomDialogButtonKind.NEUTRAL,
+                    ResourceHandler.GetResource<string>("ReassignTaskDialog.CancelButtonLabel"), false));
         }
 
         private async Task StartLoadContent()
@@ -321,7 +320,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                             new QueryFilter
                             {
                                 ColumnId = $"{a.ColumnId}",
-                                Operator = Operators.Equal,
+                                Operator = Operators.Equals,
                                 Value = new List<string> { a.SelectedValue.Value },
                                 IsCaseSensitive = true
                             }).ToArray()
@@ -374,7 +373,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 // Clicking a row sets the parent's CurrentAssignee, which unchecks the previous
                 // row.
                 CurrentAssigneeChangedCommand = new RelayCommand<IAssigneeViewModel>(a => parentViewModel.CurrentAssignee = a,
-                    Some<IAssigneeViewModel>(this), UICommands.ReassignTaskAssigneeChanged);
+                    new LanguageExt.Some<IAssigneeViewModel>(this), UICommands.CurrentAssigneeChanged);
             }
 
             protected override ILogger CreateLogger(ILogger parentLogger) => parentLogger;

@@ -6,14 +6,13 @@ using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities.Tasks;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.DataModels;
-using TelvoLia.SDK.Interfaces.DataModels.DataViews;
 using TelvoLia.SDK.Interfaces.Services;
 using TelvoLia.SDK.Interfaces.Services.DataModels;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.UI.Commands;
-using TelvoLia.SDK.UI.Views.Universe.DataModel.DataView;
 using static LanguageExt.Prelude;
+using Serilog;
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks;
 
@@ -58,7 +57,7 @@ public class TaskDefinitionCustomPropertyViewModel : ViewModelBase, ITaskDefinit
                 TasksSortFieldCustomProperty = _tasksViewModel.TasksSortFieldCustomProperty
             });
             _tasksViewModel.UpdateSortingOnViews();
-        }, Some<ITaskDefinitionCustomPropertyViewModel>(this), UICommands.TaskDefinitionCustomPropertiesChangeSortFieldForColor);
+        }, Some<ITaskDefinitionCustomPropertyViewModel>(this), UICommands.TaskDefinitionCustomPropertyChangeSortField);
     }
 
     /// <summary>

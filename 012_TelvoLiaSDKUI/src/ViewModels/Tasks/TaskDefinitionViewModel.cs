@@ -252,7 +252,7 @@ public class
                 return true;
             }
 
-            return FormViewModel != null && FormViewModel.Model.Status == FormStatus.Offline;
+            return FormViewModel != null && FormViewModel.Model.Status == FormStatus.Incomplete;
         }
     }
     

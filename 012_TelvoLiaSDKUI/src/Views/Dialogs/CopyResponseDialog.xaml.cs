@@ -65,9 +65,9 @@ namespace TelvoLia.SDK.UI.Views.Dialogs
 
         private void SubscribeEvents()
         {
-            ViewModel.EventBus.Subscribe<ResponseCopyCancelled>(OnResponseCopyCanceled, SubscriptionLifetime.CallingScope, ViewModel.UserContext);
-            ViewModel.EventBus.Subscribe<ResponseCopyFailed>(OnResponseCopyFailed, SubscriptionLifetime.CallingScope, ViewModel.UserContext);
-            ViewModel.EventBus.Subscribe<ResponseCopyCompleted>(OnResponseCopyCompleted, SubscriptionLifetime.CallingScope, ViewModel.UserContext);
+            ViewModel.EventBus.Subscribe<ResponseCopyCancelled>(OnResponseCopyCanceled, SubscriptionLifetime.Scoped, ViewModel.UserContext);
+            ViewModel.EventBus.Subscribe<ResponseCopyFailed>(OnResponseCopyFailed, SubscriptionLifetime.Scoped, ViewModel.UserContext);
+            ViewModel.EventBus.Subscribe<ResponseCopyCompleted>(OnResponseCopyCompleted, SubscriptionLifetime.Scoped, ViewModel.UserContext);
         }
 
         private void UnsubscribeEvents()

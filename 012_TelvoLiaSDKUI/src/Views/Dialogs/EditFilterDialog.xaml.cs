@@ -23,7 +23,7 @@ namespace TelvoLia.SDK.UI.Views.Dialogs
 
             // The subscription is tied to the user context and ends after one delivered
             // CloseEditDialog.
-            model.EventBus.Subscribe<CloseEditDialog>(OnCloseDialog, SubscriptionLifetime.UntilDelivered, model.UserContext);
+            model.EventBus.Subscribe<CloseEditDialog>(OnCloseDialog, SubscriptionLifetime.OneTime, model.UserContext);
             this.Deactivated += EditFilterDialog_Deactivated;
             
         }

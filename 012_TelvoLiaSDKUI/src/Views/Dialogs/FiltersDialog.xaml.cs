@@ -26,7 +26,7 @@ namespace TelvoLia.SDK.UI.Views.Dialogs
 
             this.DataContext = filtersViewModel;
 
-            FiltersViewModel.EventBus.Subscribe<FiltersDialogCloseRequested>(OnCloseDialog, SubscriptionLifetime.UntilDelivered, FiltersViewModel.UserContext);
+            FiltersViewModel.EventBus.Subscribe<FiltersDialogCloseRequested>(OnCloseDialog, SubscriptionLifetime.OneTime, FiltersViewModel.UserContext);
             // The filter page is built only after the data has loaded, on the UI thread. Until
             // then the frame is empty and _filterPage is null.
             FiltersViewModel.EventBus.Subscribe<FiltersDataLoaded>(@event => FiltersViewModel.UIInvoke(() =>

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using LanguageExt;
 using TelvoLia.SDK.Interfaces.UI;
-using TelvoLia.SDK.Interfaces.UI.Helper;
-using TelvoLia.SDK.UI.ViewModels.Helper;
 
 namespace TelvoLia.SDK.UI.Views.Dialogs;
 

@@ -17,7 +17,7 @@ namespace TelvoLia.SDK.UI.Views.Dialogs
             DataContext = ViewModel = viewModel;
             // Scrolling to the current assignee waits for the contacts-loaded event; the
             // subscription is tied to the view model as its lifetime scope.
-            ViewModel.EventBus.Subscribe<ReassignContactsLoadCompleted>(OnContentLoadCompleted, SubscriptionLifetime.Resource, lifetimeScope: ViewModel);
+            ViewModel.EventBus.Subscribe<ReassignContactsLoadCompleted>(OnContentLoadCompleted, SubscriptionLifetime.Scoped, scope: ViewModel);
         }
 
         public long AssigneeId => ViewModel.CurrentAssignee.AssigneeId;

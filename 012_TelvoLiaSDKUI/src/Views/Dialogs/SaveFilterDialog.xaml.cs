@@ -18,7 +18,7 @@ namespace TelvoLia.SDK.UI.Views.Dialogs
             DataContext = SaveFilterViewModel = saveFilterViewModel;
             // The subscription's lifetime is scoped to UserContext, not to this dialog, so
             // OnCloseDialog unsubscribes itself explicitly.
-            saveFilterViewModel.EventBus.Subscribe<CloseSaveFilterDialog>(OnCloseDialog, SubscriptionLifetime.Resource, lifetimeScope: saveFilterViewModel.UserContext);
+            saveFilterViewModel.EventBus.Subscribe<CloseSaveFilterDialog>(OnCloseDialog, SubscriptionLifetime.Scoped, scope: saveFilterViewModel.UserContext);
         }
 
         private void OnCloseDialog(CloseSaveFilterDialog @event)

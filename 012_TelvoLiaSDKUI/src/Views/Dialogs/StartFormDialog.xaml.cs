@@ -19,8 +19,8 @@ namespace TelvoLia.SDK.UI.Views.Dialogs
 
             // Both subscriptions are Forever with no scope, so they stay registered until
             // UnsubscribeEvents runs after a start or cancel request.
-            ViewModel.EventBus.Subscribe<StartSelectedFormRequested>(OnStartSelectedFormRequested, SubscriptionLifetime.Forever, lifetimeScope: null);
-            ViewModel.EventBus.Subscribe<StartFormCancelRequested>(OnStartFormCancelRequested, SubscriptionLifetime.Forever, lifetimeScope: null);
+            ViewModel.EventBus.Subscribe<StartSelectedFormRequested>(OnStartSelectedFormRequested, SubscriptionLifetime.Permanent, scope: null);
+            ViewModel.EventBus.Subscribe<StartFormCancelRequested>(OnStartFormCancelRequested, SubscriptionLifetime.Permanent, scope: null);
         }
 
         private void OnStartSelectedFormRequested(StartSelectedFormRequested @event)

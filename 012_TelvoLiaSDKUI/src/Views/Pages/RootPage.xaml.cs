@@ -41,7 +41,7 @@ namespace TelvoLia.SDK.UI.Views.Pages
             // Application-lifetime handlers take no user context; scoped handlers are tied to
             // ViewModel.UserContext.
             ViewModel.EventBus
-                .Subscribe<AppInitialNavigationCompleted>(OnInitialNavgigationCompleted, SubscriptionLifetime.Application, null)
+                .Subscribe<AppInitialNavigationCompleted>(OnInitialNavgigationCompleted, SubscriptionLifetime.Permanent, null)
                 .Subscribe<SyncCalloutStateChangeRequested>(
                     @event => ViewModel.UIInvoke(() => syncCallout.IsOpen = @event.IsOpen),
                     SubscriptionLifetime.Scoped, ViewModel.UserContext)
@@ -65,7 +65,7 @@ namespace TelvoLia.SDK.UI.Views.Pages
                     SubscriptionLifetime.Scoped, ViewModel.UserContext)
                 .Subscribe<GlobalCancellationRequested>(
                     @event => ViewModel.UIInvoke<object>(() => DataContext = null),
-                    SubscriptionLifetime.Application, null);
+                    SubscriptionLifetime.Permanent, null);
 
             // Initial navigation is requested last, after all subscriptions exist, so events it
             // raises reach the handlers above.

@@ -24,6 +24,7 @@ using TelvoLia.SDK.Interfaces.DAL;
 using TelvoLia.SDK.Interfaces.UI.Forms;
 using TelvoLia.SDK.UI.Voting;
 using LanguageExt.UnsafeValueAccess;
+using Serilog;
 using static LanguageExt.Prelude;
 
 namespace TelvoLia.SDK.UI.Views.Pages;
@@ -67,10 +68,10 @@ public partial class VotingPage : Page, INotifyPropertyChanged, IDisposable, IVo
         WpfWebView.ShowNativeSpinner = !formResponseViewModel.FormViewModel.NativeVotingConfig.DoNotShowNativeSpinner;
         // Subscriptions live as long as this page instance. VotingStateChanged is filtered by
         // InstanceHash so that only state changes from this page's own WpfWebView are handled.
-        eventBus.Subscribe<FileSavedFromVoting>(OnFileSavedFromVoting, SubscriptionLifetime.PageInstance, WpfWebView.UserContext)
-                .Subscribe<VotingStateChanged>(OnVotingStateChanged, @event => @event.InstanceHash == WpfWebView.GetHashCode(), SubscriptionLifetime.PageInstance, WpfWebView)
-                .Subscribe<GotoGallery>(GotoGallery, SubscriptionLifetime.PageInstance, WpfWebView.UserContext)
-                .Subscribe<BackFromGallery>(BackFromGallery, SubscriptionLifetime.PageInstance, WpfWebView.UserContext);
+        eventBus.Subscribe<FileSavedFromVoting>(OnFileSavedFromVoting, SubscriptionLifetime.Scoped, WpfWebView.UserContext)
+                .Subscribe<VotingStateChanged>(OnVotingStateChanged, @event => @event.InstanceHash == WpfWebView.GetHashCode(), SubscriptionLifetime.Scoped, WpfWebView)
+                .Subscribe<GotoGallery>(GotoGallery, SubscriptionLifetime.Scoped, WpfWebView.UserContext)
+                .Subscribe<BackFromGallery>(BackFromGallery, SubscriptionLifetime.Scoped, WpfWebView.UserContext);
 
         // The gallery frame keeps its own journal, so its back entries stay apart from the host
         // navigation service.
@@ -85,7 +86,7 @@ public partial class VotingPage : Page, INotifyPropertyChanged, IDisposable, IVo
     {
         await WpfWebView.UIInvokeAsync(() => WpfWebView.IsLoading = @event.State == VotingState.Loading);
 
-        if (@event.State == VotingState.HasExited)
+        if (@event.State == VotingState.Closed)
         {
             WpfWebView.EventBus.Unsubscribe<FileSavedFromVoting>(OnFileSavedFromVoting);
             WpfWebView.EventBus.Unsubscribe<VotingStateChanged>(OnVotingStateChanged);

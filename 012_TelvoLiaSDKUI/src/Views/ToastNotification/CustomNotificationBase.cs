@@ -7,7 +7,6 @@ using System.Windows;
 using LanguageExt;
 using ToastNotifications.Core;
 using TelvoLia.SDK.UI.Properties;
-using TelvoLia.SDK.UI.Views.ToastNotification.View;
 
 #endregion
 

@@ -132,7 +132,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                 // Refresh all filters
                 InvalidateAll();
                 CalculateAffectedTasks();
-            }, @event => !_filtersProcessingInProgress, SubscriptionLifetime.UntilDisposed, this);
+            }, @event => !_filtersProcessingInProgress, SubscriptionLifetime.Scoped, this);
             
             // Do not await this
             Task.Run(async ()=>
@@ -174,8 +174,8 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                 {
                     EventBus.Publish(new FiltersDialogCloseRequested(false));
                 }
-            }, this, UICommands.ApplyFilters);
-            CancelCommand = new ActionCommand<IFiltersViewModel>(()=> EventBus.Publish(new FiltersDialogCloseRequested(false)), this, UICommands.CancelFilters);
+            }, this, UICommands.ManagedFiltersDialogApply);
+            CancelCommand = new ActionCommand<IFiltersViewModel>(()=> EventBus.Publish(new FiltersDialogCloseRequested(false)), this, UICommands.ManagedFiltersDialogCancel);
             ClearAllFilterCommand = new ActionCommand<IFiltersViewModel>(() =>
             {
                 try
@@ -199,15 +199,15 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                     Logger,
                     _tasksViewModel.SelectedTaskDefinition.TaskDefinitionId,
                     normalizedFilterSet,
-                    isFilterSetExists: async (title, tdId) => await _filterSetService.IsFilterSetExists(tdId,title),
-                    saveNewFilterSet: async (tdId, title, filterSet) => await _filterSetService.SaveNewFilterSet(new ManagedTasksFilterSet()
+                    checkForExistance: async (title, tdId) => await _filterSetService.IsFilterSetExists(tdId,title),
+                    saveFilterSet: async (tdId, title, filterSet) => await _filterSetService.SaveNewFilterSet(new ManagedTasksFilterSet()
                     {
                         TaskDefinitionId = tdId,
                         Title = title,
                         FilterSet = filterSet
                     }))
                 );
-            }, this, UICommands.SaveFilter);
+            }, this, UICommands.ManagedFiltersDialogOpenSaveFilterDialog);
             EditFilterCommand = new ParameteredRelayCommand<IFiltersViewModel, ISavedFilterViewModel>(async  model =>
            {
                DataLoadCompleted = false;
@@ -232,7 +232,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                         var filterItemViewModel = new FilterItemViewModel(EventBus,
                             UserContext,
                             Logger,
-                            currentFilterSet, shouldUseIsQuickProperty: true);
+                            currentFilterSet, isManaged: true);
                         var editFilterViewModel = _editFilterVMFactory(_tasksViewModel,
                             filterItemViewModel,
                             model,
@@ -257,7 +257,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                {
                    DataLoadCompleted = true;
                }
-            }, this, UICommands.EditFilter);
+            }, this, UICommands.ManagedFiltersDialogEditSavedFilter);
             
             DeleteFilterCommand = new ParameteredRelayCommand<IFiltersViewModel, ISavedFilterViewModel>(async model =>
             {
@@ -266,7 +266,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                 SavedFilters.Remove(model);
                 if(isSelected)
                     SavedFilters.HeadOrNone().IfSome(filterSet => filterSet.IsSelected = true);
-            }, this, UICommands.DeleteFilter);
+            }, this, UICommands.ManagedFiltersDialogDeleteSavedFilter);
             SaveCurrentFilterCommand = new ParameteredRelayCommand<IFiltersViewModel, ISavedFilterViewModel>(async model =>
             {
                 var filterSet = JsonConvert.DeserializeObject<FilterSet>(model.TasksFilterSet.FilterSet,
@@ -279,15 +279,15 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                     Logger,
                     _tasksViewModel.SelectedTaskDefinition.TaskDefinitionId,
                     filterSet,
-                    isFilterSetExists: async (title, tdId) => await _filterSetService.IsFilterSetExists(tdId,title),
-                    saveNewFilterSet: async (tdId, title, filterSet) => await _filterSetService.SaveNewFilterSet(new ManagedTasksFilterSet()
+                    checkForExistance: async (title, tdId) => await _filterSetService.IsFilterSetExists(tdId,title),
+                    saveFilterSet: async (tdId, title, filterSet) => await _filterSetService.SaveNewFilterSet(new ManagedTasksFilterSet()
                     {
                         TaskDefinitionId = tdId,
                         Title = title,
                         FilterSet = filterSet
                     }))))
                     await LoadSavedFilters();
-            }, this, UICommands.SaveCurrentFilter);
+            }, this, UICommands.ManagedFiltersDialogSaveCurrentFilter);
             CalculateAffectedTasks();
         }
         public async Task LoadSavedFilters()
@@ -368,15 +368,15 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                         var managementRules = await _apiGW.GetTaskDefinitionsManagementRulesAsync(Logger, 
                             new TaskDefinitionIdsDTO(taskDefinitions.Map(td => td.TaskDefinitionId).ToArray(), true), 
                             CancellationTokenSource?.Token ?? CancellationToken.None);
-                        var statuses = taskDefinitions.Bind(tdDTO => tdDTO.Statuses.Values).TaskStatusesToDTOs();
+                        var statuses = DTOTransformations.TaskStatusesToDTOs(taskDefinitions.Bind(tdDTO => tdDTO.Statuses.Values));
                         var filterSet = FilterSet.Clone() as FilterSet;
                         filterSet.Filters = FilterItemViewModel.GetFilters(false);
                         var filterDTO = ManagedTasksSearchBuilder.GetFilterDTO(_userService.SyncSettings.Match(a => a.ContactId, () => 0),
-                            selectedTD.GetTdIdsToRequest(taskDefinitions.Map(a => a.TaskDefinitionId).ToArray(), filterSet, _featureService.IsFeatureAvaiable(AppFeatures.TaskManagementEmployees)),
+                            selectedTD.GetTdIdsToRequest(taskDefinitions.Map(a => a.TaskDefinitionId).ToArray(), filterSet, _featureService.IsFeatureAvaiable(AppFeatures.TD_filtering_windows_opx485)),
                             managementRules, statuses,
                             filterSet, string.Empty);
                         var tasksDto = await _apiGW.GetManagedTasksAsync(Logger,
-                            new TasksSearchDTO(filterDTO, Array.Empty<TasksSearchSortDTO>(), int.MaxValue, 0),
+                            new TasksSearchDTO(filterDTO, System.Array.Empty<TasksSearchSortDTO>(), int.MaxValue, 0),
                             CancellationTokenSource?.Token ?? CancellationToken.None);
                         AffectedTasks = tasksDto.Total;
                     }

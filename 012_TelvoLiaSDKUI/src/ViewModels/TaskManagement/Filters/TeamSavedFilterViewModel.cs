@@ -107,7 +107,7 @@ public class TeamSavedFilterViewModel : ViewModelBase, ISavedFilterViewModel {
                             taskDefinitionsDto.TaskDefinitions.Map(a =>
                                 a.Id).ToArray(),
                             filterSet!,
-                            _featureService.IsFeatureAvaiable(AppFeatures.Investigators)),
+                            _featureService.IsFeatureAvaiable(AppFeatures.TD_filtering_windows_opx485)),
                         managementRules,
                         statuses,
                         filterSet,

@@ -27,7 +27,7 @@ public class DateTaskFilterViewModel : TaskFilterViewModelBase, IDateTaskFilterV
         PropertyId = filter.PropertyId;
         _label = filter.Label;
         // A missing kind defaults to All, which makes the filter empty.
-        DateFilterKind = filter.DateFilterKind.Match(a => a, () => DateFilterType.All);
+        DateFilterKind = filter.DateFilterKind.Match(a => a, () => DateFilterType.None);
         // These assignments run after DateFilterKind is set. For a non-Custom kind the setter
         // clears the range first, so any stored From/To are restored again here.
         filter.From.IfSome(a => RangeFrom = a);
@@ -35,7 +35,7 @@ public class DateTaskFilterViewModel : TaskFilterViewModelBase, IDateTaskFilterV
     }
 
     public override TaskFilterType FilterType => TaskFilterType.Date;
-    public override bool IsEmpty => DateFilterKind == DateFilterType.All;
+    public override bool IsEmpty => DateFilterKind == DateFilterType.None;
     public override string Label => _label;
 
     public DateFilterType DateFilterKind
@@ -46,7 +46,7 @@ public class DateTaskFilterViewModel : TaskFilterViewModelBase, IDateTaskFilterV
             _dateFilterKind = value;
             _filter.DateFilterKind = value;
             // Only the Custom kind keeps an explicit range, and switching away discards it.
-            if (_dateFilterKind != DateFilterType.Custom)
+            if (_dateFilterKind != DateFilterType.Range)
             {
                 RangeFrom = null;
                 RangeTo = null;
@@ -97,7 +97,7 @@ public class DateTaskFilterViewModel : TaskFilterViewModelBase, IDateTaskFilterV
         RangeFrom = null;
         RangeTo = null;
         // Setting the kind last publishes a final change event with an already-cleared range.
-        DateFilterKind = DateFilterType.All;
+        DateFilterKind = DateFilterType.None;
     }
 
     public override object GetConfiguration() => throw new NotImplementedException("GetConfiguration is not supported in DateTaskFilterViewModel");

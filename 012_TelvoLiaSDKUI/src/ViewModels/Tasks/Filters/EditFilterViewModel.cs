@@ -48,14 +48,14 @@ public class EditFilterViewModel : ViewModelBase, IEditFilterViewModel
 
         ClearAllFilterCommand = new ActionCommand<IEditFilterViewModel>(() => FilterItemViewModel.ClearAll(),
             this,
-            UICommands.ClearAllTaskFiltersCommand);
+            UICommands.EditFilterDialogClearAll);
                                                                           
 
         SaveFilterCommand = new ActionCommand<IEditFilterViewModel>(
             async () =>
             {
                 Logger.Debug("Save Filter Command for {FilterType} {Filter})",
-                    FilterItemViewModel.FilterSet.Type,
+                    FilterItemViewModel.FilterSet.GetType().Name,
                     JsonConvert.SerializeObject(FilterItemViewModel.FilterSet));
 
                 // The filters are refreshed from the editor before serializing. The debug log
@@ -74,7 +74,7 @@ public class EditFilterViewModel : ViewModelBase, IEditFilterViewModel
                 EventBus.Publish(new CloseEditDialog(true));
             },
             this,
-            UICommands.SaveTaskFilterCommand);
+            UICommands.EditFilterDialogSave);
 
         SaveAsFilterCommand = new ActionCommand<IEditFilterViewModel>(
             () =>
@@ -95,7 +95,7 @@ public class EditFilterViewModel : ViewModelBase, IEditFilterViewModel
                 _domainDialogService.ShowSaveFiltersDialog(saveFilterViewModel);
             },
             this,
-            UICommands.SaveTaskFilterAsCommand);
+            UICommands.EditFilterDialogSaveAs);
 
         CancelCommand = new ActionCommand<IEditFilterViewModel>(
             () =>
@@ -104,7 +104,7 @@ public class EditFilterViewModel : ViewModelBase, IEditFilterViewModel
                 EventBus.Publish(new CloseEditDialog(false));
             },
             this,
-            UICommands.CancelTaskFilterCommand);
+            UICommands.EditFilterDialogCancel);
     }
 
     protected override ILogger CreateLogger(ILogger parentLogger) => parentLogger;

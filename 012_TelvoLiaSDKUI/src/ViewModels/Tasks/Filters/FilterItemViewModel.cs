@@ -47,7 +47,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
                                                                                        EventBus.Publish(new TaskFilterParameterChanged());
                                                                                    },
                                                                                    this,
-                                                                                   UICommands.OfflineTaskFilterOpenChange
+                                                                                   UICommands.TasksToggleOpenFilter
                                                                                   );
 
             ToggleUnreadTasksFilterCommand = new ActionCommand<IFilterItemViewModel>(() =>
@@ -56,7 +56,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
                                                                                          EventBus.Publish(new TaskFilterParameterChanged());
                                                                                      },
                                                                                      this,
-                                                                                     UICommands.OfflineTaskFilterUnreadChange
+                                                                                     UICommands.TasksToggleUnreadFilter
                                                                                     );
 
             ToggleNotUploadedTasksFilterCommand = new ActionCommand<IFilterItemViewModel>(() =>
@@ -65,7 +65,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
                                                                                                   EventBus.Publish(new TaskFilterParameterChanged());
                                                                                               },
                                                                                               this,
-                                                                                              UICommands.OfflineTaskFilterDraftChange
+                                                                                              UICommands.TasksToggleNotUploadedFilter
                                                                                              );
 
             ToggleOverdueTasksFilterCommand = new ActionCommand<IFilterItemViewModel>(() =>
@@ -74,7 +74,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
                                                                                           EventBus.Publish(new TaskFilterParameterChanged());
                                                                                       },
                                                                                       this,
-                                                                                      UICommands.OfflineTaskFilterOverdueChange
+                                                                                      UICommands.TasksToggleOverdueFilter
                                                                                      );
 
             ToggleUnassignedTasksFilterCommand = new ActionCommand<IFilterItemViewModel>(() =>
@@ -83,7 +83,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
                                                                                              EventBus.Publish(new TaskFilterParameterChanged());
                                                                                          },
                                                                                          this,
-                                                                                         UICommands.OfflineTaskFilterUnassignedChange
+                                                                                         UICommands.TasksToggleUnassignedFilter
                                                                                         );
 
             ToggleAssignedToMeTasksFilterCommand = new ActionCommand<IFilterItemViewModel>(() =>
@@ -92,7 +92,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
                                                                                                EventBus.Publish(new TaskFilterParameterChanged());
                                                                                            },
                                                                                            this,
-                                                                                           UICommands.OfflineTaskFilterAssignedToMeChange
+                                                                                           UICommands.TasksToggleAssignedToMeFilter
                                                                                           );
 
             ToggleAssignedToOthersTasksFilterCommand = new ActionCommand<IFilterItemViewModel>(() =>
@@ -101,7 +101,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
                                                                                                    EventBus.Publish(new TaskFilterParameterChanged());
                                                                                                },
                                                                                                this,
-                                                                                               UICommands.OfflineTaskFilterAssignedToOtherChange
+                                                                                               UICommands.TasksToggleAssignedToOthersFilter
                                                                                               );
 
             ToggleCreatedByMeTasksFilterCommand = new ActionCommand<IFilterItemViewModel>(() =>
@@ -110,7 +110,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
                                                                                               EventBus.Publish(new TaskFilterParameterChanged());
                                                                                           },
                                                                                           this,
-                                                                                          UICommands.OfflineTaskFilterAssignedByMeChange
+                                                                                          UICommands.TasksToggleCreatedByMeFilter
                                                                                          );
 
             ToggleRecentTasksFilterCommand = new ActionCommand<IFilterItemViewModel>(() =>
@@ -121,13 +121,13 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
                                                                                          EventBus.Publish(new TaskFilterParameterChanged());
                                                                                      },
                                                                                      this,
-                                                                                     UICommands.OfflineTaskFilterAssignedByMeChange
+                                                                                     UICommands.TasksToggleRecentFilter
                                                                                     );
 
             // Clear runs with the command parameter, so the clearing it does depends on that
             // parameter's type; a parameter that is neither a value collection nor a filter view
             // model does nothing.
-            ClearFilterCommand = new ParameteredRelayCommand<IFilterItemViewModel, object>(Clear, this, UICommands.OfflineTaskFilterClearAll);
+            ClearFilterCommand = new ParameteredRelayCommand<IFilterItemViewModel, object>(Clear, this, UICommands.FiltersDialogClearFilter);
         }
 	
         /// <inheritdoc />

@@ -95,7 +95,7 @@ public class FiltersViewModel : ViewModelBase, IMyTasksFiltersViewModel
         IFiltersSet filterSet) 
         : base(eventBus, userContext, logger)
     {
-        FilterItemViewModel = new FilterItemViewModel(eventBus, UserContext, logger, filterSet, isInsideFilterSet: false);
+        FilterItemViewModel = new FilterItemViewModel(eventBus, UserContext, logger, filterSet, isManaged: false);
         _tasksViewModel = tasksViewModel;
         _domainDialogService = domainDialogService;
         _editFilterVMFactory = editFilterVMFactory;
@@ -105,15 +105,15 @@ public class FiltersViewModel : ViewModelBase, IMyTasksFiltersViewModel
         {
             Apply();
             EventBus.Publish(new FiltersDialogCloseRequested(true));
-        }, new Some<IFiltersViewModel>(this), UICommands.ApplyFilterCommand);
+        }, new Some<IFiltersViewModel>(this), UICommands.FiltersDialogApply);
 
         CancelCommand = new ActionCommand<IFiltersViewModel>(
-            () => { EventBus.Publish(new FiltersDialogCloseRequested(false)); }, new Some<IFiltersViewModel>(this), UICommands.CloseFilterCommand);
+            () => { EventBus.Publish(new FiltersDialogCloseRequested(false)); }, new Some<IFiltersViewModel>(this), UICommands.FiltersDialogCancel);
 
         ClearAllFilterCommand = new ActionCommand<IFiltersViewModel>(() =>
         {
             FilterItemViewModel.ClearAll();
-        }, new Some<IFiltersViewModel>(this), UICommands.ClearAllFilterCommand);
+        }, new Some<IFiltersViewModel>(this), UICommands.FiltersDialogClearAllFilter);
 
         SaveFilterCommand = new ActionCommand<IFiltersViewModel>(() =>
         {
@@ -131,7 +131,7 @@ public class FiltersViewModel : ViewModelBase, IMyTasksFiltersViewModel
                             Title = title,
                             FilterSet = filterSet
                         })));
-        }, new Some<IFiltersViewModel>(this), UICommands.SaveFilterCommand);
+        }, new Some<IFiltersViewModel>(this), UICommands.FiltersDialogOpenSaveFilterDialog);
 
         DeleteFilterCommand = new ParameteredRelayCommand<IFiltersViewModel, ISavedFilterViewModel>(async model =>
         {
@@ -145,7 +145,7 @@ public class FiltersViewModel : ViewModelBase, IMyTasksFiltersViewModel
             {
                 SavedFilters[0].IsSelected = true;
             }
-        }, new Some<IFiltersViewModel>(this), UICommands.DeleteFilterCommand);
+        }, new Some<IFiltersViewModel>(this), UICommands.FiltersDialogDeleteSavedFilter);
 
         EditFilterCommand = new ParameteredRelayCommand<IFiltersViewModel, ISavedFilterViewModel>(async model =>
         {
@@ -189,7 +189,7 @@ public class FiltersViewModel : ViewModelBase, IMyTasksFiltersViewModel
                                         a.TasksFilterSet.TaskDefinitionId ==
                                         selectedFilter.TasksFilterSet.TaskDefinitionId).IsSelected = true;
             }
-        }, new Some<IFiltersViewModel>(this), UICommands.EditFilterCommand);
+        }, new Some<IFiltersViewModel>(this), UICommands.FiltersDialogEditSavedFilter);
 
         SaveCurrentFilterCommand = new ParameteredRelayCommand<IFiltersViewModel, ISavedFilterViewModel>(async model =>
         {
@@ -212,7 +212,7 @@ public class FiltersViewModel : ViewModelBase, IMyTasksFiltersViewModel
             {
                 await LoadSavedFilters();
             }
-        }, new Some<IFiltersViewModel>(this), UICommands.SaveCurrentFilterCommand);
+        }, new Some<IFiltersViewModel>(this), UICommands.FiltersDialogSaveCurrentFilter);
 
         EventBus.Subscribe<TaskFilterParameterChanged>(@event =>
         {

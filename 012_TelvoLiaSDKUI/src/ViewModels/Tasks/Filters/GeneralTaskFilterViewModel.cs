@@ -40,8 +40,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
                     }
                 },
                 this,
-                UICommands.SelectMultipleFilterValues);
-            ClearSearchFieldCommand = new ActionCommand<IGeneralTaskFilterViewModel<T>>(() => SearchString = null, this, UICommands.ClearMultipleFilterSearchField);
+                UICommands.FiltersDialogSelectItem);
+            ClearSearchFieldCommand = new ActionCommand<IGeneralTaskFilterViewModel<T>>(() => SearchString = null, this, UICommands.FiltersDialogClearSearchField);
         }
 
         public ICommand SelectFilterValueCommand { get; }
@@ -49,7 +49,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
 
         public override TaskFilterType FilterType
         {
-            get { return TaskFilterType.Enum; }
+            get { return TaskFilterType.General; }
         }
 
         public override bool IsEmpty
@@ -88,8 +88,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
             get
             {
                 return Values.Count < 5
-                  ? GeneralTaskFilterUIStyles.SingleLine
-                  : Values.Count > 4 && Values.Count <= 11 ? GeneralTaskFilterUIStyles.Horizontal : GeneralTaskFilterUIStyles.Vertical;
+                  ? GeneralTaskFilterUIStyles.Compact
+                  : Values.Count > 4 && Values.Count <= 11 ? GeneralTaskFilterUIStyles.Extended : GeneralTaskFilterUIStyles.ComboBox;
             }
         }
 

@@ -87,7 +87,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
 
 					// For field filters, only the values the user selected are written back before
 					// serialising.
-					foreach (var filter in newFilterSet.Filters.Filter(a => a.FilterType == TaskFilterType.FieldFilter))
+					foreach (var filter in newFilterSet.Filters.Filter(a => a.FilterType == TaskFilterType.General))
 					{
 						var src = filter.GetConfiguration() as System.Collections.Generic.IEnumerable<FilterValueViewModelBase>;
 						var selected = src.Filter(a => a.IsSelected);
@@ -104,9 +104,9 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
 					// stays open with IsFilterExist set.
 					EventBus.Publish(new CloseSaveFilterDialog(true));
 				}
-			}, this, UICommands.ActionOk);
+			}, this, UICommands.FiltersDialogSaveFilterSave);
 
-			CancelCommand = new ActionCommand<ISaveFilterViewModel>(() => EventBus.Publish(new CloseSaveFilterDialog(false)), this, UICommands.ActionCancel);
+			CancelCommand = new ActionCommand<ISaveFilterViewModel>(() => EventBus.Publish(new CloseSaveFilterDialog(false)), this, UICommands.FiltersDialogSaveFilterCancel);
 		}
 
 		protected override ILogger CreateLogger(ILogger parrentLogger) => parrentLogger;

@@ -2,7 +2,6 @@ using System.Windows;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.UI.Tasks.Filters;
-using TelvoLia.SDK.UI.Resources;
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
 {

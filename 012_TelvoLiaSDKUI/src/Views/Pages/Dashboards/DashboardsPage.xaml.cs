@@ -2,7 +2,7 @@ using LanguageExt;
 using System.Windows;
 using System.Windows.Controls;
 using TelvoLia.SDK.Events;
-using Common.Extensions;
+using TelvoLia.Common.Extensions;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Dashboards;
 using static LanguageExt.Prelude;

@@ -3,7 +3,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using Common.Extensions;
+using TelvoLia.Common.Extensions;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.Interfaces.UI;

@@ -3,11 +3,10 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Controls.Primitives;
 using LanguageExt;
+using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.Events;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
-using TelvoLia.SDK.UI.Views.DataTemplates.Attachments;
-using LocalHistoryNavigationService = TelvoLia.SDK.UI.Services.LocalHistoryNavigationService;
 using static LanguageExt.Prelude;
 
 namespace TelvoLia.SDK.UI.Views.Pages.Tasks
@@ -26,9 +25,9 @@ namespace TelvoLia.SDK.UI.Views.Pages.Tasks
                 ViewModel.EventBus
                     .Subscribe<TaskHighlightingRequested>(@event => ViewModel.Tasks.Find(taskVM => taskVM.Id == @event.Id)
                                                                               .IfSome(taskVM => ViewModel.UIInvoke(() => lvTasks.ScrollIntoView(taskVM))),
-                                                          SubscriptionLifetime.PageInstance, ViewModel.UserContext)
+                                                          SubscriptionLifetime.Scoped, ViewModel.UserContext)
                     .Subscribe<TasksViewResetRequested>(@event => ViewModel.UIInvoke(() => lvTasks.ScrollIntoView(ViewModel.Tasks.FirstOrDefault()))
-                                                        , SubscriptionLifetime.PageInstance, ViewModel.UserContext);
+                                                        , SubscriptionLifetime.Scoped, ViewModel.UserContext);
         }
 
         public ITasksViewModel ViewModel { get; }

@@ -21,7 +21,6 @@ using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.UI.Controls;
 using TelvoLia.SDK.UI.Extensions;
-using static TelvoLia.SDK.UI.Styles.PopupMenuContextFocusSimulatorAddition;
 using static LanguageExt.Prelude;
 
 namespace TelvoLia.SDK.UI.Views.Pages.Tasks
@@ -50,24 +49,35 @@ namespace TelvoLia.SDK.UI.Views.Pages.Tasks
             grid.ColumnHeaderDragDelta += Grid_ColumnHeaderDragDelta;
             grid.ColumnReordered += Grid_ColumnReordered;
 
+            // DataGrid.Columns cannot be bound, so the view model's column set is copied in
+            // whenever it is replaced.
+            SyncColumns();
+            ViewModel.PropertyChanged += (_, e) =>
+            {
+                if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == nameof(ITasksViewModel.Columns))
+                {
+                    ViewModel.UIInvoke(SyncColumns);
+                }
+            };
+
             // Bus callbacks can arrive off the UI thread, so grid work is marshalled through
             // UIInvoke.
             viewModel.EventBus.Subscribe<SelectedTaskDefinitionChanged>(@event =>
             {
                 viewModel.UIInvoke(() => UpdateView(viewModel));
-            }, SubscriptionLifetime.Self, ViewModel.UserContext);
+            }, SubscriptionLifetime.Scoped, ViewModel.UserContext);
 
             viewModel.EventBus.Subscribe<ViewModeToggled>(@event =>
             {
                 viewModel.UIInvoke(() => UpdateView(viewModel));
-            }, SubscriptionLifetime.Self, ViewModel.UserContext);
+            }, SubscriptionLifetime.Scoped, ViewModel.UserContext);
 
             viewModel.EventBus.Subscribe<TaskHighlightingRequested>(@event =>
             {
                 // A highlight request for a task that is not in the loaded list does nothing.
                 Option<ITaskViewModel> maybeTask = ViewModel.Tasks.Find(taskVM => taskVM.Id == @event.Id);
                 maybeTask.IfSome(taskVM => ViewModel.UIInvoke(() => grid.ScrollIntoView(taskVM)));
-            }, SubscriptionLifetime.Self, ViewModel.UserContext);
+            }, SubscriptionLifetime.Scoped, ViewModel.UserContext);
 
             viewModel.EventBus.Subscribe<TasksViewResetRequested>(@event =>
             {
@@ -79,10 +89,24 @@ namespace TelvoLia.SDK.UI.Views.Pages.Tasks
                         sv.ScrollToHome();
                     }
                 });
-            }, SubscriptionLifetime.Self, ViewModel.UserContext);
+            }, SubscriptionLifetime.Scoped, ViewModel.UserContext);
         }
 
         public System.Windows.Controls.Primitives.Popup TaskActionMenuPopup { get; private set; }
+
+        private System.Collections.ObjectModel.ObservableCollection<DataGridColumn>? _syncedColumns;
+
+        private void SyncColumns()
+        {
+            if (ReferenceEquals(_syncedColumns, ViewModel.Columns))
+            {
+                return;
+            }
+
+            _syncedColumns = ViewModel.Columns;
+            grid.Columns.Clear();
+            _syncedColumns?.Iter(grid.Columns.Add);
+        }
 
         private void Grid_Sorting(object sender, DataGridSortingEventArgs e)
         {
@@ -128,7 +152,7 @@ namespace TelvoLia.SDK.UI.Views.Pages.Tasks
                 "Status" => TasksSortFields.Status,
                 "TaskDefinitionName" => TasksSortFields.TaskDefinitionName,
                 "Summary" => TasksSortFields.Summary,
-                "AssignDate" => TasksSortFields.AssingDate,
+                "AssignDate" => TasksSortFields.AssignDate,
                 string x when x.StartsWith("CustomPropertiesViewModels[") => TasksSortFields.CustomProperty,
                 "Assignee" => TasksSortFields.Assignee,
                 _ => throw new NotSupportedException()
@@ -139,8 +163,8 @@ namespace TelvoLia.SDK.UI.Views.Pages.Tasks
         {
             return source switch
             {
-                ListSortDirection.Ascending => TasksSortDirection.Asc,
-                ListSortDirection.Descending => TasksSortDirection.Desc,
+                ListSortDirection.Ascending => TasksSortDirection.Ascending,
+                ListSortDirection.Descending => TasksSortDirection.Descending,
                 _ => throw new NotSupportedException()
             };
         }
@@ -352,7 +376,7 @@ namespace TelvoLia.SDK.UI.Views.Pages.Tasks
                 .Map(a => a as DataGridBoundColumn)
                 .Filter(a => (a.Binding as Binding)?.Path != null)
                 .Find(a => (a.Binding as Binding).Path.Path == sortFieldName)
-                .IfSome(a => a.SortDirection = ViewModel.TasksSortDirection == TasksSortDirection.Asc
+                .IfSome(a => a.SortDirection = ViewModel.TasksSortDirection == TasksSortDirection.Ascending
                                                    ? ListSortDirection.Ascending
                                                    : ListSortDirection.Descending);
         }
