@@ -263,7 +263,8 @@ public enum AppState
     Form,
     NewResponse,
     ViewResponse,
-    EditResponse
+    EditResponse,
+    Events
 }
 
 /// <summary>

@@ -18,6 +18,8 @@ using TelvoLia.SDK.Events;
 using Autofac;
 using TelvoLia.SDK.Interfaces.UI.Forms;
 using Autofac.Core;
+using TelvoLia.SDK.UI.Extensions;
+using ILifetimeScope = Autofac.ILifetimeScope;
 
 namespace TelvoLia.SDK.UI.Services
 {
@@ -90,14 +92,14 @@ namespace TelvoLia.SDK.UI.Services
                 {
                     var previous = _currentAppState;
 
-                    // Entering log-in or password screens from CHANGE_SERVER or EVENTS records no
+                    // Entering log-in or password screens from ChangeServer or Events records no
                     // history entry, so going back from them skips that state; all other changes
                     // push the state being left.
-                    if (value is AppState.CHANGE_PASSWORD or AppState.RECOVER_PASSWORD or AppState.LOG_IN)
+                    if (value is AppState.PasswordChange or AppState.PasswordRecovery or AppState.Login)
                     {
                         // CurrentAppState still holds the old value here, because the field is
                         // assigned only after the push.
-                        if(CurrentAppState != AppState.CHANGE_SERVER && CurrentAppState != AppState.EVENTS)
+                        if(CurrentAppState != AppState.ChangeServer && CurrentAppState != AppState.Events)
                             PreviousAppStates.Push(_currentAppState);
                     }
                     else
@@ -191,12 +193,12 @@ namespace TelvoLia.SDK.UI.Services
         {
             CurrentAppState = e.Content switch
             {
-                LoginPage _ => AppState.LOG_IN,
-                ServerChangePage _ => AppState.CHANGE_SERVER,
-                PasswordChangePage _ => AppState.CHANGE_PASSWORD,
-                PasswordRecoveryPage _ => AppState.RECOVER_PASSWORD,
-                SSOLoginPage => AppState.SSO_LOGIN,
-                RootPage _ => AppState.MAIN,
+                LoginPage _ => AppState.Login,
+                ServerChangePage _ => AppState.ChangeServer,
+                PasswordChangePage _ => AppState.PasswordChange,
+                PasswordRecoveryPage _ => AppState.PasswordRecovery,
+                SSOLoginPage => AppState.SSOLogin,
+                RootPage _ => AppState.Default,
                 VotingPage page => page.WpfWebView.GetNewAppState(page.WpfWebView.VotingMode),
                 ViewManagedTaskRBRPage => CurrentAppState,
                 _ => throw new ArgumentException($"{e.Content.GetType()} - unsupported page type")

@@ -166,198 +166,187 @@ public class NotificationService : INotificationService
     /// <summary>
     /// Each key must match the NotificationType set inside its own entry. Entries with
     /// GroupingMessageTemplate set to string.Empty, or with no ImageResourceName, rely on the views
-    /// to handle the missing template or icon. The two ResponseSynchronization entries also carry
-    /// an empty Message, so their text has to come from the event.
+    /// to handle the missing template or icon. The NewFeatureNotification and UserFeedbackRequested
+    /// entries also carry an empty Message, so their text has to come from the event. Prelude.Map
+    /// throws on a repeated key, so each type may have one entry only.
     /// </summary>
     private static Map<NotificationTypes, NotificationInfo> FillNotifications()
-        => Prelude.Map((NotificationTypes.DefaultSuccess, new NotificationInfo {
-            NotificationType = NotificationTypes.DefaultSuccess,
+        => Prelude.Map((NotificationTypes.ChangeStatusAppliedSuccessfully, new NotificationInfo {
+            NotificationType = NotificationTypes.ChangeStatusAppliedSuccessfully,
             Message = DefaultSuccessNotificationMessage,
             GroupingMessageTemplate = DefaultMultipleSuccessNotificationMessage,
             ImageResourceName = "notificationChangeStatusSuccessDrawingImage"
         }),
-                (NotificationTypes.ChangeDueDateSuccess, new NotificationInfo
+                (NotificationTypes.ChangeDueDateAppliedSuccessfully, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ChangeDueDateSuccess,
+                    NotificationType = NotificationTypes.ChangeDueDateAppliedSuccessfully,
                     Message = DefaultSuccessNotificationMessage,
                     GroupingMessageTemplate = DefaultMultipleSuccessNotificationMessage,
                     ImageResourceName = "notificationChangeDueDateSuccessDrawingImage"
                 }),
-                (NotificationTypes.ReassignSuccess, new NotificationInfo
+                (NotificationTypes.TaskReassignCompletedSuccessfully, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ReassignSuccess,
+                    NotificationType = NotificationTypes.TaskReassignCompletedSuccessfully,
                     Message = DefaultSuccessNotificationMessage,
                     GroupingMessageTemplate = DefaultMultipleSuccessNotificationMessage,
                     ImageResourceName = "notificationReassinSuccessDrawingImage"
                 }),
-                (NotificationTypes.UnassignSuccess, new NotificationInfo
+                (NotificationTypes.TaskUnassignCompletedSuccessfully, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.UnassignSuccess,
+                    NotificationType = NotificationTypes.TaskUnassignCompletedSuccessfully,
                     Message = DefaultSuccessNotificationMessage,
                     GroupingMessageTemplate = DefaultMultipleSuccessNotificationMessage,
                     ImageResourceName = "notificationUnassignSuccessDrawingImage"
                 }),
-                (NotificationTypes.AssignToMeSuccess, new NotificationInfo
+                (NotificationTypes.TaskAssignToMeCompletedSuccessfully, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.AssignToMeSuccess,
+                    NotificationType = NotificationTypes.TaskAssignToMeCompletedSuccessfully,
                     Message = DefaultSuccessNotificationMessage,
                     GroupingMessageTemplate = DefaultMultipleSuccessNotificationMessage,
                     ImageResourceName = "whiteAssignToMeDrawingImage"
                 }),
-                (NotificationTypes.DefaultFail, new NotificationInfo
+                (NotificationTypes.ChangeFailedToApply, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.DefaultFail,
+                    NotificationType = NotificationTypes.ChangeFailedToApply,
                     Message = DefaultFailNotificationMessage,
                     GroupingMessageTemplate = DefaultMultipleFailNotificationMessage
                 }),
-                (NotificationTypes.ChangeStatusFail, new NotificationInfo
+                (NotificationTypes.TaskReassignFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ChangeStatusFail,
+                    NotificationType = NotificationTypes.TaskReassignFailed,
                     Message = DefaultFailNotificationMessage,
                     GroupingMessageTemplate = DefaultMultipleFailNotificationMessage
                 }),
-                (NotificationTypes.ChangeDueDateFail, new NotificationInfo
+                (NotificationTypes.TaskSuccessfullyUploaded, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ChangeDueDateFail,
-                    Message = DefaultFailNotificationMessage,
-                    GroupingMessageTemplate = DefaultMultipleFailNotificationMessage
-                }),
-                (NotificationTypes.ReassignFail, new NotificationInfo
-                {
-                    NotificationType = NotificationTypes.ReassignFail,
-                    Message = DefaultFailNotificationMessage,
-                    GroupingMessageTemplate = DefaultMultipleFailNotificationMessage
-                }),
-                (NotificationTypes.UploadSuccess, new NotificationInfo
-                {
-                    NotificationType = NotificationTypes.UploadSuccess,
+                    NotificationType = NotificationTypes.TaskSuccessfullyUploaded,
                     Message = _resourceHandler.GetResource<string>("Toast.TaskSuccessfullyUploadedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.TaskSuccessfullyUploadedGroupingMessage"),
                     ImageResourceName = "notificationUploadSuccessDrawingImage"
                 }),
-                (NotificationTypes.UploadFail, new NotificationInfo
+                (NotificationTypes.TaskUploadFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.UploadFail,
+                    NotificationType = NotificationTypes.TaskUploadFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.TaskUploadFailedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.TaskUploadFailedGroupingMessage")
                 }),
-                (NotificationTypes.UploadCancelled, new NotificationInfo
+                (NotificationTypes.TaskUploadCancelled, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.UploadCancelled,
+                    NotificationType = NotificationTypes.TaskUploadCancelled,
                     Message = _resourceHandler.GetResource<string>("Toast.TaskUploadCancelledMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.TaskUploadCancelledGroupingMessage")
                 }),
-                (NotificationTypes.ResponseSubmittedSuccess, new NotificationInfo
+                (NotificationTypes.ResponseSuccessfullySubmitted, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseSubmittedSuccess,
+                    NotificationType = NotificationTypes.ResponseSuccessfullySubmitted,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSubmittedSuccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.UploadButtonLabel"),
                 }),
-                (NotificationTypes.ResponseSubmittedSuccessButFilteredOut, new NotificationInfo
+                (NotificationTypes.ResponseSuccessfullySubmittedButFilteredOut, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseSubmittedSuccessButFilteredOut,
+                    NotificationType = NotificationTypes.ResponseSuccessfullySubmittedButFilteredOut,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedButFilteredOutMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSubmittedSuccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.Responses.ShowRecentButtonLabelMessage")
                 }),
-                (NotificationTypes.ResponseCreatedSuccess, new NotificationInfo
+                (NotificationTypes.ResponseSuccessfullyCreated, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseCreatedSuccess,
+                    NotificationType = NotificationTypes.ResponseSuccessfullyCreated,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyCreatedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSavedSucccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.UploadButtonLabel")
                 }),
-                (NotificationTypes.ResponseCreatedSuccessButFilteredOut, new NotificationInfo
+                (NotificationTypes.ResponseSuccessfullyCreatedButFilteredOut, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseCreatedSuccessButFilteredOut,
+                    NotificationType = NotificationTypes.ResponseSuccessfullyCreatedButFilteredOut,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyCreatedButFilteredOutMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSavedSucccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.Responses.ShowRecentButtonLabelMessage")
                 }),
-                (NotificationTypes.RecentItemCreatedSuccess, new NotificationInfo
+                (NotificationTypes.RecentItemSuccessfullyCreated, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.RecentItemCreatedSuccess,
+                    NotificationType = NotificationTypes.RecentItemSuccessfullyCreated,
                     Message = _resourceHandler.GetResource<string>("Toast.RecentItemSuccessfullyCreatedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSavedSucccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.UploadButtonLabel")
                 }),
-                (NotificationTypes.RecentItemCreatedSuccessButFilteredOut, new NotificationInfo
+                (NotificationTypes.RecentItemSuccessfullyCreatedButFilteredOut, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.RecentItemCreatedSuccessButFilteredOut,
+                    NotificationType = NotificationTypes.RecentItemSuccessfullyCreatedButFilteredOut,
                     Message = _resourceHandler.GetResource<string>("Toast.RecentItemSuccessfullyCreatedButFilteredOutMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSavedSucccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.Responses.ShowRecentButtonLabelMessage")
                 }),
-                (NotificationTypes.RecentItemManuallyAddedSuccess, new NotificationInfo
+                (NotificationTypes.RecentItemSuccessfullyCreatedManuallyButFilteredOut, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.RecentItemManuallyAddedSuccess,
+                    NotificationType = NotificationTypes.RecentItemSuccessfullyCreatedManuallyButFilteredOut,
                     Message = _resourceHandler.GetResource<string>("Toast.RecentItemSuccessfullyCreatedManuallyButFilteredOutMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSavedSucccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.Responses.ShowRecentButtonLabelMessage")
                 }),
-                (NotificationTypes.RecentItemSavedSuccessButFilteredOut, new NotificationInfo
+                (NotificationTypes.ResponseSuccessfullySavedButFilteredOut, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.RecentItemSavedSuccessButFilteredOut,
+                    NotificationType = NotificationTypes.ResponseSuccessfullySavedButFilteredOut,
                     Message = _resourceHandler.GetResource<string>("Toast.RecentItemSuccessfullySavedButFilterdOutMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSavedSucccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.Responses.ShowRecentButtonLabelMessage")
                 }),
-                (NotificationTypes.ResponseChangedSuccess, new NotificationInfo
+                (NotificationTypes.ResponseSuccessfullyChangedMessage, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseChangedSuccess,
+                    NotificationType = NotificationTypes.ResponseSuccessfullyChangedMessage,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyChangedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSubmittedSuccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.UploadButtonLabel")
                 }),
-                (NotificationTypes.ResponseChangedSuccessButFilteredOut, new NotificationInfo
+                (NotificationTypes.ResponseSuccessfullyChangedButFilteredOutMessage, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseChangedSuccessButFilteredOut,
+                    NotificationType = NotificationTypes.ResponseSuccessfullyChangedButFilteredOutMessage,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyChangedButFilteredOutMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSavedSucccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.Responses.ShowRecentButtonLabelMessage")
                 }),
-                (NotificationTypes.ResponseTaskChangedSuccessButFilteredOut, new NotificationInfo
+                (NotificationTypes.ResponseTaskSuccessfullyChangedButFilteredOutMessage, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseTaskChangedSuccessButFilteredOut,
+                    NotificationType = NotificationTypes.ResponseTaskSuccessfullyChangedButFilteredOutMessage,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseTaskSuccessfullyChangedButFilteredOutMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullySubmittedGroupingMessage"),
                     ImageResourceName = "notificationResponseSavedSucccessDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Forms.Responses.ShowRecentButtonLabelMessage")
                 }),
-                (NotificationTypes.ResponseDeleteSuccess, new NotificationInfo
+                (NotificationTypes.ResponseSuccessfullyDeleted, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseDeleteSuccess,
+                    NotificationType = NotificationTypes.ResponseSuccessfullyDeleted,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyDeletedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyDeletedGroupingMessage"),
                     ImageResourceName = "notificationResponseDeleteSuccessDrawingImage"
                 }),
-                (NotificationTypes.ResponseDeleteFail, new NotificationInfo
+                (NotificationTypes.ResponseDeleteFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseDeleteFail,
+                    NotificationType = NotificationTypes.ResponseDeleteFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseDeleteFailedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseDeleteFailedGroupingMessage")
                 }),
-                (NotificationTypes.ResponseCopySuccess, new NotificationInfo
+                (NotificationTypes.ResponseSuccessfullyCopied, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseCopySuccess,
+                    NotificationType = NotificationTypes.ResponseSuccessfullyCopied,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyCopiedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyCopiedGroupingMessage"),
                     ImageResourceName = "notificationResponseCopiedSuccessDrawingImage"
                 }),
-                (NotificationTypes.ResponseCopyFail, new NotificationInfo
+                (NotificationTypes.ResponseCopyFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseCopyFail,
+                    NotificationType = NotificationTypes.ResponseCopyFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseCopyFailedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseCopyFailedGroupingMessage")
                 }),
@@ -367,16 +356,16 @@ public class NotificationService : INotificationService
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseCopyCancelledMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseCopyCancelledGroupingMessage")
                 }),
-                (NotificationTypes.ResponseUploadSuccess, new NotificationInfo
+                (NotificationTypes.ResponseSuccessfullyUploaded, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseUploadSuccess,
+                    NotificationType = NotificationTypes.ResponseSuccessfullyUploaded,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyUploadedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseSuccessfullyUploadedGroupingMessage"),
                     ImageResourceName = "notificationUploadSuccessDrawingImage"
                 }),
-                (NotificationTypes.ResponseUploadFail, new NotificationInfo
+                (NotificationTypes.ResponseUploadFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseUploadFail,
+                    NotificationType = NotificationTypes.ResponseUploadFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.ResponseUploadFailedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ResponseUploadFailedGroupingMessage")
                 }),
@@ -398,21 +387,21 @@ public class NotificationService : INotificationService
                     Message = _resourceHandler.GetResource<string>("Toast.DeepLinkPortalNotFoundMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.DeepLinkPortalNotFoundGroupingMessage")
                 }),
-                (NotificationTypes.DeepLinkIsOnline, new NotificationInfo
+                (NotificationTypes.DeepLinkPortalIsNotAvailableOffline, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.DeepLinkIsOnline,
+                    NotificationType = NotificationTypes.DeepLinkPortalIsNotAvailableOffline,
                     Message = _resourceHandler.GetResource<string>("Toast.DeepLinkPortalIsNotAvailableOfflineMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.DeepLinkPortalIsNotAvailableOfflineGroupingMessage")
                 }),
-                (NotificationTypes.DeepLinkSyncNotFinished, new NotificationInfo
+                (NotificationTypes.DeepLinkCannotBeProcessedDueToSyncInProgress, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.DeepLinkSyncNotFinished,
+                    NotificationType = NotificationTypes.DeepLinkCannotBeProcessedDueToSyncInProgress,
                     Message = _resourceHandler.GetResource<string>("Toast.DeepLinkCannotBeProcessedDueToSyncInProgressMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.DeepLinkCannotBeProcessedDueToSyncInProgressGroupingMessage")
                 }),
-                (NotificationTypes.DeepLinkValidationFailure, new NotificationInfo
+                (NotificationTypes.DeepLinkValidationFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.DeepLinkValidationFailure,
+                    NotificationType = NotificationTypes.DeepLinkValidationFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.DeepLinkValidationFailedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.DeepLinkValidationFailedGroupingMessage")
                 }),
@@ -422,15 +411,15 @@ public class NotificationService : INotificationService
                     Message = _resourceHandler.GetResource<string>("Toast.DeepLinkTargetNotFoundMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.DeepLinkTargetNotFoundGroupingMessage")
                 }),
-                (NotificationTypes.DeepLinkNotFound, new NotificationInfo
+                (NotificationTypes.DeepLinkCannotBeProcessed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.DeepLinkNotFound,
+                    NotificationType = NotificationTypes.DeepLinkCannotBeProcessed,
                     Message = _resourceHandler.GetResource<string>("Toast.DeepLinkCannotBeProcessedMessage"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.DeepLinkCannotBeProcessedGroupingMessage")
                 }),
-                (NotificationTypes.NetworkRequiredForSynchronization, new NotificationInfo
+                (NotificationTypes.ActionNotAvailableOffline, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.NetworkRequiredForSynchronization,
+                    NotificationType = NotificationTypes.ActionNotAvailableOffline,
                     Message = _resourceHandler.GetResource<string>("Toast.ActionNotAvailableOnline"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ActionNotAvailableOnline")
                 }),
@@ -440,43 +429,43 @@ public class NotificationService : INotificationService
                     Message = _resourceHandler.GetResource<string>("Toast.InternetConnectionNotAvailable"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.InternetConnectionNotAvailable")
                 }),
-                (NotificationTypes.DashboardExportSuccess, new NotificationInfo
+                (NotificationTypes.DashboardDownloadComplete, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.DashboardExportSuccess,
+                    NotificationType = NotificationTypes.DashboardDownloadComplete,
                     Message = _resourceHandler.GetResource<string>("Toast.DashboardDownloadComplete"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.DashboardDownloadComplete"),
                     ImageResourceName = "notificationDashboardExportSuccessDrawingImage"
                 }),
-                (NotificationTypes.DashboardExportFail, new NotificationInfo
+                (NotificationTypes.DashboardDownloadFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.DashboardExportFail,
+                    NotificationType = NotificationTypes.DashboardDownloadFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.DashboardDownloadFailed"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.DashboardDownloadFailed")
                 }),
-                (NotificationTypes.DownloadFilesSuccess, new NotificationInfo
+                (NotificationTypes.DownloadAllFilesCompleted, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.DownloadFilesSuccess,
+                    NotificationType = NotificationTypes.DownloadAllFilesCompleted,
                     Message = _resourceHandler.GetResource<string>("Toast.DownloadAllFilesCompleted"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.DownloadAllFilesCompleted"),
                     ImageResourceName = "whiteDownloadDrawingImage"
                 }),
-                (NotificationTypes.DownloadFilesFail, new NotificationInfo
+                (NotificationTypes.AttachmentNotDownloaded, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.DownloadFilesFail,
+                    NotificationType = NotificationTypes.AttachmentNotDownloaded,
                     Message = _resourceHandler.GetResource<string>("Toast.AttachmentNotDownloaded"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.AttachmentNotDownloaded"),
                     ImageResourceName = "whiteDownloadDrawingImage"
                 }),
-                (NotificationTypes.DownloadReauthorizationRequired, new NotificationInfo
+                (NotificationTypes.ReauthorizationRequired, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.DownloadReauthorizationRequired,
+                    NotificationType = NotificationTypes.ReauthorizationRequired,
                     Message = _resourceHandler.GetResource<string>("Toast.ReauthorizationRequired"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ReauthorizationRequired"),
                     ImageResourceName = "whiteDownloadDrawingImage"
                 }),
-                (NotificationTypes.ExportToPdfSuccess, new NotificationInfo
+                (NotificationTypes.ExportToPdfSuccessfully, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ExportToPdfSuccess,
+                    NotificationType = NotificationTypes.ExportToPdfSuccessfully,
                     Message = _resourceHandler.GetResource<string>("Toast.ExportToPdfSuccessfully"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ExportToPdfSuccessfully"),
                     ImageResourceName = "notificationExportSuccessDrawingImage",
@@ -514,17 +503,17 @@ public class NotificationService : INotificationService
                     ImageResourceName = "BulkActionToolBarPinDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Upload.StopUploadOrSyncDialog.StopButtonLabel")
                 }),
-                (NotificationTypes.BulkReassignToMeInProgress, new NotificationInfo
+                (NotificationTypes.BulkReassignInProgress, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkReassignToMeInProgress,
+                    NotificationType = NotificationTypes.BulkReassignInProgress,
                     Message = _resourceHandler.GetResource<string>("Toast.BulkTasksActionInProgress"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.BulkTasksActionInProgress"),
                     ImageResourceName = "BulkActionToolBarReassignMeDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Upload.StopUploadOrSyncDialog.StopButtonLabel")
                 }),
-                (NotificationTypes.BulkPushToTopOfMyBackLogInProgress, new NotificationInfo
+                (NotificationTypes.BulkAssignToMeInProgress, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkPushToTopOfMyBackLogInProgress,
+                    NotificationType = NotificationTypes.BulkAssignToMeInProgress,
                     Message = _resourceHandler.GetResource<string>("Toast.BulkTasksActionInProgress"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.BulkTasksActionInProgress"),
                     ImageResourceName = "BulkActionToolBarUploadDrawingImage",
@@ -538,112 +527,112 @@ public class NotificationService : INotificationService
                     ImageResourceName = "BulkActionToolBarUnasignDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Upload.StopUploadOrSyncDialog.StopButtonLabel")
                 }),
-                (NotificationTypes.BulkPinSuccess, new NotificationInfo
+                (NotificationTypes.BulkUnPinInProgress, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkPinSuccess,
+                    NotificationType = NotificationTypes.BulkUnPinInProgress,
                     Message = _resourceHandler.GetResource<string>("Toast.BulkTasksActionInProgress"),
                     GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.BulkTasksActionInProgress"),
                     ImageResourceName = "BulkActionToolBarPinDrawingImage",
                     ActionLabel = _resourceHandler.GetResource<string>("Upload.StopUploadOrSyncDialog.StopButtonLabel")
                 }),
-                (NotificationTypes.BulkReassignFilesSuccess, new NotificationInfo
+                (NotificationTypes.BulkReassignFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkReassignFilesSuccess,
+                    NotificationType = NotificationTypes.BulkReassignFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionReassignFailureMessage"),
                     GroupingMessageTemplate = string.Empty,
                     ActionLabel = _resourceHandler.GetResource<string>("Toast.BulkActionRetryButtonLabel")
                 }),
-                (NotificationTypes.BulkReassignFilesToMeSuccess, new NotificationInfo
+                (NotificationTypes.BulkAssignToMeSuccessful, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkReassignFilesToMeSuccess,
+                    NotificationType = NotificationTypes.BulkAssignToMeSuccessful,
                     ImageResourceName = "BulkActionToolBarAssignToMeDrawingImage",
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionReassignSuccessMessage"),
                     GroupingMessageTemplate = string.Empty
                 }),
-                (NotificationTypes.BulkReassignFilesToMeFailure, new NotificationInfo
+                (NotificationTypes.BulkAssignToMeFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkReassignFilesToMeFailure,
+                    NotificationType = NotificationTypes.BulkAssignToMeFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionReassignFailureMessage"),
                     GroupingMessageTemplate = string.Empty,
                     ActionLabel = _resourceHandler.GetResource<string>("Toast.BulkActionRetryButtonLabel")
                 }),
-                (NotificationTypes.BulkReassignFilesToMeInProgress, new NotificationInfo
+                (NotificationTypes.BulkReassignSuccessful, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkReassignFilesToMeInProgress,
+                    NotificationType = NotificationTypes.BulkReassignSuccessful,
                     ImageResourceName = "BulkActionToolBarReassignMeDrawingImage",
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionReassignSuccessMessage"),
                     GroupingMessageTemplate = string.Empty
                 }),
-                (NotificationTypes.BulkReassignFilesToInProgress, new NotificationInfo
+                (NotificationTypes.BulkUnassignSuccessful, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkReassignFilesToInProgress,
+                    NotificationType = NotificationTypes.BulkUnassignSuccessful,
                     ImageResourceName = "BulkActionToolBarUnasignDrawingImage",
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionReassignSuccessMessage"),
                     GroupingMessageTemplate = string.Empty
                 }),
-                (NotificationTypes.BulkUploadForReviewFailure, new NotificationInfo
+                (NotificationTypes.BulkUploadFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkUploadForReviewFailure,
+                    NotificationType = NotificationTypes.BulkUploadFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionUploadFailureMessage"),
                     GroupingMessageTemplate = string.Empty,
                     ActionLabel = _resourceHandler.GetResource<string>("Toast.BulkActionRetryButtonLabel")
                 }),
-                (NotificationTypes.BulkUploadForReviewSuccess, new NotificationInfo
+                (NotificationTypes.BulkUploadSuccessful, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkUploadForReviewSuccess,
+                    NotificationType = NotificationTypes.BulkUploadSuccessful,
                     ImageResourceName = "BulkActionToolBarUploadDrawingImage",
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionUploadSuccessMessage"),
                     GroupingMessageTemplate = string.Empty
                 }),
-                (NotificationTypes.BulkChangeDueDateFailure, new NotificationInfo
+                (NotificationTypes.BulkChangeDueDateFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkChangeDueDateFailure,
+                    NotificationType = NotificationTypes.BulkChangeDueDateFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionChangeDueDateFailureMessage"),
                     GroupingMessageTemplate = string.Empty,
                     ActionLabel = _resourceHandler.GetResource<string>("Toast.BulkActionRetryButtonLabel")
                 }),
-                (NotificationTypes.BulkChangeDueDateSuccess, new NotificationInfo
+                (NotificationTypes.BulkChangeDueDateSuccessful, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkChangeDueDateSuccess,
+                    NotificationType = NotificationTypes.BulkChangeDueDateSuccessful,
                     ImageResourceName = "BulkActionToolBarChangeDueDateDrawingImage",
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionChangeDueDateSuccessMessage"),
                     GroupingMessageTemplate = string.Empty
                 }),
-                (NotificationTypes.BulkChangeStatusFailure, new NotificationInfo
+                (NotificationTypes.BulkChangeStatusFailed, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.BulkChangeStatusFailure,
+                    NotificationType = NotificationTypes.BulkChangeStatusFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionChangeStatusFailureMessage"),
                     GroupingMessageTemplate = string.Empty,
                     ActionLabel = _resourceHandler.GetResource<string>("Toast.BulkActionRetryButtonLabel")
                 }),
-                (NotificationTypes.GenericSynchronizationSuccess, new NotificationInfo
+                (NotificationTypes.BulkChangeStatusSuccessful, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.GenericSynchronizationSuccess,
+                    NotificationType = NotificationTypes.BulkChangeStatusSuccessful,
                     ImageResourceName = "BulkActionToolBarChangeStatusDrawingImage",
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionChangeStatusSuccessMessage"),
                     GroupingMessageTemplate = string.Empty
                 }),
-                (NotificationTypes.ResponseSynchronizationSuccess, new NotificationInfo
+                (NotificationTypes.NewFeatureNotification, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseSynchronizationSuccess,
+                    NotificationType = NotificationTypes.NewFeatureNotification,
                     Message = string.Empty,
                     GroupingMessageTemplate = string.Empty
                 }),
-                (NotificationTypes.ResponseSynchronizationError, new NotificationInfo
+                (NotificationTypes.UserFeedbackRequested, new NotificationInfo
                 {
-                    NotificationType = NotificationTypes.ResponseSynchronizationError,
+                    NotificationType = NotificationTypes.UserFeedbackRequested,
                     Message = string.Empty,
                     GroupingMessageTemplate = string.Empty
                 }),
-               (NotificationTypes.ExportToPdfFail, new NotificationInfo
+               (NotificationTypes.ExportToPdfFailed, new NotificationInfo
                {
-                   NotificationType = NotificationTypes.ExportToPdfFail,
+                   NotificationType = NotificationTypes.ExportToPdfFailed,
                    Message = _resourceHandler.GetResource<string>("Toast.ExportToPdfFailed"),
                    GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ExportToPdfFailed")
                }),
-               (NotificationTypes.ExportToPdfCancel, new NotificationInfo
+               (NotificationTypes.ExportToPdfCancelled, new NotificationInfo
                {
-                   NotificationType = NotificationTypes.ExportToPdfCancel,
+                   NotificationType = NotificationTypes.ExportToPdfCancelled,
                    Message = _resourceHandler.GetResource<string>("Toast.ExportToPdfCancelled"),
                    GroupingMessageTemplate = _resourceHandler.GetResource<string>("Toast.ExportToPdfCancelled")
                })

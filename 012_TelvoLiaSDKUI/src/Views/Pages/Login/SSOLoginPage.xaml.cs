@@ -54,6 +54,10 @@ namespace TelvoLia.SDK.UI.Views.Pages.Login
                 e.Cancel = true;
                 ViewModel.EventBus.Publish(new SSOLoginFrameLoaded(token));
             }
+            else if (ViewModel.AdditionalLoggingRequiered)
+            {
+                ViewModel.Logger.Information("SSO login navigation: {uri}", e.Uri);
+            }
         }
 
         private void Browser_NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e) => ViewModel.FirstFrameLoaded = true;
