@@ -22,7 +22,8 @@ namespace TelvoLia.SDK.UI.Updater
 			_eventBus = eventBus;
 			_httpClient = httpClient;
 			_logger = logger;
-			_sparkle = new NetSparkle.Sparkle("https://updates.example/appcast.xml", null, NetSparkle.Enums.SecurityMode.Unsafe)
+			// TELVOLIA_APPCAST_URL, when set, points the update check at another appcast (e.g. on this machine).
+			_sparkle = new NetSparkle.Sparkle(Environment.GetEnvironmentVariable("TELVOLIA_APPCAST_URL") ?? "https://updates.example/appcast.xml", null, NetSparkle.Enums.SecurityMode.Unsafe)
 			{
 				ShowsUIOnMainThread = true,
 				UIFactory = new UIFactory(_eventBus),
