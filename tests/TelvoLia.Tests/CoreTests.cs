@@ -328,11 +328,17 @@ public sealed class CoreTests : IDisposable
         Ok(await SignIn());
         await Sync();
         var management = S<ITasksManagementService>();
-        var rules = await management.GetTaskDefinitionsMetadata([201, 202], false, default);
+        // The first load, with the filter set TeamTasksViewModel makes, for all tasks and then one definition.
+        var filterSet = new FilterSet { Filters = [] };
+        var tdIds = FilterExtensions.GetTdIdsToRequest(None, [201, 202], filterSet, true);
+        var rules = await management.GetTaskDefinitionsMetadata(tdIds, false, default);
         var statuses = new[] { new TaskStatusDTO(1, "Open", null, false, true), new TaskStatusDTO(2, "In progress", null, false, false), new TaskStatusDTO(3, "Done", null, true, false) };
-        var search = management.GetTaskSearchDTO(7001, None, rules, statuses, new FilterSet { Open = true, Filters = [] }, TasksSortFields.DueDate, TasksSortDirection.Ascending, 0, string.Empty, 50, 0);
+        var search = management.GetTaskSearchDTO(7001, tdIds, rules, statuses, filterSet, TasksSortFields.DueDate, TasksSortDirection.Ascending, 0, string.Empty, 50, 0);
         var page = await management.GetTasksPortion(search, None, rules, statuses, None, false, default);
-        Assert.Equal(new long[] { 4002, 4001 }, page.Tasks.Select(t => t.Id));
+        Assert.Equal(new long[] { 4002, 4004, 4001, 4003 }, page.Tasks.Select(t => t.Id));
+        filterSet.Open = true;
+        search = management.GetTaskSearchDTO(7001, FilterExtensions.GetTdIdsToRequest(201, [201, 202], filterSet, true), rules, statuses, filterSet, TasksSortFields.DueDate, TasksSortDirection.Ascending, 0, string.Empty, 50, 0);
+        Assert.Equal(new long[] { 4002, 4001 }, (await management.GetTasksPortion(search, 201, rules, statuses, None, false, default)).Tasks.Select(t => t.Id));
 
         var service = S<ITaskManagementService>();
         var task = page.Tasks[0];

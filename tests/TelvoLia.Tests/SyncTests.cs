@@ -174,7 +174,7 @@ public sealed class SyncTests : IDisposable
         await Sync(SyncType.Full);
         var offlineId = Guid.NewGuid().ToString();
         var now = DateTimeOffset.UtcNow.Ticks;
-        await _dal.FormsResponses.InsertAsync(new FormResponse { FormId = 102, OfflineId = offlineId, Status = ResponseStatus.COMPLETED, Label = "New", CreateDate = now, UpdateDate = now });
+        await _dal.FormsResponses.InsertAsync(new FormResponse { FormId = 102, OfflineId = offlineId, OnlineId = -1, Status = ResponseStatus.COMPLETED, Label = "New", CreateDate = now, UpdateDate = now });
         await _answers.SetResponseAnswers(offlineId, JsonConvert.SerializeObject(new[] { new ResultDTO("21", "Rating", "5") }));
         await _files.AddOrUpdateFile(offlineId, "photo-local", [1, 2, 3], string.Empty, default);
         await _dal.FormsAttachments.InsertAsync(new FormAttachment { ResponseOfflineId = offlineId, QuestionId = 22, AnswerId = 1, Name = "photo.jpg",

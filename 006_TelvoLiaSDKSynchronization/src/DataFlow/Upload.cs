@@ -654,10 +654,10 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
 
             try
             {
-                // A response without an online id is created; one the server already holds is
-                // updated under its id. Either way the online id and the uploaded state are
-                // stored, so the next sync does not send it again.
-                if (response.OnlineId == 0)
+                // A response without an online id (a new one has -1) is created; one the server
+                // already holds is updated under its id. Either way the online id and the uploaded
+                // state are stored, so the next sync does not send it again.
+                if (response.OnlineId <= 0)
                 {
                     response.OnlineId = (await context.ApiGW.UploadFormResultsAsync(logger, response.FormId, clientResponseDTO, context.CancellationTokenSource.Token)).Id;
                 }

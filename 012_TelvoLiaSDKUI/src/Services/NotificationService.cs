@@ -217,6 +217,18 @@ public class NotificationService : INotificationService
                     Message = DefaultFailNotificationMessage,
                     GroupingMessageTemplate = DefaultMultipleFailNotificationMessage
                 }),
+                (NotificationTypes.TaskUnassignFailed, new NotificationInfo
+                {
+                    NotificationType = NotificationTypes.TaskUnassignFailed,
+                    Message = DefaultFailNotificationMessage,
+                    GroupingMessageTemplate = DefaultMultipleFailNotificationMessage
+                }),
+                (NotificationTypes.TaskAssignToMeFailed, new NotificationInfo
+                {
+                    NotificationType = NotificationTypes.TaskAssignToMeFailed,
+                    Message = DefaultFailNotificationMessage,
+                    GroupingMessageTemplate = DefaultMultipleFailNotificationMessage
+                }),
                 (NotificationTypes.TaskSuccessfullyUploaded, new NotificationInfo
                 {
                     NotificationType = NotificationTypes.TaskSuccessfullyUploaded,
@@ -538,6 +550,13 @@ public class NotificationService : INotificationService
                 (NotificationTypes.BulkReassignFailed, new NotificationInfo
                 {
                     NotificationType = NotificationTypes.BulkReassignFailed,
+                    Message = _resourceHandler.GetResource<string>("Toast.BulkActionReassignFailureMessage"),
+                    GroupingMessageTemplate = string.Empty,
+                    ActionLabel = _resourceHandler.GetResource<string>("Toast.BulkActionRetryButtonLabel")
+                }),
+                (NotificationTypes.BulkUnassignFailed, new NotificationInfo
+                {
+                    NotificationType = NotificationTypes.BulkUnassignFailed,
                     Message = _resourceHandler.GetResource<string>("Toast.BulkActionReassignFailureMessage"),
                     GroupingMessageTemplate = string.Empty,
                     ActionLabel = _resourceHandler.GetResource<string>("Toast.BulkActionRetryButtonLabel")

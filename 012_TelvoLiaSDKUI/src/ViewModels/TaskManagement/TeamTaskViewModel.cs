@@ -125,10 +125,12 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                 HistorySelected = panel == TaskDetailsPanels.History;
                 if (HistorySelected) await LoadTaskHistory();
             }, this, UICommands.TasksDetailsViewSelectedTabChanged);
-            // Switches between the first history entry and the whole history.
+            // Switches between the first history entry and the whole history. The first press
+            // loads the history, as choosing the History panel does.
             ToggleTaskHistoryList = new ActionCommand<ITaskViewModel>(() =>
             {
-                if (DisplayedHistory?.Count() == History?.Count()) SetFirstTaskHistoryItem();
+                if (History is null) DetailsTabSelectionChangedCommand.Execute(TaskDetailsPanels.History);
+                else if (DisplayedHistory?.Count() == History.Count()) SetFirstTaskHistoryItem();
                 else DisplayedHistory = History;
             }, this, UICommands.Unknown);
         }

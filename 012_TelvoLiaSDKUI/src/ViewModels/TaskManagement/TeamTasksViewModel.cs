@@ -120,7 +120,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
             _reassignTeamTaskVMFactory = reassignTeamTaskVMFactory;
             // Team tasks are listed under the same task definitions as the user's own tasks.
             _taskDefinitions = tasksViewModel.TaskDefinitions;
-            FilterSet = new FilterSet();
+            FilterSet = new FilterSet { Filters = [] };
             CanUserReorderGridColumns = true;
             SetDefaultSorting();
             GetMoreViewModel = getMoreViewModelFactory(() => (0, 0, ViewScroledToEnd));
