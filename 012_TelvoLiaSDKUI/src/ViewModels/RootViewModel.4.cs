@@ -32,12 +32,13 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 {
     private async Task ExecuteDeepLinkSequence(DeepLinkSequence sequence)
     {
-        // Steps run in order, and each one awaits the previous step's navigation. If the link asks
-        // for a sync and a sync has started, the remaining steps are dropped and the link is kept
-        // for the run after that sync.
+        // Steps run in order on the UI thread, as the bus hands the link over on a pool thread, and
+        // each one awaits the previous step's navigation. If the link asks for a sync and a sync
+        // has started, the remaining steps are dropped and the link is kept for the run after that
+        // sync.
         foreach (AppState step in sequence.Sequence)
         {
-            await MoveToAppState(sequence.DeepLink, step);
+            await await UIInvokeAsync(() => MoveToAppState(sequence.DeepLink, step));
             if (sequence.DeepLink.Sync && SyncInProgress)
                 return;
         }

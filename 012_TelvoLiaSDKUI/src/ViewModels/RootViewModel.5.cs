@@ -276,18 +276,19 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
 
     /// <summary>
     /// Opens Tasks if that tab is visible, else Forms, else the blank page, the same order
-    /// InitialPage uses. Each route clears the deep-link flag once navigation completes and keeps
-    /// the current search state.
+    /// InitialPage uses. Each route clears the deep-link flag once navigation completes, announces
+    /// that the initial navigation is done (a start-up deep link then runs) and keeps the current
+    /// search state.
     /// </summary>
     public void NavigateToInitialPage()
     {
         switch (TasksTabVisible)
         {
             case true:
-                NavigateTo<ITasksPage>(Some<Action>(() => { IsDeepLinkExecutionInProgress = false; }), false);
+                NavigateTo<ITasksPage>(Some<Action>(() => { IsDeepLinkExecutionInProgress = false; RaiseAppInitialNavigationCompleted(); }), false);
                 break;
             default:
-                _ = FormsTabVisible ? NavigateTo<IFormsPage>(Some<Action>(() => { IsDeepLinkExecutionInProgress = false; }), false) : NavigateTo<IBlankPage>(Some<Action>(() => { IsDeepLinkExecutionInProgress = false; }), false);
+                _ = FormsTabVisible ? NavigateTo<IFormsPage>(Some<Action>(() => { IsDeepLinkExecutionInProgress = false; RaiseAppInitialNavigationCompleted(); }), false) : NavigateTo<IBlankPage>(Some<Action>(() => { IsDeepLinkExecutionInProgress = false; RaiseAppInitialNavigationCompleted(); }), false);
                 break;
         }
     }

@@ -469,11 +469,32 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         SubscribeToPreProcessInput();
         _ = ShowCalloutHandler();
 
-        // After a sign-in the first sync starts at once.
+        // The inactivity interval was announced during the sign-in, before this shell subscribed.
+        _userService.SyncSettings.Bind(settings => Optional(settings.LoginExpirationTimeout)).Iter(seconds => EventBus.Publish(new ForceLogoutIntervalUpdated(seconds)));
+
+        // After a sign-in the first sync starts at once; a restored session shows what the user
+        // database holds.
         if (_userService.ForcedSyncAfterLogin)
         {
             StartSyncCommand.Execute((Option<SyncType>.None, SyncTriggeredBy.Default));
         }
+        else
+        {
+            _ = Task.Run(LoadStoredData);
+        }
+    }
+
+    /// <summary>
+    /// A restored session starts without a sync: the stored data counts as synced and is loaded as
+    /// the sync's metadata events load it, then the tasks are listed.
+    /// </summary>
+    private async Task LoadStoredData()
+    {
+        Synced = true;
+        await OnTabsMetadataLoaded(new TabsMetadataLoaded());
+        await OnTDMetadataLoaded(new TDMetadataLoaded());
+        await OnFormsMetadataLoaded(new FormsMetadataLoaded());
+        await TasksViewModel.LoadContentAsync(None, None);
     }
 
     /// <summary>

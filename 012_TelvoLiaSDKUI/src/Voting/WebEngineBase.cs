@@ -1080,7 +1080,7 @@ namespace TelvoLia.SDK.UI.Voting
                 (VotingMode.View, AppState.Task) => AppState.ViewTaskResponse,
                 (VotingMode.View, AppState.Forms) => AppState.ViewResponse,
                 (VotingMode.View, AppState.Form) => AppState.ViewResponse,
-                (VotingMode.New, _) => AppState.Form,
+                (VotingMode.New, _) => AppState.NewResponse,
                 _ => AppState.ViewResponse
             };
         }
