@@ -282,13 +282,14 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     /// </summary>
     public void NavigateToInitialPage()
     {
+        var onNavigationCompleted = Some<Action>(() => { IsDeepLinkExecutionInProgress = false; RaiseAppInitialNavigationCompleted(); });
         switch (TasksTabVisible)
         {
             case true:
-                NavigateTo<ITasksPage>(Some<Action>(() => { IsDeepLinkExecutionInProgress = false; RaiseAppInitialNavigationCompleted(); }), false);
+                NavigateTo<ITasksPage>(onNavigationCompleted, false);
                 break;
             default:
-                _ = FormsTabVisible ? NavigateTo<IFormsPage>(Some<Action>(() => { IsDeepLinkExecutionInProgress = false; RaiseAppInitialNavigationCompleted(); }), false) : NavigateTo<IBlankPage>(Some<Action>(() => { IsDeepLinkExecutionInProgress = false; RaiseAppInitialNavigationCompleted(); }), false);
+                _ = FormsTabVisible ? NavigateTo<IFormsPage>(onNavigationCompleted, false) : NavigateTo<IBlankPage>(onNavigationCompleted, false);
                 break;
         }
     }
