@@ -53,7 +53,18 @@ public sealed class DalTests : IDisposable
     {
         _accounts.Dispose();
         _user.Dispose();
-        Directory.Delete(_root, true);
+        DeleteFolder(_root);
+    }
+
+    // A binary store writes its index in the background, so that write may land while the folder
+    // is being removed; the removal is tried again then.
+    internal static void DeleteFolder(string path)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try { Directory.Delete(path, true); return; }
+            catch (IOException) when (attempt < 20) { Thread.Sleep(50); }
+        }
     }
 
     [Fact]

@@ -78,7 +78,7 @@ public sealed class SyncTests : IDisposable
         _accounts.Dispose();
         _user.Dispose();
         SQLiteConnection.ClearAllPools();
-        Directory.Delete(_root, true);
+        DalTests.DeleteFolder(_root);
     }
 
     private ApiGW Api(string serverUrl) => new("3", serverUrl, new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip },
