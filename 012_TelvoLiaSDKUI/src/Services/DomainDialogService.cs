@@ -28,13 +28,15 @@ public partial class DomainDialogService(IEventBus eventBus, IComponentContext s
            () => None);
 
     /// <summary>
-    /// The camera dialog, or None after a warning when no camera is found.
+    /// The camera dialog, or None after a warning when no camera is found; the unshown window is
+    /// closed then, so it does not keep the application running.
     /// </summary>
     private Option<T> GetCameraDialog<T>() where T : ICommonCameraDialog
     {
         var dialog = scope.Resolve<T>();
         if (dialog.CameraAvailable)
             return dialog;
+        dialog.Close();
         eventBus.Publish(new WarningDialogRequested(
             resourceHandler.GetResource<string>(ResourceKeys.Voting.CameraNotFoundDialogMessage),
             resourceHandler.GetResource<string>(ResourceKeys.Voting.CameraNotFoundDialogTitle)));

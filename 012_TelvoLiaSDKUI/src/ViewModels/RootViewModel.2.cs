@@ -139,8 +139,9 @@ namespace TelvoLia.SDK.UI.ViewModels
 
             EventBus.Subscribe<InternetConnectionStateChanged>(@event => { InvalidateAll(); }, SubscriptionLifetime.Scoped, UserContext);
             
+            // The brushes are made and stored on the UI thread, which owns the views that show them.
             EventBus.Subscribe<BrandChanged>(
-                @event => Branding(_brandingManager, @event.AppColor), SubscriptionLifetime.Scoped, UserContext);
+                @event => UIInvoke(() => Branding(_brandingManager, @event.AppColor)), SubscriptionLifetime.Scoped, UserContext);
 
             // Handled only while the tasks view is selected. Nothing happens when there is no
             // active tasks view model.

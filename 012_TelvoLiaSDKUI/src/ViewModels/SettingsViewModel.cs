@@ -325,7 +325,8 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
     /// <summary>
     /// The dialog is skipped while the list is being rebuilt and on the first selection, where
     /// there is no previous value. If the dialog is declined, the previous language is restored
-    /// through the field, so no new change event is raised.
+    /// through the field, so no new change event is raised; if it is accepted, ChangeLanguageCommand
+    /// switches, stores and (with ChangeLanguageWithSync) syncs.
     /// </summary>
     private void OnSelectedLanguageChanged(SelectedLanguageChanged @event)
     {
@@ -341,6 +342,10 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
                     // another change event.
                     _selectedLanguage = @event.PreviousValue;
                     OnPropertyChanged(nameof(SelectedLanguage));
+                }
+                else
+                {
+                    ChangeLanguageCommand.Execute(null);
                 }
             });
         }

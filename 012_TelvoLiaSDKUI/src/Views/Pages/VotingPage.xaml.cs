@@ -49,7 +49,6 @@ public partial class VotingPage : Page, INotifyPropertyChanged, IDisposable, IVo
         ITemporaryFileManager temporaryFileManager, IFileManager fileManager, ILogger logger, VotingStartupParameters startupParameters)
     {
         InitializeComponent();
-        DataContext = this;
 
         WpfWebView = new WpfWebView(eventBus, logger, userService.Account, navigationService,
                                     analyticsService, featureService, interopService, settingsService,
@@ -62,6 +61,9 @@ public partial class VotingPage : Page, INotifyPropertyChanged, IDisposable, IVo
                                     new VotingInitParams(startupParameters.VotingMode, startupParameters.Answers, startupParameters.Query,
                                                         startupParameters.EditAllowed, startupParameters.TaskDTO, false, None, false,
                                                         Optional(startupParameters.SubVoting).Map(subVoting => subVoting.PageIndex).Filter(pageIndex => pageIndex > 0), startupParameters.SubVoting));
+        // Set once WpfWebView exists, so the bindings that go through it (export toolbar, dev
+        // tools) resolve.
+        DataContext = this;
         // Seeds the spinner flag from the state the view already has, since a VotingStateChanged
         // raised before this subscription would otherwise be missed.
         WpfWebView.IsLoading = WpfWebView.VotingState == VotingState.Loading;
