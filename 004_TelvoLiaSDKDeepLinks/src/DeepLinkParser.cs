@@ -69,7 +69,7 @@ namespace TelvoLia.SDK.DeepLinks
 		}
 
 		/// <summary>
-		/// An empty branch (Any) stops at portal selection. Form and Forms are parsed the same way.
+		/// An empty branch (Any) gives the Default state. Form and Forms are parsed the same way.
 		/// </summary>
 		public static Either<string, ParsedDeepLink> ProcessBranch(DeepLinkParameters parameter, string[] source, string serverUrl, long portalId, bool sync)
 		{
@@ -490,7 +490,7 @@ namespace TelvoLia.SDK.DeepLinks
 
 		private static Either<string, (DeepLinkParameters Branch, string[] Remaining)> ExtractLinkBranch(string[] source)
 		{
-			// An empty source is not an error. It yields Any, which leads to portal selection.
+			// An empty source is not an error. It yields Any, which leads to the Default state.
 			return source.HeadOrNone().Match(
 				Some: name => ToDeepLinkParameter(name)
 					.Match(

@@ -133,15 +133,9 @@ public sealed class ApiGWTests : IDisposable
     [Fact]
     public async Task GA4EventGoesToAddressSetByEnvironment()
     {
+        // Left pointed at this machine for the rest of the run: CoreTests' analytics loop may still send.
         Environment.SetEnvironmentVariable("TELVOLIA_GA4_URL", _account.ServerUrl);
-        try
-        {
-            await _apiGW.SendGA4Event(new GA4Event("login", new Dictionary<string, string> { ["method"] = "password" }), Log, default);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("TELVOLIA_GA4_URL", null);
-        }
+        await _apiGW.SendGA4Event(new GA4Event("login", new Dictionary<string, string> { ["method"] = "password" }), Log, default);
 
         var sent = Assert.Single(Held("analytics"))!;
         Assert.Equal("test-device", J.S(sent["client_id"]));

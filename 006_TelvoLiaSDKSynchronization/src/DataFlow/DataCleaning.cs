@@ -154,7 +154,7 @@ public static class DataCleaning
         }).WhenAll(token);
         await formsResponsesDal.UpdateManyAsync(responses, token);
 
-        // Attachment records are kept but reset to Unknown, while their files went with
+        // Attachment records are kept but reset to OnlyServer, while their files went with
         // DeleteAllForStorageKey above.
         attachmentsToClean.Iter(e => e.State = AttachmentState.OnlyServer);
 

@@ -836,9 +836,9 @@ public static class Forms
         int offset = 0;
         (int maxItemsToFetch, bool limitItemsToFetch) = context.FeatureService.GetItemDownloadLimitations();
         int savedLimit = int.Max(context.SettingsService.GetSettings().ItemsDownloadLimit, maxItemsToFetch);
-        // Outside a push-triggered sync, when the feature limits downloads, only one page is
-        // fetched, of the saved limit; the saved limit is never lower than the feature maximum.
-        // Push syncs, or syncs with no limit, page through everything 500 at a time.
+        // Outside a ReloadAll sync, when the feature limits downloads, only one page is fetched,
+        // of the saved limit; the saved limit is never lower than the feature maximum.
+        // ReloadAll syncs, or syncs with no limit, page through everything 500 at a time.
         int actualLimit = context.TriggeredBy != SyncTriggeredBy.ReloadAll && limitItemsToFetch
             ? savedLimit
             : 500;

@@ -232,7 +232,7 @@ public class DataModelRowsRepository : EntityRepositoryBase, IEntityRepository<D
     /// <param name="cancellationToken">An optional token to observe and cancel the operation if requested.</param>
     /// <returns>A task representing the asynchronous operation, containing a boolean indicating whether the deletion was successful.</returns>
     public Task<bool> DeleteAsync(long id, CancellationToken cancellationToken = default) =>
-        Task.FromResult(Connection.Execute($"delete from {TableName} where Id = @Id", new { Id = id }) > 0);
+        Task.FromResult(Connection.Execute($"delete from {TableName} where Id = @id", new { Id = id }) > 0);
 
     /// <summary>
     /// Deletes a data model row asynchronously based on its unique identifier.
@@ -254,7 +254,7 @@ public class DataModelRowsRepository : EntityRepositoryBase, IEntityRepository<D
     {
         // Dapper executes the delete once per element, binding each element's Id property.
         var rowsToDelete = items.Select(item => new { item.Id });
-        return Task.FromResult(Connection.Execute($"delete from {TableName} where Id = @Id", rowsToDelete));
+        return Task.FromResult(Connection.Execute($"delete from {TableName} where Id = @id", rowsToDelete));
     }
 
     /// <summary>

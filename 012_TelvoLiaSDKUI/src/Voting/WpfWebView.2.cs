@@ -339,7 +339,7 @@ namespace TelvoLia.SDK.UI.Voting
             form.Match(
                 async form =>
                 {
-                    // A form still syncing cannot be opened; the callback receives FORM_SYNCING
+                    // An Incomplete form cannot be opened; the callback receives FORM_SYNCING
                     // instead.
                     if (form.Status is FormStatus.Incomplete)
                     {

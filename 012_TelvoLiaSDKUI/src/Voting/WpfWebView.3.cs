@@ -481,7 +481,7 @@ namespace TelvoLia.SDK.UI.Voting
         private void OnShowRecentTasks()
         {
             ShowRecentTasksPage();
-            // The task is highlighted only in immediate voting mode.
+            // The task is highlighted only in New voting mode.
             if (VotingMode == VotingMode.New)
             {
                 EventBus.Publish(new TaskHighlightingRequested(ResponseModel.TaskViewModel.Id));

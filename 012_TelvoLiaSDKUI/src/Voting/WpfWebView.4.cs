@@ -85,7 +85,7 @@ namespace TelvoLia.SDK.UI.Voting
             {
                 Owner.ClearTaskFilter();
                 // The task is highlighted again after the filter is cleared, but only in
-                // back-office mode.
+                // Edit mode.
                 if (votingMode == TelvoLia.SDK.DTO.VotingMode.Edit)
                 {
                     Owner.EventBus.Publish(new TaskHighlightingRequested(Owner.ResponseModel.TaskViewModel.Id));
