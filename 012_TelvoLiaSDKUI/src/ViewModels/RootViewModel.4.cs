@@ -35,18 +35,26 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         // Steps run in order on the UI thread, as the bus hands the link over on a pool thread, and
         // each one awaits the previous step's navigation. If the link asks for a sync and a sync
         // has started, the remaining steps are dropped and the link is kept for the run after that
-        // sync.
-        foreach (AppState step in sequence.Sequence)
+        // sync. The progress flag is reset in finally, so a failing step still clears it.
+        try
         {
-            await await UIInvokeAsync(() => MoveToAppState(sequence.DeepLink, step));
-            if (sequence.DeepLink.Sync && SyncInProgress)
-                return;
-        }
+            IsDeepLinkExecutionInProgress = true;
+            foreach (AppState step in sequence.Sequence)
+            {
+                await await UIInvokeAsync(() => MoveToAppState(sequence.DeepLink, step));
+                if (sequence.DeepLink.Sync && SyncInProgress)
+                    return;
+            }
 
-        // Both the service and the startup parameters are cleared so the same link is not replayed
-        // by a later sync.
-        _deepLinkService.SetDeepLinkSequenceToNone();
-        _startupParameters.DeepLink = None;
+            // Both the service and the startup parameters are cleared so the same link is not
+            // replayed by a later sync.
+            _deepLinkService.SetDeepLinkSequenceToNone();
+            _startupParameters.DeepLink = None;
+        }
+        finally
+        {
+            IsDeepLinkExecutionInProgress = false;
+        }
     }
 
     /// <summary>

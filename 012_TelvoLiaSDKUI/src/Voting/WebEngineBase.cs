@@ -1059,8 +1059,8 @@ namespace TelvoLia.SDK.UI.Voting
         }
 
         /// <summary>
-        /// Leaving Add mode always leads to the form view. Unmatched pairs default to viewing a
-        /// response from the forms side. From Voting, a linked task picks the tasks state.
+        /// New mode always gives NewResponse. Unmatched pairs default to ViewResponse. From a
+        /// response state, a linked task picks the task-response state.
         /// </summary>
         public AppState GetNewAppState(VotingMode votingMode)
         {
