@@ -485,11 +485,13 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     }
 
     /// <summary>
-    /// A restored session starts without a sync: the stored data counts as synced and is loaded as
-    /// the sync's metadata events load it, then the tasks are listed.
+    /// A restored session starts without a sync: the features are refreshed (the stored list when
+    /// offline), the stored data counts as synced and is loaded as the sync's metadata events load
+    /// it, then the tasks are listed.
     /// </summary>
     private async Task LoadStoredData()
     {
+        await RefreshFeatureSettings();
         Synced = true;
         await OnTabsMetadataLoaded(new TabsMetadataLoaded());
         await OnTDMetadataLoaded(new TDMetadataLoaded());
