@@ -328,18 +328,7 @@ public static class DataModels
 
 				metadata.Rows = await downloadProcessor.GetResults();
 
-				context.LoadedDataModels.Add(metadata);
-
-				// The events are published and awaited in this order, and only then is the result
-				// posted and the buffer completed. Completing the buffer ends the result stream
-				// after this one model.
-				await context.EventBus.PublishAndWait(metadata);
-				await context.EventBus.PublishAndWait(new DataModelLoaded(metadata.Model.ModelId, metadata.Model.ViewId));
-				await context.EventBus.PublishAndWait(new DataModelLoadCompleted(metadata.Model.ModelId, metadata.Model.ViewId));
-
-				DataflowBlock.Post(resultsBufferBlock, context);
-				resultsBufferBlock.Complete();
-				return context;
+				return await CompleteModelLoad(context, metadata, resultsBufferBlock);
 			}
 			catch (OperationCanceledException)
 			{
@@ -394,15 +383,7 @@ public static class DataModels
 							metadata.ColumnTypes))
 					.ToArray();
 
-				context.LoadedDataModels.Add(metadata);
-
-				await context.EventBus.PublishAndWait(metadata);
-				await context.EventBus.PublishAndWait(new DataModelLoaded(metadata.Model.ModelId, metadata.Model.ViewId));
-				await context.EventBus.PublishAndWait(new DataModelLoadCompleted(metadata.Model.ModelId, metadata.Model.ViewId));
-
-				DataflowBlock.Post(resultsBufferBlock, context);
-				resultsBufferBlock.Complete();
-				return context;
+				return await CompleteModelLoad(context, metadata, resultsBufferBlock);
 			}
 			catch (OperationCanceledException)
 			{
@@ -416,6 +397,25 @@ public static class DataModels
 				throw;
 			}
 		};
+
+	/// <summary>
+	/// The loaded model is recorded, its events are published and awaited in this order, and only
+	/// then is the result posted and the buffer completed. Completing the buffer ends the result
+	/// stream after this one model.
+	/// </summary>
+	private static async Task<ISyncContext> CompleteModelLoad(ISyncContext context, DataModelSyncContext metadata,
+		BufferBlock<ISyncContext> resultsBufferBlock)
+	{
+		context.LoadedDataModels.Add(metadata);
+
+		await context.EventBus.PublishAndWait(metadata);
+		await context.EventBus.PublishAndWait(new DataModelLoaded(metadata.Model.ModelId, metadata.Model.ViewId));
+		await context.EventBus.PublishAndWait(new DataModelLoadCompleted(metadata.Model.ModelId, metadata.Model.ViewId));
+
+		DataflowBlock.Post(resultsBufferBlock, context);
+		resultsBufferBlock.Complete();
+		return context;
+	}
 
 	public static Func<DataModelSyncContext, Task<ISyncContext>> NoNeedToSyncDataModel(
 		ILogger logger,
