@@ -430,7 +430,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 return;
             }
 
-            if (!CheckVotingState()) return;
+            if (!UIInvoke(CheckVotingState)) return;
 
             // Clears selection and detail panes in both task lists so the link opens on a clean
             // view.

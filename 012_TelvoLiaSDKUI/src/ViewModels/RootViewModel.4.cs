@@ -297,7 +297,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                                     return;
                                 }
 
-                                if (!CheckVotingState())
+                                if (!UIInvoke(CheckVotingState))
                                     return;
 
                                 // The dialog is created on the UI thread because this callback
