@@ -11,4 +11,4 @@ public record PortalDataModelFilterDTO(
     bool? Active, 
     PortalDataModelFilterItemDTO[] Items, 
     string LogicExpression,
-    [JsonConverter(typeof(StringEnumConverter))] DataModelFilterLogic LogicType);
+    [property: JsonConverter(typeof(StringEnumConverter))] DataModelFilterLogic LogicType);
