@@ -47,6 +47,7 @@ public class GeneralTaskFilter<T> : TaskFilterBase<string>
 		if (values == null)
 			return;
 
+		Values ??= new List<FilterValueViewModel<T>>();
 		var mergedValues = new List<FilterValueViewModel<T>>();
 		var partOfValues = new List<FilterValueViewModel<T>>();
 		values.Iter(value =>
@@ -90,8 +91,8 @@ public class GeneralTaskFilter<T> : TaskFilterBase<string>
 	public override object Clone()
 	{
 		var filter = (GeneralTaskFilter<T>)base.Clone();
-		filter.Values = new List<FilterValueViewModel<T>>();
-		foreach (var value in Values)
+		filter.Values = Values == null ? null : new List<FilterValueViewModel<T>>();
+		foreach (var value in Values ?? Enumerable.Empty<FilterValueViewModel<T>>())
 		{
 			filter.Values.Add((FilterValueViewModel<T>)value.Clone());
 		}
