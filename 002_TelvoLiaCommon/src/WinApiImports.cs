@@ -260,10 +260,10 @@ public static class WinApiImports
     {
         using RegistryKey? key = Registry.CurrentUser.OpenSubKey("Software\\FORM.com", true);
 
-        key.DeleteValue("ServerName");
-        key.DeleteValue("PortalId");
-        key.DeleteValue("AuthType");
-        key.DeleteValue("User");
+        key.DeleteValue("ServerName", false);
+        key.DeleteValue("PortalId", false);
+        key.DeleteValue("AuthType", false);
+        key.DeleteValue("User", false);
     }
     
     /// <summary>
