@@ -13,7 +13,7 @@ public class CMValue : IEquatable<CMValue>, ICMValue
     /// </summary>
     public bool Equals(CMValue other)
     {
-        return Value == other.Value;
+        return other is not null && Value == other.Value;
     }
 
     public override int GetHashCode()
