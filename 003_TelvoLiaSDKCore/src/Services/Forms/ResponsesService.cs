@@ -230,12 +230,12 @@ namespace TelvoLia.SDK.Core.Services.Forms
                                 // A markup file is optional. It is copied only when one exists for
                                 // the original, and only then is markupExist set.
                                 var markupExist = false;
-                                (await _fileManager.GetFileAsByteArray(response.OfflineId, markupFilename, cancellationToken))
-                                  .IfSome(async markup =>
+                                await (await _fileManager.GetFileAsByteArray(response.OfflineId, markupFilename, cancellationToken))
+                                  .Match(async markup =>
                                   {
                                       await _fileManager.AddOrUpdateFile(copy.OfflineId, markupFilename, markup, string.Empty, cancellationToken);
                                       markupExist = true;
-                                  });
+                                  }, () => Task.CompletedTask);
 
                                 // The thumbnail is written as thumb_<LocalFileName> under the new
                                 // storage key.
