@@ -2,6 +2,7 @@ using LanguageExt;
 using LanguageExt.UnsafeValueAccess;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using TelvoLia.Common.TaskFilters;
 using TelvoLia.SDK.DTO;
@@ -103,13 +104,13 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
         public static TaskPropertyFilterDTO GetNumericTaskPropertyFilterDTO(long propertyId, Option<double> from, Option<double> to)
         {
             // Each missing bound is sent as null, and with no bound at all the range itself is
-            // null. Values go through double.ToString(), which formats with the current culture.
+            // null. Values are formatted with the invariant culture.
             var bounds =
                 (from.IsSome, to.IsSome) switch
                 {
-                    (true, true) => new RangeFilterDTO<string>(from.Match(val => val.ToString(), () => string.Empty), to.Match(val => val.ToString(), () => string.Empty)),
-                    (true, false) => new RangeFilterDTO<string>(from.Match(val => val.ToString(), () => string.Empty), null),
-                    (false, true) => new RangeFilterDTO<string>(null, to.Match(val => val.ToString(), () => string.Empty)),
+                    (true, true) => new RangeFilterDTO<string>(from.Match(val => val.ToString(CultureInfo.InvariantCulture), () => string.Empty), to.Match(val => val.ToString(CultureInfo.InvariantCulture), () => string.Empty)),
+                    (true, false) => new RangeFilterDTO<string>(from.Match(val => val.ToString(CultureInfo.InvariantCulture), () => string.Empty), null),
+                    (false, true) => new RangeFilterDTO<string>(null, to.Match(val => val.ToString(CultureInfo.InvariantCulture), () => string.Empty)),
                     _ => null
                 };
 
