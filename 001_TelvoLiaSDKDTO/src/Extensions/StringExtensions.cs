@@ -228,6 +228,15 @@ namespace TelvoLia.SDK.DTO.Extensions
         public static void StartProcessUsingShellExecute(this string str)
             => Process.Start(new ProcessStartInfo(str) { UseShellExecute = true });
 
+        /// <summary>
+        /// True only for an absolute URL on the server's own scheme, host and port; an address that
+        /// merely contains the server's text is on another host.
+        /// </summary>
+        public static bool IsOnServer(this string url, string serverUrl)
+            => Uri.TryCreate(url, UriKind.Absolute, out var target)
+               && Uri.TryCreate(serverUrl, UriKind.Absolute, out var server)
+               && Uri.Compare(target, server, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
+
 
         extension(string str)
         {

@@ -7,6 +7,7 @@ using LanguageExt;
 using Microsoft.Win32;
 using Serilog;
 using TelvoLia.SDK.DTO;
+using TelvoLia.SDK.DTO.Extensions;
 using TelvoLia.SDK.Interfaces.UI;
 using TelvoLia.SDK.Synchronization.Thumbnails;
 using Path = System.IO.Path;
@@ -39,11 +40,11 @@ namespace TelvoLia.SDK.Core.Services.Voting
             };
 
         /// <summary>
-        /// A token is returned only when the URL contains the server URL, so other hosts never
-        /// receive it.
+        /// A token is returned only when the URL contains the server URL and is on the server's own
+        /// host, so other hosts never receive it.
         /// </summary>
         public static string GetAuthToken(string url, string serverUrl, Func<string> accessTokenGetter) =>
-            url?.Contains(serverUrl) == true
+            url?.Contains(serverUrl) == true && url.IsOnServer(serverUrl)
                 ? accessTokenGetter?.Invoke()
                 : null;
 
@@ -53,7 +54,7 @@ namespace TelvoLia.SDK.Core.Services.Voting
         /// token string to the public domain.
         /// </summary>
         public static string GetAuthToken(string url, string serverUrl, Func<AccessToken> accessTokenGetter) =>
-            url?.Contains(serverUrl) == true
+            url?.Contains(serverUrl) == true && url.IsOnServer(serverUrl)
                 ? accessTokenGetter?.Invoke().Value
                 : null;
 
