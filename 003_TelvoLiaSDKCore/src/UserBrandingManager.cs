@@ -80,7 +80,8 @@ public class UserBrandingManager : IUserBrandingManager
 
         // The colour always comes from the native app colour, never from the portal. Outdated
         // colours are then replaced with the default.
-        AppColor = _getNativeAppColor.Invoke();
+        var nativeColor = _getNativeAppColor.Invoke();
+        AppColor = string.IsNullOrEmpty(nativeColor) ? "#1b7899" : nativeColor;
         UpgradeColorIfNeeded();
         // Set after the file step, so a null logo gives UpdateBranding nothing to write.
         LogoImage = logo;
