@@ -90,7 +90,7 @@ namespace TelvoLia.SDK.Synchronization
         private static CustomLinkTranslation[] DTOToCustomLinksTranslations(CustomLinkDTO[] customLinks)
         {
             // Builds one translation row for each label language of each link. A null links array
-            // is not handled here, unlike in DTOToCustomLinks.
+            // gives an empty result, as Bind treats it as empty.
             return customLinks
                 .Bind(link => link.Label
                     .Map(e => new CustomLinkTranslation
@@ -578,7 +578,7 @@ namespace TelvoLia.SDK.Synchronization
                     task.AssigneeId,
                     ConvertToNullable(task.Created),
                     taskDefinition.DefaultTaskDescription,
-                    serverTimeZoneOffset.MatchUnsafe<DateTimeOffset?>(offset => new DateTimeOffset(DateTime.FromBinary(task.DueDate).Date, offset), () => null),
+                    serverTimeZoneOffset.MatchUnsafe<DateTimeOffset?>(offset => task.DueDate <= 0 ? (DateTimeOffset?)null : new DateTimeOffset(DateTime.FromBinary(task.DueDate).Date, offset), () => null),
                     response.OfflineId,
                     response,
                     task.StatusId,
