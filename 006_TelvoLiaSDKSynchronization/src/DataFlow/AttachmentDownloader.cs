@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using TelvoLia.Common;
@@ -42,6 +43,9 @@ namespace TelvoLia.SDK.Synchronization.DataFlow {
 
 		private readonly ConcurrentDictionary<IFormAttachmentSyncContext, Task<bool>> _runningTasks = new ConcurrentDictionary<IFormAttachmentSyncContext, Task<bool>>();
 		private readonly ConcurrentQueue<(IFormAttachmentSyncContext, Task<bool>)> _queuedTasks = new ConcurrentQueue<(IFormAttachmentSyncContext, Task<bool>)>();
+		// Downloads whose counters were already lowered or reset, so the failure path in Download
+		// does not lower them again.
+		private readonly ConditionalWeakTable<IFormAttachmentSyncContext, object> _cancelCounted = new ConditionalWeakTable<IFormAttachmentSyncContext, object>();
 		private readonly ConcurrentDictionary<string, IDownloadProgress> _responsesDownloads = new ConcurrentDictionary<string, IDownloadProgress>();
 
 		public AttachmentDownloader(IEventBus eventBus, IApiGW apiGW, IFileManager fileManager, IDataLayer dataLayer,
@@ -92,11 +96,13 @@ namespace TelvoLia.SDK.Synchronization.DataFlow {
 			var result = new List<FormAttachment>();
 			_queuedTasks.Filter(e => e.Item1.Attachment.ResponseOfflineId == responseId)
 				.Iter(e => {
+					_cancelCounted.TryAdd(e.Item1, null);
 					e.Item1.CancellationTokenSource.Cancel();
 					result.Add(e.Item1.Attachment);
 				});
 			_runningTasks.Filter(e => e.Key.Attachment.ResponseOfflineId == responseId)
 				.Iter(e => {
+					_cancelCounted.TryAdd(e.Key, null);
 					e.Key.CancellationTokenSource.Cancel();
 					_runningTasks.TryRemove(e.Key, out var _);
 					result.Add(e.Key.Attachment);
@@ -209,7 +215,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow {
 									// finishes, whatever its outcome.
 									_runningTasks.TryAdd(item.Item1, item.Item2.ContinueWith(t => {
 										_runningTasks.TryRemove(item.Item1, out _);
-										return item.Item2.IsCompleted;
+										return t.Status == TaskStatus.RanToCompletion && t.Result;
 									}));
 									return item.Item2;
 								});
@@ -358,11 +364,14 @@ namespace TelvoLia.SDK.Synchronization.DataFlow {
 		}
 
 		/// <summary>
-		/// Only an existing entry is decremented; when none exists a 0/0 entry is added and no
-		/// event is published. Progress -1 signals a cancellation, 100 a download that had already
+		/// Only an existing entry is decremented, at most once per download; when none exists a 0/0
+		/// entry is added and no event is published. Progress -1 signals a cancellation, 100 a download that had already
 		/// completed.
 		/// </summary>
 		private void UpdateDownloadProgressOnCancel(IFormAttachmentSyncContext context) {
+			if (!_cancelCounted.TryAdd(context, null)) {
+				return;
+			}
 			_responsesDownloads.AddOrUpdate(
 				context.Attachment.ResponseOfflineId,
 				new DownloadProgress {
