@@ -170,9 +170,12 @@ public static class Core
             _ = uploadStageBlock.Post(context);
             uploadStageBlock.Complete();
             // OutputAvailableAsync returns false instead of throwing when the chain ends by fault
-            // or cancellation, so the code below still runs. It then finalizes based on the token
-            // state rather than on the stage results.
-            _ = await resultBufferBlock.OutputAvailableAsync();
+            // or cancellation, so the buffer's completion is awaited then to rethrow a fault. After
+            // a cancellation the code below finalizes based on the token state.
+            if (!await resultBufferBlock.OutputAvailableAsync())
+            {
+                await resultBufferBlock.Completion;
+            }
 
             // Cleanup runs after the main load so that prefixes are computed from the task
             // definitions, forms and data models just saved.
@@ -362,9 +365,8 @@ public static class Core
             // created below.
             var syncSettings = (await GetSyncSettings(logger, context)).IfNone(() => new SyncSettings());
             Option<Sync> currentSync = await GetSync(logger, context);
-            // CreateNewSync is awaited before IfNoneAsync is called, so a new Sync row is inserted
-            // on every run, even when a stored one exists and is the one returned.
-            Sync sync = await currentSync.IfNoneAsync(await CreateNewSync(logger, context));
+            // CreateNewSync runs only when no stored sync record exists.
+            Sync sync = await currentSync.Match(s => Task.FromResult(s), () => CreateNewSync(logger, context));
 
             context.SetSyncSettings(syncSettings);
             context.SetCurrentSync(sync);
@@ -718,13 +720,13 @@ public static class Core
                 var existingTDs =
                     await context.DAL.TaskDefinitions.GetAllAsync();
 
-                // The lambda passed to Iter is async void, so the deletes are not awaited and
-                // their exceptions are not observed here. The "== false" comparison means nothing
+                // The deletes are awaited here. The "== false" comparison means nothing
                 // is deleted when the server list is null.
-                existingTDs
+                await existingTDs
                     .Filter(td =>
                     tdsDTO.TaskDefinitions?.Any(newTD => newTD.Id == td.TaskDefinitionId) == false)
-                    .Iter(async (td) => await context.DAL.TaskDefinitions.DeleteAsync(td));
+                    .Map(async (td) => await context.DAL.TaskDefinitions.DeleteAsync(td))
+                    .WhenAll();
 
                 TaskDefinitionMetaDTO[]? taskManagementInfo = null;
 
@@ -778,9 +780,8 @@ public static class Core
                     }).WhenAll())
                 .ToArray();
 
-                // SaveTaskDefinition is an async void lambda, so the saves run in the background
-                // and this method continues without waiting for them.
-                taskDefinitions.Iter(SaveTaskDefinition(logger, context));
+                // The saves are awaited before this method continues.
+                await taskDefinitions.Map(SaveTaskDefinition(logger, context)).WhenAll();
 
                 var forms = tdsDTO
                     .TaskDefinitions
@@ -1467,10 +1468,9 @@ public static class Core
 
     /// <summary>
     /// Subscribes the definition to data model load events that match its contact manager model and
-    /// either view id. It then replaces the stored metadata with the new values. The returned
-    /// delegate is async void, so its inserts run without being awaited.
+    /// either view id. It then replaces the stored metadata with the new values.
     /// </summary>
-    private static Action<TaskDefinitionSyncContext> SaveTaskDefinition(ILogger logger, ISyncContext context) => async (_) =>
+    private static Func<TaskDefinitionSyncContext, Task> SaveTaskDefinition(ILogger logger, ISyncContext context) => async (_) =>
     {
         context.EventBus.Subscribe<DataModelLoadCompleted>(_.UpdateContactManager, @event =>
             @event.ModelId == _.TaskDefinition.ContactManagerModelId && (@event.ViewId == _.TaskDefinition.ContactManagerViewId || @event.ViewId == _.TaskDefinition.AssignedViewId), lifetime: DTO.SubscriptionLifetime.Scoped, scope: context);
