@@ -190,9 +190,12 @@ public static class DataModels
 				// column set is inserted, so a version change leaves no stale columns.
 				_ = await context.TryToCallAsync(logger, context.DAL.DataModelsColumns.DeleteManyAsync(columnsFromDb));
 
-				// Iter does not await these async lambdas. Inserts may still be running when the
-				// result is built, and their failures do not reach the catch blocks below.
-				columns.Iter(async _ => _.Id = await context.DAL.DataModelsColumns.InsertAsync(_));
+				// Each insert is awaited in turn, so it is finished when the result is built, and
+				// its failure reaches the catch blocks below.
+				foreach (var column in columns)
+				{
+					column.Id = await context.DAL.DataModelsColumns.InsertAsync(column);
+				}
 
 				var result = new DataModelSyncContext
 				{
@@ -458,8 +461,11 @@ public static class DataModels
 			!modelsFromServer.Any(model => model.ModelId == _.ModelId 
 			                               && model.ViewId.GetValueOrDefault() == _.ViewId));
 		logger.Information($"Found {modelsToremove.Count()} unused models to remove");
-		// Removals run without being awaited, so this method can return before they finish.
-		modelsToremove.Iter(async _ => await RemoveUnusedModel(logger, context,_));
+		// Removals are awaited one after another, so this method returns after they finish.
+		foreach (var modelToRemove in modelsToremove)
+		{
+			await RemoveUnusedModel(logger, context, modelToRemove);
+		}
 	}
 
 	internal static async Task IncrementalDataModelUpdate(IEntityRepository<DataModelRow> repository,
@@ -554,16 +560,17 @@ public static class DataModels
 	private static async Task RemoveUnusedModel(ILogger logger,
 		ISyncContext context, DataModel modelToRemove)
 	{
-		// Columns are selected by version only, either the view version or the model version
-		// depending on ViewId. Columns of other models that share this version number are deleted
-		// as well.
+		// Columns are selected by ModelId, ViewId and version, either the view version or the
+		// model version depending on ViewId.
 		var modelViewVersion = modelToRemove.ViewId > 0
 			? modelToRemove.ViewVersion
 			: modelToRemove.ModelVersion;
 
 		var columnsToRemove = await context.TryToCallAsync(logger,
 			context.DAL.DataModelsColumns.GetManyAsync(e =>
-				e.ModelViewVersion == modelViewVersion));
+				e.ModelId == modelToRemove.ModelId
+				&& e.ViewId == modelToRemove.ViewId
+				&& e.ModelViewVersion == modelViewVersion));
 		_ = await context.TryToCallAsync(logger,
 			context.DAL.DataModelsColumns.DeleteManyAsync(columnsToRemove));
 
