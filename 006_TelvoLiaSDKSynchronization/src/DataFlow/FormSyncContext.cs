@@ -96,12 +96,20 @@ public class FormSyncContext
     }
 
     /// <summary>
-    /// Async void, so exceptions from the storage update are not observed by the publisher, and the
-    /// flag is set only after the copy completes.
+    /// Async void, so exceptions from the storage update are caught and logged here. The flag is
+    /// set only after the copy completes, so a failed copy leaves the form incomplete.
     /// </summary>
     public async void OnSharedResourcesLoaded(SharedResourcesLoaded @event)
     {
-        await UpdateSharedResourcesInFormStorage();
+        try
+        {
+            await UpdateSharedResourcesInFormStorage();
+        }
+        catch (Exception ex)
+        {
+            Logger.Error(ex, "Copying shared resources failed for form {FormId}", Id);
+            return;
+        }
 
         SharedResourcesLoaded = true;
 
