@@ -17,6 +17,7 @@ using TelvoLia.SDK.ApiGW;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Entities.Tasks;
+using TelvoLia.SDK.DTO.Extensions;
 using TelvoLia.SDK.DTO.Forms;
 using TelvoLia.SDK.DTO.SharedResources;
 using TelvoLia.SDK.Events;
@@ -441,7 +442,7 @@ public static class Forms
                         // the server URL.
                         var (url, isExternalResource) = _.FormResource.Path switch
                         {
-                            string path when path.StartsWith(context.ApiGW.ServerUrl) => (path, false),
+                            string path when path.StartsWith(context.ApiGW.ServerUrl) && path.IsOnServer(context.ApiGW.ServerUrl) => (path, false),
                             string path when path.StartsWith("http") => (path, true),
                             _ => (String.Concat(context.ApiGW.ServerUrl, _.FormResource.Path), false)
                         };

@@ -2,6 +2,7 @@ using LanguageExt;
 using Serilog;
 using System.Threading.Tasks.Dataflow;
 using TelvoLia.SDK.DTO;
+using TelvoLia.SDK.DTO.Extensions;
 using TelvoLia.SDK.DTO.SharedResources;
 using TelvoLia.SDK.DTO.Entities.SharedResources;
 using TelvoLia.SDK.Interfaces.ApiGW;
@@ -111,7 +112,7 @@ public static class SharedResources
         {
             var url = GetDownloadUrl(serverUrl, entity);
         
-            var isInternalUrl = url.StartsWith(serverUrl);
+            var isInternalUrl = url.StartsWith(serverUrl) && url.IsOnServer(serverUrl);
             // The access token is sent only to URLs under the server URL; other hosts get a null
             // token. The timeout is 1,200,000 ms, i.e. 20 minutes.
             var downloadResult = await apiGW.GetAsync(logger, url, isInternalUrl ? accessToken : null, blockOptions.CancellationToken, 1200000, isInternalUrl);
