@@ -124,10 +124,10 @@ public static class SyncSetting
             await context.SettingsService.UpdateSettings(settings with { Autosave = settingsContext.Settings.AutosaveResponses });
         }
         await context.TryToCallAsync(logger, context.DAL.CustomLinks.DeleteAllAsync());
-        // Iter doesn't await these async lambdas, so the inserts can still be running when the
-        // translations are replaced and the method returns.
-        settingsContext.CustomLinks.Iter(async (_) => await context.DAL.CustomLinks.InsertAsync(_))
-            ;
+        // Each insert is awaited in turn, so all links are stored before the translations are
+        // replaced and the method returns.
+        foreach (var link in settingsContext.CustomLinks)
+            await context.DAL.CustomLinks.InsertAsync(link);
         await context.TryToCallAsync(logger, context.DAL.CustomLinksTranslations.DeleteAllAsync());
         await context.TryToCallAsync(logger,
             context.DAL.CustomLinksTranslations.InsertManyAsync(settingsContext.CustomLinksTranslations));
