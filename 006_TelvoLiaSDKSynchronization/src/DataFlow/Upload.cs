@@ -323,6 +323,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
                         // Only completed responses that are not pinned lose their local files and
                         // answers. The attachments passed in are the ones uploaded in this run.
                         await ApplyDeleteAfterUploadCleanupRule(context.DAL, context.FileManager, context.AnswersService, response, attachments);
+                        attachmentsFromDb = await context.DAL.FormsAttachments.GetManyAsync(e => e.ResponseOfflineId == response.OfflineId);
                     }
                     else
                     {
@@ -340,17 +341,16 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
 
                     // Update response nad attachments states in db
 
-                    attachmentsFromDb.Iter(async (a) =>
+                    await attachmentsFromDb.Map(async (a) =>
                                    {
-                                       // Iter with an async lambda does not await the updates.
-                                       // They may still be running when the ResponseUploaded event
-                                       // is published.
+                                       // The updates are awaited before the ResponseUploaded
+                                       // event is published.
                                        a.ResponseOnlineId = response.OnlineId;
                                        // GenerateAttachmentUrl reads ResponseOnlineId, so it has
                                        // to be set on the line above first.
                                        a.FileName = GenerateAttachmentUrl(a);
                                        await context.DAL.FormsAttachments.UpdateAsync(a);
-                                   });
+                                   }).WhenAll();
 
                     context.EventBus.Publish(new ResponseUploaded(response.OfflineId, response.OnlineId));
                     onUploadProgressChanged?.Invoke(100);
@@ -408,13 +408,13 @@ namespace TelvoLia.SDK.Synchronization.DataFlow
 
                 var attachmentsFromDb = await context.DAL.FormsAttachments.GetManyAsync(e => e.ResponseOfflineId == task.ResponseOfflineId, cancellationToken);
 
-                // The updates run without being awaited, the same as in the response upload.
-                attachmentsFromDb.Iter(async (a) =>
+                // The updates are awaited, the same as in the response upload.
+                await attachmentsFromDb.Map(async (a) =>
                                {
                                    a.ResponseOnlineId = responseOnlineId;
                                    a.FileName = GenerateAttachmentUrl(a);
                                    await context.DAL.FormsAttachments.UpdateAsync(a);
-                               });
+                               }).WhenAll();
 
                 logger.Information($"Attachments of {task.ResponseOfflineId} response uploaded");
 
