@@ -95,13 +95,13 @@ namespace TelvoLia.SDK.Synchronization
 
 
 
-                var weightTotal = _progressInfo.Sum(s => s.Weight);
+                var weightTotal = _progressInfo.Where(s => !s.IsFinished).Sum(s => s.Weight);
 
 
-                // Every item, including the finished ones, gets the same value, namely the
-                // remainder times this stage's share of the total weight. For example, with 30
-                // percent finished, weight 10 and a total of 100, each gets 7.
-                _progressInfo.Iter(s => s.Percent = (100 - finishedPercentTotal) * (actualWeight / weightTotal));
+                // Every unfinished item gets the remainder times its own share of the unfinished
+                // weight. For example, with 30 percent finished, weight 10 and an unfinished total
+                // of 100, the item gets 7.
+                _progressInfo.Where(s => !s.IsFinished).Iter(s => s.Percent = weightTotal == 0 ? 0 : (100 - finishedPercentTotal) * (s.Weight / weightTotal));
 
                 return Right<string, int>((int)Math.Round(e.Percent));
             }, () => Left<string, int>("stage not found"));
