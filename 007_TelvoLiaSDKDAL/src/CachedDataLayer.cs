@@ -77,11 +77,10 @@ namespace TelvoLia.SDK.DAL
             {
                 IDbConnection db = DatabaseManager.GetUserDbConnection(storageId);               
                 repository = _dataModelRowRepositoryFactory.GetRepository(db, dataModel, dataModelColumns, storageId);                
-                // The repository is cached before its table is created. If
-                // CreateDataModelValuesTable throws, the entry stays cached and later calls with
-                // the same key skip table creation.
-                _dataModelsToDataModelRowsRepositoriesMappings[key] = repository;
+                // The repository is cached only after its table is created, so a failed creation
+                // is tried again on the next call.
                 DatabaseManager.CreateDataModelValuesTable(dataModel, dataModelColumns, storageId);
+                _dataModelsToDataModelRowsRepositoriesMappings[key] = repository;
             }
             return repository;
         }

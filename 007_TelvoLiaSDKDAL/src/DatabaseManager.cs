@@ -101,6 +101,7 @@ public class DatabaseManager : IDatabaseManager
 				}
 				catch (Exception)
 				{
+					throw;
 				}
 			}
 		}
