@@ -49,6 +49,7 @@ public class BinaryStorage : IBinaryStorage
 
     private readonly ConcurrentDictionary<string, Metadata> _index;
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _semaphores = new ();
+    private readonly ConcurrentDictionary<long, Unit> _pendingFiles = new ();
     /// <summary>
     /// Each write to this channel is a request to rewrite the index. Requests are consumed one by
     /// one, so several changes cause several flushes.
@@ -83,7 +84,14 @@ public class BinaryStorage : IBinaryStorage
                 while (await _indexFlushChannel.Reader.WaitToReadAsync())
                 {
                     await _indexFlushChannel.Reader.ReadAsync();
-                    await FlushIndex();
+                    try
+                    {
+                        await FlushIndex();
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Error(ex, "[BINARY STORAGE] Failed to flush index of storage " + _databaseFilePath);
+                    }
                 }
             });
         }
@@ -215,10 +223,11 @@ public class BinaryStorage : IBinaryStorage
             if (_disposed || !_index.TryGetValue(key, out var fileInfo) || !File.Exists(GetFilename(fileInfo.FileIndex)))
                 return false;
 
-            _index[key] = fileInfo with
+            if (!_index.TryUpdate(key, fileInfo with
             {
                 AdditionalInfo = metadata
-            };
+            }, fileInfo))
+                return false;
             _indexFlushChannel.Writer.TryWrite(new Unit());
             _logger.Verbose("[BINARY STORAGE] Successfully updated " + key + " at storage " + _databaseFilePath);
             return true;
@@ -242,6 +251,7 @@ public class BinaryStorage : IBinaryStorage
         // Each put gets a fresh file number, even when overwriting a key. The old file stays on
         // disk until Shrink removes it.
         var newFileIndex = Interlocked.Increment(ref _lastFileIndex);
+        _pendingFiles.TryAdd(newFileIndex, new Unit());
         _semaphore.Release();
         try
         {
@@ -265,6 +275,7 @@ public class BinaryStorage : IBinaryStorage
         }
         finally
         {
+            _pendingFiles.TryRemove(newFileIndex, out _);
             keySemaphore?.Release();
         }
     }
@@ -295,9 +306,10 @@ public class BinaryStorage : IBinaryStorage
         try
         {
             await _semaphore.WaitAsync();
-            // Anything in the data folder that the index does not reference is deleted, including
-            // files left behind by overwritten or deleted keys.
-            var existingFilesFromIndex = _index.Values.Map(metadata => GetFilename(metadata.FileIndex));
+            // Anything in the data folder that neither the index nor a Put still in progress
+            // references is deleted, including files left behind by overwritten or deleted keys.
+            var pendingFiles = _pendingFiles.Keys.Select(GetFilename).ToArray();
+            var existingFilesFromIndex = _index.Values.Map(metadata => GetFilename(metadata.FileIndex)).Concat(pendingFiles);
             var existingFilesInDirectory = Directory.GetFiles(_databaseFilePath);
             var filesToRemove = existingFilesInDirectory.Except(existingFilesFromIndex);
             filesToRemove.Iter(File.Delete);
