@@ -213,10 +213,17 @@ public class BinaryStorageFileManager : IFileManager
                 var metadataStr = metadata.Match(@as => @as, () => string.Empty);
 
                 // Put under new name
-                await _database.Put(GetCombinedKey(storageKey, newFilename), data, metadataStr);
+                var newKey = GetCombinedKey(storageKey, newFilename);
+                if (!await _database.Put(newKey, data, metadataStr))
+                {
+                    return false;
+                }
 
                 // Delete old one
-                await _database.Delete(GetCombinedKey(storageKey, fileName));
+                if (newKey != key)
+                {
+                    await _database.Delete(key);
+                }
 
                 return true;
             }, () => false);
