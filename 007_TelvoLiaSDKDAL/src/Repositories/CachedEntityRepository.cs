@@ -15,6 +15,7 @@ public class CachedEntityRepository<T> : EntityRepositoryBase, IEntityRepository
     where T : class, IEntity, new()
 {
     private readonly ConcurrentDictionary<long, T> _cache = new();
+    private bool _allLoaded;
 
     public CachedEntityRepository(IDbConnection connection, object lockObject) :
         base(connection, lockObject)
@@ -54,18 +55,19 @@ public class CachedEntityRepository<T> : EntityRepositoryBase, IEntityRepository
     {
         lock (_lockObject)
         {
-            // The full table is read only while the cache is empty; once a single entity is cached
-            // by Get or Insert, only the cached entities are returned.
-            if (_cache.Count==0)
+            // The full table is read until it has been loaded once in full; after that only the
+            // cached entities are returned.
+            if (!_allLoaded)
             {
                 var result = Connection.GetAll<T>();
                 result.Iter(x =>
                 {
-                    // Cancelling here leaves the cache partly filled, and later calls then return
-                    // only that part.
+                    // Cancelling here leaves the cache partly filled, and the next call reads the
+                    // table again.
                     cancellationToken.ThrowIfCancellationRequested();
                     _cache[x.Id] = x;
                 });
+                _allLoaded = true;
                 return Task.FromResult(result);
             }
 
@@ -113,8 +115,9 @@ public class CachedEntityRepository<T> : EntityRepositoryBase, IEntityRepository
         {
             using var transaction = GetTransaction();
 
-            // Inserted items are cached before the commit, so a cancellation that rolls back still
-            // leaves them in the cache.
+            // Inserted items are cached only after the commit, so a cancellation that rolls back
+            // leaves them out of the cache.
+            var inserted = new List<T>();
             items.Iter(item =>
             {
                 if (cancellationToken.IsCancellationRequested)
@@ -125,10 +128,14 @@ public class CachedEntityRepository<T> : EntityRepositoryBase, IEntityRepository
 
                 var id = Connection.Insert(item, transaction);
                 item.Id = id;
-                _cache[id] = item;
+                inserted.Add(item);
             });
 
             transaction.Commit();
+            foreach (var item in inserted)
+            {
+                _cache[item.Id] = item;
+            }
         }
 
         // Returns the number of items passed in, counted outside the lock.
@@ -243,14 +250,13 @@ public class CachedEntityRepository<T> : EntityRepositoryBase, IEntityRepository
 
     public Task<long> Count(CancellationToken cancellationToken = default)
     {
-        // Returns the cache size, not the row count, so it is 0 until entities have been loaded or
-        // inserted.
-        return Task.FromResult((long)_cache.Count);
+        // Loads the full table into the cache if needed and returns the number of entities.
+        return Task.FromResult(GetAllAsync(cancellationToken).Result.LongCount());
     }
 
     public async Task<int> DeleteManyAsync(Predicate<T> predicate, CancellationToken cancellationToken = default)
     {
-        // Matches only cached entities, or the full table if the cache is empty; the count
+        // Matches the full table, loaded once into the cache; the count
         // returned is the number matched, not the number deleted.
         var items = (await GetManyAsync(item => predicate(item), cancellationToken)).ToArray();
         await DeleteManyAsync(items, cancellationToken);
