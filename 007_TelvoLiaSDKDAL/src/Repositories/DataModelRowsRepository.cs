@@ -72,10 +72,13 @@ public class DataModelRowsRepository : EntityRepositoryBase, IEntityRepository<D
     {
         // Dapper maps result columns to properties of the emitted type by name. A stored column
         // with no matching property is not carried over.
-        var rows = Connection.Query(_anonymousRowType, $"select * from {TableName} where Id = @Id", new { Id = id });
-        // A missing row gives FirstOrDefault null, which ConvertToDataModelRow turns into a null
-        // result. The id passed in, not the stored one, becomes the row's Id.
-        return Task.FromResult(ConvertToDataModelRow(rows.FirstOrDefault(), id));
+        lock (_lockObject)
+        {
+            var rows = Connection.Query(_anonymousRowType, $"select * from {TableName} where Id = @Id", new { Id = id });
+            // A missing row gives FirstOrDefault null, which ConvertToDataModelRow turns into a null
+            // result. The id passed in, not the stored one, becomes the row's Id.
+            return Task.FromResult(ConvertToDataModelRow(rows.FirstOrDefault(), id));
+        }
     }
 
     /// <summary>
@@ -83,8 +86,13 @@ public class DataModelRowsRepository : EntityRepositoryBase, IEntityRepository<D
     /// </summary>
     /// <param name="cancellationToken">The optional token to monitor for cancellation requests.</param>
     /// <returns>A task representing the asynchronous operation, containing an enumerable collection of data model rows.</returns>
-    public Task<IEnumerable<DataModelRow>> GetAllAsync(CancellationToken cancellationToken = default) =>
-        Task.FromResult(ConvertToDataModelRows(Connection.Query(_anonymousRowType, $"select * from {TableName}")));
+    public Task<IEnumerable<DataModelRow>> GetAllAsync(CancellationToken cancellationToken = default)
+    {
+        lock (_lockObject)
+        {
+            return Task.FromResult(ConvertToDataModelRows(Connection.Query(_anonymousRowType, $"select * from {TableName}")));
+        }
+    }
 
     /// <summary>
     /// Asynchronously retrieves a collection of data model rows filtered by the given predicate.
@@ -186,10 +194,16 @@ public class DataModelRowsRepository : EntityRepositoryBase, IEntityRepository<D
     public Task<bool> UpdateAsync(DataModelRow item, CancellationToken cancellationToken = default)
     {
         var columns = _columnNameToMetadata.Keys.Select(column => $"{column} = @{column}").ToArray();
-        // This runs without the lock or a transaction. The parameter object also carries Id, but
-        // the WHERE clause takes item.Id directly.
-        var affectedRowsCount = Connection.Execute($"update {TableName} set {string.Join(",", columns)} where Id = {item.Id}",
-            ConvertDataModelToAnonymousTypeInstance(item.Fields, item.Id));
+        int affectedRowsCount;
+        lock (_lockObject)
+        {
+            using var transaction = Connection.BeginTransaction();
+            // This runs under the lock in its own transaction. The parameter object also carries Id, but
+            // the WHERE clause takes item.Id directly.
+            affectedRowsCount = Connection.Execute($"update {TableName} set {string.Join(",", columns)} where Id = {item.Id}",
+                ConvertDataModelToAnonymousTypeInstance(item.Fields, item.Id), transaction);
+            transaction.Commit();
+        }
         return Task.FromResult(affectedRowsCount > 0);
     }
 
@@ -231,8 +245,13 @@ public class DataModelRowsRepository : EntityRepositoryBase, IEntityRepository<D
     /// <param name="id">The unique identifier of the data model row to be deleted.</param>
     /// <param name="cancellationToken">An optional token to observe and cancel the operation if requested.</param>
     /// <returns>A task representing the asynchronous operation, containing a boolean indicating whether the deletion was successful.</returns>
-    public Task<bool> DeleteAsync(long id, CancellationToken cancellationToken = default) =>
-        Task.FromResult(Connection.Execute($"delete from {TableName} where Id = @id", new { Id = id }) > 0);
+    public Task<bool> DeleteAsync(long id, CancellationToken cancellationToken = default)
+    {
+        lock (_lockObject)
+        {
+            return Task.FromResult(Connection.Execute($"delete from {TableName} where Id = @id", new { Id = id }) > 0);
+        }
+    }
 
     /// <summary>
     /// Deletes a data model row asynchronously based on its unique identifier.
@@ -254,7 +273,10 @@ public class DataModelRowsRepository : EntityRepositoryBase, IEntityRepository<D
     {
         // Dapper executes the delete once per element, binding each element's Id property.
         var rowsToDelete = items.Select(item => new { item.Id });
-        return Task.FromResult(Connection.Execute($"delete from {TableName} where Id = @id", rowsToDelete));
+        lock (_lockObject)
+        {
+            return Task.FromResult(Connection.Execute($"delete from {TableName} where Id = @id", rowsToDelete));
+        }
     }
 
     /// <summary>
@@ -301,7 +323,13 @@ public class DataModelRowsRepository : EntityRepositoryBase, IEntityRepository<D
     /// </summary>
     /// <param name="cancellationToken">An optional cancellation token to observe while waiting for the task to complete.</param>
     /// <returns>A task representing the asynchronous operation, containing the number of records.</returns>
-    public Task<long> Count(CancellationToken cancellationToken) => Connection.ExecuteScalarAsync<long>(SubstituteQueryTablename("select count(*) from %%table%%"));
+    public Task<long> Count(CancellationToken cancellationToken)
+    {
+        lock (_lockObject)
+        {
+            return Task.FromResult(Connection.ExecuteScalar<long>(SubstituteQueryTablename("select count(*) from %%table%%")));
+        }
+    }
 
     /// <summary>
     /// Converts a collection of dynamic rows into a collection of DataModelRow objects.
