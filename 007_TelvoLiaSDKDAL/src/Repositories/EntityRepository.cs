@@ -33,13 +33,19 @@ public class EntityRepository<T> : EntityRepositoryBase, IEntityRepository<T>
     public Task<T> GetAsync(long id, CancellationToken cancellationToken = default)
     {
         // The work runs synchronously before the task is returned, so the token is never checked
-        // and no lock or transaction is taken.
-        return Task.FromResult(Connection.Get<T>(id));
+        // and no transaction is taken; the shared lock keeps it out of pending writes.
+        lock (_lockObject)
+        {
+            return Task.FromResult(Connection.Get<T>(id));
+        }
     }
 
     public Task<IEnumerable<T>> GetAllAsync(CancellationToken cancellationToken = default)
     {
-        return Task.FromResult(Connection.GetAll<T>());
+        lock (_lockObject)
+        {
+            return Task.FromResult(Connection.GetAll<T>());
+        }
     }
 
     public async Task<IEnumerable<T>> GetManyAsync(Predicate<T> predicate, CancellationToken cancellationToken = default)
@@ -53,9 +59,12 @@ public class EntityRepository<T> : EntityRepositoryBase, IEntityRepository<T>
         });
     }
 
-    public async Task<IEnumerable<T>> GetManyAsyncTyped(string plainSqlQuery, CancellationToken cancellationToken = default)
+    public Task<IEnumerable<T>> GetManyAsyncTyped(string plainSqlQuery, CancellationToken cancellationToken = default)
     {
-        return await Connection.QueryAsync<T>(plainSqlQuery, cancellationToken);
+        lock (_lockObject)
+        {
+            return Task.FromResult(Connection.Query<T>(plainSqlQuery));
+        }
     }
 
     public async Task<IDataReader> GetManyAsync(string plainSqlQuery, CancellationToken cancellationToken = default)
