@@ -778,9 +778,7 @@ namespace TelvoLia.SDK.ApiGW
             var result = TryPostAsync<ClientFormsDTO, FormsModifiedDTO>(logger, ApiEndpoints.Forms.FormsModifiedMetadata.FormatEndpointUri(_serverUrl, _apiVersion),
                 _accessTokenSelector(), clientFormsDTO, cancellationToken, _timeoutSelector());
 
-            result.IfSucc(dto => ValidateResponseDto(dto, logger));
-
-            return result;
+            return result.Map(dto => ValidateResponseDto(dto, logger));
         }
 
         public async Task<FormDTO> GetFormAsync(ILogger logger, long formId, CancellationToken cancellationToken)
