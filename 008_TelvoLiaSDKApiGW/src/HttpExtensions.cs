@@ -51,7 +51,7 @@ namespace TelvoLia.SDK.ApiGW
                 }
 
                 // logging
-                if (logBody && response.Content.Headers?.ContentType?.MediaType == Application.Json)
+                if (logBody && content?.Length > 0 && response.Content.Headers?.ContentType?.MediaType == Application.Json)
                 {
                     // Splices the trace id in after the opening brace, so the logged body stays
                     // JSON-shaped only when it starts with an object or array.
