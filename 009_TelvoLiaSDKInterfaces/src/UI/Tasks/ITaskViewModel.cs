@@ -126,7 +126,7 @@ public interface ITaskViewModel : IViewModelBase, IUploadable
                 DueDate,
                 DateTimeOffset.Now.Offset).Date
             <=
-            DateTimeOffset.UtcNow.Date;
+            DateTimeOffset.Now.Date;
 
     ICommand MainActionCommand { get; }
     ICommand AltMainActionCommand { get; }
