@@ -108,10 +108,10 @@ public interface ITasksViewModel : IViewModelBase
                     return;
                 }
 
-                // Otherwise grow the span to include the target. If nothing is selected, Head
-                // throws here, since this point is reached with an empty selection.
-                var from = targetIndex < tasksToSelectIndices.Head() ? targetIndex : tasksToSelectIndices.Head();
-                var to = targetIndex > tasksToSelectIndices.Last() ? targetIndex : tasksToSelectIndices.Last();
+                // Otherwise grow the span to include the target. If nothing is selected, the
+                // span is just the target.
+                var from = !tasksToSelectIndices.Any() || targetIndex < tasksToSelectIndices.Head() ? targetIndex : tasksToSelectIndices.Head();
+                var to = !tasksToSelectIndices.Any() || targetIndex > tasksToSelectIndices.Last() ? targetIndex : tasksToSelectIndices.Last();
 
                 // Selection goes through SelectTaskCommand rather than setting IsSelected, so
                 // whatever the command does on selection also runs; already selected cards are
