@@ -127,8 +127,11 @@ namespace TelvoLia.SDK.DataModels.Builders
                     return $"({string.Join(", ", node.Value.Map(c => quote + EscapeSingleQuote(c.Trim()) + quote))})";
             }
             // Any other operator uses the first value with prefix, suffix and thousand divider
-            // stripped, so "$1,000" style input compares as the stored form.
-            var escapedValue = EscapeSingleQuote(RemoveCustomFormat(node.Value.First(), GetColumn(node.ColumnId, columns)));
+            // stripped, so "$1,000" style input compares as the stored form. The computed
+            // contact-name alias has no column, so its value is used as given.
+            var escapedValue = EscapeSingleQuote(node.ColumnId == "XCONTACT_NAME_COMPLEX"
+                ? node.Value.First()
+                : RemoveCustomFormat(node.Value.First(), GetColumn(node.ColumnId, columns)));
             return quote + escapedValue + quote + collate;
         }
 
