@@ -137,10 +137,16 @@ namespace TelvoLia.SDK.UI.Collections
         }
 
         /// <summary>
-        /// Sorts without locking and without raising any event, so bound views keep the old order
-        /// until the next Reset.
+        /// Sorts under the lock and raises Reset, so bound views pick up the new order.
         /// </summary>
-        public void Sort() => _list.Sort();
+        public void Sort()
+        {
+            lock (_syncRoot)
+            {
+                _list.Sort();
+                OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+            }
+        }
 
         public void CopyTo(Array array, int index)
         {
@@ -163,7 +169,10 @@ namespace TelvoLia.SDK.UI.Collections
         public IEnumerator GetEnumerator()
         {
             // Enumerates a snapshot copy, so changing the list while iterating does not throw.
-            return _list.ToArray().GetEnumerator();
+            lock (_syncRoot)
+            {
+                return _list.ToArray().GetEnumerator();
+            }
         }
 
         public int IndexOf(object value)
@@ -252,17 +261,23 @@ namespace TelvoLia.SDK.UI.Collections
         }
 
         /// <summary>
-        /// Items are removed silently: no Count or CollectionChanged events are raised. The ToArray
+        /// When any item is removed, Count and a Reset CollectionChanged are raised. The ToArray
         /// snapshot is needed because removing while filtering the same list would throw.
         /// </summary>
         public void RemoveByCondition(Func<T, bool> condition)
         {
             lock (_syncRoot)
             {
+                int countBefore = _list.Count;
                 _list
                     .Filter(condition)
                     .ToArray()
                     .Iter(itemToRemove => _list.Remove(itemToRemove));
+                if (_list.Count != countBefore)
+                {
+                    OnPropertyChanged("Count");
+                    OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+                }
             }
         }
     }
