@@ -214,9 +214,10 @@ namespace TelvoLia.SDK.UI.Controls
             // Example: at 144 DPI, a 200-unit-wide bound becomes 300 px.
             System.Drawing.Point adornerSizePx = UnitsToPx(bounds.Width, bounds.Height, dpiX, dpiY);
 
-            // The offset comes from TranslatePoint and stays in device-independent units. Only the
-            // ratio scales it, not the DPI factor.
-            Point locationPx = element.TranslatePoint(new Point(0, 0), root);
+            // The offset comes from TranslatePoint in device-independent units and is converted to
+            // pixels at the current DPI, like the size.
+            Point locationDip = element.TranslatePoint(new Point(0, 0), root);
+            Point locationPx = new Point(locationDip.X * dpiX / 96, locationDip.Y * dpiY / 96);
             System.Drawing.Point adornerCanvasSizePx = UnitsToPx(root.ActualWidth, root.ActualHeight, dpiX, dpiY);
 
             using (MagickImage img = new MagickImage(image))
