@@ -14,6 +14,10 @@ namespace TelvoLia.SDK.UI.Controls
     {
         private Control _child;
 
+        // Render transform in place before the placeholder offset was applied, and the one applied.
+        private System.Windows.Media.Transform _baseTransform;
+        private System.Windows.Media.Transform _appliedTransform;
+
         public AdornedPlaceholder Placeholder { get; set; }
 
         public ControlAdorner(UIElement adornedElement) : base(adornedElement)
@@ -68,8 +72,8 @@ namespace TelvoLia.SDK.UI.Controls
 
 
         /// <summary>
-        /// Moves the adorner onto Placeholder by combining the existing render transform with the
-        /// transform to it. An identity transform means nothing moves.
+        /// Moves the adorner onto Placeholder by combining the render transform it had before the
+        /// offset was applied with the transform to it. An identity transform means nothing moves.
         /// </summary>
         private void UpdateLocation()
         {
@@ -81,6 +85,10 @@ namespace TelvoLia.SDK.UI.Controls
                 return;
 
             var tr = RenderTransform;
+            if (_appliedTransform != null && ReferenceEquals(tr, _appliedTransform))
+                tr = _baseTransform;
+            else
+                _baseTransform = tr;
 
             if (tr == null || tr == System.Windows.Media.Transform.Identity)
                 RenderTransform = newTransform;
@@ -92,6 +100,7 @@ namespace TelvoLia.SDK.UI.Controls
                 // Flattened into one matrix so repeated arranges do not nest transform groups.
                 RenderTransform = new MatrixTransform(group.Value);
             }
+            _appliedTransform = RenderTransform;
         }
     }
 }
