@@ -36,8 +36,7 @@ namespace TelvoLia.SDK.UI.Controls
         private static void OnCommonTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var highlightedTextBlock = (HighlightedTextBlock)d;
-            // The inlines are rebuilt from both texts on every change, because HighlightText reads
-            // them back as the first and last runs.
+            // The inlines are rebuilt from both texts on every change.
             highlightedTextBlock.Inlines.Clear();
             highlightedTextBlock.Inlines.Add(new Run(e.NewValue as string));
             highlightedTextBlock.Inlines.Add(new Run(highlightedTextBlock.CommonText2));
@@ -106,9 +105,12 @@ namespace TelvoLia.SDK.UI.Controls
             if (string.IsNullOrEmpty(highlightText))
                 return;
 
-            // With only one run, the first and last are the same, so that text is read twice.
-            var searchTxt1 = (txtBlock.Inlines?.FirstInline as Run)?.Text;
-            var searchTxt2 = (txtBlock.Inlines?.LastInline as Run)?.Text;
+            // Without either text set, the runs are read back; with only one run, the first and
+            // last are the same, so that text is read twice.
+            var owner = txtBlock as HighlightedTextBlock;
+            var fromProps = owner != null && !(string.IsNullOrEmpty(owner.CommonText) && string.IsNullOrEmpty(owner.CommonText2));
+            var searchTxt1 = fromProps ? owner.CommonText : (txtBlock.Inlines?.FirstInline as Run)?.Text;
+            var searchTxt2 = fromProps ? owner.CommonText2 : (txtBlock.Inlines?.LastInline as Run)?.Text;
 
             if (string.IsNullOrEmpty(searchTxt1) && string.IsNullOrEmpty(searchTxt2))
             {
@@ -155,10 +157,12 @@ namespace TelvoLia.SDK.UI.Controls
             {
                 var index = searchTxt2.IndexOf(highlightText, StringComparison.CurrentCultureIgnoreCase);
 
-                // With no match, the second text is dropped from the display, because the inlines
-                // were already cleared.
+                // With no match, the second text is added back as a plain run.
                 if (index < 0)
                 {
+                    if (!string.IsNullOrEmpty(searchTxt1))
+                        txtBlock.Inlines.Add(new Run(" "));
+                    txtBlock.Inlines.Add(new Run(searchTxt2));
                     return;
                 }
 
