@@ -352,6 +352,13 @@ public class ExportService : IExportService
                             processCompleted?.Invoke(new OperationCanceledException());
                             return;
                         }
+                        catch (Exception exception)
+                        {
+                            responseViewModel.Logger.Error(exception, "Cannot export to PDF.");
+                            InProgress = false;
+                            Destroy(offScreenWindow, offScreenWpfWebView, pdf);
+                            processCompleted?.Invoke(exception);
+                        }
                     };
                 }),
                 true,
