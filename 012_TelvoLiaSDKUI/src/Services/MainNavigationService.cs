@@ -46,6 +46,15 @@ namespace TelvoLia.SDK.UI.Services
 
         public bool CanGoBack() => _navigationService.CanGoBack;
 
+        private void RestoreAppState(AppState state)
+        {
+            if (_currentAppState == state)
+                return;
+            var previous = _currentAppState;
+            _currentAppState = state;
+            _eventBus.Publish(new AppStateChanged(state, previous));
+        }
+
         public bool GoBack(Option<Action> onNavigationCompleted = default)
         {
             if (PreviousAppStates.Count > 0)
@@ -55,12 +64,12 @@ namespace TelvoLia.SDK.UI.Services
                 // going back never lands CurrentAppState on a voting state; if nothing is below
                 // it, the current state is left unchanged.
                 if (!stackAppState.IsVotingState)
-                    CurrentAppState = stackAppState;
+                    RestoreAppState(stackAppState);
                 else
                 {
                     // Pop once again to exit voting page (exited through GoBack, CurrentAppState should skip voting)
                     if (PreviousAppStates.Count > 0)
-                        CurrentAppState = PreviousAppStates.Pop();
+                        RestoreAppState(PreviousAppStates.Pop());
                 }
             }
 
