@@ -126,7 +126,7 @@ public class NotificationService : INotificationService
                 {
                     // An unknown NotificationType gives None here, not an exception. None is
                     // passed on to the notice constructor as it is.
-                    var notificationInfo = GetNotificationInfo(@event.NotificationType);
+                    var notificationInfo = FillNotifications().Find(@event.NotificationType);
                     // When the event carries a message and the type is known, that message
                     // replaces the localized default before the view is built. When either one is
                     // missing, the default text stays.
@@ -136,7 +136,7 @@ public class NotificationService : INotificationService
             .Subscribe<PositiveNotificationWithActionAndProgressRequested>(@event => Current.Dispatcher.Invoke(() =>
                 _notifier.Notify(() =>
                 {
-                    var notificationInfo = GetNotificationInfo(@event.NotificationType);
+                    var notificationInfo = FillNotifications().Find(@event.NotificationType);
                     // Same replacement as in the action handler above, applied before the progress
                     // view is built.
                     @event.Message.IfSome(m => notificationInfo.IfSome(n => n.Message = m));
