@@ -453,10 +453,9 @@ public class FormViewModel : ViewModelBase, IFormViewModel, ISearchable
                 .GroupBy(attachment => attachment.ResponseOfflineId)
                 .ToDictionary(group => group.Key, group => group.ToList());
 
-            // Iter does not await these async lambdas, so each LoadAttachments call can still be
-            // running after the semaphore is released. A response only joins responsesToAdd if its
-            // lambda runs up to the first real await.
-            responsesFromDb.Iter(async _ => await responseVMs.GetValue(_.OfflineId).Match(
+            // All LoadAttachments calls are awaited before the new items are added and the
+            // semaphore is released.
+            await Task.WhenAll(responsesFromDb.Select(async _ => await responseVMs.GetValue(_.OfflineId).Match(
                 existingResponseVM =>
                 {
                     existingResponseVM.Model = _;
@@ -474,7 +473,7 @@ public class FormViewModel : ViewModelBase, IFormViewModel, ISearchable
                     responsesToAdd.Add(responseViewModel);
                     return responseViewModel;
                 }
-            ).LoadAttachments(allAttachments.GetValue(_.OfflineId), false));
+            ).LoadAttachments(allAttachments.GetValue(_.OfflineId), false)));
 
             // New items are added and sorted on the UI thread in one batch.
             UIInvoke(() =>
