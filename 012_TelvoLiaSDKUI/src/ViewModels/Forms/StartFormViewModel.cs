@@ -110,7 +110,7 @@ public class StartFormViewModel : ViewModelBase, IStartFormViewModel
                     // Matching is a case-insensitive substring test on Title; the recent list is
                     // never filtered.
                     return obj is IStartFormItemViewModel formItemViewModel &&
-                        formItemViewModel.Title!.ToLower().Contains(SearchPhrase!.ToLower());
+                        (formItemViewModel.Title ?? string.Empty).ToLower().Contains((SearchPhrase ?? string.Empty).ToLower());
                 });
             }
             view.Refresh();
