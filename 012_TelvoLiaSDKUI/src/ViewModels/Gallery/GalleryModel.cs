@@ -484,6 +484,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                             case CropOperation o:
                                 EditingImage = o.PreviouseImage;
                                 EditingMarkup = o?.PreviouseMarkup;
+                                _realImageWidth = o.PreviouseImage.Width;
+                                _realImageHeight = o.PreviouseImage.Height;
                                 Strokes = o.PreviouseStrokeCollection.Clone();
                                 _currentCropRect = o.CropRectBefore;
                                 break;
@@ -497,7 +499,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                             case FlipOperation o:
                                 // A flip is its own inverse, so undo applies the same flip again
                                 // and restores the crop rectangle saved before it.
-                                _galleryEditPage.Flip(o.OperationType.Equals(OperationType.HorizontalFlip));
+                                _galleryEditPage.Flip(o.OperationType.Equals(OperationType.HorizontalFlip) == _isCropRectHorizontal);
                                 _currentCropRect = o.CropRectBefore;
                                 break;
                             case ClearMarkupOperation o:
@@ -519,6 +521,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                     Strokes.Clear();
                     // With no operation left, the crop rectangle covers the whole image again in
                     // real pixels.
+                    _realImageWidth = Image.Width;
+                    _realImageHeight = Image.Height;
                     _currentCropRect = new Rect(0, 0, _realImageWidth, _realImageHeight);
                 });
 
@@ -541,7 +545,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                         _isCropRectHorizontal = o.IsCropRectHorizontalAfter;
                         break;
                     case FlipOperation o:
-                        _galleryEditPage.Flip(o.OperationType.Equals(OperationType.HorizontalFlip));
+                        _galleryEditPage.Flip(o.OperationType.Equals(OperationType.HorizontalFlip) == _isCropRectHorizontal);
                         _currentCropRect = o.CropRectAfter;
                         break;
                     case VectorMarkupOperation o:
@@ -552,6 +556,8 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                         EditingMarkup = o.Markup?.Clone();
                         Strokes = o.StrokeCollection.Clone();
                         _currentCropRect = o.CropRectAfter;
+                        _realImageWidth = o.CropRectAfter.Width;
+                        _realImageHeight = o.CropRectAfter.Height;
                         break;
                     case ClearMarkupOperation o:
                         Strokes.Clear();
