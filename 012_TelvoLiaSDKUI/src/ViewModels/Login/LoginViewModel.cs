@@ -202,9 +202,12 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
             });
             // Fires on the UI thread after the restore task finishes, so SplashVisible and
             // Initialized bindings see the final state.
-            _accountRestoreTask.ContinueWith(async (task) =>
+            _accountRestoreTask.ContinueWith((task) =>
             {
-                await task;
+                if (task.IsFaulted)
+                {
+                    Logger.Error(task.Exception, "Session restore failed");
+                }
                 UIInvoke(() => OnPropertyChanged(nameof(Initialized)));
             });
         }
