@@ -606,7 +606,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
             Logger.Information("[UI] executing command: {command}", UICommands.NavPaneSelectTaskDefinition);
 
             // Refreshes the count of the definition being left, before the selection changes.
-            TasksViewModel.SelectedTaskDefinition.UpdateTasksCount();
+            TasksViewModel.SelectedTaskDefinition?.UpdateTasksCount();
             // The Send priority makes the loading flag update right away instead of waiting behind
             // queued dispatcher work.
             this.UIInvoke(() => TasksViewModel.TasksLoadInProgress = true, DispatcherPriority.Send);

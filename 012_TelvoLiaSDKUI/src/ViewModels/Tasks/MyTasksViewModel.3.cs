@@ -59,13 +59,13 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
             {
                 // Progress sorting only applies to a single task type, so switching types or
                 // clearing the selection resets sorting first.
-                if (value == null || (value.Model.TaskDefinitionId != _taskDefinitionFilterViewModel.TaskDefinitionId && TasksSortField == TasksSortFields.Progress))
+                if (value == null || (value.Model.TaskDefinitionId != _taskDefinitionFilterViewModel?.TaskDefinitionId && TasksSortField == TasksSortFields.Progress))
                     SetDefaultSorting();
 
                 // Changed means a non-null value with a different id, or a null value while the
                 // current filter is not the all-tasks entry (id -1). Null while already on all
                 // tasks counts as no change.
-                var tdSelectionChanged = !(value == null || _taskDefinitionFilterViewModel.TaskDefinitionId == value.TaskDefinitionId) || (value == null && _taskDefinitionFilterViewModel.TaskDefinitionId != -1);
+                var tdSelectionChanged = !(value == null || _taskDefinitionFilterViewModel?.TaskDefinitionId == value.TaskDefinitionId) || (value == null && _taskDefinitionFilterViewModel?.TaskDefinitionId != -1);
                 // Null falls back to AllTasksTD, so the backing field never holds null after this
                 // line.
                 _taskDefinitionFilterViewModel = value ?? AllTasksTD;
