@@ -80,10 +80,8 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
         _settingsService = settingsService;
         _syncService = syncService;
         
-        // LoadContent is not awaited, so Settings can still be null when UpdateLanguageList reads
-        // it just below.
-        LoadContent();
-        UpdateLanguageList();
+        // The language list is built only after LoadContent has set Settings.
+        _ = LoadContentAndLanguageListAsync();
 
         HelpCommand = new HelpCommand<ISettingsViewModel>(this);
         UpdateCommand = new ActionCommand<ISettingsViewModel>(() =>
@@ -175,10 +173,10 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
         get { return Settings.Autosave; }
         set
         {
-            OnSettingsPropertyChanged(settings => settings with { Autosave = value });
             // Marks autosave as user-chosen in a separate read-modify-write, which is not awaited
-            // and is unordered with the save above.
-            UpdateAutosaveIsSetByUser();
+            // and runs after the save of the new value completes.
+            OnSettingsPropertyChanged(settings => settings with { Autosave = value })
+                .ContinueWith(_ => UpdateAutosaveIsSetByUser());
             OnPropertyChanged(nameof(Autosave));
         }
     }
@@ -422,6 +420,12 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
         _selectedLanguage = Languages.FirstOrDefault(lang => lang.LangId == Settings.Language);
         OnPropertyChanged(nameof(SelectedLanguage));
         _langListIsUpdating = false;
+    }
+
+    private async Task LoadContentAndLanguageListAsync()
+    {
+        await LoadContent();
+        UpdateLanguageList();
     }
 
     private async Task UpdateAutosaveIsSetByUser()
