@@ -40,6 +40,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 		private readonly long _taskId;
 		private bool _cmHasFilters;
 		private bool _isFiltersApplied;
+		private int _loadVersion;
 		private readonly IFilterAssigneeViewModel _filterAssigneeViewModel;
 		private readonly IDomainDialogService _domainDialogService;
 		private readonly IApiGW _apiGW;
@@ -187,6 +188,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 
 		private async Task LoadContentAsync(Option<DataModelFilterValueDTO[]> filters)
 		{
+			int version = Interlocked.Increment(ref _loadVersion);
 			IsLoading = true;
 			// The list is cleared on the UI thread, because the collection is bound to the view.
 			UIInvoke(() => Assignees.Clear());
@@ -212,12 +214,12 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 					DataModelRowsDTO assigneesDTO = await _apiGW.GetTaskDefinitionContactsAsync(Logger, assigneeFilterDTO, TaskDefinitionId, CancellationTokenSource?.Token ?? new CancellationToken());
 					// An empty or missing page ends paging, so the total count needs no separate
 					// request.
-					if ((assigneesDTO.Items?.Length ?? 0) == 0) { break; }
+					if ((assigneesDTO.Items?.Length ?? 0) == 0 || version != Volatile.Read(ref _loadVersion)) { break; }
 
 					IEnumerable<ReassignMyTaskViewModel.AssigneeViewModel> assigneeVMs = assigneesDTO.Items.Map(assigneeDTO =>
 						new ReassignMyTaskViewModel.AssigneeViewModel(EventBus, UserContext, Logger, assigneeDTO.Id.Value, assigneeDTO.Fields[1].FormattedValue, this) { IsEnabled = assigneeDTO.Id.Value != _initialAssigneeId });
 
-					UIInvoke(() => _assignees.AddRange(assigneeVMs));
+					UIInvoke(() => { if (version == Volatile.Read(ref _loadVersion)) { _assignees.AddRange(assigneeVMs); } });
 
 					// For example, offsets run 0, 100, 200 and so on until a page comes back
 					// empty.
@@ -225,16 +227,21 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 				}
 			}
 			catch (OperationCanceledException) { }
+			catch (Exception ex) { Logger.Error(ex, "Failed to load reassign assignees for task definition {TaskDefinitionId}", TaskDefinitionId); }
 			finally
 			{
-				// InitialAssigneeCount is recorded only on the first load, while it is still
-				// negative, so later filtered loads keep the unfiltered count.
-				if (_filterAssigneeViewModel.InitialAssigneeCount < 0) { _filterAssigneeViewModel.InitialAssigneeCount = Assignees.Count; }
-				// Selection falls back to the initial assignee after every load, even a cancelled
-				// one. It is null if that assignee was filtered out.
-				CurrentAssignee = Assignees.FirstOrDefault(a => a.AssigneeId == _initialAssigneeId);
-				EventBus.Publish(new ReassignContactsLoadCompleted(CurrentAssignee));
-				IsLoading = false;
+				// A load replaced by a newer one leaves all of this to the newer load.
+				if (version == Volatile.Read(ref _loadVersion))
+				{
+					// InitialAssigneeCount is recorded only on the first load, while it is still
+					// negative, so later filtered loads keep the unfiltered count.
+					if (_filterAssigneeViewModel.InitialAssigneeCount < 0) { _filterAssigneeViewModel.InitialAssigneeCount = Assignees.Count; }
+					// Selection falls back to the initial assignee after every load that was not
+					// replaced, even a cancelled one. It is null if that assignee was filtered out.
+					CurrentAssignee = Assignees.FirstOrDefault(a => a.AssigneeId == _initialAssigneeId);
+					EventBus.Publish(new ReassignContactsLoadCompleted(CurrentAssignee));
+					IsLoading = false;
+				}
 			}
 		}
 	}
