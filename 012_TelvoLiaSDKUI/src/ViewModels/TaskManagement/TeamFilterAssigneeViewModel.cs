@@ -203,6 +203,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
 
                 filterVMs.Iter(filterVM =>
                 {
+                    if (Filters.Any(f => ReferenceEquals(f, filterVM))) return;
                     // Clearing a value (null) rebuilds every column, so options narrowed by the
                     // old value come back. Setting a value keeps that column's filter as it is.
                     filterVM.SelectedValueChanged += async (sender, value) =>
