@@ -1271,7 +1271,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                 {
                     // The same filter and Id order as the grid columns, so a property's index here
                     // matches its column's binding index.
-                    var customProperties = c.CustomProperties.Values.Filter(a => a.QuestionId >= 0).OrderBy(a => a.Id).ToArray();
+                    var customProperties = c.CustomProperties.Values.Filter(a => a.Manager && a.QuestionId >= 0).OrderBy(a => a.Id).ToArray();
                     CustomProperties = new ObservableCollection<ITaskDefinitionCustomPropertyViewModel>();
                     for (int i = 0; i < customProperties.Length; i++)
                     {
