@@ -146,7 +146,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
 
         public override void Clear()
         {
-            Values.Filter(a => a.IsSelected).Iter(a => a.IsSelected = false);
+            _filter.Values.Cast<IFilterValueViewModel<T>>().Filter(a => a.IsSelected).Iter(a => a.IsSelected = false);
         }
 
         public override bool IsIncludeEmptyValuesSelected
