@@ -82,7 +82,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
 					// The filter set is cloned so the one passed in keeps its empty filters and
 					// unselected values.
 					FilterSet newFilterSet = (FilterSet)filterSet.Clone();
-					newFilterSet.Filters = filterSet.Filters.Filter(a => a.IsEmpty == false).ToArray();
+					newFilterSet.Filters = newFilterSet.Filters.Filter(a => a.IsEmpty == false).ToArray();
 					newFilterSet.IsOutdated = false;
 
 					// For field filters, only the values the user selected are written back before
