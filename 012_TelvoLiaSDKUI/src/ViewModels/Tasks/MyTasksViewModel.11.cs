@@ -152,9 +152,9 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel
     public async Task Handle(PersistenceEvent @event)
     {
         var settings = await _settingsService.GetSettingsAsync();
-        TaskDefinitions.Find(t => settings.TaskDefinitionFilter == @event.TaskDefinitionId
+        await TaskDefinitions.Find(t => settings.TaskDefinitionFilter == @event.TaskDefinitionId
                                   && t.Id.ToString() == settings.TaskDefinitionFilter.ToString())
-            .IfSome(async tdvm => await RefreshMyTasksViewAsync(tdvm.TaskDefinitionId));
+            .Match(tdvm => RefreshMyTasksViewAsync(tdvm.TaskDefinitionId), () => Task.CompletedTask);
     }
 
     public async Task Handle(TaskDefinitionFilterChanged @event)
