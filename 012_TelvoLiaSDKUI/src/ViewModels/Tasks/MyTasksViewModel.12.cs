@@ -208,6 +208,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 }
                 else
                 {
+                    existingVm.Response = response;
                     existingVm.FormResponseViewModel.EditAllowed = existingVm.IsEditAllowed();
                 }
             }
