@@ -261,7 +261,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
             }
             catch (Exception ex)
             {
-                Logger.Error("An error occured during");
+                Logger.Error($"An error occured during loading task definitions: {ex}");
             }
 
             // The all-tasks entry is always first, even when loading failed or was cancelled and
