@@ -127,7 +127,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 var statusValuesToRemove = new List<FilterValueViewModel<MyTaskStatus>>();
 
                 //Task Status could be deleted, it will hide the Task Filter
-                var allTaskStatuses = allStatuses.Filter(a => a.TaskDefinitionId == taskDefinitionId).ToList();
+                var allTaskStatuses = allStatuses.Filter(a => taskDefinitionId == -1 || a.TaskDefinitionId == taskDefinitionId).ToList();
 
                 foreach (var statusValue in statusValues)
                 {
@@ -203,7 +203,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                         else
                         {
                             //Task Definition Question was deleted/changed
-                            if (taskDefinitionCustomProperty.QuestionId != customPropertyValue.QuestionId)
+                            if (taskDefinitionCustomProperty == null || taskDefinitionCustomProperty.QuestionId != customPropertyValue.QuestionId)
                             {
                                 filterSet.IsOutdated = true;
                                 cpValuesToRemove.Add(customPropertyValue);
