@@ -184,9 +184,9 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel
 
     private void OnSortReadingSortDescriptionChanged(ICollectionView view)
     {
-        // The first non-Pinned key is read as the user's sort choice, so the Pinned key never
-        // changes the saved field or direction.
-        view.SortDescriptions.Find(a => a.PropertyName != "Pinned").IfSome(a =>
+        // The first key other than Pinned and IsDueDateEmpty is read as the user's sort choice, so
+        // the Pinned key never changes the saved field or direction.
+        view.SortDescriptions.Find(a => a.PropertyName != "Pinned" && a.PropertyName != "IsDueDateEmpty").IfSome(a =>
         {
             _tasksSortDirection = a.Direction == ListSortDirection.Ascending
                 ? TasksSortDirection.Ascending
