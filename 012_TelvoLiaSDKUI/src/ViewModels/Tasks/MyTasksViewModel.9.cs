@@ -75,7 +75,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 .ToArray();
             foreach (var task in tasks)
             {
-                existingTasks.Find(
+                await existingTasks.Find(
                     taskVm => taskVm?.TaskDefinitionId == task.TaskDefinitionId &&
                               taskVm.TaskId == task.TaskId)
                 .Match(
