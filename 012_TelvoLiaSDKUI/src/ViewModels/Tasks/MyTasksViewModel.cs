@@ -266,6 +266,11 @@ public partial class MyTasksViewModel :
     /// </summary>
     private async Task OnSelectedTaskDefinitionChanged(SelectedTaskDefinitionChanged @event)
     {
+        // The bus runs this handler later, so the selection may already have moved on; the rule
+        // is written to the task type that the event names.
+        var selectedTaskDefinition = _tdViewModelsCache.TryGetValue(@event.TaskDefinitionId, out var eventTaskDefinition)
+            ? eventTaskDefinition
+            : SelectedTaskDefinition;
         var settings = await _settingsService.GetSettingsAsync();
         await _settingsService.UpdateSettings(settings with { TaskDefinitionFilter = SelectedTaskDefinition.TaskDefinitionId });
         // An empty list skips the rule lookup and the save, but the team-view check and the
@@ -273,10 +278,9 @@ public partial class MyTasksViewModel :
         var tds = await _tasksService.GetAllTaskDefinitions(CancellationToken);
         if (tds.Any())
         {
-            var taskDefinition = SelectedTaskDefinition.Model;
-            // The rule is asked for the task type carried by the event, yet the result is written
-            // to the currently selected task type's model. The two are expected to be the same
-            // item.
+            var taskDefinition = selectedTaskDefinition.Model;
+            // The rule is asked for the task type carried by the event and written to that task
+            // type's model.
             var managedResult = await _tasksManagementService.GetTaskDefinitionManagementRule(
                 @event.TaskDefinitionId, tds.Map(td => td.TaskDefinitionId), CancellationToken);
             // On failure the current Managed value is written back, so a failed lookup leaves the
@@ -284,13 +288,13 @@ public partial class MyTasksViewModel :
             taskDefinition.Managed =
                 managedResult.Match(
                     Succ: a => a,
-                    Fail: _ => SelectedTaskDefinition.Model.Managed
+                    Fail: _ => taskDefinition.Managed
                 );
             // The "all tasks" entry is a view-only grouping, so its Managed value is never
             // persisted through UpdateTaskDefinition.
-            if (!SelectedTaskDefinition.IsAllTasksTD)
+            if (!selectedTaskDefinition.IsAllTasksTD)
             {
-                await _tasksService.UpdateTaskDefinition(SelectedTaskDefinition.Model, CancellationToken);
+                await _tasksService.UpdateTaskDefinition(taskDefinition, CancellationToken);
             }
         }
         // The team view is only valid for a managed task type. When the new selection is unmanaged
@@ -300,6 +304,6 @@ public partial class MyTasksViewModel :
             EventBus.Publish(new SwitchToMyTasksRequested());
         }
         // Runs after Managed has changed, so bindings that depend on it re-read the new value.
-        SelectedTaskDefinition.InvalidateAll();
+        selectedTaskDefinition.InvalidateAll();
     }
 }
