@@ -63,18 +63,26 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
             try
             {
                 await _loadSemaphore.WaitAsync();
-                // The semaphore is released as soon as the dispatcher call returns, not when the
-                // async lambda finishes, so two loads can still interleave their Clear and
-                // AddRange on the UI thread.
+                // The semaphore is held until the async lambda finishes, so two loads cannot
+                // interleave their Clear and AddRange on the UI thread.
+                var loaded = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 Application.Current.InvokeIfRequired(async () =>
                 {
-                    _taskDefinitions.Clear();
-                    _taskDefinitions.AddRange(await LoadTaskDefinitions());
-                    OnPropertyChanged(nameof(TaskDefinitions));
-                    // The "all tasks" entry counts as managed when at least one loaded definition
-                    // is managed; this runs after AddRange, so it sees the new list.
-                    _allTasksTD.Model.Managed = TaskDefinitions.Any(a => a.Managed);
+                    try
+                    {
+                        _taskDefinitions.Clear();
+                        _taskDefinitions.AddRange(await LoadTaskDefinitions());
+                        OnPropertyChanged(nameof(TaskDefinitions));
+                        // The "all tasks" entry counts as managed when at least one loaded definition
+                        // is managed; this runs after AddRange, so it sees the new list.
+                        _allTasksTD.Model.Managed = TaskDefinitions.Any(a => a.Managed);
+                    }
+                    finally
+                    {
+                        loaded.TrySetResult(true);
+                    }
                 }, DispatcherPriority.Normal);
+                await loaded.Task;
             }
             finally 
             { 
