@@ -69,11 +69,11 @@ namespace TelvoLia.SDK.UI.Views.Pages.Gallery
         {
             if(ActualWidth > 0)
             {
-                ZoomControl.MaxWidth = (ActualWidth - 220);
+                ZoomControl.MaxWidth = Math.Max(0, ActualWidth - 220);
             }
             if(ActualHeight > 0)
             {
-                ZoomControl.MaxHeight = (ActualHeight - 152);
+                ZoomControl.MaxHeight = Math.Max(0, ActualHeight - 152);
             }
         }
 
