@@ -313,6 +313,11 @@ namespace TelvoLia.SDK.UI.Views.Pages.Tasks
         /// </summary>
         private async void Grid_ColumnReordered(object sender, DataGridColumnEventArgs e)
         {
+            if (ViewModel.SelectedTaskDefinition == null)
+            {
+                return;
+            }
+
             UserSettings settings = await _settingsService.GetSettingsAsync();
 
             List<DataGridColumnOrderInfo> savedColumnsOrderingInfo = [.. settings.DataGridConfig.ColumnsOrderingInfo];
