@@ -38,7 +38,7 @@ namespace TelvoLia.SDK.UI.Voting
         /// </summary>
         public Option<IResponseViewModel> GetResponseViewModel(string responseOfflineId) 
             => tasksViewModel.Value.Tasks.Find(a=>a.ResponseOfflineId == responseOfflineId)
-                   .Match(taskVM => Some(taskVM.FormResponseViewModel),
+                   .Match(taskVM => Optional(taskVM.FormResponseViewModel),
                        () => formsViewModel.Value.Forms.Map(form=> form.Responses)
                            .Bind(a=>a)
                            .Find(responseVM=>responseVM.Model.OfflineId == responseOfflineId)
