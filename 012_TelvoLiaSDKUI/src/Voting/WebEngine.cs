@@ -196,8 +196,9 @@ public class WebEngine(
     {
         _onAlertScriptDialogOpening.IfSome(action =>
         {
-            // The deferral keeps the page's script dialog pending until the host dialog closes.
-            // The OK and cancel callbacks complete it later, from the event bus dialog.
+            // For alerts and confirms, the deferral keeps the page's script dialog pending until
+            // the host dialog closes; the OK and cancel callbacks complete it later, from the event
+            // bus dialog. Other kinds are not shown, and their deferral completes at once.
             var deferral = args.GetDeferral();
             switch (args.Kind)
             {
@@ -221,6 +222,9 @@ public class WebEngine(
                         args.Accept();
                         deferral.Complete();
                     }, () => deferral.Complete());
+                    break;
+                default:
+                    deferral.Complete();
                     break;
             }
         }); 
