@@ -109,7 +109,7 @@ namespace TelvoLia.SDK.UI.Voting
                 // A missing answers record becomes an empty string before deserialization rather
                 // than throwing here.
                 string rawResults = (await Owner._answersService.GetResponseAnswers(response.OfflineId)).Match(value => value, () => string.Empty);
-                results = JsonConvert.DeserializeObject<ResultDTO[]>(rawResults);
+                results = JsonConvert.DeserializeObject<ResultDTO[]>(rawResults) ?? System.Array.Empty<ResultDTO>();
 
                 ResultDTO[] allowedresults = results.Filter(IsResultAllowed).ToArray();
 
