@@ -163,8 +163,8 @@ namespace TelvoLia.SDK.UI.Voting
                             .HeadOrNone();
                         await attachment.Match(async a =>
                         {
-                            // The page's content is read first, because every branch of the first
-                            // recognition path replies with it.
+                            // The page's content is read first, because the first recognition path
+                            // replies with it unless the recognized code does not match.
                             var stringContent = await GetStringContent(data, true);
 
                             // attachment was already matched as Some above, so this second match
@@ -189,18 +189,13 @@ namespace TelvoLia.SDK.UI.Voting
                                         await qrCode.Match(
                                             qr =>
                                             {
-                                                // Both outcomes of this comparison send the same
-                                                // reply, so a match and a mismatch look identical to
-                                                // the page.
+                                                // A mismatch reports the mismatch message; a match
+                                                // replies with the page's content.
                                                 var payloadString = qr.Payload;
                                                 if (!a.Payload.Equals(payloadString))
-                                                    stringContent.Match(
-                                                        c => NotifyDataModelAsync("_notifySuccess",
-                                                            c,
-                                                            successCallbackId, failureCallbackId),
-                                                        () => NotifyDataModelAsync("_notifySuccess",
-                                                            "\"Error occurred while decoding barcode. Please choose another image and try again.\"",
-                                                            successCallbackId, failureCallbackId));
+                                                    NotifyDataModelAsync("_notifySuccess",
+                                                        "\"Barcode from image does not match intended barcode.\"",
+                                                        successCallbackId, failureCallbackId);
                                                 else
                                                     stringContent.Match(
                                                         c => NotifyDataModelAsync("_notifySuccess", c, successCallbackId,
