@@ -77,6 +77,11 @@ namespace TelvoLia.SDK.UI.Voting
                            formAttachment.State != AttachmentState.Deleted;
 
                         var attachment = _attachmentRepository.GetAllForResponse(responseOfflineId).Find(NotDeletedOrNotSigned);
+                        if (attachment == null)
+                        {
+                            NotifyDataModelAsync("_notifyFailure", "\"NOT_FOUND\"", successCallbackId, failureCallbackId);
+                            return;
+                        }
 
                         // A null markup string means the markup should be removed, and any other
                         // value is saved. Both paths are handed the callback ids so they report
@@ -107,6 +112,12 @@ namespace TelvoLia.SDK.UI.Voting
                     formAttachment.QuestionId == questionId &&
                     formAttachment.AnswerId == answerId &&
                     formAttachment.State != AttachmentState.Deleted);
+
+                if (attachment == null)
+                {
+                    NotifyDataModelAsync("_notifyFailure", "\"NOT_FOUND\"", successCallbackId, failureCallbackId);
+                    return;
+                }
 
                 MarkupForAttachment(formId, responseOfflineId, attachment, content =>
                 {
