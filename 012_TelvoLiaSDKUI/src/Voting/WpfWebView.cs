@@ -249,7 +249,10 @@ namespace TelvoLia.SDK.UI.Voting
                     OpenRBRLink(url, true);
                     break;
                 default:
-                    OpenMediaLink(url);
+                    if (Uri.TryCreate(url, UriKind.Absolute, out var media) && (media.Scheme == Uri.UriSchemeHttp || media.Scheme == Uri.UriSchemeHttps || media.Scheme == Uri.UriSchemeMailto))
+                    {
+                        OpenMediaLink(url);
+                    }
                     break;
             }
         }
@@ -267,7 +270,7 @@ namespace TelvoLia.SDK.UI.Voting
         }
 
         public bool IsRBRLink(string url)
-            => url.Contains("/rbr/") && url.Contains(_account.ServerUrl);
+            => url.Contains("/rbr/") && url.Contains(_account.ServerUrl) && url.IsOnServer(_account.ServerUrl);
 
         private bool IsLocalAttachment(string localFilename)
            => ResponseModel.Attachments.Append(AddedAttachments).Append(DeletedAttachments).Any(attachment => attachment.LocalFileName == localFilename);
