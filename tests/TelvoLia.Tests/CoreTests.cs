@@ -16,6 +16,7 @@ using TelvoLia.SDK.ApiGW;
 using TelvoLia.SDK.Core;
 using TelvoLia.SDK.Core.Services.DeepLinks;
 using TelvoLia.SDK.Core.Services.TaskManagement;
+using TelvoLia.SDK.Core.Services.Voting;
 using TelvoLia.SDK.Core.Services.Users;
 using TelvoLia.SDK.DAL;
 using TelvoLia.SDK.DAL.Extensions;
@@ -351,6 +352,15 @@ public sealed class CoreTests : IDisposable
         Assert.True(await service.UnassignTask(task, false, default));
         Assert.Null(J.L(J.Find(Store["tasks"], 4002)!["assigneeId"]));
         Assert.NotEmpty(await service.GetTaskHistory(task, default));
+    }
+
+    [Fact]
+    public void FormFilesGetTheAccessTokenOnlyFromTheServersOwnHost()
+    {
+        const string server = "https://portal.example";
+        Assert.Equal("token", VotingUtils.GetAuthToken(server + "/app/public/download/file/1", server, () => "token"));
+        Assert.Null(VotingUtils.GetAuthToken("https://other.example/app/public/download/file/1?from=" + server, server, () => "token"));
+        Assert.Null(VotingUtils.GetAuthToken("https://portal.example.other.example/app/public/download/file/1", server, () => "token"));
     }
 
     [Fact]

@@ -120,6 +120,9 @@ public sealed class DalTests : IDisposable
         Assert.Equal(data, (await files.GetFileAsByteArray("offline_7", "photo.jpg", default)).IfNone([]));
         Assert.Equal(Some("image/jpeg"), files.GetFileMetadata("offline_7", "photo.jpg"));
         Assert.Equal(new[] { "offline_7" }, files.GetAllStorageKeys());
+        // A file renamed to its own name keeps its content.
+        Assert.True(await files.RenameFile("offline_7", "photo.jpg", "photo.jpg"));
+        Assert.Equal(data, (await files.GetFileAsByteArray("offline_7", "photo.jpg", default)).IfNone([]));
 
         Assert.True(await files.DeleteFile("offline_7", "photo.jpg"));
         Assert.False(files.FileExists("offline_7", "photo.jpg"));

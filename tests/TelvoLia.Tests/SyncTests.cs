@@ -206,6 +206,67 @@ public sealed class SyncTests : IDisposable
 
         Assert.Equal(2, J.L(J.Find(Held("tasks"), 4001)!["statusId"]));
         Assert.False((await _dal.MyTasks.GetManyAsync(t => t.TaskId == 4001)).Single().IsModified);
+        // The upload-only run goes on with the stored sync record.
+        Assert.Single(await _dal.Syncs.GetAllAsync());
+    }
+
+    [Fact]
+    public void TaskCreatedWithoutDueDateIsSentWithoutOne()
+    {
+        var dto = DTOTransformations.TaskToTaskCreateDTO(new MyTask { DueDate = 0 }, new TaskDefinition(),
+            new ClientResponseDTO([], null, "o", [], ResponseStatus.COMPLETED, "", ""), LanguageExt.Prelude.Some(TimeSpan.FromHours(2)));
+        Assert.Null(dto.DueDate);
+    }
+
+    [Fact]
+    public async Task DeleteAfterUploadLeavesTheUploadedAttachmentOnlyOnServer()
+    {
+        PortalServerHost.Store(_server).Db["portal"]!["settings"]!["gc"]!["cleanUpRule"] = "DELETE_AFTER_UPLOAD";
+        await Sync(SyncType.Full);
+        var offlineId = Guid.NewGuid().ToString();
+        var now = DateTimeOffset.UtcNow.Ticks;
+        await _dal.FormsResponses.InsertAsync(new FormResponse { FormId = 102, OfflineId = offlineId, OnlineId = -1, Status = ResponseStatus.COMPLETED, Label = "New", CreateDate = now, UpdateDate = now });
+        await _answers.SetResponseAnswers(offlineId, JsonConvert.SerializeObject(new[] { new ResultDTO("21", "Rating", "5") }));
+        await _files.AddOrUpdateFile(offlineId, "photo-local", [1, 2, 3], string.Empty, default);
+        await _dal.FormsAttachments.InsertAsync(new FormAttachment { ResponseOfflineId = offlineId, QuestionId = 22, AnswerId = 1, Name = "photo.jpg",
+            FileName = "photo.jpg", LocalFileName = "photo-local", MimeType = "image/jpeg", State = AttachmentState.OnlyClient });
+
+        await Sync(SyncType.UploadOnly);
+        // Time for any late write of the rows read before the cleanup to land.
+        await Task.Delay(500);
+
+        Assert.Equal(AttachmentState.OnlyServer, (await _dal.FormsAttachments.GetManyAsync(a => a.ResponseOfflineId == offlineId)).Single().State);
+    }
+
+    [Fact]
+    public async Task FailedMainLoadEndsFailedAndKeepsTheStoredSyncVersion()
+    {
+        await Sync(SyncType.Full);
+        var before = (await _dal.Syncs.GetAllAsync()).Single().SyncVersion;
+        PortalServerHost.Store(_server).Db["portal"]!["settings"]!["sync"]!["version"] = "8";
+        Held("taskDefinitions")[0]!["statuses"] = "not-an-array";
+
+        var context = await Sync(SyncType.Full);
+
+        Assert.Equal(SyncState.Failed, context.SyncState);
+        Assert.Equal(before, (await _dal.Syncs.GetAllAsync()).Single().SyncVersion);
+    }
+
+    [Fact]
+    public async Task UnusedModelGoesWithoutTheColumnsOfAModelOfTheSameVersion()
+    {
+        var context = await Sync(SyncType.Full);
+        Assert.NotEmpty(await _dal.DataModelsColumns.GetManyAsync(c => c.ModelId == 10));
+        await _dal.DataModels.InsertAsync(new TelvoLia.SDK.DTO.Entities.DataModels.DataModel { ModelId = 30, ViewId = 0, ModelVersion = "2" });
+        context.AllDataModels = Some<IEnumerable<TelvoLia.SDK.DTO.DataModels.ModifiedModelDTO>>(new[] {
+            new TelvoLia.SDK.DTO.DataModels.ModifiedModelDTO(10, null, "2", null, "Sites", 3, null, 0, "{1}", 1),
+            new TelvoLia.SDK.DTO.DataModels.ModifiedModelDTO(20, null, "1", null, "Contacts", 3, null, 0, "{21}", 1) });
+        context.AllContactManagers = None;
+
+        await DataModels.RemoveUnusedModels(context, Log);
+
+        Assert.Empty(await _dal.DataModels.GetManyAsync(m => m.ModelId == 30));
+        Assert.NotEmpty(await _dal.DataModelsColumns.GetManyAsync(c => c.ModelId == 10));
     }
 
     [Fact]
