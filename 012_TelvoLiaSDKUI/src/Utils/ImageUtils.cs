@@ -121,11 +121,11 @@ public static class ImageUtils
         return bitmap;
     }
 
-    public static BitmapSource CropImage(BitmapSource image, Rect currentСropRect)
+    public static BitmapSource CropImage(BitmapSource image, Rect currentCropRect)
     {
         // Casting truncates toward zero, so X 10.9 becomes 10 and Width 5.9 becomes 5.
         // CroppedBitmap throws if the rectangle falls outside the image.
-        Int32Rect cropRect = new Int32Rect((int)currentСropRect.X, (int)currentСropRect.Y, (int)currentСropRect.Width, (int)currentСropRect.Height);
+        Int32Rect cropRect = new Int32Rect((int)currentCropRect.X, (int)currentCropRect.Y, (int)currentCropRect.Width, (int)currentCropRect.Height);
         CroppedBitmap cb = new CroppedBitmap(image, cropRect);
         return cb;
     }
@@ -134,9 +134,9 @@ public static class ImageUtils
     /// The encoder is consumed here: a frame is added and it is saved. Each BitmapEncoder can be
     /// saved only once, so callers must pass a new instance every time.
     /// </summary>
-    public static BitmapImage CropImage(BitmapSource image, BitmapEncoder encoder, Rect currentСropRect)
+    public static BitmapImage CropImage(BitmapSource image, BitmapEncoder encoder, Rect currentCropRect)
     {
-        BitmapSource cb = CropImage(image, currentСropRect);
+        BitmapSource cb = CropImage(image, currentCropRect);
 
         //save the image to the all the outstream
         using (MemoryStream outStream = new MemoryStream())

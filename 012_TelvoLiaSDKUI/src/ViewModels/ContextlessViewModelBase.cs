@@ -47,7 +47,7 @@ namespace TelvoLia.SDK.UI.ViewModels
         /// </summary>
         public ContextlessViewModelBase(IEventBus eventBus, ILogger parrentLogger, ILifetimeScope lifetimeScope) : base(eventBus)
         {
-            CreateSearchablePropertyInfoСache(GetType());
+            CreateSearchablePropertyInfoCache(GetType());
             FeatureConfig = new FeatureConfig();
             Logger = CreateLogger(parrentLogger.ForContext(GetType()));
             // A language change raises change notification for every property so bound localized
@@ -308,13 +308,13 @@ namespace TelvoLia.SDK.UI.ViewModels
         /// Shared by all instances, keyed by the concrete runtime type; types without searchable
         /// properties get no entry.
         /// </summary>
-        private static readonly ConcurrentDictionary<Type, IDictionary<string, System.Reflection.PropertyInfo>> _searchablePropertyInfoСache = new ConcurrentDictionary<Type, IDictionary<string, System.Reflection.PropertyInfo>>();
+        private static readonly ConcurrentDictionary<Type, IDictionary<string, System.Reflection.PropertyInfo>> _searchablePropertyInfoCache = new ConcurrentDictionary<Type, IDictionary<string, System.Reflection.PropertyInfo>>();
 
-        private static void CreateSearchablePropertyInfoСache(Type type)
+        private static void CreateSearchablePropertyInfoCache(Type type)
         {
             // Reflection runs only the first time a type with searchable properties is
             // constructed; types with none are re-scanned on every construction.
-            if (_searchablePropertyInfoСache.ContainsKey(type))
+            if (_searchablePropertyInfoCache.ContainsKey(type))
             {
                 return;
             }
@@ -324,7 +324,7 @@ namespace TelvoLia.SDK.UI.ViewModels
                 .ToDictionary(propertyInfo => propertyInfo.Name);
             if (properties.Any())
             {
-                _searchablePropertyInfoСache.AddOrUpdate(type, properties, (_, _) => properties);
+                _searchablePropertyInfoCache.AddOrUpdate(type, properties, (_, _) => properties);
             }
         }
 
@@ -335,7 +335,7 @@ namespace TelvoLia.SDK.UI.ViewModels
         /// </summary>
         public bool Search(string searchPhrase, IDictionary<string, string> foundDictionary)
         {
-            var searchProfile = _searchablePropertyInfoСache.Find(a => a.Key == GetType());
+            var searchProfile = _searchablePropertyInfoCache.Find(a => a.Key == GetType());
             return searchProfile.Match(a =>
             {
                 var found = false;
@@ -371,7 +371,7 @@ namespace TelvoLia.SDK.UI.ViewModels
         protected void InitSearchablePropertiesDictionary(IDictionary<string, string> foundDictionary)
         {
             foundDictionary.Clear();
-            _searchablePropertyInfoСache.Find(a => a.Key == GetType()).IfSome(p =>
+            _searchablePropertyInfoCache.Find(a => a.Key == GetType()).IfSome(p =>
                 p.Value.Iter(pi => foundDictionary[pi.Value.Name] = string.Empty));
         }
 

@@ -361,7 +361,7 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel
     {
         typeof(MyTaskViewModel)
             .GetProperties()
-            .Iter(pi => _propertyInfoСache.Add(pi.Name, pi));
+            .Iter(pi => _propertyInfoCache.Add(pi.Name, pi));
     }
 
     public bool FilterTask(
@@ -461,7 +461,7 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel
 
             // The dictionary indexer throws for an unknown name rather than returning null. The
             // null check below only covers a null entry stored in the cache.
-            var pi = _propertyInfoСache[className];
+            var pi = _propertyInfoCache[className];
 
             if (pi == null)
                 return null;
@@ -477,7 +477,7 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel
         }
 
 
-        var prop = _propertyInfoСache[propertyName];
+        var prop = _propertyInfoCache[propertyName];
         if (prop == null)
             return null;
 

@@ -246,7 +246,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 cols);
         }
 
-        private void AppendPropertyInfo(PropertyInfo pi) => _propertyInfoСache.Add(pi.Name, pi);
+        private void AppendPropertyInfo(PropertyInfo pi) => _propertyInfoCache.Add(pi.Name, pi);
 
         /// <summary>
         /// Clears task filters and quick filters and switches back to the recent-tasks filter.

@@ -43,7 +43,7 @@ public partial class MyTasksViewModel :
         ResourceHandler.GetResource<string>("Tasks.SummaryColumnLabel");
 
     private bool _teamTasksSelected = false;
-    private readonly Dictionary<string, PropertyInfo> _propertyInfoСache = new();
+    private readonly Dictionary<string, PropertyInfo> _propertyInfoCache = new();
     private readonly ThreadSafeObservableCollection<ITaskDefinitionViewModel> _taskDefinitions = new();
     private readonly IInteropService _interopService;
     /// <summary>
