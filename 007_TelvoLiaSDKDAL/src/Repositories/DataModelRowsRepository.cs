@@ -416,16 +416,16 @@ public class DataModelRowsRepository : EntityRepositoryBase, IEntityRepository<D
     /// </returns>
     private static ConcurrentDictionary<string, (long columnId, Type columnType)> InitializeColumnMappings(IEnumerable<DataModelColumn> dataModelColumns)
     {
-        var carr = new ConcurrentDictionary<string, (long, Type)>();
+        var columnMappings = new ConcurrentDictionary<string, (long, Type)>();
         foreach (var column in dataModelColumns)
         {
             var columnMetadata = (column.ColumnId, column.BaseType.SystemType);
             // Keys are the generated column names. A repeated ColumnId overwrites the earlier
             // entry, so the last column wins.
-            carr[column.ColumnId.GetColumnNameById()] = columnMetadata;
+            columnMappings[column.ColumnId.GetColumnNameById()] = columnMetadata;
         }
 
-        return carr;
+        return columnMappings;
     }
 
     /// <summary>

@@ -158,7 +158,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 var task = await NavigateToTask(isDeepLinkManaged);
                 if (task.IsNone)
                 {
-                    Sad();
+                    ShowDeepLinkTargetNotFound();
                     break;
                 }
 
@@ -175,7 +175,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 break;
 
             case AppState.Form:
-                GetManagedForm().Match(form => NavigateToForm(form, () => { }), () => Sad());
+                GetManagedForm().Match(form => NavigateToForm(form, () => { }), () => ShowDeepLinkTargetNotFound());
                 break;
 
             case AppState.NewResponse:

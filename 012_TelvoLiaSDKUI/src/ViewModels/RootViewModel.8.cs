@@ -38,7 +38,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     /// <summary>
     /// The link's target cannot be opened: the user is told and the default page is shown.
     /// </summary>
-    private Unit Sad()
+    private Unit ShowDeepLinkTargetNotFound()
     {
         NegativeNotification(NotificationTypes.DeepLinkTargetNotFound);
         MoveToDefaultPage(true);
@@ -121,7 +121,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 }
                 else
                 {
-                    Sad();
+                    ShowDeepLinkTargetNotFound();
                 }
             }
             else
@@ -147,7 +147,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 }
                 else
                 {
-                    Sad();
+                    ShowDeepLinkTargetNotFound();
                 }
             }
         });
@@ -178,7 +178,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                             () => None);
                     form.AddResponseCommand.Execute(form); // opens new response page
                 }),
-            () => Sad());
+            () => ShowDeepLinkTargetNotFound());
     }
 
     private Unit OpenResponseByDeeplink(bool editMode)
@@ -211,9 +211,9 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
                 },
                 () =>
                 {
-                    Sad();
+                    ShowDeepLinkTargetNotFound();
                 });
-        }, () => Sad());
+        }, () => ShowDeepLinkTargetNotFound());
     }
 
     /// <summary>

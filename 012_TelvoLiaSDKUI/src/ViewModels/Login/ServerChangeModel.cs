@@ -22,7 +22,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
     /// </summary>
     public class ServerChangeModel : ContextlessViewModelBase, IServerChangeViewModel
     {
-        private string? _password;
+        private string? _serverUrl;
         private readonly IMainNavigationService _mainNavigationService;
         private readonly IUserService _userService;
 
@@ -48,11 +48,10 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
 
         public string? ServerUrl
         {
-            // This field holds the server address despite its name.
-            get => _password;
+            get => _serverUrl;
             set
             {
-                _password = value;
+                _serverUrl = value;
                 OnPropertyChanged(nameof(ServerUrl));
                 OnPropertyChanged(nameof(ShowIncorrectServerUrlMessage));
                 OnPropertyChanged(nameof(IsServerUrlValid));

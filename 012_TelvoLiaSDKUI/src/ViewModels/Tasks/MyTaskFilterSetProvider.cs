@@ -231,12 +231,11 @@ public class MyTaskFilterSetProvider : ITaskFilterSet
                 });
         }
 
-        var _filterSet = tasksFilterSet;
         // The earlier filters are replaced wholesale. Any previously set filter that no longer
         // applies is dropped.
-        _filterSet.Filters = filters.ToArray<IAbstractTaskFilter>();
+        tasksFilterSet.Filters = filters.ToArray<IAbstractTaskFilter>();
         // This path never produces a FilterSetError.
-        return Task.FromResult(Right<FilterSetError, IFiltersSet>((IFiltersSet)tasksFilterSet));
+        return Task.FromResult(Right<FilterSetError, IFiltersSet>(tasksFilterSet));
     }
 
     internal static IEnumerable<FilterValueViewModel<CustomPropertyViewModel>> GetFilterValues(IDictionary<long, IEnumerable<ICustomPropertyViewModel>> cpValues, long propertyId, IEnumerable<FilterValueViewModel<CustomPropertyViewModel>> emptyValue)

@@ -234,8 +234,6 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
         var descriptionExpression = model.DescriptionExpression ?? taskDefinitionViewModel.Model.DefaultTaskDescription;
         var summary = model.Summary;
         var summaryExpression = model.SummaryExpression ?? taskDefinitionViewModel.Model.DefaultTaskSummary;
-        var property1 = description;
-        var property2 = descriptionExpression;
         // Created is paired with the machine's current UTC offset, not the offset in effect at
         // creation time.
         var offset = new DateTimeOffset(model.Created, DateTimeOffset.Now.Offset);
@@ -243,8 +241,8 @@ public partial class MyTaskViewModel : ViewModelBase, IMyTaskViewModel, IUploada
         var activeForDays = taskDefinitionViewModel.Model.ActiveForDays;
         var requireFormSubmissionToCloseTask = taskDefinitionViewModel.Model.RequireFormSubmissionToCloseTask;
         var statusQuestionId = taskDefinitionViewModel.Model.StatusQuestionId;
-        var array = taskDefinitionViewModel.CustomProperties.Map(a => new PropertyDTO(a.Value.PropertyId, a.Value.QuestionId, a.Value.AnswerId, a.Value.ValueType)).ToArray();
-        return new(id, statusId, summary, summaryExpression, property1, property2, offset, new TaskDefinitionDTO(taskDefinitionId, activeForDays, requireFormSubmissionToCloseTask, statusQuestionId, taskDefinitionViewModel.Statuses.Values.Map(a => new StatusDTO(a.StatusId, a.AnswerId, a.Closed, a.IsDefault)).ToArray(), array), null);
+        var customProperties = taskDefinitionViewModel.CustomProperties.Map(a => new PropertyDTO(a.Value.PropertyId, a.Value.QuestionId, a.Value.AnswerId, a.Value.ValueType)).ToArray();
+        return new(id, statusId, summary, summaryExpression, description, descriptionExpression, offset, new TaskDefinitionDTO(taskDefinitionId, activeForDays, requireFormSubmissionToCloseTask, statusQuestionId, taskDefinitionViewModel.Statuses.Values.Map(a => new StatusDTO(a.StatusId, a.AnswerId, a.Closed, a.IsDefault)).ToArray(), customProperties), null);
     }
 
     private void CreateCommands()

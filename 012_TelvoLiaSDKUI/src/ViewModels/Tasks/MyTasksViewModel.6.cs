@@ -478,11 +478,10 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel, ISearc
     
     private async Task<(long, string)> GetTaskDefinitionAssignee(ITaskDefinitionViewModel td)
     {
-        long res = td.TaskDefinitionId;
         var settings = _userService.SyncSettings;
         // Without sync settings, the contact id 0 is passed when formatting the assignee name.
-        string item2 = await GetAssigneeNameFormatted(settings.Match(syncSettings => syncSettings.ContactId, () => 0L), td.Model);
-        return (res, item2);
+        string assigneeName = await GetAssigneeNameFormatted(settings.Match(syncSettings => syncSettings.ContactId, () => 0L), td.Model);
+        return (td.TaskDefinitionId, assigneeName);
     }
 
     private void RefreshSorting() => UpdateSortingOnViews();
