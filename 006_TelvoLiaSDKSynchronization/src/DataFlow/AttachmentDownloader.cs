@@ -11,7 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TelvoLia.Common;
 using TelvoLia.Common.Extensions;
-using MimeTypeMap = HeyRed.Mime.MimeTypesMap;
+using HeyRed.Mime;
 using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.DTO.Entities.Forms;
 using TelvoLia.SDK.DTO.Forms;
@@ -351,7 +351,7 @@ namespace TelvoLia.SDK.Synchronization.DataFlow {
 				var markupData = await _apiGW.GetAsync(_logger, $"{_apiGW.ServerUrl}/gw{url}",
 					_getAccessToken().Value,
 					context.CancellationTokenSource.Token,
-					mimetypeByExtension: MimeTypeMap.GetMimeType(Path.GetExtension(filename)));
+					mimetypeByExtension: MimeTypesMap.GetMimeType(Path.GetExtension(filename)));
 				await _fileManager.AddOrUpdateFile(context.StorageKey, filename,
 					markupData.Data, string.Empty, context.CancellationTokenSource.Token);
 				context.Attachment.MarkupUrl = url;

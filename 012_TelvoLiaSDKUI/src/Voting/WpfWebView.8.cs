@@ -20,7 +20,6 @@ using System.Collections.Concurrent;
 using System.Windows.Controls;
 using TelvoLia.SDK.DTO;
 
-using WebEngineCoreView = System.Windows.Controls.Control;
 using ZXing.Windows.Compatibility;
 using TelvoLia.SDK.DTO.Forms;
 using TelvoLia.SDK.DTO.Entities.Forms;

@@ -5,7 +5,7 @@ using TelvoLia.SDK.Core;
 using TelvoLia.SDK.Interfaces;
 using TelvoLia.SDK.Interfaces.UI.Tasks;
 using TelvoLia.SDK.UI.Commands;
-using Log = Serilog;
+using Serilog;
 
 namespace TelvoLia.SDK.UI.ViewModels.Tasks
 {
@@ -15,7 +15,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
       
         public FilterViewModel(IEventBus eventBus,
                               IUserContext userContext,
-                              Log.ILogger logger,
+                              ILogger logger,
                               string columnName,
                               long columnId,
                               string label,
@@ -40,7 +40,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 UICommands.AssigneeFilterClear);
         }
 
-        protected override Log.ILogger CreateLogger(Log.ILogger parrentLogger)
+        protected override ILogger CreateLogger(ILogger parrentLogger)
         {
             return parrentLogger;
         }

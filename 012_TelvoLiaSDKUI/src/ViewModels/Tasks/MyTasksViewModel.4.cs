@@ -54,8 +54,6 @@ using static LanguageExt.List;
 using static LanguageExt.Prelude;
 using Constants = TelvoLia.SDK.DTO.Constants;
 using DateTime = System.DateTime;
-using IndexOfExceptionPattern = System.Text.RegularExpressions.Regex;
-using IndexOfExceptionStatics = System.Text.RegularExpressions.Regex;
 using Path = System.IO.Path;
 using StringBuilder = System.Text.StringBuilder;
 using Task = System.Threading.Tasks.Task;
