@@ -276,7 +276,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                 currentPage.TaskContextMenu.IsOpen = false;
             }
             // Couldn't figure out why this needs to be invoked manually
-            // Probably because of [BDD-248] popup being moved outside the scope of the data template
+            // Probably because the popup was moved outside the scope of the data template
             if (currentPage.TaskActionMenuPopup != null)
             {
                 // The popup is closed on the UI thread, and the returned task is discarded.
