@@ -18,7 +18,7 @@ public class CrashLogHolderSink : ILogEventSink
     {
         _formatter = new MessageTemplateTextFormatter(format);
         // Capacity is 500 messages.
-        _items = new LimitedCapacityConcurrentQueue<string>(500);
+        _items = new LimitedCapacityConcurrentQueue<string>(DTO.Constants.LOG_QUEUE_CAPACITY);
     }
 
     public void Emit(LogEvent logEvent)
@@ -49,8 +49,8 @@ public class CrashLogHolderSink : ILogEventSink
     {
         using var renderSpace = new StringWriter();
         _formatter.Format(logEvent, renderSpace);
-        if (renderSpace.ToString().Length > 65536)
-            return renderSpace.ToString().Substring(0, 65536);
+        if (renderSpace.ToString().Length > DTO.Constants.LOG_ITEM_MAX_LENGTH)
+            return renderSpace.ToString().Substring(0, DTO.Constants.LOG_ITEM_MAX_LENGTH);
         return renderSpace.ToString();
     }
 }

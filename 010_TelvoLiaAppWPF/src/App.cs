@@ -158,7 +158,7 @@ namespace TelvoLia.App.WPF
 			{
 				// Update checks run only when enabled and on Windows 10 or later; any failure is
 				// swallowed so an update check never stops startup.
-				if (WinApiImports.AutomaticallyCheckForAppUpdates() && Environment.OSVersion.Version.Major >= 10)
+				if (WinApiImports.AutomaticallyCheckForAppUpdates() && Environment.OSVersion.Version.Major >= Constants.OLDEST_SUPPORTED_OS_MAJOR_VERSION)
 				{
 					await updater.CheckForNewVersion();
 				}

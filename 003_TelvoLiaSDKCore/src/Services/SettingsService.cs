@@ -72,7 +72,7 @@ namespace TelvoLia.SDK.Core.Services
 							// reaches callers.
 							var updatedSettings = res with
 							{
-								ExportToPDFDelay = res.ExportToPDFDelay == 0 ? 2L : res.ExportToPDFDelay
+								ExportToPDFDelay = res.ExportToPDFDelay == 0 ? Constants.DEFAULT_EXPORT_TO_PDF_DELAY : res.ExportToPDFDelay
 							};
 
 							_currentSettings = updatedSettings;
@@ -169,7 +169,7 @@ namespace TelvoLia.SDK.Core.Services
 				TasksSortFieldCustomProperty: null,
 				Language: "en",
 				DataGridConfig: null,
-				ExportToPDFDelay: 2L,
+				ExportToPDFDelay: Constants.DEFAULT_EXPORT_TO_PDF_DELAY,
 				ItemsDownloadLimit: 0,
 				AvailableItems: new Dictionary<long, long>(),
 				[]

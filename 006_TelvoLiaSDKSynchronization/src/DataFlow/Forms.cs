@@ -308,7 +308,7 @@ public static class Forms
                 var parallelBlockOptions = new ExecutionDataflowBlockOptions
                 {
                     CancellationToken = context.CancellationTokenSource.Token,
-                    MaxDegreeOfParallelism = 10
+                    MaxDegreeOfParallelism = Core.DefaultMaxDegreeOfParallelism
                 };
 
                 var linkOptions = new DataflowLinkOptions

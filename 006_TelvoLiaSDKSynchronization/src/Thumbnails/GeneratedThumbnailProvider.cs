@@ -4,6 +4,7 @@ using LanguageExt;
 using System;
 using System.Threading.Tasks;
 using System.IO;
+using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.Interfaces.Synchronization;
 using static LanguageExt.Prelude;
 
@@ -34,12 +35,12 @@ namespace TelvoLia.SDK.Synchronization.Thumbnails
                     using (MagickImage image = new MagickImage(data))
                     {
                         image.Format = MagickFormat.Jpg;
-                        var size = new MagickGeometry(256, 256);
+                        var size = new MagickGeometry(Constants.ThumbnailWidth, Constants.ThumbnailHeight);
 
                         var markupResizeNeeded = false;
                         // Only images larger than 256 px are reduced; the geometry keeps the
                         // aspect ratio, so the result fits inside 256x256.
-                        if (image.Width > 256 || image.Height > 256)
+                        if (image.Width > Constants.ThumbnailWidth || image.Height > Constants.ThumbnailHeight)
                         {
                             image.Resize(size);
                             markupResizeNeeded = true;

@@ -11,6 +11,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using TelvoLia.SDK.DTO;
 
 namespace TelvoLia.SDK.UI.Controls
 {
@@ -171,8 +172,8 @@ namespace TelvoLia.SDK.UI.Controls
             => new ResizeThumb(resizer, arranger)
             {
                 Cursor = customizedCursors,
-                Height = 16,
-                Width = 16,
+                Height = Constants.BorderAdorner.ThumbSize,
+                Width = Constants.BorderAdorner.ThumbSize,
                 Opacity = 1,
                 BorderBrush = System.Windows.Media.Brushes.Black,
                 BorderThickness = new System.Windows.Thickness(1)
@@ -217,7 +218,7 @@ namespace TelvoLia.SDK.UI.Controls
             // The offset comes from TranslatePoint in device-independent units and is converted to
             // pixels at the current DPI, like the size.
             Point locationDip = element.TranslatePoint(new Point(0, 0), root);
-            Point locationPx = new Point(locationDip.X * dpiX / 96, locationDip.Y * dpiY / 96);
+            Point locationPx = new Point(locationDip.X * dpiX / Constants.BorderAdorner.DefaultDpi, locationDip.Y * dpiY / Constants.BorderAdorner.DefaultDpi);
             System.Drawing.Point adornerCanvasSizePx = UnitsToPx(root.ActualWidth, root.ActualHeight, dpiX, dpiY);
 
             using (MagickImage img = new MagickImage(image))
@@ -328,7 +329,7 @@ namespace TelvoLia.SDK.UI.Controls
             return m1;
         }
 
-        private static System.Drawing.Point UnitsToPx(double x, double y, float dpiX, float dpiY) => new System.Drawing.Point((int)(x * dpiX / 96), (int)(y * dpiY / 96));
+        private static System.Drawing.Point UnitsToPx(double x, double y, float dpiX, float dpiY) => new System.Drawing.Point((int)(x * dpiX / Constants.BorderAdorner.DefaultDpi), (int)(y * dpiY / Constants.BorderAdorner.DefaultDpi));
 
         private static Rect BoundsRelativeTo(FrameworkElement element, Visual relativeTo) => element.TransformToVisual(relativeTo).TransformBounds(LayoutInformation.GetLayoutSlot(element));
 

@@ -1,4 +1,5 @@
 using System.Windows.Media;
+using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.UI.Utils;
 
 namespace TelvoLia.SDK.UI.Extensions
@@ -38,7 +39,7 @@ namespace TelvoLia.SDK.UI.Extensions
                     // Weighted sum of the channels scaled to 0–1, ignoring alpha. For example,
                     // pure green gives 0.7152 and counts as light, while pure red gives 0.2126 and
                     // does not.
-                    return (0.2126 * color.R + 0.7152 * color.G + 0.0722 * color.B) / 255 > 0.6;
+                    return (0.2126 * color.R + 0.7152 * color.G + 0.0722 * color.B) / 255 > Constants.DarkColorLimit;
                 }
             }
         }

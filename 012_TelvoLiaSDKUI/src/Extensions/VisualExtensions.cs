@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using TelvoLia.Common.Extensions;
+using TelvoLia.SDK.DTO;
 
 namespace TelvoLia.SDK.UI.Extensions;
 
@@ -17,7 +18,7 @@ public static class VisualExtensions
             {
                 switch (msg)
                 {
-                    case 0x20E: // WM_MOUSEHWHEEL
+                    case Constants.WM_MOUSEHWHEEL:
                         // The high word of wParam carries the signed tilt amount. Its sign gives
                         // the scroll direction.
                         var scrollDirection = wParam

@@ -35,7 +35,7 @@ public class BulkActionsProcessor : IBulkActionsProcessor
         }
     }
 
-    private readonly SemaphoreSlim _semaphore = new (5, 5);
+    private readonly SemaphoreSlim _semaphore = new (Constants.Tasks.BulkActionsDefaultConcurrency, Constants.Tasks.BulkActionsDefaultConcurrency);
 
     private readonly ConcurrentDictionary<string, ITaskViewModel> _tasksInProgress = new();
 

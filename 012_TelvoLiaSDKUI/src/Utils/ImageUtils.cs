@@ -10,6 +10,7 @@ using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using TelvoLia.Common.Extensions;
+using TelvoLia.SDK.DTO;
 using TelvoLia.SDK.Interfaces.UI.Gallery;
 
 namespace TelvoLia.SDK.UI.Utils;
@@ -37,7 +38,7 @@ public static class ImageUtils
     /// <param name="source">Source bitmap for which  we change DPI</param>
     /// <param name="defaultDPI">Target DPI (96 by default)</param>
     /// <returns>Bitmap with 96 DPI</returns>
-    public static BitmapImage ConvertTo96Dpi(BitmapSource source, double defaultDPI = 96)
+    public static BitmapImage ConvertTo96Dpi(BitmapSource source, double defaultDPI = Constants.Gallery.DefaultDpi)
     {
         // Draws the source at its pixel size, so a 300 DPI, 600x800 image becomes a 600x800 bitmap
         // tagged with defaultDPI instead of shrinking to 192x256 DIPs.

@@ -276,8 +276,8 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     /// </summary>
     public void ShiftNavPane()
     {
-        NavPaneWidth = 320;
-        NavPaneShift = 320;
+        NavPaneWidth = Constants.MaximizedNavPaneWidth;
+        NavPaneShift = Constants.MaximizedNavPaneWidth;
         NavPaneShifted = true;
         NavPaneExpanded = true;
     }
@@ -288,8 +288,8 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     /// </summary>
     public void OverlayNavPane()
     {
-        NavPaneWidth = 320;
-        NavPaneShift = 48;
+        NavPaneWidth = Constants.MaximizedNavPaneWidth;
+        NavPaneShift = Constants.MinimizedNavPaneWidth;
         NavPaneShifted = false;
         NavPaneExpanded = true;
     }
@@ -299,8 +299,8 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     /// </summary>
     public void MinimizeNavPane()
     {
-        NavPaneWidth = 48;
-        NavPaneShift = 48;
+        NavPaneWidth = Constants.MinimizedNavPaneWidth;
+        NavPaneShift = Constants.MinimizedNavPaneWidth;
         NavPaneShifted = false;
         NavPaneExpanded = false;
     }

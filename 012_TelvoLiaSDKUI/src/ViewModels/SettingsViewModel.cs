@@ -74,7 +74,7 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
 
         // Windows versions below 10 report major version 6 or lower. On those, update checks are
         // skipped and the update flags stay false.
-        _unsupportedOsVersion = Environment.OSVersion.Version.Major < 10;
+        _unsupportedOsVersion = Environment.OSVersion.Version.Major < Constants.OLDEST_SUPPORTED_OS_MAJOR_VERSION;
 
         _featureService = featureService;
         _settingsService = settingsService;
@@ -278,8 +278,8 @@ public class SettingsViewModel : ViewModelBase, ISettingsViewModel
         =>
             value switch
             {
-                < 01 => 01,
-                > 90 => 90,
+                < Constants.EXPORT_TO_PDF_DELAY_MIN_VALUE => Constants.EXPORT_TO_PDF_DELAY_MIN_VALUE,
+                > Constants.EXPORT_TO_PDF_DELAY_MAX_VALUE => Constants.EXPORT_TO_PDF_DELAY_MAX_VALUE,
                 _ => value
             };
     

@@ -1655,7 +1655,7 @@ namespace TelvoLia.SDK.UI.Voting
         {
             // 104857600 bytes is 100 MiB. This is the hard cap for any picked file, and it is also
             // the default for the document and other limits when the options leave them unset.
-            const int maxFileSize = 104857600;
+            const int maxFileSize = Constants.Voting.MaxAttachmentFileSize;
             var dlg = new OpenFileDialog
             {
                 Multiselect = false

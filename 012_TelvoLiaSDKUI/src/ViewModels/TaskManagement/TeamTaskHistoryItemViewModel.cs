@@ -61,13 +61,13 @@ public class TeamTaskHistoryItemViewModel : AbstractViewModel, ITaskHistoryItemV
         TaskHistoryItemDateValueDTO dateValueDTO => dateValueDTO.DateValue.Date.ToString("d"),
         TaskHistoryItemStringValueDTO stringValueDTO when string.IsNullOrWhiteSpace(stringValueDTO.StringValue) => GetResource("Empty"),
         TaskHistoryItemStringValueDTO stringValueDTO when fieldType == TaskHistoryItemFieldTypes.DUEDATE =>
-             stringValueDTO.StringValue[0..^6].Split('T').Join(" "),
+             stringValueDTO.StringValue[0..^Constants.HISTORY_DUEDATE_TIMEZONE_LENGTH].Split(Constants.HISTORY_DUEDATE_SPLIT_CHAR).Join(" "),
         TaskHistoryItemStringValueDTO stringValueDTO => stringValueDTO.StringValue,
         null => GetResource("Empty"),
         _ => string.Empty,
     };
 
-    private static string FormatDueDateHistoryItemValue(string rawValue) => rawValue[0..^6].Split('T').Join(" ");
+    private static string FormatDueDateHistoryItemValue(string rawValue) => rawValue[0..^Constants.HISTORY_DUEDATE_TIMEZONE_LENGTH].Split(Constants.HISTORY_DUEDATE_SPLIT_CHAR).Join(" ");
 
     /// <summary>
     /// Field types not listed here throw NotSupportedException, so a new type needs a case.

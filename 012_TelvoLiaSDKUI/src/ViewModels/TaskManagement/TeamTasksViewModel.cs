@@ -1011,9 +1011,9 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
                 {
                     Header = this,
                     CellStyle = selectorGridCellStyle,
-                    Width = 66,
-                    MinWidth = 66,
-                    MaxWidth = 66,
+                    Width = Constants.Tasks.SELECTOR_COLUMN_WIDTH,
+                    MinWidth = Constants.Tasks.SELECTOR_COLUMN_WIDTH,
+                    MaxWidth = Constants.Tasks.SELECTOR_COLUMN_WIDTH,
                     CanUserSort = false,
                     Visibility = Visibility.Visible
                 });
