@@ -578,7 +578,7 @@ namespace TelvoLia.SDK.Synchronization
                     task.AssigneeId,
                     ConvertToNullable(task.Created),
                     taskDefinition.DefaultTaskDescription,
-                    serverTimeZoneOffset.MatchUnsafe<DateTimeOffset?>(offset => task.DueDate <= 0 ? (DateTimeOffset?)null : new DateTimeOffset(DateTime.FromBinary(task.DueDate).Date, offset), () => null),
+                    serverTimeZoneOffset.MatchUnsafe<DateTimeOffset?>(offset => task.DueDate <= 0 ? null : new DateTimeOffset(DateTime.FromBinary(task.DueDate).Date, offset), () => null),
                     response.OfflineId,
                     response,
                     task.StatusId,

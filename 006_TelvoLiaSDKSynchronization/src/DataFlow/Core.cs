@@ -77,7 +77,7 @@ public static class Core
             context,
             onUploadProgressChanged,
             () => { },
-            ((IUploadContext<FormResponse>)context).CancellationTokenSource.Token)(context.Response);
+            context.CancellationTokenSource.Token)(context.Response);
 
     /// <summary>
     /// Uploads one task outside a sync run and publishes started, progress and uploaded events on
@@ -96,7 +96,7 @@ public static class Core
                     context,
                     (progress)
                         => { context.EventBus.Publish(new TaskUploadProgressChanged(context.Task.TaskId, progress)); context.OnUploadProgressChanged.Invoke(progress); },
-                    ((IUploadContext<MyTask>)context).CancellationTokenSource.Token)(context.Task);
+                    context.CancellationTokenSource.Token)(context.Task);
         }
         catch (TaskCanceledException)
         {

@@ -20,14 +20,14 @@ namespace TelvoLia.SDK.UI.Behaviors
             this._control = base.AssociatedObject;
             // Nothing is hooked when there is no associated object, and detaching then skips the
             // unhook.
-            if ((object)this._control == null)
+            if (this._control == null)
                 return;
             this._control.GotFocus += new RoutedEventHandler(this.GotFocus);
         }
         
         protected override void OnDetaching()
         {
-            if ((object)this._control == null)
+            if (this._control == null)
                 return;
             // Unhooks before the base call clears AssociatedObject.
             this._control.GotFocus -= new RoutedEventHandler(this.GotFocus);
@@ -37,6 +37,6 @@ namespace TelvoLia.SDK.UI.Behaviors
         /// <summary>
         /// Fires for focus routed up from child elements too, since GotFocus bubbles.
         /// </summary>
-        private void GotFocus(object sender, RoutedEventArgs routedEventArgs) => this._gotFocusAction((T)this._control);
+        private void GotFocus(object sender, RoutedEventArgs routedEventArgs) => this._gotFocusAction(this._control);
     }
 }

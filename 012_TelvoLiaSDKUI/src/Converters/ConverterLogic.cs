@@ -316,7 +316,7 @@ namespace TelvoLia.SDK.UI.Converters
                         return val;
                     }
 
-                    var columnName = ((Binding)((DataGridBoundColumn) column).Binding).Path.Path;
+                    var columnName = ((Binding)column.Binding).Path.Path;
                     // Converts the column's pixel width into an approximate character budget,
                     // scaled against ten wide "W" characters.
                     var columnWidth = (MyTasksViewModel.GetColumnWidth(columnName, ValueType.STRING).Value /

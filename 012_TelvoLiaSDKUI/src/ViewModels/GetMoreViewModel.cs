@@ -41,7 +41,7 @@ namespace TelvoLia.SDK.UI.ViewModels
                     InvalidateAll();
                 }),
                 SubscriptionLifetime.Scoped,
-                (ILifetimeScope)UserContext);
+                UserContext);
 
             GetMoreCommand = new RelayCommand<IGetMoreViewModel>(async @_ =>
                 {

@@ -530,7 +530,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     /// <summary>
     /// The brand manager is cast to IBrandingManager to read its app color and logo image.
     /// </summary>
-    public void NotifyBrandChanged() => EventBus.Publish(new BrandChanged(((IBrandingManager)_brandingManager).AppColor, ((IBrandingManager)_brandingManager).LogoImage));
+    public void NotifyBrandChanged() => EventBus.Publish(new BrandChanged(_brandingManager.AppColor, _brandingManager.LogoImage));
 
     private void SubscribeToPreProcessInput() => InputManager.Current.PreProcessInput += PreProcessInput;
 

@@ -131,8 +131,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         VotingTaskDTO taskDTO = MyTaskViewModel.GetTaskDTO(task, tdVM);
         (IResponseViewModel responseVM, string query) = tdVM.FormViewModel.GetResponseAndQuery(tdVM.FormViewModel, responseOfflineId, taskDTO);
 
-        // The cast throws if the factory returns something that is not an ITaskViewModel.
-        ITaskViewModel taskVM = (ITaskViewModel)this._taskFactory.Invoke(task, tdVM, System.Array.Empty<MyTaskPropertyValue>(), this.Username, responseVM.Model);
+        ITaskViewModel taskVM = this._taskFactory.Invoke(task, tdVM, System.Array.Empty<MyTaskPropertyValue>(), this.Username, responseVM.Model);
         // Events are bound before the task is attached to the response, so changes made in the
         // form reach the task list.
         this.TasksViewModel.BindTaskViewModelEvents(taskVM);

@@ -79,11 +79,10 @@ namespace TelvoLia.SDK.UI.ViewModels
             _userService
                 .Sync
                 .IfSome(
-                    (Action<Sync>)(
-                        sync =>
-                        {
-                            sync.State = syncInfo.SyncState;
-                        }));
+                    sync =>
+                    {
+                        sync.State = syncInfo.SyncState;
+                    });
 
             InvalidateAll();
 

@@ -94,7 +94,7 @@ public class WebEngine(
         _onWebResourceRequested.IfSome(_ => webView.CoreWebView2.WebResourceRequested += OnWebResourceRequested);
 
         _onMainWindowClosing = onMainWindowClosing;
-        ((Window)MainWindow.Instance).Closing += OnMainWindowClosing;
+        MainWindow.Instance.Closing += OnMainWindowClosing;
 
         _onAppExit = onAppExit;
         Application.Current.Exit += OnApplicationExit;
@@ -133,7 +133,7 @@ public class WebEngine(
                 _onAlertScriptDialogOpening.IfSome(_ => webView.CoreWebView2.ScriptDialogOpening -= OnScriptDialogOpening);
                 _onNavigationCompleted.IfSome(_ => webView.CoreWebView2.NavigationCompleted -= OnNavigationCompleted);
                 _onWebResourceRequested.IfSome(_ => webView.CoreWebView2.WebResourceRequested -= OnWebResourceRequested);
-                _onMainWindowClosing.IfSome(_ => ((Window)MainWindow.Instance).Closing -= OnMainWindowClosing);
+                _onMainWindowClosing.IfSome(_ => MainWindow.Instance.Closing -= OnMainWindowClosing);
                 _onAppExit.IfSome(_ => Application.Current.Exit -= OnApplicationExit);
                 webView.CoreWebView2.ContextMenuRequested -= OnContextMenuRequested;
                 webView.CoreWebView2.RemoveHostObjectFromScript("_waSurvey");

@@ -448,7 +448,7 @@ namespace TelvoLia.SDK.UI.Voting
 
             await _answersService.SetResponseAnswers(ResponseModel.Model.OfflineId, _answers);
 
-            UIInvoke(() => ((IAbstractViewModel)ResponseModel.FormViewModel.FormsViewModel).OnPropertyChanged("NotUploadedFilterEnabled"));
+            UIInvoke(() => ResponseModel.FormViewModel.FormsViewModel.OnPropertyChanged("NotUploadedFilterEnabled"));
 
             // Assigning the model to itself is done to raise that property's change notification,
             // so bindings refresh after the save.

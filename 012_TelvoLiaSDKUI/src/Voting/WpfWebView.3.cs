@@ -43,7 +43,7 @@ namespace TelvoLia.SDK.UI.Voting
                 hasMarkup
                     ? GenerateAttachmentDownloadUrl(ResponseModel.Model.FormId, ResponseModel.Model.OfflineId, attachment.QuestionId, attachment.AnswerId, GetMarkupFilename(attachment.LocalFileName))
                     : null,
-                (string)null);
+                null);
 
             NotifyDataModelAsync("_notifySuccess", JsonConvert.SerializeObject(data, _serializerSettings), successCallbackId, failureCallbackId);
         }
@@ -275,8 +275,8 @@ namespace TelvoLia.SDK.UI.Voting
         {
             // A feature name the service does not know is reported as disabled, not as an error.
             // Names are compared with the enum's general ("g") format.
-            return _featureService.GetFeatures().Find(a => ((AppFeatures)a.Item1).ToString("g") == featureName).Match(
-                feature => FormatFeatureJson(((AppFeatures)feature.Item1).ToString("g"), feature.Item2),
+            return _featureService.GetFeatures().Find(a => a.Item1.ToString("g") == featureName).Match(
+                feature => FormatFeatureJson(feature.Item1.ToString("g"), feature.Item2),
                 () => FormatFeatureJson(featureName, false)
 
             );
@@ -286,7 +286,7 @@ namespace TelvoLia.SDK.UI.Voting
         {
             // Produces a JSON array of feature objects. For example, two features give
             // "[{...},{...}]", and none gives "[]".
-            return $"[{_featureService.GetFeatures().Map(a => FormatFeatureJson(((AppFeatures)a.Item1).ToString("g"), a.Item2)).Join(",")}]";
+            return $"[{_featureService.GetFeatures().Map(a => FormatFeatureJson(a.Item1.ToString("g"), a.Item2)).Join(",")}]";
         }
 
         private static string FormatFeatureJson(string feature, bool enabled)

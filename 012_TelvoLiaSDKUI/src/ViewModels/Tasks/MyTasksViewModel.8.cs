@@ -91,7 +91,7 @@ public partial class MyTasksViewModel : ViewModelBase, IMyTasksViewModel
                 // The sort is refreshed after marking so a read-state change moves the task to its
                 // new position.
                 UpdateSortingOnViews();
-                ((IAbstractViewModel)_selectedTask).InvalidateAll();
+                _selectedTask.InvalidateAll();
             }
             catch (Exception ex)
             {

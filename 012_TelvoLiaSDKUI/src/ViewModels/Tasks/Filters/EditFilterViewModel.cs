@@ -81,7 +81,7 @@ public class EditFilterViewModel : ViewModelBase, IEditFilterViewModel
             {
                 // Save As works on a clone, so the filter set under edit is not changed by the new
                 // copy.
-                var filterSet = (FilterSet)((ICloneable)FilterItemViewModel.FilterSet).Clone();
+                var filterSet = (FilterSet)FilterItemViewModel.FilterSet.Clone();
                 filterSet.Filters = FilterItemViewModel.GetFilters(true);
                 var saveFilterViewModel = new SaveFilterViewModel(
                                             EventBus,

@@ -278,6 +278,6 @@ public class FiltersViewModel : ViewModelBase, IMyTasksFiltersViewModel
 
         filterSet.Filters = FilterItemViewModel.GetFilters(true);
 
-        return (long)tasks.Count(task => _tasksViewModel.FilterTask(filterSet, task, false));
+        return tasks.Count(task => _tasksViewModel.FilterTask(filterSet, task, false));
     }
 }

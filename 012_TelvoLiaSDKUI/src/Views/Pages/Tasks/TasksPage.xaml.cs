@@ -14,11 +14,11 @@ namespace TelvoLia.SDK.UI.Views.Pages.Tasks
             InitializeComponent();
             TasksViewModel = tasksViewModel;
 
-            var eventBus = ((TelvoLia.SDK.Interfaces.UI.IAbstractViewModel)TasksViewModel).EventBus;
+            var eventBus = TasksViewModel.EventBus;
             var uiInvoker = (TelvoLia.SDK.Interfaces.UI.IContextlessViewModelBase)TasksViewModel;
             // Subscriptions are Scoped to this user context scope, so their lifetime follows that
             // scope.
-            var scope = (TelvoLia.SDK.Interfaces.ILifetimeScope)((TelvoLia.SDK.Interfaces.UI.IViewModelBase)tasksViewModel).UserContext;
+            var scope = tasksViewModel.UserContext;
 
             // Every handler touches controls, so each one runs through UIInvoke.
             eventBus
@@ -124,12 +124,12 @@ namespace TelvoLia.SDK.UI.Views.Pages.Tasks
         /// </summary>
         private void TeamTasksHistoryListView_DataContextChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
         {
-            ((TelvoLia.SDK.Interfaces.UI.IAbstractViewModel)TasksViewModel).EventBus.Publish(new TelvoLia.SDK.Events.TaskHistoryScrollResetRequested());
+            TasksViewModel.EventBus.Publish(new TelvoLia.SDK.Events.TaskHistoryScrollResetRequested());
         }
 
         private void TaskDetailsScrollViewer_OnDataContextChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
         {
-            ((TelvoLia.SDK.Interfaces.UI.IAbstractViewModel)TasksViewModel).EventBus.Publish(new TelvoLia.SDK.Events.TaskDetailsScrollResetRequested());
+            TasksViewModel.EventBus.Publish(new TelvoLia.SDK.Events.TaskDetailsScrollResetRequested());
         }
 
         /// <summary>
