@@ -982,22 +982,18 @@ namespace TelvoLia.SDK.ApiGW
             var queryString = QueryStringBuilder.Build(QueryStringBuilder.AddParameter(QueryStringBuilder.Create(), "limit", int.MaxValue));
 
             // int.MaxValue as the limit asks for all results in a single page.
-            var result = await GetAsync<ResultsDTO>(logger, resultsUrl.Match(url => _serverUrl + "/gw" + url + queryString,
+            return await GetAsync<ResultsDTO>(logger, resultsUrl.Match(url => _serverUrl + "/gw" + url + queryString,
                 () => ApiEndpoints.Responses.Results.FormatEndpointUri(_serverUrl, _apiVersion, responseId, queryString)), _accessTokenSelector(), cancellationToken,
                     _timeoutSelector(), false);
-
-            return result;
         }
 
         public async Task<string> GetFormResponseResultsAsStringAsync(ILogger logger, long responseId, Option<string> resultsUrl, CancellationToken cancellationToken)
         {
             var queryString = QueryStringBuilder.Build(QueryStringBuilder.AddParameter(QueryStringBuilder.Create(), "limit", int.MaxValue));
 
-            var result = await GetAsync<string>(logger, resultsUrl.Match(url => _serverUrl + "/gw" + url + queryString,
+            return await GetAsync<string>(logger, resultsUrl.Match(url => _serverUrl + "/gw" + url + queryString,
                 () => ApiEndpoints.Responses.Results.FormatEndpointUri(_serverUrl, _apiVersion, responseId, queryString)), _accessTokenSelector(), cancellationToken,
                     _timeoutSelector(), false);
-
-            return result;
         }
 
         public async Task<ResponseIdDTO> UploadFormResultsAsync(ILogger logger, long formId, ClientResponseDTO requestModel, CancellationToken cancellationToken)
@@ -1192,8 +1188,7 @@ namespace TelvoLia.SDK.ApiGW
         public TryAsync<ReportsTO> GetDashboardsAsync(ILogger logger, CancellationToken cancellationToken)
         {
             var uri = ApiEndpoints.Dashboards.List.FormatEndpointUri(_serverUrl);
-            var result = TryGetAsync<ReportsTO>(logger, uri, _accessTokenSelector(), cancellationToken, _timeoutSelector());
-            return result;
+            return TryGetAsync<ReportsTO>(logger, uri, _accessTokenSelector(), cancellationToken, _timeoutSelector());
         }
 
         public Task<ResponseUrlDTO> GetFormResponseUrlAsync(ILogger logger, long responseId, CancellationToken cancellationToken)

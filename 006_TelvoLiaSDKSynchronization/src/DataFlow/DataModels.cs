@@ -137,8 +137,7 @@ public static class DataModels
 						{
 							try
 							{
-								var col = DTOTransformations.DTOToDataModelColumn(model, columnDto);
-								return col;
+								return DTOTransformations.DTOToDataModelColumn(model, columnDto);
 							}
 							catch (OperationCanceledException)
 							{
@@ -494,11 +493,10 @@ public static class DataModels
 
 	private static async Task<DataModel> GetModelFromDb(ILogger logger, ISyncContext context, DataModel model)
 	{
-		var modelFromDb = (await context.TryToCallAsync(logger,
+		return (await context.TryToCallAsync(logger,
 				context.DAL.DataModels.GetManyAsync(e =>
 					e.ModelId == model.ModelId && e.ViewId == model.ViewId)))
 			.FirstOrDefault();
-		return modelFromDb;
 	}
 
 	public static async Task<(DataModelSyncType modelSyncType, long snapshot, bool mayBeCopiedFromStorage)>
@@ -591,8 +589,7 @@ public static class DataModels
 				emptyClientModels,
 				context.AuthToken,
 				blockOptions.CancellationToken));
-		var modelsFromServer = modelsDTO.Items;
-		return modelsFromServer;
+		return modelsDTO.Items;
 	}
 
 	private static async Task<IEnumerable<DataModelColumn>> GetModelViewColumnsFromDb(

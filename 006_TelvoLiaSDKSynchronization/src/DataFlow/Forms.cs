@@ -888,12 +888,10 @@ public static class Forms
         // past the limit.
         await RemoveMissingOnPortalResponses(logger, context, formContext, responseDtos);
 
-        var responses = responseDtos.AsParallel()
+        return responseDtos.AsParallel()
                                     .Select(e => DTOTransformations.DTOToFormResponse(formContext.Form, e))
                                     .DistinctBy(e => e.OfflineId)
                                     .ToList();
-        
-        return responses;
     }
 
     private static async Task DownloadAndSaveFormResponseAttachments(ILogger logger,

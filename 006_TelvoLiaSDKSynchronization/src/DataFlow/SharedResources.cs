@@ -141,8 +141,7 @@ public static class SharedResources
     private static string GetDownloadUrl(string serverUrl, SharedResource entity)
     {
         var uri = new Uri(entity.Path, UriKind.RelativeOrAbsolute);
-        var url = uri.IsAbsoluteUri ? uri.AbsoluteUri : serverUrl + entity.Path;
-        return url;
+        return uri.IsAbsoluteUri ? uri.AbsoluteUri : serverUrl + entity.Path;
     }
 
     public static Func<ResourcesDTO, Task<IEnumerable<SharedResource>>> TransformResourcesDTOToEntities

@@ -160,9 +160,7 @@ public class BinaryStorageFileManager : IFileManager
                                          + key.Substring("offline_".Length).Split('_').Head() // Take only the key part, not the other suffix of the resulting key
                                          : key.Split('_').Head());
 
-        var distinct = mapped.Distinct();
-
-        return distinct;
+        return mapped.Distinct();
     }
 
     public async Task<Option<byte[]>> GetFileAsByteArray(string storageKey, string fileName, CancellationToken cancellationToken)
@@ -173,9 +171,7 @@ public class BinaryStorageFileManager : IFileManager
         try
         {
             var key = GetCombinedKey(storageKey, fileName);
-            var resultAsByteArray = await _database.Get(key);
-
-            return resultAsByteArray;
+            return await _database.Get(key);
         }
         catch (Exception ex)
         {

@@ -19,9 +19,7 @@ namespace TelvoLia.SDK.UI.Extensions
         {
             try
             {
-                var result = await webView.ExecuteScriptAsync(js);
-
-                return result;
+                return await webView.ExecuteScriptAsync(js);
             }
             catch (Exception)
             {

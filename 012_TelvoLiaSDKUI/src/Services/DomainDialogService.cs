@@ -83,8 +83,7 @@ public partial class DomainDialogService(IEventBus eventBus, IComponentContext s
     /// </summary>
     public ICopyResponseDialog GetCopyResponseDialog()
     {
-        var dialog = scope.Resolve<ICopyResponseDialog>();
-        return dialog;
+        return scope.Resolve<ICopyResponseDialog>();
     }
     /// <summary>
     /// Yields the chosen assignee id only when the dialog is confirmed.

@@ -74,8 +74,7 @@ namespace TelvoLia.SDK.UI.Updater
 		{
 			try
 			{
-				var updateInfo = await _sparkle.CheckForUpdatesQuietly();
-				return updateInfo;
+				return await _sparkle.CheckForUpdatesQuietly();
 			}
 			catch (Exception ex)
 			{

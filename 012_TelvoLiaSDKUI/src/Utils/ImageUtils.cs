@@ -27,8 +27,7 @@ public static class ImageUtils
         // Clone first so that inverting never touches the caller's transform.
         var moveMatrix = currentTransform.Clone().Value;
         moveMatrix.Invert();
-        var t2 = moveMatrix * Matrix.Identity;
-        return t2;
+        return moveMatrix * Matrix.Identity;
     }
 
     /// <summary>

@@ -12,9 +12,7 @@ public static class PageRangeUtils
         if (range.IsNullOrEmpty())
             return false;
             
-        var isValid = ValidateRange(range);
-                
-        return isValid;
+        return ValidateRange(range);
     }
 
     public static IEnumerable<int> GetAllPages(int pageCount)
@@ -97,12 +95,10 @@ public static class PageRangeUtils
     // Например "1–3,8,5-7" вернет [[1,3],[8],[5,7]]
     private static int[][] GetSubRanges(string range)
     {
-        var subRanges = range
+        return range
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Map(a => a.Split('-', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             .Map(subRange => subRange.Map(a => int.Parse(a)).ToArray()).ToArray();
-
-        return subRanges;
     }
 
     // Проверяет все ли диапазоны и страницы в range валидны, зная что их всегда может быть или 1 или 2 (диапазон)

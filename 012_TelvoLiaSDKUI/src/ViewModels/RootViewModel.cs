@@ -71,8 +71,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
         // is cancelled.
         _userService.ForcedSyncAfterLogin = false;
 
-        var result = await _syncService.Run(syncContext, syncSubType, ResetAppLogPortion, LoadSyncData);
-        return result;
+        return await _syncService.Run(syncContext, syncSubType, ResetAppLogPortion, LoadSyncData);
     }
 
     private ISyncContext CreateSyncContext(IUserContext userContext, IEventBus eventBus, ILogger logger, SyncType syncType, SyncTriggeredBy triggeredBy, CancellationTokenSource cancellationTokenSource)

@@ -1868,8 +1868,7 @@ namespace TelvoLia.SDK.UI.Voting
         public string GetResults()
         {
             // An empty or unset answer set is reported to JS as an empty JSON array.
-            var results = string.IsNullOrEmpty(_answers) ? "[]" : _answers;
-            return results;
+            return string.IsNullOrEmpty(_answers) ? "[]" : _answers;
         }
 
         public string GetState()

@@ -32,8 +32,7 @@ public class FormsService : IFormsService
 
   public async Task<IEnumerable<Form>> GetAllForms(CancellationToken cancellationToken)
   {
-    var forms = await _formRepository.GetAllAsync(cancellationToken);
-    return forms;
+    return await _formRepository.GetAllAsync(cancellationToken);
   }
 
   public async Task<Option<Form>> GetForm(long formId)

@@ -382,9 +382,7 @@ namespace TelvoLia.SDK.Core.Services.Forms
             // The map from offline id to offline id gives key lookups for the attachment query.
             // DistinctBy prevents a duplicate-key exception.
             var responseIds = responses.DistinctBy(response => response.OfflineId).ToDictionary(response => response.OfflineId, response => response.OfflineId);
-            var attachments = await _dal.FormsAttachments.GetManyAsync(attachment => responseIds.ContainsKey(attachment.ResponseOfflineId), cancellationToken);
-
-            return attachments;
+            return await _dal.FormsAttachments.GetManyAsync(attachment => responseIds.ContainsKey(attachment.ResponseOfflineId), cancellationToken);
         }
 
         public Task<IEnumerable<FormResponse>> GetAllResponses(CancellationToken cancellationToken) => _dal.FormsResponses.GetAllAsync(cancellationToken);

@@ -53,9 +53,7 @@ namespace TelvoLia.SDK.Core.Services.TaskManagement
             // status that is not Closed.
             var status = GetStatusFilter(filterSet, statuses).MatchUnsafe(c => c, () => null);
 
-            var returnDTO = new TasksFilterDTO(assignDate, assignee, dates, propertiesFilters, search, status, defIdSet, null);
-
-            return returnDTO;
+            return new TasksFilterDTO(assignDate, assignee, dates, propertiesFilters, search, status, defIdSet, null);
         }
 
         /// <summary>

@@ -223,12 +223,10 @@ namespace TelvoLia.SDK.UI.ViewModels.Forms
 
         private bool PinAllowed() {
             // Without sync settings, pinning is not allowed.
-            var allowPin = _userService.SyncSettings.Match(
+            return _userService.SyncSettings.Match(
                 Some: a => a.AllowPin,
                 None: () => false
             );
-
-            return allowPin;
         }
 
         /// <summary>

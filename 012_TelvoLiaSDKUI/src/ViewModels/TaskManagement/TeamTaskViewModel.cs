@@ -588,8 +588,7 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement
             // Pass the cancellation token when one exists, otherwise default, which cannot be
             // cancelled. The returned bool is the service's answer to whether the change went
             // through.
-            var result = await _taskManagementService.ChangeTaskDueDate(this.Model, dueDateWithoutTimezone, false, this.CancellationTokenSource?.Token ?? default);
-            return result;
+            return await _taskManagementService.ChangeTaskDueDate(this.Model, dueDateWithoutTimezone, false, this.CancellationTokenSource?.Token ?? default);
         }
 
         public Task<bool> PinTask() => Task.FromResult(false);

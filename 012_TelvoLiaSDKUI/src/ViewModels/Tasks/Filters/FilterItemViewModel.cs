@@ -162,8 +162,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
             // in Filters.
             var type = filter.GetType().GetGenericArguments()[0];
             var implementationType = typeof(GeneralTaskFilterViewModel<>);
-            var instance = Activator.CreateInstance(implementationType.MakeGenericType(type), eventBus, filter) as ITaskFilterViewModelBase;
-            return instance;
+            return Activator.CreateInstance(implementationType.MakeGenericType(type), eventBus, filter) as ITaskFilterViewModelBase;
         }
 
         #endregion
