@@ -255,8 +255,9 @@ public sealed class SyncTests : IDisposable
     [Fact]
     public async Task UnusedModelGoesWithoutTheColumnsOfAModelOfTheSameVersion()
     {
-        var context = await Sync(SyncType.Full);
-        Assert.NotEmpty(await _dal.DataModelsColumns.GetManyAsync(c => c.ModelId == 10));
+        var context = await Sync(SyncType.UploadOnly);
+        await _dal.DataModels.InsertAsync(new TelvoLia.SDK.DTO.Entities.DataModels.DataModel { ModelId = 10, ViewId = 0, ModelVersion = "2" });
+        await _dal.DataModelsColumns.InsertAsync(new TelvoLia.SDK.DTO.Entities.DataModels.DataModelColumn { ModelId = 10, ViewId = 0, ModelViewVersion = "2", ColumnId = 1, Name = "Site" });
         await _dal.DataModels.InsertAsync(new TelvoLia.SDK.DTO.Entities.DataModels.DataModel { ModelId = 30, ViewId = 0, ModelVersion = "2" });
         context.AllDataModels = Some<IEnumerable<TelvoLia.SDK.DTO.DataModels.ModifiedModelDTO>>(new[] {
             new TelvoLia.SDK.DTO.DataModels.ModifiedModelDTO(10, null, "2", null, "Sites", 3, null, 0, "{1}", 1),
