@@ -50,6 +50,6 @@ namespace MahApps.Metro.Controls
     }
 }
 
-// Imported by WpfWebView.9.cs and the ResponseViewModel/TeamTaskViewModel files; nothing in them is used.
+// Imported by WpfWebView.Initialization.cs and the ResponseViewModel/TeamTaskViewModel files; nothing in them is used.
 namespace MahApps.Metro.Controls.Dialogs { internal static class NamespaceMarker { } }
 namespace MahApps.Metro.IconPacks { internal static class NamespaceMarker { } }

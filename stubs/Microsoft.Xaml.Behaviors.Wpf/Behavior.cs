@@ -80,5 +80,5 @@ namespace Microsoft.Xaml.Behaviors
     }
 }
 
-// Imported by RootViewModel.5.cs; nothing in it is used.
+// Imported by RootViewModel.Properties.cs; nothing in it is used.
 namespace Microsoft.Xaml.Behaviors.Core { internal static class NamespaceMarker { } }

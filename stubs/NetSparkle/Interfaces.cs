@@ -52,5 +52,5 @@ namespace NetSparkle.Enums
     }
 }
 
-// Imported by WpfWebView.8.cs; nothing in it is used.
+// Imported by WpfWebView.ResponseInfoAndCommands.cs; nothing in it is used.
 namespace NetSparkleUpdater.Enums { internal static class NamespaceMarker { } }

@@ -70,5 +70,5 @@ namespace ToastNotifications.Core
     }
 }
 
-// Imported by RootViewModel.2/.5 and ReassignMyTaskViewModel; nothing in it is used.
+// Imported by RootViewModel.EventsAndStartForms/.Properties and ReassignMyTaskViewModel; nothing in it is used.
 namespace ToastNotifications.Messages { internal static class NamespaceMarker { } }
