@@ -105,6 +105,18 @@ public sealed class SyncTests : IDisposable
         return context;
     }
 
+    private async Task<string> AddCompletedResponseWithAttachment()
+    {
+        var offlineId = Guid.NewGuid().ToString();
+        var now = DateTimeOffset.UtcNow.Ticks;
+        await _dal.FormsResponses.InsertAsync(new FormResponse { FormId = 102, OfflineId = offlineId, OnlineId = -1, Status = ResponseStatus.COMPLETED, Label = "New", CreateDate = now, UpdateDate = now });
+        await _answers.SetResponseAnswers(offlineId, JsonConvert.SerializeObject(new[] { new ResultDTO("21", "Rating", "5") }));
+        await _files.AddOrUpdateFile(offlineId, "photo-local", [1, 2, 3], string.Empty, default);
+        await _dal.FormsAttachments.InsertAsync(new FormAttachment { ResponseOfflineId = offlineId, QuestionId = 22, AnswerId = 1, Name = "photo.jpg",
+            FileName = "photo.jpg", LocalFileName = "photo-local", MimeType = "image/jpeg", State = AttachmentState.OnlyClient });
+        return offlineId;
+    }
+
     private static async Task Eventually(Func<Task<bool>> done)
     {
         for (var i = 0; i < 100 && !await done(); i++) await Task.Delay(100);
@@ -172,13 +184,7 @@ public sealed class SyncTests : IDisposable
     public async Task LocalResponseWithAttachmentReachesServerOnceAndKeepsItsOnlineId()
     {
         await Sync(SyncType.Full);
-        var offlineId = Guid.NewGuid().ToString();
-        var now = DateTimeOffset.UtcNow.Ticks;
-        await _dal.FormsResponses.InsertAsync(new FormResponse { FormId = 102, OfflineId = offlineId, OnlineId = -1, Status = ResponseStatus.COMPLETED, Label = "New", CreateDate = now, UpdateDate = now });
-        await _answers.SetResponseAnswers(offlineId, JsonConvert.SerializeObject(new[] { new ResultDTO("21", "Rating", "5") }));
-        await _files.AddOrUpdateFile(offlineId, "photo-local", [1, 2, 3], string.Empty, default);
-        await _dal.FormsAttachments.InsertAsync(new FormAttachment { ResponseOfflineId = offlineId, QuestionId = 22, AnswerId = 1, Name = "photo.jpg",
-            FileName = "photo.jpg", LocalFileName = "photo-local", MimeType = "image/jpeg", State = AttachmentState.OnlyClient });
+        var offlineId = await AddCompletedResponseWithAttachment();
 
         await Sync(SyncType.UploadOnly);
 
@@ -223,13 +229,7 @@ public sealed class SyncTests : IDisposable
     {
         PortalServerHost.Store(_server).Db["portal"]!["settings"]!["gc"]!["cleanUpRule"] = "DELETE_AFTER_UPLOAD";
         await Sync(SyncType.Full);
-        var offlineId = Guid.NewGuid().ToString();
-        var now = DateTimeOffset.UtcNow.Ticks;
-        await _dal.FormsResponses.InsertAsync(new FormResponse { FormId = 102, OfflineId = offlineId, OnlineId = -1, Status = ResponseStatus.COMPLETED, Label = "New", CreateDate = now, UpdateDate = now });
-        await _answers.SetResponseAnswers(offlineId, JsonConvert.SerializeObject(new[] { new ResultDTO("21", "Rating", "5") }));
-        await _files.AddOrUpdateFile(offlineId, "photo-local", [1, 2, 3], string.Empty, default);
-        await _dal.FormsAttachments.InsertAsync(new FormAttachment { ResponseOfflineId = offlineId, QuestionId = 22, AnswerId = 1, Name = "photo.jpg",
-            FileName = "photo.jpg", LocalFileName = "photo-local", MimeType = "image/jpeg", State = AttachmentState.OnlyClient });
+        var offlineId = await AddCompletedResponseWithAttachment();
 
         await Sync(SyncType.UploadOnly);
         // Time for any late write of the rows read before the cleanup to land.
