@@ -94,16 +94,7 @@ public class DatabaseManager : IDatabaseManager
 		lock (_userDbLockObject)
 		{
 			var connection = GetUserDbConnection(storageId);
-			{
-				try
-				{
-					connection.Execute(createTableExpression);
-				}
-				catch (Exception)
-				{
-					throw;
-				}
-			}
+			connection.Execute(createTableExpression);
 		}
 	}
 
