@@ -80,8 +80,7 @@ public class UserBrandingManager : IUserBrandingManager
 
         // The colour always comes from the native app colour, never from the portal. Outdated
         // colours are then replaced with the default.
-        var nativeColor = _getNativeAppColor.Invoke();
-        AppColor = string.IsNullOrEmpty(nativeColor) ? "#1b7899" : nativeColor;
+        AppColor = NativeAppColorOrDefault();
         UpgradeColorIfNeeded();
         // Set after the file step, so a null logo gives UpdateBranding nothing to write.
         LogoImage = logo;
@@ -92,6 +91,15 @@ public class UserBrandingManager : IUserBrandingManager
         _eventBus.Publish(new BrandChanged(AppColor, LogoImage));
     }
 
+    /// <summary>
+    /// A null or empty native colour falls back to the default "#1b7899".
+    /// </summary>
+    private string NativeAppColorOrDefault()
+    {
+        var nativeColor = _getNativeAppColor.Invoke();
+        return string.IsNullOrEmpty(nativeColor) ? "#1b7899" : nativeColor;
+    }
+
     public async Task LoadAsync(CancellationToken cancellationToken = default)
     {
         // Cleared so that the logo is null when none is stored.
@@ -99,8 +107,7 @@ public class UserBrandingManager : IUserBrandingManager
 
         var logoOption = await _brandingFileManager.GetFileAsByteArray("storage", "logoFile", cancellationToken);
         logoOption.IfSome(x => LogoImage = x);
-        // A null or empty native colour falls back to the default "#1b7899".
-        AppColor = string.IsNullOrEmpty(_getNativeAppColor.Invoke()) ? "#1b7899" : _getNativeAppColor.Invoke();
+        AppColor = NativeAppColorOrDefault();
         UpgradeColorIfNeeded();
 
         // Saves the resolved colour, so a later LoadLastAppliedAsync restores it.
