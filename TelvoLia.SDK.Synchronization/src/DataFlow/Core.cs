@@ -366,7 +366,7 @@ public static class Core
             var syncSettings = (await GetSyncSettings(logger, context)).IfNone(() => new SyncSettings());
             Option<Sync> currentSync = await GetSync(logger, context);
             // CreateNewSync runs only when no stored sync record exists.
-            Sync sync = await currentSync.Match(s => Task.FromResult(s), () => CreateNewSync(logger, context));
+            Sync sync = await currentSync.IfNoneAsync(() => CreateNewSync(logger, context));
 
             context.SetSyncSettings(syncSettings);
             context.SetCurrentSync(sync);
