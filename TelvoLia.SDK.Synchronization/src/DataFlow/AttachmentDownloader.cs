@@ -365,8 +365,8 @@ namespace TelvoLia.SDK.Synchronization.DataFlow {
 
 		/// <summary>
 		/// Only an existing entry is decremented, at most once per download; when none exists a 0/0
-		/// entry is added and no event is published. Progress -1 signals a cancellation, 100 a download that had already
-		/// completed.
+		/// entry is added and no event is published. Progress -1 signals a cancellation, 100 a
+		/// download that had already completed.
 		/// </summary>
 		private void UpdateDownloadProgressOnCancel(IFormAttachmentSyncContext context) {
 			if (!_cancelCounted.TryAdd(context, null)) {

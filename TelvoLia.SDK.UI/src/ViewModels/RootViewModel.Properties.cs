@@ -528,7 +528,7 @@ public partial class RootViewModel : ViewModelBase, IRootViewModel
     }
 
     /// <summary>
-    /// The brand manager is cast to IBrandingManager to read its app color and logo image.
+    /// Publishes the brand manager's app color and logo image.
     /// </summary>
     public void NotifyBrandChanged() => EventBus.Publish(new BrandChanged(_brandingManager.AppColor, _brandingManager.LogoImage));
 
