@@ -44,10 +44,9 @@ public static class DataCleaning
         var outdatedResponses = allOutdatedResponses.Filter(_ => !responseIdsToExclude.Any(responseId => responseId == _.OfflineId));
         var attachmentsToRemove = await formsAttachmentsDal.GetManyAsync(_ => outdatedResponses.Any(response => _.ResponseOfflineId == response.OfflineId));
 
-        // Iter does not await the async lambda, so thumbnail deletes can still be running when the
-        // method goes on or returns.
-        attachmentsToRemove.Filter(e => fileManager.FileExists(e.ResponseOfflineId, $"thumb_{e.LocalFileName}"))
-            .Iter(async _ => await fileManager.DeleteFile(_.ResponseOfflineId, $"thumb_{_.LocalFileName}"));
+        // Thumbnail deletes run together and all end before the responses' storages are emptied.
+        await attachmentsToRemove.Filter(e => fileManager.FileExists(e.ResponseOfflineId, $"thumb_{e.LocalFileName}"))
+            .Map(async _ => await fileManager.DeleteFile(_.ResponseOfflineId, $"thumb_{_.LocalFileName}")).WhenAll();
 
         foreach (var response in outdatedResponses)
         {
@@ -92,10 +91,12 @@ public static class DataCleaning
         // marked Closed.
         var closedTasks = tasks.Filter(_ => statuses.Any(status => status.Closed && status.TaskDefinitionId == _.TaskDefinitionId && _.StatusId == status.StatusId)).ToArray();
 
-        // This selects Saved responses that have no task, plus responses of closed tasks in any
-        // status. Unlike the method below, pinned and not-yet-uploaded responses are not spared.
+        // This selects uploaded, unpinned Saved responses that have no task, plus responses of
+        // closed tasks in any status.
         var responsesToClean = await formsResponsesDal.GetManyAsync(_ =>
-            (_.Status == ResponseStatus.COMPLETED &&
+            (!_.Pinned &&
+            _.Uploaded &&
+            _.Status == ResponseStatus.COMPLETED &&
             !tasks.Any(task => task.ResponseOfflineId == _.OfflineId)) ||
             closedTasks.Any(task => task.ResponseOfflineId == _.OfflineId)
         );
@@ -315,10 +316,10 @@ public static class DataCleaning
 
         var attachments = await formsAttachmentsDal.GetAllAsync();
         // Attachment files are registered as "{ResponseOfflineId}_{LocalFileName}", with "thumb_"
-        // and "_markup__" variants for thumbnails and markups.
+        // and "markup_" before the file name for thumbnails and markups, as they are stored.
         var formsAttachments = attachments.Select(e => e.ResponseOfflineId + "_" + e.LocalFileName);
-        var attachmentsThumbnails = formsAttachments.Select(e => "thumb_" + e);
-        var attachmentsMarkups = attachments.Map(e => $"{e.ResponseOfflineId}_markup__{e.LocalFileName}");
+        var attachmentsThumbnails = attachments.Map(e => $"{e.ResponseOfflineId}_thumb_{e.LocalFileName}");
+        var attachmentsMarkups = attachments.Map(e => $"{e.ResponseOfflineId}_markup_{e.LocalFileName}");
         files.AddRange(formsResources);
         files.AddRange(formsAttachments);
         files.AddRange(attachmentsThumbnails);
