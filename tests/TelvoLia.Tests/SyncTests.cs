@@ -122,11 +122,11 @@ public sealed class SyncTests : IDisposable
         for (var i = 0; i < 100 && !await done(); i++) await Task.Delay(100);
     }
 
-    private async Task<long[]> RowIds(long modelId)
+    private async Task<long[]> RowIds(long modelId, string storageId = null)
     {
         var model = (await _dal.DataModels.GetManyAsync(m => m.ModelId == modelId)).Single();
         var columns = await _dal.DataModelsColumns.GetManyAsync(c => c.ModelId == modelId);
-        return (await _dal.GetDataModelRowsRepository(model, columns, $"{model.ModelId}_{model.ModelVersion}").GetAllAsync()).Select(r => r.Id).Order().ToArray();
+        return (await _dal.GetDataModelRowsRepository(model, columns, storageId ?? $"{model.ModelId}_{model.ModelVersion}").GetAllAsync()).Select(r => r.Id).Order().ToArray();
     }
 
     [Fact]
@@ -160,6 +160,44 @@ public sealed class SyncTests : IDisposable
     }
 
     [Fact]
+    public async Task FormWithNothingToDownloadIsCompleteAfterSync()
+    {
+        Held("forms")[1]!["resources"] = new JsonArray();
+
+        await Sync(SyncType.Full);
+
+        Assert.Equal(FormStatus.Complete, (await _dal.Forms.GetManyAsync(f => f.FormId == 102)).Single().Status);
+    }
+
+    [Fact]
+    public async Task HidingCompletedResponsesSparesPinnedAndNotUploadedOnes()
+    {
+        async Task<string> Add(bool uploaded, bool pinned)
+        {
+            var offlineId = Guid.NewGuid().ToString();
+            await _dal.FormsResponses.InsertAsync(new FormResponse { FormId = 102, OfflineId = offlineId, Status = ResponseStatus.COMPLETED, Uploaded = uploaded, Pinned = pinned });
+            return offlineId;
+        }
+        var (done, pinned, notUploaded) = (await Add(true, false), await Add(true, true), await Add(false, false));
+
+        await DataCleaning.RemoveCompletedResponsesAndAttachments(_dal.FormsResponses, _dal.FormsAttachments, _dal.MyTasks, _dal.MyTaskStatuses, _files);
+
+        var left = (await _dal.FormsResponses.GetAllAsync()).Select(r => r.OfflineId).ToArray();
+        Assert.DoesNotContain(done, left);
+        Assert.Contains(pinned, left);
+        Assert.Contains(notUploaded, left);
+    }
+
+    [Fact]
+    public async Task FailedStoreOfAPortionEndsTheDownloadWithItsError()
+    {
+        var portions = 0;
+        var processor = new DownloadProcessor<int, int>(() => Task.FromResult(++portions), _ => throw new IOException("disk full"), p => p == 2, () => Task.FromResult(portions));
+
+        await Assert.ThrowsAsync<IOException>(() => processor.GetResults().WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
     public async Task IncrementalSyncBringsChangedFormAndDeletedRow()
     {
         await Sync(SyncType.Full);
@@ -178,6 +216,8 @@ public sealed class SyncTests : IDisposable
         var stored = (await _dal.Forms.GetManyAsync(f => f.FormId == 101)).Single();
         Assert.Equal(("4", "Site inspection v4", FormStatus.Complete), (stored.Version, stored.Title, stored.Status));
         Assert.Equal(new long[] { 1, 3 }, await RowIds(10));
+        // The new version's own copy of the model holds its rows, not only the change.
+        Assert.Equal(new long[] { 1, 3 }, await RowIds(10, "101_4"));
     }
 
     [Fact]

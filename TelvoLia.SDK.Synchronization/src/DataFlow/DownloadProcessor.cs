@@ -64,12 +64,20 @@ public class DownloadProcessor<TPortion, TResult> : Interfaces.Synchronization.I
             if (await _channel.Reader.WaitToReadAsync())
             {
                 TPortion portion = await _channel.Reader.ReadAsync();
-                await _store(portion);
+                try
+                {
+                    await _store(portion);
+                }
+                catch (Exception ex)
+                {
+                    // A failed store is kept like a failed fetch, and GetResults rethrows it.
+                    _error ??= ex;
+                }
             }
             else
             {
                 // Reached only after the writer completes and the channel drains, also when
-                // getPortion threw.
+                // getPortion or store threw.
                 _ = _completionSemaphore.Release();
                 break;
             }

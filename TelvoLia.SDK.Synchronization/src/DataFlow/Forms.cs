@@ -51,6 +51,11 @@ public static class Forms
                 // in this sync.
                 var formSyncContext = GetFormSyncContext(context, parrentLogger, formDto, tdSyncContext.Forms.Any(form => form.Id!.Value == formDto.Id!.Value));
 
+                // A version not stored yet, met in an incremental sync, is a new version of an
+                // existing form. It is known before the models handed on below are written.
+                formSyncContext.IsANewVersionOfExisting = context.SyncType == SyncType.Incremental
+                                                          && !(await context.DAL.Forms.GetManyAsync((Form e) => e.FormId == formSyncContext.Id && e.Version == formSyncContext.Version)).Any();
+
                 // The file storage is keyed by "id_version", so every form version gets its own
                 // folder; FileManager is set only when AddStorage returns a manager, and later
                 // resource saving assumes it is set.
@@ -513,6 +518,18 @@ public static class Forms
 
             formContext.Logger.Information($"Count of Form id: {formContext.Form.FormId} resources to download: {formResourcesToUpdate.Length}");
 
+            // An empty batch names no form in the save stage, so a form with nothing to download
+            // has its resources counted as loaded here.
+            if (formResourcesToUpdate.Length == 0) {
+                formContext.ResourcesLoaded = true;
+                context.EventBus.Publish(new FormResourcesLoaded(formContext.Id, formContext.Version));
+                formContext.CheckAndNotifyFormStatus();
+
+                if (formContext.DataModels.IsEmpty) {
+                    formContext.NotifyFormDataModelsLoaded();
+                }
+            }
+
             return formResourcesToUpdate;
         }, parallelBlockOptions);
     }
@@ -937,20 +954,20 @@ public static class Forms
             logger.Information("Metadata of Attachments successfully removed");
         }
 
-        // ForAll with an async lambda starts each download without waiting for it, so the
-        // semaphore is released and the method returns before these saves finish.
-        attachmentsDtos
-            .AsParallel()
-            .ForAll(DownloadAndSaveAttachment(logger,
+        // The attachments are saved together, and all of them are done before the slot is
+        // released and the method returns.
+        await attachmentsDtos
+            .Select(DownloadAndSaveAttachment(logger,
                                               context,
                                               response,
                                               attachmentsFromDb.Except(attachmentsToRemove).ToArray(),
-                                              cancellationTokenSource));
+                                              cancellationTokenSource))
+            .WhenAll();
 
         semaphore.Release();
     }
 
-    private static Action<ExtendedFileDTO> DownloadAndSaveAttachment(ILogger logger,
+    private static Func<ExtendedFileDTO, Task> DownloadAndSaveAttachment(ILogger logger,
                                                                      ISyncContext context,
                                                                      FormResponse response,
                                                                      FormAttachment[] existingAttachments,
