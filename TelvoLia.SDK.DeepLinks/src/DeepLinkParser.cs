@@ -478,8 +478,9 @@ namespace TelvoLia.SDK.DeepLinks
 
 		private static Either<string, (TaskViewMode Value, string[] Remaining)> ExtractTasksViewMode(string[] source)
 		{
-			// An empty source means the default View mode.
-			return source.HeadOrNone().Match(
+			// An empty source, or only the empty segment a trailing slash leaves, means the default
+			// View mode.
+			return source.HeadOrNone().Filter(name => name != string.Empty).Match(
 				Some: name => ToDeepLinkParameter(name, new DeepLinkParameters[] { DeepLinkParameters.Admin_View, DeepLinkParameters.Task_View})
 					.Match(
 						Some: parameter => Right<string, (TaskViewMode Value, string[] Remaining)>((parameter.ToTaskViewMode(), source.Tail().ToArray())),
@@ -490,8 +491,9 @@ namespace TelvoLia.SDK.DeepLinks
 
 		private static Either<string, (DeepLinkParameters Branch, string[] Remaining)> ExtractLinkBranch(string[] source)
 		{
-			// An empty source is not an error. It yields Any, which leads to the Default state.
-			return source.HeadOrNone().Match(
+			// An empty source, or only the empty segment a trailing slash leaves, is not an error.
+			// It yields Any, which leads to the Default state.
+			return source.HeadOrNone().Filter(name => name != string.Empty).Match(
 				Some: name => ToDeepLinkParameter(name)
 					.Match(
 						Some: parameter => Right<string, (DeepLinkParameters Branch, string[] Remaining)>((parameter, source.Tail().ToArray())),
@@ -544,7 +546,8 @@ namespace TelvoLia.SDK.DeepLinks
 
 		private static Option<(string Value, string[] Remaining)> ExtractNextValue(string[] source)
 		{
-			return source.HeadOrNone().Match(
+			// The empty segment a trailing slash leaves is no value.
+			return source.HeadOrNone().Filter(value => value != string.Empty).Match(
 				Some: value => Some((value, source.Tail().ToArray())),
 				None: () => None);
 		}

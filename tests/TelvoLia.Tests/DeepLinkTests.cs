@@ -48,6 +48,9 @@ public class DeepLinkTests
 
     [Theory]
     [InlineData("launch.secondary.example://server/h/portal/1", AppState.Default)]
+    [InlineData("launch.secondary.example://server/h/portal/1/", AppState.Default)]
+    [InlineData("launch.primary.example://server/h/portal/1/forms/", AppState.Forms)]
+    [InlineData("launch.primary.example://server/h/portal/1/tasks/", AppState.MyTasks)]
     [InlineData("launch.primary.example://server/h/portal/1/forms", AppState.Forms)]
     [InlineData("launch.primary.example://server/h/portal/1/form/42/new", AppState.NewResponse)]
     [InlineData("launch.primary.example://server/h/portal/1/form/42/view/7", AppState.ViewResponse)]
