@@ -31,6 +31,14 @@ public partial class AppUpdateDownloadWindow : Window, IDownloadProgress
             // This is raised on the thread that published the event, not on the dispatcher.
             InstallAndRelaunch?.Invoke(this, new EventArgs());
         }, SubscriptionLifetime.Permanent);
+        // Both subscriptions end with the window, however it is closed, and the owner is restored
+        // then too, as a forced close leaves the cancel event no handler.
+        Closed += (_, _) =>
+        {
+            this.EnableWindow();
+            ViewModel.EventBus.Unsubscribe<AppUpdateDownloadCanceled>();
+            ViewModel.EventBus.Unsubscribe<AppUpdateInstallAndRelaunch>();
+        };
         // The main window becomes the owner and is disabled only while it is active. Otherwise the
         // window opens on its own.
         if (Application.Current.MainWindow.IsActive)

@@ -453,10 +453,7 @@ namespace TelvoLia.SDK.UI.Voting
 
         private void OnShowRecentResponsesPage() => ShowRecentResponsesPage();
 
-        /// <summary>
-        /// This runs the response upload command, not the task upload command.
-        /// </summary>
-        private void OnRecentTasksTaskUpload() => ResponseModel.UploadCommand.Execute(ResponseModel);
+        private void OnRecentTasksTaskUpload() => ResponseModel.TaskViewModel?.UploadTaskCommand.Execute(ResponseModel.TaskViewModel);
 
         private bool OnRecentTasksTaskUploadCanRun() => _interopService.GetInternetConnectionState();
 

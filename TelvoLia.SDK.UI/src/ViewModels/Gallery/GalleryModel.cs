@@ -504,8 +504,11 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                                 break;
                             case ClearMarkupOperation o:
                                 // ClearMarkup is reverted from the current operation's stroke
-                                // snapshot. The raster EditingMarkup is not restored on this path.
+                                // snapshot, and the raster markup from the clear's own one; the
+                                // stored markup counts as cleared only if it was gone before.
                                 Strokes = currentOperation.StrokeCollection.Clone();
+                                EditingMarkup = o.Markup.MatchUnsafe(markup => markup.Clone(), () => null);
+                                _markupCleared = o.Markup.IsNone;
                                 break;
                             default:
                                 Logger.Error("Unsupported Operation Type");
@@ -518,6 +521,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                     _galleryEditPage.ResetTransform();
                     EditingImage = Image.Clone();
                     EditingMarkup = Markup?.Clone();
+                    _markupCleared = false;
                     Strokes.Clear();
                     // With no operation left, the crop rectangle covers the whole image again in
                     // real pixels.
@@ -562,6 +566,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Gallery
                     case ClearMarkupOperation o:
                         Strokes.Clear();
                         EditingMarkup = null;
+                        _markupCleared = true;
                         break;
                     default:
                         Logger.Error("Unsupported Operation Type");

@@ -111,7 +111,17 @@ namespace TelvoLia.SDK.UI.ViewModels.Login
             // The username is replaced only when the service returns a login; otherwise the
             // account keeps the one it had.
             await _userService.GetUserLogin(_account).IfSomeAsync(login => _account.Username = login);
-            var userContext = await _userService.UserSignInWithSAML(_account, new(), Localization.Localization.UILanguage);
+            try
+            {
+                var userContext = await _userService.UserSignInWithSAML(_account, new(), Localization.Localization.UILanguage);
+            }
+            catch (Exception ex)
+            {
+                // A failed sign-in shows the error dialog, which leads back, instead of the root page.
+                Logger.Error(ex, "SAML sign-in failed");
+                EventBus.Publish(new SSOLoginErrorDialogRequested(_account.Username));
+                return;
+            }
 
             // Navigation goes through the dispatcher because this handler continues after awaits
             // that may leave the UI thread.

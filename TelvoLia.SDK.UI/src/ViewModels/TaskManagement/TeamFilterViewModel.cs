@@ -26,11 +26,9 @@ public class TeamFilterViewModel: ViewModelBase, IFilterViewModel
         Label = label;
         ColumnId = columnId;
         Values = values;
+        // A supplied selection is one of the choices, which all stay offered.
         selectedValue.IfSome(value =>
         {
-            // When a selection is supplied, the list of choices collapses to that single value, so
-            // Values no longer holds the full team set.
-            Values = [value];
             SelectedValue = value;
         });
         

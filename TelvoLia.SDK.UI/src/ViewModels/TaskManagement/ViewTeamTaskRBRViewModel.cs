@@ -21,8 +21,7 @@ public class ViewTeamTaskRBRViewModel : ViewModelBase, IViewTeamTaskRBRViewModel
         Participant = teamTaskRBRInfo.Participant;
         ResponseTitle = teamTaskRBRInfo.ResponseTitle;
 
-        // Going back is delegated to the navigation service; the command is tied to the Refresh UI
-        // command.
+        // Going back is delegated to the navigation service.
         GoBackCommand = new ActionCommand<IViewTeamTaskRBRViewModel>(() => navigationService.GoBack(), this, UICommands.ManagedTaskViewRBRGoBack);
     }
 

@@ -537,6 +537,7 @@ public partial class MyTasksViewModel
                 tdViewModel.Model = model;
                 tdViewModel.SetCustomProperties(customProperties);
                 tdViewModel.SetStatuses(statuses);
+                tdViewModel.SetFormViewModel(formViewModel);
                 return tdViewModel;
             });
     }

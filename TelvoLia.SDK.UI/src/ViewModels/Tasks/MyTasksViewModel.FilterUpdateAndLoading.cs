@@ -149,12 +149,13 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
 
             }
         }
-        public void OcultTasksCloseByAssignmentsMethod(IEnumerable<ITaskViewModel> tasks)
+        public IEnumerable<ITaskViewModel> OcultTasksCloseByAssignmentsMethod(IEnumerable<ITaskViewModel> tasks)
         {
             if (OcultTasksCloseByAssignments)
             {
                 tasks = tasks.Where(o => (o is MyTaskViewModel firstTask && firstTask.Assignee == null) || (o is MyTaskViewModel secondTask && secondTask.Assignee.IsActive));
             }
+            return tasks;
         }
         private async Task<IEnumerable<MyTask>> GetAllTasks(long? tdId) => await _tasksService.GetTasks(tdId, CancellationToken);
         private async Task<IEnumerable<MyTask>> GetAllTasksWithData() => await _tasksService.GetAllTasks(CancellationToken);

@@ -144,6 +144,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                     tdViewModel.Model = model;
                     tdViewModel.SetCustomProperties(customProperties);
                     tdViewModel.SetStatuses(statuses);
+                    tdViewModel.SetFormViewModel(formViewModel.MatchUnsafe(formVM => formVM, () => default));
                     return tdViewModel;
                 });
         

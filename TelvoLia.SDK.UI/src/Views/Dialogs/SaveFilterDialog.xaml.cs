@@ -17,8 +17,9 @@ namespace TelvoLia.SDK.UI.Views.Dialogs
             InitializeComponent();
             DataContext = SaveFilterViewModel = saveFilterViewModel;
             // The subscription's lifetime is scoped to UserContext, not to this dialog, so
-            // OnCloseDialog unsubscribes itself explicitly.
+            // OnCloseDialog, or the window's closing, unsubscribes it explicitly.
             saveFilterViewModel.EventBus.Subscribe<CloseSaveFilterDialog>(OnCloseDialog, SubscriptionLifetime.Scoped, scope: saveFilterViewModel.UserContext);
+            Closed += (_, _) => saveFilterViewModel.EventBus.Unsubscribe<CloseSaveFilterDialog>(OnCloseDialog);
         }
 
         private void OnCloseDialog(CloseSaveFilterDialog @event)

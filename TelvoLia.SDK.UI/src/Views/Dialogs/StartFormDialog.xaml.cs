@@ -18,9 +18,10 @@ namespace TelvoLia.SDK.UI.Views.Dialogs
             DataContext = ViewModel = viewModel;
 
             // Both subscriptions are Forever with no scope, so they stay registered until
-            // UnsubscribeEvents runs after a start or cancel request.
+            // UnsubscribeEvents runs after a start or cancel request, or when the window closes.
             ViewModel.EventBus.Subscribe<StartSelectedFormRequested>(OnStartSelectedFormRequested, SubscriptionLifetime.Permanent, scope: null);
             ViewModel.EventBus.Subscribe<StartFormCancelRequested>(OnStartFormCancelRequested, SubscriptionLifetime.Permanent, scope: null);
+            Closed += (_, _) => UnsubscribeEvents();
         }
 
         private void OnStartSelectedFormRequested(StartSelectedFormRequested @event)
