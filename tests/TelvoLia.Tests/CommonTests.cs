@@ -129,6 +129,24 @@ public class CommonTests
         Assert.Equal(all, Option<long>.None.GetTdIdsToRequest(all, set, tdFilteringEnabled: true));
     }
 
+    [Fact]
+    public void StoredFilterSetReadsBackWithItsOwnTypesAndRefusesAnyOther()
+    {
+        var settings = new Newtonsoft.Json.JsonSerializerSettings { TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Objects };
+        var status = new GeneralTaskFilter<TaskStatusDTO>("Status") { Values = [new() { Value = new TaskStatusDTO(3, "Done", null, true, false), IsSelected = true }] };
+        var stored = Newtonsoft.Json.JsonConvert.SerializeObject(new FilterSet { Filters = [status, new NumericTaskFilter("Amount") { To = 10d }] }, settings);
+        settings.SerializationBinder = new FilterSetSerializationBinder();
+
+        var read = Newtonsoft.Json.JsonConvert.DeserializeObject<FilterSet>(stored, settings)!;
+        Assert.Equal("Done", Assert.IsType<GeneralTaskFilter<TaskStatusDTO>>(read.Filters[0]).Values.Single().Value.Title);
+        Assert.Equal(Some(10d), Assert.IsType<NumericTaskFilter>(read.Filters[1]).To);
+
+        // A value of a type that is not the application's own is not created.
+        var foreign = new GeneralTaskFilter<object>("Other") { Values = [new() { Value = new System.Net.Cookie("name", "value") }] };
+        var other = Newtonsoft.Json.JsonConvert.SerializeObject(new FilterSet { Filters = [foreign] }, new Newtonsoft.Json.JsonSerializerSettings { TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Objects });
+        Assert.Throws<Newtonsoft.Json.JsonSerializationException>(() => Newtonsoft.Json.JsonConvert.DeserializeObject<FilterSet>(other, settings));
+    }
+
     private sealed class StallingHandler : HttpMessageHandler
     {
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)

@@ -47,7 +47,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 //This is needed so we can dinamically set the filter dataset and access to the correct index
                 var filteredCustomProperties = customProperties.Filter(a => a.TaskDefinitionId == taskFilterSet.TaskDefinitionId).OrderBy(a => a.Id).ToList();
                 var taskFilters = new List<AbstractTaskFilter>();
-                var filterSet = JsonConvert.DeserializeObject<FilterSet>(taskFilterSet.FilterSet, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects });
+                var filterSet = JsonConvert.DeserializeObject<FilterSet>(taskFilterSet.FilterSet, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new FilterSetSerializationBinder() });
                 foreach (var filter in filterSet.Filters)
                 {
                     //If its a rawduedate filter, we must first check if the taskdefinion is outdated

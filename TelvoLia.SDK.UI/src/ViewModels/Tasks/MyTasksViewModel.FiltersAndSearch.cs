@@ -45,7 +45,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks
                 
                 var toRemove = new List<AbstractTaskFilter>();
                 
-                filterSet = JsonConvert.DeserializeObject<FilterSet>(taskFilterSets.FilterSet, new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Objects })!;
+                filterSet = JsonConvert.DeserializeObject<FilterSet>(taskFilterSets.FilterSet, new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new FilterSetSerializationBinder() })!;
                 
 
                 foreach (var filter in filterSet.Filters.ToList())

@@ -221,7 +221,8 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                         var filterSet = JsonConvert.DeserializeObject<FilterSet>(model.TasksFilterSet.FilterSet,
                             new JsonSerializerSettings()
                             {
-                                TypeNameHandling = TypeNameHandling.Objects
+                                TypeNameHandling = TypeNameHandling.Objects,
+                                SerializationBinder = new FilterSetSerializationBinder()
                             });
                         // Apply current instance of IQuick=true on Edit Filter Form!
                         foreach (var abstractTaskFilter in filterSet.Filters)
@@ -272,7 +273,8 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                 var filterSet = JsonConvert.DeserializeObject<FilterSet>(model.TasksFilterSet.FilterSet,
                     new JsonSerializerSettings()
                     {
-                        TypeNameHandling = TypeNameHandling.Objects
+                        TypeNameHandling = TypeNameHandling.Objects,
+                        SerializationBinder = new FilterSetSerializationBinder()
                     });
                 if (_domainDialogService.ShowSaveFiltersDialog(new SaveFilterViewModel(EventBus,
                     UserContext,
@@ -336,7 +338,8 @@ namespace TelvoLia.SDK.UI.ViewModels.TaskManagement.Filters
                     FilterSet = JsonConvert.DeserializeObject<FilterSet>(selectedFilterSet.TasksFilterSet.FilterSet,
                         new JsonSerializerSettings()
                         {
-                            TypeNameHandling = TypeNameHandling.Objects
+                            TypeNameHandling = TypeNameHandling.Objects,
+                            SerializationBinder = new FilterSetSerializationBinder()
                         });
                     foreach (var abstractTaskFilter in FilterSet.Filters)
                     {

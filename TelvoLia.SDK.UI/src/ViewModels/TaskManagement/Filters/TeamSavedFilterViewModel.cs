@@ -44,7 +44,8 @@ public class TeamSavedFilterViewModel : ViewModelBase, ISavedFilterViewModel {
         AffectedTasks = null;
         _filterSet = JsonConvert.DeserializeObject<FilterSet>(TasksFilterSet.FilterSet,
             new JsonSerializerSettings {
-                TypeNameHandling = TypeNameHandling.Objects
+                TypeNameHandling = TypeNameHandling.Objects,
+                SerializationBinder = new FilterSetSerializationBinder()
             })!;
         CalculateAffectedTasks();
     }
@@ -79,7 +80,8 @@ public class TeamSavedFilterViewModel : ViewModelBase, ISavedFilterViewModel {
             try {
                 var filterSet = JsonConvert.DeserializeObject<FilterSet>(TasksFilterSet.FilterSet,
                     new JsonSerializerSettings {
-                        TypeNameHandling = TypeNameHandling.Objects
+                        TypeNameHandling = TypeNameHandling.Objects,
+                        SerializationBinder = new FilterSetSerializationBinder()
                     });
                 var selectedTD = _tasksViewModel.SelectedTaskDefinition.TaskDefinitionId == -1
                     ? Option<long>.None

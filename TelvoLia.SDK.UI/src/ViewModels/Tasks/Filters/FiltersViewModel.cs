@@ -159,7 +159,7 @@ public class FiltersViewModel : ViewModelBase, IMyTasksFiltersViewModel
             async Task MatchAsync(IFiltersSet currentFilterSet)
             {
                 var defaultFilterSet = JsonConvert.DeserializeObject<FilterSet>(model.TasksFilterSet.FilterSet,
-                    new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects });
+                    new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new FilterSetSerializationBinder() });
 
                 defaultFilterSet.Filters.Iter(a => a.MergeFilterValuesTo(currentFilterSet.Filters));
                 defaultFilterSet.CopyQuickFiltersTo(currentFilterSet);
@@ -196,7 +196,8 @@ public class FiltersViewModel : ViewModelBase, IMyTasksFiltersViewModel
             var defaultFilterSet = JsonConvert.DeserializeObject<FilterSet>(model.TasksFilterSet.FilterSet,
                 new JsonSerializerSettings
                 {
-                    TypeNameHandling = TypeNameHandling.Objects
+                    TypeNameHandling = TypeNameHandling.Objects,
+                    SerializationBinder = new FilterSetSerializationBinder()
                 });
 
             if (_domainDialogService.ShowSaveFiltersDialog(
@@ -258,7 +259,7 @@ public class FiltersViewModel : ViewModelBase, IMyTasksFiltersViewModel
         if (selectedFilter is not null)
         {
             FilterSet = JsonConvert.DeserializeObject<FilterSet>(selectedFilter.TasksFilterSet.FilterSet,
-                new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects });
+                new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new FilterSetSerializationBinder() });
 
             FilterSet.Filters = FilterSet.Filters.Filter(a => !a.IsEmpty).ToArray();
         }

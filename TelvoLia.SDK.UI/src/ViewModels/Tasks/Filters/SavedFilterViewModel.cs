@@ -26,7 +26,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
             TasksFilterSet = tasksFilterSet;
             Title = tasksFilterSet.Title;
             AffectedTasks = null;
-            _filterSet = JsonConvert.DeserializeObject<FilterSet>(TasksFilterSet.FilterSet, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects });
+            _filterSet = JsonConvert.DeserializeObject<FilterSet>(TasksFilterSet.FilterSet, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new FilterSetSerializationBinder() });
             CalculateAffectedTasks();
         }
 
@@ -56,7 +56,7 @@ namespace TelvoLia.SDK.UI.ViewModels.Tasks.Filters
         {
             _ = Task.Run(() =>
             {
-                var filterSet = JsonConvert.DeserializeObject<FilterSet>(TasksFilterSet.FilterSet, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects });
+                var filterSet = JsonConvert.DeserializeObject<FilterSet>(TasksFilterSet.FilterSet, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, SerializationBinder = new FilterSetSerializationBinder() });
 
                 filterSet.Filters = filterSet.Filters.Filter(a => !a.IsEmpty).ToArray();
 
