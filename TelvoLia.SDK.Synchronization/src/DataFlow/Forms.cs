@@ -51,8 +51,9 @@ public static class Forms
                 // in this sync.
                 var formSyncContext = GetFormSyncContext(context, parrentLogger, formDto, tdSyncContext.Forms.Any(form => form.Id!.Value == formDto.Id!.Value));
 
-                // A version not stored yet, met in an incremental sync, is a new version of an
-                // existing form. It is known before the models handed on below are written.
+                // Only an incremental sync marks a version not stored yet as a new version of an
+                // existing form, which lets data models be copied from storage. It is known before
+                // the models handed on below are written.
                 formSyncContext.IsANewVersionOfExisting = context.SyncType == SyncType.Incremental
                                                           && !(await context.DAL.Forms.GetManyAsync((Form e) => e.FormId == formSyncContext.Id && e.Version == formSyncContext.Version)).Any();
 
@@ -269,13 +270,6 @@ public static class Forms
                                         formSyncContext.Form.Id = await context.DAL.Forms.InsertAsync(formSyncContext.Form);
 
                                         await MarkOldFormVersionsAsOutdated(context, formsFromDb, formSyncContext);
-
-                                        // Only an incremental sync marks an inserted version as a
-                                        // new version of an existing form, which lets data models
-                                        // be copied from storage.
-                                        if (context.SyncType == SyncType.Incremental) {
-                                            formSyncContext.IsANewVersionOfExisting = true;
-                                        }
                                     });
         };
     }
