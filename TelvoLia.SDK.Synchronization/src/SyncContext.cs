@@ -147,7 +147,7 @@ namespace TelvoLia.SDK.Synchronization
             TaskUploader?.CancelAll();
             ResponseUploader?.CancelAll();
 
-            // Needs CurrentSync to be set beforehand, or this throws NullReferenceException.
+            // A run that fails before the upload stage sets CurrentSync has no detail result.
             UpdateSyncDetailResult(stage);
             UnsubscribeEvents();
         }
@@ -308,7 +308,7 @@ namespace TelvoLia.SDK.Synchronization
         /// </summary>
         private void UpdateSyncDetailResult(SyncStagesInternal stage)
         {
-            CurrentSync.SyncDetailResult = JsonConvert.SerializeObject(
+            CurrentSync?.SyncDetailResult = JsonConvert.SerializeObject(
                 new SyncDetailsResult(stage, ItemsToUpload, _itemsUploaded));
         }
     }

@@ -100,6 +100,9 @@ namespace TelvoLia.SDK.Synchronization
             catch (Exception ex)
             {
                 context.Logger.Fatal("An exception occured when trying to synchronize with server: " + ex.Message + " - " + ex.StackTrace);
+                // A stage that failed or was cancelled has already ended the run with its own stage.
+                if (!context.SyncState.In(SyncState.Failed, SyncState.Canceled))
+                    context.FailSync(SyncStagesInternal.MainSequence, ex);
             }
             finally
             {
@@ -109,7 +112,7 @@ namespace TelvoLia.SDK.Synchronization
             }
 
             context.EventBus.Publish(new SyncStateChanged(context.SyncState));
-            context.Logger.Information(GetSyncFinishLog(Assembly.GetEntryAssembly().GetName().Version.ToString(4), context.SyncType, context.SyncState, DateTime.Now, context.SyncSettings.ContactId, context.Stage, Optional(context.Exception)));
+            context.Logger.Information(GetSyncFinishLog(Assembly.GetEntryAssembly().GetName().Version.ToString(4), context.SyncType, context.SyncState, DateTime.Now, context.SyncSettings?.ContactId ?? 0, context.Stage, Optional(context.Exception)));
 
             // Anything short of success removes incomplete forms; a success instead reports the
             // device and sync type to the server.
@@ -153,7 +156,7 @@ namespace TelvoLia.SDK.Synchronization
             onSyncFinished?.Invoke();
             
             var syncDuration = DateTime.Now - syncStartTime;
-            context.Logger.Information($"[SYNC DURATION] | user id {Context.SyncSettings.ContactId} portal id {_userService.Account.PortalId} | sync duration {(int)syncDuration.TotalSeconds}");
+            context.Logger.Information($"[SYNC DURATION] | user id {Context.SyncSettings?.ContactId} portal id {_userService.Account.PortalId} | sync duration {(int)syncDuration.TotalSeconds}");
             var syncInfo = new SyncInfo(context.SyncType, syncSubType, context.SyncState, syncDuration);
             _analyticsService.TrackSyncEvent(syncInfo);
             return syncInfo;

@@ -88,10 +88,10 @@ public sealed class SyncTests : IDisposable
     private JsonArray Held(string collection) => PortalServerHost.Store(_server)[collection];
 
     // What RootViewModel builds and SyncService runs, with the uploaders UserService registers.
-    private async Task<ISyncContext> Sync(SyncType type, string serverUrl = null)
+    private async Task<ISyncContext> Sync(SyncType type, string serverUrl = null, ISettingsService settings = null)
     {
         var api = Api(serverUrl ?? _account.ServerUrl);
-        var context = new SyncContext(type, SyncTriggeredBy.Default, _bus, api, _account.AccessToken, new Settings(), _dal, _files, new Features(),
+        var context = new SyncContext(type, SyncTriggeredBy.Default, _bus, api, _account.AccessToken, settings ?? new Settings(), _dal, _files, new Features(),
             _storages, _dmStorages, new CancellationTokenSource(), new AttachmentDownloader(_bus, api, _files, _dal, Log, () => new AccessToken(_account.AccessToken)),
             new Uploader<IFormResponseUploadContext, FormResponse>("Response uploader", (c, e) => c.Response.OfflineId == e.OfflineId,
                 c => Core.UploadSingleResponse(c, Log, c.OnUploadProgressChanged), Log),
@@ -186,6 +186,23 @@ public sealed class SyncTests : IDisposable
         Assert.DoesNotContain(done, left);
         Assert.Contains(pinned, left);
         Assert.Contains(notUploaded, left);
+    }
+
+    [Fact]
+    public async Task CleanupDropsExpiredCacheFilesAndKeepsTheRest()
+    {
+        // Stored as WebViewResourceHandler stores a page's file: camel-cased metadata, times in Unix ms.
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var camelCase = new JsonSerializerSettings { ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver() };
+        Task Cache(string name, long ttl, long lastAccessed) => _files.AddOrUpdateFile("fcstorage", name, [1],
+            JsonConvert.SerializeObject(new TelvoLia.SDK.DTO.Voting.OfflineFile($"http://fcstorage/{name}", ttl, lastAccessed, lastAccessed, FileStorageContext.USER), camelCase), default);
+        await Cache("expired", 1000, now - 60000);
+        await Cache("fresh", 60000, now);
+        await Cache("lasting", 0, now - 60000);
+
+        await Sync(SyncType.Full);
+
+        Assert.Equal(["fcstorage_fresh", "fcstorage_lasting"], _files.GetAllFilesForKey("fcstorage").Order());
     }
 
     [Fact]
@@ -324,6 +341,14 @@ public sealed class SyncTests : IDisposable
     }
 
     [Fact]
+    public async Task SyncWhoseSettingsCannotBeReadEndsFailed()
+    {
+        var context = await Sync(SyncType.Full, settings: new Settings { Unreadable = true });
+
+        Assert.Equal(SyncState.Failed, context.SyncState);
+    }
+
+    [Fact]
     public async Task SyncAgainstServerAnsweringErrorsEndsFailed()
     {
         var failing = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
@@ -344,7 +369,8 @@ public sealed class SyncTests : IDisposable
     private sealed class Settings : ISettingsService
     {
         private UserSettings _settings = new(false, true, false, false, 0, 0, false, 0, TasksSortFields.DueDate, TasksSortDirection.Ascending, "", "en", null, 0, 0, null, []);
-        public Task<UserSettings> GetSettingsAsync() => Task.FromResult(_settings);
+        public bool Unreadable;
+        public Task<UserSettings> GetSettingsAsync() => Unreadable ? Task.FromException<UserSettings>(new IOException("locked")) : Task.FromResult(_settings);
         public UserSettings GetSettings() => _settings;
         public Task UpdateSettings(UserSettings userSettings) => Task.FromResult(_settings = userSettings);
         public Task<Option<UsageHistoryItem[]>> GetUsageHistory() => Task.FromResult(Option<UsageHistoryItem[]>.None);

@@ -257,8 +257,11 @@ public static class DataCleaning
                 {
                     foreach (var file in fileManager.GetAllFilesForKey(key))
                     {
+                        // Listed names carry the "fcstorage_" prefix, which the file manager adds
+                        // itself, so metadata and deletes take the name without it.
+                        var name = file.Replace("fcstorage_", string.Empty);
                         // check for expired files and delete them
-                        await fileManager.GetFileMetadata("fcstorage", file).IfSomeAsync(async _ => 
+                        await fileManager.GetFileMetadata("fcstorage", name).IfSomeAsync(async _ => 
                         {
                             var metadata = Newtonsoft.Json.JsonConvert.DeserializeObject<DTO.Voting.OfflineFile>(_);
                             var currentUnixTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -267,17 +270,15 @@ public static class DataCleaning
                             // ago expires the file.
                             if (metadata.Ttl > 0 && currentUnixTime - metadata.LastAccessedAt > metadata.Ttl)
                             {
-                                // Metadata is looked up under the "fcstorage_"-prefixed name, but
-                                // the delete goes through the name with that prefix removed; the
-                                // unknown-file check below still uses the prefixed name.
-                                await fileManager.DeleteFile(key, file.Replace("fcstorage_", string.Empty));
+                                await fileManager.DeleteFile(key, name);
                             }
                         });
 
-                        // file is unknown - delete it
-                        if (!files.Contains(file))
+                        // Cached files are never among the known files, so one is unknown only
+                        // when it has no cache metadata - delete it
+                        if (!files.Contains(file) && fileManager.GetFileMetadata(key, name).IsNone)
                         {
-                            await fileManager.DeleteFile(key, file);
+                            await fileManager.DeleteFile(key, name);
                         }
                     }
                     continue;

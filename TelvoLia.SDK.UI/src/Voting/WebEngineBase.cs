@@ -816,7 +816,7 @@ namespace TelvoLia.SDK.UI.Voting
         private Either<string, DecodedExternalAttachment[]> DecodeExternalAttachments(string attachments)
         {
             var decodedAttachments = new List<DecodedExternalAttachment>();
-            var parsedAttachments = JsonConvert.DeserializeObject<AttachmentData[]>(attachments);
+            var parsedAttachments = JsonConvert.DeserializeObject<AttachmentData[]>(attachments ?? "[]");
 
             foreach (var attachment in parsedAttachments)
             {
@@ -1741,13 +1741,13 @@ namespace TelvoLia.SDK.UI.Voting
                     }
                 }
 
-                if (".doc;.docx;.xls;.xlsx;.xlsm;.ppt;.pptx;.csv;.txt;.pdf;.rtf;.xml".Contains(fileInfo.Extension)
+                if (".doc;.docx;.xls;.xlsx;.xlsm;.ppt;.pptx;.csv;.txt;.pdf;.rtf;.xml".Contains(fileInfo.Extension.ToLower())
                     && fileInfo.Length > docSize)
                 {
                     ShowErrorDialog(string.Format(DocumentSizeLimitExceededMessage, docSize));
                     args.Cancel = true;
                 }
-                else if (!".jpeg;.jpg;.gif;.png;.bmp".Contains(fileInfo.Extension)
+                else if (!".jpeg;.jpg;.gif;.png;.bmp".Contains(fileInfo.Extension.ToLower())
                          && fileInfo.Length > otherSize)
                 {
                     ShowErrorDialog(string.Format(OtherFileSizeLimitExceededMessage, otherSize));

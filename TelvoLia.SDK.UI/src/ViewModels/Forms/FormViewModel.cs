@@ -517,8 +517,7 @@ public class FormViewModel : ViewModelBase, IFormViewModel, ISearchable
         view.Refresh();
         // This flags an empty search result only while a search phrase is set.
         FormsViewModel.IsEmptySearchResult = !string.IsNullOrEmpty(_searchPhrase) && view.IsEmpty;
-        // Fewer than two visible items is also treated as an empty view.
-        FormsViewModel.IsEmptyView = view.IsEmpty || view.Count < 2;
+        FormsViewModel.IsEmptyView = view.IsEmpty;
     }
 
     private bool FilterResponse(object responseObject)
