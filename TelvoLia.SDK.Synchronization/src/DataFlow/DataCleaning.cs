@@ -260,8 +260,9 @@ public static class DataCleaning
                         // Listed names carry the "fcstorage_" prefix, which the file manager adds
                         // itself, so metadata and deletes take the name without it.
                         var name = file.Replace("fcstorage_", string.Empty);
+                        var cacheMetadata = fileManager.GetFileMetadata("fcstorage", name);
                         // check for expired files and delete them
-                        await fileManager.GetFileMetadata("fcstorage", name).IfSomeAsync(async _ => 
+                        await cacheMetadata.IfSomeAsync(async _ => 
                         {
                             var metadata = Newtonsoft.Json.JsonConvert.DeserializeObject<DTO.Voting.OfflineFile>(_);
                             var currentUnixTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -276,7 +277,7 @@ public static class DataCleaning
 
                         // Cached files are never among the known files, so one is unknown only
                         // when it has no cache metadata - delete it
-                        if (!files.Contains(file) && fileManager.GetFileMetadata(key, name).IsNone)
+                        if (!files.Contains(file) && cacheMetadata.IsNone)
                         {
                             await fileManager.DeleteFile(key, name);
                         }
